@@ -1,0 +1,35 @@
+namespace BrineZo.Data;
+
+/// <summary>
+/// Width, CellFontSize, PadLeft, PrintHidden and NoFit are not read by ReportExcel; the Excel
+/// column width comes from auto-fit instead.
+/// </summary>
+public record ReportColumn(string Key, string Header, bool IsAmount = false, bool IsQty = false,
+    double Width = 1.0, double CellFontSize = 0, double PadLeft = 0, bool PrintHidden = false, bool NoFit = false);
+
+public class ReportResult
+{
+    public string Title { get; init; } = "";
+    public string SubTitle { get; init; } = "";
+    /// <summary>
+    /// The title and header alignment, Landscape, StatutoryForm, header text, footer and receipt
+    /// lines are not used by the Excel export.
+    /// </summary>
+    public bool TitleAlignLeft { get; init; }
+    public bool TitleAlignCenter { get; init; }
+    public bool? Landscape { get; init; }
+    public string? StatutoryForm { get; init; }
+    public List<ReportColumn> Columns { get; init; } = new();
+    /// <summary>
+    /// Rows may carry the keys "__group" and "__bold", which ReportExcel reads as group and total
+    /// markers.
+    /// </summary>
+    public List<Dictionary<string, string>> Rows { get; init; } = new();
+    public Dictionary<string, string> Totals { get; init; } = new();
+    public string HeaderRight { get; init; } = "";
+    public string HeaderCenter { get; init; } = "";
+    public List<(string Label, string Value)> FooterLines { get; init; } = new();
+    public List<string> ReceiptDetailLines { get; } = new();
+}
+
+public record DueBalanceLine(string Name, decimal Amount);

@@ -1,0 +1,98 @@
+using BrineZo.Domain.Entities;
+using Document = BrineZo.Domain.Entities.Document;
+using Party = BrineZo.Domain.Entities.Party;
+using Microsoft.EntityFrameworkCore;
+
+namespace BrineZo.Data;
+
+public partial class ReportService
+{
+    public async Task<ReportResult> BiltyRegisterAsync(DateOnly from, DateOnly to, long? partyId, string? vehicle, string? grNo)
+    {
+        await using var db = await bfg.CreateDbContextAsync();
+        // The date range includes both ends. Sorting by Id after date keeps same-day rows in a
+        // fixed order.
+        var q = from b in db.Bilties.AsNoTracking()
+                join d in Docs(db).AsNoTracking().Include(d => d.Party) on b.DocumentId equals d.Id
+                where d.Status == DocumentStatus.Active && d.DocDate >= @from && d.DocDate <= to
+                      && (partyId == null || d.PartyId == partyId)
+                orderby d.DocDate, d.Id select new { d, b };
+        var list = await q.ToListAsync();
+
+        var r = new ReportResult
+        {
+            Title = "Freight / Bilty Register",
+            SubTitle = $"{Date(from)} to {Date(to)}",
+            Columns = new List<ReportColumn>
+            {
+                new("no", "No."),
+                new("date", "Date"),
+                new("party", "Party Name"),
+                new("vehicle", "Vehicle No."),
+                new("grno", "GR No."),
+                new("grdate", "GR Date"),
+                new("qty", "Quantity", false, true),
+                new("rate", "Rate", true),
+                new("amount", "Amount", true),
+                new("advance", "Advance", true),
+                new("balance", "Balance", true)
+            }
+        };
+
+        var vFilter = (vehicle ?? "").Trim();
+        var gFilter = (grNo ?? "").Trim();
+        decimal hamount = 0, hbal = 0;
+        foreach (var row in list)
+        {
+            var d = row.d; var b = row.b;
+            var vehicleOut = string.IsNullOrWhiteSpace(b.TruckNo) ? d.VehicleNo ?? "" : b.TruckNo!;
+            // The vehicle and GR filters run in memory after the query, so every bilty in the date
+            // range is fetched first. A blank or whitespace filter matches everything. The vehicle
+            // filter checks the value shown in the row, which is the truck number or, failing
+            // that, the document's vehicle.
+            if (vFilter != "" && !vehicleOut.Contains(vFilter, StringComparison.OrdinalIgnoreCase)) continue;
+            if (gFilter != "" && !(b.GrNo ?? "").Contains(gFilter, StringComparison.OrdinalIgnoreCase)) continue;
+
+            // A TotalFreight that does not parse leaves amount at 0, so the row still appears with
+            // blank amount and balance and adds nothing to the totals.
+            decimal.TryParse(b.TotalFreight, out var amount);
+            // Advance is always 0 here, so balance always equals amount.
+            decimal adv = 0;
+            decimal advBalance = amount - adv;
+            hamount += amount; hbal += advBalance;
+
+            r.Rows.Add(new Dictionary<string, string>
+            {
+                ["no"] = d.DocNo,
+                ["date"] = Date(d.DocDate),
+                ["party"] = string.IsNullOrWhiteSpace(b.BuyerName) ? (d.Party?.Name ?? "") : b.BuyerName!,
+                ["vehicle"] = vehicleOut,
+                ["grno"] = b.GrNo ?? "",
+                ["grdate"] = b.GrDate ?? "",
+                ["qty"] = b.Quantity ?? "",
+                ["rate"] = b.FreightRate ?? "",
+                ["amount"] = amount == 0 ? "" : amount.ToString("N2"),
+                ["advance"] = "",
+                ["balance"] = advBalance == 0 ? "" : advBalance.ToString("N2"),
+                ["__docid"] = d.Id.ToString(),
+                ["__doctype"] = d.DocTypeCode
+            });
+        }
+        r.Totals["amount"] = MoneyZ(hamount);
+        r.Totals["balance"] = MoneyZ(hbal);
+        return r;
+    }
+
+    public async Task<List<LedgerPick>> LedgerListAsync(bool stamps)
+    {
+        await using var db = await bfg.CreateDbContextAsync();
+        // ToDictionary throws if two parties share an AccountId.
+        var rateMap = (await db.Parties.AsNoTracking().Select(p => new { p.AccountId, p.InterestRate }).ToListAsync())
+            .ToDictionary(p => p.AccountId, p => p.InterestRate);
+        var accs = await (from a in db.Accounts.AsNoTracking().Include(a => a.AccountGroup)
+                          where a.IsActive && a.AccountGroup != null && a.AccountGroup.Nature != AccountNature.Liability && a.AccountGroup.Nature != AccountNature.Income
+                          orderby a.Name select new { a.Id, a.Name }).ToListAsync();
+        // An account with no party gets the default interest rate.
+        return accs.Select(a => new LedgerPick(a.Id, a.Name, rateMap.GetValueOrDefault(a.Id))).ToList();
+    }
+}

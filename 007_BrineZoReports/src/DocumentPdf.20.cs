@@ -1,0 +1,159 @@
+using QuestPDF.Fluent;
+using QuestPDF.Infrastructure;
+
+namespace BrineZo.Reports;
+
+public static partial class DocumentPdf
+{
+    private sealed partial class cs
+    {
+        /// <summary>
+        /// Cells fill row by row in definition order, so each line must add exactly one cell per
+        /// width in w. A mismatch shifts every later value into the wrong column.
+        /// </summary>
+        internal void BuildLinesTable(TableDescriptor table)
+        {
+            // Column count follows w: 9 cells in the IGST layout (6 shared, 2 tax, 1 total) and 11
+            // in the split layout.
+            table.ColumnsDefinition(DefineColumns);
+            // Header cell order must match the per-line cell order below. Any column added in one
+            // place needs the same change in the other.
+            table.Header(BuildHeaderRow);
+
+            foreach (var line in m.Lines)
+            {
+                var lineScope = new cx { line = line };
+
+                table.Cell().Element(RuledCell).Text(line.Hsn).FontSize(9);
+                table.Cell().Element(RuledCell).Column(lineScope.apg);
+                table.Cell().Element(RuledCell).AlignRight().Text(line.Bags).FontSize(9);
+                table.Cell().Element(RuledCell).AlignRight().Text(line.Qty).FontSize(9);
+                table.Cell().Element(RuledCell).AlignRight().Text(line.Rate).FontSize(9);
+                table.Cell().Element(RuledCell).AlignRight().Text(line.Amount).FontSize(9);
+                // The IGST and CGST/SGST branches here must follow the same useIgst flag as the
+                // header, the totals row and w.
+                if (useIgst)
+                {
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.IgstRate).FontSize(9);
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.IgstAmt).FontSize(9);
+                }
+                else
+                {
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.CgstRate).FontSize(9);
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.CgstAmt).FontSize(9);
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.SgstRate).FontSize(9);
+                    table.Cell().Element(RuledCell).AlignRight().Text(line.SgstAmt).FontSize(9);
+                }
+                // The last column uses BillCell rather than RuledCell, so the total column is
+                // styled apart from the ruled ones.
+                table.Cell().Element(BillCell).AlignRight().Text(line.LineTotal).FontSize(9);
+            }
+        }
+
+        internal void DefineColumns(TableColumnsDefinitionDescriptor cols)
+        {
+            foreach (float c in w)
+                cols.RelativeColumn(c);
+        }
+
+        internal void BuildHeaderRow(TableCellDescriptor h)
+        {
+            h.Cell().Element(RuledHeaderCell).Text("HSN").SemiBold().FontSize(9);
+            h.Cell().Element(RuledHeaderCell).Text("Commodity").SemiBold().FontSize(9);
+            h.Cell().Element(RuledHeaderCell).AlignRight().Text("Unit").SemiBold().FontSize(9);
+            h.Cell().Element(RuledHeaderCell).AlignRight().Text("Qty").SemiBold().FontSize(9);
+            h.Cell().Element(RuledHeaderCell).AlignRight().Text("Rate").SemiBold().FontSize(9);
+            h.Cell().Element(RuledHeaderCell).AlignRight().Text("Amount").SemiBold().FontSize(9);
+            if (useIgst)
+            {
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("IGST%").SemiBold().FontSize(9);
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("IGST Amt").SemiBold().FontSize(9);
+            }
+            else
+            {
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("CGST%").SemiBold().FontSize(9);
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("CGST Amt").SemiBold().FontSize(9);
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("SGST%").SemiBold().FontSize(9);
+                h.Cell().Element(RuledHeaderCell).AlignRight().Text("SGST Amt").SemiBold().FontSize(9);
+            }
+            h.Cell().Element(BillHeaderCell).AlignRight().Text("Total").SemiBold().FontSize(9);
+        }
+
+        // Vertical rules between the columns, none after the last one
+        internal void DrawColumnRules(RowDescriptor g)
+        {
+            // The rules reuse the table's widths so each line sits on a column boundary; the last
+            // column gets a slot but no rule.
+            for (int i = 0; i < nCols; i++)
+            {
+                IContainer c = g.RelativeItem(w[i]);
+                if (i < nCols - 1)
+                    c.AlignRight().LineVertical(0.8f).LineColor(LineColor);
+            }
+        }
+
+        internal void BuildFooter(ColumnDescriptor col, bool ghost)
+        {
+            var ghostScope = new cy { aph = this, ghost = ghost };
+
+            // The totals row is a Row laid out with the same widths, not a table row, so its
+            // positions must follow w.
+            col.Item().BorderTop(1f).BorderColor(RuleColor).Row(BuildTotalsRow);
+
+            // The extra-charges table and its spacing appear only when at least one charge exists.
+            if (m.Charges.Count > 0)
+            {
+                col.Item().BorderTop(1f).BorderColor(RuleColor).Table(aoy);
+                col.Item().PaddingBottom(4f);
+            }
+
+            if (m.UseGstHeaderFooter)
+            {
+                WordsAndTotals(col, m, false);
+            }
+            else
+            {
+                col.Item().BorderTop(1f).BorderColor(RuleColor)
+                   .PaddingHorizontal(6f).PaddingVertical(4f)
+                   .Row(apb);
+            }
+
+            AvgRateAndFreight(col, m);
+            col.Item().Column(ghostScope.api);
+        }
+
+        internal void BuildTotalsRow(RowDescriptor g)
+        {
+            var cells = new cz { g = g };
+
+            // HSN and Commodity share one merged cell with the "Total" caption, so the sum w[0] +
+            // w[1] keeps later cells aligned.
+            g.RelativeItem(w[0] + w[1])
+             .BorderRight(0.8f).BorderColor(LineColor)
+             .PaddingVertical(3f).PaddingHorizontal(3f)
+             .Text("Total").Bold().FontSize(9);
+
+            gs(w[2], m.TotalBags, false, ref cells);
+            gs(w[3], m.TotalQty, false, ref cells);
+            // Rates are not summed, so rate columns get an empty cell that still takes up its
+            // width.
+            gs(w[4], "", false, ref cells);
+            gs(w[5], m.GoodsTotal, false, ref cells);
+            if (useIgst)
+            {
+                gs(w[6], "", false, ref cells);
+                gs(w[7], aof(x => x.IgstAmt), false, ref cells);
+            }
+            else
+            {
+                gs(w[6], "", false, ref cells);
+                gs(w[7], aof(x => x.CgstAmt), false, ref cells);
+                gs(w[8], "", false, ref cells);
+                gs(w[9], aof(x => x.SgstAmt), false, ref cells);
+            }
+            // Indexing by nCols - 1 puts the grand total in the last column in either tax layout,
+            // after 8 or 10 cells.
+            gs(w[nCols - 1], aof(x => x.LineTotal), true, ref cells);
+        }
+    }
+}
