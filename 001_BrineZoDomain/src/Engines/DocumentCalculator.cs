@@ -1,5 +1,3 @@
-using BrineZo.Domain.Enums;
-
 namespace BrineZo.Domain.Engines;
 
 public static class DocumentCalculator
@@ -66,7 +64,7 @@ public static class DocumentCalculator
             var disc   = l.DiscountPct != 0 ? MoneyMath.Round2(gross * l.DiscountPct / 100m) : 0m;
             var amount = gross - disc;
             decimal cgst = 0, sgst = 0, igst = 0;
-            if (supplyType == SupplyType.CGST_SGST)
+            if (supplyType == SupplyType.Intra)
             {
                 cgst = MoneyMath.Round2(amount * l.CgstRate / 100m);
                 sgst = MoneyMath.Round2(amount * l.SgstRate / 100m);
@@ -105,7 +103,7 @@ public static class DocumentCalculator
                 };
             var a = chargeAmt;
             decimal chCgst = 0, chSgst = 0, chIgst = 0;
-            if (supplyType == SupplyType.CGST_SGST)
+            if (supplyType == SupplyType.Intra)
             {
                 // Independent, as for lines — a charge with no tax rates draws nothing here.
                 chCgst = MoneyMath.Round2(a * c.CgstRate / 100m);
@@ -139,7 +137,7 @@ public static class DocumentCalculator
                 if (rate > 0)
                     taxes.Add(new TaxSummaryRow(type, rate, taxBase, MoneyMath.Round2(taxBase * rate / 100m)));
             }
-            if (supplyType == SupplyType.CGST_SGST) { Add(TaxType.Cgst, docGst.CgstRate); Add(TaxType.Sgst, docGst.SgstRate); }
+            if (supplyType == SupplyType.Intra) { Add(TaxType.Cgst, docGst.CgstRate); Add(TaxType.Sgst, docGst.SgstRate); }
             else Add(TaxType.Igst, docGst.IgstRate);
         }
         else

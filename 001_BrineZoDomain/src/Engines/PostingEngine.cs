@@ -216,7 +216,7 @@ public static class PostingEngine
                 ownSide ? doc.CommissionAmount : 0m, ownSide ? 0m : doc.CommissionAmount, "CHARGE:COMMISSION");
 
         // 3) Taxes.
-        foreach (var t in cfg.AllowsTax ? doc.Taxes.Where(t => t.TaxType is TaxType.MandiTax or TaxType.MandiBoard or TaxType.RuralDevelopmentFee) : Enumerable.Empty<DocumentTax>())
+        foreach (var t in cfg.AllowsTax ? doc.Taxes.Where(t => t.TaxType is TaxType.Cgst or TaxType.Sgst or TaxType.Igst) : Enumerable.Empty<DocumentTax>())
             b.Add(t.AccountId, ownSide ? t.Amount : 0m, ownSide ? 0m : t.Amount, $"TAX:{t.TaxType}");
 
         // 4) The party (or the cash account, for a cash doc).

@@ -8,6 +8,7 @@ public class DocumentLine
 {
     public long Id { get; set; }
     public long DocumentId { get; set; }
+    public Document? Document { get; set; }
     public int LineNo { get; set; }
 
     public long ItemId { get; set; }
