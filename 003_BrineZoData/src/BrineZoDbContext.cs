@@ -148,7 +148,7 @@ public class BrineZoDbContext(DbContextOptions<BrineZoDbContext> options) : DbCo
             e.HasOne(x => x.Party).WithMany().HasForeignKey(x => x.PartyId).OnDelete(DeleteBehavior.Restrict);
             // Deleting a document removes its lines, charges, taxes, journal lines, ledger entries
             // and stock moves in one go. That keeps postings from outliving their document.
-            e.HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Cascade);
+            e.HasMany(x => x.Lines).WithOne(l => l.Document).HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Cascade);
             e.HasMany(x => x.Charges).WithOne().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Cascade);
             e.HasMany(x => x.Taxes).WithOne().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Cascade);
             e.HasMany(x => x.JournalLines).WithOne().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Cascade);
