@@ -164,7 +164,7 @@ public sealed class LicenseService
                 "License signature is invalid. Please re-activate.");
 
         if (!IsVersionAllowed(lic.MajorVersion, appMajor))
-            return new LicenseCheck(LicenseState.VersionNotAllowed, lic,
+            return new LicenseCheck(LicenseState.WrongVersion, lic,
                 $"This license is for Manditally version {lic.MajorVersion}. This is version {appMajor}. " +
                 $"Please contact us for an upgrade license.");
 
