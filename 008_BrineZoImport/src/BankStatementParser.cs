@@ -14,10 +14,13 @@ public static class BankStatementParser
     public static BankStatementResult Parse(string path, string? password = null)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
-        if (ext == ".csv")
-            return ParseTable(ReadCsv(path));
-        if (ext == ".xlsx" || ext == ".xlsm")
-            return ParseTable(ReadExcel(path));
+        if (ext == ".csv" || ext == ".xlsx" || ext == ".xlsm")
+        {
+            var table = ParseTable(ext == ".csv" ? ReadCsv(path) : ReadExcel(path));
+            if (!table.SidesKnown)
+                InferSides(table.Transactions);
+            return table;
+        }
         if (ext == ".xls")
             throw new InvalidOperationException("This is an old-style .xls file. Open it in Excel and save as .xlsx (or CSV), then import that.");
 

@@ -1,5 +1,3 @@
-using BrineZo.Core.Csv;
-
 namespace BrineZo.Import;
 
 /// <summary>

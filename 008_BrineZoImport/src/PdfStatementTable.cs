@@ -248,7 +248,7 @@ public static class PdfStatementTable
             .Key;
     }
 
-    static List<List<TextWord>> ToLines(IEnumerable<TextWord> words, double tolerance = 5)
+    internal static List<List<TextWord>> ToLines(IEnumerable<TextWord> words, double tolerance = 5)
     {
         var lines = new List<List<TextWord>>();
         var lineTop = double.NaN;
@@ -272,7 +272,7 @@ public static class PdfStatementTable
     /// </summary>
     static bool IsSerial(string text) => text.Length <= 3 && text.All(char.IsDigit);
 
-    static string Clean(string text) => new(text.Where(char.IsLetter).Select(char.ToLowerInvariant).ToArray());
+    internal static string Clean(string text) => new(text.Where(char.IsLetter).Select(char.ToLowerInvariant).ToArray());
 
     static string Collapse(string text) => Regex.Replace(text, "\\s{2,}", " ").Trim();
 }

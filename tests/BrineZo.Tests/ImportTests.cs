@@ -1,0 +1,148 @@
+using BrineZo.Import;
+using ClosedXML.Excel;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+namespace BrineZo.Tests;
+
+public class ImportTests
+{
+    private static readonly string[][] Statement =
+    {
+        ["Statement of account 1234"],
+        ["Txn Date", "Narration", "Withdrawal", "Deposit", "Balance"],
+        ["01/04/2026", "NEFT ACME TRADERS", "", "5,000.00", "15,000.00"],
+        ["03-04-2026", "CHQ 0042 MANDI FEE", "1,200.50", "", "13,799.50"],
+    };
+
+    private static string Temp(string ext) =>
+        Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "file" + ext);
+
+    private static void AssertStatementRows(BankStatementResult r)
+    {
+        Assert.Equal(2, r.Transactions.Count);
+        var (a, b) = (r.Transactions[0], r.Transactions[1]);
+        Assert.Equal(new DateOnly(2026, 4, 1), a.Date);
+        Assert.Equal(5000m, a.Deposit);
+        Assert.Null(a.Withdrawal);
+        Assert.Equal(new DateOnly(2026, 4, 3), b.Date);
+        Assert.Equal(1200.50m, b.Withdrawal);
+        Assert.Null(b.Deposit);
+        Assert.Equal(13799.50m, b.Balance);
+        Assert.Contains("MANDI FEE", b.Narration);
+        Assert.True(r.SidesKnown);
+    }
+
+    [Theory]
+    [InlineData(".csv")]
+    [InlineData(".xlsx")]
+    public void Spreadsheet_statement_with_withdrawal_and_deposit_columns_gives_sides_and_dates(string ext)
+    {
+        var path = Temp(ext);
+        if (ext == ".csv")
+            File.WriteAllLines(path, Statement.Select(r => string.Join(",", r.Select(c => $"\"{c}\""))));
+        else
+        {
+            using var wb = new XLWorkbook();
+            var ws = wb.AddWorksheet("Sheet1");
+            for (var r = 0; r < Statement.Length; r++)
+                for (var c = 0; c < Statement[r].Length; c++)
+                    ws.Cell(r + 1, c + 1).SetValue(Statement[r][c]);
+            wb.SaveAs(path);
+        }
+        AssertStatementRows(BankStatementParser.Parse(path));
+    }
+
+    [Fact]
+    public void Amount_column_without_sides_takes_each_side_from_the_running_balance()
+    {
+        var path = Temp(".csv");
+        File.WriteAllLines(path, ["Date,Description,Amount,Balance", "01-04-2026,Opening,,1000", "02-04-2026,Cash paid,300,700",
+            "03-04-2026,Cash in,50,750"]);
+        var r = BankStatementParser.Parse(path);
+        Assert.False(r.SidesKnown);
+        Assert.Equal(300m, r.Transactions[1].Withdrawal);
+        Assert.Null(r.Transactions[1].Deposit);
+        Assert.Equal(50m, r.Transactions[2].Deposit);
+    }
+
+    /// <summary>A text PDF statement: each cell written where a bank's table puts it.</summary>
+    private static string StatementPdf()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        double[] x = [40, 120, 300, 390, 480];
+        double y = 760;
+        foreach (var row in Statement)
+        {
+            for (var c = 0; c < row.Length; c++)
+                if (row[c].Length > 0)
+                    page.AddText(row[c], 9, new PdfPoint(x[c], y), font);
+            y -= 20;
+        }
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        return path;
+    }
+
+    [Fact]
+    public void Text_pdf_statement_is_read_from_its_table()
+    {
+        var r = BankStatementParser.Parse(StatementPdf());
+        AssertStatementRows(r);
+        Assert.False(r.UsedOcr);
+    }
+
+    [Fact]
+    public void Password_pdf_asks_for_the_password_then_reads_with_it()
+    {
+        var path = Temp(".pdf");
+        var doc = PdfReader.Open(StatementPdf(), PdfDocumentOpenMode.Modify);
+        doc.SecuritySettings.UserPassword = "pass123";
+        doc.SecuritySettings.OwnerPassword = "owner123";
+        doc.Save(path);
+
+        Assert.False(Assert.Throws<StatementPasswordRequiredException>(() => BankStatementParser.Parse(path)).WrongPassword);
+        Assert.True(Assert.Throws<StatementPasswordRequiredException>(() => BankStatementParser.Parse(path, "wrong")).WrongPassword);
+        AssertStatementRows(BankStatementParser.Parse(path, "pass123"));
+    }
+
+    [Fact]
+    public void Photo_of_an_invoice_is_read_through_ocr()
+    {
+        string[] lines =
+        [
+            "SHREE GANESH TRADERS", "Invoice No: 4521", "Date: 15-07-2026",
+            "HSN   Description   Qty   Rate   Amount", "1001   Wheat   500   25.00   12500.00", "Total   12500.00",
+        ];
+        var path = Temp(".png");
+        using (var bmp = new SKBitmap(1100, 80 + 60 * lines.Length))
+        using (var canvas = new SKCanvas(bmp))
+        using (var font = new SKFont(SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), 30))
+        using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
+        {
+            canvas.Clear(SKColors.White);
+            for (var i = 0; i < lines.Length; i++)
+                canvas.DrawText(lines[i], 40, 70 + 60 * i, font, paint);
+            using var png = bmp.Encode(SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(path, png.ToArray());
+        }
+
+        var doc = FileTextExtractor.Extract(path);
+        Assert.True(doc.UsedOcr);
+        var inv = PurchaseInvoiceParser.Parse(doc);
+        Assert.Equal("SHREE GANESH TRADERS", inv.SupplierName);
+        Assert.Equal("4521", inv.InvoiceNo);
+        Assert.Equal(new DateOnly(2026, 7, 15), inv.InvoiceDate);
+        var line = Assert.Single(inv.Lines);
+        Assert.Equal("Wheat", line.Description);
+        Assert.Equal("1001", line.Hsn);
+        Assert.Equal((500m, 25m, 12500m), (line.Qty, line.Rate, line.Amount));
+    }
+}
