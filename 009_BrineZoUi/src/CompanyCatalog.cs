@@ -348,24 +348,9 @@ public static class CompanyCatalog
         File.WriteAllText(InfoPath(info.Number), JsonSerializer.Serialize(info, JsonOpts));
     }
 
-    /// <summary>Fixed salt for the stamp. Its only job is to catch company.json being
-    /// hand-edited.</summary>
-    const string StampSecret = "BrineZo.company.v1|STAMP_SALT_PLACEHOLDER";
-
-    static string ComputeStamp(CompanyInfo info)
-    {
-        // The years are sorted before hashing, so their order in the list does not change the
-        // stamp. LastOpenedAt, CreatedAt and Id are left out, so opening a company never disturbs
-        // the stamp.
-        var fields = new[]
-        {
-            "N=" + info.Name, "No=" + info.Number, "Cur=" + info.CurrentFyStartYear,
-            "FY=" + string.Join(",", info.FinancialYears.OrderBy(f => f.StartYear)
-                                      .Select(f => $"{f.StartYear}:{f.Folder}:{f.Period}"))
-        };
-        var raw = StampSecret + "|" + string.Join(";", fields);
-        return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(raw)));
-    }
+    /// <summary>The stamp is computed in Data, so the migration program writes the same one.</summary>
+    static string ComputeStamp(CompanyInfo info) => CompanyStamp.ComputeStamp(info.Name, info.Number,
+        info.CurrentFyStartYear, info.FinancialYears.Select(f => (f.StartYear, f.Folder, f.Period)));
 
     /// <summary>
     /// True if company.json no longer matches the stamp written at its last save — i.e. someone
