@@ -11,7 +11,7 @@ public partial class DocumentService
         await using var db = await _factory.CreateDbContextAsync();
         // Id breaks ties on the same date, so the newest-first order is stable.
         var rows = await db.Documents.AsNoTracking()
-            .Where(d => d.PartyId == partyId && d.Status == StatusPosted && d.GoodsTotal != 0m)
+            .Where(d => d.PartyId == partyId && d.Status == DocumentStatus.Posted && d.GoodsTotal != 0m)
             .OrderByDescending(d => d.DocDate).ThenByDescending(d => d.Id)
             .Select(d => new { d.Id, d.DocTypeCode, d.DocNo, d.SubType, d.DocDate, d.GrandTotal })
             .ToListAsync();
@@ -22,32 +22,5 @@ public partial class DocumentService
             Id = d.Id, DocTypeCode = d.DocTypeCode, TypeLabel = DocTypes.Get(d.DocTypeCode).Name, DocNo = d.DocNo,
             SubType = d.SubType, DocDate = d.DocDate, GrandTotal = d.GrandTotal, Status = "Posted"
         }).ToList();
-    }
-    public async Task<List<PendingDheri>> GetPendingDheriAsync(long? excludeDocId, bool sameDateOnly, DateOnly uptoDate, long buyerPartyId)
-    {
-        await using var db = await _factory.CreateDbContextAsync();
-        // Pending means not posted. Zero-goods documents are dropped here and in the posted
-        // listing, and uptoDate is inclusive.
-        var q = db.Documents.AsNoTracking().Where(d => d.Status != StatusPosted && d.GoodsTotal != 0m && d.DocDate <= uptoDate);
-        if (excludeDocId is not null) q = q.Where(d => d.Id != excludeDocId.Value);
-        // When set, this narrows the inclusive range to exactly uptoDate.
-        if (sameDateOnly) q = q.Where(d => d.DocDate == uptoDate);
-        var rows = await q.OrderByDescending(d => d.DocDate).ThenByDescending(d => d.Id)
-                          .Select(d => new { d.Id, d.DocTypeCode, d.DocNo, d.DocDate, d.PartyId, d.SellerPartyId, d.BuyerPartyId, d.GrandTotal })
-                          .ToListAsync();
-        // A doc is part of the buyer's pending pool only if its dheri (buyer's(Bill to)/Ship to or Consignee/Consignor,
-        // resolved & inherited via reference chain) is the selected buyer.
-        var postedIds = await db.Documents.AsNoTracking().Where(d => d.Status == StatusPosted).Select(d => d.Id).ToListAsync();
-        // A HashSet gives constant-time membership checks for each row's evaluation.
-        var processed = new HashSet<long>(postedIds);
-        // Each remaining row's buyer is resolved by DheriEval.Buyer from its own party fields plus
-        // the set of posted IDs. The row is kept only if the result equals buyerPartyId, so this
-        // filter runs in memory after every candidate row is loaded.
-        return rows.Where(d => DheriEval.Buyer(d.Id, d.PartyId, d.BuyerPartyId, d.SellerPartyId, processed) == buyerPartyId)
-                   .Select(d => new PendingDheri
-                   {
-                       DocId = d.Id, DocTypeCode = d.DocTypeCode, TypeLabel = DocTypes.Get(d.DocTypeCode).Name,
-                       DocNo = d.DocNo, DocDate = d.DocDate, GrandTotal = d.GrandTotal
-                   }).ToList();
     }
 }

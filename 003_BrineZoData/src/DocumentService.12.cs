@@ -4,35 +4,39 @@ using BrineZo.Domain.Entities;
 
 namespace BrineZo.Data;
 
+// ── Multi-bill sales (Form J → Bill 1 / Bill 2) ──────────────────────
+
+public sealed record PendingDheri
+{
+    /// <summary>
+    /// This is the Form J line id. It is compared with DocumentLine.SourceLineId on other
+    /// documents and with the dheri marks.
+    /// </summary>
+    public long SourceLineId { get; init; }
+    public string FormJNo { get; init; } = null!;
+    public DateOnly FormJDate { get; init; }
+    /// <summary>
+    /// The line's own farmer comes first, then the form's party. It is empty when neither is
+    /// set.
+    /// </summary>
+    public string FarmerName { get; init; } = "";
+    public long ItemId { get; init; }
+    public string ItemName { get; init; } = null!;
+    public decimal Bags { get; init; }
+    public decimal PackQty { get; init; }
+    public decimal ExtraQty { get; init; }
+    public decimal Qty { get; init; }
+    public decimal Rate { get; init; }
+    public decimal Amount { get; init; }
+    /// <summary>Form I (Cr.) lines: the coupon, the purchase's PI number and the gate pass.</summary>
+    public string? CouponNo { get; init; }
+    public string? SourcePiNo { get; init; }
+    public string? GatePassNo { get; init; }
+}
+
 /// <summary>Document save/update persistence (FR-1).</summary>
 public partial class DocumentService
 {
-    // ── Multi-bill sales (Form J → Bill 1 / Bill 2) ──────────────────────
-
-    public sealed record PendingDheri
-    {
-        /// <summary>
-        /// This is the Form J line id. It is compared with DocumentLine.SourceLineId on other
-        /// documents and with the dheri marks.
-        /// </summary>
-        public long SourceLineId { get; init; }
-        public string FormJNo { get; init; } = null!;
-        public DateOnly FormJDate { get; init; }
-        /// <summary>
-        /// The line's own farmer comes first, then the form's party. It is empty when neither is
-        /// set.
-        /// </summary>
-        public string FarmerName { get; init; } = "";
-        public long ItemId { get; init; }
-        public string ItemName { get; init; } = null!;
-        public decimal Bags { get; init; }
-        public decimal PackQty { get; init; }
-        public decimal ExtraQty { get; init; }
-        public decimal Qty { get; init; }
-        public decimal Rate { get; init; }
-        public decimal Amount { get; init; }
-    }
-
     /// <summary>
     /// Form J lines that no active document links to yet and that carry no
     /// dheri mark, oldest first — the picker list for the Bill-1/Bill-2
@@ -56,7 +60,7 @@ public partial class DocumentService
         // Zero is the "no buyer" selector, so a buyerPartyId of 0 never matches a line whose
         // BuyerPartyId is 0.
         var self = buyerPartyId == 0;
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
 
         // "Billed" = linked from an active document (other than the one
         // being edited) or carrying a dheri mark.
@@ -64,7 +68,7 @@ public partial class DocumentService
             .Where(l => l.SourceLineId != null)
             .Join(db.Documents, l => l.DocumentId, d => d.Id,
                   (l, d) => new { l.SourceLineId, d.Status, d.Id })
-            .Where(x => x.Status == DocumentStatus.Active &&
+            .Where(x => x.Status == DocumentStatus.Posted &&
                         (excludeDocId == null || x.Id != excludeDocId))
             .Select(x => x.SourceLineId.Value)
             .Distinct()
@@ -85,7 +89,7 @@ public partial class DocumentService
                   (l, d) => new { l, d })
             .Where(x =>
                 x.d.DocTypeCode == "FORM_J" &&
-                x.d.Status == DocumentStatus.Active &&
+                x.d.Status == DocumentStatus.Posted &&
                 (sameDateOnly
                     ? x.d.DocDate == uptoDate
                     : x.d.DocDate <= uptoDate) &&

@@ -13,12 +13,12 @@ public partial class DocumentService
     {
         // The context is created per call and disposed at the end; all queries are no-tracking
         // reads.
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
 
         // Finalized documents me already-billed source lines aur dheri marks — pending me nahi dikhne chahiye.
         var billedQ = db.DocumentLines.AsNoTracking()
             .Where(l => l.SourceLineId != null &&
-                        l.Document.Status == DocumentStatus.Finalized &&
+                        l.Document.Status == DocumentStatus.Posted &&
                         (excludeDocId == null || l.Document.Id != excludeDocId.Value))
             .Select(x => x.SourceLineId!.Value)
             .Distinct()
@@ -36,7 +36,7 @@ public partial class DocumentService
         var piRows = await db.DocumentLines.AsNoTracking()
             .Include(l => l.Item)
             .Include(l => l.Document).ThenInclude(d => d.Party)
-            .Where(l => l.Document.DocTypeCode == "FORM_I_CR" && l.Document.Status == DocumentStatus.Finalized)
+            .Where(l => l.Document.DocTypeCode == "FORM_I_CR" && l.Document.Status == DocumentStatus.Posted)
             .Where(l => l.Document.DocDate <= uptoDate)
             .OrderBy(l => l.Document.DocDate).ThenBy(l => l.Document.Id).ThenBy(l => l.LineNo)
             .Select(l => new PendingDheri
@@ -65,7 +65,7 @@ public partial class DocumentService
             .Include(l => l.Item)
             .Include(l => l.FarmerParty)
             .Include(l => l.Document).ThenInclude(d => d.Party)
-            .Where(l => l.Document.DocTypeCode == "FORM_J" && l.Document.Status == DocumentStatus.Finalized)
+            .Where(l => l.Document.DocTypeCode == "FORM_J" && l.Document.Status == DocumentStatus.Posted)
             .Where(l => l.Document.DocDate <= uptoDate)
             .Where(l => l.BuyerPartyId == null)
             .OrderBy(l => l.Document.DocDate).ThenBy(l => l.Document.Id).ThenBy(l => l.LineNo)

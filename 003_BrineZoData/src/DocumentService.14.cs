@@ -36,7 +36,7 @@ public partial class DocumentService
         var q = db.DocumentLines.AsNoTracking()
             .Join(db.Documents, l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
             .Where(x => x.d.DocTypeCode == "FORM_I_CR"
-                     && (int)x.d.Status != (int)DocStatus.Cancelled
+                     && (int)x.d.Status != (int)DocumentStatus.Cancelled
                      && (excludeDocId == null || x.d.Id != excludeDocId)
                      && x.l.CouponNo != null
                      && wanted.Contains(x.l.CouponNo))
@@ -44,7 +44,7 @@ public partial class DocumentService
         return await q.Distinct().ToListAsync();
     }
 
-    public async Task<string> PeekNextVoucherNumberAsync(
+    public async Task<string> PeekNextDocNoAsync(
         string docTypeCode, string? seriesCode = null)
     {
         var cfg = DocTypes.Get(docTypeCode);

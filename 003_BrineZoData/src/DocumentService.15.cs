@@ -16,7 +16,7 @@ public partial class DocumentService
         Dictionary<long, ChargeType> chargeTypes;
         Dictionary<string, string> settings;
         List<long> ids;
-        await using (var db = await _dbFactory.CreateDbContextAsync())
+        await using (var db = await _factory.CreateDbContextAsync())
         {
             settings = await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value);
             chargeTypes = await db.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Id);
@@ -24,7 +24,7 @@ public partial class DocumentService
             // Ordering by seller, then date, then id is required: the running base in tdsBase is
             // accumulated in this order, so each bill sees only earlier bills of the same seller.
             ids = await db.Documents
-                .Where(d => tdsDocCodes.Contains(d.DocTypeCode) && d.Status != DocStatus.Cancelled)
+                .Where(d => tdsDocCodes.Contains(d.DocTypeCode) && d.Status != DocumentStatus.Cancelled)
                 .OrderBy(d => d.PartyId).ThenBy(d => d.DocDate).ThenBy(d => d.Id)
                 .Select(d => d.Id).ToListAsync();
         }
@@ -41,7 +41,7 @@ public partial class DocumentService
             // Fresh context and transaction per document, so the change tracker
             // doesn't accumulate the whole batch and a failing document is rolled
             // back on its own.
-            await using var dbx = await _dbFactory.CreateDbContextAsync();
+            await using var dbx = await _factory.CreateDbContextAsync();
             await using var tx = await dbx.Database.BeginTransactionAsync();
             var doc = await LoadFullAsync(dbx, id);
             var docType = DocTypes.Get(doc.DocTypeCode);
@@ -49,7 +49,7 @@ public partial class DocumentService
             var tdsLines = new List<Domain.Engines.TdsLine>();
             // 194Q is only reapplied to bills that already carry a 194Q row; it is never added to
             // a bill that had none.
-            var in194Q = doc.Taxes.Any(t => t.TaxType == TaxType.TdsAtSource && t.Section == "194Q");
+            var in194Q = doc.Taxes.Any(t => t.TaxType == TaxType.Tds && t.Section == "194Q");
             if (docType.TdsApplies && in194Q && purchaseRate > 0 && doc.GoodsTotal > 0)
                 tdsLines.Add(new Domain.Engines.TdsLine("194Q", doc.GoodsTotal, purchaseRate,
                     MoneyMath.Round2(doc.GoodsTotal * purchaseRate / 100m)));
@@ -73,7 +73,7 @@ public partial class DocumentService
             var tdsTotal = MoneyMath.Round2(tdsLines.Sum(t => t.Amount));
 
             // Remove existing manual TDS tax rows; we will regenerate them
-            var existingTdsTaxes = doc.Taxes.Where(t => t.TaxType == TaxType.TdsAtSource).ToList();
+            var existingTdsTaxes = doc.Taxes.Where(t => t.TaxType == TaxType.Tds).ToList();
             // Cash documents never need withholding postings, so only credit documents can trigger
             // a rebuild here.
             var postingsMissing = tdsTotal > 0 && !docType.IsCashDoc
@@ -93,7 +93,7 @@ public partial class DocumentService
             {
                 doc.Taxes.Add(new DocumentTax
                 {
-                    TaxType = TaxType.TdsAtSource,
+                    TaxType = TaxType.Tds,
                     Rate = line.Rate,
                     TaxableValue = line.TaxableValue,
                     Amount = line.Amount,

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-public partial class DocumentService(IDbContextFactory<BrineZoDbContext> factory)
+public partial class DocumentService
 {
 /// <summary>
 /// Recompute the TDS on Sale entries in the Journal Books up to <paramref name="to"/>.
@@ -18,13 +18,13 @@ public partial class DocumentService(IDbContextFactory<BrineZoDbContext> factory
 public async Task<int> RegenerateTdsOnSaleAsync(DateOnly to, bool monthWise = false)
 {
 Dictionary<string, string> settingsMap;
-await using (var db = await factory.CreateDbContextAsync())
+await using (var db = await _factory.CreateDbContextAsync())
 settingsMap = await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value);
 var settings = settingsMap as IReadOnlyDictionary<string, string>;
 var cfg = TdsConfig.FromSettings(settings);
 
 // Drop previously generated TDS on Sale documents first
-await using (var db1 = await factory.CreateDbContextAsync())
+await using (var db1 = await _factory.CreateDbContextAsync())
 {
 // These documents are removed before regeneration, so a later failure leaves them deleted.
 var stale = await db1.Documents.Where(d => d.DocTypeCode == "TDS_ON_SALE").ToListAsync();
@@ -40,11 +40,11 @@ var entries = new List<(long PartyId, DateOnly Date, string DocNo, decimal Tds)>
 if (cfg.Enabled && cfg.SaleEnabled && cfg.SaleRate > 0)
 {
 var saleTypes = BrineZo.Domain.DocTypes.All.Values.Where(c => c.SupportsSaleTds).Select(c => c.Code).ToList();
-await using var db2 = await factory.CreateDbContextAsync();
+await using var db2 = await _factory.CreateDbContextAsync();
 // FirstAsync throws if no account carries the TDS_ON_SALE tag.
 tdsPartyId = await db2.Accounts.Where(a => a.SystemTag == "TDS_ON_SALE").Select(a => a.Id).FirstAsync();
 var bills = await db2.Documents.AsNoTracking()
-.Where(d => d.Status == DocStatus.Final && d.PartyId != null && saleTypes.Contains(d.DocTypeCode) && d.DocDate <= to)
+.Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null && saleTypes.Contains(d.DocTypeCode) && d.DocDate <= to)
 .Select(d => new { d.PartyId, d.DocDate, d.Id, d.DocNo, d.GrandTotal })
 .ToListAsync();
 var partyAccounts = await db2.Parties.AsNoTracking()
@@ -97,7 +97,7 @@ if (total > 0) Add(last, tdsPartyId, 0, MoneyMath.Round2(total), label);
 }
 
 List<DateOnly> node;
-await using (var db4 = await factory.CreateDbContextAsync())
+await using (var db4 = await _factory.CreateDbContextAsync())
 node = await db4.Documents.AsNoTracking().Where(d => d.DocTypeCode == "JOURNAL_BOOK"
 && d.JournalLines.Any(l => l.Source == TdsSaleSource)).Select(d => d.DocDate).ToListAsync();
 // Dates that held old TDS lines are included so their books get rewritten without them, or

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Modules;
 
 namespace BrineZo.Data;
 
@@ -10,7 +10,7 @@ public partial class DocumentService
     /// <summary>Removes the stock lines of debit/credit notes whose sub type is SHORTAGE or GAIN; returns how many were removed.</summary>
     public async Task<int> DeleteStockMovesByLinkedBillAsync()
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var rows = await db.StockMoves
             .Where(m => db.Documents.Any(d => d.Id == m.DocumentId &&
                 (d.DocTypeCode == "DEBIT_NOTE" || d.DocTypeCode == "CREDIT_NOTE") &&
@@ -32,7 +32,7 @@ public partial class DocumentService
         long partyAccountId;
         // Values are copied out and this context is closed before the calls below, which save
         // separately.
-        await using (var db = await _dbFactory.CreateDbContextAsync())
+        await using (var db = await _factory.CreateDbContextAsync())
         {
             enabled = await db.Settings.Where(x => x.Key == "opt.transfer_freight_to_party")
                 .Select(x => x.Value).FirstOrDefaultAsync() == "1";
@@ -81,4 +81,9 @@ public partial class DocumentService
             });
         }
     }
+
+    /// <summary>A bilty amount as typed ("1,250.50"), rounded to paise; blank or not a number is 0.</summary>
+    private static decimal RoundMoney(string? text) =>
+        decimal.TryParse(text, System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? MoneyMath.Round2(v) : 0m;
 }

@@ -26,7 +26,7 @@ public partial class DocumentService
         bool found;
         // The form is read in its own short-lived context, and the values are copied out before
         // the cash book is loaded and saved through separate calls.
-        await using (var db = await _dbFactory.CreateDbContextAsync())
+        await using (var db = await _factory.CreateDbContextAsync())
         {
             var form = await db.Documents.AsNoTracking()
                 .Where(x => x.Id == formJDocId)
@@ -38,7 +38,7 @@ public partial class DocumentService
                 formDate = form.DocDate;
                 cashPaid = form.CashPaid;
                 docNo = form.DocNo;
-                completed = form.Status == DocumentStatus.Completed;
+                completed = form.Status == DocumentStatus.Posted;
                 // A form with no party, or a party without an account, leaves the id at 0, and the
                 // guard below then skips the cash line.
                 cashAccountId = form.PartyId is { } pid

@@ -39,7 +39,7 @@ public partial class DocumentService
 
         await using var db = await _factory.CreateDbContextAsync();
         // Numbering, the duplicate check and the insert share one transaction, so a failure in
-        // ApplyInputAsync rolls back the sequence change as well.
+        // SaveDocumentAsync rolls back the sequence change as well.
         await using var tx = await db.Database.BeginTransactionAsync();
 
         // SingleAsync needs exactly one active fiscal year and throws if there are none or
@@ -111,12 +111,12 @@ public partial class DocumentService
         seq.NextNumber++;
         db.Documents.Add(doc);
 
-        await ApplyInputAsync(db, cfg, doc, input);
+        await SaveDocumentAsync(db, cfg, doc, input);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
 
         // A Form J also syncs its cash entry.
-        if (cfg.Code == "FORM_J") await SyncFormJCashAsync(doc.Id, doc.DocDate);
+        if (cfg.Code == "FORM_J") await RegenerateFormJCashBookAsync(doc.Id, doc.DocDate);
 
         return doc.Id;
     }
@@ -141,7 +141,7 @@ public partial class DocumentService
         ValidateDate(input.DocDate, fy);
 
         var oldDate = doc.DocDate;
-        // Every child collection is cleared before ApplyInputAsync rebuilds them, so an edit
+        // Every child collection is cleared before SaveDocumentAsync rebuilds them, so an edit
         // replaces the document's lines, taxes, journal, ledger and stock moves instead of adding
         // to them.
         doc.Lines.Clear();
@@ -151,7 +151,7 @@ public partial class DocumentService
         doc.LedgerEntries.Clear();
         doc.StockMoves.Clear();
 
-        await ApplyInputAsync(db, cfg, doc, input);
+        await SaveDocumentAsync(db, cfg, doc, input);
         // Saving through this path clears the unreviewed flag.
         doc.MobileUnreviewed = false;   // staff have reviewed it → trusted again
         await db.SaveChangesAsync();
@@ -162,8 +162,8 @@ public partial class DocumentService
         {
             // When the date moves, the entry for the old date is only removed before the new date
             // is synced, so no stale cash line stays on the old day.
-            if (oldDate != input.DocDate) await SyncFormJCashAsync(documentId, oldDate, removeOnly: true);
-            await SyncFormJCashAsync(documentId, input.DocDate);
+            if (oldDate != input.DocDate) await RegenerateFormJCashBookAsync(documentId, oldDate, removeOnly: true);
+            await RegenerateFormJCashBookAsync(documentId, input.DocDate);
         }
     }
 
@@ -190,7 +190,7 @@ public partial class DocumentService
     {
         EntryGate.Check(input.DocDate);
         var cfg = DocTypes.Get(docTypeCode);
-        // The type is forced on the input so ApplyInputAsync sees the day-book type whatever the
+        // The type is forced on the input so SaveDocumentAsync sees the day-book type whatever the
         // caller passed.
         input.DocTypeCode = cfg.Code;
 
@@ -229,7 +229,7 @@ public partial class DocumentService
             doc.StockMoves.Clear();
         }
 
-        await ApplyInputAsync(db, cfg, doc, input);
+        await SaveDocumentAsync(db, cfg, doc, input);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return doc.Id;

@@ -13,7 +13,7 @@ public partial class DocumentService
 {
     public async Task RepostOpeningDocumentsAsync()
     {
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // The stock-aware tags only exist once the backfill has run. Before
         // that, leave the opening documents alone.
         if (!await db.Accounts.AnyAsync(a => a.SystemTag == "OPENING_STOCK")) return;
@@ -57,7 +57,7 @@ public partial class DocumentService
         var cfg = DocTypes.Get(docTypeCode);
         input.DocTypeCode = cfg.Code;
 
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
 
         // SingleAsync throws unless exactly one fiscal year is active. Every path in this file
@@ -96,7 +96,7 @@ public partial class DocumentService
         }
         else
         {
-            // Every child collection is emptied so that ApplyInputAsync rebuilds the document from
+            // Every child collection is emptied so that SaveDocumentAsync rebuilds the document from
             // the input alone. Nothing left over from the previous version is merged in.
             doc.Lines.Clear();
             doc.Charges.Clear();
@@ -106,7 +106,7 @@ public partial class DocumentService
             doc.StockMoves.Clear();
         }
 
-        await ApplyInputAsync(db, cfg, doc, input);
+        await SaveDocumentAsync(db, cfg, doc, input);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return doc.Id;
@@ -125,7 +125,7 @@ public partial class DocumentService
     private async Task DeleteDayDocAsync(string docTypeCode, DateOnly date)
     {
         EntryGate.Check();
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
         var fy = await db.FiscalYears.SingleAsync(f => f.IsActive);
         var doc = await db.Documents.Include(d => d.JournalLines).Include(d => d.LedgerEntries)
@@ -160,7 +160,7 @@ public partial class DocumentService
         // move because the book itself sits on that date.
         if (from == to) return;
         EntryGate.Check(to);
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
         var fy = await db.FiscalYears.SingleAsync(f => f.IsActive);
 
@@ -203,7 +203,7 @@ public partial class DocumentService
 
     private async Task<Document?> GetDayDocAsync(string docTypeCode, DateOnly date)
     {
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var fy = await db.FiscalYears.SingleAsync(f => f.IsActive);
         // The result is read with AsNoTracking on a context that is disposed on return. Edits made
         // to the returned document are not saved by this service.
@@ -219,7 +219,7 @@ public partial class DocumentService
     public async Task CancelAsync(long documentId, string reason)
     {
         EntryGate.Check();
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
 
         var doc = await LoadFullAsync(db, documentId);
@@ -228,7 +228,7 @@ public partial class DocumentService
         // has been removed.
         var formJDate = doc.DocTypeCode == "FORM_J" ? doc.DocDate : (DateOnly?)null;
 
-        doc.Status        = DocumentStatus.Canceled;
+        doc.Status        = DocumentStatus.Cancelled;
         doc.CancelReason  = reason;
         doc.UpdatedAt     = DateTime.UtcNow;
         doc.LedgerEntries.Clear();
@@ -240,13 +240,13 @@ public partial class DocumentService
         // The cash sync runs only after this transaction has committed. If the sync fails, the
         // cancel stays committed.
         if (formJDate.HasValue)
-            await SyncFormJCashAsync(documentId, formJDate.Value, isDelete: true);
+            await RegenerateFormJCashBookAsync(documentId, formJDate.Value);
     }
 
     public async Task DeleteAsync(long documentId)
     {
         EntryGate.Check();
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
 
         var doc = await LoadFullAsync(db, documentId);
@@ -256,7 +256,7 @@ public partial class DocumentService
         await tx.CommitAsync();
 
         if (formJDate.HasValue)
-            await SyncFormJCashAsync(documentId, formJDate.Value, isDelete: true);
+            await RegenerateFormJCashBookAsync(documentId, formJDate.Value);
     }
 
     /// <summary>
@@ -300,4 +300,7 @@ public partial class DocumentService
         p.ShipToGstin        = Txt(d.ShipToGstin);
         p.PlaceOfSupply      = Txt(d.PlaceOfSupply);
     }
+
+    /// <summary>A party-detail field as stored: trimmed, never null.</summary>
+    private static string Txt(string? value) => value?.Trim() ?? "";
 }

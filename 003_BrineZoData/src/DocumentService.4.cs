@@ -324,7 +324,7 @@ public partial class DocumentService
         // Ordering by Id within a date gives a repeatable print order for documents on the same
         // day.
         return await db.Documents.AsNoTracking()
-            .Where(d => d.DocTypeCode == docTypeCode && d.Status == DocStatus.Posted
+            .Where(d => d.DocTypeCode == docTypeCode && d.Status == DocumentStatus.Posted
                         && d.DocDate >= from && d.DocDate <= to
                         && (partyId == null || d.PartyId == partyId))
             .OrderBy(d => d.DocDate).ThenBy(d => d.Id)

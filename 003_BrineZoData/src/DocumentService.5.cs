@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using BrineZo.Domain.Engines;
 using Microsoft.EntityFrameworkCore;
@@ -9,7 +10,7 @@ public partial class DocumentService
     /// <summary>Loads a document (with lines + taxes) for editing.</summary>
     public async Task<Document> GetAsync(long id)
     {
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // The graph is detached, so edits to it are not saved through this context. SingleAsync
         // throws when no document has this id.
         return await db.Documents.AsNoTracking()
@@ -34,7 +35,7 @@ public partial class DocumentService
         // Duplicate ids are dropped so one line never gets two new marks in the same save.
         var ids = sourceLineIds.Distinct().ToList();
         if (ids.Count == 0) return 0;
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // Only ids that match an existing document line get a new mark, and the return value
         // counts only these.
         var live = await db.DocumentLines.Where(l => ids.Contains(l.Id)).Select(l => l.Id).ToListAsync();
@@ -59,7 +60,7 @@ public partial class DocumentService
     {
         var ids = sourceLineIds.Distinct().ToList();
         if (ids.Count == 0) return 0;
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var marks = await db.DheriMarks.Where(m => ids.Contains(m.SourceLineId)).ToListAsync();
         // When there is nothing to remove, the save is skipped. The count is of marks removed, not
         // of ids passed in.
@@ -72,7 +73,7 @@ public partial class DocumentService
     /// <summary>All marked source-line ids.</summary>
     public async Task<HashSet<long>> GetMarkedDheriIdsAsync()
     {
-        await using var db = await auh.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var ids = await db.DheriMarks.AsNoTracking().Select(m => m.SourceLineId).ToListAsync();
         return ids.ToHashSet();
     }
@@ -94,6 +95,24 @@ public partial class DocumentService
     /// </summary>
     static string NormaliseRef(string s) =>
         new(((s ?? "").Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant)).ToArray());
+
+    /// <summary>Live purchases of this party whose bill number (PiNo) matches the reference once
+    /// case and punctuation are ignored, oldest first; the document being edited does not count.</summary>
+    public async Task<List<DuplicateRefDoc>> FindPurchasesWithSameRefAsync(long partyId, string reference, long? excludeDocId = null)
+    {
+        var key = NormaliseRef(reference);
+        if (key.Length == 0) return [];
+        await using var db = await _factory.CreateDbContextAsync();
+        var rows = await db.Documents.AsNoTracking()
+            .Where(d => d.PartyId == partyId && d.Status == DocumentStatus.Posted && d.PiNo != null
+                        && PurchaseRefDocTypes.Contains(d.DocTypeCode)
+                        && (excludeDocId == null || d.Id != excludeDocId))
+            .OrderBy(d => d.DocDate).ThenBy(d => d.Id)
+            .Select(d => new DuplicateRefDoc(d.Id, d.DocTypeCode, d.DocNo, d.DocDate, d.GrandTotal, d.TotalBags, d.PiNo))
+            .ToListAsync();
+        // The comparison runs here, as NormaliseRef cannot be translated to SQL.
+        return rows.Where(r => NormaliseRef(r.PiNo!) == key).ToList();
+    }
 
     public readonly partial record struct InterestTransferLine(
         long AccountId,

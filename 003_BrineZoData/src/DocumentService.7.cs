@@ -24,12 +24,9 @@ public partial class DocumentService
         var items = await db.Items.Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id);
         var purchaseSide = cfg.GoodsTag == "PURCHASES";
         var mr = await db.ItemChargeRules.AsNoTracking().Where(r => itemIds.Contains(r.ItemId) && r.Enabled).ToListAsync();
-        // This gives item id, then charge type id, then rule. Two enabled rows for the same item
-        // and charge type make ToDictionary throw.
+        // This gives item id, then charge type id, then rule, for this document's side.
         var masterRules = mr.GroupBy(r => r.ItemId)
-                            .ToDictionary(g => g.Key,
-                                          g => g.ToDictionary(r => r.ChargeTypeId,
-                                                              r => new ChargeRule(r.Enabled, r.Mode, r.Pct, r.Upto, r.PerQtl, r.PerUnit, r.PerQty, r.Fixed)));
+                            .ToDictionary(g => g.Key, g => ChargeRuleSet.For(g, purchaseSide));
         var headId = chargeTypes.Values
                             .Where(c => c.Code is "MARKET_FEE" or "HRDF" or "LABOUR")
                             .ToDictionary(c => c.Code, c => c.Id);
@@ -63,80 +60,36 @@ public partial class DocumentService
             }
         }
 
+        // A line's own slabs and charge rules win; unset ones come from the item master.
         var lineInputs = input.Lines.Select(l => new CalcLineInput(
-            l.Qty, l.Rate, l.DiscountPct, l.Bags, l.PackPct,
-            purchaseSide && l.QtyPacks > 0 ? l.QtyPacks : l.ItemId,
-            purchaseSide && l.QtyPacks > 0 ? l.QtyExtra : l.ItemId,
+            l.ItemId, l.Bags, l.PackQty, l.ExtraQty, l.Qty, l.Rate,
+            applyTax ? l.CgstRate : 0m,
+            applyTax ? l.SgstRate : 0m,
+            applyTax ? l.IgstRate : 0m,
             items[l.ItemId].HsnCode,
-            applyTax ? items[l.ItemId].CgstRate : 0m,
-            applyTax ? items[l.ItemId].SgstRate : 0m,
-            applyTax ? items[l.ItemId].IgstRate : 0m,
-            cfg.ChargesReduceParty,
-            Qty2: l.Qty2, IsOutput: l.IsOutput ?? false,
             FarmerPartyId: l.FarmerPartyId,
             BuyerPartyId: l.BuyerPartyId,
-            MarketFeeSlab: ApplySlab(l.MarketFeeSlabPct ?? items[l.ItemId].MarketFeeSlabPct,
-                                     l.MarketFeeSlabUpto ?? items[l.ItemId].MarketFeeSlabUpto,
-                                     l.MarketFeeSlabPerQtl ?? items[l.ItemId].MarketFeeSlabPerQtl),
-            HrdfSlab: ApplySlab(l.HrdfSlabPct ?? items[l.ItemId].HrdfSlabPct,
-                                l.HrdfSlabUpto ?? items[l.ItemId].HrdfSlabUpto,
-                                l.HrdfSlabPerQtl ?? items[l.ItemId].HrdfSlabPerQtl),
-            MarketFeeRule: ItemRule(items[l.ItemId].MarketFeeOverride, l.MarketFeeModeOverride,
-                l.MarketFeePctOverride ?? items[l.ItemId].MarketFeePct, l.MarketFeeUptoOverride ?? items[l.ItemId].MarketFeeUpto,
-                l.MarketFeePerQtlOverride ?? items[l.ItemId].MarketFeePerQtl, l.MarketFeePerUnitOverride ?? items[l.ItemId].MarketFeePerUnit,
-                l.MarketFeePerQtyOverride ?? items[l.ItemId].MarketFeePerQty, l.MarketFeeFixedOverride ?? items[l.ItemId].MarketFeeFixed),
-            HrdfRule: ItemRule(items[l.ItemId].HrdfOverride, l.HrdfModeOverride,
-                l.HrdfPctOverride ?? items[l.ItemId].HrdfPct, l.HrdfUptoOverride ?? items[l.ItemId].HrdfUpto,
-                l.HrdfPerQtlOverride ?? items[l.ItemId].HrdfPerQtl, l.HrdfPerUnitOverride ?? items[l.ItemId].HrdfPerUnit,
-                l.HrdfPerQtyOverride ?? items[l.ItemId].HrdfPerQty, l.HrdfFixedOverride ?? items[l.ItemId].HrdfFixed),
-            LabourRule: ItemRule(items[l.ItemId].LabourOverride, l.LabourModeOverride,
-                l.LabourPctOverride ?? items[l.ItemId].LabourPct, l.LabourUptoOverride ?? items[l.ItemId].LabourUpto,
-                l.LabourPerQtlOverride ?? items[l.ItemId].LabourPerQtl, l.LabourPerUnitOverride ?? items[l.ItemId].LabourPerUnit,
-                l.LabourPerQtyOverride ?? items[l.ItemId].LabourPerQty, l.LabourFixedOverride ?? items[l.ItemId].LabourFixed),
-            ChargeRules: MergedRules(masterRules, input.ItemRules, l.ItemId)
-        ));
-        // Only charges whose item has an enabled master rule for that charge type are kept. This
-        // Select is lazy and runs when Compute enumerates it.
-        var chargeInputs = input.Charges.Where(c =>
-                masterRules.TryGetValue(c.ItemId, out var rules)
-                && rules.TryGetValue(c.ChargeTypeId, out var rule) && rule.Enabled)
-            .Select(c =>
-        {
-            var ct = chargeTypes[c.ChargeTypeId];
-            // An inclusive amount already contains GST, so it is divided by 1 plus the combined
-            // rate. With 118 and CGST 9 + SGST 9, the factor is 1.18 and the net charge is 100.
-            // The rate becomes 1 and the net figure goes into the amount slot.
-            if (c.Inclusive && c.Amount is > 0)
-            {
-                var rate = c.CgstRate + c.SgstRate + c.IgstRate;
-                var factor = 1 + rate / 100m;
-                // Every charge must carry a CalcBasis, because the null-forgiving access throws
-                // otherwise.
-                var basis = c.CalcBasis!.Value;
-                // The quantity or bag total across all lines is passed only for the matching
-                // basis, and the other one stays 0.
-                var qty = basis == ChargeCalcBasis.Qty ? lineInputs.Sum(l => l.Qty) : 0m;
-                var bags = basis == ChargeCalcBasis.Bags ? lineInputs.Sum(l => l.Bags) : 0m;
-                var r = ChargeApportioner.Resolve(c.Amount!.Value, false, basis, qty, bags);
-                // Amount2, when present, is resolved on the same basis and added before the tax is
-                // taken out.
-                r += ChargeApportioner.Resolve(c.Amount2 ?? 0m, false, basis, qty, bags);
-                return new CalcChargeInput(c.ChargeTypeId, r / factor, c.CalcBasis!.Value, 1,
-                    c.CgstRate / 100m, c.SgstRate / 100m, c.IgstRate / 100m);
-            }
-            // For a non-inclusive charge, a given Amount is used as both amount and rate.
-            // Otherwise the Rate is used for both.
-            return new CalcChargeInput(
-                c.ChargeTypeId, c.Amount ?? c.Rate, c.CalcBasis!.Value, c.Amount ?? c.Rate,
-                c.CgstRate / 100m, c.SgstRate / 100m, c.IgstRate / 100m);
-        });
+            IsOutput: l.IsOutput,
+            MarketFeeSlab: l.MarketFeeSlab ?? MarketFeeSlabOf(items[l.ItemId]),
+            HrdfSlab: l.HrdfSlab ?? HrdfSlabOf(items[l.ItemId]),
+            Labour: l.Labour ?? LabourOf(items[l.ItemId]),
+            DiscountPct: l.DiscountPct,
+            ChargeRules: l.ChargeRules ?? masterRules.GetValueOrDefault(l.ItemId)
+        )).ToList();
+        // Each charge carries its head's code, which picks the slab a commodity-slab charge reads.
+        var chargeInputs = input.Charges.Select(c => new CalcChargeInput(
+            c.ChargeTypeId, c.CalcBasis, c.Rate, c.FixedAmount,
+            applyTax ? c.CgstRate : 0m,
+            applyTax ? c.SgstRate : 0m,
+            applyTax ? c.IgstRate : 0m,
+            chargeTypes[c.ChargeTypeId].Code)).ToList();
 
         // The GST block goes to the engine only when the type allows tax and the document is not
         // self stock, so self stock gets no document-level GST.
         var totals = DocumentCalculator.Compute(
             lineInputs, chargeInputs, supplyType, roundingMode, tcsRate, tdsRate,
             cfg.ChargesReduceParty, applyTax && !input.SelfStock ? input.DocGst : null,
-            tds, commission, await ExpenseTdsPriorAsync(db, tds, input.PartyId, doc.DocDate, doc.Id));
+            tds, commission, await ComputePriorExpenseTdsBaseAsync(db, doc.DocDate, input.PartyId, doc.Id, tds));
 
         doc.GoodsTotal = totals.GoodsTotal;
         doc.ChargesTotal = totals.ChargesTotal;
@@ -208,7 +161,7 @@ public partial class DocumentService
                 LabourPerBag = lr.Input.Labour?.PerBag ?? 0m,
                 LabourPerQty = lr.Input.Labour?.PerQty ?? 0m,
                 LabourFixed = lr.Input.Labour?.Fixed ?? 0m,
-                ChargeRules = (lr.Input.ChargeRules ?? new()).Where(r => r.Value.Enabled)
+                ChargeRules = (lr.Input.ChargeRules ?? new Dictionary<long, ChargeRule>()).Where(r => r.Value.Enabled)
                     .Select(r => new DocumentLineChargeRule {
                         ChargeTypeId = r.Key, Mode = r.Value.Mode, Pct = r.Value.Pct,
                         Upto = r.Value.Upto, PerQtl = r.Value.PerQtl, PerUnit = r.Value.PerUnit,
@@ -218,7 +171,7 @@ public partial class DocumentService
         // Self stock, or input-tax and journal documents whose charges do not reduce the party,
         // post charges to the expense account. All other charges post to income.
         var skipCharges = input.SelfStock || (!cfg.ChargesReduceParty &&
-                        (cfg.TaxIsInput || cfg.Kind == DocKind.JournalVoucher));
+                        (cfg.TaxIsInput || cfg.Kind == DocKind.Journal));
         int m = 0;
         foreach (var cr in totals.Charges)
         {
@@ -278,9 +231,4 @@ public partial class DocumentService
                 AccountId = tdsPayable, Section = tl.Section
             });
     }
-
-    /// <summary>
-    /// Blank or whitespace text is stored as null, and anything else is trimmed.
-    /// </summary>
-    static string? Clean(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }

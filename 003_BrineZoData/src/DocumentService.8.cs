@@ -16,7 +16,7 @@ public partial class DocumentService
 
         // A party is required only for non-cash item documents with a party side. Self-stock
         // documents are exempt.
-        if (!input.SelfStock && cfg.PartySide != PartySide.None && cfg.Kind == DocKind.Item && !cfg.IsCashDoc && party == null)
+        if (!input.SelfStock && cfg.PartySide != PartySide.None && cfg.Kind == DocKind.Goods && !cfg.IsCashDoc && party == null)
             throw new InvalidOperationException("Select a party.");
 
         var settings = await db.Settings.ToDictionaryAsync(s => s.Key, s => s.Value);
@@ -33,7 +33,7 @@ public partial class DocumentService
                                    : (fs.DueDays > 0 ? fs.DueDays : null));
         // Without a party the supply is treated as in-state, and the place of supply falls back to
         // our state.
-        var supply = party == null ? SupplyType.InState : TaxEngine.DetermineSupplyType(ourState, party.StateCode);
+        var supply = party == null ? SupplyType.Intra : TaxEngine.DetermineSupplyType(ourState, party.StateCode);
 
         doc.SubType = input.SubType;
         doc.DocDate = input.DocDate;
@@ -47,7 +47,7 @@ public partial class DocumentService
         var dmb30 = settings.GetValueOrDefault("opt.due_month_basis") == "30";
         // An entered due date always wins. Otherwise one is computed only for credit item
         // documents with a party side, and only when dueDays resolved to a value.
-        doc.DueDate = input.DueDate ?? (cfg.Kind == DocKind.Item && cfg.PartySide != PartySide.None && !cfg.IsCashDoc && dueDays is { } dd
+        doc.DueDate = input.DueDate ?? (cfg.Kind == DocKind.Goods && cfg.PartySide != PartySide.None && !cfg.IsCashDoc && dueDays is { } dd
             ? DueDateMath.Due(input.DocDate, dd, dmb30) : null);
         doc.PiNo = Clean(input.PiNo);
         doc.PoNo = Clean(input.PoNo);
@@ -72,7 +72,7 @@ public partial class DocumentService
 
         switch (cfg.Kind)
         {
-            case DocKind.Voucher:
+            case DocKind.SimpleVoucher:
                 if (cfg.Code == "CASH_BOOK")
                     BuildCashBookLines(doc, input, resolver);
                 else if (input.VoucherLines.Count > 0)
@@ -92,8 +92,8 @@ public partial class DocumentService
                     });
                 break;
             // Covers Item and every kind ordered after it.
-            case >= DocKind.Item:
-                await ApplyGoodsAsync(db, cfg, doc, input, supply, rounding, settings, resolver);
+            case >= DocKind.Goods:
+                await BuildTotalsAsync(cfg, input, db, settings, supply, rounding, doc, resolver);
                 break;
         }
 

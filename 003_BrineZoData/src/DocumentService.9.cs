@@ -35,9 +35,9 @@ public partial class DocumentService
         return sum;
     }
 
-    private async Task<((long Id, string DocNo)? Interest, (long Id, string DocNo)? InterestTds)> FindInterestJournalsAsync(DateOnly date)
+    public async Task<((long Id, string DocNo)? Interest, (long Id, string DocNo)? InterestTds)> FindInterestJournalsAsync(DateOnly date)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var found = await db.Documents.AsNoTracking()
             .Where(d => d.DocTypeCode == "JOURNAL" && d.DocDate == date && d.Status == 0
                         && d.Narration != null

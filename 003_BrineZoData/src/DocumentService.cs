@@ -193,23 +193,49 @@ public partial class DocumentService
         }
     }
 
-    /// <summary>Generate number (assigned on save) = prefix + next per-FY counter per the series' policy.</summary>
-    public async Task<string> PeekNextDocNoAsync(string docTypeCode, string? seriesCode = null)
+    /// <summary>
+    /// Posts the profit (or, when negative, the loss) from the Profit &amp; Loss A/c to the partners'
+    /// accounts, split by each partner's Share %, in the Journal Book of the date; an earlier
+    /// transfer in that book is replaced. Returns the Journal Book's number.
+    /// </summary>
+    public async Task<string> TransferProfitToCapitalAsync(decimal profit, DateOnly date)
     {
-        await using var db = await _factory.CreateDbContextAsync();
-        var cfg = DocTypes.Get(docTypeCode);
-        // SingleOrDefault also throws if more than one fiscal year is active.
-        var fy = await db.FiscalYears.SingleOrDefaultAsync(f => f.IsActive)
-                 ?? throw new InvalidOperationException("No fiscal year is active.");
-        // Master types get a fixed placeholder, not a counter.
-        if (!cfg.IsTransaction) return cfg.MasterPrefix + "NEW";
-        var seq = await ResolveSeriesAsync(db, fy.Id, cfg, seriesCode);
-        // With no series row, the result is the series code plus the year label, with no counter.
-        if (seq is null) return cfg.SeriesCode + fy.Label;
-        var prefix = await BuildNumberPrefixAsync(db, fy);
-        // This is only a preview; the number is fixed on save, so another save in between can take
-        // it.
-        return prefix + seq.NextNo;
+        var amount = MoneyMath.Round2(Math.Abs(profit));
+        if (amount == 0m) throw new InvalidOperationException("There is no profit or loss to transfer.");
+        long plAccountId;
+        List<(long AccountId, decimal Share)> partners;
+        await using (var db = await _factory.CreateDbContextAsync())
+        {
+            plAccountId = new DbAccountResolver(db).Resolve("PROFIT_LOSS");
+            partners = (await db.Parties.AsNoTracking().Where(p => p.SharePercent > 0m)
+                    .OrderBy(p => p.Id).Select(p => new { p.AccountId, p.SharePercent }).ToListAsync())
+                .Select(p => (p.AccountId, p.SharePercent)).ToList();
+        }
+        if (partners.Count == 0)
+            throw new InvalidOperationException("No partner has a Share % - set it on the partners' accounts first.");
+
+        // Each partner gets its part of the shares set, rounded; the P&L line is the sum of the
+        // rounded parts, so the transfer always balances. A profit credits the partners.
+        var totalShare = partners.Sum(p => p.Share);
+        var lines = new List<JournalLineDto>();
+        foreach (var (accountId, share) in partners)
+        {
+            var part = MoneyMath.Round2(amount * share / totalShare);
+            if (part == 0m) continue;
+            lines.Add(new JournalLineDto { AccountId = accountId, Debit = profit < 0m ? part : 0m, Credit = profit > 0m ? part : 0m,
+                Remark = $"{(profit > 0m ? "Profit" : "Loss")} share {share:0.##}%", Source = PlTransferSource });
+        }
+        var total = lines.Sum(l => l.Debit + l.Credit);
+        lines.Insert(0, new JournalLineDto { AccountId = plAccountId, Debit = profit > 0m ? total : 0m, Credit = profit < 0m ? total : 0m,
+            Remark = profit > 0m ? "Profit transferred to capital" : "Loss transferred to capital", Source = PlTransferSource });
+
+        // The other entries of that day's book stay as they are, in their order.
+        var book = await GetJournalBookForDateAsync(date);
+        var kept = (book?.JournalLines ?? new()).Where(l => l.Source != PlTransferSource).OrderBy(l => l.LineNo)
+            .Select(l => new JournalLineDto { AccountId = l.AccountId, Debit = l.Debit, Credit = l.Credit, Remark = l.Remark, Source = l.Source });
+        var id = await SaveJournalBookAsync(new DocumentInput
+            { DocTypeCode = "JOURNAL_BOOK", DocDate = date, JournalLines = kept.Concat(lines).ToList() });
+        return (await GetAsync(id)).DocNo;
     }
 
     private static async Task<DocSequence?> ResolveSeriesAsync(
@@ -314,65 +340,13 @@ public partial class DocumentService
         await db.SaveChangesAsync();
 
         // Re-post the freight vouchers for this bill; none when freight is 0.
-        await SyncBiltyFreightAsync(documentId, incoming);
+        await CreateFreightVoucherIfEnabledAsync(documentId, incoming);
     }
 
     public async Task<Bilty?> GetBiltyAsync(long documentId)
     {
         await using var db = await _factory.CreateDbContextAsync();
         return await db.Bilties.AsNoTracking().FirstOrDefaultAsync(b => b.DocumentId == documentId);
-    }
-
-    /// <summary>
-    /// Create/update/delete the freight vouchers for a LR/GNG bill.
-    /// LCL: Dr Vehicle Freight / Cr Transporter.
-    /// FTL: Dr Transporter / Cr POD Pending (wait for POD before personal A/c).
-    /// </summary>
-    private async Task SyncBiltyFreightAsync(long billDocumentId, Bilty bilty)
-    {
-        // The bill's DocNo is the LinkedDocNo key that ties the freight vouchers to this bill.
-        var bill = await GetAsync(billDocumentId);
-
-        // Old freight vouchers are removed before new ones are posted, so saving a bilty again
-        // does not leave duplicates. This also runs when freight is 0, which clears the vouchers
-        // an earlier save left behind.
-        await DeleteBiltyFreightVouchersAsync(bill.DocNo);
-        if (bilty.Freight <= 0m) return;
-        // Only "FTL", ignoring case and surrounding spaces, takes the POD path; any other or null
-        // type is posted as LCL.
-        var isFtl = bilty.FreightType?.Trim().Equals("FTL", StringComparison.OrdinalIgnoreCase) == true;
-        if (isFtl)
-        {
-            // FTL: Transporter ko charge karo, POD Pending (liability) mein jao.
-            await SaveNewAsync(new DocumentInput
-            {
-                DocTypeCode = "JOURNAL",
-                DocDate = bilty.Date,
-                LinkedDocNo = bill.DocNo,
-                Narration = $"FTL {bilty.LRNo} - POD pending via {bill.DocNo}",
-                JournalLines = new List<JournalLineDto>
-                {
-                    new() { AccountId = bilty.TransporterAccountId, Debit = bilty.Freight, Credit = 0, Remark = "FTL charge" },
-                    new() { AccountId = bilty.PodPendingAccountId, Debit = 0, Credit = bilty.Freight, Remark = "POD pending" },
-                },
-            });
-        }
-        else
-        {
-            // LCL/other: Freight A/c Dr, Transporter Cr.
-            await SaveNewAsync(new DocumentInput
-            {
-                DocTypeCode = "JOURNAL",
-                DocDate = bilty.Date,
-                LinkedDocNo = bill.DocNo,
-                Narration = $"Freight {bilty.LRNo} via {bill.DocNo}",
-                JournalLines = new List<JournalLineDto>
-                {
-                    new() { AccountId = bilty.FreightAccountId, Debit = bilty.Freight, Credit = 0, Remark = "Freight" },
-                    new() { AccountId = bilty.TransporterAccountId, Debit = 0, Credit = bilty.Freight, Remark = "Transporter" },
-                },
-            });
-        }
     }
 
     /// <summary>Delete freight vouchers linked to this bill (by voucher type, no scary narration string).</summary>
@@ -390,16 +364,21 @@ public partial class DocumentService
 
     // ---------- Number prefix ----------
 
-    /// <summary>Prefix = optional firm short name + optional FY label, per flags (each independent).</summary>
+    /// <summary>Prefix = optional FY label + optional firm short name, per flags (each independent).</summary>
     private static async Task<string> BuildNumberPrefixAsync(BrineZoDbContext db, FiscalYear fy)
     {
-        var firm = await db.Firms.FirstOrDefaultAsync();
-        // Without a firm row, the fiscal year's own SeriesPrefix is used.
-        if (firm is null) return fy.SeriesPrefix;
-        // Each flag adds its part independently. For example, "Shree Ram Traders" with both flags
-        // gives "SRT" followed by the year label; with neither flag the prefix is empty.
-        return (firm.PrefixFirm ? FirmInitials(firm.Name) : string.Empty)
-               + (firm.PrefixFy ? fy.Label : string.Empty);
+        var settings = await db.Settings.AsNoTracking()
+            .Where(s => s.Key.StartsWith("opt.number_") || s.Key == "company.name")
+            .ToDictionaryAsync(s => s.Key, s => s.Value);
+        // Each flag adds its part independently, and only the exact value "1" turns one on. For
+        // example, "Shree Ram Traders" in 2025-26 with both flags gives "2025-26/SRT/"; with
+        // neither flag the prefix is empty. A saved short name wins over the initials.
+        var firm = (settings.GetValueOrDefault("opt.number_firm_short") ?? "").Trim();
+        if (firm.Length == 0) firm = FirmInitials(settings.GetValueOrDefault("company.name") ?? "");
+        return (settings.GetValueOrDefault("opt.number_use_year") == "1"
+                   ? $"{fy.StartDate.Year}-{fy.EndDate.Year % 100:D2}/" : string.Empty)
+               + (settings.GetValueOrDefault("opt.number_use_firm_short") == "1" && firm.Length > 0
+                   ? firm + "/" : string.Empty);
     }
 
     /// <summary>First letter of each word, uppercased.</summary>

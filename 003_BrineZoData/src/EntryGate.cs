@@ -4,6 +4,13 @@ namespace BrineZo.Data;
 
 public sealed class DuplicateDocNoException : Exception
 {
+    public DuplicateDocNoException(string docTypeCode, string docNo)
+        : base($"{docNo} is already used by another {docTypeCode} document in this year.")
+    {
+        DocTypeCode = docTypeCode;
+        DocNo = docNo;
+    }
+
     public string DocTypeCode { get; }
     public string DocNo { get; }
 }

@@ -216,4 +216,9 @@ public class BulkFormIOutcome
     public string? DocNo { get; set; }
     public decimal GrandTotal { get; set; }
     public string? Error { get; set; }
+    /// <summary>
+    /// A lot counts as saved exactly when no error was recorded, so an empty error string still
+    /// counts as a failure.
+    /// </summary>
+    public bool Saved => Error is null;
 }
