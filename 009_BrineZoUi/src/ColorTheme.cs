@@ -24,6 +24,16 @@ public sealed record ColorTheme(
     public Brush SidebarBrush => Brush(Sidebar);
     public Brush AccentBrush => Brush(Accent);
 
+    /// <summary>The themes of the colour pad, in the order it shows them; the first is the default.</summary>
+    public static IReadOnlyList<ColorTheme> All { get; } = new[]
+    {
+        new ColorTheme("Ocean Blue", "#1E293B", "#334155", "#2563EB", "#1D4ED8"),
+        new ColorTheme("Emerald", "#064E3B", "#065F46", "#059669", "#047857"),
+        new ColorTheme("Maroon", "#3F1D1D", "#5B2525", "#B91C1C", "#991B1B"),
+        new ColorTheme("Saffron", "#431407", "#7C2D12", "#EA580C", "#C2410C"),
+        new ColorTheme("Slate", "#111827", "#1F2937", "#475569", "#334155", PageBg: "#F3F4F6"),
+    };
+
     /// <summary>
     /// Accepts any BrushConverter string, such as "#RRGGBB", "#AARRGGBB" or a named colour.
     /// </summary>

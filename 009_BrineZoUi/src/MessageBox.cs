@@ -17,6 +17,17 @@ public static class MessageBox
     public static MessageBoxResult Show(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage icon) =>
         MessageDialog.Prompt(owner, message, title, buttons, KindFor(icon), MessageBoxResult.None);
 
+    /// <summary>Styled replacement for the owner-less <c>MessageBox.Show(message, title, buttons, icon)</c>.</summary>
+    public static MessageBoxResult Show(string message, string title, MessageBoxButton buttons, MessageBoxImage icon) =>
+        Show(message, title, buttons, icon, MessageBoxResult.None);
+
+    /// <summary>
+    /// Owner-less form with a default result. The dialog centres over the active window, as
+    /// <see cref="MessageDialog.Prompt"/> finds it.
+    /// </summary>
+    public static MessageBoxResult Show(string message, string title, MessageBoxButton buttons, MessageBoxImage icon, MessageBoxResult defaultResult) =>
+        MessageDialog.Prompt(null, message, title, buttons, KindFor(icon), defaultResult);
+
     /// <summary>
     /// Unlisted images, including None and aliases that share a value such as Hand or Stop, map by
     /// their numeric value. Anything left over becomes Success and shows a check mark.
