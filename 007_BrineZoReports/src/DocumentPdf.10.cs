@@ -20,7 +20,6 @@ public static partial class DocumentPdf
     /// Half of the A4 height after taking 36 pt off: (841.89 - 36) / 2 ≈ 402.9 pt.
     /// </summary>
     private static readonly float HalfSheet = (PageSizes.A4.Height - 36f) / 2f;
-    private const float PpLine = 14f;
 
     public const decimal MaxPrintOffsetMm = 25m;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BrineZo.Domain.Pdf;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

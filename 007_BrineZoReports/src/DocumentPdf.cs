@@ -6,7 +6,7 @@ using QuestPDF.Infrastructure;
 namespace BrineZo.Reports;
 
 /// <summary>PDF layouts of the vouchers, bills and forms.</summary>
-public static class DocumentPdf
+public static partial class DocumentPdf
 {
     const float SheetMargin = 24f;
     const float PpLeft = 34f;
@@ -14,7 +14,7 @@ public static class DocumentPdf
     // Pre-printed Form I / Form J sheet: field positions (pt).
     const float PpBookNoTop = 53f, PpPartyTop = 84f, PpSrNoTop = 77f;
     const float PpBookNoX = 90f, PpPartyX = 109f, PpDateX = 489f, PpSrNoX = 492f;
-    const float PpBodyTop = 100f, PpBodyBottom = 326f, PpSecondForm = 419.3f, PpLine = 14f;
+    const float PpBodyTop = 100f, PpBodyBottom = 326f, PpSecondForm = 419.3f;
     // Bill-party label column: THE NAME is bumped to 52 pt (from the scan calibration:
     // THE NAME ends ~38.3 pt into a band and The above-named's "The" starts ~53.1 pt in,
     // so 52 pt of blank space is the tuned label width).

@@ -6,7 +6,7 @@ namespace BrineZo.Reports;
 /// dynamic JSON. Built from one saved document JSON + its config by
 /// <c>DocumentPrintData.Build</c>. List initializers are required so a template never sees null.
 /// </summary>
-public class DocumentPrintModel
+public partial class DocumentPrintModel
 {
     public string CompanyName { get; set; } = "";
     public string CompanyAddress { get; set; } = "";
@@ -147,7 +147,7 @@ public class DocumentPrintModel
     /// Every value is pre-formatted text. A column with nothing to show holds "" rather than a
     /// number, so templates never parse or format these fields.
     /// </summary>
-    public class LineRow
+    public partial class LineRow
     {
         public bool IsOutput { get; set; }
         public string Item { get; set; } = "";
@@ -196,7 +196,7 @@ public class DocumentPrintModel
     /// One shape serves both charge and tax rows. The rate and amount fields are display text, so a
     /// template prints them as given and does no arithmetic on them.
     /// </summary>
-    public class AmountRow
+    public partial class AmountRow
     {
         public string Label { get; set; } = "";
         public string Amount { get; set; } = "";

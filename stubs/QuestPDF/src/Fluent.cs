@@ -106,12 +106,12 @@ namespace QuestPDF.Fluent
 
         public static void Dynamic(this IContainer c, IDynamicComponent component) => c.Put(new Dynamic(component));
 
-        public static TextSpanDescriptor Text(this IContainer c, string? text)
+        public static TextBlockDescriptor Text(this IContainer c, string? text)
         {
             var block = c.Put(new TextBlock());
             var span = new TextSpan { Text = text ?? "" };
             block.Spans.Add(span);
-            return new TextSpanDescriptor(span);
+            return new TextBlockDescriptor(span);
         }
 
         public static void Text(this IContainer c, Action<TextDescriptor> content) => content(new TextDescriptor(c.Put(new TextBlock())));
@@ -226,23 +226,36 @@ namespace QuestPDF.Fluent
     }
 
     /// <summary>The text of one span; its style can still be changed after the span is added.</summary>
-    public sealed class TextSpanDescriptor
+    public class TextSpanDescriptor
     {
-        private readonly TextSpan _span;
-        internal TextSpanDescriptor(TextSpan span) => _span = span;
+        internal readonly TextSpan Span;
+        internal TextSpanDescriptor(TextSpan span) => Span = span;
+    }
 
-        private TextSpanDescriptor Set(Func<TextStyle, TextStyle> change) { _span.Style = change(_span.Style); return this; }
+    /// <summary>What <c>Text(string)</c> gives: the text's single span.</summary>
+    public sealed class TextBlockDescriptor : TextSpanDescriptor
+    {
+        internal TextBlockDescriptor(TextSpan span) : base(span) { }
+    }
 
-        public TextSpanDescriptor Style(TextStyle style) => Set(s => s.Override(style));
-        public TextSpanDescriptor FontSize(float value) => Set(s => s.FontSize(value));
-        public TextSpanDescriptor FontFamily(string value) => Set(s => s.FontFamily(value));
-        public TextSpanDescriptor FontColor(Color value) => Set(s => s.FontColor(value));
-        public TextSpanDescriptor BackgroundColor(Color value) => Set(s => s.BackgroundColor(value));
-        public TextSpanDescriptor Bold() => Set(s => s.Bold());
-        public TextSpanDescriptor SemiBold() => Set(s => s.SemiBold());
-        public TextSpanDescriptor Italic(bool value = true) => Set(s => s.Italic(value));
-        public TextSpanDescriptor Underline(bool value = true) => Set(s => s.Underline(value));
-        public TextSpanDescriptor WrapAnywhere(bool value = true) => Set(s => s.WrapAnywhere(value));
+    public static class TextSpanDescriptorExtensions
+    {
+        private static T Set<T>(T d, Func<TextStyle, TextStyle> change) where T : TextSpanDescriptor
+        {
+            d.Span.Style = change(d.Span.Style);
+            return d;
+        }
+
+        public static T Style<T>(this T d, TextStyle style) where T : TextSpanDescriptor => Set(d, s => s.Override(style));
+        public static T FontSize<T>(this T d, float value) where T : TextSpanDescriptor => Set(d, s => s.FontSize(value));
+        public static T FontFamily<T>(this T d, string value) where T : TextSpanDescriptor => Set(d, s => s.FontFamily(value));
+        public static T FontColor<T>(this T d, Color value) where T : TextSpanDescriptor => Set(d, s => s.FontColor(value));
+        public static T BackgroundColor<T>(this T d, Color value) where T : TextSpanDescriptor => Set(d, s => s.BackgroundColor(value));
+        public static T Bold<T>(this T d) where T : TextSpanDescriptor => Set(d, s => s.Bold());
+        public static T SemiBold<T>(this T d) where T : TextSpanDescriptor => Set(d, s => s.SemiBold());
+        public static T Italic<T>(this T d, bool value = true) where T : TextSpanDescriptor => Set(d, s => s.Italic(value));
+        public static T Underline<T>(this T d, bool value = true) where T : TextSpanDescriptor => Set(d, s => s.Underline(value));
+        public static T WrapAnywhere<T>(this T d, bool value = true) where T : TextSpanDescriptor => Set(d, s => s.WrapAnywhere(value));
     }
 
     /// <summary>Builds a text of several spans.</summary>
