@@ -7,7 +7,9 @@ namespace BrineZo.Importer;
 
 public partial class App : System.Windows.Application
 {
-    private const string DefaultDataRoot = @"F:\manditallyv2.0\build\bin\BrineZo.Ui\Debug\net10.0-windows\MT-DATA";
+    // The program's own data folder (mt-datapath.txt, else MT-DATA beside the program), as the
+    // program's CompanyCatalog finds it; a dataRoot argument still wins.
+    private static string DefaultDataRoot => BrineZo.Sync.CompanyLocator.ResolveDataRoot(null);
 
     // Needed because the app is a WPF (GUI) program, so Windows gives it no console window
     // when you actually run it - output would just vanish. AttachConsole(-1) borrows the
