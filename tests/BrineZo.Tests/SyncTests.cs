@@ -1,0 +1,195 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using BrineZo.Licensing;
+using BrineZo.RelayProtocol;
+using BrineZo.Sync;
+using Xunit;
+
+namespace BrineZo.Tests;
+
+public class SyncTests
+{
+    private const string Serial = "941720831";
+
+    /// <summary>A phone as the host sees it: its own key, its token once paired, signed requests.</summary>
+    private sealed class Phone : IDisposable
+    {
+        public readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        public readonly string DeviceId = "phone-" + Guid.NewGuid().ToString("N")[..8];
+        public string Token = "";
+        public readonly HttpClient Http;
+
+        public Phone(string certSha256 = "")
+        {
+            var handler = new HttpClientHandler
+            {
+                // The phone pins the certificate the QR names.
+                ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
+                    cert is not null && Convert.ToHexStringLower(SHA256.HashData(cert.RawData)) == certSha256,
+            };
+            Http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
+        }
+
+        public string PublicKey => Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
+
+        public Task<HttpResponseMessage> Pair(string baseUrl, string code, string? mobileCode = null) =>
+            Http.PostAsync(baseUrl + "/api/pair", Body(new { code, mobileCode, deviceName = "Test phone", deviceId = DeviceId, publicKey = PublicKey }));
+
+        public Task<HttpResponseMessage> Send(string baseUrl, HttpMethod method, string path, object? value = null,
+                                              bool sign = true, long? ts = null)
+        {
+            var body = value is null ? [] : JsonSerializer.SerializeToUtf8Bytes(value);
+            var msg = new HttpRequestMessage(method, baseUrl + path);
+            if (value is not null) msg.Content = new ByteArrayContent(body) { Headers = { { "Content-Type", "application/json" } } };
+            var stamp = (ts ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds()).ToString();
+            var nonce = Guid.NewGuid().ToString("N");
+            msg.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Token);
+            msg.Headers.Add("X-Mt-Device", DeviceId);
+            msg.Headers.Add("X-Mt-Ts", stamp);
+            msg.Headers.Add("X-Mt-Nonce", nonce);
+            var signing = DeviceRegistry.SigningString(method.Method, path, stamp, nonce, DeviceRegistry.Sha256Hex(body));
+            msg.Headers.Add("X-Mt-Sig", sign ? Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(signing),
+                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) : "");
+            return Http.SendAsync(msg);
+        }
+
+        public void Dispose() { Http.Dispose(); Key.Dispose(); }
+    }
+
+    private static StringContent Body(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
+
+    private static async Task<JsonElement> JsonOf(HttpResponseMessage r) =>
+        JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+
+    private static string DataRoot()
+    {
+        var root = Directory.CreateTempSubdirectory("sync").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "1", "20252026"));
+        File.WriteAllText(Path.Combine(root, "1", "company.json"), JsonSerializer.Serialize(new
+        {
+            Name = "Test Traders", Number = "1", CurrentFyStartYear = 2025,
+            FinancialYears = new[] { new { StartYear = 2025, Folder = "20252026", Period = "01-04-2025 to 31-03-2026" } },
+        }));
+        return root;
+    }
+
+    private static async Task<SyncHost> StartHost(string root, Func<string?>? licenceBlock = null, RelayOptions? relay = null)
+    {
+        var host = new SyncHost { ListenAddress = IPAddress.Loopback };
+        await host.StartAsync(root, MobileCode.For(Serial), "1", 0, licenceBlock ?? (() => null), relay, null);
+        return host;
+    }
+
+    /// <summary>The certificate hash the QR carries, read from the certificate the host keeps.</summary>
+    private static string CertOf(string root) => Convert.ToHexStringLower(SHA256.HashData(
+        System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(root, "sync-cert.pfx"), null).RawData));
+
+    [Fact]
+    public async Task Phone_pairs_by_the_qr_code_and_signed_requests_pass()
+    {
+        var root = DataRoot();
+        var host = await StartHost(root);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            Assert.True(host.PairWindowOpen);
+            Assert.NotEmpty(host.QrPng());
+
+            var wrong = await phone.Pair(host.HttpsUrl, host.PairCode == "000000" ? "111111" : "000000");
+            Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
+            Assert.Equal(1, host.FailedPairAttempts);
+
+            var paired = await phone.Pair(host.HttpsUrl, host.PairCode);
+            Assert.Equal(HttpStatusCode.OK, paired.StatusCode);
+            phone.Token = (await JsonOf(paired)).GetProperty("token").GetString()!;
+            Assert.True(host.HasClient);
+            Assert.False(host.PairWindowOpen);   // one phone only
+
+            var list = await phone.Send(host.HttpsUrl, HttpMethod.Get, "/api/companies");
+            Assert.Equal(HttpStatusCode.OK, list.StatusCode);
+            Assert.Equal("Test Traders", (await JsonOf(list))[0].GetProperty("name").GetString());
+
+            Assert.Equal(HttpStatusCode.Unauthorized, (await phone.Send(host.HttpsUrl, HttpMethod.Get, "/api/companies", sign: false)).StatusCode);
+            var stale = await phone.Send(host.HttpsUrl, HttpMethod.Get, "/api/companies",
+                                         ts: DateTimeOffset.UtcNow.AddMinutes(-30).ToUnixTimeSeconds());
+            Assert.Equal(HttpStatusCode.Unauthorized, stale.StatusCode);
+            Assert.Contains("clock", (await JsonOf(stale)).GetProperty("error").GetString());
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task Fifth_wrong_pairing_code_closes_the_window()
+    {
+        var root = DataRoot();
+        var host = await StartHost(root);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            var wrongCode = host.PairCode == "000000" ? "111111" : "000000";
+            for (int i = 0; i < PairingStore.MaxWrongTries; i++)
+                Assert.Equal(HttpStatusCode.Forbidden, (await phone.Pair(host.HttpsUrl, wrongCode)).StatusCode);
+            Assert.False(host.PairWindowOpen);
+            Assert.NotEqual(HttpStatusCode.OK, (await phone.Pair(host.HttpsUrl, host.PairCode)).StatusCode);
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task A_licence_block_refuses_every_request()
+    {
+        var root = DataRoot();
+        var host = await StartHost(root, () => "This computer's licence is not valid right now.");
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            var r = await phone.Pair(host.HttpsUrl, host.PairCode);
+            Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
+            Assert.Contains("licence", (await JsonOf(r)).GetProperty("error").GetString());
+            Assert.True(host.PairWindowOpen);
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task Through_the_relay_a_paired_phone_reaches_the_host_and_a_wrong_proof_is_refused()
+    {
+        await using var relayServer = RelayServer.RelayStandIn.Build(0);
+        await relayServer.StartAsync();
+        var relayHost = relayServer.Urls.First().TrimEnd('/');
+        var options = new RelayOptions(relayHost, Serial, "mg=a|vol=b|mac=c", MobileCode.For(Serial), "Shop PC", AllowRemotePair: true);
+        var root = DataRoot();
+        var host = await StartHost(root, relay: options);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            for (int i = 0; i < 100 && !host.Relay!.IsConnected; i++) await Task.Delay(50);
+            Assert.True(host.Relay!.IsConnected);
+            var site = relayHost + Relay.SitePrefix + Relay.SiteId(Serial);
+
+            // Pairing through the relay needs the Mobile Code as well as the pairing code.
+            Assert.Equal(HttpStatusCode.Forbidden, (await phone.Pair(site, host.PairCode, "12345678")).StatusCode);
+            var paired = await phone.Pair(site, host.PairCode, MobileCode.For(Serial));
+            Assert.Equal(HttpStatusCode.OK, paired.StatusCode);
+            phone.Token = (await JsonOf(paired)).GetProperty("token").GetString()!;
+
+            var list = await phone.Send(site, HttpMethod.Get, "/api/companies");
+            Assert.Equal(HttpStatusCode.OK, list.StatusCode);
+            Assert.True(host.LastViaRelayUtc > DateTime.UtcNow.AddMinutes(-1));
+
+            var wrongProof = new RelayAgent(options with { MobileCode = "00000000" }, f => Task.FromResult(f));
+            wrongProof.Start();
+            for (int i = 0; i < 100 && wrongProof.LastRefusal is null; i++) await Task.Delay(50);
+            await wrongProof.StopAsync();
+            Assert.False(wrongProof.IsConnected);
+            Assert.Contains("proof", wrongProof.LastRefusal);
+        }
+        finally
+        {
+            await host.StopAsync();
+            await relayServer.StopAsync();
+        }
+    }
+}
