@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows;
 using BrineZo.Data;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Enums;
+using BrineZo.Domain;
 using BrineZo.Import;
 using BrineZo.Ui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using BrineZo.Data.Repositories;
-using BrineZo.Domain.Constants;
+using BrineZo.Data;
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using BrineZo.Reports;
 

@@ -1,5 +1,5 @@
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.ValueObjects;
+using BrineZo.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace BrineZo.Ui.ViewModels;

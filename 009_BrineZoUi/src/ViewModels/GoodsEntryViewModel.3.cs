@@ -3,8 +3,6 @@ using BrineZo.Data;
 using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Repositories;
-using BrineZo.Ui.Printing;
 using BrineZo.Ui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -18,7 +16,7 @@ namespace BrineZo.Ui.ViewModels;
 ///
 /// <see cref="CommissionAmount"/> is the computed total the Commission panel shows, nothing more.
 /// </summary>
-public partial class GoodsEntryViewModel(MainWindowViewModel main) : ObservableObject
+public partial class GoodsEntryViewModel : ObservableObject
 {
     /// <summary>
     /// Party ids of zero or less are placeholders such as the self sentinel, so they reach the

@@ -2,7 +2,7 @@ using System.Windows;
 using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
-using BrineZo.Help.ViewModels;
+using BrineZo.Help;
 using BrineZo.Ui.Controls;
 using BrineZo.Ui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;

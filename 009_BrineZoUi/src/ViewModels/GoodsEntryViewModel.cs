@@ -84,8 +84,6 @@ public partial class GoodsEntryViewModel : ObservableObject
     // (Batch-wise Details on Memorandum docs), and whether the Commission rows show.
     private PartyDetail partyDetail;
     private long partyDetailForId; // the party the detail block was fetched for
-    public string PartyAddress => partyDetail?.Address ?? "";
-    public string PartyGstin => partyDetail?.Gstin ?? "";
     private bool batchEnabled;
     private bool commissionEnabled;
     [ObservableProperty] private bool commissionOnExpenses;

@@ -337,7 +337,7 @@ public partial class GroupInterestViewModel : ObservableObject
         {
             // Export and print do nothing without rows rather than write an empty file.
             if (Rows.Count == 0) return;
-            _main.StatusText = "Exported: " + await Services.PdfExporter.ExportReportExcelAsync(BuildReport());
+            _main.StatusText = "Exported: " + await PdfExporter.ExportReportExcelAsync(BuildReport());
         }
         catch (Exception ex)
         {
@@ -351,7 +351,7 @@ public partial class GroupInterestViewModel : ObservableObject
         try
         {
             if (Rows.Count == 0) return;
-            _main.StatusText = "PDF saved: " + await Services.PdfExporter.ExportReportAsync(BuildReport());
+            _main.StatusText = "PDF saved: " + await PdfExporter.ExportReportAsync(BuildReport());
         }
         catch (Exception ex)
         {

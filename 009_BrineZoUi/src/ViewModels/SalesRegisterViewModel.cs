@@ -1,6 +1,5 @@
 using System.Windows;
 using BrineZo.Data;
-using BrineZo.Data.Entities;
 using BrineZo.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

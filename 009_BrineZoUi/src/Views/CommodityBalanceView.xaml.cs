@@ -56,7 +56,7 @@ public partial class CommodityBalanceView : IRowTickHost
         // Back from a drilled report: put the keyboard on the drilled row; otherwise start in the
         // commodity picker.
         if (Vm is { } back && back.DrilledRow is { } drilled)
-            Dispatcher.BeginInvoke(() => ReportNav.FocusRow(BalGrid, back.Rows.IndexOf(drilled)),
+            Dispatcher.BeginInvoke(() => Behaviors.ReportNav.FocusRow(BalGrid, back.Rows.IndexOf(drilled)),
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         else
             Dispatcher.BeginInvoke(() => CommodityBox.FocusInput(), System.Windows.Threading.DispatcherPriority.ContextIdle);

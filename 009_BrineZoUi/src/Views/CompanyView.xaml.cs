@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BrineZo.Ui.Services;
 using BrineZo.Ui.ViewModels;
 
 namespace BrineZo.Ui.Views;

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using BrineZo.Domain;
 using BrineZo.Help;
-using BrineZo.Ui.Services;
 
 namespace BrineZo.Ui.Views
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
-using BrineZo.Ui.Services;
 
 namespace BrineZo.Ui.Views;
 

@@ -33,7 +33,7 @@ public partial class GroupInterestView : UserControl
         // field takes focus. ApplicationIdle waits until the grid rows are generated.
         if (DataContext is GroupInterestViewModel back && back.DrilledRow is { } drilled)
             Dispatcher.BeginInvoke(() =>
-                ReportNav.FocusRow(ReportGrid, back.Rows.IndexOf(drilled)),
+                Behaviors.ReportNav.FocusRow(ReportGrid, back.Rows.IndexOf(drilled)),
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         else
             Dispatcher.BeginInvoke(() => GroupField.Focus(),

@@ -101,7 +101,7 @@ public partial class InterestView : UserControl, IRowTickHost
                 // Lands on the drilled row when one was opened before, else on the first row.
                 int i = landing.DrilledRow is { } dr
                     ? landing.Rows.IndexOf(dr) : 0;
-                ReportNav.FocusRow(ReportGrid, i);
+                Behaviors.ReportNav.FocusRow(ReportGrid, i);
             },
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         else

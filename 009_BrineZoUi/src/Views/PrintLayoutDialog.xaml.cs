@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using BrineZo.Reports;
 using Microsoft.Win32;

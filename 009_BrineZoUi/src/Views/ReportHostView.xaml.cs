@@ -63,7 +63,7 @@ public partial class ReportHostView : UserControl, IColumnFilterSource, IRowTick
             // its entries.
             if (!ResultGrid.IsKeyboardFocusWithin && SearchDropdown.FindOpen(this) == null)
             {
-                ReportNav.FocusFirstRow(ResultGrid);
+                Behaviors.ReportNav.FocusFirstRow(ResultGrid);
                 e.Handled = true;
             }
         }

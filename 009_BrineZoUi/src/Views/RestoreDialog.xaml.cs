@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using BrineZo.Data;
 using BrineZo.Ui.ViewModels;

@@ -55,7 +55,7 @@ public partial class StockDetailView : System.Windows.Controls.UserControl, IRow
                 // Returns to the row that was drilled into, else the first row. IndexOf gives -1
                 // if that row has left the list.
                 int i = d.DrilledRow is { } row ? d.Rows.IndexOf(row) : 0;
-                ReportNav.FocusRow(MoveGrid, i);
+                Behaviors.ReportNav.FocusRow(MoveGrid, i);
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
         else
