@@ -182,6 +182,10 @@ public sealed partial class SyncHost
             LastActivityUtc = DateTime.UtcNow;
             await BooksAsync(ctx, post, path, body, ctx.Request.Headers["X-Mt-Device"].ToString().Trim());
         }
+        catch (FormatException ex)
+        {
+            await Reply(ctx, 400, new { error = ex.Message });
+        }
         catch (Exception ex)
         {
             await Reply(ctx, 500, new { error = ex.Message });
