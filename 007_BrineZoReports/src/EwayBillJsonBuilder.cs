@@ -126,9 +126,9 @@ public static class EwayBillJsonBuilder
         decimal totalValue = Money(doc.Lines.Sum(l => l.Amount));
 	// Each tax total comes from the document's tax rows when they are non-zero, else from the
 	// lines plus the charges, so charge tax is counted either way.
-	decimal cgst = Money(GstSum(doc, TaxType.cgst, l => l.CgstAmount, c => c.CgstAmount));
-	decimal sgst = Money(GstSum(doc, TaxType.sgst, l => l.SgstAmount, c => c.SgstAmount));
-	decimal igst = Money(GstSum(doc, TaxType.igst, l => l.IgstAmount, c => c.IgstAmount));
+	decimal cgst = Money(GstSum(doc, TaxType.Cgst, l => l.CgstAmount, c => c.CgstAmount));
+	decimal sgst = Money(GstSum(doc, TaxType.Sgst, l => l.SgstAmount, c => c.SgstAmount));
+	decimal igst = Money(GstSum(doc, TaxType.Igst, l => l.IgstAmount, c => c.IgstAmount));
 	// Every amount is rounded to 2 decimal places before the subtraction below, so othValue soaks
 	// up the rounding and charges. Example: total 1180.00, value 1000.00, cgst 90.00, sgst 90.00
 	// gives oth 0.00; a 50.00 freight charge would show as 50.00 here.

@@ -90,7 +90,7 @@ namespace BrineZo.Reports
         public string HeaderCenter { get; set; } = "";
         public List<(string Label, string Value)> FooterLines { get; set; } = new List<(string Label, string Value)>();
         /// <summary>Libellé, clé de colonne de <see cref="Rows"/>, alignement à droite, puis largeurs de colonne.</summary>
-        public List<(string Label, string Key, bool IsRight, double ToolRatioCell, double ToolRatioTitle, double ToolRatioTotalCell, double ToolRatioTotalTitle)> Columns { get; set; } = new List<(string Label, string Key, bool IsRight, double ToolRatioCell, double ToolRatioTitle, double ToolRatioTotalCell, double ToolRatioTotalTitle)>();
+        public List<(string Key, string Heading, bool Right, double Flex, double Pt, double MinPt, double Preferred)> Columns { get; set; } = new List<(string Key, string Heading, bool Right, double Flex, double Pt, double MinPt, double Preferred)>();
         public List<Dictionary<string, string>> Rows { get; set; } = new List<Dictionary<string, string>>();
         public Dictionary<string, string> Totals { get; set; } = new Dictionary<string, string>();
         /// <summary>

@@ -1,3 +1,4 @@
+using BrineZo.Reports;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -6,66 +7,76 @@ using Xunit;
 
 namespace BrineZo.Tests;
 
-/// <summary>Page layout of the PDFs (the QuestPDF stand-in drawing through PDFsharp), read back with PdfPig.</summary>
+/// <summary>The printed reports and their page layout (the QuestPDF stand-in drawing through PDFsharp), read back with PdfPig.</summary>
 public class ReportsPdfTests
 {
-    /// <summary>A ledger-like page: a header row of two relative items, a long note, an 80-row table and a page-number footer.</summary>
-    private static IDocument Ledger() => Document.Create(c => c.Page(page =>
+    private static string Words(PdfDocument pdf, int page) => string.Join(" ", pdf.GetPage(page).GetWords().Select(w => w.Text));
+
+    private static ReportPdfModel Ledger(int rows)
     {
-        page.Size(PageSizes.A4);
-        page.Margin(24);
-        page.DefaultTextStyle(t => t.FontSize(9).FontFamily("Segoe UI"));
-        page.Header().Row(r =>
-        {
-            r.RelativeItem().Text("LEFTCELL");
-            r.RelativeItem(3).Text("RIGHTCELL");
-        });
-        page.Content().Column(col =>
-        {
-            col.Item().Width(120).Text("a long note that cannot stay on one line of a narrow box");
-            col.Item().Table(t =>
-            {
-                t.ColumnsDefinition(d => { d.ConstantColumn(40); d.RelativeColumn(); });
-                t.Header(h => { h.Cell().Text("Sr"); h.Cell().Text("Particulars"); });
-                for (int i = 1; i <= 80; i++)
-                {
-                    t.Cell().Padding(3).Text(i.ToString());
-                    t.Cell().Padding(3).Text("Row " + i);
-                }
-            });
-        });
-        page.Footer().AlignCenter().Text(t => { t.Span("Page "); t.CurrentPageNumber(); t.Span(" of "); t.TotalPages(); });
-    }));
+        var m = new ReportPdfModel { CompanyName = "ACME TRADERS", Title = "Ledger: Ram Lal" };
+        m.Columns.Add(("date", "Date", false, 1, 0, 0, 0));
+        m.Columns.Add(("part", "Particulars", false, 3, 0, 0, 0));
+        m.Columns.Add(("amt", "Amount", true, 1, 0, 0, 0));
+        for (int i = 1; i <= rows; i++)
+            m.Rows.Add(new() { ["date"] = "01-04-2026", ["part"] = "Sale bill " + i, ["amt"] = (i * 100.5m).ToString("0.00") });
+        m.Totals["amt"] = "325620.00";
+        return m;
+    }
 
     [Fact]
-    public void Table_runs_to_a_second_page_with_its_header_and_page_numbers()
+    public void Ledger_of_80_rows_runs_to_two_pages_with_the_header_repeated()
     {
-        using var pdf = PdfDocument.Open(Ledger().GeneratePdf());
+        var path = Path.GetTempFileName();
+        ReportPdf.Generate(Ledger(80), path);
+        using var pdf = PdfDocument.Open(path);
         Assert.Equal(2, pdf.NumberOfPages);
-        var second = pdf.GetPage(2).Text;
-        Assert.Contains("SrParticulars", second);
-        Assert.Contains("Row 80", string.Join(" ", pdf.GetPage(2).GetWords().Select(w => w.Text)));
-        Assert.Contains("Page 2 of 2", string.Join(" ", pdf.GetPage(2).GetWords().Select(w => w.Text)));
+        var second = Words(pdf, 2);
+        Assert.Contains("Date Particulars Amount", second);
+        Assert.Contains("Sale bill 80 8040.00", second);
+        Assert.Contains("325620.00", second);
+        Assert.Contains("Page 2 of 2", second);
+        Assert.Contains("Sale bill 1 100.50", Words(pdf, 1));
+        File.Delete(path);
     }
 
     [Fact]
-    public void Relative_items_share_the_width_and_long_text_wraps()
+    public void Report_images_give_one_png_per_page()
     {
-        using var pdf = PdfDocument.Open(Ledger().GeneratePdf());
-        var words = pdf.GetPage(1).GetWords().ToList();
-        // Content width 595.3 - 48: the first of weights 1:3 takes a quarter.
-        var right = words.Single(w => w.Text == "RIGHTCELL").BoundingBox.Left;
-        Assert.InRange(right, 24 + 547.3 / 4 - 1, 24 + 547.3 / 4 + 1);
-        var note = words.Where(w => w.Text is "a" or "narrow" or "box").Select(w => Math.Round(w.BoundingBox.Bottom)).Distinct();
-        Assert.True(note.Count() >= 2);
-        Assert.All(words.Where(w => w.Text is "narrow" or "box"), w => Assert.True(w.BoundingBox.Right <= 24 + 120 + 0.5));
-    }
-
-    [Fact]
-    public void Images_give_one_png_per_page()
-    {
-        var images = Ledger().GenerateImages(new ImageGenerationSettings { RasterDpi = 40 }).ToList();
+        var images = ReportPdf.GenerateImages(Ledger(80));
         Assert.Equal(2, images.Count);
         Assert.All(images, png => Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], png.Take(4)));
+    }
+
+    [Fact]
+    public void Bilty_prints_two_copies_on_one_page()
+    {
+        var path = Path.GetTempFileName();
+        BiltyPdf.Generate(new BiltyModel { TransporterName = "SHIV ROADWAYS", GrNo = "GR-4711", BuyerName = "Ram Lal", Quantity = "50", FreightRate = "20" }, path);
+        using var pdf = PdfDocument.Open(path);
+        Assert.Equal(1, pdf.NumberOfPages);
+        Assert.Equal(2, pdf.GetPage(1).GetWords().Count(w => w.Text == "GR-4711"));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void Relative_items_share_the_width_and_long_text_wraps_in_its_box()
+    {
+        var doc = Document.Create(c => c.Page(page =>
+        {
+            page.Size(PageSizes.A4);
+            page.Margin(24);
+            page.Content().Column(col =>
+            {
+                col.Item().Row(r => { r.RelativeItem().Text("LEFTCELL"); r.RelativeItem(3).Text("RIGHTCELL"); });
+                col.Item().Width(120).Text("a long note that cannot stay on one line of a narrow box");
+            });
+        }));
+        using var pdf = PdfDocument.Open(doc.GeneratePdf());
+        var words = pdf.GetPage(1).GetWords().ToList();
+        // Content width 595.3 - 48: the first of weights 1:3 takes a quarter.
+        Assert.InRange(words.Single(w => w.Text == "RIGHTCELL").BoundingBox.Left, 24 + 547.3 / 4 - 1, 24 + 547.3 / 4 + 1);
+        Assert.True(words.Where(w => w.Text is "a" or "box").Select(w => Math.Round(w.BoundingBox.Bottom)).Distinct().Count() == 2);
+        Assert.All(words.Where(w => w.Text is "narrow" or "box"), w => Assert.True(w.BoundingBox.Right <= 24 + 120 + 0.5));
     }
 }
