@@ -26,6 +26,15 @@ public sealed record BackupInfo(
     long Bytes);
 
 /// <summary>The <c>manifest.json</c> a backup carries.</summary>
+/// <summary>One financial year of a company: the year it starts in, its folder and its database.</summary>
+public sealed record BackupYear(int StartYear, string Folder, string DbPath);
+
+/// <summary>What a backup copies: the company's number and name, its <c>company.json</c> and its years.</summary>
+public sealed record BackupSource(string Number, string Name, string InfoPath, IReadOnlyList<BackupYear> Years);
+
+/// <summary>A backup just written: where, how large, how many years it holds and when it was taken.</summary>
+public sealed record BackupOutcome(string Path, long Bytes, int Years, DateTime TakenAtUtc);
+
 public sealed class BackupManifest
 {
     /// <summary>The format a backup is written in, whatever the release that wrote it.</summary>
@@ -61,6 +70,10 @@ public sealed class BackupEntry
     /// null for company.json; a year's database carries the year it starts in.
     /// </summary>
     public int? StartYear { get; set; }   // null for company.json
+
+    /// <summary>What the file is, read from <see cref="StartYear"/>.</summary>
+    [JsonIgnore]
+    public BackupService.Kind Kind => StartYear is null ? BackupService.Kind.Company : BackupService.Kind.Financial;
     public long Bytes { get; set; }
     public string Sha256 { get; set; } = "";
 }
@@ -80,6 +93,16 @@ public sealed class BackupEntry
 /// </summary>
 public static class BackupService
 {
+    /// <summary>The kinds of file a backup holds.</summary>
+    public enum Kind
+    {
+        /// <summary>The company's <c>company.json</c>.</summary>
+        Company,
+
+        /// <summary>A financial year's database.</summary>
+        Financial,
+    }
+
     public const string ManifestName = "manifest.json";
     public const string DbFileName = "manditally.db";
 
@@ -356,6 +379,7 @@ public static class BackupService
         using (var conn = new SqliteConnection(DbKey.ConnString(livePath)))
         {
             conn.Open();
+            SqlCipher.SqlCipherExport.Register(conn);
             using var cmd = conn.CreateCommand();
             // The path and passphrase are spliced into SQL text, so each single quote is doubled
             // by Sql to keep the literal closed in the right place.

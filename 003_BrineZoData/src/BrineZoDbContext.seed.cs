@@ -102,32 +102,32 @@ public static void EnsureSeeded(BrineZoDbContext db, int? fyStartYear = null)
                 }
 
                 // Indian market charge defaults.
-                var dami = AddCharge("DAMI", "Dami", ChargeCalcBasis.PerUnit, 0.25m, null);
+                var dami = AddCharge("DAMI", "Dami", ChargeCalcBasis.PerBag, 0.25m, null);
                 var labour = AddCharge("LABOUR", "Labour", ChargeCalcBasis.Fixed, 0m, null);
                 var auction = AddCharge("AUCTION", "Auction", ChargeCalcBasis.Fixed, 0.10m, null);
-                var market = AddCharge("MARKET_FEE", "Market Fees", ChargeCalcBasis.Percent, 2m, null);
-                var hrdf = AddCharge("HRDF", "HRDF", ChargeCalcBasis.Percent, 2m, null);
-                AddCharge("ASSOCIATION", "Association", ChargeCalcBasis.PerUnit, 0.02m, null);
+                var market = AddCharge("MARKET_FEE", "Market Fees", ChargeCalcBasis.PercentOfGoods, 2m, null);
+                var hrdf = AddCharge("HRDF", "HRDF", ChargeCalcBasis.PercentOfGoods, 2m, null);
+                AddCharge("ASSOCIATION", "Association", ChargeCalcBasis.PerBag, 0.02m, null);
                 AddCharge("DHARMADA", "Dharmada", ChargeCalcBasis.Fixed, 0m, null);
                 AddCharge("GAUSHALA", "Gaushala", ChargeCalcBasis.Fixed, 0m, null);
                 AddCharge("DALALI", "Dalali", ChargeCalcBasis.Fixed, 0m, null);
                 var loading = AddCharge("LOADING", "Loading", ChargeCalcBasis.Fixed, 0m, null);
                 AddCharge("GODOWN_RENT", "Godown Rent", ChargeCalcBasis.Fixed, 0m, null);
-                AddCharge("INSURANCE", "Insurance", ChargeCalcBasis.PerUnit, 0m, null);
-                AddCharge("FREIGHT", "Freight", ChargeCalcBasis.PerWeightKg, 0m, null);
-                AddCharge("KANTA", "Kanta", ChargeCalcBasis.PerWeightQtl, 0m, null);
+                AddCharge("INSURANCE", "Insurance", ChargeCalcBasis.PerBag, 0m, null);
+                AddCharge("FREIGHT", "Freight", ChargeCalcBasis.PerQty, 0m, null);
+                AddCharge("KANTA", "Kanta", ChargeCalcBasis.PerQty, 0m, null);
                 AddCharge("OTHERS", "Others", ChargeCalcBasis.Fixed, 0m, null);
                 // Commission posts income to the system Commission Income ledger rather than
                 // creating its own.
-                AddCharge("COMMISSION", "Commission", ChargeCalcBasis.PerUnit, 2m, acCommIncome);   // PerUnit = Rs per bag
-                AddCharge("BARDANA", "Bardana", ChargeCalcBasis.PerWeightKg, 0m, null);
-                AddCharge("BONUS", "Bonus", ChargeCalcBasis.PerWeightKg, 0m, null);
+                AddCharge("COMMISSION", "Commission", ChargeCalcBasis.PerBag, 2m, acCommIncome);   // PerUnit = Rs per bag
+                AddCharge("BARDANA", "Bardana", ChargeCalcBasis.PerQty, 0m, null);
+                AddCharge("BONUS", "Bonus", ChargeCalcBasis.PerQty, 0m, null);
 
                 // measurement units: quintal is defined in kg
                 var quintal = new Unit { Name = "Quintal", ConversionOp = ConversionOp.Multiply,
                         ConversionFactor = 100m, UqcCode = "QTL" };
-                var kg = new Unit { Name = "Kg", ConversionOp = ConversionOp.None, ConversionFactor = 1m, UqcCode = "KGS" };
-                var tray = new Unit { Name = "Pcs/Nos", ConversionOp = ConversionOp.None, ConversionFactor = 1m, UqcCode = "PCS" };   // a plain piece/tray count
+                var kg = new Unit { Name = "Kg", ConversionOp = ConversionOp.Multiply, ConversionFactor = 1m, UqcCode = "KGS" };
+                var tray = new Unit { Name = "Pcs/Nos", ConversionOp = ConversionOp.Multiply, ConversionFactor = 1m, UqcCode = "PCS" };   // a plain piece/tray count
                 db.Units.AddRange(quintal, kg, tray);
 
                 // fiscal year (active) — defaults to the current Indian financial year; setup can change it

@@ -304,15 +304,15 @@ public static partial class SchemaPatch
             }
 
             // Market fee, HRDF: a percentage up to the slab, a rate per quintal above it.
-            Add("MARKET_FEE", ChargeRuleMode.PctPerQtal,
+            Add("MARKET_FEE", ChargeRuleMode.Slab,
                 item.MarketFeeEnabled, pct: item.MarketFeeRate, upto: item.MarketFeeUpto, perQtl: item.MarketFeeElsePerQtl,
                 perUnit: 0, perQty: 0, flat: 0);
-            Add("HRDF", ChargeRuleMode.PctPerQtal,
+            Add("HRDF", ChargeRuleMode.Slab,
                 item.HrdfEnabled, pct: item.HrdfRate, upto: item.HrdfUpto, perQtl: item.HrdfElsePerQtl,
                 perUnit: 0, perQty: 0, flat: 0);
 
             // Labour: per bag, per quantity and a fixed amount.
-            Add("LABOUR", ChargeRuleMode.FlatToQuantity,
+            Add("LABOUR", ChargeRuleMode.AddUp,
                 item.LabourEnabled, pct: 0, upto: 0, perQtl: 0,
                 perUnit: item.LabourPerBag, perQty: item.LabourPerQty, flat: item.LabourFixed);
         }

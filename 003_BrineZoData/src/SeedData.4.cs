@@ -12,8 +12,8 @@ public static partial class SeedData
         /// </summary>
         private static readonly (string Name, AccountNature Nature, string? Parent, int Order)[] Chart =
         [
-            ("Capital",                 AccountNature.Capital, null, 1),
-            ("Reserves & Surplus",      AccountNature.Capital, "Capital", 1),
+            ("Capital",                 AccountNature.Equity, null, 1),
+            ("Reserves & Surplus",      AccountNature.Equity, "Capital", 1),
             ("Loans (Liability)",       AccountNature.Liability, null, 2),
             ("Bank OD A/c",             AccountNature.Liability, "Loans (Liability)", 1),
             ("Secured Loans",           AccountNature.Liability, "Loans (Liability)", 2),

@@ -179,7 +179,7 @@ public static void EnsureSystemAccounts(BrineZoDbContext db)
 	// created earlier gets tagged rather than duplicated.
 	EnsureTagged("Profit & Loss A/c", "PROFIT_LOSS",
 		() => db.AccountGroups.FirstOrDefault(g => g.Name == "Capital")
-			?? db.AccountGroups.First(g => g.Nature == AccountNature.Capital));
+			?? db.AccountGroups.First(g => g.Nature == AccountNature.Equity));
 	EnsureTagged("Opening Stock A/c", "OPENING_STOCK",
 		() => OpeningStockGroup(db));
 }
