@@ -60,8 +60,9 @@ public partial class DocumentService
         if (existing != null)
         {
             // Lines are rebuilt in their saved order, with the sign turned into a flag: a debit
-            // becomes a payment, and anything else is a receipt for the credit amount.
-            foreach (JournalLine l in existing.JournalLines.Where(l => l.Source != tag)
+            // becomes a payment, and anything else is a receipt for the credit amount. The cash
+            // legs are left out, as saving the book posts them again for each line.
+            foreach (JournalLine l in existing.JournalLines.Where(l => l.Source != tag && l.AccountId != existing.CashAccountId)
                          .OrderBy(l => l.LineNo))
                 cashDto.VoucherLines.Add(new VoucherLineDto
                 {
