@@ -45,7 +45,7 @@ public partial class MasterService
                     {
                         ItemId = item.Id,
                         ChargeTypeId = head.Id,
-                        Side = ChargeSide.Paid,
+                        Side = ChargeSide.Purchase,
                     };
                     db.ItemChargeRules.Add(rule);
                 }
@@ -56,21 +56,21 @@ public partial class MasterService
                 {
                     case "MARKET_FEE":
                         rule.Enabled = item.MarketFeeEnabled;
-                        rule.Mode    = ChargeRuleMode.Percent;
+                        rule.Mode    = ChargeRuleMode.Slab;
                         rule.Pct     = item.MarketFeeRate;
                         rule.Upto    = item.MarketFeeUpto;
                         rule.PerQtl  = item.MarketFeeElsePerQtl;
                         break;
                     case "HRDF":
                         rule.Enabled = item.HrdfEnabled;
-                        rule.Mode    = ChargeRuleMode.Percent;
+                        rule.Mode    = ChargeRuleMode.Slab;
                         rule.Pct     = item.HrdfRate;
                         rule.Upto    = item.HrdfUpto;
                         rule.PerQtl  = item.HrdfElsePerQtl;
                         break;
                     case "LABOUR":
                         rule.Enabled = item.LabourEnabled;
-                        rule.Mode    = ChargeRuleMode.PerUnit;
+                        rule.Mode    = ChargeRuleMode.AddUp;
                         rule.PerUnit = item.LabourPerBag;
                         rule.PerQty  = item.LabourPerQty;
                         rule.Fixed   = item.LabourFixed;
@@ -100,5 +100,3 @@ public record MergeEntry(
     string Particulars,
     string Amount1,
     string Amount2);
-
-public record MergePlan(int Entries, int Documents, string Summary);

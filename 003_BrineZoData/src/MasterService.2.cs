@@ -14,7 +14,7 @@ public partial class MasterService
     {
         // Each method opens its own short-lived context from the factory and disposes it on
         // return, so entities returned to callers are detached.
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // SingleAsync throws if the id doesn't exist, so a missing group is reported as an error
         // rather than ignored.
         var group = await db.AccountGroups.SingleAsync(g => g.Id == id);
@@ -41,7 +41,7 @@ public partial class MasterService
     /// <summary>Value of one setting, or empty if it isn't set.</summary>
     public async Task<string> GetSettingAsync(string key)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var s = await db.Settings.AsNoTracking().FirstOrDefaultAsync(x => x.Key == key);
         // A missing key and a stored empty value both come back as "".
         return s?.Value ?? "";
@@ -49,7 +49,7 @@ public partial class MasterService
 
     public async Task<(DateOnly start, DateOnly end)> GetActiveFiscalYearAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // SingleAsync throws unless exactly one fiscal year is active, whether there are none or
         // several.
         var f = await db.FiscalYears.AsNoTracking().SingleAsync(x => x.IsActive);
@@ -59,14 +59,14 @@ public partial class MasterService
     /// <summary>Whole settings table as a dictionary.</summary>
     public async Task<Dictionary<string, string>> GetSettingsAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // ToDictionaryAsync throws on a duplicate key, so the settings keys must stay unique.
         return await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value);
     }
 
     public async Task SaveSettingAsync(string key, string value)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // SingleOrDefault throws if a key is stored twice. Otherwise this inserts or updates the
         // row, so the same call works for new and existing keys.
         var row = await db.Settings.SingleOrDefaultAsync(s => s.Key == key);
@@ -77,7 +77,7 @@ public partial class MasterService
 
     public async Task SaveSettingsAsync(IEnumerable<KeyValuePair<string, string>> values)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // The input is materialised once, so a lazy sequence is not enumerated twice.
         var pairs = values.ToList();
         var keys = pairs.Select(p => p.Key).ToList();
@@ -99,7 +99,7 @@ public partial class MasterService
     /// master joined to a Party row.</summary>
     public async Task<Party> SavePartyAsync(Party input, long groupId = 0, string? hsnCode = null, decimal gstRate = 0)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         Party party;
         // Id 0 marks a new party, and any other value must match an existing row or SingleAsync
         // throws.
@@ -210,7 +210,7 @@ public partial class MasterService
 
     public async Task<List<PartyAddress>> GetPartyAddressesAsync(long partyId)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.PartyAddresses.AsNoTracking()
             .Where(a => a.PartyId == partyId)
             .OrderBy(a => a.SortOrder).ThenBy(a => a.Id)
@@ -227,7 +227,7 @@ public partial class MasterService
     /// in sale-bill" flag). Null → no bank on the bill.</summary>
     public async Task<Party?> GetSaleBillBankAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // When several parties carry the bank flag, the one first by name is returned.
         return await db.Parties.AsNoTracking()
                               .Where(p => p.PrintBankInSaleBill)
@@ -239,7 +239,7 @@ public partial class MasterService
     /// lines point here. Created if missing.</summary>
     public async Task<long> GetAccountingItemIdAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var norm = BrineZoDbContext.Norm("Accounting Entry");
         // Exact normalized match only.
         var existing = await db.Items.Where(i => i.NameNorm == norm).Select(i => i.Id).FirstOrDefaultAsync();
@@ -263,7 +263,7 @@ public partial class MasterService
     /// <summary>Create or update a stock item.</summary>
     public async Task<Item> SaveItemAsync(Item input)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // A new item is tracked right away with defaults, and the same assignments below then fill
         // in both new and existing items.
         var item = input.Id == 0
@@ -298,14 +298,14 @@ public partial class MasterService
         await db.SaveChangesAsync();
         // This runs after the first save so a new item already has its database Id when the rules
         // are synced against it.
-        await SyncLegacyRulesAsync(db, item);
+        await AddChargeRulesAsync(item, db);
         return item;
     }
 
     /// <summary>Charge rules for one item.</summary>
     public async Task<List<ItemChargeRule>> GetItemRulesAsync(long itemId)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.ItemChargeRules.AsNoTracking()
             .Where(r => r.ItemId == itemId)
             .ToListAsync();

@@ -26,7 +26,7 @@ public partial class MasterService
     /// </summary>
     public async Task<HashSet<long>> GetUsedItemIdsAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var used = new HashSet<long>();
         // DISTINCT runs in the database, and the set merges the item ids from the two sources.
         used.UnionWith(await db.DocumentLines.Select(l => l.ItemId).Distinct().ToListAsync());
@@ -36,7 +36,7 @@ public partial class MasterService
 
     public async Task DeletePartyAsync(long id)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var party = await db.Parties.Include(p => p.Account).SingleOrDefaultAsync(p => p.Id == id);
         // A missing id is not an error; the delete just does nothing.
         if (party is null) return;
@@ -69,7 +69,7 @@ public partial class MasterService
 
     public async Task DeleteItemAsync(long id)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var item = await db.Items.SingleOrDefaultAsync(i => i.Id == id);
         if (item is null) return;
 
@@ -95,7 +95,7 @@ public partial class MasterService
 
     public async Task<List<ChequeProfile>> GetChequeProfilesAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // The default profile sorts first, then the rest by bank name.
         return await db.ChequeProfiles.AsNoTracking()
             .OrderByDescending(p => p.IsDefault).ThenBy(p => p.BankName).ToListAsync();
@@ -105,7 +105,7 @@ public partial class MasterService
     /// default, every other profile loses the flag.</summary>
     public async Task<ChequeProfile> SaveChequeProfileAsync(ChequeProfile input)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         ChequeProfile p;
         if (input.Id == 0)
         {
@@ -135,7 +135,7 @@ public partial class MasterService
 
     public async Task DeleteChequeProfileAsync(long id)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var p = await db.ChequeProfiles.SingleOrDefaultAsync(x => x.Id == id);
         if (p is null) return;
         db.ChequeProfiles.Remove(p);
@@ -147,7 +147,7 @@ public partial class MasterService
     /// never touched. Returns how many were added.</summary>
     public async Task<int> AddChequeLibraryAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // Names are trimmed and compared ignore-case on both sides, so "SBI " and "sbi" count as
         // the same bank.
         var have = (await db.ChequeProfiles.Select(p => p.BankName).ToListAsync())
@@ -165,14 +165,14 @@ public partial class MasterService
 
     public async Task<List<TagProfile>> GetTagProfilesAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.TagProfiles.AsNoTracking()
             .OrderByDescending(p => p.IsDefault).ThenBy(p => p.Name).ToListAsync();
     }
 
     public async Task<TagProfile> SaveTagProfileAsync(TagProfile input)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         TagProfile p;
         if (input.Id == 0)
         {
@@ -197,7 +197,7 @@ public partial class MasterService
 
     public async Task DeleteTagProfileAsync(long id)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var p = await db.TagProfiles.SingleOrDefaultAsync(x => x.Id == id);
         if (p is null) return;
         db.TagProfiles.Remove(p);
@@ -208,7 +208,7 @@ public partial class MasterService
 
     public async Task<List<MillingBom>> GetMillingBomsAsync()
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.MillingBoms.AsNoTracking()
             .Include(b => b.Lines.OrderBy(l => l.LineNo))
             .Where(b => b.IsActive)
@@ -230,7 +230,7 @@ public partial class MasterService
             throw new InvalidOperationException(
                 $"Two formulas are both called \"{dupe.First().Name.Trim()}\". Each needs its own name.");
 
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var existing = await db.MillingBoms.Include(b => b.Lines).ToListAsync();
 
         var keep = boms.Where(b => b.Id != 0).Select(b => b.Id).ToHashSet();

@@ -7,7 +7,7 @@ public partial class MasterService
 {
     public async Task<decimal> CalculateBalanceAsync(long accountId)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // Positive means net debit. An account with no postings sums to zero.
         return await db.LedgerEntries.AsNoTracking()
             .Where(e => e.AccountId == accountId)
@@ -20,7 +20,7 @@ public partial class MasterService
     /// </summary>
     public async Task<decimal> GetBalanceOnDateAsync(long accountId, DateOnly date)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.LedgerEntries.AsNoTracking()
             .Where(e => e.AccountId == accountId && e.EntryDate < date)
             .SumAsync(e => e.Debit - e.Credit);
@@ -33,7 +33,7 @@ public partial class MasterService
     /// </summary>
     public async Task<decimal> GetBalanceOnDateAsync(long accountId, DateOnly date, long? excludeDocumentId)
     {
-        await using var db = await avw.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         return await db.LedgerEntries.AsNoTracking()
             .Where(e => e.AccountId == accountId && e.EntryDate < date
                         && (excludeDocumentId == null || e.DocumentId != excludeDocumentId))

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Entities.Modules;
 
 namespace BrineZo.Data
 {
@@ -12,7 +11,7 @@ namespace BrineZo.Data
     {
         public async Task<decimal> GetAccountBalanceAsync(long accountId, DateOnly date, long? excludeDocumentId)
         {
-            await using var db = await _dbFactory.CreateDbContextAsync();
+            await using var db = await _factory.CreateDbContextAsync();
             // The date is inclusive. Positive means debit-heavy. An account with no matching
             // entries sums to zero.
             return await db.LedgerEntries
@@ -35,7 +34,7 @@ namespace BrineZo.Data
                 return new Dictionary<long, decimal>();
             }
 
-            await using var db = await _dbFactory.CreateDbContextAsync();
+            await using var db = await _factory.CreateDbContextAsync();
             return await db.LedgerEntries
                 .AsNoTracking()
                 .Where(e => accountIds.Contains(e.AccountId)

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
@@ -9,11 +8,11 @@ public partial class MasterService
 {
     public async Task<List<(long Id, string Name)>> GetTradeAccountNamesAsync(DateOnly from, DateOnly to, bool skipSquaredOffSuspense)
     {
-        await using var db = await _dbf.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var ids = db.LedgerEntries.AsNoTracking()
             .Where(e => e.EntryDate >= from && e.EntryDate <= to)
             .Select(e => e.AccountId).Distinct();
-        var named = await ids.Join(db.Accounts.AsNoTracking(), id => id, a => a.Id, (_, a) => new { a.Id, a.Name })
+        List<(long Id, string Name)> named = await ids.Join(db.Accounts.AsNoTracking(), id => id, a => a.Id, (_, a) => new { a.Id, a.Name })
             .OrderBy(a => a.Name).Select(a => ValueTuple.Create(a.Id, a.Name)).ToListAsync();
         if (!skipSquaredOffSuspense) return named;
 
@@ -35,24 +34,5 @@ public partial class MasterService
         var netDr = await db.LedgerEntries.AsNoTracking().Where(e => e.AccountId == suspense && e.EntryDate <= to).SumAsync(e => e.Debit - e.Credit);
         if (roll != null && roll.Dr == roll.Cr && netDr == 0) named.RemoveAll(n => n.Id == suspense);
         return named;
-    }
-
-    public async Task<Dictionary<long, List<(string FromValue, ItemChargeRule Rule)>>> GetActiveRulesByCategoryAsync()
-    {
-        await using var db = await _dbf.CreateDbContextAsync();
-        var rows = await db.Items.AsNoTracking()
-            .Where(i => i.ChargeCategoryId != null)
-            .Select(i => new { ChargeCategoryId = i.ChargeCategoryId!.Value, i.Name, V = (int?)i.ChargeOnDetail ?? (int)ChargeOnDetailKind.Notes })
-            .OrderBy(x => x.V == (int)ChargeOnDetailKind.Notes ? 0 : x.V == (int)ChargeOnDetailKind.ClientName ? 1 : -1)
-            .ThenBy(x => x.Name)
-            .ToListAsync();
-        var rules = (await db.ItemChargeRules.AsNoTracking()
-            .Where(r => r.CheckedBy != null || r.ApprovalMode == 4)
-            .ToListAsync())
-            .OrderBy(r => TsOf(r.EffectiveFrom))
-            .ToList();
-        return rows.GroupBy(x => x.ChargeCategoryId, x => new { x.Name, Rule = LatestRuleReaching(rules, x.Name) })
-            .Where(g => g.Any(x => x.Rule != null))
-            .ToDictionary(g => g.Key, g => g.Where(x => x.Rule != null).Select(x => (x.Name, x.Rule!)).ToList());
     }
 }

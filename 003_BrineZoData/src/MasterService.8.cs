@@ -9,7 +9,7 @@ public partial class MasterService
     public async Task<List<(string Title, decimal Amount)>> GetAccountCutOffAsync()
     {
         // Accounts come back ordered by kind, then name, and the result keeps that order.
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var accounts = await db.Accounts.AsNoTracking()
             .Where(a => a.Kind == "CASH" || a.Kind == "BANK")
             .OrderBy(a => a.Kind)
@@ -32,22 +32,13 @@ public partial class MasterService
             .ToList();
     }
 
-    /// <summary>All charge types in their stored sort order.</summary>
-    public async Task<List<ChargeType>> GetChargeTypesAsync()
-    {
-        await using var db = await _dbFactory.CreateDbContextAsync();
-        return await db.ChargeTypes.AsNoTracking()
-            .OrderBy(c => c.SortOrder)
-            .ToListAsync();
-    }
-
     /// <summary>
     /// Enabled charge rules whose charge type exists, grouped by item, each
     /// paired with the name of its charge type.
     /// </summary>
     public async Task<Dictionary<long, List<(string Title, ItemChargeRule Rule)>>> GetItemChargeRulesAsync()
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
 
         // Only id, name and sort order are loaded, because the rules only need the name by id.
         var chargeTypes = await db.ChargeTypes.AsNoTracking()

@@ -11,10 +11,10 @@ public partial class MasterService
     public async Task<List<ChargeType>> GetPerQuantityChargeTypesAsync()
     {
         // Each call opens its own short-lived context.
-        await using var db = await dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         var onSomeForm = await db.FormChargeDefaults
             .AsNoTracking()
-            .Where(f => f.CalcBasis == ChargeCalcBasis.PerQuantity)
+            .Where(f => f.CalcBasis == ChargeCalcBasis.PerQty)
             .Select(f => f.ChargeTypeId)
             .Distinct()
             .ToListAsync();
@@ -23,7 +23,7 @@ public partial class MasterService
         // basis test.
         return await db.ChargeTypes
             .AsNoTracking()
-            .Where(c => c.IsActive && (c.CalcBasis == ChargeCalcBasis.PerQuantity || onSomeForm.Contains(c.Id)))
+            .Where(c => c.IsActive && (c.CalcBasis == ChargeCalcBasis.PerQty || onSomeForm.Contains(c.Id)))
             .OrderBy(c => c.SortOrder)
             .ThenBy(c => c.Name)
             .ToListAsync();
@@ -35,7 +35,7 @@ public partial class MasterService
 
     public async Task<Dictionary<long, int>> GetAccountCountsByGroupAsync()
     {
-        await using var db = await dbFactory.CreateDbContextAsync();
+        await using var db = await _factory.CreateDbContextAsync();
         // Accounts with no group are skipped, so a group with no accounts has no key rather than a
         // zero count.
         return await db.Accounts

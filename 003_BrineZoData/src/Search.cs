@@ -3,7 +3,7 @@ namespace BrineZo.Data;
 /// <summary>
 /// What a search hit points at.
 /// </summary>
-public enum SearchKind { Vente, Achat, Client, Fournisseur, Produit, Commission }
+public enum SearchKind { Voucher, Ledger, Group, StockItem }
 
 /// <summary>One global-search match.</summary>
 public sealed record SearchHit(SearchKind Kind, string KindLabel, long Id, string DocTypeCode,
