@@ -183,7 +183,7 @@ public partial class App : Application
     {
         try
         {
-            var win = new ActivationWindow(svc, blocking: true) { Owner = owner };
+            var win = new ActivationWindow(svc, startupGate: true) { Owner = owner };
             win.ShowDialog();
             var after = svc.Check();
             ApplyEntryGate(svc);

@@ -40,16 +40,15 @@ public static class CalcDetailBuilder
             rows.Add(CalcDetailRow.Banner("Expenses"));
             foreach (var ch in doc.Charges.OrderBy(c => c.LineNo))
             {
-                // A basis set on the bill's own charge wins over the charge type's default; null
-                // on the charge means the type decides.
-                var basis = ch.CalcBasis ?? ch.ChargeType.CalcBasis;
+                // The bill's own charge carries its basis.
+                var basis = ch.CalcBasis;
                 rows.Add(CalcDetailRow.Row(ch.ChargeType.Name,
                     Working(basis, ch.Rate, doc.GoodsTotal, doc.TotalQty, doc.TotalBags, ch.Amount),
                     ch.Amount));
 
                 // The one basis the generic row above cannot explain - each line
                 // charges itself on its own condition - is expanded line by line.
-                if (basis == ChargeCalcBasis.Conditional)
+                if (basis == ChargeCalcBasis.CommoditySlab)
                     foreach (var l in doc.Lines.OrderBy(l => l.LineNo))
                         rows.Add(RuleRow(l, ch.ChargeTypeId, ch.ChargeType.Code, ch.Rate));
             }
@@ -132,17 +131,17 @@ public static class CalcDetailBuilder
         decimal totalQty, decimal totalBags, decimal amount)
     {
         // A charge with no rate but an amount cannot explain itself as a rate — say what it was.
-        if (rate == 0 && basis != ChargeCalcBasis.Conditional && amount != 0)
+        if (rate == 0 && basis != ChargeCalcBasis.CommoditySlab && amount != 0)
             return "entered as a fixed amount";
 
         // PerBag shows "units" because TotalBags counts units; any basis not listed reads as a
         // fixed amount.
         return basis switch
         {
-            ChargeCalcBasis.AdValorem      => $"{CalcDetailRow.Pct(rate)}% of Goods {CalcDetailRow.Money(goodsTotal)}",
-            ChargeCalcBasis.PerQuantity    => $"{CalcDetailRow.Money(rate)} × {CalcDetailRow.Qty(totalQty)} qty",
+            ChargeCalcBasis.PercentOfGoods      => $"{CalcDetailRow.Pct(rate)}% of Goods {CalcDetailRow.Money(goodsTotal)}",
+            ChargeCalcBasis.PerQty    => $"{CalcDetailRow.Money(rate)} × {CalcDetailRow.Qty(totalQty)} qty",
             ChargeCalcBasis.PerBag         => $"{CalcDetailRow.Money(rate)} × {CalcDetailRow.Qty(totalBags)} units",
-            ChargeCalcBasis.Conditional    => "as per each commodity's own condition -",
+            ChargeCalcBasis.CommoditySlab    => "as per each commodity's own condition -",
             _                              => "fixed amount",
         };
     }
@@ -267,7 +266,7 @@ public static class CalcDetailBuilder
             var rule = ChargeRuleSet.Of(dcr);
             // PerUnit rules are shown as labour and every other mode as a slab, whatever the
             // charge code is.
-            var row = rule.Mode == ChargeRuleMode.PerUnit
+            var row = rule.Mode == ChargeRuleMode.AddUp
                 ? LabourRow(name, new LabourRate(true, rule.PerUnit, rule.PerQty, rule.Fixed),
                     l.Bags, l.Qty, fallbackRate)
                 : LevyRow(name, new LevySlab(true, rule.Pct, rule.Upto, rule.PerQtl),

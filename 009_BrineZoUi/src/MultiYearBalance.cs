@@ -16,11 +16,11 @@ public static class MultiYearBalance
     {
         var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
         if (cmp == null) return null;
-        var all = CompanyCatalog.FinancialYearDbs(cmp.Value.gid);
+        var all = CompanyCatalog.FinancialYearDbs(cmp.Value.number);
         if (all.Count == 0) return null;
         // The span runs from 1 April of the earliest year to 31 March after the latest. For years
         // 2021 and 2023 that gives 01-04-2021..31-03-2024, even when 2022 has no database.
-        return (new DateTime(all.Min(y => y.fyStart), 4, 1), new DateTime(all.Max(y => y.fyStart) + 1, 3, 31));
+        return (new DateTime(all.Min(y => y.startYear), 4, 1), new DateTime(all.Max(y => y.startYear) + 1, 3, 31));
     }
 
     /// <summary>Sum every financial year overlapping <paramref name="from"/>..<paramref name="to"/>,
@@ -33,9 +33,9 @@ public static class MultiYearBalance
 
         // Keep a year when its 1 April..31 March span overlaps from..to at any point, even by a
         // single day.
-        var inRange = CompanyCatalog.FinancialYearDbs(cmp.Value.gid)
-            .Where(y => new DateOnly(y.fyStart, 4, 1) <= to && new DateOnly(y.fyStart + 1, 3, 31) >= from)
-            .OrderBy(y => y.fyStart).ToList();
+        var inRange = CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+            .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
+            .OrderBy(y => y.startYear).ToList();
         if (inRange.Count == 0) return Empty("No financial-year data in that range.");
 
         // Ledger names are matched case-insensitively in every dictionary, so names that differ
@@ -68,7 +68,7 @@ public static class MultiYearBalance
 
         // With several years the label shows the first and last year only, for example "2021-22 …
         // 2023-24".
-        string fyLabel = inRange.Count == 1 ? inRange[0].fyLabel : inRange[0].fyLabel + " … " + inRange[^1].fyLabel;
+        string fyLabel = inRange.Count == 1 ? inRange[0].period : inRange[0].period + " … " + inRange[^1].period;
         var r = new ReportResult { Title = Title, SubTitle = $"{from:dd-MM-yyyy} to {to:dd-MM-yyyy}  ({fyLabel})" };
         r.Columns.Add(new ReportColumn("particulars", "Particulars", false, false, 2.8));
         r.Columns.Add(new ReportColumn("opening", "Opening", true, false, 1.2));

@@ -38,10 +38,10 @@ public static class MultiYearInterest
         decimal rateCr, decimal rateDr, decimal openingRate, bool basis360, int daysBasis365, bool addLastDay, bool applyCondition)
     {
         var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        var years = cmp == null ? new List<(int fyStart, string fyLabel, string dbPath)>()
-            : CompanyCatalog.FinancialYearDbs(cmp.Value.gid)
-                .Where(y => new DateOnly(y.fyStart, 4, 1) <= to && new DateOnly(y.fyStart + 1, 3, 31) >= from)
-                .OrderBy(y => y.fyStart).ToList();
+        var years = cmp == null ? new List<(int startYear, string period, string dbPath)>()
+            : CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+                .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
+                .OrderBy(y => y.startYear).ToList();
         // When no catalogued year overlaps the range, or no company is found, fall back to the
         // open year alone, so the result is never empty of years.
         if (years.Count == 0) years = new() { (AppServices.FyStart.Year, AppServices.FyLabel, AppServices.DbPath!) };
@@ -74,9 +74,9 @@ public static class MultiYearInterest
         // FY 2023, so the loop walks every FY start the range touches and lists those with no
         // database.
         for (int sy = FyOf(from); sy <= FyOf(to); sy++)
-            if (!years.Any(y => y.fyStart == sy)) missing.Add($"{sy}-{sy + 1}");
+            if (!years.Any(y => y.startYear == sy)) missing.Add($"{sy}-{sy + 1}");
         return new Run(ReportService.ComputeInterest(entries, from, to, onDate, rateCr, rateDr,
             openingRate, basis360, daysBasis365, addLastDay, applyCondition),
-            years.Select(y => $"{y.fyStart}-{y.fyStart + 1}").ToList(), missing);
+            years.Select(y => $"{y.startYear}-{y.startYear + 1}").ToList(), missing);
     }
 }

@@ -10,10 +10,10 @@ public static class MultiYearLedger
     public static async Task<ReportResult> BuildAsync(string name, DateOnly from, DateOnly to)
     {
         var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        var years = cmp == null ? new List<(int fyStart, string fyLabel, string dbPath)>()
-            : CompanyCatalog.FinancialYearDbs(cmp.Value.gid)
-                .Where(y => new DateOnly(y.fyStart, 4, 1) <= to && new DateOnly(y.fyStart + 1, 3, 31) >= from)
-                .OrderBy(y => y.fyStart).ToList();
+        var years = cmp == null ? new List<(int startYear, string period, string dbPath)>()
+            : CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+                .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
+                .OrderBy(y => y.startYear).ToList();
 
         decimal opening = 0; var lines = new List<ReportService.LedgerLine>();
         for (int i = 0; i < years.Count; i++)

@@ -142,12 +142,12 @@ public static class PdfExporter
         // The bill's document-level GST %: CGST + SGST, else IGST — used for a
         // line that carries no rate of its own.
         var docGstPct = doc.Taxes
-            .Where(t => t.TaxType is TaxType.CGST or TaxType.SGST)
+            .Where(t => t.TaxType is TaxType.Cgst or TaxType.Sgst)
             .Sum(t => t.Rate);
         // A bill carries either the intra-state pair or IGST, so IGST is only looked at when the
         // pair sums to zero.
         if (docGstPct == 0)
-            docGstPct = doc.Taxes.Where(t => t.TaxType == TaxType.IGST).Sum(t => t.Rate);
+            docGstPct = doc.Taxes.Where(t => t.TaxType == TaxType.Igst).Sum(t => t.Rate);
 
         // The sale-bill template chooser and the header-footer swap; the swap
         // applies to the bill types only.
@@ -423,7 +423,7 @@ public static class PdfExporter
         model.Charges.AddRange(doc.Charges.OrderBy(c => c.LineNo).Select(c => new DocumentPrintModel.AmountRow
         {
             Label = c.ChargeType.Name
-                + (c.Rate != 0 && c.CalcBasis != BrineZo.Domain.ChargeCalcBasis.RetainedFigure
+                + (c.Rate != 0 && c.CalcBasis != BrineZo.Domain.ChargeCalcBasis.Fixed
                     ? $" @{c.Rate:0.##}" : ""),
             Amount = c.Amount.ToString("0.00"),
             CgstRate = c.CgstRate != 0 ? c.CgstRate.ToString("0.##") : "",
@@ -440,7 +440,7 @@ public static class PdfExporter
             .Where(t => t.Amount != 0)
             .Select(t => new DocumentPrintModel.AmountRow
             {
-                Label = t.TaxType is TaxType.TDS or TaxType.TCS
+                Label = t.TaxType is TaxType.Tds or TaxType.Tcs
                     ? $"{t.TaxType.ToString().ToUpperInvariant()} {t.Section} @{t.Rate:0.##}%"
                     : $"{t.TaxType.ToString().ToUpperInvariant()} @{t.Rate:0.##}%",
                 Amount = t.Amount.ToString("0.00"),
@@ -882,9 +882,9 @@ public static class PdfExporter
         // every row of that type.
         decimal R(BrineZo.Domain.TaxType type) => doc.Taxes
             .Where(t => t.TaxType == type).Select(t => t.Rate).FirstOrDefault();
-        Set(BrineZo.Domain.TaxType.CGST, R(BrineZo.Domain.TaxType.CGST), (r, rate, amt) => { r.CgstRate = rate; r.CgstAmt = amt; });
-        Set(BrineZo.Domain.TaxType.SGST, R(BrineZo.Domain.TaxType.SGST), (r, rate, amt) => { r.SgstRate = rate; r.SgstAmt = amt; });
-        Set(BrineZo.Domain.TaxType.IGST, R(BrineZo.Domain.TaxType.IGST), (r, rate, amt) => { r.IgstRate = rate; r.IgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Cgst, R(BrineZo.Domain.TaxType.Cgst), (r, rate, amt) => { r.CgstRate = rate; r.CgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Sgst, R(BrineZo.Domain.TaxType.Sgst), (r, rate, amt) => { r.SgstRate = rate; r.SgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Igst, R(BrineZo.Domain.TaxType.Igst), (r, rate, amt) => { r.IgstRate = rate; r.IgstAmt = amt; });
 
         // Keep each item's printed line total equal to its own taxed amount
         // after the distribution.

@@ -217,7 +217,7 @@ public sealed class ScreenshotRunner
         await StepAsync("admin-database-update", () => vm.ShowDbUpdate());
 
         // Tools / Other, and Tools / Configurations.
-        await DialogAsync("dialog-license", () => Task.FromResult<Window>(new ActivationWindow(new LicenseService(), canExit: false)));
+        await DialogAsync("dialog-license", () => Task.FromResult<Window>(new ActivationWindow(new LicenseService(), startupGate: true)));
         await StepAsync("config", () => vm.ShowConfig());
         await StepAsync("config-tds", () => vm.ShowTdsConfig());
         await StepAsync("config-expenses", () => vm.ShowExpensesConfig());
@@ -245,7 +245,7 @@ public sealed class ScreenshotRunner
             // Opening types get no lookup, so they always show a blank form.
             if (!DocTypes.Get(code).IsOpening)
             {
-                var docs = await AppServices.Documents.GetListAsync(docTypeCode: code, limit: 1);
+                var docs = await AppServices.Documents.GetListAsync(docTypeCode: code, take: 1);
                 latest = docs.FirstOrDefault()?.Id;
             }
         }
@@ -264,7 +264,7 @@ public sealed class ScreenshotRunner
     /// <summary>Moves a day book to the day of its latest saved voucher.</summary>
     private async Task MoveToLatestDayAsync(string dayBookCode)
     {
-        var latest = (await AppServices.Documents.GetListAsync(docTypeCode: dayBookCode, limit: 1)).FirstOrDefault();
+        var latest = (await AppServices.Documents.GetListAsync(docTypeCode: dayBookCode, take: 1)).FirstOrDefault();
         if (latest is null) { Log($"{dayBookCode}: no saved day - blank day shown"); return; }
         // DocDate is a DateOnly here; the view models take a DateTime at midnight of that day.
         var date = latest.DocDate.ToDateTime(TimeOnly.MinValue);

@@ -39,7 +39,7 @@ public sealed class PieChart : FrameworkElement
                      ?? Color.FromRgb(0x2A, 0x67, 0xB1);
         // Hue-preserving: lighter reads better against a donut than an opacity over
         // white.
-        return Cached(Wash(accent, tone == PieTone.Primary ? 0.12 : 0.62));
+        return Cached(Wash(accent, tone == PieTone.Strong ? 0.12 : 0.62));
     }
 
     /// <summary>

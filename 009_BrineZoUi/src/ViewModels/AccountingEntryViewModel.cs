@@ -113,7 +113,7 @@ public partial class AccountingEntryViewModel : ObservableObject
         OnPropertyChanged(nameof(CopyBanner));
     }
 
-    public bool IsPurchase => Config.PartySide == PartySide.Supplier;
+    public bool IsPurchase => Config.PartySide == PartySide.Credit;
     public string Heading => (IsPurchase ? "Purchase (Accounting)" : "Sale (Accounting)")
                            + (documentId is not null ? $"  ·  Editing {DocNoDisplay}" : "");
     public bool IsCopy => CopiedFrom != "";
@@ -204,7 +204,7 @@ public partial class AccountingEntryViewModel : ObservableObject
         var delta = IsPurchase ? -GrandTotal : GrandTotal;
         PartyBalanceAfterText = LedgerBalance.Text(MoneyMath.Round2(partyBalance + delta));
     }
-    private bool IsIntra => SelectedParty is null || TaxEngine.DetermineSupplyType(AppServices.CompanyStateCode, SelectedParty.StateCode) == SupplyType.IntraState;
+    private bool IsIntra => SelectedParty is null || TaxEngine.DetermineSupplyType(AppServices.CompanyStateCode, SelectedParty.StateCode) == SupplyType.Intra;
 
     private void Recompute()
     {

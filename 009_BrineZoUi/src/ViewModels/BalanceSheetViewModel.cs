@@ -205,7 +205,7 @@ public partial class BalanceSheetViewModel : ObservableObject
             // Print loads the sheet once if nothing is shown yet, and gives up quietly if it is
             // still empty.
             if (Rows.Count == 0) { await Show(); if (Rows.Count == 0) return; }
-            var path = await PdfExporter.ExportReportAsync(BuildReport(), openAfter: true);
+            var path = await PdfExporter.ExportReportAsync(BuildReport(), open: true);
             main.StatusText = "PDF saved: " + path;
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Manditally", MessageBoxButton.OK, MessageBoxImage.Error); }
@@ -217,7 +217,7 @@ public partial class BalanceSheetViewModel : ObservableObject
         try
         {
             if (Rows.Count == 0) return;
-            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), openAfter: true);
+            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), open: true);
             main.StatusText = "Exported: " + path;
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Manditally", MessageBoxButton.OK, MessageBoxImage.Error); }
@@ -231,10 +231,10 @@ public partial class BalanceSheetViewModel : ObservableObject
     {
         var columns = new List<ReportColumn>
         {
-            new("lp", "Liabilities", AlignRight: false, false, Width: 2.4),
-            new("la", "Amount", AlignRight: true, false, Width: 1.3),
-            new("ap", "Assets", AlignRight: false, false, Width: 2.4, LeftPadPt: 15),
-            new("aa", "Amount", AlignRight: true, false, Width: 1.3),
+            new("lp", "Liabilities", IsAmount: false, false, Width: 2.4),
+            new("la", "Amount", IsAmount: true, false, Width: 1.3),
+            new("ap", "Assets", IsAmount: false, false, Width: 2.4, PadLeft: 15),
+            new("aa", "Amount", IsAmount: true, false, Width: 1.3),
         };
         var rows = new List<Dictionary<string, string>>();
         int n = Math.Max(lastLiab.Count, lastAsset.Count);

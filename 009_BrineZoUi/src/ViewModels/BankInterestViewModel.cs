@@ -201,7 +201,7 @@ public partial class BankInterestViewModel : ObservableObject
     async Task ChangeDate()
     {
         // Only the range's From and To are used, and the report is recomputed straight away.
-        var r = ReportDatePrompt.AskRange(showRange: false);
+        var r = ReportDatePrompt.AskRange();
         if (r is { } d)
         {
             FromDate = d.From;
@@ -304,12 +304,12 @@ public partial class BankInterestViewModel : ObservableObject
             Columns =
             [
                 new ReportColumn("date", "Date"),
-                new ReportColumn("remarks", "Remarks", Bold: false, WeightRatio: 3),
-                new ReportColumn("cr", "Amount (Cr.)", Numeric: true, WeightRatio: 1.1),
-                new ReportColumn("dr", "Amount (Dr.)", Numeric: true, WeightRatio: 1.1),
-                new ReportColumn("bal", "Balance", Numeric: true, WeightRatio: 1.1),
-                new ReportColumn("days", "Days", Numeric: true, WeightRatio: 0.6),
-                new ReportColumn("int", "Interest (Cr.)", Numeric: true, WeightRatio: 1.1)
+                new ReportColumn("remarks", "Remarks", Width: 3),
+                new ReportColumn("cr", "Amount (Cr.)", IsAmount: true, Width: 1.1),
+                new ReportColumn("dr", "Amount (Dr.)", IsAmount: true, Width: 1.1),
+                new ReportColumn("bal", "Balance", IsAmount: true, Width: 1.1),
+                new ReportColumn("days", "Days", IsAmount: true, Width: 0.6),
+                new ReportColumn("int", "Interest (Cr.)", IsAmount: true, Width: 1.1)
             ]
         };
         // With no result, the report still has its headings and a TOTAL line holding the current

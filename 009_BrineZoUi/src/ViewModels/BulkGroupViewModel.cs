@@ -49,7 +49,7 @@ public partial class BulkExpenseRow : ObservableObject
     /// New rows start on the per-dheri basis. Basis holds the display label, and BasisEnum converts
     /// it back.
     /// </summary>
-    [ObservableProperty] private string basis = ChargeBasis.ToLabel(ChargeCalcBasis.PerDheri);
+    [ObservableProperty] private string basis = ChargeBasis.ToLabel(ChargeCalcBasis.Fixed);
     [ObservableProperty] private decimal rate;
 
     public string Name => ChargeType.Name;

@@ -12,6 +12,9 @@ public sealed class ColumnFilterSet<TRow>
     private readonly Dictionary<string, HashSet<string>> chosen = new();
     private IReadOnlyDictionary<string, Column> columns = null!;
 
+    /// <summary>The grid's filterable columns, by the key its headers carry.</summary>
+    public ColumnFilterSet(IReadOnlyDictionary<string, Column> columns) => this.columns = columns;
+
     /// <summary>The sort key added on a header click - null until one is chosen.</summary>
     public string? SortKey { get; private set; }
 

@@ -196,7 +196,7 @@ public partial class CommodityBalanceViewModel : ObservableObject
     {
         var r = ReportDatePrompt.AskRange();
         if (r is null) return;
-        FromDate = r.Value.from; ToDate = r.Value.to;
+        FromDate = r.Value.From; ToDate = r.Value.To;
         await Show();
     }
 

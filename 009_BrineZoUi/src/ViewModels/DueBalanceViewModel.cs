@@ -216,21 +216,21 @@ namespace BrineZo.Ui.ViewModels
         /// shorter side blank.</summary>
         private ReportResult BuildReport()
         {
-            var r = new ReportResult { Title = "Due Date Balance" };
             // With equal bill and payment dates (compared by day only) one "As on" date is shown;
             // otherwise both cut-offs are listed.
-            r.SubTitle = BalanceUptoDate
+            var subTitle = BalanceUptoDate
                 ? (BillUptoDate.Date == PaymentUptoDate.Date
                     ? $"As on {BillUptoDate:dd/MM/yyyy}"
                     : $"Bills upto {BillUptoDate:dd/MM/yyyy}   ·   Payments upto {PaymentUptoDate:dd/MM/yyyy}")
                 : $"As on {DueDate:dd/MM/yyyy}";
-            r.Columns = new()
+            var r = new ReportResult { Title = "Due Date Balance", SubTitle = subTitle };
+            r.Columns.AddRange(new ReportColumn[]
             {
                 new("crname", "Particulars", false, false, 2.4),
                 new("cr", "Amount (Cr.)", true),
                 new("drname", "Particulars", false, false, 2.4),
                 new("dr", "Amount (Dr.)", true),
-            };
+            });
             // Row count is the longer list's length; at index i the shorter side gets null and
             // renders blank cells, so credit and debit rows at the same index are not related
             // entries.

@@ -40,7 +40,7 @@ public partial class DueDaysConfigViewModel : ObservableObject
 
         // Only documents where a credit / due period actually applies get a row
         var eligible = DocTypes.All.Values
-            .Where(c => c.Kind == DocKind.Invoice && c.PartySide != PartySide.None && !c.IsCashDoc);
+            .Where(c => c.Kind == DocKind.Goods && c.PartySide != PartySide.None && !c.IsCashDoc);
 
         foreach (var t in eligible)
         {

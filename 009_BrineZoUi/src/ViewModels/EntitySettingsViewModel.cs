@@ -13,7 +13,7 @@ public partial class ChargeConfigRow : ObservableObject
 
     [ObservableProperty] private bool enabled;
     [ObservableProperty] private decimal rate;
-    [ObservableProperty] private string basis = ChargeBasis.ToLabel(ChargeCalcBasis.PercentOfValue);
+    [ObservableProperty] private string basis = ChargeBasis.ToLabel(ChargeCalcBasis.PercentOfGoods);
 
     /// <summary>
     /// Any label outside the known set maps to percent of value, matching the fallback of ToLabel.
@@ -55,7 +55,7 @@ public static class ChargeBasis
     /// </summary>
     public static string ToLabel(ChargeCalcBasis basis) => basis switch
     {
-        ChargeCalcBasis.PerQuantity => PerQty,
+        ChargeCalcBasis.PerQty => PerQty,
         ChargeCalcBasis.PerBag => PerBag,
         ChargeCalcBasis.Fixed => Fixed,
         ChargeCalcBasis.CommoditySlab => CommoditySlab,
@@ -64,11 +64,11 @@ public static class ChargeBasis
 
     public static ChargeCalcBasis FromLabel(string label) => label switch
     {
-        PerQty => ChargeCalcBasis.PerQuantity,
+        PerQty => ChargeCalcBasis.PerQty,
         PerBag => ChargeCalcBasis.PerBag,
         Fixed => ChargeCalcBasis.Fixed,
         CommoditySlab => ChargeCalcBasis.CommoditySlab,
-        _ => ChargeCalcBasis.PercentOfValue
+        _ => ChargeCalcBasis.PercentOfGoods
     };
 }
 

@@ -24,7 +24,7 @@ public partial class ExpensesConfigViewModel : ObservableObject
     {
         _app = main;
         ChargeForms = DocTypes.All.Values.Where(c => c.AllowsCharges &&
-                (c.Kind == DocKind.Invoice || c.Kind == DocKind.Debit))
+                c.Kind == DocKind.Goods)
             .Select(c => new NavEntry(c.Code, c.Name, c.Module)).ToList();
         ChargeRows = new ObservableCollection<ChargeConfigRow>();
         BasisOptions = ChargeBasis.Options;

@@ -625,16 +625,16 @@ public partial class GoodsEntryViewModel : ObservableObject
     /// so it shows no after-figure, and neither does a cash form.</summary>
     private void RefreshPartyBalanceAfter()
     {
-        // A note (PartySide.Both), a cash form and a party with no read balance show no
+        // A note, a cash form and a party with no read balance show no
         // after-figure.
-        if (balanceAccountId == 0 || Config.IsCashDoc || Config.PartySide == PartySide.Both)
+        if (balanceAccountId == 0 || Config.IsCashDoc || IsNote)
         {
             PartyBalanceAfterText = "";
             return;
         }
         // A sale of 1,180 on a balance of 500 gives 1,680; a purchase of 1,000 with TDS of 10
         // moves the balance by -990, so 500 becomes -490.
-        var movement = Config.PartySide == PartySide.Buyer ? GrandTotal : -(GrandTotal - TdsAmount);
+        var movement = Config.PartySide == PartySide.Debit ? GrandTotal : -(GrandTotal - TdsAmount);
         PartyBalanceAfterText = LedgerBalance.Text(MoneyMath.Round2(partyBalance + movement));
     }
 

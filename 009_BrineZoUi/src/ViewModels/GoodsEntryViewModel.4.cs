@@ -15,6 +15,10 @@ public partial class GoodsEntryViewModel : ObservableObject
     /// <summary>Open the Bilty (GR) form for a saved Sale Bill / Stock Transfer-Out.
     /// Prefills from the saved bilty if there is one, else from the bill; the seller block and
     /// the bill's own figures are always re-filled from the bill.</summary>
+    /// <summary>A party's address, city and state on one line, blanks left out.</summary>
+    private static string AddressOf(Party? party) => party is null ? "" :
+        string.Join(", ", new[] { party.Address, party.City, party.State }.Where(s => !string.IsNullOrWhiteSpace(s)));
+
     private async Task RunBiltyAsync(Document doc)
     {
         try
@@ -44,7 +48,7 @@ public partial class GoodsEntryViewModel : ObservableObject
                 SellerAddress = sellerAddress,
                 SellerGstin = sellerGstin,
                 BuyerName = doc.Party?.Name ?? "",
-                BuyerAddress = PartyAddress(doc.Party),
+                BuyerAddress = AddressOf(doc.Party),
                 AgentName = doc.AgentName ?? "",
                 DeliveryAt = doc.DeliverAt ?? "",
                 TruckNo = doc.VehicleNo ?? "",
@@ -68,7 +72,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             model.SellerAddress = sellerAddress;
             model.SellerGstin = sellerGstin;
             model.BuyerName = doc.Party?.Name ?? "";
-            model.BuyerAddress = PartyAddress(doc.Party);
+            model.BuyerAddress = AddressOf(doc.Party);
             model.Commodity = firstLine?.Item.Name ?? "";
             model.Bags = doc.TotalBags != 0 ? doc.TotalBags.ToString("0.###") : "";
             model.Quantity = doc.TotalQty != 0 ? doc.TotalQty.ToString("0.###") : "";
@@ -79,7 +83,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             var parties = (await AppServices.Masters.GetPartiesAsync())
                 .Where(p => p.IsTransporter)
                 .OrderBy(p => p.Name)
-                .Select(p => new BiltyTransporter(p.Name, PartyAddress(p), p.Gstin ?? "", p.Pan ?? ""))
+                .Select(p => new BiltyTransporter(p.Name, AddressOf(p), p.Gstin ?? "", p.Pan ?? ""))
                 .ToList();
 
             var dialog = new BiltyDialog(model, parties,
@@ -213,7 +217,7 @@ public partial class GoodsEntryViewModel : ObservableObject
 
         // Stock moves refuse to save a chosen item whose amount is zero or negative. Rows with no
         // item selected are skipped here, and so are empty rows.
-        if (Config.Kind == DocKind.StockMove)
+        if (Config.Kind == DocKind.Milling)
         {
             var naEntry = Lines.FirstOrDefault(l => !l.IsEmpty && l.SelectedItem != null && l.Amount <= 0m);
             if (naEntry != null)
@@ -452,9 +456,9 @@ public partial class GoodsEntryViewModel : ObservableObject
                 if (await PrintOnSaveAsync() || showEway || showEInvoice || showBilty)
                 {
                     var dlg = new PrintOptionsDialog(savedDoc.DocNo, savedDoc.GrandTotal.ToString("0.00"), showEway, showEInvoice,
-                        () => PdfExporter.ExportDocumentAsync(savedDoc),
-                        () => ExcelExporter.ExportDocumentAsync(savedDoc),
-                        mm => PdfExporter.ExportDocumentAsync(savedDoc, PdfExporter.Settings.FromJson(mm)),
+                        () => RunEwayExportAsync(savedDoc),
+                        () => RunEInvoiceExportAsync(savedDoc),
+                        copies => PdfExporter.ExportDocumentAsync(savedDoc, copies),
                         showBilty,
                         () => RunBiltyAsync(savedDoc))
                     { Owner = App.Current.MainWindow };

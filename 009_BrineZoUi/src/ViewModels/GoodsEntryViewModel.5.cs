@@ -105,7 +105,7 @@ public partial class GoodsEntryViewModel
         for (var i = 0; i < calc.Lines.Count; i++)
         {
             var res = calc.Lines[i];
-            rows.Add(CalcDetailRow.Row(lines[i].vm.SelectedItem?.Name ?? "",
+            rows.Add(CalcDetailRow.Row(lines[i].Vm.SelectedItem?.Name ?? "",
                 $"{CalcDetailRow.Qty(res.Input.Qty)} × {CalcDetailRow.Money(res.Input.Rate)}", res.Amount));
         }
         rows.Add(CalcDetailRow.Total("Goods Total", calc.GoodsTotal));
@@ -125,12 +125,12 @@ public partial class GoodsEntryViewModel
                 // Per-item-qty charges get one breakdown row per goods line. LABOUR rows use bags
                 // and qty; any other code is a levy, with HRDF using the HRDF slab and everything
                 // else using the market-fee slab.
-                if (ch.Input.CalcBasis == ChargeCalcBasis.PerItemQty)
+                if (ch.Input.CalcBasis == ChargeCalcBasis.PerQty)
                 {
                     for (var m = 0; m < calc.Lines.Count; m++)
                     {
                         var lr = calc.Lines[m];
-                        var itemName = lines[m].vm.SelectedItem?.Name ?? "";
+                        var itemName = lines[m].Vm.SelectedItem?.Name ?? "";
                         rows.Add(ch.Input.ChargeCode == "LABOUR"
                             ? CalcDetailBuilder.LabourRow(itemName, lr.Input.Labour, lr.Input.Bags, lr.Input.Qty, ch.Input.Rate)
                             : CalcDetailBuilder.LevyRow(itemName,

@@ -23,11 +23,13 @@ public partial class GoodsEntryViewModel : ObservableObject
 {
     private readonly MainViewModel main;
     private long? documentId;
+    /// <summary>True while a saved document is open for editing (not a new one or a copy).</summary>
+    public bool IsEdit => documentId is not null;
     private readonly bool copyFrom;
     /// <summary>
     /// Integer is the starting rounding mode.
     /// </summary>
-    private RoundingMode roundingMode = RoundingMode.Integer;
+    private RoundingMode roundingMode = RoundingMode.NearestRupee;
     // The document's party tax rates (Form I / Form J / Sale Bill Taxable — opportunity-cost
     // accounting, doc-entry.md §26.5). Zero when the doc credits a ledger instead of a party.
     private decimal tcsRate, tdsRate;
@@ -199,14 +201,14 @@ public partial class GoodsEntryViewModel : ObservableObject
         get
         {
             // Only stock and receipt kinds offer the optional party.
-            return Config.Kind is DocKind.Stock or DocKind.Receipt;
+            return Config.Kind is DocKind.StockOnly or DocKind.Milling;
         }
     }
-    public bool ShowCashAccount => Config.IsCashDoc || Config.Kind == DocKind.Receipt;
+    public bool ShowCashAccount => Config.IsCashDoc || Config.Kind == DocKind.Milling;
     /// <summary>
     /// Stock documents and notes never show the charges grid, whatever AllowsCharges says.
     /// </summary>
-    public bool ShowCharges => Config.AllowsCharges && Config.Kind != DocKind.Stock && !IsNote;
+    public bool ShowCharges => Config.AllowsCharges && Config.Kind != DocKind.StockOnly && !IsNote;
     /// <summary>The Qty ×/· "Rate" modifier is a plain cell toggle on every goods line grid (Form J, Form I, PAYABLE, RECEIVABLE, Multi Tax);
     /// no per-docType rule, so no docType-visibility flag.</summary>
     public bool ShowNoteColumns => IsNote || IsDeliveryChallan;
@@ -254,7 +256,7 @@ public partial class GoodsEntryViewModel : ObservableObject
     // Charges caption per Config.ChargesReduceParty (VIEW_CREATE 5 set this from the column's
     // sign, not a name check, so it covers RECEIVABLE's Deduct/TakeOut at any subtype id).
     public string ChargesLabel => Config.ChargesReduceParty ? "Expenses (deducted)" : "Expenses";
-    public bool ShowIsOutput => Config.Kind == DocKind.Receipt;
+    public bool ShowIsOutput => Config.Kind == DocKind.Milling;
     // The card's own GST mode (doc types with USES_TAX_TYPE — doc-entry.md §4.5):
     // intra-state shows a read-only CGST+SGST breakup, inter-state an IGST figure, falling back
     // to Local when the state is unknown. ApplyDocTax overrides the per-party IGST/SGST/Local
@@ -276,7 +278,7 @@ public partial class GoodsEntryViewModel : ObservableObject
     /// <summary>
     /// Stock-kind documents hide money fields, except the delivery challan, which keeps them.
     /// </summary>
-    public bool ShowMoney => Config.Kind != DocKind.Stock || IsDeliveryChallan;
+    public bool ShowMoney => Config.Kind != DocKind.StockOnly || IsDeliveryChallan;
     public bool ShowPullFromFormJ => Config.Code == "FORM_I_DR";
     public bool ShowPullFromFormICredit => IsSaleBill || IsTransferOut;
 
@@ -426,7 +428,7 @@ public partial class GoodsEntryViewModel : ObservableObject
     /// until a party from another state is chosen.
     /// </summary>
     public bool IsIntra => SelectedParty is null
-        || TaxEngine.DetermineSupplyType(AppServices.CompanyStateCode, SelectedParty.StateCode) == SupplyType.Intrastate;
+        || TaxEngine.DetermineSupplyType(AppServices.CompanyStateCode, SelectedParty.StateCode) == SupplyType.Intra;
     /// <summary>
     /// This is always the negation of IsIntra, so it is also false while no party is selected.
     /// </summary>

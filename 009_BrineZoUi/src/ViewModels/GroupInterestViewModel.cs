@@ -286,10 +286,10 @@ public partial class GroupInterestViewModel : ObservableObject
         long? replaceCrId = null, replaceDrId = null;
         // An interest journal already on this date gives a three-way choice instead of the plain
         // yes/no confirm.
-        if (existing.Cr != null || existing.Dr != null)
+        if (existing.Interest != null || existing.InterestTds != null)
         {
             var refs = string.Join(", ",
-                new[] { existing.Cr?.No, existing.Dr?.No }.Where(n => n != null));
+                new[] { existing.Interest?.DocNo, existing.InterestTds?.DocNo }.Where(n => n != null));
             var choice = MessageBox.Show(
                 $"Interest is already posted for {OnDate:dd-MM-yyyy} as Journal {refs}.\n\n" +
                 "Yes - replace it in the SAME voucher number(s)\n" +
@@ -301,7 +301,7 @@ public partial class GroupInterestViewModel : ObservableObject
             // Yes reuses the found voucher ids so the posting overwrites them under the same
             // numbers; No leaves both ids null and a new journal is made.
             if (choice == MessageBoxResult.Yes)
-            { replaceCrId = existing.Cr?.Id; replaceDrId = existing.Dr?.Id; }
+            { replaceCrId = existing.Interest?.Id; replaceDrId = existing.InterestTds?.Id; }
         }
         else if (MessageBox.Show(
             $"Post interest for {lines.Count} ledger line(s) dated {OnDate:dd-MM-yyyy}" +
@@ -363,33 +363,33 @@ public partial class GroupInterestViewModel : ObservableObject
     private void EmailReport()
     {
         var report = BuildReport();
-        Services.ReportEmail.Compose(report.Title, report);
+        ReportEmail.Compose(report.Title, report);
     }
 
     [RelayCommand]
     private async Task WhatsAppReport()
     {
         var report = BuildReport();
-        await Services.ReportWhatsApp.SendAsync(report.Title, report);
+        await ReportWhatsApp.SendAsync(report.Title, report);
     }
 
     private ReportResult BuildReport()
     {
         var columns = new List<ReportColumn>
         {
-            new("party", "Party Name", IsNumeric: false, Weight: 2.4),
+            new("party", "Party Name", IsAmount: false, Width: 2.4),
             new("cr", "Amount (Cr.)"),
             new("dr", "Amount (Dr.)"),
             new("bal", "Balance"),
-            new("balside", "Cr./Dr.", IsNumeric: false, Weight: 0.5),
+            new("balside", "Cr./Dr.", IsAmount: false, Width: 0.5),
             new("icr", "Int. (Cr.)"),
             new("idr", "Int. (Dr.)"),
-            new("adj", "Adjust", Weight: 0.8),
+            new("adj", "Adjust", Width: 0.8),
             new("nicr", "Net Int. (Cr.)"),
             new("nidr", "Net Int. (Dr.)"),
-            new("tds", "TDS Cr.", Weight: 0.8),
+            new("tds", "TDS Cr.", Width: 0.8),
             new("net", "Net Balance"),
-            new("netside", "Cr./Dr.", IsNumeric: false, Weight: 0.5),
+            new("netside", "Cr./Dr.", IsAmount: false, Width: 0.5),
         };
         var rows = Rows.Select(r => new Dictionary<string, string>
         {

@@ -128,7 +128,7 @@ public partial class Gstr3bViewModel : ObservableObject
     private async Task ChangeDate()
     {
         var r = ReportDatePrompt.AskRange(false);
-        if (r is { } v) { FromDate = v.from; ToDate = v.to; await Show(); }
+        if (r is { } v) { FromDate = v.From; ToDate = v.To; await Show(); }
     }
 
     [RelayCommand]
@@ -176,7 +176,7 @@ public partial class Gstr3bViewModel : ObservableObject
         // spare width of the amount columns.
         var cols = new List<ReportColumn>
         {
-            new("label", "Particulars", false, false, growWeight: 3.0),
+            new("label", "Particulars", false, false, Width: 3.0),
             new("taxable", "Taxable Amount"), new("igst", "IGST"), new("cgst", "CGST"),
             new("sgst", "SGST/UTGST"), new("cess", "Cess"), new("tax", "Tax Amount"),
         };

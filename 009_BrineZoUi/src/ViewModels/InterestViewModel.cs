@@ -301,7 +301,7 @@ public partial class InterestViewModel : ObservableObject
         {
             // Only the numbers that exist are listed, so a posting without TDS shows a single
             // number.
-            var numbers = string.Join(", ", new[] { already.Interest?.No, already.Tds?.No }.Where(n => n is not null));
+            var numbers = string.Join(", ", new[] { already.Interest?.Item2, already.Tds?.Item2 }.Where(n => n is not null));
 
             if (already.OnlyThisLedger)
             {
@@ -316,8 +316,8 @@ public partial class InterestViewModel : ObservableObject
                 // one.
                 if (replace == MessageBoxResult.Yes)
                 {
-                    amendInterest = already.Interest?.DocId;
-                    amendTds = already.Tds?.DocId;
+                    amendInterest = already.Interest?.Item1;
+                    amendTds = already.Tds?.Item1;
                 }
             }
             else
@@ -417,7 +417,7 @@ public partial class InterestViewModel : ObservableObject
         }
         try
         {
-            var path = await PdfExporter.ExportReportAsync(BuildReport(), openAfter: true);
+            var path = await PdfExporter.ExportReportAsync(BuildReport(), open: true);
             _main.StatusText = "PDF saved: " + path;
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Ralbevel", MessageBoxButton.OK, MessageBoxImage.Error); }
@@ -429,7 +429,7 @@ public partial class InterestViewModel : ObservableObject
         try
         {
             if (_last is null) return;
-            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), openAfter: true);
+            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), open: true);
             _main.StatusText = "Exported: " + path;
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Ralbevel", MessageBoxButton.OK, MessageBoxImage.Error); }
@@ -468,10 +468,10 @@ public partial class InterestViewModel : ObservableObject
             FooterLines = HasTicks ? new() : new() { ("Principal Amount", Principal), ("Interest Amount", InterestAmount), ("Net Balance", Balance) },
             Columns = new()
             {
-                new("date", "Date"), new("due", "Due Date"), new("remarks", "Remarks", Weight: 1.9),
-                new("cr", "Amount (Cr.)", Right: true, Weight: 1.5), new("dr", "Amount (Dr.)", Right: true, Weight: 1.5),
-                new("intdate", "Int. Date"), new("days", "Days", Right: true, Weight: 0.6),
-                new("icr", "Interest (Cr.)", Right: true, Weight: 1.1), new("idr", "Interest (Dr.)", Right: true, Weight: 1.1),
+                new("date", "Date"), new("due", "Due Date"), new("remarks", "Remarks", Width: 1.9),
+                new("cr", "Amount (Cr.)", IsAmount: true, Width: 1.5), new("dr", "Amount (Dr.)", IsAmount: true, Width: 1.5),
+                new("intdate", "Int. Date"), new("days", "Days", IsAmount: true, Width: 0.6),
+                new("icr", "Interest (Cr.)", IsAmount: true, Width: 1.1), new("idr", "Interest (Dr.)", IsAmount: true, Width: 1.1),
             },
         };
         foreach (var row in rows)

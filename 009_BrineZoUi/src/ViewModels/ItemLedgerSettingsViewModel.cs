@@ -20,8 +20,8 @@ public partial class ItemRuleRowVm : ObservableObject
     public string Name { get; }
     public IReadOnlyList<ModeChoice> Modes { get; } = new[]
     {
-        new ModeChoice(ChargeRuleMode.Percent, "% slab"),
-        new ModeChoice(ChargeRuleMode.PerUnit, "Per unit"),
+        new ModeChoice(ChargeRuleMode.Slab, "% slab"),
+        new ModeChoice(ChargeRuleMode.AddUp, "Per unit"),
     };
 
     public ModeChoice SelectedMode
@@ -58,15 +58,15 @@ public partial class ItemRuleRowVm : ObservableObject
         // With no saved rule, MARKET_FEE and HRDF start as a % slab and every other head starts as
         // per unit.
         Mode = rule?.Mode ?? (head.Code is "MARKET_FEE" or "HRDF"
-            ? ChargeRuleMode.Percent : ChargeRuleMode.PerUnit);
+            ? ChargeRuleMode.Slab : ChargeRuleMode.AddUp);
         Enabled = rule?.Enabled ?? true;
         Side = rule?.Side ?? ChargeSide.Both;
         // A, B and C are filled from the stored rule's own mode, so each text box reloads the
         // figure it was saved from: Pct/Upto/PerQtl for a % slab, PerUnit/PerQty/Fixed for per
         // unit.
-        A = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Percent ? rule.Pct : rule.PerUnit);
-        B = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Percent ? rule.Upto : rule.PerQty);
-        C = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Percent ? rule.PerQtl : rule.Fixed);
+        A = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Slab ? rule.Pct : rule.PerUnit);
+        B = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Slab ? rule.Upto : rule.PerQty);
+        C = Text(rule is null ? 0 : rule.Mode == ChargeRuleMode.Slab ? rule.PerQtl : rule.Fixed);
     }
 
     partial void OnSideChanged(ChargeSide value) => OnPropertyChanged(nameof(SelectedSide));
@@ -84,9 +84,9 @@ public partial class ItemRuleRowVm : ObservableObject
     }
 
     /// <summary>Hardcoded per-mode column headers.</summary>
-    public string LabelA => Mode == ChargeRuleMode.Percent ? "% upto" : "/ Unit";
-    public string LabelB => Mode == ChargeRuleMode.Percent ? "else" : "/ Qty";
-    public string LabelC => Mode == ChargeRuleMode.Percent ? "per Qntl" : "Fixed";
+    public string LabelA => Mode == ChargeRuleMode.Slab ? "% upto" : "/ Unit";
+    public string LabelB => Mode == ChargeRuleMode.Slab ? "else" : "/ Qty";
+    public string LabelC => Mode == ChargeRuleMode.Slab ? "per Qntl" : "Fixed";
 
     /// <summary>True when any of the three figure inputs has a value.</summary>
     public bool HasFigures => Num(A) != 0 || Num(B) != 0 || Num(C) != 0;
@@ -99,12 +99,12 @@ public partial class ItemRuleRowVm : ObservableObject
     {
         ItemId = itemId, ChargeTypeId = ChargeTypeId, Side = Side, Enabled = Enabled,
         Mode = Mode,
-        Pct = Mode == ChargeRuleMode.Percent ? Num(A) : 0,
-        Upto = Mode == ChargeRuleMode.Percent ? Num(B) : 0,
-        PerQtl = Mode == ChargeRuleMode.Percent ? Num(C) : 0,
-        PerUnit = Mode == ChargeRuleMode.PerUnit ? Num(A) : 0,
-        PerQty = Mode == ChargeRuleMode.PerUnit ? Num(B) : 0,
-        Fixed = Mode == ChargeRuleMode.PerUnit ? Num(C) : 0,
+        Pct = Mode == ChargeRuleMode.Slab ? Num(A) : 0,
+        Upto = Mode == ChargeRuleMode.Slab ? Num(B) : 0,
+        PerQtl = Mode == ChargeRuleMode.Slab ? Num(C) : 0,
+        PerUnit = Mode == ChargeRuleMode.AddUp ? Num(A) : 0,
+        PerQty = Mode == ChargeRuleMode.AddUp ? Num(B) : 0,
+        Fixed = Mode == ChargeRuleMode.AddUp ? Num(C) : 0,
     };
 
     /// <summary>

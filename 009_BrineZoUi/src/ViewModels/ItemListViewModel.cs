@@ -88,8 +88,8 @@ public partial class ItemListViewModel : ObservableObject
                 Columns = new List<BrineZo.Data.ReportColumn>
                 {
                     new("name", "Name", false, false, 2.4), new("type", "Type", false, false, 1.2), new("group", "Group", false, false, 1.2), new("unit", "Unit"),
-                    new("hsn", "HSN"), new("nature", "GST Nature", false, false, 1.2), new("cgst", "CGST %", IsMoney: true), new("sgst", "SGST %", IsMoney: true),
-                    new("igst", "IGST %", IsMoney: true), new("pack", "Pack Qty", IsQty: true), new("mktrate", "Market Rate", IsMoney: true),
+                    new("hsn", "HSN"), new("nature", "GST Nature", false, false, 1.2), new("cgst", "CGST %", IsAmount: true), new("sgst", "SGST %", IsAmount: true),
+                    new("igst", "IGST %", IsAmount: true), new("pack", "Pack Qty", IsQty: true), new("mktrate", "Market Rate", IsAmount: true),
                     new("conditions", "Charged as per this commodity", false, false, 4d)
                 }
             };
@@ -174,8 +174,8 @@ public partial class ItemListViewModel : ObservableObject
             {
                 var r = x.R;
                 // The side is shown only when the rule is not for any side.
-                var side = r.Side == BrineZo.Domain.ChargeSide.Any ? "" : $" ({r.Side})";
-                if (r.Mode == BrineZo.Domain.ChargeRuleMode.Percentage)
+                var side = r.Side == BrineZo.Domain.ChargeSide.Both ? "" : $" ({r.Side})";
+                if (r.Mode == BrineZo.Domain.ChargeRuleMode.Slab)
                     return $"{x.Head} {r.Pct:0.##}%" + (r.Upto > 0 ? $" upto {r.Upto:0.##} else {r.PerQtl:0.##}/Qtl" : "") + side;
                 // Zero amounts are left out, so a rule with all three at zero shows only its head.
                 var parts = new List<string>();

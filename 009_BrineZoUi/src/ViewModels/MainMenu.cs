@@ -22,7 +22,7 @@ public record ReportNav(string Key, string Name)
 }
 
 /// <summary>Related reports grouped under a category.</summary>
-public record ReportGroup(string Name, List<ReportNav> Reports);
+public record ReportGroup(string Name, IReadOnlyList<ReportNav> Reports);
 
 /// <summary>Function-key shortcut: key name and display text.</summary>
 public record ShortcutItem(string Key, string Action);

@@ -74,8 +74,8 @@ public partial class MainViewModel : ObservableObject
                 var last = config.LastBackupLine(number);
                 if (last is null)
                 { Notice("⛁ Never backed up", "This company has never been backed up from this PC. Configuration → Backup → Backup Now."); return; }
-                if (last.Value.Due)
-                { Notice("⛁ " + last.Value.Short, last.Value.Short + " - take one now from Configuration → Backup."); return; }
+                if (last.Value.Stale)
+                { Notice("⛁ " + last.Value.Text, last.Value.Text + " - take one now from Configuration → Backup."); return; }
             }
 
             // Nothing for the open company (or no company open) — but is the
@@ -239,7 +239,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        var companyNumber = CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.Number;
+        var companyNumber = CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.number;
 
         var online = MobileOnlineConfig.Load();
         BrineZo.Sync.RelayOptions? relay = null;
@@ -338,8 +338,8 @@ public partial class MainViewModel : ObservableObject
             var loc = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
             if (loc is null) return Array.Empty<FyMenuItem>();
 
-            return CompanyCatalog.FinancialYearDbs(loc.Value.Number)
-                .Select(f => new FyMenuItem(f.StartYear, f.Label, f.Path, f.StartYear == loc.Value.StartYear))
+            return CompanyCatalog.FinancialYearDbs(loc.Value.number)
+                .Select(f => new FyMenuItem(f.startYear, f.period, f.dbPath, f.startYear == loc.Value.startYear))
                 .ToList();
         }
     }
@@ -353,7 +353,7 @@ public partial class MainViewModel : ObservableObject
         if (fy is null || fy.IsCurrent) return;
         var loc = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
         if (loc is null) return;
-        OpenCompany(CompanyCatalog.EntryFor(loc.Value.Number, fy.StartYear));
+        OpenCompany(CompanyCatalog.EntryFor(loc.Value.number, fy.StartYear));
     }
 
     // ---------------- Color theme panel ----------------
@@ -849,7 +849,7 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            try { return CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.Number; }
+            try { return CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.number; }
             catch { return null; }
         }
     }
@@ -1031,16 +1031,16 @@ public partial class MainViewModel : ObservableObject
 
         object next = typeCode switch
         {
-            "OPENING_BALANCE" => new OpeningBalanceEntryViewModel(this, cfg),
-            "OPENING_STOCK" => new OpeningStockEntryViewModel(this, cfg),
-            "SALE_VOUCHER" or "PURCHASE_VOUCHER" => new AccountingEntryViewModel(this, cfg),
-            "BARDANA_VOUCHER" => new BardanaEntryViewModel(this, cfg),
-            "STOCK_JOURNAL" => new StockJournalEntryViewModel(this, cfg),
+            "OPENING_BALANCE" => new OpeningBalanceEntryViewModel(this, cfg, null),
+            "OPENING_STOCK" => new OpeningStockEntryViewModel(this, cfg, null),
+            "SALE_VOUCHER" or "PURCHASE_VOUCHER" => new AccountingEntryViewModel(this, cfg, null),
+            "BARDANA_VOUCHER" => new BardanaEntryViewModel(this, cfg, null),
+            "STOCK_JOURNAL" => new StockJournalEntryViewModel(this, cfg, null),
             _ => cfg.Kind switch
             {
-                DocKind.Voucher => new VoucherEntryViewModel(this, cfg),
-                DocKind.Journal => new JournalEntryViewModel(this, cfg),
-                _ => new GoodsEntryViewModel(this, cfg),
+                DocKind.SimpleVoucher => new VoucherEntryViewModel(this, cfg, null),
+                DocKind.Journal => new JournalEntryViewModel(this, cfg, null),
+                _ => new GoodsEntryViewModel(this, cfg, null),
             },
         };
 
@@ -1101,7 +1101,7 @@ public partial class MainViewModel : ObservableObject
             "STOCK_JOURNAL" => new StockJournalEntryViewModel(this, cfg, documentId, copy),
             _ => cfg.Kind switch
             {
-                DocKind.Voucher => new VoucherEntryViewModel(this, cfg, documentId, copy),
+                DocKind.SimpleVoucher => new VoucherEntryViewModel(this, cfg, documentId, copy),
                 DocKind.Journal => new JournalEntryViewModel(this, cfg, documentId, copy),
                 _ => new GoodsEntryViewModel(this, cfg, documentId, copy),
             },
@@ -1220,7 +1220,7 @@ public partial class MainViewModel : ObservableObject
         keepHistory = true;
         var vm = new SaleRegisterViewModel(this, purchase);
         CurrentViewModel = vm;
-        Track(vm.InitializeAsync(rangeFrom: from, rangeTo: to));
+        Track(vm.InitializeAsync(from: from, to: to));
     }
 
     public void ShowGstr3b()
@@ -1252,7 +1252,7 @@ public partial class MainViewModel : ObservableObject
     {
         var vm = new CommodityBalanceViewModel(this);
         CurrentViewModel = vm;
-        Track(vm.InitializeAsync(includeZero: false));
+        Track(vm.InitializeAsync());
     }
 
     /// <summary>The same screen opened from the dashboard as a child window,
@@ -1263,7 +1263,7 @@ public partial class MainViewModel : ObservableObject
         keepHistory = true;
         var vm = new CommodityBalanceViewModel(this);
         CurrentViewModel = vm;
-        Track(vm.InitializeAsync(includeZero: true));
+        Track(vm.InitializeAsync());
     }
 
     /// <summary>Commodity Wise Detail — its own screen. Opened for a given

@@ -109,7 +109,7 @@ public partial class PartyListViewModel : ObservableObject
             // The subtitle names the selected group, or "All Groups" when the sentinel or nothing
             // is selected.
             var result = new ReportResult { Title = "Parties / Ledgers", SubTitle = SelectedGroup is { Id: > 0 } g ? g.Name : "All Groups" };
-            result.Columns =
+            result.Columns.AddRange(
             [
                 new("name", "Name", false, false, 2.4, 0, 0, false, false),
                 new("prop", "Prop. Name", false, false, 1.6, 0, 0, false, false),
@@ -138,7 +138,7 @@ public partial class PartyListViewModel : ObservableObject
                 new("acno", "A/c No.", false, false, 1.4, 0, 0, false, false),
                 new("ifsc", "IFSC", false, false, 1.0, 0, 0, false, false),
                 new("printbank", "Print in Sale Bill", false, false, 1.0, 0, 0, false, false)
-            ];
+            ]);
             foreach (var p in Parties)
             {
                 // Each dictionary key must match a column key declared above. Null text fields

@@ -480,13 +480,13 @@ public partial class ReportHostViewModel : ObservableObject
         if (NeedsDocTypes)
         {
             var isPurchase = ReportKey == "gstr2";
-            var side = isPurchase ? PartySide.Supplier : PartySide.Customer;
+            var side = isPurchase ? PartySide.Credit : PartySide.Debit;
             var goodsTag = isPurchase ? "PURCHASES" : "SALES";
             var direction = isPurchase ? StockDirection.In : StockDirection.Out;
             // Only invoice types for the matching party side and goods tag are listed, plus those
             // that don't move stock. Form J is sorted last and the rest are sorted by short name.
             var configs = DocTypes.All.Values
-                .Where(c => c.Kind == DocKind.Invoice && c.PartySide == side && c.GoodsTag == goodsTag && (c.Stock == direction || c.Stock == null))
+                .Where(c => c.Kind == DocKind.Goods && c.PartySide == side && c.GoodsTag == goodsTag && (c.Stock == direction || c.Stock == null))
                 .OrderBy(c => c.Code == "FORM_J" ? 1 : 0)
                 .ThenBy(c => c.ShortName);
             foreach (var cfg in configs)

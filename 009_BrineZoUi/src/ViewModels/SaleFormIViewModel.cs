@@ -61,14 +61,14 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
     {
         this.main = main;
         this.purchase = purchase;
-        var side = purchase ? PartySide.Seller : PartySide.Buyer;
+        var side = purchase ? PartySide.Credit : PartySide.Debit;
         var goodsTag = purchase ? "PURCHASES" : "SALES";
         var direction = purchase ? StockDirection.In : StockDirection.Out;
         // Offers voucher types on this form's side only: buyer-side sales going out for the sale
         // report, seller-side purchases coming in for the purchase report. Types with no stock
         // direction are offered on both.
         foreach (var d in DocTypes.All.Values
-                     .Where(c => c.Kind == DocKind.Voucher && c.PartySide == side
+                     .Where(c => c.Kind == DocKind.SimpleVoucher && c.PartySide == side
                               && c.GoodsTag == goodsTag
                               && (c.Stock == direction || c.Stock is null)
                               && c.Code != "FORM_J")                   // J gets its own form
@@ -519,7 +519,7 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
         try
         {
             if (Rows.Count == 0) return;
-            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), openAfter: true);
+            var path = await PdfExporter.ExportReportExcelAsync(BuildReport(), open: true);
             main.StatusText = $"Exported: {path}";
         }
         catch (Exception ex)

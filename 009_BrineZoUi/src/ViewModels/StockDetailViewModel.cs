@@ -235,9 +235,9 @@ public partial class StockDetailViewModel : ObservableObject
         var cols = new List<ReportColumn>
         {
             new("date", "Date"), new("party", "Party Name", Width: 2), new("number", "Number"),
-            new("pB", "Pur. Units", Right: true), new("pQ", "Pur. Qty", Right: true),
-            new("sB", "Sale Units", Right: true), new("sQ", "Sale Qty", Right: true),
-            new("bB", "Balance Units", Right: true), new("bQ", "Balance Qty", Right: true)
+            new("pB", "Pur. Units", IsAmount: true), new("pQ", "Pur. Qty", IsAmount: true),
+            new("sB", "Sale Units", IsAmount: true), new("sQ", "Sale Qty", IsAmount: true),
+            new("bB", "Balance Units", IsAmount: true), new("bQ", "Balance Qty", IsAmount: true)
         };
         var rows = src.Select(r =>
         {
@@ -294,7 +294,7 @@ public partial class StockDetailViewModel : ObservableObject
     {
         var r = ReportDatePrompt.AskRange();
         if (r == null) return;
-        FromDate = r.Value.from; ToDate = r.Value.to;
+        FromDate = r.Value.From; ToDate = r.Value.To;
         await Show();
     }
 

@@ -28,7 +28,7 @@ public partial class StockJournalRowVm : ObservableObject
         // Setting Updating keeps re-entrant RecomputeQty calls from recursing while Qty changes;
         // Amount still reprices through OnQtyChanged.
         Updating = true;
-        Qty = DocumentCalculator.ComputeQty(Bags, PackQty, SelectedItem.Unit.ConversionOp, SelectedItem.Unit.ConversionFactor);
+        Qty = DocumentCalculator.ComputeQty(Bags, PackQty, SelectedItem.Unit.ConversionOp, SelectedItem.Unit.ConversionFactor, 0m);
         Updating = false;
     }
     private void Reprice() => Amount = MoneyMath.Round2(Qty * Rate);

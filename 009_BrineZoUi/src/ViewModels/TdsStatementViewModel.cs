@@ -372,7 +372,7 @@ public partial class TdsStatementViewModel : ObservableObject, IColumnFilterSour
         if (Rows.Count == 0) return;
         try
         {
-            _main.StatusText = "PDF saved: " + await PdfExporter.ExportReportAsync(BuildReport(), preview: true);
+            _main.StatusText = "PDF saved: " + await PdfExporter.ExportReportAsync(BuildReport(), open: true);
         }
         catch (Exception ex)
         {
@@ -386,7 +386,7 @@ public partial class TdsStatementViewModel : ObservableObject, IColumnFilterSour
         try
         {
             if (Rows.Count == 0) return;
-            _main.StatusText = "Exported: " + await PdfExporter.ExportReportExcelAsync(BuildReport(), preview: true);
+            _main.StatusText = "Exported: " + await PdfExporter.ExportReportExcelAsync(BuildReport(), open: true);
         }
         catch (Exception ex)
         {

@@ -18,6 +18,8 @@ public partial class VoucherEntryViewModel : ObservableObject
 {
     private readonly MainViewModel main;
     private long? documentId;
+    /// <summary>True while a saved document is open for editing (not a new one or a copy).</summary>
+    public bool IsEdit => documentId is not null;
     private readonly bool copyFrom;
     private bool loadingLines;          // while populating existing lines, skip notification hooks
     public DocTypeConfig Config { get; }

@@ -51,8 +51,8 @@ public partial class YearEndTransferViewModel : ObservableObject
             CanTransfer = false;
             return;
         }
-        number = located.Value.Number;
-        currentStartYear = located.Value.StartYear;
+        number = located.Value.number;
+        currentStartYear = located.Value.startYear;
         // The next year is always the one straight after the open one, e.g. start year 2024 gives
         // 2025.
         nextStartYear = currentStartYear + 1;

@@ -135,7 +135,7 @@ public partial class ActivationWindow : Window
         var active = check.State == LicenseState.Valid;
         StatusText.Text = active
             ? (check.Trial ? "● Free trial" : (check.InGrace ? "● Licensed (grace period)" : "● Licensed — active"))
-            : check.State == LicenseState.NotActivated ? "● Not activated" : "● Not usable";
+            : check.State == LicenseState.NoLicense ? "● Not activated" : "● Not usable";
         StatusText.Foreground = active
             ? (Brush("Brush.Accent") ?? Brushes.Green)
             : (Brush("Brush.Danger") ?? Brushes.OrangeRed);
@@ -186,7 +186,7 @@ public partial class ActivationWindow : Window
 
         // Surrender / Re-check only mean anything while there is a licence to talk about.
         _manageable = check.License is not null
-            && check.State is LicenseState.Valid or LicenseState.Revoked or LicenseState.Expired or LicenseState.ServerGone;
+            && check.State is LicenseState.Valid or LicenseState.Revoked or LicenseState.Expired or LicenseState.Released;
         var manage = _manageable ? Visibility.Visible : Visibility.Collapsed;
         SurrenderBtn.Visibility = manage;
         CheckNowBtn.Visibility = manage;
@@ -194,7 +194,7 @@ public partial class ActivationWindow : Window
             ? Visibility.Visible : Visibility.Collapsed;
 
         // Nothing installed yet: leave the status card out so the window offers only what applies.
-        StatusCard.Visibility = check.State == LicenseState.NotActivated && !_svc.Store.Exists
+        StatusCard.Visibility = check.State == LicenseState.NoLicense && !_svc.Store.Exists
             ? Visibility.Collapsed : Visibility.Visible;
 
         // RefreshStatus runs from Loaded, before ShowStep(Choose), and again after Renew and

@@ -380,7 +380,7 @@ public partial class MillingBomDialog : Window
                 foreach (var row in Source) row.MeasureAgainst(sourceQty);
                 // Destination rows are rebased on the Source total with preserve off, so a change
                 // on the Source side re-measures every produced row as well.
-                foreach (var row in Dest) row.Rebase(sourceQty, preserve: false);
+                foreach (var row in Dest) row.Rebase(sourceQty, shareDrives: false);
 
                 // Yield is Destination over Source as a percentage, rounded to two places: 1,000
                 // consumed and 680 produced gives 68.00.

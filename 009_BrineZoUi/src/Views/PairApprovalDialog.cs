@@ -24,13 +24,13 @@ public partial class PairApprovalDialog { public PairApprovalDialog(PendingPair 
     Closed += (_, _) => tick.Stop();
 }
     public bool Denied { get; private set; }
-    public bool Connected => pair.Decision == PairDecision.Connected;
+    public bool Connected => pair.Decision == PairDecision.Allowed;
 
     private readonly PendingPair pair;
     private readonly System.Windows.Threading.DispatcherTimer tick;
 
     private void Count() {
-        if (pair.Decision != PairDecision.Pending) {
+        if (pair.Decision != PairDecision.Waiting) {
             tick.Stop();
             // Setting DialogResult before the window is shown throws, so the close is left to the
             // Loaded handler.

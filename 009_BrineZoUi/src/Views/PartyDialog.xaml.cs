@@ -47,8 +47,8 @@ public partial class PartyDialog : Window
             GstinBox.Text = prefillGstin.Trim().ToUpperInvariant();
             if (prefillGstin.Length >= 2)
             {
-                var sc = IndianStates.ByCode(prefillGstin[..2]);
-                if (sc is not null) StateBox.SelectedItem = sc;
+                var state = IndianStates.ByCode(prefillGstin[..2]);
+                if (state is not null) StateBox.SelectedItem = state;
             }
         }
 
@@ -103,7 +103,7 @@ public partial class PartyDialog : Window
     private void GroupBox_SelectionChanged(object sender, EventArgs e)
     {
         var g = GroupBox.SelectedItem as AccountGroup;
-        ShareRow.Visibility = g?.Nature == AccountNature.Partners ? Visibility.Visible : Visibility.Collapsed;
+        ShareRow.Visibility = g?.Nature == AccountNature.Equity ? Visibility.Visible : Visibility.Collapsed;
         BankRow.Visibility = IsBankGroup(GroupBox.SelectedItem as AccountGroup) ? Visibility.Visible : Visibility.Collapsed;
     }
 

@@ -89,7 +89,7 @@ public partial class SmtpSettingsDialog : Window
             // own inbox.
             await EmailService.SendAsync(cfg, cfg.FromEmail, "",
                 "Manditally 2.0 - test email",
-                "This is a test email from Manditally 2.0. Your SMTP settings work.");
+                "This is a test email from Manditally 2.0. Your SMTP settings work.", Array.Empty<string>());
             MessageBox.Show("Test email sent to " + cfg.FromEmail + ".", "Manditally",
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
