@@ -71,7 +71,27 @@ public static partial class DocumentPdf
     {
         container.Border(1).BorderColor(Colors.Grey.Medium).Column(col =>
         {
+            col.Item().Background(Colors.Grey.Lighten3).PaddingVertical(3).PaddingHorizontal(4).Text(title).SemiBold();
+            col.Item().Table(t => new StockJournalTable(rows).Compose(t));
         });
+    }
+
+    /// <summary>Opening stock: the items taken in at the start, in the stock-journal table.</summary>
+    private static void OpeningStockContent(PageDescriptor page, DocumentPrintModel m)
+    {
+        page.Header().Column(head =>
+        {
+            if (m.CompanyName != "")
+                head.Item().AlignCenter().Text(m.CompanyName).FontSize(13).Bold();
+            head.Item().PaddingTop(2).Row(r =>
+            {
+                r.RelativeItem().Text("Opening Stock").Bold();
+                r.RelativeItem().AlignRight().Text(m.DocDate).Bold();
+            });
+            head.Item().PaddingTop(4).LineHorizontal(1);
+        });
+        page.Content().PaddingTop(6).Element(c => StockJournalSide(c, "Items", m.Lines));
+        page.Footer().PaddingTop(6).AlignRight().Text("For " + m.CompanyName).FontSize(8);
     }
 
     private static IContainer HeaderCell(IContainer c) => c.Background(Colors.Grey.Lighten3)

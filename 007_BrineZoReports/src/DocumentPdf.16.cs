@@ -81,12 +81,12 @@ public static partial class DocumentPdf
                     col.Item().BorderTop(1.2f).BorderColor(black).MinHeight(isSales ? 470 : 150).Row(body =>
                     {
                         // Goods columns — each header over its lines
-                        DataCol(2.4f, "Commodity", 'L', l => l.Commodity);
+                        DataCol(2.4f, "Commodity", 'L', l => l.Item);
                         // Each width here must match the same-position slot in the total row, or
                         // the total figures drift off their columns.
-                        DataCol(0.85f, "Units", 'R', l => l.Units);
-                        DataCol(0.85f, "Pack", 'R', l => l.Packs);
-                        DataCol(1.1f, "Qty", 'R', l => l.Quantity);
+                        DataCol(0.85f, "Units", 'R', l => l.Unit);
+                        DataCol(0.85f, "Pack", 'R', l => l.Pack);
+                        DataCol(1.1f, "Qty", 'R', l => l.Qty);
                         DataCol(1.05f, "Rate", 'R', l => l.Rate);
                         DataCol(1.4f, "Amount", 'R', l => l.Amount);
                         DataCol(2f, "Remark", 'L', l => l.Remark);

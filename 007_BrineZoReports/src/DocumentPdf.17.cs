@@ -15,7 +15,7 @@ public static partial class DocumentPdf
     /// </summary>
     private static void Copy(IContainer page, DocumentPrintModel m, string copyLabel, Color black)
     {
-        bool io = m.IsIo;
+        bool io = m.IsInwardOutward;
         // Content is stacked top to bottom: header, info bar, lines table, totals row, amount in
         // words, then signatures.
         page.Padding(8).Column(col =>

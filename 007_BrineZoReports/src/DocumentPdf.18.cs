@@ -89,18 +89,18 @@ public static partial class DocumentPdf
         });
 
         // the gate-pass column only appears when a line carries one
-        var hasGatePass = m.Lines.Any(r => !string.IsNullOrWhiteSpace(r.GpNo));
+        var hasGatePass = m.Lines.Any(r => !string.IsNullOrWhiteSpace(r.GatePassNo));
         // Each column carries its header, width share, alignment code, cell value and footer
         // total; the totals row walks this same list, so both rows line up only while they read
         // the same shares in the same order.
         var cols = new List<(string Head, float Share, char Align, Func<DocumentPrintModel.LineRow, string> Val, string Foot)>
         {
-            ("Commodity", hasGatePass ? 1.7f : 2f, 'L', r => r.Commodity, ""),
-            ("Purchaser", hasGatePass ? 2.1f : 2.4f, 'L', r => r.Purchaser, ""),
+            ("Commodity", hasGatePass ? 1.7f : 2f, 'L', r => r.Item, ""),
+            ("Purchaser", hasGatePass ? 2.1f : 2.4f, 'L', r => r.Buyer, ""),
         };
         if (hasGatePass)
         {
-            cols.Add(("GP.No.", 1.2f, 'L', r => r.GpNo, ""));
+            cols.Add(("GP.No.", 1.2f, 'L', r => r.GatePassNo, ""));
         }
         cols.Add(("Unit", 0.75f, 'C', r => r.Bags, m.TotalBags));
         cols.Add(("Pack", 0.75f, 'C', r => r.Pack, ""));

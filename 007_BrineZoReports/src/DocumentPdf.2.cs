@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -125,7 +126,7 @@ public static partial class DocumentPdf
     {
         // The whole overlay is shifted by the model's pre-print offsets so the typed values land
         // on the boxes of this stationery.
-        page.Content().OffsetX(m.PrePrintOffsetX).OffsetY(m.PrePrintOffsetY).Column(col =>
+        page.Content().TranslateX(m.PrePrintOffsetX).TranslateY(m.PrePrintOffsetY).Column(col =>
         {
             // Copy 1: the sheet above the cut line.
             col.Item().MinHeight(PpSecondForm).Element(c => PrePrintedBlock(c, m));
@@ -166,7 +167,7 @@ public static partial class DocumentPdf
                     r.ConstantItem(383).Text(bookParty2).FontSize(TaxPanelFontSize).Bold();
                     // The document number is raised 7pt so it sits on its preprinted box, which is
                     // higher than the M/s. line.
-                    r.RelativeItem().OffsetY(-7).Text(m.DocNo).FontSize(TaxPanelFontSize).Bold();
+                    r.RelativeItem().TranslateY(-7).Text(m.DocNo).FontSize(TaxPanelFontSize).Bold();
                 });
 
             // Items / HSN / tax grid.
@@ -282,7 +283,7 @@ public static partial class DocumentPdf
             {
                 col.Item().BorderTop(0.5f).BorderColor(black).PaddingHorizontal(2).Row(r =>
                 {
-                    r.RelativeItem().Text(charge.Title).FontSize(font);
+                    r.RelativeItem().Text(charge.Label).FontSize(font);
                     // The charge amount takes the same width as the Amount column (1.5 weight), so
                     // it sits under the goods total.
                     r.ConstantItem(gridW * 1.5f / weight).AlignRight().Text(charge.Amount).FontSize(font);
@@ -301,6 +302,8 @@ public static partial class DocumentPdf
     private static void FormIBlock(IContainer host, DocumentPrintModel m, string copyLabel)
     {
         var black = QuestPDF.Helpers.Colors.Black;
+        // The deductions panel reads Charges[0..4]: a document with fewer charge rows prints them blank.
+        while (m.Charges.Count < 5) m.Charges.Add(new DocumentPrintModel.AmountRow());
 
         host.Border(1.2f).BorderColor(black).Column(col =>
         {
@@ -429,7 +432,7 @@ public static partial class DocumentPdf
                                     r.RelativeItem().Text(m.BuyerOrder.BlankWhenEmpty()).FontSize(F);
                                     // The first deductions row shows CommissionAmount rather than
                                     // Charges[0]; rows two to five show Charges[1] to Charges[4].
-                                    r.RelativeItem().Text(t => FormatAmount(m.CommissionAmount, true, false, F, t));
+                                    r.RelativeItem().Text(t => FormatAmount(m.Commission, true, false, F, t));
                                 });
                                 c.Item().Row(r =>
                                 {
@@ -494,7 +497,7 @@ public static partial class DocumentPdf
 
                                     // NetAmount is parsed here only so it can be reformatted with
                                     // two decimals; a value that does not parse prints as 0.00.
-                                    decimal netAmount = decimal.TryParse(m.NetAmount, out var v) ? v : 0m;
+                                    decimal netAmount = decimal.TryParse(m.GrandTotal, out var v) ? v : 0m;
                                     decimal mandi = decimal.TryParse(m.Charges[0].Amount, out var v0) ? v0 : 0m;
                                     decimal marketFee = decimal.TryParse(m.Charges[1].Amount, out var v1) ? v1 : 0m;
                                     decimal others = decimal.TryParse(m.Charges[2].Amount, out var v2) ? v2 : 0m;
@@ -527,7 +530,7 @@ public static partial class DocumentPdf
                                 c.Item().Row(r =>
                                 {
                                     r.RelativeItem().Text("NET AMT").Bold().FontSize(F - 0.8f);
-                                    r.RelativeItem().AlignRight().Text(m.NetAmount).Bold().FontSize(F - 0.6f);
+                                    r.RelativeItem().AlignRight().Text(m.GrandTotal).Bold().FontSize(F - 0.6f);
                                 });
                             }
                         });
@@ -553,15 +556,15 @@ public static partial class DocumentPdf
                     {
                         MemoRow(body, "", "BrillMark", black);
 
-                        if (!string.IsNullOrWhiteSpace(m.Station) || !string.IsNullOrWhiteSpace(m.StateCode))
+                        if (!string.IsNullOrWhiteSpace(m.PartyCity) || !string.IsNullOrWhiteSpace(m.PartyStateCode))
                         {
                             body.Item().Padding(2).Border(0.5f).BorderColor(black).Row(cityRow =>
                             {
                                 cityRow.RelativeItem().Text("FromCity").FontSize(8).Bold();
                                 // A state code that does not parse prints as 00. Only the letters
                                 // of the station are kept before the dash.
-                                decimal v = decimal.TryParse(m.StateCode, out var n) ? n : 0m;
-                                var numerical = new string((from ch in m.Station where char.IsLetter(ch) select ch).ToArray());
+                                decimal v = decimal.TryParse(m.PartyStateCode, out var n) ? n : 0m;
+                                var numerical = new string((from ch in m.PartyCity where char.IsLetter(ch) select ch).ToArray());
                                 cityRow.ConstantItem(22).AlignRight().Text($"{numerical}-{v:00}").FontSize(8).Bold();
                             });
                         }
@@ -609,8 +612,8 @@ public static partial class DocumentPdf
                                 // further values split the third cell. Missing values print blank.
                                 foreach (var (weight, vals, bold) in weights.Zip<float, string[], bool>(
                                 [
-                                    [m.Amount, m.Rate],
-                                    [m.Qty, m.Unit],
+                                    [m.GoodsTotal, m.Rate],
+                                    [m.TotalQty, distinctUnit(m.Lines)],
                                     [m.TranCode, m.Item],
                                     [m.PartyGstin],
                                     [],
@@ -644,7 +647,7 @@ public static partial class DocumentPdf
 
                             // Delivery + the village (Station), state code, nearest mandi and elements.
                             const int TotalMemoFields = 5;
-                            var fields = new[] { ("Delivery", ""), ("Station", m.Station), ("State Code", m.StateCode), ("Mandi Code", m.MandiCode), ("Element(s)", $"{m.Charges[0].Title}: {m.Charges[0].Amount}{Environment.NewLine}{m.Charges[1].Title}: {m.Charges[1].Amount}{Environment.NewLine}{m.Charges[2].Title}: {m.Charges[2].Amount}") };
+                            var fields = new[] { ("Delivery", ""), ("Station", m.PartyCity), ("State Code", m.PartyStateCode), ("Mandi Code", m.MandiCode), ("Element(s)", $"{m.Charges[0].Label}: {m.Charges[0].Amount}{Environment.NewLine}{m.Charges[1].Label}: {m.Charges[1].Amount}{Environment.NewLine}{m.Charges[2].Label}: {m.Charges[2].Amount}") };
 
                             foreach (var (title, value) in fields)
                             {
@@ -715,7 +718,7 @@ public static partial class DocumentPdf
             col.Item().PaddingTop(4).BorderTop(0.8f).BorderColor(black).Row(r =>
             {
                 r.RelativeItem().Text("Net Amount").Bold().FontSize(9);
-                r.RelativeItem().AlignRight().Text(m.NetAmount).Bold().FontSize(9);
+                r.RelativeItem().AlignRight().Text(m.GrandTotal).Bold().FontSize(9);
             });
         });
     }
@@ -736,7 +739,7 @@ public static partial class DocumentPdf
                         .PaddingHorizontal(1.5f, Unit.Millimetre)
                         .Row(r =>
                         {
-                            r.RelativeItem().Text(m.Station);
+                            r.RelativeItem().Text(m.PartyCity);
                             r.RelativeItem().AlignRight().Text(m.BookNo);
                         });
 
@@ -756,9 +759,9 @@ public static partial class DocumentPdf
                             .Row(r =>
                             {
                                 r.RelativeItem().Border(0.8f).BorderColor(black).PaddingHorizontal(1.5f, Unit.Millimetre)
-                                    .Text(m.PartyStation);
+                                    .Text(m.PartyCity);
                                 r.RelativeItem().Border(0.8f).BorderColor(black)
-                                    .Element(c => StationCell(c, m.StateCode, m.PartyGstin, "BrillMark"));
+                                    .Element(c => StationCell(c, m.PartyStateCode, m.PartyGstin, "BrillMark"));
                             });
                     }
 
@@ -806,10 +809,10 @@ public static partial class DocumentPdf
                             ChallanCell(t.Cell(), m.ShowHsn ? "Gate GST" : "GSTIN", header: true);
 
                             ChallanCell(t.Cell(), m.Item);
-                            ChallanCell(t.Cell(), m.Bags);
-                            ChallanCell(t.Cell(), m.Qty);
-                            ChallanCell(t.Cell(), m.Qty);
-                            ChallanCell(t.Cell(), m.Unit);
+                            ChallanCell(t.Cell(), m.TotalBags);
+                            ChallanCell(t.Cell(), m.TotalQty);
+                            ChallanCell(t.Cell(), m.TotalQty);
+                            ChallanCell(t.Cell(), distinctUnit(m.Lines));
                             ChallanCell(t.Cell(), m.ShowHsn ? m.Hsn : m.PanNo);
                             ChallanCell(t.Cell(), m.CourseCode);
                             ChallanCell(t.Cell(), m.Charges[0].Amount);
@@ -875,6 +878,8 @@ public static partial class DocumentPdf
     private static void FormJBlock(IContainer host, DocumentPrintModel m, string copyLabel)
     {
         var black = QuestPDF.Helpers.Colors.Black;
+        // The deductions panel reads Charges[0..4]: a document with fewer charge rows prints them blank.
+        while (m.Charges.Count < 5) m.Charges.Add(new DocumentPrintModel.AmountRow());
 
         host.Border(1.2f).BorderColor(black).Column(col =>
         {
@@ -992,7 +997,7 @@ public static partial class DocumentPdf
                                 c.Item().Row(r =>
                                 {
                                     r.RelativeItem().Text(m.BuyerOrder.BlankWhenEmpty()).FontSize(F);
-                                    r.RelativeItem().Text(t => FormatAmount(m.CommissionAmount, true, false, F, t));
+                                    r.RelativeItem().Text(t => FormatAmount(m.Commission, true, false, F, t));
                                 });
                                 c.Item().Row(r =>
                                 {
@@ -1048,7 +1053,7 @@ public static partial class DocumentPdf
                                 {
                                     r.RelativeItem().Text("Net Amount").Bold().FontSize(F - 0.8f);
 
-                                    decimal netAmount = decimal.TryParse(m.NetAmount, out var v) ? v : 0m;
+                                    decimal netAmount = decimal.TryParse(m.GrandTotal, out var v) ? v : 0m;
                                     decimal mandi = decimal.TryParse(m.Charges[0].Amount, out var v0) ? v0 : 0m;
                                     decimal marketFee = decimal.TryParse(m.Charges[1].Amount, out var v1) ? v1 : 0m;
                                     decimal others = decimal.TryParse(m.Charges[2].Amount, out var v2) ? v2 : 0m;
@@ -1078,11 +1083,93 @@ public static partial class DocumentPdf
                                 c.Item().Row(r =>
                                 {
                                     r.RelativeItem().Text("NET AMT").Bold().FontSize(F - 0.8f);
-                                    r.RelativeItem().AlignRight().Text(m.NetAmount).Bold().FontSize(F - 0.6f);
+                                    r.RelativeItem().AlignRight().Text(m.GrandTotal).Bold().FontSize(F - 0.6f);
                                 });
                             }
                         });
                 });
         });
+    }
+
+    // --- Form I/J, memo and challan cells --------------------------------------
+
+    /// <summary>A header cell of the Form I/J grid with its caption, right-aligned for amounts.</summary>
+    private static void HeaderCell(IContainer c, string text, bool right = false)
+    {
+        var cell = HeaderCell(c);
+        (right ? cell.AlignRight() : cell).Text(text).SemiBold().FontSize(8.5f);
+    }
+
+    /// <summary>Column number each Form I/J grid has reached, one DetailRow a column.</summary>
+    private static readonly ConditionalWeakTable<TableDescriptor, StrongBox<uint>> DetailColumns = new();
+
+    /// <summary>
+    /// Fills the next column of the grid top to bottom: the label, one value a line, then the
+    /// optional totals cell.
+    /// </summary>
+    private static void DetailRow(TableDescriptor table, string[] values, Action<IContainer>? total = null)
+    {
+        uint column = ++DetailColumns.GetOrCreateValue(table).Value;
+        for (int i = 0; i < values.Length; i++)
+            table.Cell().Row((uint)i + 1).Column(column).PaddingVertical(1.5f).PaddingHorizontal(2)
+                .Text(values[i]).FontSize(8.5f);
+        if (total != null)
+            total(table.Cell().Row((uint)values.Length + 1).Column(column).BorderTop(0.5f).BorderColor(Colors.Black)
+                .PaddingVertical(1.5f).PaddingHorizontal(2));
+    }
+
+    /// <summary>An amount in the deductions panel: blank when zero where asked, bold where asked.</summary>
+    private static void FormatAmount(string amount, bool blankWhenZero, bool bold, float size, TextDescriptor t)
+    {
+        bool zero = string.IsNullOrWhiteSpace(amount) || (decimal.TryParse(amount, out var d) && d == 0);
+        var span = t.Span(blankWhenZero && zero ? "" : amount).FontSize(size);
+        if (bold) span.Bold();
+    }
+
+    /// <summary>A space for an empty value, so that its line keeps its height.</summary>
+    internal static string BlankWhenEmpty(this string? value) => string.IsNullOrWhiteSpace(value) ? " " : value;
+
+    /// <summary>Captions of the memo's labelled rows.</summary>
+    private static readonly Dictionary<string, string> MemoCaptions = new()
+    {
+        ["DocNoMemo"] = "Memo No.", ["DateMemo"] = "Date", ["VehicleMemo"] = "Vehicle No.", ["PartyMemo"] = "M/s"
+    };
+
+    /// <summary>
+    /// A boxed row of the memo: its caption and value; "BrillMark" as the value draws the mark.
+    /// Rows without a caption continue the one above, with a rule of <paramref name="bottom"/> under them.
+    /// </summary>
+    private static void MemoRow(ColumnDescriptor body, string label, string value, Color black, float bottom = 0)
+    {
+        var box = label == "" && bottom > 0
+            ? body.Item().PaddingHorizontal(2).BorderBottom(bottom).BorderColor(black)
+            : body.Item().Padding(2).Border(0.5f).BorderColor(black);
+        box.PaddingHorizontal(1.5f, Unit.Millimetre).Element(c =>
+        {
+            if (value == "BrillMark") MiniBrillMark(c);
+            else c.Row(r =>
+            {
+                r.RelativeItem().Text(MemoCaptions.GetValueOrDefault(label, label)).FontSize(8).Bold();
+                r.RelativeItem(2).AlignRight().Text(value).FontSize(8);
+            });
+        });
+    }
+
+    /// <summary>The mark's place on the memo; there is no art for it, so it is left blank.</summary>
+    private static void MiniBrillMark(IContainer c) => c.Height(10);
+
+    private static IContainer DetailCell(IContainer c) => c.PaddingHorizontal(2).AlignMiddle();
+    private static IContainer MemoBorderTop(IContainer c) => c.BorderTop(0.5f).BorderColor(Colors.Black);
+    private static IContainer MemoBorderBottom(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Black);
+    private static IContainer MemoBorderTopBottom(IContainer c) => c.BorderTop(0.5f).BorderBottom(0.5f).BorderColor(Colors.Black);
+    private static IContainer MemoBorderClear(IContainer c) => c;
+
+    private static readonly TextStyle DetailStyle = TextStyle.Default.FontSize(7.5f);
+
+    /// <summary>A boxed cell of the challan grid; header cells are bold.</summary>
+    private static void ChallanCell(IContainer c, string text, bool header = false)
+    {
+        var t = c.Border(0.5f).BorderColor(Colors.Black).PaddingVertical(1.5f).PaddingHorizontal(2).Text(text).FontSize(header ? 7.5f : 8);
+        if (header) t.Bold();
     }
 }

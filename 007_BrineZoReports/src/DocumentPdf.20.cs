@@ -156,4 +156,80 @@ public static partial class DocumentPdf
             gs(w[nCols - 1], aof(x => x.LineTotal), true, ref cells);
         }
     }
+
+    /// <summary>
+    /// The multi-tax bill's state: the model, the column widths (6 shared, the tax pairs, the
+    /// total) and the tax layout, and the pieces its table, totals and footer are made of.
+    /// </summary>
+    private sealed partial class cs
+    {
+        internal DocumentPrintModel m = new();
+        internal List<float> w = [];
+        internal bool useIgst;
+        internal int nCols => w.Count;
+
+        /// <summary>A totals cell of the given width, ruled on the right unless it is the last.</summary>
+        private static void gs(float width, string text, bool last, ref cz cells)
+        {
+            var c = cells.g.RelativeItem(width);
+            if (!last) c = c.BorderRight(0.8f).BorderColor(LineColor);
+            c.PaddingVertical(3f).PaddingHorizontal(3f).AlignRight().Text(text).Bold().FontSize(9);
+        }
+
+        /// <summary>The sum of one amount over the lines.</summary>
+        private string aof(Func<DocumentPrintModel.LineRow, string> amount) => SumAmounts(m.Lines.Select(amount));
+
+        /// <summary>The extra charges on the same columns: label, taxable amount, tax pairs, total.</summary>
+        private void aoy(TableDescriptor table)
+        {
+            table.ColumnsDefinition(DefineColumns);
+            foreach (var ch in m.Charges)
+            {
+                table.Cell().ColumnSpan(5).Element(RuledCell).Text(ch.Label).FontSize(9);
+                table.Cell().Element(RuledCell).AlignRight().Text(ch.Amount).FontSize(9);
+                string[] taxes = useIgst ? [ch.IgstRate, ch.IgstAmt] : [ch.CgstRate, ch.CgstAmt, ch.SgstRate, ch.SgstAmt];
+                foreach (var t in taxes) table.Cell().Element(RuledCell).AlignRight().Text(t).FontSize(9);
+                table.Cell().Element(BillCell).AlignRight().Text(ch.Total).FontSize(9);
+            }
+        }
+
+        /// <summary>Amount in words and the net amount, for the layout without the GST footer.</summary>
+        private void apb(RowDescriptor r)
+        {
+            r.RelativeItem().Text(t =>
+            {
+                t.Span("Rupees :- ").SemiBold().FontSize(8);
+                t.Span(m.AmountInWords).Italic().FontSize(8);
+            });
+            r.ConstantItem(180).AlignRight().Text("Net Amount  ₹ " + m.GrandTotal).Bold().FontSize(10.5f);
+        }
+    }
+
+    /// <summary>One line of the multi-tax table.</summary>
+    private sealed class cx
+    {
+        internal DocumentPrintModel.LineRow line = new();
+
+        /// <summary>The commodity cell: the item, with its description under it.</summary>
+        internal void apg(ColumnDescriptor c)
+        {
+            c.Item().Text(line.Item).FontSize(9);
+            if (!string.IsNullOrWhiteSpace(line.Description)) c.Item().Text(line.Description).FontSize(7.5f);
+        }
+    }
+
+    /// <summary>The bill's foot under the multi-tax totals.</summary>
+    private sealed class cy
+    {
+        internal cs aph = new();
+        internal bool ghost;
+
+        internal void api(ColumnDescriptor c) => BillFoot(c, aph.m, ghost);
+    }
+
+    /// <summary>The totals row being filled.</summary>
+    private struct cz
+    {
+        internal RowDescriptor g;
+    }
 }

@@ -7,7 +7,7 @@ namespace BrineZo.Reports;
 
 public static partial class DocumentPdf
 {
-    private sealed partial class StockJournalTable
+    private sealed partial class StockJournalTable(List<DocumentPrintModel.LineRow> rows)
     {
         internal void Compose(TableDescriptor t)
         {
@@ -24,34 +24,34 @@ public static partial class DocumentPdf
             });
             t.Header(h =>
             {
-                h.Cell().Element(H).Text("Commodity").SemiBold();
-                h.Cell().Element(H).AlignRight().Text("Units").SemiBold();
-                h.Cell().Element(H).AlignRight().Text("Pack").SemiBold();
-                h.Cell().Element(H).AlignRight().Text("Qty").SemiBold();
-                h.Cell().Element(H).AlignRight().Text("Rate").SemiBold();
-                h.Cell().Element(H).AlignRight().Text("Amount").SemiBold();
+                h.Cell().Element(HeaderCell).Text("Commodity").SemiBold();
+                h.Cell().Element(HeaderCell).AlignRight().Text("Units").SemiBold();
+                h.Cell().Element(HeaderCell).AlignRight().Text("Pack").SemiBold();
+                h.Cell().Element(HeaderCell).AlignRight().Text("Qty").SemiBold();
+                h.Cell().Element(HeaderCell).AlignRight().Text("Rate").SemiBold();
+                h.Cell().Element(HeaderCell).AlignRight().Text("Amount").SemiBold();
             });
             // Cells fill left to right and wrap after six, so each row must add exactly six cells
             // in header order, or later cells shift into the wrong columns.
             foreach (var c in rows)
             {
-                BodyCell(t.Cell()).Text(c.Item);
-                BodyCell(t.Cell()).AlignRight().Text(c.Bags);
-                BodyCell(t.Cell()).AlignRight().Text(c.Pack);
-                BodyCell(t.Cell()).AlignRight().Text(c.Qty);
-                BodyCell(t.Cell()).AlignRight().Text(c.Rate);
-                BodyCell(t.Cell()).AlignRight().Text(c.Amount);
+                Cell(t.Cell()).Text(c.Item);
+                Cell(t.Cell()).AlignRight().Text(c.Bags);
+                Cell(t.Cell()).AlignRight().Text(c.Pack);
+                Cell(t.Cell()).AlignRight().Text(c.Qty);
+                Cell(t.Cell()).AlignRight().Text(c.Rate);
+                Cell(t.Cell()).AlignRight().Text(c.Amount);
             }
-            TotalCell(t.Cell()).Text("Total").Bold();
+            FooterCell(t.Cell()).Text("Total").Bold();
             // "0.###" shows up to three decimals and drops trailing zeros, so 12.50 prints as
             // "12.5".
-            TotalCell(t.Cell()).AlignRight().Text(Sum(x => x.Bags).ToString("0.###")).Bold();
+            FooterCell(t.Cell()).AlignRight().Text(SumText(rows.Select(x => x.Bags)).ToString("0.###")).Bold();
             // The blank cells under Pack and Rate keep each total under its own column.
-            TotalCell(t.Cell()).Text("");
-            TotalCell(t.Cell()).AlignRight().Text(Sum(x => x.Qty).ToString("0.###")).Bold();
-            TotalCell(t.Cell()).Text("");
+            FooterCell(t.Cell()).Text("");
+            FooterCell(t.Cell()).AlignRight().Text(SumText(rows.Select(x => x.Qty)).ToString("0.###")).Bold();
+            FooterCell(t.Cell()).Text("");
             // Amount always shows two decimals: 1234.5 prints as "1234.50".
-            TotalCell(t.Cell()).AlignRight().Text(Sum(x => x.Amount).ToString("0.00")).Bold();
+            FooterCell(t.Cell()).AlignRight().Text(SumText(rows.Select(x => x.Amount)).ToString("0.00")).Bold();
         }
     }
 }

@@ -123,7 +123,7 @@ public static partial class DocumentPdf
                 col.Item().BorderTop(1).BorderColor(RuleColor).Row(r => { TotalsRow(r, m); });
                 if (m.UseGstHeaderFooter)
                 {
-                    WordsAndTotals(col, m);
+                    WordsAndTotals(col, m, true);
                 }
                 else
                 {
@@ -214,7 +214,7 @@ public static partial class DocumentPdf
                             .Text("*** CANCELLED ***").Bold().FontColor(Colors.Red.Medium);
                     }
                 });
-                PartyDetailBlocks(head, m);
+                PartyAndRefs(head, m);
             },
             col =>
             {
@@ -257,13 +257,13 @@ public static partial class DocumentPdf
     /// <summary>Buyer and optional consignee blocks, then the place of supply.</summary>
     private static void PartyDetailBlocks(ColumnDescriptor col, DocumentPrintModel m)
     {
-        col.Item().Element(c => Side(c, "Buyer (Bill to)", m.BillTo));
+        col.Item().Element(c => PartyBlockFrom(c, "Buyer (Bill to)", m.BillTo));
         if (m.ShipTo != null)
         {
             // Padding goes on both sides of the border, which leaves a gap above and below the
             // divider line.
             col.Item().PaddingTop(4).BorderTop(0.6f).BorderColor(LineColor).PaddingTop(4)
-                .Element(c => Side(c, "Consignee (Ship to)", m.ShipTo));
+                .Element(c => PartyBlockFrom(c, "Consignee (Ship to)", m.ShipTo));
         }
 
         // A party-detail place of supply overrides the document-level one. When both are empty,
@@ -346,16 +346,16 @@ public static partial class DocumentPdf
         // Intra-state (CGST/SGST) vs inter-state (IGST): majority of the total tax
         // decides the column layout.
         decimal cg = 0, sg = 0, ig = 0;
-        // D parses the line's tax text. The totals only decide the column layout and are never
+        // Dec parses the line's tax text. The totals only decide the column layout and are never
         // printed.
         foreach (var l in m.Lines)
         {
-            cg += D(l.CgstAmt); sg += D(l.SgstAmt); ig += D(l.IgstAmt);
+            cg += Dec(l.CgstAmt); sg += Dec(l.SgstAmt); ig += Dec(l.IgstAmt);
         }
         // Additional costs carry their own tax amounts, so they count towards the same split.
         foreach (var ch in m.Charges)
         {
-            cg += D(ch.CgstAmt); sg += D(ch.SgstAmt); ig += D(ch.IgstAmt);
+            cg += Dec(ch.CgstAmt); sg += Dec(ch.SgstAmt); ig += Dec(ch.IgstAmt);
         }
         // A tie, including all zeros, takes the CGST/SGST layout. IGST is used only when it is
         // strictly larger than CGST and SGST combined. For example, ig 100 against cg 60 and sg 60
@@ -379,9 +379,9 @@ public static partial class DocumentPdf
                 head.Item().AlignCenter().Text(title).Underline().Bold().FontSize(14);
                 head.Item().PaddingTop(2).Row(r =>
                 {
-                    r.RelativeItem().AlignLeft().Text(m.BillNo == ""
-                        ? $"DATE:{m.Date}"
-                        : $"INV No:{m.BillNo}        DATE:{m.Date}")
+                    r.RelativeItem().AlignLeft().Text(m.DocNo == ""
+                        ? $"DATE:{m.DocDate}"
+                        : $"INV No:{m.DocNo}        DATE:{m.DocDate}")
                         .SemiBold().FontSize(9);
                     r.RelativeItem().AlignRight().Text(copyLabel)
                         .SemiBold().FontSize(8);
@@ -415,6 +415,41 @@ public static partial class DocumentPdf
             {
                 col.Item().Column(c => { BillFoot(c, m, ghost); });
             });
+    }
+
+    /// <summary>
+    /// The column headings of a goods table, one a column: a caption, or the lines given for it,
+    /// right-aligned where asked.
+    /// </summary>
+    private static void GoodsTable(IContainer container, DocumentPrintModel m, int columns, Func<int, string> caption,
+        Func<int, bool> isRight, Func<int, string[]?> headTexts)
+    {
+        container.BorderBottom(0.8f).BorderColor(LineColor).Row(r =>
+        {
+            for (int cw = 0; cw < columns; cw++)
+            {
+                var cell = r.RelativeItem().PaddingVertical(2).PaddingHorizontal(3);
+                if (isRight(cw)) cell = cell.AlignRight();
+                var lines = headTexts(cw) ?? [caption(cw).Trim()];
+                cell.Column(c => { foreach (var line in lines) c.Item().Text(line).SemiBold().FontSize(8); });
+            }
+        });
+    }
+
+    /// <summary>The multi-tax lines table with its totals, charges, amount in words and foot.</summary>
+    private static void Multitax(IContainer container, DocumentPrintModel m, bool useIgst)
+    {
+        var bill = new cs
+        {
+            m = m,
+            useIgst = useIgst,
+            w = useIgst ? [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
+        };
+        container.Column(col =>
+        {
+            col.Item().Table(bill.BuildLinesTable);
+            bill.BuildFooter(col, false);
+        });
     }
 
     private static void BillFoot(ColumnDescriptor col, DocumentPrintModel m, bool ghost = false)

@@ -172,10 +172,10 @@ public static partial class DocumentPdf
                     bool hasRight = i + 1 < refs.Count;
                     c.Item().Row(cells =>
                     {
-                        RefCell(cells.RelativeItem(1f), refs[i].L, refs[i].V, first: true);
+                        RefCell(cells.RelativeItem(1f), refs[i].L, refs[i].V, divider: true);
                         if (hasRight)
                         {
-                            RefCell(cells.RelativeItem(1f), refs[i + 1].L, refs[i + 1].V, first: false);
+                            RefCell(cells.RelativeItem(1f), refs[i + 1].L, refs[i + 1].V, divider: false);
                         }
                         else
                         {
@@ -273,7 +273,7 @@ public static partial class DocumentPdf
                     c = c.BorderRight(0.8f).BorderColor(LineColor);
                 }
 
-                Field(c.Padding(4), l, v, 8f);
+                c.Padding(4).Column(cc => Field(cc, l, v, 8f));
             }
 
             Cell("Vehicle No.: ", m.VehicleNo, false);
@@ -296,7 +296,7 @@ public static partial class DocumentPdf
                         c = c.BorderRight(0.8f).BorderColor(LineColor);
                     }
 
-                    Field(c.Padding(4), l, v, 8f);
+                    c.Padding(4).Column(cc => Field(cc, l, v, 8f));
                 }
 
                 Cell("e-Way Bill No.: ", m.EwayBillNo, false);
@@ -321,8 +321,8 @@ public static partial class DocumentPdf
                     r.ConstantItem(170).Column(cc =>
                     {
                         cc.Item().Text("Average Rate").SemiBold().FontSize(9);
-                        KvRow(cc, "Without Exp.", m.AvgWithoutExp);
-                        KvRow(cc, "With Exp.", m.AvgWithExp);
+                        PanelRow(cc, "Without Exp.", m.AvgWithoutExp);
+                        PanelRow(cc, "With Exp.", m.AvgWithExp);
                     });
                 }
                 else
@@ -337,9 +337,9 @@ public static partial class DocumentPdf
                 {
                     r.ConstantItem(170).Column(cc =>
                     {
-                        KvRow(cc, "Total Freight", m.FreightTotal, bold: true);
-                        KvRow(cc, "Advance Paid", m.FreightAdvance);
-                        KvRow(cc, "Net Balance", m.FreightNetBalance, bold: true);
+                        PanelRow(cc, "Total Freight", m.FreightTotal, bold: true);
+                        PanelRow(cc, "Advance Paid", m.FreightAdvance);
+                        PanelRow(cc, "Net Balance", m.FreightNetBalance, bold: true);
                     });
                 }
 
@@ -460,5 +460,26 @@ public static partial class DocumentPdf
                         });
                     });
             });
+    }
+
+    /// <summary>Goods value, charges, taxes, round-off and the net amount, one row each.</summary>
+    private static void TotalsSummary(IContainer container, DocumentPrintModel m)
+    {
+        container.PaddingHorizontal(6).PaddingVertical(4).Column(c =>
+        {
+            PanelRow(c, "Taxable Value", m.GoodsTotal, true, false, TaxPanelFontSize);
+            foreach (var x in m.Charges) PanelRow(c, x.Label, x.Amount, false, false, TaxPanelFontSize);
+            foreach (var x in m.Taxes) PanelRow(c, x.Label, x.Amount, false, false, TaxPanelFontSize);
+            if (m.RoundOff != "") PanelRow(c, "Round Off", m.RoundOff, false, false, TaxPanelFontSize);
+            PanelRow(c, "Net Amount", m.GrandTotal, false, true, TaxPanelFontSize + 1);
+        });
+    }
+
+    /// <summary>The bank details and terms under the totals.</summary>
+    private static void TotalsTailRight(ColumnDescriptor c, DocumentPrintModel m)
+    {
+        foreach (var (label, value) in m.BankLines)
+            c.Item().Text(t => { t.Span(label + " : ").SemiBold().FontSize(8); t.Span(value).FontSize(8); });
+        if (m.Terms != "") c.Item().PaddingTop(3).Text(m.Terms).FontSize(7.5f);
     }
 }

@@ -21,10 +21,10 @@ public static partial class DocumentPdf
         var linesTitle = isReceipt ? "Received From" : "Paid To";
 
         // In a receipt the cash/bank account is the debited side and the parties are credited; a
-        // payment flips both. hc is taken to pick rows with an amount on that side, so a row with
+        // payment flips both. HasAmount picks rows with an amount on that side, so a row with
         // both sides filled would land in both lists.
-        var accountRows = m.JournalRows.Where(j => isReceipt ? hc(j.Debit) : hc(j.Credit)).ToList();
-        var partyRows = m.JournalRows.Where(j => isReceipt ? hc(j.Credit) : hc(j.Debit)).ToList();
+        var accountRows = m.JournalRows.Where(j => isReceipt ? HasAmount(j.Debit) : HasAmount(j.Credit)).ToList();
+        var partyRows = m.JournalRows.Where(j => isReceipt ? HasAmount(j.Credit) : HasAmount(j.Debit)).ToList();
         // Several cash/bank rows are joined into one comma-separated header rather than listed
         // separately.
         var cashName = string.Join(", ", accountRows.Select(r => r.Account) );

@@ -74,13 +74,13 @@ public static partial class DocumentPdf
                 }
 
                 // Totals
-                table.Cell().Element(TCell).Text("Total").SemiBold();
+                table.Cell().Element(FooterCell).Text("Total").SemiBold();
                 // Totals are recomputed from the printed row amounts rather than taken from the
                 // model, so they always match the lines shown.
-                table.Cell().Element(TCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Debit))).Bold();
-                table.Cell().Element(TCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Credit))).Bold();
+                table.Cell().Element(FooterCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Debit))).Bold();
+                table.Cell().Element(FooterCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Credit))).Bold();
                 // Empty fourth cell completes the totals row so it spans all four columns.
-                table.Cell().Element(TCell).Text("");
+                table.Cell().Element(FooterCell).Text("");
             });
 
             if (!string.IsNullOrEmpty(m.Narration))

@@ -100,12 +100,12 @@ public static partial class DocumentPdf
                         table.Cell().Element(Cell).Text(j.Remark);
                     }
 
-                    table.Cell().Element(TCell).Text("Total").SemiBold();
-                    table.Cell().Element(TCell).AlignRight().Text(SumMoney(m.JournalRows.Select(x => x.Debit))).Bold();
-                    table.Cell().Element(TCell).AlignRight().Text(SumMoney(m.JournalRows.Select(x => x.Credit))).Bold();
+                    table.Cell().Element(FooterCell).Text("Total").SemiBold();
+                    table.Cell().Element(FooterCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Debit))).Bold();
+                    table.Cell().Element(FooterCell).AlignRight().Text(SumAmounts(m.JournalRows.Select(x => x.Credit))).Bold();
                     // An empty cell fills the Remark column so the total row spans all four
                     // columns.
-                    table.Cell().Element(TCell).Text("");
+                    table.Cell().Element(FooterCell).Text("");
                 });
 
                 if (!string.IsNullOrEmpty(m.Narration))

@@ -40,8 +40,8 @@ public static partial class DocumentPdf
         }
 
         // A row with both a credit and a debit amount appears on both sides.
-        var credits = m.JournalRows.Where(j => HasMoney(j.Credit)).ToList();
-        var debits = m.JournalRows.Where(j => HasMoney(j.Debit)).ToList();
+        var credits = m.JournalRows.Where(j => HasValue(j.Credit)).ToList();
+        var debits = m.JournalRows.Where(j => HasValue(j.Debit)).ToList();
         // A label such as "Cash Payment" matches without regard to case, which switches the column
         // captions to Receipt/Payment.
         bool cash = m.TypeLabel.ToUpperInvariant().Contains("CASH");
@@ -119,13 +119,13 @@ public static partial class DocumentPdf
                 {
                     var cr = i < credit.Count ? credit[i] : null;
                     var dr = i < debit.Count ? debit[i] : null;
-                    table.Cell().Element(TD).Text(cr?.Account ?? "");
-                    table.Cell().Element(TD).Text(cr?.Remark ?? "");
-                    table.Cell().Element(TD).AlignRight().Text(cr?.Credit ?? "");
-                    table.Cell().Element(TD).Text("");
-                    table.Cell().Element(TD).Text(dr?.Account ?? "");
-                    table.Cell().Element(TD).Text(dr?.Remark ?? "");
-                    table.Cell().Element(TD).AlignRight().Text(dr?.Debit ?? "");
+                    table.Cell().Element(BillCell).Text(cr?.Account ?? "");
+                    table.Cell().Element(BillCell).Text(cr?.Remark ?? "");
+                    table.Cell().Element(BillCell).AlignRight().Text(cr?.Credit ?? "");
+                    table.Cell().Element(BillCell).Text("");
+                    table.Cell().Element(BillCell).Text(dr?.Account ?? "");
+                    table.Cell().Element(BillCell).Text(dr?.Remark ?? "");
+                    table.Cell().Element(BillCell).AlignRight().Text(dr?.Debit ?? "");
                 }
 
                 // The total row must supply exactly seven cells as well. The labels sit under

@@ -178,7 +178,7 @@ public static partial class DocumentPdf
         var black = Colors.Black;
         bool showLineRef = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.FormINo));
         bool showGatePass = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.GatePassNo));
-        bool showParty = m.Lines.Any(l => !string.IsNullOrWhiteSpace(PartyText(l)));
+        bool showParty = m.Lines.Any(l => !string.IsNullOrWhiteSpace(billDivisorLabel(l)));
         bool showExtra = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.Extra));
         bool showParticulars = m.Lines.Any(l =>
             !string.IsNullOrWhiteSpace(l.StackNo) || !string.IsNullOrWhiteSpace(l.BatchNo));
@@ -192,7 +192,7 @@ public static partial class DocumentPdf
         // The serial column gets the 46 pt slack only when no optional leading column competes for
         // width.
         float srWidth = leading == 1 ? 46f : 26f;
-        string totalUnit = Unit(m.Lines);
+        string totalUnit = distinctUnit(m.Lines);
         // Items are grouped by trimmed name, ignoring case, so "Rice " and "rice" form one block.
         // The block keeps the first line's untrimmed name, and blocks follow the order in which
         // each item first appears.
@@ -201,30 +201,30 @@ public static partial class DocumentPdf
             {
                 Name = g.First().Item,
                 Lines = g.ToList(),
-                Bags = Num(g.Select(r => r.Bags)).ToString("0.###"),
-                Extra = Num(g.Select(r => r.Extra)).ToString("0.###"),
-                Qty = Num(g.Select(r => r.Qty)).ToString("0.###"),
-                Unit = Unit(g),
-                Amount = Num(g.Select(r => r.Amount)).ToString("0.00")
+                Bags = SumText(g.Select(r => r.Bags)).ToString("0.###"),
+                Extra = SumText(g.Select(r => r.Extra)).ToString("0.###"),
+                Qty = SumText(g.Select(r => r.Qty)).ToString("0.###"),
+                Unit = distinctUnit(g),
+                Amount = SumText(g.Select(r => r.Amount)).ToString("0.00")
             })
             .ToList();
         // Each width must fit the header, every line value, every block subtotal and the grand
         // total. This keeps subtotals and totals from wrapping.
-        float wParticulars = Col("Particulars", m.Lines.Select(ParticularsText));
-        float wLineRef = Col("Form-I No", m.Lines.Select(l => l.FormINo));
-        float wGatePass = Col("GP.No.", m.Lines.Select(l => l.GatePassNo));
-        float wParty = Col("Party", m.Lines.Select(PartyText));
-        float wBags = Col("Unit", m.Lines.Select(l => l.Bags), blocks.Select(b => b.Bags),
+        float wParticulars = ColumnWidthPt("Particulars", m.Lines.Select(WbLabel));
+        float wLineRef = ColumnWidthPt("Form-I No", m.Lines.Select(l => l.FormINo));
+        float wGatePass = ColumnWidthPt("GP.No.", m.Lines.Select(l => l.GatePassNo));
+        float wParty = ColumnWidthPt("Party", m.Lines.Select(billDivisorLabel));
+        float wBags = ColumnWidthPt("Unit", m.Lines.Select(l => l.Bags), blocks.Select(b => b.Bags),
             new[] { m.TotalBags });
-        float wPack = Col("Pack", m.Lines.Select(l => l.Pack));
-        float wExtra = Col("Extra", m.Lines.Select(l => l.Extra), blocks.Select(b => b.Extra),
+        float wPack = ColumnWidthPt("Pack", m.Lines.Select(l => l.Pack));
+        float wExtra = ColumnWidthPt("Extra", m.Lines.Select(l => l.Extra), blocks.Select(b => b.Extra),
             new[] { m.TotalExtra });
-        float wQty = Col("Quantity",
+        float wQty = ColumnWidthPt("Quantity",
             m.Lines.Select(l => l.Qty + " " + l.Unit),
             blocks.Select(b => b.Qty + " " + b.Unit),
             new[] { m.TotalQty + " " + totalUnit });
-        float wRate = Col("Rate", m.Lines.Select(l => (string?)l.Rate));
-        float wAmount = Col("Amount", m.Lines.Select(l => (string?)l.Amount),
+        float wRate = ColumnWidthPt("Rate", m.Lines.Select(l => (string?)l.Rate));
+        float wAmount = ColumnWidthPt("Amount", m.Lines.Select(l => (string?)l.Amount),
             blocks.Select(b => b.Amount), new[] { m.GoodsTotal });
         // Shrink the party and particulars columns when the table would be wider than
         // the page.
@@ -258,14 +258,14 @@ public static partial class DocumentPdf
                 .FontSize(m.IsGstSaleBill ? 26 : 24).Bold().FontColor(black);
             h.Item().AlignCenter().Text(m.CompanyAddress).FontFamily("Times New Roman")
                 .FontSize(11).Bold().FontColor(black);
-            h.Item().AlignCenter().Text($"GSTIN NO. {m.Gstin}").FontFamily("Times New Roman")
+            h.Item().AlignCenter().Text($"GSTIN NO. {m.CompanyGstin}").FontFamily("Times New Roman")
                 .FontSize(10).Bold().FontColor(black);
             // Top-left: the copy label.
             if (!string.IsNullOrWhiteSpace(copyLabel))
                 h.Item().AlignLeft().Text(copyLabel).FontSize(9).Bold().Underline()
                     .FontColor(Colors.Blue.Darken2);
             // A list without an invoice number is a standalone driver copy.
-            string listNo = m.InvoiceNo.Trim();
+            string listNo = m.DocNo.Trim();
             h.Item().PaddingTop(8).Text(listNo != "" ? $"Packing list · No. {listNo}"
                 : "Packing list (Driver copy)")
                 .FontSize(11).Bold().Underline().FontColor(black);
@@ -276,7 +276,7 @@ public static partial class DocumentPdf
                 r.RelativeItem().Text(t =>
                 {
                     t.Span("Date : ").FontFamily("Times New Roman").FontSize(11).Bold();
-                    t.Span(m.Date).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
+                    t.Span(m.DocDate).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
                     t.Span("    ");
                     t.Span("Place of Supply of Goods : ").FontFamily("Times New Roman").FontSize(11).Bold();
                     t.Span(m.PlaceOfSupply).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
@@ -284,7 +284,7 @@ public static partial class DocumentPdf
                 r.ConstantItem(120).AlignRight().Text(t =>
                 {
                     t.Span("State Code : ").FontFamily("Times New Roman").FontSize(11).Bold();
-                    t.Span(m.StateCode).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
+                    t.Span(m.PartyStateCode).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
                 });
             });
             h.Item().PaddingTop(2).Text(t =>
@@ -301,7 +301,7 @@ public static partial class DocumentPdf
                     t.Span(m.PartyGstin).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
                     t.Span("    ");
                     t.Span("Net Amount : ").FontFamily("Times New Roman").FontSize(11).Bold();
-                    t.Span(m.PartyNetAmount).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
+                    t.Span(m.GrandTotal).FontFamily("Times New Roman").FontSize(11).Bold().Underline();
                 });
                 r.ConstantItem(120).AlignRight().Text(t =>
                 {
@@ -415,7 +415,7 @@ public static partial class DocumentPdf
                             .AlignCenter().Text(l.GatePassNo).FontSize(GoodsCell);
                     if (showParty)
                         rr.ConstantItem(wParty).PaddingVertical(5).PaddingLeft(4)
-                            .Text(PartyText(l)).FontSize(GoodsCell);
+                            .Text(billDivisorLabel(l)).FontSize(GoodsCell);
                     rr.ConstantItem(wBags).PaddingVertical(5)
                         .AlignCenter().Text(l.Bags).FontSize(GoodsCell);
                     rr.ConstantItem(wPack).PaddingVertical(5)
@@ -494,8 +494,8 @@ public static partial class DocumentPdf
                         && block.Lines[subStart..].Where(l => !string.IsNullOrWhiteSpace(l.StackNo)).ToList()
                             is { Count: > 1 } stacks
                         && stacks.All(l => l.Unit is "ROLL" or "RL" or "Roll" or "Rl")
-                        ? $"{stacks.Sum(l => l.StackInner.Num())} ROLLS X {stacks[0].StackInner.Num():0.###} {stacks[0].StackUnit}"
-                            + $" = {stacks.Sum(l => l.StackInner.Num() * l.StackUnit.Num()):0.##} {stacks[0].Unit}"
+                        ? $"{stacks.Sum(l => Dec(l.StackInner))} ROLLS X {Dec(stacks[0].StackInner):0.###} {stacks[0].StackUnit}"
+                            + $" = {stacks.Sum(l => Dec(l.StackInner) * Dec(l.StackUnit)):0.##} {stacks[0].Unit}"
                         : m.Boxes is { Count: > 0 }
                         && block.Lines.Where(l => !l.IsSubtotalRow).ToList() is { Count: > 1 } batches
                         && batches.All(l => !string.IsNullOrWhiteSpace(l.Rate) && l.Rate != block.Lines[subStart].Rate)
@@ -530,10 +530,10 @@ public static partial class DocumentPdf
                     .BorderBottom(3).BorderColor(black)
                     .Background(Colors.Grey.Lighten3).PaddingVertical(6).PaddingLeft(4);
                 if (m.Boxes is { Count: > 0 })
-                    tot.Text($"Total – {m.TotalBoxes} RO × {m.GrossTotal}")
+                    tot.Text($"Total – {m.TotalBoxes} RO × {m.GoodsTotal}")
                         .FontSize(GoodsCell).Bold();
                 else if (!string.IsNullOrWhiteSpace(m.CalcFromFormLabel))
-                    tot.Text($"Total ({m.CalcFromFormLabel} → Net {m.NetTotal})")
+                    tot.Text($"Total ({m.CalcFromFormLabel} → Net {m.GrandTotal})")
                         .FontSize(GoodsCell).Bold();
                 // The two rail cells and the grey spacer continue the heavy side rails and the
                 // column rule below the filled total band.

@@ -15,6 +15,6 @@ public sealed record EwayTransport(
     string  VehicleType,        // "R"=Regular, "O"=ODC
     string  TransporterId,      // GSTIN of transporter
     string  TransporterName,
-    string  TransDocNo,
-    string  TransDocDate,       // dd/MM/yyyy
+    string  TransDocNo = "",
+    string  TransDocDate = "",  // dd/MM/yyyy
     string? SubSupplyDesc = null);

@@ -80,3 +80,47 @@ public class ReportsPdfTests
         Assert.All(words.Where(w => w.Text is "narrow" or "box"), w => Assert.True(w.BoundingBox.Right <= 24 + 120 + 0.5));
     }
 }
+
+/// <summary>Bills and vouchers through DocumentPdf, read back with PdfPig.</summary>
+public class DocumentPdfTests
+{
+    private static DocumentPrintModel SaleBill() => new()
+    {
+        CompanyName = "ACME TRADERS", CompanyGstin = "08AAACA1111A1Z5", DocNo = "GS/0042", DocDate = "01-04-2026",
+        PartyName = "Ram Lal & Sons", PartyCity = "Jaipur", IsGstSaleBill = true, UseGstHeaderFooter = true,
+        BillTo = new DocumentPrintModel.PartyBlock { Name = "Ram Lal & Sons", Address = "Mandi Road", State = "Rajasthan", StateCode = "08", Gstin = "08BBBCB2222B1Z1" },
+        Lines =
+        [
+            new() { Item = "Mustard Seed", Hsn = "1207", Bags = "10", Qty = "500", Unit = "KG", Rate = "60.00", Amount = "30000.00", CgstRate = "2.5", CgstAmt = "750.00", SgstRate = "2.5", SgstAmt = "750.00", LineTotal = "31500.00" },
+            new() { Item = "Wheat", Hsn = "1001", Bags = "4", Qty = "200", Unit = "KG", Rate = "25.00", Amount = "5000.00", LineTotal = "5000.00" }
+        ],
+        GoodsTotal = "35000.00",
+        Taxes = [new() { Label = "CGST 2.5%", Amount = "750.00" }, new() { Label = "SGST 2.5%", Amount = "750.00" }],
+        GrandTotal = "36500.00",
+        AmountInWords = "Thirty Six Thousand Five Hundred Only",
+        TotalsTailLeftLabel = "Amount Chargeable (in words)",
+        TotalsTailLeftValue = "Thirty Six Thousand Five Hundred Only"
+    };
+
+    private static string Text(string path)
+    {
+        using var pdf = PdfDocument.Open(path);
+        return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+    }
+
+    [Fact]
+    public void Gst_sale_bill_prints_number_party_amounts_tax_and_words()
+    {
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(SaleBill(), path, ["Original"]);
+        var text = Text(path);
+        File.Copy(path, "/tmp/salebill.pdf", true);
+        Assert.Contains("GS/0042", text);
+        Assert.Contains("Ram Lal", text);
+        Assert.Contains("30000.00", text);
+        Assert.Contains("750.00", text);
+        Assert.Contains("36500.00", text);
+        Assert.Contains("Thirty Six Thousand Five Hundred Only", text);
+        File.Delete(path);
+    }
+}

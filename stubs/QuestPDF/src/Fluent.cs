@@ -82,6 +82,9 @@ namespace QuestPDF.Fluent
         public static IContainer MinHeight(this IContainer c, float value, Unit unit = Unit.Point)
             => c.Put(new Constrained { MinHeight = value.ToPoints(unit) });
 
+        public static IContainer TranslateX(this IContainer c, float value, Unit unit = Unit.Point) => c.Put(new Translate { X = value.ToPoints(unit) });
+        public static IContainer TranslateY(this IContainer c, float value, Unit unit = Unit.Point) => c.Put(new Translate { Y = value.ToPoints(unit) });
+
         public static IContainer ExtendVertical(this IContainer c) => c.Put(new Extend { Vertical = true });
         public static IContainer ShowEntire(this IContainer c) => c.Put(new ShowEntire());
         public static IContainer Unconstrained(this IContainer c) => c.Put(new Unconstrained());

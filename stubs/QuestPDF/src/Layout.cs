@@ -232,6 +232,14 @@ namespace QuestPDF.Elements
         }
     }
 
+    /// <summary>Draws the child moved by an offset, without changing the room it takes.</summary>
+    internal sealed class Translate : Container
+    {
+        internal float X, Y;
+
+        protected override void DrawCore(Canvas canvas, Space space) => DrawAt(canvas, Inner, X, Y, space);
+    }
+
     /// <summary>Draws the child at its natural size, taking no room itself.</summary>
     internal sealed class Unconstrained : Container
     {
