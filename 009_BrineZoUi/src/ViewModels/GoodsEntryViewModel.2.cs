@@ -304,6 +304,82 @@ public partial class GoodsEntryViewModel : ObservableObject
         }
     }
 
+    /// <summary>Fills the form from a saved bill: header, series, lines and expenses as they were
+    /// saved. Runs inside InitializeAsync's loading guard, so no field handler reacts.</summary>
+    private async Task LoadExistingAsync(long id)
+    {
+        var doc = await AppServices.Documents.GetAsync(id);
+        await Series.LoadAsync();
+        Series.Selected = Series.Items.FirstOrDefault(s => s.SeriesCode == doc.SeriesCode) ?? Series.Selected;
+        DocNoDisplay = doc.DocNo;
+        DocDate = doc.DocDate.ToDateTime(TimeOnly.MinValue);
+        if (Config.HasSubTypes && doc.SubType is not null) SelectedSubType = doc.SubType;
+        SelectedParty = Parties.FirstOrDefault(p => p.Id == doc.PartyId) ?? SelectedParty;
+        SelectedCashAccount = CashAccounts.FirstOrDefault(a => a.Id == doc.CashAccountId) ?? SelectedCashAccount;
+        SelectedGoodsLedger = GoodsLedgers.FirstOrDefault(a => a.Id == doc.GoodsAccountId) ?? SelectedGoodsLedger;
+        SelectedPackingMaterial = PackingMaterials.FirstOrDefault(i => i.Id == doc.PackingMaterialItemId)!;
+        PiNo = doc.PiNo; PoNo = doc.PoNo; DocTime = doc.DocTime;
+        EwayBillNo = doc.EwayBillNo; Irn = doc.Irn; AgainstRef = doc.AgainstRef; LinkedDocNo = doc.LinkedDocNo;
+        VehicleNo = doc.VehicleNo; AgentName = doc.AgentName; PackingMaterialTransfer = doc.PackingMaterialTransfer;
+        GrNo = doc.GrNo; GrDate = doc.GrDate?.ToDateTime(TimeOnly.MinValue); DeliverAt = doc.DeliverAt;
+        Form38No = doc.Form38No; DueDate = doc.DueDate?.ToDateTime(TimeOnly.MinValue); Narration = doc.Narration;
+        ApplyTcs = doc.TcsAmount != 0m; ApplyTds = doc.TdsAmount != 0m;
+        CommissionRate = doc.CommissionRate;
+        if (doc.CommissionOnExpenses is { } onExpenses) CommissionOnExpenses = onExpenses;
+        PrintCalcDetail = doc.PrintCalcDetail;
+        CashPaid = doc.CashPaid;
+        if (doc.PartyDetail is not null) { PartyDetail = doc.PartyDetail; partyDetailForId = doc.PartyId ?? 0L; }
+        // A bill taxed at document level keeps its rates on the tax rows, not on the lines.
+        if (ShowTaxCard)
+        {
+            CgstPercent = doc.Taxes.FirstOrDefault(t => t.TaxType == TaxType.Cgst)?.Rate ?? CgstPercent;
+            SgstPercent = doc.Taxes.FirstOrDefault(t => t.TaxType == TaxType.Sgst)?.Rate ?? SgstPercent;
+            IgstPercent = doc.Taxes.FirstOrDefault(t => t.TaxType == TaxType.Igst)?.Rate ?? IgstPercent;
+        }
+
+        foreach (var l in doc.Lines.OrderBy(l => l.LineNo))
+        {
+            var line = NewLineVm();
+            line.Updating = true;
+            line.SelectedItem = Items.FirstOrDefault(i => i.Id == l.ItemId) ?? l.Item;
+            line.Description = l.Description;
+            line.Bags = l.Bags; line.PackQty = l.PackQty; line.ExtraQty = l.ExtraQty;
+            line.Qty = l.Qty; line.Rate = l.Rate; line.DiscountPct = l.DiscountPct;
+            line.LossGain = l.LossGain; line.Moisture = l.Moisture;
+            line.CgstRate = l.CgstRate; line.SgstRate = l.SgstRate; line.IgstRate = l.IgstRate;
+            line.GstRate = l.CgstRate + l.SgstRate;
+            line.Farmer = Parties.FirstOrDefault(p => p.Id == l.FarmerPartyId) ?? l.FarmerParty;
+            line.Buyer = BuyerOptions.FirstOrDefault(p => p.Id == l.BuyerPartyId) ?? l.BuyerParty;
+            line.IsOutput = l.IsOutput;
+            line.MarketFeeSlab = new LevySlab(l.MarketFeeSlabOn, l.MarketFeeSlabPct, l.MarketFeeSlabUpto, l.MarketFeeSlabPerQtl);
+            line.HrdfSlab = new LevySlab(l.HrdfSlabOn, l.HrdfSlabPct, l.HrdfSlabUpto, l.HrdfSlabPerQtl);
+            line.Labour = new LabourRate(l.LabourOn, l.LabourPerBag, l.LabourPerQty, l.LabourFixed);
+            line.GatePassNo = l.GatePassNo; line.Remark = l.Remark; line.SourceLineId = l.SourceLineId;
+            line.CouponNo = l.CouponNo; line.CommissionAgent = l.CommissionAgent; line.FormINo = l.FormINo;
+            line.StackNo = l.StackNo; line.BatchNo = l.BatchNo; line.ExpiryDate = l.ExpiryDate;
+            line.IsInterState = IsInter;
+            line.Updating = false;
+            Lines.Add(line);
+        }
+        // A blank row at the end, so further lines can be typed in.
+        Lines.Add(NewLineVm());
+
+        foreach (var c in doc.Charges)
+        {
+            var ct = ChargeTypesList.FirstOrDefault(t => t.Id == c.ChargeTypeId);
+            if (ct is null) continue;
+            var cvm = NewChargeVm();
+            cvm.Updating = true;
+            cvm.SelectedChargeType = ct;
+            cvm.Basis = ChargeBasis.ToLabel(c.CalcBasis);
+            cvm.Rate = c.Rate;
+            if (c.CalcBasis == ChargeCalcBasis.Fixed) cvm.FixedAmount = c.Amount;
+            cvm.CgstRate = c.CgstRate; cvm.SgstRate = c.SgstRate; cvm.IgstRate = c.IgstRate;
+            cvm.Updating = false;
+            Charges.Add(cvm);
+        }
+    }
+
     // ----- Copying an existing bill as a new one (Issue #47) -----
 
     /// <summary>Turns the view model into Add mode over an existing bill's contents:

@@ -39,8 +39,8 @@ public partial class Gstr3bViewModel : ObservableObject
             CompanyName = s.GetValueOrDefault("company.name", "");
             Gstin = s.GetValueOrDefault("company.gstin", "");
             var fy = await AppServices.Masters.GetActiveFiscalYearAsync();
-            FromDate = fy.from.ToDateTime(TimeOnly.MinValue);
-            ToDate = fy.to.ToDateTime(TimeOnly.MinValue);
+            FromDate = fy.start.ToDateTime(TimeOnly.MinValue);
+            ToDate = fy.end.ToDateTime(TimeOnly.MinValue);
         }
         catch { }
         await Show();

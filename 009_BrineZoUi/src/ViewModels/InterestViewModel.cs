@@ -297,7 +297,7 @@ public partial class InterestViewModel : ObservableObject
         long? amendInterest = null, amendTds = null;
         // When the earlier voucher also carries other ledgers, it is never amended from here: both
         // amend ids stay null and only a new Journal can be posted.
-        if (already.Any)
+        if (already.Interest is not null || already.Tds is not null)
         {
             // Only the numbers that exist are listed, so a posting without TDS shows a single
             // number.

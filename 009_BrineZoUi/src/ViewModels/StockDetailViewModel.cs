@@ -100,8 +100,8 @@ public partial class StockDetailViewModel : ObservableObject
             var fyD = await AppServices.Masters.GetActiveFiscalYearAsync();
             // These assignments erase any range left from a previous open; an explicit from/to
             // passed by the caller overrides them below.
-            FromDate = fyD.FromDate.ToDateTime(TimeOnly.MinValue);
-            ToDate = fyD.ToDate.ToDateTime(TimeOnly.MinValue);
+            FromDate = fyD.start.ToDateTime(TimeOnly.MinValue);
+            ToDate = fyD.end.ToDateTime(TimeOnly.MinValue);
             // An unknown item id falls back to the first commodity; with an empty master this
             // stays null and Show later asks the user to pick one.
             SelectedCommodity = itemId is { } id
