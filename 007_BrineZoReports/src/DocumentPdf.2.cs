@@ -958,6 +958,10 @@ public static partial class DocumentPdf
                     if (printGpNo)
                         DetailRow(table, ["", .. m.Lines.Select(l => l.GatePassNo)]);
 
+                    // The Gate Pass column that the header and column list add outside the memo.
+                    if (!toMemo)
+                        DetailRow(table, ["", .. m.Lines.Select(l => l.GatePassNo)]);
+
                     DetailRow(table,
                         [m.Series, .. m.Lines.Select(l => l.Bags)], cell => cell.Text(m.TotalBags).FontSize(8.5f));
                     DetailRow(table,

@@ -114,7 +114,6 @@ public class DocumentPdfTests
         var path = Path.GetTempFileName();
         DocumentPdf.GenerateCopies(SaleBill(), path, ["Original"]);
         var text = Text(path);
-        File.Copy(path, "/tmp/salebill.pdf", true);
         Assert.Contains("GS/0042", text);
         Assert.Contains("Ram Lal", text);
         Assert.Contains("30000.00", text);
