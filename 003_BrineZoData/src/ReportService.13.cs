@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using BrineZo.Domain.Enums;
 
 namespace BrineZo.Data;
 
@@ -9,9 +8,9 @@ public partial class ReportService
     /// Both from and to are inclusive. An opening entry dated inside the period counts toward the
     /// opening figure, not the period totals.
     /// </summary>
-    public async Task<Dictionary<string, (decimal Dr, decimal Cr, decimal Net)>> GetTrialBalanceAsync(DateOnly from, DateOnly to)
+    public async Task<Dictionary<string, (decimal Dr, decimal Cr, decimal Net)>> AccountRangeByNameAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         // account-id → name map
         var accounts = await db.Accounts.AsNoTracking()

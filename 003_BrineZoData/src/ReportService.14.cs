@@ -5,13 +5,13 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-public partial class ReportService(IDbContextFactory<BrineZoDbContext> dbFactory)
+public partial class ReportService
 {
     public async Task<BankInterestResult> GetBankInterestAsync(
         long accountId, string frequency, decimal rate,
         DateOnly from, DateOnly to)
     {
-        await using var db = await dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         // Period entries
         var periodEntriesRaw = await db.LedgerEntries.AsNoTracking()

@@ -13,7 +13,7 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> BatchExpiry(DateOnly from, DateOnly to)
     {
-        await using BrineZoDbContext db = await _dbFactory.CreateDbContextAsync();
+        await using BrineZoDbContext db = await factory.CreateDbContextAsync();
         var moves = await Moves(db).AsNoTracking()
             .Where(m => m.BatchNo != null && m.BatchNo != "" && m.ExpiryDate != null
                         && m.ExpiryDate >= from && m.ExpiryDate <= to)

@@ -7,7 +7,7 @@ public partial class ReportService
 {
     public async Task<ReportResult> CashBookAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await _f.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var cashIds = (await db.Accounts.AsNoTracking().Where(a => a.Kind == "CASH").Select(a => a.Id).ToListAsync()).ToHashSet();
 
         var docs = await Docs(db).AsNoTracking().Where(d => d.Status == DocStatus.Posted).ToDictionaryAsync(d => d.Id, d => (d.DocNo, d.DocTypeCode));
@@ -49,13 +49,13 @@ public partial class ReportService
             Title = "Cash Book", SubTitle = $"{Date(from)} to {Date(to)}", Landscape = false,
             Columns = new()
             {
-                new("cr_particulars", "Particulars", IsMultiLine:true, Width:1.8),
+                new("cr_particulars", "Particulars", NoFit: true, Width:1.8),
                 new("cr_remarks", "Remarks", Width:1.0),
-                new("cr_amount", "Receipt (Cr.)", Right:true, Width:1.2),
+                new("cr_amount", "Receipt (Cr.)", IsAmount: true, Width:1.2),
                 new("date", "", Width:0.4),
-                new("dr_particulars", "Particulars", IsMultiLine:true, Width:1.8),
+                new("dr_particulars", "Particulars", NoFit: true, Width:1.8),
                 new("dr_remarks", "Remarks", Width:1.0),
-                new("dr_amount", "Payment (Dr.)", Right:true, Width:1.2),
+                new("dr_amount", "Payment (Dr.)", IsAmount: true, Width:1.2),
             },
         };
 

@@ -1,4 +1,3 @@
-using BrineZo.Data.EF;
 using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
@@ -11,9 +10,9 @@ public partial class ReportService
     #region Stock
 
     /// <summary>Closing stock valuation as on a date — quantity from the ledger, rate per the revaluation method.</summary>
-    public async Task<ReportResult> StockValuationAsync(DateOnly asOn, string? method = null)
+    public async Task<ReportResult> ClosingStockValuationAsync(DateOnly asOn, string? method = null)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // A blank or missing method falls back to the stored setting, then to AVERAGE.
         if (string.IsNullOrEmpty(method))
             method = (await db.Settings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == "stock.valuation_method"))?.Value ?? "AVERAGE";
@@ -26,9 +25,9 @@ public partial class ReportService
         var r = new ReportResult { Title = "Closing Stock Valuation", SubTitle = $"As on {Date(asOn)}   ·   {StockValuationMethods.Label(method)}",
             Columns = new()
             {
-                new("item", "Commodity", width: 2.6), new("unit", "Unit", width: 0.8), new("opening", "Opening", right: true),
-                new("purchase", "Purchase", right: true), new("sale", "Sale", right: true), new("closing", "Closing Qty", right: true, width: 1.1),
-                new("rate", "Rate", money: true), new("value", "Value", money: true, width: 1.2)}
+                new("item", "Commodity", Width: 2.6), new("unit", "Unit", Width: 0.8), new("opening", "Opening", IsQty: true),
+                new("purchase", "Purchase", IsQty: true), new("sale", "Sale", IsQty: true), new("closing", "Closing Qty", IsQty: true, Width: 1.1),
+                new("rate", "Rate", IsAmount: true), new("value", "Value", IsAmount: true, Width: 1.2)}
         };
 
         decimal totalValue = 0;

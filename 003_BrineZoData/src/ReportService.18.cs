@@ -20,9 +20,9 @@ public partial class ReportService
         decimal total = 0m;
         foreach (var group in moves.GroupBy(m => m.ItemId))
         {
-            var inwards = group.Where(m => m.Direction == StockDirection.Inwards).ToList();
+            var inwards = group.Where(m => m.Direction == StockDirection.In).ToList();
             var purchases = inwards.Where(m => !m.IsOpening).ToList();
-            var balance = inwards.Sum(m => m.Qty) - group.Where(m => m.Direction == StockDirection.Outwards).Sum(m => m.Qty);
+            var balance = inwards.Sum(m => m.Qty) - group.Where(m => m.Direction == StockDirection.Out).Sum(m => m.Qty);
             if (balance == 0) continue;
             var qty = inwards.Sum(m => m.Qty);
             // Average rate uses every inward move, opening stock included, e.g. 10 units for 1000

@@ -1,6 +1,5 @@
 using BrineZo.Domain;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Numbering;
 using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
@@ -13,13 +12,13 @@ public partial class ReportService
     /// Lists one item's own-book stock moves up to and including `to`, in date then document-number
     /// order; `from` is not used to filter, so earlier moves are returned too.
     /// </summary>
-    public async Task<List<CommodityMoveRow>> CommodityMovesAsync(long itemId, DateOnly from, DateOnly to)
+    public async Task<List<CommodityMoveRow>> CommodityBalanceDetailAsync(long itemId, DateOnly from, DateOnly to)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Moves with no matching document are dropped by the inner join; a document without a
         // party yields an empty party name.
         var moves = await Moves(db).AsNoTracking()
-            .Where(m => m.ItemId == itemId && m.Ownership == BookOwnership.Ours && m.MoveDate <= to)
+            .Where(m => m.ItemId == itemId && m.Ownership == StockOwnership.Own && m.MoveDate <= to)
             .Join(Docs(db).Include(d => d.Party),
                 m => m.DocumentId,
                 d => d.Id,

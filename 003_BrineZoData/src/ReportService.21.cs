@@ -11,11 +11,11 @@ public partial class ReportService
     /// <summary>Dashboard KPIs, computed live for the given date range.</summary>
     public async Task<DashboardData> DashboardAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         // Account nets are taken up to the end date only, so profit and balance figures are
         // cumulative to that date, not limited to the range start.
-        var nets = await AccountNetsAsync(db, to);
+        var nets = await AccountNetBalancesAsync(db, to);
 
         // Income accounts carry credit balances as negative nets, so sales and other income are
         // negated to read as positive amounts.
@@ -25,7 +25,7 @@ public partial class ReportService
         decimal indirectExp = nets.Where(IsIndirectExp).Sum(a => a.Net);
         decimal otherIncome = -nets.Where(IsOtherIncome).Sum(a => a.Net);
 
-        decimal closing = await ClosingStockValueAsync(db, to, false);
+        decimal closing = await ComputeClosingStockValueAsync(db, to, false);
         decimal opening = await OpeningStockValueAsync(db, to);
         // Gross profit follows the trading account: sales plus closing stock, less opening stock,
         // purchases and direct expenses.

@@ -8,7 +8,7 @@ public partial class ReportService
 {
     public async Task<ReportResult> FormJRegisterAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Form-J lines with Status 0 only, which is the opposite of the Status != 0 filter the
         // other reports use. Ordering by date, document id and line number keeps a form's lines
         // together.
@@ -44,7 +44,7 @@ public partial class ReportService
 
     public async Task<ReportResult> SalesRegisterAsync(string[] types, DateOnly from, DateOnly to, string title)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var inv = await db.Documents.AsNoTracking().Include(d => d.Party)
             .Where(d => types.Contains(d.DocTypeCode) && d.Status != 0 && d.DocDate >= from && d.DocDate <= to)
             .OrderBy(d => d.DocDate).ThenBy(d => d.DocNo).ToListAsync();
@@ -74,7 +74,7 @@ public partial class ReportService
 
     public async Task<ReportResult> StockAsync(DateOnly from, DateOnly to, int side, bool detailed)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var dirVals = side == 0 ? new[] { 2, 3 } : new[] { 1 };
         var q = db.Documents.AsNoTracking().Include(d => d.Party)
             .Where(d => d.Status != 0 && dirVals.Contains(d.StockDirection) && d.DocDate >= from && d.DocDate <= to);
@@ -234,7 +234,7 @@ public partial class ReportService
 
     public async Task<DashboardData> DashboardDataAsync()
     {
-        using var db = await bfg.CreateDbContextAsync();
+        using var db = await factory.CreateDbContextAsync();
         var fy = await Fy.CurrentAsync(db);
         var today = DateOnly.FromDateTime(DateTime.Today);
 

@@ -8,7 +8,7 @@ public partial class ReportService
     /// <summary>"Due Date Balance" — the bills that are due as of the date.</summary>
     public async Task<ReportResult> DueDateBalanceAsync(DateOnly asOn)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var docs = await Docs(db).AsNoTracking().Include(d => d.Party)
             .Where(d => d.Status == DocStatus.Final && d.DueDate != null && d.DueDate <= asOn && d.PartyId != null).OrderBy(d => d.DueDate).ToListAsync();
         // Parties are loaded once per distinct id instead of per bill.
@@ -23,7 +23,7 @@ public partial class ReportService
         {
             Title = "Due Date Balance", SubTitle = $"Bills due on or before {Date(asOn)}",
             Columns = { new("due", "Due Date"), new("no", "Bill No"), new("party", "Party"),
-                        new("bill", "Bill Amount", AmountColumn: true), new("net", "Party Net Balance", AmountColumn: true) }
+                        new("bill", "Bill Amount", IsAmount: true), new("net", "Party Net Balance", IsAmount: true) }
         };
         // Rows keep the due-date order of the query, so several bills of one party repeat that
         // party's net balance on each row rather than splitting it.

@@ -13,7 +13,7 @@ public partial class ReportService
     /// </summary>
     public async Task<DueBalanceResult> DueBalanceAsync(bool sundryCreditors, bool sundryDebtors, bool balanceUptoDate, DateOnly? paymentUptoDate, DateOnly date, bool showCredit, bool showDebit)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var accounts = (await db.Accounts.AsNoTracking()
             .Include(a => a.AccountGroup)
             .Select(a => new

@@ -9,7 +9,7 @@ public partial class ReportService
 {
     public async Task<ReportResult> BiltyRegisterAsync(DateOnly from, DateOnly to, long? partyId, string? vehicle, string? grNo)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // The date range includes both ends. Sorting by Id after date keeps same-day rows in a
         // fixed order.
         var q = from b in db.Bilties.AsNoTracking()
@@ -85,7 +85,7 @@ public partial class ReportService
 
     public async Task<List<LedgerPick>> LedgerListAsync(bool stamps)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // ToDictionary throws if two parties share an AccountId.
         var rateMap = (await db.Parties.AsNoTracking().Select(p => new { p.AccountId, p.InterestRate }).ToListAsync())
             .ToDictionary(p => p.AccountId, p => p.InterestRate);

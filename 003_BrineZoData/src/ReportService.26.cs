@@ -3,7 +3,7 @@ using BrineZo.Domain.Entities;
 
 namespace BrineZo.Data;
 
-public partial class ReportService(IDbContextFactory<BrineZoDbContext> factory)
+public partial class ReportService
 {
     public async Task<List<GroupInterestRow>> GetGroupInterestSummaryAsync(
         IReadOnlyCollection<string> groupNames,

@@ -11,7 +11,7 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> GstSummaryAsync(DateOnly from, DateOnly to)
     {
-        await using BrineZoDbContext db = await dbFactory.CreateDbContextAsync();
+        await using BrineZoDbContext db = await factory.CreateDbContextAsync();
         // Only posted documents dated within from..to inclusive count, and only the three GST
         // heads; any other tax type on the same document is left out. The filter runs in the
         // database, grouping runs in memory after.

@@ -11,7 +11,7 @@ public partial class ReportService
 {
     public async Task<ReportResult> InterestReport(DateOnly from, DateOnly to, bool debitOnly, decimal annualRate)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         var parties = await db.Parties.AsNoTracking().Where(p => p.IsActive)
             .ToListAsync();
@@ -30,8 +30,8 @@ public partial class ReportService
         {
             Title = $"Interest ({(debitOnly ? "on Debtors" : "all parties")}) @ {annualRate:0.##}% p.a.",
             SubTitle = $"{Date(from)} to {Date(to)}   ·   product (day-count) method",
-            Columns = [ new("party", "Party"), new("balance", "Closing Balance", r: true),
-                        new("product", "Balance × Days", r: true), new("interest", "Interest", r: true) ]
+            Columns = [ new("party", "Party"), new("balance", "Closing Balance", IsAmount: true),
+                        new("product", "Balance × Days", IsAmount: true), new("interest", "Interest", IsAmount: true) ]
         };
 
         decimal total = 0m;

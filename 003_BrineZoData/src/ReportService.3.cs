@@ -9,12 +9,12 @@ public partial class ReportService
     // ---------------- Trading & P/L ----------------------------------------------
     public async Task<ReportResult> TradingProfitLossAsync(DateOnly from, DateOnly to, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Balances are taken up to the end date only; the start date is used in the subtitle and
         // not in any figure.
-        var nets = await AccountNetsAsync(db, to);
+        var nets = await AccountNetBalancesAsync(db, to);
 
-        var closingStock = await ClosingStockValueAsync(db, to, respectAsOnOverride: false);
+        var closingStock = await ComputeClosingStockValueAsync(db, to);
         var openingStock = await OpeningStockValueAsync(db, to);
 
         // Income accounts carry credit (negative) nets, so sales and other income are negated to
@@ -38,8 +38,8 @@ public partial class ReportService
             TitleAlignCenter = true,
             Columns = new()
             {
-                new("drp", "Particulars (Dr)", false, false, 1d, 0d, 0d, false, true), new("dr", "Amount", IsNumeric: true),
-                new("crp", "Particulars (Cr)", false, false, 1d, 0d, 15d, false, true), new("cr", "Amount", IsNumeric: true),
+                new("drp", "Particulars (Dr)", false, false, 1d, 0d, 0d, false, true), new("dr", "Amount", IsAmount: true),
+                new("crp", "Particulars (Cr)", false, false, 1d, 0d, 15d, false, true), new("cr", "Amount", IsAmount: true),
             }
         };
         var side = new List<(List<(string text, decimal? amt, long? accountId)> dr,
@@ -149,9 +149,9 @@ public partial class ReportService
 
     public async Task<decimal> NetProfitAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
-        var nets = await AccountNetsAsync(db, to);
-        var closingStock = await ClosingStockValueAsync(db, to, respectAsOnOverride: false);
+        await using var db = await factory.CreateDbContextAsync();
+        var nets = await AccountNetBalancesAsync(db, to);
+        var closingStock = await ComputeClosingStockValueAsync(db, to);
         var openingStock = await OpeningStockValueAsync(db, to);
 
         decimal sales = -nets.Where(a => IsSales(a)).Sum(a => a.Net);
@@ -169,9 +169,9 @@ public partial class ReportService
     // ---------------- Balance Sheet ----------------------------------------------
     public async Task<ReportResult> BalanceSheetAsync(DateOnly asOn)
     {
-        await using var db = await bfg.CreateDbContextAsync();
-        var nets = await AccountNetsAsync(db, asOn);
-        var closingStock = await ClosingStockValueAsync(db, asOn, respectAsOnOverride: false);
+        await using var db = await factory.CreateDbContextAsync();
+        var nets = await AccountNetBalancesAsync(db, asOn);
+        var closingStock = await ComputeClosingStockValueAsync(db, asOn);
         var openingStock = await OpeningStockValueAsync(db, asOn);
 
         // Profit is the negated sum of every income and expense net plus the stock movement, so it
@@ -186,12 +186,12 @@ public partial class ReportService
             SubTitle = $"As on {Date(asOn)}",
             Columns = new()
             {
-                new("lp", "Liabilities"), new("la", "Amount", IsNumeric: true),
-                new("ap", "Assets"), new("aa", "Amount", IsNumeric: true),
+                new("lp", "Liabilities"), new("la", "Amount", IsAmount: true),
+                new("ap", "Assets"), new("aa", "Amount", IsAmount: true),
             }
         };
 
-        var liabilities = nets.Where(a => a.Nature is AccountNature.Liability or AccountNature.Capital)
+        var liabilities = nets.Where(a => a.Nature is AccountNature.Liability or AccountNature.Equity)
             .Select(a => (name: a.Name, amt: -a.Net))
             .Where(x => x.amt != 0)
             .OrderBy(x => x.name)
@@ -235,7 +235,7 @@ public partial class ReportService
         bool C(string s) => rootGroup.Contains(s, StringComparison.OrdinalIgnoreCase);
         // Checks run in order, so a root group matching several words takes the first section;
         // "Loan" with "Advance" is not treated as a loan.
-        if (nature == AccountNature.Capital || C("Capital")) return "Capital Account";
+        if (nature == AccountNature.Equity || C("Capital")) return "Capital Account";
         if (C("Loan") && !C("Advance") || C("Overdraft") || C("Bank OD") || C("Unsecured") || C("Secured")) return "Loans (Liability)";
         if (C("Suspense")) return "Suspense A/c";
         if (C("Branch") || C("Division")) return "Branch / Divisions";

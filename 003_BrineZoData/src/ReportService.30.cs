@@ -9,7 +9,7 @@ namespace BrineZo.Data {
         public async Task<KatmaResult> GetKatmaAsync(long accountId,DateOnly from,DateOnly to,DateOnly onDate,decimal rate,decimal openingRate,IReadOnlyList<KatmaCondition> conditions,bool basis360,int daysBasis365) {
             // Ledger rows are read up to the end date only; rows before the start date are summed
             // into the opening entry.
-            await using var db=await _dbFactory.CreateDbContextAsync();
+            await using var db=await factory.CreateDbContextAsync();
             var ledger=await db.LedgerEntries.AsNoTracking()
                 .Where(e=>e.AccountId==accountId&&e.EntryDate<=to)
                 .Select(e=>new {e.Debit,e.Credit,e.EntryDate,e.DocumentId,e.EntryNo,e.IsOpening})

@@ -10,7 +10,7 @@ public partial class ReportService
     public async Task<ReportResult> LedgerReportAsync(long accountId, DateOnly from, DateOnly to,
         bool detailed)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // SingleAsync throws when the account id does not exist.
         var ac = await db.Accounts.AsNoTracking().SingleAsync(a => a.Id == accountId);
         // Grouping on a constant gives one row of sums over all earlier entries, or null when

@@ -14,7 +14,7 @@ public partial class ReportService
     public async Task<(decimal openingOutstanding, List<LedgerLine> lines)> Ledger(
         string name, DateOnly from, DateOnly to, bool includeOpeningEntries = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // A name matching no account gives a zero opening and no lines, not an error; the match
         // ignores case, and if several accounts match, only the first one found is used.
         if (await db.Accounts.AsNoTracking()

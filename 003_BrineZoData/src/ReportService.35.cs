@@ -13,7 +13,7 @@ public partial class ReportService
     public async Task<ReportResult?> BuildCommodityAsync(bool isHrdf, string feeHeader, string title,
         DateOnly from, DateOnly to, long? partyId, long? itemId, bool includeFormJSelf)
     {
-        using var db = await dbf.CreateDbContextAsync();
+        using var db = await factory.CreateDbContextAsync();
         // Form-J lines count only as self purchases with no buyer party. The party filter matches
         // either the document's party or the line's farmer, so one party can appear through both.
         var lines = await db.DocumentLines.AsNoTracking()
@@ -53,12 +53,12 @@ public partial class ReportService
             Landscape = false,
             Columns =
             [
-                new("date", "Date", W: 1.2), new("no", "Form-I No", false, false, 1.0, 0, 0, true),
-                .. (gpShow ? new[] { new ReportColumn("gatepass", "GP.No.", W: 1.1) } : Array.Empty<ReportColumn>()),
-                new("piref", "PI / Ref No"), new("party", "Party Name", W: gpShow ? 2.2 : 2.4),
-                new("item", "Commodity", W: 1.6), new("bags", "Units", Dec: true, W: 0.7), new("pack", "Pack", Dec: true, W: 0.6),
-                new("extra", "Extra", false, true, 0.6, 0, 0, true), new("qty", "Quantity", Dec: true, W: gpShow ? 1.0 : 0.9),
-                new("rate", "Rate", Money: true, W: 1.1), new("amount", "Amount", Money: true, W: 1.3), new("fee", feeHeader, Money: true, W: 1.1),
+                new("date", "Date", Width: 1.2), new("no", "Form-I No", false, false, 1.0, 0, 0, true),
+                .. (gpShow ? new[] { new ReportColumn("gatepass", "GP.No.", Width: 1.1) } : Array.Empty<ReportColumn>()),
+                new("piref", "PI / Ref No"), new("party", "Party Name", Width: gpShow ? 2.2 : 2.4),
+                new("item", "Commodity", Width: 1.6), new("bags", "Units", IsQty: true, Width: 0.7), new("pack", "Pack", IsQty: true, Width: 0.6),
+                new("extra", "Extra", false, true, 0.6, 0, 0, true), new("qty", "Quantity", IsQty: true, Width: gpShow ? 1.0 : 0.9),
+                new("rate", "Rate", IsAmount: true, Width: 1.1), new("amount", "Amount", IsAmount: true, Width: 1.3), new("fee", feeHeader, IsAmount: true, Width: 1.1),
             ],
         };
         // Rate and pack are not totalled, because summing them gives no meaningful figure.

@@ -11,7 +11,7 @@ public partial class ReportService
     private async Task<ReportResult> ChargeRegisterAsync(string? onlyDocType, DateOnly from, DateOnly to, string chargeCode,
         long? partyId, long? itemId, bool jListStyle, string title)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         List<long> docIds;
         Dictionary<long, decimal> levy;
         if (onlyDocType != null)
@@ -117,7 +117,7 @@ public partial class ReportService
                     ["no"] = x.d.DocNo,
                     ["type"] = DocTypes.All.TryGetValue(x.d.DocTypeCode, out var cfg) ? cfg.ShortName : x.d.DocTypeCode,
                     ["gatepass"] = x.l.GatePassNo ?? "",
-                    ["party"] = x.l.FarmerParty != null ? PartyLabel(x.l.FarmerParty) : PartyLabel(x.d.Party),
+                    ["party"] = x.l.FarmerParty != null ? PartyWithCity(x.l.FarmerParty) : PartyWithCity(x.d.Party),
                     ["purchaser"] = x.l.BuyerParty?.Name ?? (x.d.DocTypeCode == "FORM_J" ? "Self" : ""),
                     ["item"] = itemName,
                     ["bags"] = Qty(x.l.Bags),

@@ -8,7 +8,7 @@ public partial class ReportService
 {
     public async Task<ReportResult> DheriMarkedByHandAsync(DateOnly asOn)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Keyed by SourceLineId, so the dictionary load fails if two marks dated on or before asOn
         // share one source line.
         var marks = await db.DheriMarks.AsNoTracking().Where(m => m.MarkedOn <= asOn).ToDictionaryAsync(m => m.SourceLineId);

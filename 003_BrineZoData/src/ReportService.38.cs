@@ -11,9 +11,9 @@ namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<ReportResult> BalanceSheetAsync(DateOnly from, DateOnly to, string? groupNameFilter, long? groupId)
+    public async Task<ReportResult> PartyBalancesAsync(DateOnly from, DateOnly to, long? groupId, string? groupNameFilter)
     {
-        await using var db = await dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         var accountNames = await db.Accounts.AsNoTracking().Select(a => new {a.Id, a.Name, a.AccountGroupId}).ToListAsync();
         var names = accountNames.ToDictionary(a => a.Id, a => a.Name);

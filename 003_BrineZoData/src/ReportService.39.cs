@@ -16,7 +16,7 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> PendingDheriAsync(DateOnly asOn)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         // already billed source lines (union)
         var srcBilledA = await db.DocumentLines.AsNoTracking()
@@ -42,7 +42,7 @@ public partial class ReportService
             new ReportColumn("date","Date",Width:0.9), new ReportColumn("no","Form-J No"),
             new ReportColumn("farmer","Farmer",Width:1.8), new ReportColumn("purchaser","Purchaser",Width:1.8),
             new ReportColumn("item","Commodity"),
-            new ReportColumn("bags","Units",Right:true,Width:0.7), new ReportColumn("qty","Qty",Right:true,Width:0.7),
+            new ReportColumn("bags","Units",IsQty: true,Width:0.7), new ReportColumn("qty","Qty",IsQty: true,Width:0.7),
             new ReportColumn("amount","Amount",true,Width:1.1)
         });
         decimal amt = 0;

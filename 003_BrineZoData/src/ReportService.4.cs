@@ -15,9 +15,9 @@ public partial class ReportService
 
     public async Task<BalanceSheetResult> BalanceSheetTreeAsync(DateOnly asOn, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
-        var nets = await AccountNetsAsync(db, asOn);
-        decimal closingStock = await ClosingStockValueAsync(db, asOn);            // booking-basis rule, shared with ESB
+        await using var db = await factory.CreateDbContextAsync();
+        var nets = await AccountNetBalancesAsync(db, asOn);
+        decimal closingStock = await ComputeClosingStockValueAsync(db, asOn);            // booking-basis rule, shared with ESB
         decimal openingStock = await OpeningStockValueAsync(db, asOn);
         // period result: income/gain net, closing stock in, opening stock out
         decimal periodResult = MoneyMath.Round2(-nets.Where(a => a.Nature is AccountNature.Income or AccountNature.Gain).Sum(a => a.Net)
@@ -126,7 +126,7 @@ public partial class ReportService
     // ---------- Dashboard (Tally BARGAIN LEDGER parity — EntityProc5.txt) ----------
     public async Task<DashboardData> DashboardAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         string modeS = (await ConfigService.GetModeAsync(db)).ToString();         // "ENCODE"|"VIEWPOINT" (legacy "BARGAIN" accepted)
 
         // 1. Bookings — own stored Encode/Final state, filtered by Mode (as the Diary grid).
@@ -227,8 +227,8 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> GroupTrialBalanceAsync(DateOnly asOn, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
-        var nets = await AccountNetsAsync(db, asOn);
+        await using var db = await factory.CreateDbContextAsync();
+        var nets = await AccountNetBalancesAsync(db, asOn);
         var groups = GroupTree.Arrange(await db.AccountGroups.AsNoTracking().ToListAsync());
 
         var rr = new ReportResult
@@ -305,7 +305,7 @@ public partial class ReportService
     // ---------- Dr-Cr & Inward-Outward registers (EntityProc7/9 encode-column listers) ----------
     public async Task<ReportResult> DrCrNoteRegisterAsync(DateOnly from, DateOnly to, int side = 0, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var q = db.Entries.AsNoTracking().Where(e => e.EntryType == EntryType.Record
             && e.EntryDate >= from && e.EntryDate <= to
             && e.Items.Any(i => i.Account.Nature == AccountNature.ControlGst || i.Account.Nature == AccountNature.ControlDuty));
@@ -384,7 +384,7 @@ public partial class ReportService
 
     public async Task<ReportResult> InwardOutwardRegisterAsync(DateOnly from, DateOnly to, int side = 0, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Store-entry sub-books: Column6 = "I"/"O" (EntityProc7.txt:15356-15435).
         // No Bargain-Recording arm here — a bargain booked under the transporter is a sale/receipt by deduction (§13).
         string ch = side switch { 1 => "O", 2 => "I", _ => "" };

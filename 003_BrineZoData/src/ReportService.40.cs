@@ -19,7 +19,7 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> DheriPendingAsync(DateOnly asOn)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // lines already taken up by a line of a posted document
         var billed = await db.DocumentLines.AsNoTracking()
             .Where(l => l.SourceLineId != null)

@@ -15,7 +15,7 @@ public partial class ReportService
     /// </summary>
     private async Task<List<SaleFormIRow>> SaleFormAsync(IEnumerable<string> docTypeCodes, DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var codes = docTypeCodes.ToList();
         // An empty code list would match nothing, so the queries are skipped.
         if (codes.Count == 0) return [];

@@ -11,7 +11,7 @@ public partial class ReportService
 
     public async Task<ReportResult> StockBalance(DateOnly asOn)
     {
-        await using var db = await Factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Only self-owned stock dated on or before asOn is counted, so the balance includes the
         // whole of that day.
         var grp = await Moves(db).AsNoTracking()
@@ -27,9 +27,9 @@ public partial class ReportService
         {
             Title = "Stock Balance", SubTitle = $"As on {Date(asOn)}",
             Columns = [ new("item", "Commodity"), new("unit", "Unit"),
-                new("inQty", "In Qty", Numeric: true), new("outQty", "Out Qty", Numeric: true),
-                new("balQty", "Balance Qty", Numeric: true), new("balBags", "Balance Units", Numeric: true),
-                new("avgRate", "Avg Rate", Money: true), new("value", "Value", Money: true) ]
+                new("inQty", "In Qty", IsQty: true), new("outQty", "Out Qty", IsQty: true),
+                new("balQty", "Balance Qty", IsQty: true), new("balBags", "Balance Units", IsQty: true),
+                new("avgRate", "Avg Rate", IsAmount: true), new("value", "Value", IsAmount: true) ]
         };
         decimal total = 0;
         // Rows are regrouped per commodity in memory because the query yields up to two rows per

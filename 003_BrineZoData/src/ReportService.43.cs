@@ -8,7 +8,7 @@ public partial class ReportService
     /// movement in the range with the running balance.</summary>
     public async Task<ReportResult> StockDetailReportAsync(long itemId, DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // SingleAsync throws when the item id does not exist, so a missing item fails the report
         // rather than giving an empty one.
         var item = await db.Items.AsNoTracking().Include(i => i.Unit).SingleAsync(i => i.Id == itemId);
@@ -78,7 +78,7 @@ public partial class ReportService
     /// StockMoveService.TaggedOut.</summary>
     public async Task<List<TagPrintRow>> TagPrintAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Rows come sorted by invoice date and then by third party item.
         var rows = await (
             from si in db.SaleItems.AsNoTracking()

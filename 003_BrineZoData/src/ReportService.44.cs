@@ -13,7 +13,7 @@ public partial class ReportService
     {
         // A fresh context per call, disposed on return; rows come back untracked, so edits to them
         // are never saved.
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
 
         // Inward Form-I lines from posted documents with a party, dated within from..to inclusive
         // at both ends. Order is date, then document Id, then line number, so lines of one

@@ -11,7 +11,7 @@ public partial class ReportService
     /// with the TDS due on every party over it.</summary>
     public async Task<ReportResult> TdsOnSaleStatementAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await _factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var cfg = TdsConfig.FromSettings(await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value));
         // Every document type that supports TDS on sale.
         var saleTypes = DocTypes.All.Values.Where(c => c.SupportsSaleTds).Select(c => c.Code).ToList();

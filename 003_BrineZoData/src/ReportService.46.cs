@@ -44,7 +44,7 @@ public partial class ReportService
     public async Task<TdsDetailResult> TdsDetailAsync(
         long partyId, DateOnly from, DateOnly to, bool sale, string head)
     {
-        await using var db = await _dbf.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var settings = await db.Settings.AsNoTracking()
             .ToDictionaryAsync(s => s.Key, s => s.Value);
         // Rates and on/off switches come from the Settings table, read fresh on every call.

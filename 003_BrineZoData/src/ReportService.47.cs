@@ -15,7 +15,7 @@ public partial class ReportService
     public async Task<TdsStmtResult> BuildTdsStatementAsync(DateOnly from, DateOnly to, bool sale,
         string? head = null)
     {
-        await using var db = await _dbf.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var sets = await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value);
         var cfg = TdsConfig.FromSettings(sets);
         var rows = new List<TdsStmtRow>();

@@ -59,10 +59,10 @@ public partial class ReportService
             SubTitle = "As on " + Date(asOn),
             Columns =
             [
-                new ReportColumn("cr_particulars", "Particulars", wide: true, width: 2),
-                new ReportColumn("cr_amount", "Amount (Cr.)", numeric: true, width: 1.3),
-                new ReportColumn("dr_particulars", "Particulars", wide: true, width: 2, gap: 15),
-                new ReportColumn("dr_amount", "Amount (Dr.)", numeric: true, width: 1.3),
+                new ReportColumn("cr_particulars", "Particulars", Width: 2),
+                new ReportColumn("cr_amount", "Amount (Cr.)", IsQty: true, Width: 1.3),
+                new ReportColumn("dr_particulars", "Particulars", Width: 2, PadLeft: 15),
+                new ReportColumn("dr_amount", "Amount (Dr.)", IsQty: true, Width: 1.3),
             ],
         };
 

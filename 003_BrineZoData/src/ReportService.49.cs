@@ -14,7 +14,7 @@ public partial class ReportService
     private async Task<ReportResult> TaxRegisterAsync(TaxType kind, DateOnly from, DateOnly to,
         string title)
     {
-        await using var p = await bfg.CreateDbContextAsync();
+        await using var p = await factory.CreateDbContextAsync();
         // AsNoTracking because the rows are only read; Include loads Party so name and PAN can be
         // shown without another query.
         var rows = await p.DocumentTaxes.AsNoTracking()
@@ -34,9 +34,9 @@ public partial class ReportService
             {
                 new("date", "Date"), new("no", "Doc No"), new("party", "Party"),
                 new("pan", "PAN"), new("section", "Section"),
-                new("base", "Base Value", Numeric: true),
+                new("base", "Base Value", IsAmount: true),
                 new("rate", "Rate %"),
-                new("tax", "Tax", Numeric: true)
+                new("tax", "Tax", IsAmount: true)
             }
         };
         // Party, PAN and section fall back to empty text so a missing value never leaves a cell

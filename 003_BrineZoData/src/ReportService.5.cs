@@ -13,7 +13,7 @@ public partial class ReportService
     /// <summary>Delivery Challan Register. Detailed mode shows the item lines under each challan.</summary>
     public async Task<ReportResult> DeliveryChallanRegisterAsync(DateOnly from, DateOnly to, bool detailed = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         IQueryable<Document> q = Docs(db).AsNoTracking().Include(d => d.Party);
         if (detailed) q = q.Include(d => d.Lines).ThenInclude(l => l.Item);
         // The date range is inclusive at both ends. Ordering by Id after date keeps same-day
@@ -29,8 +29,8 @@ public partial class ReportService
             Columns = new List<ReportColumn>
             {
                 new("date", "Date", Width: 0.9), new("no", "No", Width: 1.1), new("party", "Party", Width: 2.2),
-                new("vehicle", "Vehicle No", Width: 1.2), new("commodity", "Commodity", Width: 2), new("bags", "Units", Right: true, Width: 0.9),
-                new("qty", "Qty", Right: true, Width: 1), new("amount", "Amount", Money: true, Width: 1.2),
+                new("vehicle", "Vehicle No", Width: 1.2), new("commodity", "Commodity", Width: 2), new("bags", "Units", IsQty: true, Width: 0.9),
+                new("qty", "Qty", IsQty: true, Width: 1), new("amount", "Amount", IsAmount: true, Width: 1.2),
             },
         };
         decimal bags = 0, qty = 0, amount = 0;
@@ -66,7 +66,7 @@ public partial class ReportService
     public async Task<ReportResult> DispatchRegisterAsync(DateOnly from, DateOnly to, long? partyId = null,
         string? vehicle = null, string? grNo = null, string? driver = null, bool vehicleOnly = false)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // A dispatch is any stock-issuing document plus delivery challans: the direction filter
         // makes this survive extra/renamed doc types.
         var types = BrineZo.Domain.DocTypes.All.Values.Where(c => c.Stock == BrineZo.Domain.StockDirection.Out).Select(c => c.Code).Append("DELIVERY_CHALLAN")
@@ -88,8 +88,8 @@ public partial class ReportService
             {
                 new("date", "Date", Width: 0.9), new("no", "No.", Width: 0.9), new("party", "Party Name", Width: 2.2),
                 new("vehicle", "Vehicle No", Width: 1.1), new("grno", "GR No", Width: 0.9), new("grdate", "GR Date", Width: 0.9),
-                new("bags", "Units", Right: true, Width: 0.75), new("qty", "Qty", Right: true, Width: 0.9),
-                new("amount", "Amount", Money: true, Width: 1.2), new("freight", "Freight Amt", Money: true, Width: 1.1),
+                new("bags", "Units", IsQty: true, Width: 0.75), new("qty", "Qty", IsQty: true, Width: 0.9),
+                new("amount", "Amount", IsAmount: true, Width: 1.2), new("freight", "Freight Amt", IsAmount: true, Width: 1.1),
                 new("driver", "Driver Name", Width: 1.4),
             },
         };
@@ -161,7 +161,7 @@ public partial class ReportService
     /// amounts and average rates. Items with no opening and no movement in the period don't show.</summary>
     public async Task<ReportResult> AverageRateAsync(DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // Moves after the period are excluded here; those before it are still loaded because they
         // make up the opening balance.
         var moves = await Moves(db).AsNoTracking()
@@ -173,9 +173,9 @@ public partial class ReportService
             Title = "Average Rate", SubTitle = $"{Date(from)} to {Date(to)}", Columns = new List<ReportColumn>
             {
                 new("item", "Commodity", Width: 1.8),
-                new("openQty", "Opening Qty", Right: true), new("openAmt", "Opening Amount", Money: true), new("openAvg", "Opening Avg Rate", Money: true),
-                new("inQty", "In/Pur Qty", Right: true), new("inAmt", "In/Pur Amount", Money: true), new("inAvg", "In/Pur Avg Rate", Money: true),
-                new("outQty", "Out/Sale Qty", Right: true), new("outAmt", "Out/Sale Amount", Money: true), new("outAvg", "Out/Sale Avg Rate", Money: true),
+                new("openQty", "Opening Qty", IsQty: true), new("openAmt", "Opening Amount", IsAmount: true), new("openAvg", "Opening Avg Rate", IsAmount: true),
+                new("inQty", "In/Pur Qty", IsQty: true), new("inAmt", "In/Pur Amount", IsAmount: true), new("inAvg", "In/Pur Avg Rate", IsAmount: true),
+                new("outQty", "Out/Sale Qty", IsQty: true), new("outAmt", "Out/Sale Amount", IsAmount: true), new("outAvg", "Out/Sale Avg Rate", IsAmount: true),
             },
         };
         // Items are grouped by name, not id, so two items that share a name merge into one row.
@@ -204,9 +204,9 @@ public partial class ReportService
             result.Rows.Add(new Dictionary<string, string>
             {
                 ["item"] = itemGroup.Key,
-                ["openQty"] = Num(openQty), ["openAmt"] = Amt(openAmt), ["openAvg"] = openQty != 0 ? MoneyZ(avgRate) : "",
-                ["inQty"] = Num(inQty), ["inAmt"] = Amt(inAmt), ["inAvg"] = Avg(inAmt, inQty),
-                ["outQty"] = Num(outQty), ["outAmt"] = Amt(outAmt), ["outAvg"] = Avg(outAmt, outQty),
+                ["openQty"] = Qty(openQty), ["openAmt"] = Money(openAmt), ["openAvg"] = openQty != 0 ? MoneyZ(avgRate) : "",
+                ["inQty"] = Qty(inQty), ["inAmt"] = Money(inAmt), ["inAvg"] = AverageRate(inAmt, inQty),
+                ["outQty"] = Qty(outQty), ["outAmt"] = Money(outAmt), ["outAvg"] = AverageRate(outAmt, outQty),
             });
         }
         return result;

@@ -1,9 +1,7 @@
 using System.Text.Json;
-using BrineZo.Data.Entities;
 using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Reports;
 using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
@@ -18,10 +16,10 @@ public partial class ReportService
     /// with their total.</summary>
     public async Task<ReportResult> DepreciationChartAsync(DateOnly asOn)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // These are balances as on the date, so the chart shows the written-down value of what has
         // been posted so far.
-        var a = await AccountNetsAsync(db, asOn);
+        var a = await AccountNetBalancesAsync(db, asOn);
         var rows = new ReportResult
         {
             Title = "Depreciation Chart (Fixed Assets)",
@@ -29,7 +27,7 @@ public partial class ReportService
             Columns = new List<ReportColumn>
             {
                 new("name", "Fixed Asset"),
-                new("wdv", "Balance (WDV)", Money: true)
+                new("wdv", "Balance (WDV)", IsAmount: true)
             }
         };
         decimal total = 0;
@@ -60,17 +58,17 @@ public partial class ReportService
         string head, BrineZo.Domain.Engines.TdsConfig cfg) => head.ToUpperInvariant() switch
     {
         "INTEREST" => (cfg.InterestRate, cfg.InterestThreshold,
-            c => CodeNorm(c) == "INTEREST"),
+            c => NormalizeCode(c) == "INTEREST"),
         "LABOUR" => (cfg.LabourRate, cfg.LabourThreshold,
-            c => { var n = CodeNorm(c); return n == "LABOUR" || n == "PALLEDARI" || n == "LOADING"; }),
+            c => { var n = NormalizeCode(c); return n == "LABOUR" || n == "PALLEDARI" || n == "LOADING"; }),
         "FREIGHT" => (cfg.FreightRate, cfg.FreightThreshold,
-            c => { var n = CodeNorm(c); return n == "FREIGHT" || n == "CARTAGE"; }),
+            c => { var n = NormalizeCode(c); return n == "FREIGHT" || n == "CARTAGE"; }),
         "OTHERS" or "OTHER" => (cfg.OtherRate, cfg.OtherThreshold,
-            c => { var n = CodeNorm(c); return n is not ("COMMISSION" or "MARKET_FEE" or "DAMI" or "HRDF"
+            c => { var n = NormalizeCode(c); return n is not ("COMMISSION" or "MARKET_FEE" or "DAMI" or "HRDF"
                 or "DALALI" or "LABOUR" or "AUCTION" or "LOADING" or "FREIGHT" or "CARTAGE"
                 or "BARDANA" or "AUCTION_FEE" or "INTEREST" or "PALLEDARI" or "BONUS"); }),
         _ => (cfg.CommissionRate, cfg.CommissionThreshold,
-            c => CodeNorm(c) switch
+            c => NormalizeCode(c) switch
             {
                 "COMMISSION" => cfg.OnCommission,
                 "DAMI" => cfg.OnDami,
@@ -83,7 +81,7 @@ public partial class ReportService
     // Statement over ledger rows: one row per posted withholding entry.
     private async Task<ReportResult> WithholdingStatementAsync(string title, TaxType kind, DateOnly from, DateOnly to)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var f = from.ToBsDate(); var t2 = to.ToBsDate();
         // Only system-posted entries of this tax kind with a positive credit count as deductions.
         // Debit-side reversals are not listed.
@@ -97,10 +95,10 @@ public partial class ReportService
             Title = title, SubTitle = $"BS {BsCalendar.FromBs(from):dd-MM-yyyy} to {BsCalendar.FromBs(to):dd-MM-yyyy}",
             Columns = new List<ReportColumn>
             {
-                new("date", "Date", InitialWidth: 110),
-                new("type", "Type", InitialWidth: 170),
-                new("docno", "#", Align: ColumnAlign.Center, InitialWidth: 70),
-                new("amount", "Deducted", Money: true)
+                new("date", "Date", Width: 1.1),
+                new("type", "Type", Width: 1.7),
+                new("docno", "#", Width: 0.7),
+                new("amount", "Deducted", IsAmount: true)
             }
         };
         decimal total = 0;
@@ -141,7 +139,7 @@ public partial class ReportService
         string[] defaultTypes, DateOnly from, DateOnly to, bool billByBill,
         IReadOnlyCollection<string>? docTypeCodes)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // A null or empty selection falls back to the register's default document types.
         var types = docTypeCodes is { Count: > 0 } ? docTypeCodes.ToArray() : defaultTypes;
         var f = from.ToBsDate(); var t2 = to.ToBsDate();
@@ -159,28 +157,28 @@ public partial class ReportService
             Title = title, SubTitle = $"BS {BsCalendar.FromBs(from):dd-MM-yyyy} to {BsCalendar.FromBs(to):dd-MM-yyyy}",
             Columns = new List<ReportColumn>
             {
-                new("date", "Date", InitialWidth: 110),
-                new("type", "Type", InitialWidth: 170),
-                new("docno", "#", Align: ColumnAlign.Center, InitialWidth: 70),
-                new("refno", "Ref No", InitialWidth: 100),
-                new("party", "Party", InitialWidth: 230),
-                new("gstin", "GSTIN", InitialWidth: 170),
-                new("gsttype", "GST Type", InitialWidth: 95),
-                new("taxable", "Taxable", Money: true),
-                new("igstrate", "IGST %", Money: true),
-                new("igst", "IGST", Money: true),
-                new("cgstrate", "CGST %", Money: true),
-                new("cgst", "CGST", Money: true),
-                new("sgstrate", "SGST %", Money: true),
-                new("sgst", "SGST", Money: true),
-                new("total", "Total", Money: true)
+                new("date", "Date", Width: 1.1),
+                new("type", "Type", Width: 1.7),
+                new("docno", "#", Width: 0.7),
+                new("refno", "Ref No", Width: 1.0),
+                new("party", "Party", Width: 2.3),
+                new("gstin", "GSTIN", Width: 1.7),
+                new("gsttype", "GST Type", Width: 0.95),
+                new("taxable", "Taxable", IsAmount: true),
+                new("igstrate", "IGST %", IsAmount: true),
+                new("igst", "IGST", IsAmount: true),
+                new("cgstrate", "CGST %", IsAmount: true),
+                new("cgst", "CGST", IsAmount: true),
+                new("sgstrate", "SGST %", IsAmount: true),
+                new("sgst", "SGST", IsAmount: true),
+                new("total", "Total", IsAmount: true)
             }
         };
 
         if (billByBill)
         {
             // Ledger balances are taken as on the end date, not the start.
-            var a = await AccountNetsAsync(db, to);
+            var a = await AccountNetBalancesAsync(db, to);
             decimal outstanding = 0;
             foreach (var d in docs)
             {
@@ -229,9 +227,9 @@ public partial class ReportService
                 ["party"] = d.IsCancelled ? "(cancelled) " + (d.Party?.Name ?? "") : d.Party?.Name ?? "",
                 ["gstin"] = d.Party?.Gstin ?? "", ["gsttype"] = GstTypeOf(d),
                 ["taxable"] = MoneyZ(d.IsCancelled ? 0 : taxable),
-                ["igstrate"] = ZeroAsEmpty(igstRate), ["igst"] = ZeroAsEmpty(d.IgstAmount),
-                ["cgstrate"] = ZeroAsEmpty(halfRate), ["cgst"] = ZeroAsEmpty(d.CgstAmount),
-                ["sgstrate"] = ZeroAsEmpty(halfRate), ["sgst"] = ZeroAsEmpty(d.SgstAmount),
+                ["igstrate"] = Money(igstRate), ["igst"] = Money(d.IgstAmount),
+                ["cgstrate"] = Money(halfRate), ["cgst"] = Money(d.CgstAmount),
+                ["sgstrate"] = Money(halfRate), ["sgst"] = Money(d.SgstAmount),
                 ["total"] = MoneyZ(d.IsCancelled ? 0 : d.GrandTotal)
             });
         }
@@ -301,7 +299,7 @@ public partial class ReportService
     private async Task<Gstr1Return> GstrBuildAsync(DateOnly from, DateOnly to, string companyGstin,
         string companyStateCode, string[] types, bool inward)
     {
-        await using var db = await bfg.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         var f = from.ToBsDate(); var t2 = to.ToBsDate();
         var docs = await db.Documents.AsNoTracking()
             .Include(d => d.Party).ThenInclude(p => p!.State)

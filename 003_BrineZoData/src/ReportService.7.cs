@@ -62,13 +62,13 @@ public partial class ReportService
         r.Columns =
         [
             new("section", "Section", Width: 2.4),
-            new("count", "Count", Numeric: true, Width: 0.8),
-            new("taxable", "Taxable Value", Money: true, Width: 1.2),
-            new("igst", "IGST", Money: true),
-            new("cgst", "CGST", Money: true),
-            new("sgst", "SGST/UTGST", Money: true),
-            new("tax", "Total Tax", Money: true),
-            new("invoice", "Invoice Value", Money: true, Width: 1.2),
+            new("count", "Count", IsQty: true, Width: 0.8),
+            new("taxable", "Taxable Value", IsAmount: true, Width: 1.2),
+            new("igst", "IGST", IsAmount: true),
+            new("cgst", "CGST", IsAmount: true),
+            new("sgst", "SGST/UTGST", IsAmount: true),
+            new("tax", "Total Tax", IsAmount: true),
+            new("invoice", "Invoice Value", IsAmount: true, Width: 1.2),
         ];
 
         Line(
@@ -235,13 +235,13 @@ public partial class ReportService
             new("podate", "Portal Date", Width: 0.9),
             new("bill", "Book Bill No"),
             new("supplier", "Supplier", Width: 1.5),
-            new("amt", "Amount", Money: true, Width: 1.0),
+            new("amt", "Amount", IsAmount: true, Width: 1.0),
             new("account", "Account", Width: 1.4),
             new("narration", "Narration", Width: 2.0),
             new("voucher", "Voucher", Width: 0.9),
             new("podoc", "Portal Doc No"),
             new("portalsup", "Portal Supplier", Width: 1.5),
-            new("portalamt", "Portal Amount", Money: true, Width: 1.0),
+            new("portalamt", "Portal Amount", IsAmount: true, Width: 1.0),
         ];
 
         foreach (var d in devs)
@@ -504,7 +504,7 @@ public partial class ReportService
     /// <summary>Form L-1.</summary>
     public async Task<ReportResult> FormL1Async(DateOnly from, DateOnly to, long? purchaserPartyId = null)
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         var csv = c.TaxTypeMasters.AsNoTracking().Where(t => t.Type == "Commodity").ToDictionary(t => t.Id, t => t);
         var vouchers = await BrineZo.Domain.Engines.PurchaseRegister.LoadAsync(from, to, purchaserPartyId: purchaserPartyId);
         var commName = purchaserPartyId is null
@@ -529,21 +529,21 @@ public partial class ReportService
             new("type", "Type", Width: 0.7),
             new("bill", "Bill No"),
             new("custGstin", "Cust GSTIN"),
-            new("invoice", "Invoice Amt", Money: true, Width: 1.1),
-            new("taxable", "Taxable Amt", Money: true, Width: 1.1),
-            new("irecov", "Irecoverable", Money: true, Width: 0.8),
+            new("invoice", "Invoice Amt", IsAmount: true, Width: 1.1),
+            new("taxable", "Taxable Amt", IsAmount: true, Width: 1.1),
+            new("irecov", "Irecoverable", IsAmount: true, Width: 0.8),
             new("supplier", "Supplier", Width: 1.6),
             new("supGstin", "Supplier GSTIN"),
             new("commodity", "Commodity", Width: 1.5),
             new("state", "State", Width: 0.7),
-            new("rate", "Rate", Numeric: true, Width: 0.9),
+            new("rate", "Rate", IsQty: true, Width: 0.9),
             new("narration", "Narration", Width: 1.8),
             new("flag", "Flag", Width: 0.7),
-            new("cgst", "CGST", Money: true),
-            new("sgst", "SGST", Money: true),
-            new("igst", "IGST", Money: true),
-            new("cess", "Cess", Money: true),
-            new("itotal", "ITotal", Money: true, Width: 1.1),
+            new("cgst", "CGST", IsAmount: true),
+            new("sgst", "SGST", IsAmount: true),
+            new("igst", "IGST", IsAmount: true),
+            new("cess", "Cess", IsAmount: true),
+            new("itotal", "ITotal", IsAmount: true, Width: 1.1),
             new("ecomm", "E-Comm", Width: 0.7),
         ];
 
@@ -610,7 +610,7 @@ public partial class ReportService
     /// <summary>Distinct amounts debited by expense ledgers tagged <paramref name="chargeCode"/> (market fee / RD tax) in Bank and Cash Payment vouchers over the period — from the book, not a hardcoded list.</summary>
     public async Task<List<MarketFeePayment>> GetLevyPaymentsAsync(string chargeCode, DateOnly from, DateOnly to)
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         var levies = await c.Accounts.AsNoTracking().Where(a => (a.ChargeCode ?? "") == chargeCode).Select(a => a.Id).ToListAsync();
         return await c.LedgerEntries.AsNoTracking()
             .Where(e => levies.Contains(e.AccountId) && e.Debit > 0 && e.Vouchers!.Date >= from && e.Vouchers.Date <= to && (e.DocTypeCode == "Bnk" || e.DocTypeCode == "Csh"))
@@ -621,7 +621,7 @@ public partial class ReportService
     /// <summary>Form E.</summary>
     public async Task<ReportResult> FormEAsync(DateOnly from, DateOnly to, long? purchaserPartyId = null)
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         var csv = c.TaxTypeMasters.AsNoTracking().Where(t => t.Type == "Commodity").ToDictionary(t => t.Id, t => t);
         var vouchers = await BrineZo.Domain.Engines.PurchaseRegister.LoadAsync(from, to, purchaserPartyId: purchaserPartyId);
         var tds = await GetLevyPaymentsAsync(MasterData.MarketFeeCode, from, to);
@@ -635,11 +635,11 @@ public partial class ReportService
         r.Columns =
         [
             new("desc", "Description", Width: 1.6), new("unit", "Unit"), new("type", "Type", Width: 0.7),
-            new("date", "Date", Width: 0.8), new("bill", "Bill No"), new("invoice", "I.Amt", Money: true, Width: 1.1),
-            new("taxable", "TaxAmt", Money: true, Width: 1.1), new("mf", "MF", Money: true), new("hamali", "Hamali", Money: true),
-            new("narration", "Narration", Width: 1.8), new("flag", "Flag", Width: 0.7), new("cgst", "CGST", Money: true),
-            new("sgst", "SGST", Money: true), new("igst", "IGST", Money: true), new("cesstax", "Cess Tax", Money: true, Width: 0.9),
-            new("iitotal", "I->ITotal", Money: true, Width: 1.1), new("partymf", "Party MF"),
+            new("date", "Date", Width: 0.8), new("bill", "Bill No"), new("invoice", "I.Amt", IsAmount: true, Width: 1.1),
+            new("taxable", "TaxAmt", IsAmount: true, Width: 1.1), new("mf", "MF", IsAmount: true), new("hamali", "Hamali", IsAmount: true),
+            new("narration", "Narration", Width: 1.8), new("flag", "Flag", Width: 0.7), new("cgst", "CGST", IsAmount: true),
+            new("sgst", "SGST", IsAmount: true), new("igst", "IGST", IsAmount: true), new("cesstax", "Cess Tax", IsAmount: true, Width: 0.9),
+            new("iitotal", "I->ITotal", IsAmount: true, Width: 1.1), new("partymf", "Party MF"),
         ];
 
         foreach (var v in vouchers.Where(Qualifies))
@@ -698,7 +698,7 @@ public partial class ReportService
     /// </summary>
     public async Task<ReportResult> InterestAsync(DateOnly from, DateOnly to, decimal annualRate, bool debitOnly)
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
 
         // Stored interest preferences, when present, supply the rates.
         var prefs = await c.IflInterests.AsNoTracking().FirstOrDefaultAsync();
@@ -747,7 +747,7 @@ public partial class ReportService
         bool applyCondition = true
     )
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         // No start date is passed to the entry query, so earlier entries are loaded and can make
         // up the opening balance.
         var entries = await InterestEntriesAsync(c, e => e.AccountId == accountId, null, to, true);
@@ -756,7 +756,7 @@ public partial class ReportService
 
     public async Task<List<InterestEntry>> InterestEntriesByNameAsync(string ledgerName, DateOnly? from, DateOnly to, bool includeOpeningEntries)
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         // The ledger name is compared in lower case, and the first account that matches is used;
         // an unknown or null name returns an empty list.
         var name = (ledgerName ?? "").ToLower();
@@ -769,6 +769,8 @@ public partial class ReportService
         var accountId = found.Value;
         return await InterestEntriesAsync(c, e => e.AccountId == accountId, from, to, includeOpeningEntries);
     }
+
+    private static string Side(decimal amount) => amount >= 0 ? "Cr." : "Dr.";
 
     public static InterestResult ComputeInterest(
         List<InterestEntry> entries,
@@ -788,8 +790,6 @@ public partial class ReportService
         // credit side; a zero opening adds no row.
         var before = entries.Where(x => x.EntryDate < from).ToList();
         var opening = MoneyMath.Round2(before.Sum(x => x.Credit) - before.Sum(x => x.Debit));
-
-        static string Side(decimal amount) => amount >= 0 ? "Cr." : "Dr.";
 
         var rows = new List<Row>();
         if (opening != 0)
@@ -896,7 +896,7 @@ public partial class ReportService
 
     public async Task<List<string>> GetAccountGroupNamesAsync()
     {
-        await using var c = await bfg.CreateDbContextAsync();
+        await using var c = await factory.CreateDbContextAsync();
         var groups = await c.AccountGroups.AsNoTracking().ToListAsync();
         // Names come back in the order GroupTree.Arrange gives, not the order they are stored in.
         return GroupTree.Arrange(groups).Select(g => g.Name).ToList();

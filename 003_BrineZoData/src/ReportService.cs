@@ -1,5 +1,5 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Enums;
 
 using Microsoft.EntityFrameworkCore;
 

@@ -39,3 +39,38 @@ public class SaleFormIRow
     public decimal Tax { get; set; }
     public decimal Net { get; set; }
 }
+
+/// <summary>
+/// One row of the stock detail: a movement ("Data") or a sub-total line ("Sub") closing a party,
+/// dheri or date block; HasBalance is set on rows that carry the running balance.
+/// </summary>
+public record StockDetailRow(
+    string Kind, DateOnly Date, string Party, string Number,
+    decimal PurBags, decimal PurQty, decimal SaleBags, decimal SaleQty,
+    bool HasBalance, decimal BalBags, decimal BalQty,
+    long DocId = 0, string DocTypeCode = "");
+
+/// <summary>
+/// One commodity's stock for a period: opening, purchases (in), sales (out) and balance, each in
+/// units (bags), extra and quantity.
+/// </summary>
+public record CommodityBalanceRow(
+    long ItemId, string Commodity,
+    decimal OpBags, decimal OpExtra, decimal OpQty,
+    decimal PurBags, decimal PurExtra, decimal PurQty,
+    decimal SaleBags, decimal SaleExtra, decimal SaleQty,
+    decimal BalBags, decimal BalExtra, decimal BalQty);
+
+/// <summary>One stock movement of a commodity, as the commodity detail window lists it.</summary>
+public class CommodityMoveRow
+{
+    public System.DateOnly Date { get; set; }
+    public string DocNo { get; set; } = "";
+    public string DocTypeCode { get; set; } = "";
+    public decimal StockIn { get; set; }
+    public decimal QtyIn { get; set; }
+    public decimal StockOut { get; set; }
+    public decimal QtyOut { get; set; }
+    public decimal Opening { get; set; }
+    public string Party { get; set; } = "";
+}
