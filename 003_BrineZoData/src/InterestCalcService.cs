@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using BrineZo.Domain.Common;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using ClosedXML.Excel;

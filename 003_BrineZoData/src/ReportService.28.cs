@@ -9,7 +9,7 @@ namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<ReportResult> InterestReport(DateOnly from, DateOnly to, bool debitOnly, decimal annualRate)
+    public async Task<ReportResult> InterestAsync(DateOnly from, DateOnly to, decimal annualRate, bool debitOnly)
     {
         await using var db = await factory.CreateDbContextAsync();
 

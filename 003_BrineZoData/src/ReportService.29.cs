@@ -60,12 +60,7 @@ public partial class ReportService
                 DocNo       = doc.DocNo,
                 DueDate     = doc.DueDate,
                 EntryNo     = r.EntryNo,
-                Rate        = 0m,
-                Amount      = 0m,
-                Days        = 0,
-                RawPrincipal = 0m,
-                BasisDays   = 0m,
-                BasisDivisor = 0,
+                GroupId     = r.DocumentId,
             };
         }).ToList();
     }

@@ -32,9 +32,8 @@ public partial class ReportService
         var itemIds = lines.Select(x => x.l.ItemId).Distinct().ToList();
         var rules = await db.ItemChargeRules.AsNoTracking()
             .Where(r => r.ChargeTypeId == headId && r.Enabled && itemIds.Contains(r.ItemId)).ToListAsync();
-        // An item may have several enabled rules. Only the one with the highest Id after mapping
-        // through Har is applied.
-        var har = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => g.Select(FormIService.Har).OrderByDescending(h => h.Id).First());
+        // An item may have several enabled rules. Only the one with the highest Id is applied.
+        var har = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => ChargeRuleSet.Of(g.OrderByDescending(h => h.Id).First()));
 
         var enabled = await db.Settings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == "opt.gatepass_form_i")
                       is { Value: "1" };
@@ -75,8 +74,8 @@ public partial class ReportService
             // Items without a rule for this head use the flat per-item settings of the chosen
             // head.
             if (!har.TryGetValue(it.Id, out var r))
-                fee = isHrdf ? CalcFee(it.HrdfEnabled, it.HrdfRate, it.HrdfUpto, it.HrdfElsePerQtl, l.Rate, l.Amount, l.Qty)
-                             : CalcFee(it.MarketFeeEnabled, it.MarketFeeRate, it.MarketFeeUpto, it.MarketFeeElsePerQtl, l.Rate, l.Amount, l.Qty);
+                fee = isHrdf ? ChargeAmount(it.HrdfEnabled, it.HrdfRate, it.HrdfUpto, it.HrdfElsePerQtl, l.Rate, l.Amount, l.Qty)
+                             : ChargeAmount(it.MarketFeeEnabled, it.MarketFeeRate, it.MarketFeeUpto, it.MarketFeeElsePerQtl, l.Rate, l.Amount, l.Qty);
             else fee = r?.On(l.Rate, l.Amount, l.Qty, l.Bags) ?? 0m;
             tBags += l.Bags; tExtra += l.ExtraQty; tQty += l.Qty; tAmt += l.Amount; tFee += fee;
             var prev = byItem.GetValueOrDefault(it.Name);

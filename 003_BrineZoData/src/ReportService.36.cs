@@ -19,7 +19,7 @@ public partial class ReportService
             // With a type filter, the bill ids are taken first and the charges are then limited to
             // those bills; bills of that type without the charge still get rows.
             docIds = await db.Documents.AsNoTracking()
-                .Where(d => d.DocTypeCode == onlyDocType && d.Status == DocStatus.Active && d.DocDate >= from && d.DocDate <= to)
+                .Where(d => d.DocTypeCode == onlyDocType && d.Status == DocumentStatus.Posted && d.DocDate >= from && d.DocDate <= to)
                 .Select(d => d.Id).ToListAsync();
             levy = await db.DocumentCharges.AsNoTracking()
                 .Join(db.ChargeTypes, c => c.ChargeTypeId, t => t.Id, (c, t) => new { c, t })
@@ -33,7 +33,7 @@ public partial class ReportService
             levy = await db.DocumentCharges.AsNoTracking()
                 .Join(db.ChargeTypes, c => c.ChargeTypeId, t => t.Id, (c, t) => new { c, t })
                 .Join(db.Documents, x => x.c.DocumentId, d => d.Id, (x, d) => new { x.c, x.t, d })
-                .Where(x => x.t.Code == chargeCode && x.d.Status == DocStatus.Active && x.d.DocDate >= from && x.d.DocDate <= to)
+                .Where(x => x.t.Code == chargeCode && x.d.Status == DocumentStatus.Posted && x.d.DocDate >= from && x.d.DocDate <= to)
                 .GroupBy(x => x.d.Id)
                 .Select(g => new { DocumentId = g.Key, Levy = g.Sum(x => x.c.Amount) })
                 .ToDictionaryAsync(x => x.DocumentId, x => x.Levy);

@@ -46,11 +46,11 @@ public partial class ReportService
 
     /// <summary>TDS on commission: one row per posted deduction.</summary>
     public Task<ReportResult> TdsStatementAsync(DateOnly from, DateOnly to) =>
-        WithholdingStatementAsync("TDS on Commission", TaxType.TDS, from, to);
+        WithholdingStatementAsync("TDS on Commission", TaxType.Tds, from, to);
 
     /// <summary>TCS collected at sale.</summary>
     public Task<ReportResult> TcsStatementAsync(DateOnly from, DateOnly to) =>
-        WithholdingStatementAsync("TCS Statement", TaxType.TCS, from, to);
+        WithholdingStatementAsync("TCS Statement", TaxType.Tcs, from, to);
 
     // Rate, threshold and charge-code filter for one withholding head; the
     // commission head follows the configured per-code flags.
@@ -82,17 +82,17 @@ public partial class ReportService
     private async Task<ReportResult> WithholdingStatementAsync(string title, TaxType kind, DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
-        var f = from.ToBsDate(); var t2 = to.ToBsDate();
+        var tag = "WITHHOLDING:" + kind.ToString().ToUpperInvariant();
         // Only system-posted entries of this tax kind with a positive credit count as deductions.
         // Debit-side reversals are not listed.
-        var rows = await db.Ledgers.Where(l => l.TaxKind == kind && l.IsSystem
-                     && l.Date >= f && l.Date <= t2 && l.CreditAmount > 0)
+        var rows = await Entries(db).Where(l => l.SourceTag == tag
+                     && l.EntryDate >= from && l.EntryDate <= to && l.Credit > 0)
+                    .Join(db.Documents, l => l.DocumentId, d => d.Id, (l, d) => new { Date = l.EntryDate, DocType = d.DocTypeCode, d.DocNo, CreditAmount = l.Credit })
                     .OrderBy(l => l.Date).ThenBy(l => l.DocNo)
-                    .Select(l => new { l.Date, l.DocType, l.DocNo, l.CreditAmount })
                     .ToListAsync();
         var res = new ReportResult
         {
-            Title = title, SubTitle = $"BS {BsCalendar.FromBs(from):dd-MM-yyyy} to {BsCalendar.FromBs(to):dd-MM-yyyy}",
+            Title = title, SubTitle = $"{Date(from)} to {Date(to)}",
             Columns = new List<ReportColumn>
             {
                 new("date", "Date", Width: 1.1),
@@ -142,19 +142,17 @@ public partial class ReportService
         await using var db = await factory.CreateDbContextAsync();
         // A null or empty selection falls back to the register's default document types.
         var types = docTypeCodes is { Count: > 0 } ? docTypeCodes.ToArray() : defaultTypes;
-        var f = from.ToBsDate(); var t2 = to.ToBsDate();
-        // Both ends of the BS date range are inclusive. Cancelled documents stay in this register
+        // Both ends of the date range are inclusive. Cancelled documents stay in this register
         // and are marked in the party column.
-        var docs = await db.Documents.AsNoTracking()
-            .Include(d => d.Party).ThenInclude(p => p!.State)
-            .Include(d => d.State)
-            .Where(d => types.Contains(d.DocTypeCode) && d.Date >= f && d.Date <= t2)
-            .OrderBy(d => d.Date).ThenBy(d => d.DocNo)
+        var docs = await Docs(db).AsNoTracking()
+            .Include(d => d.Party).Include(d => d.Taxes)
+            .Where(d => types.Contains(d.DocTypeCode) && d.DocDate >= from && d.DocDate <= to)
+            .OrderBy(d => d.DocDate).ThenBy(d => d.DocNo)
             .ToListAsync();
 
         var res = new ReportResult
         {
-            Title = title, SubTitle = $"BS {BsCalendar.FromBs(from):dd-MM-yyyy} to {BsCalendar.FromBs(to):dd-MM-yyyy}",
+            Title = title, SubTitle = $"{Date(from)} to {Date(to)}",
             Columns = new List<ReportColumn>
             {
                 new("date", "Date", Width: 1.1),
@@ -186,25 +184,25 @@ public partial class ReportService
                 // The party ledger's closing balance is added once for every document of that
                 // party. A party with several bills therefore contributes its balance several
                 // times.
-                outstanding += a.FirstOrDefault(x => x.Id == d.PartyLedgerId)?.Net ?? 0;
+                outstanding += a.FirstOrDefault(x => x.AccountId == d.PartyAccountId)?.Net ?? 0;
                 res.Rows.Add(new Dictionary<string, string>
                 {
-                    ["date"] = Date(d.Date), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),
-                    ["refno"] = NonZeroZ(d.RefNo),
-                    ["party"] = d.IsCancelled ? "(cancelled) " + (d.Party?.Name ?? "") : d.Party?.Name ?? "",
+                    ["date"] = Date(d.DocDate), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),
+                    ["refno"] = AnyNoZ(d.PiNo),
+                    ["party"] = (d.Status == DocumentStatus.Cancelled) ? "(cancelled) " + (d.Party?.Name ?? "") : d.Party?.Name ?? "",
                     ["gstin"] = d.Party?.Gstin ?? "", ["gsttype"] = GstTypeOf(d),
                     ["taxable"] = MoneyZ(taxable),
-                    ["igstrate"] = string.Empty, ["igst"] = MoneyZ(d.IgstAmount),
-                    ["cgstrate"] = string.Empty, ["cgst"] = MoneyZ(d.CgstAmount),
-                    ["sgstrate"] = string.Empty, ["sgst"] = MoneyZ(d.SgstAmount),
+                    ["igstrate"] = string.Empty, ["igst"] = MoneyZ(Tax(d, TaxType.Igst)),
+                    ["cgstrate"] = string.Empty, ["cgst"] = MoneyZ(Tax(d, TaxType.Cgst)),
+                    ["sgstrate"] = string.Empty, ["sgst"] = MoneyZ(Tax(d, TaxType.Sgst)),
                     ["total"] = MoneyZ(d.GrandTotal)
                 });
             }
             res.Totals["docno"] = docs.Count + " bills";
             res.Totals["taxable"] = MoneyZ(docs.Sum(d => GstTaxableValue(d)));
-            res.Totals["igst"] = MoneyZ(docs.Sum(d => d.IgstAmount));
-            res.Totals["cgst"] = MoneyZ(docs.Sum(d => d.CgstAmount));
-            res.Totals["sgst"] = MoneyZ(docs.Sum(d => d.SgstAmount));
+            res.Totals["igst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Igst)));
+            res.Totals["cgst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Cgst)));
+            res.Totals["sgst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Sgst)));
             // In bill-by-bill mode the total column holds the outstanding sum, not the sum of
             // grand totals, and the "(o/s)" suffix marks this.
             res.Totals["total"] = MoneyZ(outstanding) + " (o/s)";
@@ -215,22 +213,22 @@ public partial class ReportService
         foreach (var d in docs)
         {
             var taxable = GstTaxableValue(d);
-            var igstRate = d.IgstRate > 0 ? d.IgstRate : 0m;
+            var igstRate = TaxRate(d, TaxType.Igst) > 0 ? TaxRate(d, TaxType.Igst) : 0m;
             // Rates that sum to zero or less are shown as zero, which ZeroAsEmpty then renders
             // blank. The combined CGST+SGST rate appears in both rate columns.
-            var halfRate = d.CgstRate + d.SgstRate > 0 ? d.CgstRate + d.SgstRate : 0m;
-            taxTotal += taxable; cgstTotal += d.CgstAmount; sgstTotal += d.SgstAmount; igstTotal += d.IgstAmount;
+            var halfRate = TaxRate(d, TaxType.Cgst) + TaxRate(d, TaxType.Sgst) > 0 ? TaxRate(d, TaxType.Cgst) + TaxRate(d, TaxType.Sgst) : 0m;
+            taxTotal += taxable; cgstTotal += Tax(d, TaxType.Cgst); sgstTotal += Tax(d, TaxType.Sgst); igstTotal += Tax(d, TaxType.Igst);
             res.Rows.Add(new Dictionary<string, string>
             {
-                ["date"] = Date(d.Date), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),
-                ["refno"] = NonZeroZ(d.RefNo),
-                ["party"] = d.IsCancelled ? "(cancelled) " + (d.Party?.Name ?? "") : d.Party?.Name ?? "",
+                ["date"] = Date(d.DocDate), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),
+                ["refno"] = AnyNoZ(d.PiNo),
+                ["party"] = (d.Status == DocumentStatus.Cancelled) ? "(cancelled) " + (d.Party?.Name ?? "") : d.Party?.Name ?? "",
                 ["gstin"] = d.Party?.Gstin ?? "", ["gsttype"] = GstTypeOf(d),
-                ["taxable"] = MoneyZ(d.IsCancelled ? 0 : taxable),
-                ["igstrate"] = Money(igstRate), ["igst"] = Money(d.IgstAmount),
-                ["cgstrate"] = Money(halfRate), ["cgst"] = Money(d.CgstAmount),
-                ["sgstrate"] = Money(halfRate), ["sgst"] = Money(d.SgstAmount),
-                ["total"] = MoneyZ(d.IsCancelled ? 0 : d.GrandTotal)
+                ["taxable"] = MoneyZ((d.Status == DocumentStatus.Cancelled) ? 0 : taxable),
+                ["igstrate"] = Money(igstRate), ["igst"] = Money(Tax(d, TaxType.Igst)),
+                ["cgstrate"] = Money(halfRate), ["cgst"] = Money(Tax(d, TaxType.Cgst)),
+                ["sgstrate"] = Money(halfRate), ["sgst"] = Money(Tax(d, TaxType.Sgst)),
+                ["total"] = MoneyZ((d.Status == DocumentStatus.Cancelled) ? 0 : d.GrandTotal)
             });
         }
         res.Totals["docno"] = docs.Count + " bills";
@@ -252,6 +250,19 @@ public partial class ReportService
         var plus = d.ChargesTotal + d.CommissionAmount;
         return reduce ? d.GoodsTotal - plus : d.GoodsTotal + plus;
     }
+
+    /// <summary>A document's tax of one GST head, summed over its tax rows.</summary>
+    private static decimal Tax(Document d, TaxType t) => d.Taxes.Where(x => x.TaxType == t).Sum(x => x.Amount);
+
+    /// <summary>The highest rate of one GST head on a document; 0 when it has none.</summary>
+    private static decimal TaxRate(Document d, TaxType t) => d.Taxes.Where(x => x.TaxType == t).Select(x => x.Rate).DefaultIfEmpty(0m).Max();
+
+    /// <summary>The party's GST registration as the registers show it; no GSTIN reads Unregistered.</summary>
+    private static string GstTypeOf(Document d)
+        => string.IsNullOrWhiteSpace(d.Party?.Gstin) ? "Unregistered" : string.IsNullOrWhiteSpace(d.Party.GstRegType) ? "Regular" : d.Party.GstRegType;
+
+    /// <summary>A document or reference number as printed; blank, or "0" for none, shows empty.</summary>
+    private static string AnyNoZ(string? no) => string.IsNullOrWhiteSpace(no) || no.Trim() == "0" ? "" : no.Trim();
 
     /// <summary>GSTR-1 working sheets over the outward documents.</summary>
     public async Task<Gstr1Return> Gstr1BuildAsync(DateOnly from, DateOnly to,
@@ -300,18 +311,22 @@ public partial class ReportService
         string companyStateCode, string[] types, bool inward)
     {
         await using var db = await factory.CreateDbContextAsync();
-        var f = from.ToBsDate(); var t2 = to.ToBsDate();
-        var docs = await db.Documents.AsNoTracking()
-            .Include(d => d.Party).ThenInclude(p => p!.State)
-            .Include(d => d.State)
+        var all = await Docs(db).AsNoTracking()
+            .Include(d => d.Party)
             .Include(d => d.Lines).ThenInclude(l => l.Item).ThenInclude(i => i!.Unit)
             .Include(d => d.Taxes)
-            .Where(d => types.Contains(d.DocTypeCode) && !d.IsCancelled && d.Date >= f && d.Date <= t2)
+            .Where(d => types.Contains(d.DocTypeCode) && d.DocDate >= from && d.DocDate <= to)
+            .OrderBy(d => d.DocDate).ThenBy(d => d.Id)
             .ToListAsync();
+        var docs = all.Where(d => d.Status != DocumentStatus.Cancelled).ToList();
 
         var b = new Gstr1Builder(companyGstin, companyStateCode);
         foreach (var d in docs) b.Add(d);
-        return b.Build();
+        var ret = b.Build();
+        ret.From = from; ret.To = to; ret.Fp = to.ToString("MMyyyy");
+        BuildGstr1Hsn(docs, ret, inward);
+        BuildGstr1Docs(docs, all.Where(d => d.Status == DocumentStatus.Cancelled).ToList(), inward, ret);
+        return ret;
     }
 
     /// <summary>Item-level HSN summary grouped by (hsn, rate); notes count
@@ -325,14 +340,14 @@ public partial class ReportService
             // Credit and debit notes reduce the summary, while every other type adds to it.
             var sign = d.DocTypeCode is "CREDIT_NOTE" or "DEBIT_NOTE" ? -1 : 1;
             var siTax = d.Taxes.Where(t => t.IsInput == inward);
-            var cgst = siTax.Where(t => t.TaxType == TaxType.CGST).Sum(t => t.Amount);
-            var sgst = siTax.Where(t => t.TaxType == TaxType.SGST).Sum(t => t.Amount);
-            var igst = siTax.Where(t => t.TaxType == TaxType.IGST).Sum(t => t.Amount);
+            var cgst = siTax.Where(t => t.TaxType == TaxType.Cgst).Sum(t => t.Amount);
+            var sgst = siTax.Where(t => t.TaxType == TaxType.Sgst).Sum(t => t.Amount);
+            var igst = siTax.Where(t => t.TaxType == TaxType.Igst).Sum(t => t.Amount);
             // Combined rate = IGST rate (interstate) or CGST+SGST rates (intra).
             var rate = igst != 0
-                ? siTax.Where(t => t.TaxType == TaxType.IGST).Select(t => t.Rate).DefaultIfEmpty(0).Max()
-                : siTax.Where(t => t.TaxType == TaxType.CGST).Select(t => t.Rate).DefaultIfEmpty(0).Max()
-                  + siTax.Where(t => t.TaxType == TaxType.SGST).Select(t => t.Rate).DefaultIfEmpty(0).Max();
+                ? siTax.Where(t => t.TaxType == TaxType.Igst).Select(t => t.Rate).DefaultIfEmpty(0).Max()
+                : siTax.Where(t => t.TaxType == TaxType.Cgst).Select(t => t.Rate).DefaultIfEmpty(0).Max()
+                  + siTax.Where(t => t.TaxType == TaxType.Sgst).Select(t => t.Rate).DefaultIfEmpty(0).Max();
             var gross = d.Lines.Sum(l => l.Amount);
             // If any line carries its own tax amount, every line of the document takes its tax
             // from its own fields. Lines with zero tax then contribute zero rather than a share of
