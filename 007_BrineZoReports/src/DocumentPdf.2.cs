@@ -542,6 +542,8 @@ public static partial class DocumentPdf
     // for the document fields, then the item block and the delivery/element fields.
     private static void MemoContent(PageDescriptor page, DocumentPrintModel m, string copyLabel)
     {
+        // The layout reads Charges[0..2]: a document with fewer charge rows prints them blank.
+        while (m.Charges.Count < 3) m.Charges.Add(new DocumentPrintModel.AmountRow());
         var black = QuestPDF.Helpers.Colors.Black;
         var purchase = m.IsPurchaseDoc;
 
@@ -549,7 +551,7 @@ public static partial class DocumentPdf
         {
             outer.Item().Column(col =>
             {
-                col.Item().Height(150).AlignBottom().PaddingBottom(8).Row(r =>
+                col.Item().MinHeight(150).AlignBottom().PaddingBottom(8).Row(r =>
                 {
                     r.RelativeItem(); // left 25% empty
                     r.RelativeItem(2).ExtendVertical().AlignTop().Column(body =>
@@ -726,6 +728,8 @@ public static partial class DocumentPdf
     // Challan (in/out) — the item table drops the rate/amount columns the tax books show.
     private static void ChallanContent(PageDescriptor page, DocumentPrintModel m, string copyLabel)
     {
+        // The layout reads Charges[0..1]: a document with fewer charge rows prints them blank.
+        while (m.Charges.Count < 2) m.Charges.Add(new DocumentPrintModel.AmountRow());
         var black = QuestPDF.Helpers.Colors.Black;
         var io = m.IsInwardOutward;
 

@@ -180,7 +180,7 @@ public static partial class DocumentPdf
         private string aof(Func<DocumentPrintModel.LineRow, string> amount) => SumAmounts(m.Lines.Select(amount));
 
         /// <summary>The extra charges on the same columns: label, taxable amount, tax pairs, total.</summary>
-        private void aoy(TableDescriptor table)
+        internal void aoy(TableDescriptor table)
         {
             table.ColumnsDefinition(DefineColumns);
             foreach (var ch in m.Charges)
@@ -194,7 +194,7 @@ public static partial class DocumentPdf
         }
 
         /// <summary>Amount in words and the net amount, for the layout without the GST footer.</summary>
-        private void apb(RowDescriptor r)
+        internal void apb(RowDescriptor r)
         {
             r.RelativeItem().Text(t =>
             {

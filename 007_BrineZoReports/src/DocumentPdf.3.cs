@@ -445,10 +445,15 @@ public static partial class DocumentPdf
             useIgst = useIgst,
             w = useIgst ? [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
         };
+        // The page's own footer prints the bill's foot, so only the table, its totals, the
+        // charges and the amount in words are drawn here.
         container.Column(col =>
         {
             col.Item().Table(bill.BuildLinesTable);
-            bill.BuildFooter(col, false);
+            col.Item().BorderTop(1f).BorderColor(RuleColor).Row(bill.BuildTotalsRow);
+            if (m.Charges.Count > 0) col.Item().BorderTop(1f).BorderColor(RuleColor).Table(bill.aoy);
+            if (m.UseGstHeaderFooter) WordsAndTotals(col, m, false);
+            else col.Item().BorderTop(1f).BorderColor(RuleColor).PaddingHorizontal(6f).PaddingVertical(4f).Row(bill.apb);
         });
     }
 
