@@ -1,0 +1,268 @@
+using BrineZo.Data;
+using BrineZo.Domain;
+using BrineZo.Domain.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Xunit;
+
+namespace BrineZo.Tests;
+
+/// <summary>DocumentService on a seeded company-year database in a temp folder (year 2025-26).</summary>
+public sealed class DocumentServiceTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("brinezo-docs-").FullName;
+    private readonly IDbContextFactory<BrineZoDbContext> factory;
+    private readonly DocumentService docs;
+    private static readonly DateOnly Day = new(2025, 6, 10);
+
+    public DocumentServiceTests()
+    {
+        var options = new DbContextOptionsBuilder<BrineZoDbContext>()
+            .UseSqlite(DbKey.ConnString(Path.Combine(dir, BackupService.DbFileName))).Options;
+        factory = new PooledDbContextFactory<BrineZoDbContext>(options);
+        using var db = factory.CreateDbContext();
+        db.Database.EnsureCreated();
+        SchemaPatch.Apply(db);
+        SeedData.EnsureSeeded(db, 2025);
+        docs = new DocumentService(factory);
+    }
+
+    public void Dispose()
+    {
+        EntryGate.Blocked = null;
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    private long AddParty(string name, string group = "Sundry Debtors", decimal share = 0m)
+    {
+        using var db = factory.CreateDbContext();
+        var account = new Account { Name = name, Kind = "PARTY", AccountGroupId = db.AccountGroups.First(g => g.Name == group).Id };
+        var party = new Party { Name = name, Account = account, StateCode = "06", SharePercent = share };
+        db.Parties.Add(party);
+        db.SaveChanges();
+        return party.Id;
+    }
+
+    private long AddItem(string name)
+    {
+        using var db = factory.CreateDbContext();
+        var item = new Item { Name = name, UnitId = db.Units.First().Id, HsnCode = "1001" };
+        db.Items.Add(item);
+        db.SaveChanges();
+        return item.Id;
+    }
+
+    private T Read<T>(Func<BrineZoDbContext, T> read)
+    {
+        using var db = factory.CreateDbContext();
+        return read(db);
+    }
+
+    private static DocumentInput Journal(long drAccount, decimal debit, long crAccount, decimal credit) => new()
+    {
+        DocTypeCode = "JOURNAL", DocDate = Day,
+        JournalLines = [new() { AccountId = drAccount, Debit = debit }, new() { AccountId = crAccount, Credit = credit }],
+    };
+
+    [Fact]
+    public async Task SaleBill_SavesNumbersPostsUpdatesAndCancels()
+    {
+        var partyId = AddParty("Ram Traders");
+        var wheat = AddItem("Wheat");
+        var rice = AddItem("Rice");
+        var marketFee = Read(db => db.ChargeTypes.Single(c => c.Code == "MARKET_FEE").Id);
+        DocLineDto Line(long item, decimal qty, decimal rate) =>
+            new() { ItemId = item, Bags = qty, Qty = qty, Rate = rate, CgstRate = 2.5m, SgstRate = 2.5m };
+        var input = new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = Day, PartyId = partyId,
+            Lines = [Line(wheat, 10, 100), Line(rice, 5, 200)],
+            Charges = [new() { ChargeTypeId = marketFee, Rate = 2m, CalcBasis = ChargeCalcBasis.PercentOfGoods }],
+        };
+
+        var peek = await docs.PeekNextDocNoAsync("SALE_BILL");
+        var id = await docs.SaveNewAsync(input);
+        var doc = await docs.GetAsync(id);
+
+        Assert.Equal("SB-1", doc.DocNo);
+        Assert.Equal(peek, doc.DocNo);
+        Assert.Equal(2000m, doc.GoodsTotal);
+        Assert.Equal(40m, doc.ChargesTotal);
+        Assert.Equal(100m, doc.TaxTotal);
+        Assert.Equal(2140m, doc.GrandTotal);
+        Assert.Equal(doc.LedgerEntries.Sum(e => e.Debit), doc.LedgerEntries.Sum(e => e.Credit));
+        Assert.Contains(doc.LedgerEntries, e => e.PartyId == partyId && e.Debit == 2140m);
+        var moves = Read(db => db.StockMoves.Where(m => m.DocumentId == id).ToList());
+        Assert.Equal(2, moves.Count);
+        Assert.All(moves, m => Assert.Equal(StockDirection.Out, m.Direction));
+
+        input.Lines[1].Qty = 10;
+        await docs.UpdateAsync(id, input);
+        doc = await docs.GetAsync(id);
+        Assert.Equal("SB-1", doc.DocNo);
+        Assert.Equal(3000m, doc.GoodsTotal);
+        Assert.Equal(2, doc.Lines.Count);
+
+        await docs.CancelAsync(id, "entered twice");
+        doc = await docs.GetAsync(id);
+        Assert.Equal(DocumentStatus.Cancelled, doc.Status);
+        Assert.Equal("SB-1", doc.DocNo);
+        Assert.Empty(doc.LedgerEntries);
+        Assert.Equal(0, Read(db => db.StockMoves.Count(m => m.DocumentId == id)));
+        var row = Assert.Single(await docs.GetListAsync("SALE_BILL"));
+        Assert.Equal(("SB-1", "Ram Traders", "Cancelled", "Sale Bill"), (row.DocNo, row.PartyName, row.Status, row.TypeLabel));
+        // The cancelled number stays taken: the next bill moves on.
+        Assert.Equal("SB-2", await docs.PeekNextDocNoAsync("SALE_BILL"));
+    }
+
+    [Fact]
+    public async Task ReceiptVoucher_DebitsCashAndCreditsTheParty()
+    {
+        var partyId = AddParty("Shyam & Co");
+        var partyAccount = Read(db => db.Parties.Single(p => p.Id == partyId).AccountId);
+        var cash = Read(db => db.Accounts.Single(a => a.SystemTag == "CASH").Id);
+
+        var id = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "RECEIPT", DocDate = Day,
+            VoucherLines = [new() { AccountId = partyAccount, Amount = 500m, Remark = "on account" }],
+        });
+        var doc = await docs.GetAsync(id);
+
+        Assert.Equal("RCT-1", doc.DocNo);
+        Assert.Equal(500m, doc.GrandTotal);
+        Assert.Contains(doc.LedgerEntries, e => e.AccountId == cash && e.Debit == 500m);
+        Assert.Contains(doc.LedgerEntries, e => e.AccountId == partyAccount && e.Credit == 500m && e.PartyId == partyId);
+    }
+
+    [Fact]
+    public async Task Refusals_UnbalancedJournal_ClosedYear_RepeatedNumber()
+    {
+        var a = Read(db => db.Accounts.Single(x => x.SystemTag == "CASH").Id);
+        var b = Read(db => db.Accounts.Single(x => x.SystemTag == "SALES").Id);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => docs.SaveNewAsync(Journal(a, 100m, b, 90m)));
+        Assert.Equal(0, Read(db => db.Documents.Count()));
+
+        // Outside the open year: refused by the year check, and by the gate once the shell sets it.
+        var outside = Journal(a, 100m, b, 100m);
+        outside.DocDate = new DateOnly(2026, 4, 1);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => docs.SaveNewAsync(outside));
+        EntryGate.Blocked = d => d is { } x && x > new DateOnly(2026, 3, 31) ? "The year 2025-26 is closed." : null;
+        var blocked = await Assert.ThrowsAsync<EntriesBlockedException>(() => docs.SaveNewAsync(outside));
+        Assert.Equal("The year 2025-26 is closed.", blocked.Message);
+        EntryGate.Blocked = null;
+
+        var first = (await docs.GetAsync(await docs.SaveNewAsync(Journal(a, 100m, b, 100m)))).DocNo;
+        var typed = Journal(a, 50m, b, 50m);
+        typed.OverrideDocNo = first;
+        var dupe = await Assert.ThrowsAsync<DuplicateDocNoException>(() => docs.SaveNewAsync(typed));
+        Assert.Equal(("JOURNAL", "JRN-1"), (dupe.DocTypeCode, dupe.DocNo));
+        typed.OverrideDocNo = "JRN-50";
+        Assert.Equal("JRN-50", (await docs.GetAsync(await docs.SaveNewAsync(typed))).DocNo);
+    }
+
+    [Fact]
+    public async Task NumberPrefix_FollowsTheYearAndFirmSettings()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.AddRange(new Setting { Key = "opt.number_use_year", Value = "1" },
+                new Setting { Key = "opt.number_use_firm_short", Value = "1" });
+            db.SaveChanges();
+        }
+        // No saved short name: the initials of the company name ("LorriDex Demo Trading Co.").
+        Assert.Equal("2025-26/LDTC/RCT-1", await docs.PeekNextDocNoAsync("RECEIPT"));
+    }
+
+    [Fact]
+    public async Task FormJ_PendingDheri_BilledOnFormI_LeavesTheList()
+    {
+        var farmer = AddParty("Kisan Lal", "Sundry Creditors");
+        var buyer = AddParty("Mill Owner");
+        var paddy = AddItem("Paddy");
+        var formJ = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_J", DocDate = Day, PartyId = farmer, CashPaid = 5000m,
+            Lines = [new() { ItemId = paddy, Bags = 20, Qty = 10, Rate = 2000 }],
+        });
+        // The cash paid to the farmer is carried into that day's cash book.
+        var cashBook = (await docs.GetCashBookForDateAsync(Day))!;
+        Assert.Contains(cashBook.JournalLines, l => l.Source == $"FORMJ_CASH:{formJ}" && l.Debit == 5000m);
+
+        var pending = await docs.GetPendingDheriForFarmerAsync(farmer, null, true, Day);
+        var dheri = Assert.Single(pending);
+        Assert.Equal((await docs.GetAsync(formJ)).DocNo, dheri.FormJNo);
+        Assert.Equal(20000m, dheri.Amount);
+        Assert.Single(await docs.GetPendingDheriAsync(null, Day));
+
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_I_DR", SubType = "DR", DocDate = Day, PartyId = buyer,
+            Lines = [new() { ItemId = dheri.ItemId, Bags = dheri.Bags, Qty = dheri.Qty, Rate = dheri.Rate, SourceLineId = dheri.SourceLineId }],
+        });
+
+        Assert.Empty(await docs.GetPendingDheriForFarmerAsync(farmer, null, true, Day));
+        Assert.Empty(await docs.GetPendingDheriAsync(null, Day));
+
+        await docs.CancelAsync(formJ, "wrong farmer");
+        Assert.Null(await docs.GetCashBookForDateAsync(Day));
+    }
+
+    [Fact]
+    public async Task FormIBulk_BillsEachBuyersLotOnce()
+    {
+        var farmer = AddParty("Kisan Lal", "Sundry Creditors");
+        var buyer = AddParty("Mill Owner");
+        var paddy = AddItem("Paddy");
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_J", DocDate = Day, PartyId = farmer,
+            Lines = [new() { ItemId = paddy, Bags = 20, Qty = 10, Rate = 2000, BuyerPartyId = buyer }],
+        });
+        var bulk = new FormIBulkService(factory, docs);
+
+        var lot = Assert.Single(await bulk.GetBuyerLotsAsync(Day));
+        var outcome = Assert.Single(await bulk.GenerateAsync(new BulkFormIRequest { Lots = [lot], DocDate = Day, SeriesCode = "IJ" }));
+
+        Assert.True(outcome.Saved, outcome.Error);
+        Assert.Equal(20000m, outcome.GrandTotal);
+        Assert.Empty(await bulk.GetBuyerLotsAsync(Day));
+        Assert.False(Assert.Single(await bulk.GenerateAsync(new BulkFormIRequest { Lots = [lot], DocDate = Day })).Saved);
+    }
+
+    [Fact]
+    public async Task PurchaseWithSameBillNumber_IsFound_IgnoringCaseAndPunctuation()
+    {
+        var seller = AddParty("Seller", "Sundry Creditors");
+        var item = AddItem("Mustard");
+        var id = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = Day, PartyId = seller, PiNo = "ab-12",
+            Lines = [new() { ItemId = item, Bags = 4, Qty = 2, Rate = 5000 }],
+        });
+
+        var found = Assert.Single(await docs.FindPurchasesWithSameRefAsync(seller, "AB 12"));
+        Assert.Equal(id, found.Id);
+        Assert.Empty(await docs.FindPurchasesWithSameRefAsync(seller, "AB 12", id));
+        Assert.Empty(await docs.FindPurchasesWithSameRefAsync(seller, "AB 13"));
+    }
+
+    [Fact]
+    public async Task ProfitTransfer_SplitsByShare_AndReplacesAnEarlierOne()
+    {
+        AddParty("Partner A", "Capital", 60m);
+        AddParty("Partner B", "Capital", 40m);
+        var end = new DateOnly(2026, 3, 31);
+
+        await docs.TransferProfitToCapitalAsync(1000m, end);
+        var no = await docs.TransferProfitToCapitalAsync(-500m, end);
+
+        var book = (await docs.GetJournalBookForDateAsync(end))!;
+        Assert.Equal("31-03-2026", no);
+        Assert.Equal(3, book.JournalLines.Count);
+        Assert.Equal(new[] { 300m, 200m }, book.JournalLines.Where(l => l.Account!.Name.StartsWith("Partner")).Select(l => l.Debit).Order().Reverse());
+        Assert.Equal(500m, book.JournalLines.Single(l => l.Account!.SystemTag == "PROFIT_LOSS").Credit);
+    }
+}
