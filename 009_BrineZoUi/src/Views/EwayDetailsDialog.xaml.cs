@@ -65,12 +65,12 @@ public partial class EwayDetailsDialog : Window
         Result = new EwayTransport(
             SupplyType: "O",
             SubSupplyType: TagOf(SubSupplyBox),
-            DocumentType: TagOf(DocTypeBox),
-            DispatchPin: fromPin,
-            ShipToPin: toPin,
-            TransportMode: TagOf(ModeBox),
-            DistanceKm: DistanceBox.Text.Trim(),
-            VehicleNumber: VehicleBox.Text.Trim().ToUpperInvariant(),
+            DocType: TagOf(DocTypeBox),
+            FromPincode: fromPin,
+            ToPincode: toPin,
+            TransMode: TagOf(ModeBox),
+            TransDistance: DistanceBox.Text.Trim(),
+            VehicleNo: VehicleBox.Text.Trim().ToUpperInvariant(),
             VehicleType: TagOf(VehicleTypeBox),
             TransporterId: TransporterIdBox.Text.Trim(),
             TransporterName: TransporterNameBox.Text.Trim());
