@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace BrineZo.Data;
 
 /// <summary>A named balance, e.g. a ledger or party, with its debit/credit side.</summary>
-public record NamedBalance(string Name, decimal Amount, bool Debit);
+public record NamedBalance(string Name, decimal Amount, bool Debit = true);
 
 /// <summary>Figures shown on the dashboard for one period.</summary>
 public record DashboardData(

@@ -31,6 +31,23 @@ public class ReportResult
     public List<(string Label, string Value)> FooterLines { get; init; } = new();
     public List<string> ReceiptDetailLines { get; } = new();
 
+    /// <summary>
+    /// Adds a Group / Account line of a trial balance (columns name, debit, credit), indented by
+    /// level; an account line carries its id for the drill-down.
+    /// </summary>
+    public void Add(string name, decimal debit, decimal credit, int level, long? accountId = null)
+    {
+        var row = new Dictionary<string, string>
+        {
+            ["name"] = new string(' ', level * 4) + name,
+            ["debit"] = debit == 0 ? "" : debit.ToString("N2"),
+            ["credit"] = credit == 0 ? "" : credit.ToString("N2"),
+        };
+        if (accountId is long id) row["__accountid"] = id.ToString();
+        else row["__bold"] = "1";
+        Rows.Add(row);
+    }
+
     /// <summary>Row key carrying a row's sign in a GSTR summary (1, -1, or 0 for count-only rows).</summary>
     public const string Sign = "__sign";
     /// <summary>Row key naming the GSTR section a summary row drills into.</summary>

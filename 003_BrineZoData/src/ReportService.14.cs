@@ -7,9 +7,8 @@ namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<BankInterestResult> GetBankInterestAsync(
-        long accountId, string frequency, decimal rate,
-        DateOnly from, DateOnly to)
+    public async Task<BankInterestResult> BankInterestAsync(
+        long accountId, DateOnly from, DateOnly to, decimal rate, string frequency)
     {
         await using var db = await factory.CreateDbContextAsync();
 

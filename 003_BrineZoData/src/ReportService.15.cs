@@ -11,7 +11,7 @@ public partial class ReportService
     /// Batches whose expiry date falls between <paramref name="from"/> and <paramref name="to"/>,
     /// with the quantity taken in, given out and left over, and the value of what is left.
     /// </summary>
-    public async Task<ReportResult> BatchExpiry(DateOnly from, DateOnly to)
+    public async Task<ReportResult> BatchExpiryAsync(DateOnly from, DateOnly to)
     {
         await using BrineZoDbContext db = await factory.CreateDbContextAsync();
         var moves = await Moves(db).AsNoTracking()

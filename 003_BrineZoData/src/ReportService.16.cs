@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
@@ -8,9 +9,9 @@ public partial class ReportService
     public async Task<ReportResult> CashBookAsync(DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
-        var cashIds = (await db.Accounts.AsNoTracking().Where(a => a.Kind == "CASH").Select(a => a.Id).ToListAsync()).ToHashSet();
+        var cashIds = (await db.Accounts.AsNoTracking().Where(a => a.SystemTag == "CASH").Select(a => a.Id).ToListAsync()).ToHashSet();
 
-        var docs = await Docs(db).AsNoTracking().Where(d => d.Status == DocStatus.Posted).ToDictionaryAsync(d => d.Id, d => (d.DocNo, d.DocTypeCode));
+        var docs = await Docs(db).AsNoTracking().Where(d => d.Status == DocumentStatus.Posted).ToDictionaryAsync(d => d.Id, d => (d.DocNo, d.DocTypeCode));
 
         // Cash opening balance as debits minus credits on cash accounts, counting entries before
         // the period and entries flagged as opening whatever their date. The constant key folds
@@ -76,19 +77,16 @@ public partial class ReportService
             var recsLines = new List<(string Part, string Rem, decimal Amt, long DocId, string DocTyp)> { ("Opening Balance", "b/d", prevBal, 0, "") };
             recsLines.AddRange(recs.Select(r =>
             {
-                var isContra = !cashBookDocIds.Contains(r.DocumentId);
-                // Outside cash-book documents, the remark comes from the journal line that matches
-                // on document, account and both amounts. When several lines match, the first one
-                // loaded wins. Otherwise the entry's own remark is used.
-                var rem = isContra && remarkMap.TryGetValue((r.DocumentId, r.AccountId, r.Debit, r.Credit), out var mr) ? mr : (r.Remark ?? "");
-                return (r.Account.Name, rem, r.Credit, r.DocumentId, docs.GetValueOrDefault(r.DocumentId).DocNo ?? "");
+                // The remark comes from the journal line that matches on document, account and both
+                // amounts. When several lines match, the first one loaded wins.
+                var rem = remarkMap.GetValueOrDefault((r.DocumentId, r.AccountId, r.Debit, r.Credit), "");
+                return (r.Account!.Name, rem, r.Credit, r.DocumentId, docs.GetValueOrDefault(r.DocumentId).DocTypeCode ?? "");
             }));
 
             var paysLines = pays.Select(r =>
             {
-                var isContra = !cashBookDocIds.Contains(r.DocumentId);
-                var rem = isContra && remarkMap.TryGetValue((r.DocumentId, r.AccountId, r.Debit, r.Credit), out var mr) ? mr : (r.Remark ?? "");
-                return (r.Account.Name, rem, r.Debit, r.DocumentId, docs.GetValueOrDefault(r.DocumentId).DocNo ?? "");
+                var rem = remarkMap.GetValueOrDefault((r.DocumentId, r.AccountId, r.Debit, r.Credit), "");
+                return (Part: r.Account!.Name, Rem: rem, Amt: r.Debit, DocId: r.DocumentId, DocTyp: docs.GetValueOrDefault(r.DocumentId).DocTypeCode ?? "");
             }).ToList();
             paysLines.Add(("Closing Balance", "c/d", balance, 0, ""));
 

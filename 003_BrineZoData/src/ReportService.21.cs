@@ -33,10 +33,13 @@ public partial class ReportService
         decimal netProfit = MoneyMath.Round2(grossProfit + otherIncome - indirectExp);
 
         var fixedGroups = new[] { "Fixed Assets", "Investments" };
+        var groups = await db.AccountGroups.AsNoTracking().ToListAsync();
+        HashSet<long> Under(string[] names) => GroupTree.WithDescendants(groups, groups.Where(g => names.Contains(g.Name)).Select(g => g.Id).ToArray());
+        var fixedIds = Under(fixedGroups);
         // Current assets exclude anything under Fixed Assets or Investments and add closing stock,
         // which has no ledger account of its own.
         decimal currentAssets = MoneyMath.Round2(nets
-            .Where(a => a.Nature == AccountNature.Asset && !GroupTree.IsUnder(a.GroupName, fixedGroups))
+            .Where(a => a.Nature == AccountNature.Asset && !(a.GroupId is long g && fixedIds.Contains(g)))
             .Sum(a => a.Net) + closing);
         decimal liabilities = MoneyMath.Round2(-nets.Where(a => a.Nature == AccountNature.Liability).Sum(a => a.Net));
         // Net profit is added to equity because it has not yet been closed into a capital account.
@@ -48,11 +51,10 @@ public partial class ReportService
         decimal clCredit = tb.CreditTotal;
 
         // Cash and bank accounts: balances up to the end date, flows inside the range
-        var groups = await db.AccountGroups.AsNoTracking().ToListAsync();
         var cbGroupIds = GroupTree.MatchingPath(groups, new[] { "Cash", "Bank" });
         var cashBank = await db.Accounts.AsNoTracking()
             .Where(a => a.AccountGroupId != null && cbGroupIds.Contains(a.AccountGroupId.Value))
-            .Select(a => new { a.Id, a.Name, a.Kind })
+            .Select(a => new { a.Id, a.Name, a.SystemTag })
             .ToListAsync();
         var cbIds = cashBank.Select(a => a.Id).ToList();
         var cbNet = (await db.LedgerEntries.AsNoTracking()
@@ -61,8 +63,8 @@ public partial class ReportService
             .ToDictionary(x => x.Id, x => x.Net);
         // Accounts with no entries up to the end date are absent from the dictionary and count as
         // zero.
-        decimal cashBalance = MoneyMath.Round2(cashBank.Where(a => a.Kind == "CASH").Sum(a => cbNet.GetValueOrDefault(a.Id)));
-        var others = cashBank.Where(a => a.Kind != "CASH").ToList();
+        decimal cashBalance = MoneyMath.Round2(cashBank.Where(a => a.SystemTag == "CASH").Sum(a => cbNet.GetValueOrDefault(a.Id)));
+        var others = cashBank.Where(a => a.SystemTag != "CASH").ToList();
         var otherNet = MoneyMath.Round2(others.Sum(a => cbNet.GetValueOrDefault(a.Id)));
         // Only non-cash accounts with a non-zero balance are listed, largest first, capped at ten.
         var movers = others.Select(a => new NamedBalance(a.Name ?? "", cbNet.GetValueOrDefault(a.Id)))
@@ -70,7 +72,8 @@ public partial class ReportService
 
         // Top 9 customers (debit balances) and top 9 suppliers (credit balances)
         var partyGroups = new[] { "Sundry Debtors", "Sundry Creditors" };
-        var partyNets = nets.Where(a => GroupTree.IsUnder(a.GroupName, partyGroups)).ToList();
+        var partyIds = Under(partyGroups);
+        var partyNets = nets.Where(a => a.GroupId is long g && partyIds.Contains(g)).ToList();
         var topCustomers = partyNets.Where(a => a.Net > decimal.Zero).OrderByDescending(a => a.Net).Take(9)
             .Select(a => new NamedBalance(a.Name, a.Net, true)).ToList();
         // Suppliers hold negative nets, so ascending order puts the largest credit first; the sign
@@ -88,22 +91,22 @@ public partial class ReportService
 
         // Stock value moved in the range, by direction
         var stockMinMax = await db.StockMoves.AsNoTracking()
-            .Where(m => m.Ownership == StockOwnership.Firm && m.MoveDate >= from && m.MoveDate <= to)
+            .Where(m => m.Ownership == StockOwnership.Own && m.MoveDate >= from && m.MoveDate <= to)
             .GroupBy(m => m.Direction).Select(g => new { Key = g.Key, Amt = g.Sum(m => m.Amount) }).ToListAsync();
-        var stockIn = MoneyMath.Round2(stockMinMax.Where(x => x.Key == StockDirection.Receipt).Sum(x => x.Amt));
-        var stockOut = MoneyMath.Round2(stockMinMax.Where(x => x.Key == StockDirection.Issue).Sum(x => x.Amt));
+        var stockIn = MoneyMath.Round2(stockMinMax.Where(x => x.Key == StockDirection.In).Sum(x => x.Amt));
+        var stockOut = MoneyMath.Round2(stockMinMax.Where(x => x.Key == StockDirection.Out).Sum(x => x.Amt));
 
         // Items — quantities issued / received by item, opening stock excluded
         var itemNames = await db.Items.AsNoTracking().ToDictionaryAsync(i => i.Id, i => i.Name);
         var stockByItem = await db.StockMoves.AsNoTracking()
-            .Where(m => m.Ownership == StockOwnership.Firm && !m.IsOpening && m.MoveDate >= from && m.MoveDate <= to)
+            .Where(m => m.Ownership == StockOwnership.Own && !m.IsOpening && m.MoveDate >= from && m.MoveDate <= to)
             .GroupBy(m => new { m.ItemId, m.Direction })
             .Select(g => new { g.Key.ItemId, g.Key.Direction, Qty = g.Sum(x => x.Qty) })
             .ToListAsync();
-        var items = stockByItem.Where(x => x.Direction == StockDirection.Issue && x.Qty > decimal.Zero)
+        var items = stockByItem.Where(x => x.Direction == StockDirection.Out && x.Qty > decimal.Zero)
             .OrderByDescending(x => x.Qty)
             .Take(9).Select(x => new NamedBalance(itemNames.GetValueOrDefault(x.ItemId, "Unknown"), x.Qty)).ToList();
-        var inwards = stockByItem.Where(x => x.Direction == StockDirection.Receipt && x.Qty > decimal.Zero)
+        var inwards = stockByItem.Where(x => x.Direction == StockDirection.In && x.Qty > decimal.Zero)
             .OrderByDescending(x => x.Qty)
             .Take(9).Select(x => new NamedBalance(itemNames.GetValueOrDefault(x.ItemId, "Unknown"), x.Qty)).ToList();
 
@@ -116,11 +119,11 @@ public partial class ReportService
         var trendDocTypes2 = RegisterDocTypes(true);
         var trendTypes = trendDocTypes.Concat(trendDocTypes2).ToHashSet();
         var trendDocs = await db.Documents.AsNoTracking()
-            .Where(d => d.Status == DocStatus.Localized && trendTypes.Contains(d.DocTypeCode)
+            .Where(d => d.Status == DocumentStatus.Posted && trendTypes.Contains(d.DocTypeCode)
                         && d.DocDate >= fyStart && d.DocDate <= fyStart.AddYears(1).AddDays(-1))
             .Select(d => new { d.DocTypeCode, d.DocDate, d.GrandTotal }).ToListAsync();
 
-        List<decimal> MonthlyTrend(IEnumerable<string> types)
+        List<MonthPoint> MonthlyTrend(IEnumerable<string> types)
         {
             var set = types.ToHashSet();
             var months = new decimal[12];
@@ -134,7 +137,7 @@ public partial class ReportService
                 if (idx >= 0 && idx < 12)
                     months[idx] += d.GrandTotal;
             }
-            return months.Select(MoneyMath.Round2).ToList();
+            return months.Select((v, i) => new MonthPoint(fyStart.AddMonths(i).ToString("MMM"), MoneyMath.Round2(v))).ToList();
         }
 
         // Ratios: stock turnover, debt/equity, debtor days, return on equity

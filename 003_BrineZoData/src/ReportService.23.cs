@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
@@ -6,11 +7,11 @@ namespace BrineZo.Data;
 public partial class ReportService
 {
     /// <summary>"Due Date Balance" — the bills that are due as of the date.</summary>
-    public async Task<ReportResult> DueDateBalanceAsync(DateOnly asOn)
+    public async Task<ReportResult> DueBalanceAsync(DateOnly asOn)
     {
         await using var db = await factory.CreateDbContextAsync();
         var docs = await Docs(db).AsNoTracking().Include(d => d.Party)
-            .Where(d => d.Status == DocStatus.Final && d.DueDate != null && d.DueDate <= asOn && d.PartyId != null).OrderBy(d => d.DueDate).ToListAsync();
+            .Where(d => d.Status == DocumentStatus.Posted && d.DueDate != null && d.DueDate <= asOn && d.PartyId != null).OrderBy(d => d.DueDate).ToListAsync();
         // Parties are loaded once per distinct id instead of per bill.
         var partyIds = docs.Select(d => d.PartyId!.Value).Distinct().ToList();
         var parties = await db.Parties.AsNoTracking().Where(p => partyIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id);

@@ -11,7 +11,7 @@ public partial class ReportService
     /// <summary>
     /// Returns payables and receivables sorted by name, with rounded totals.
     /// </summary>
-    public async Task<DueBalanceResult> DueBalanceAsync(bool sundryCreditors, bool sundryDebtors, bool balanceUptoDate, DateOnly? paymentUptoDate, DateOnly date, bool showCredit, bool showDebit)
+    public async Task<DueBalanceResult> DueDateBalanceAsync(DateOnly date, bool balanceUptoDate, bool sundryCreditors, bool sundryDebtors, bool showDebit, bool showCredit, DateOnly? paymentUptoDate = null)
     {
         await using var db = await factory.CreateDbContextAsync();
         var accounts = (await db.Accounts.AsNoTracking()
@@ -35,7 +35,7 @@ public partial class ReportService
             return new DueBalanceResult([], [], 0, 0);
         // Only these document kinds may run past date when payments are counted to a later date.
         var uptoCodes = DocTypes.All.Values
-            .Where(c => c.Kind is DocKind.Purchase or DocKind.Sales || c.IsOpening || c.Code == "CASH_BOOK")
+            .Where(c => c.Kind == DocKind.Goods || c.IsOpening || c.Code == "CASH_BOOK")
             .Select(c => c.Code)
             .ToHashSet();
         var uptoDate = balanceUptoDate ? paymentUptoDate ?? date : date;

@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using Document = BrineZo.Domain.Entities.Document;
 using Party = BrineZo.Domain.Entities.Party;
@@ -7,14 +8,14 @@ namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<ReportResult> BiltyRegisterAsync(DateOnly from, DateOnly to, long? partyId, string? vehicle, string? grNo)
+    public async Task<ReportResult> FreightRegisterAsync(DateOnly from, DateOnly to, long? partyId, string? vehicle, string? grNo)
     {
         await using var db = await factory.CreateDbContextAsync();
         // The date range includes both ends. Sorting by Id after date keeps same-day rows in a
         // fixed order.
         var q = from b in db.Bilties.AsNoTracking()
                 join d in Docs(db).AsNoTracking().Include(d => d.Party) on b.DocumentId equals d.Id
-                where d.Status == DocumentStatus.Active && d.DocDate >= @from && d.DocDate <= to
+                where d.Status == DocumentStatus.Posted && d.DocDate >= @from && d.DocDate <= to
                       && (partyId == null || d.PartyId == partyId)
                 orderby d.DocDate, d.Id select new { d, b };
         var list = await q.ToListAsync();
@@ -83,7 +84,7 @@ public partial class ReportService
         return r;
     }
 
-    public async Task<List<LedgerPick>> LedgerListAsync(bool stamps)
+    public async Task<List<LedgerPick>> GetInterestLedgersAsync(bool stamps = false)
     {
         await using var db = await factory.CreateDbContextAsync();
         // ToDictionary throws if two parties share an AccountId.

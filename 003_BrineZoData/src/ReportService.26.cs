@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using Microsoft.EntityFrameworkCore;
 using BrineZo.Domain.Entities;
 
@@ -5,7 +6,7 @@ namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<List<GroupInterestRow>> GetGroupInterestSummaryAsync(
+    public async Task<List<GroupInterestRow>> GroupInterestAsync(
         IReadOnlyCollection<string> groupNames,
         DateOnly from, DateOnly to, DateOnly onDate,
         decimal rateCr, decimal rateDr, decimal openingRate, bool basis360,
@@ -48,11 +49,11 @@ public partial class ReportService
         // document number and type code.
         var byAccount = rows.GroupBy(r => r.AccountId)
             .ToDictionary(g => g.Key, g => g.Select(r => new InterestEntry(
-                r.Debit, r.Credit, r.EntryDate,
+                r.Debit, r.Credit, r.EntryDate, r.IsOpening, r.DocumentId, r.EntryNo,
                 docMap.TryGetValue(r.DocumentId, out var dm) ? dm.DueDate : null,
                 docMap.TryGetValue(r.DocumentId, out var dm2) ? dm2.DocNo : "",
                 docMap.TryGetValue(r.DocumentId, out var dm3) ? dm3.DocTypeCode : "",
-                r.DocumentId, r.EntryNo, r.IsOpening)).ToList());
+                r.DocumentId)).ToList());
 
         var output = new List<GroupInterestRow>();
         foreach (var acc in accounts.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase))

@@ -17,8 +17,8 @@ public partial class ReportService
         // database, grouping runs in memory after.
         var docTaxes = await db.DocumentTaxes.AsNoTracking()
             .Join(Docs(db), t => t.DocumentId, d => d.Id, (t, d) => new { t, d })
-            .Where(x => x.d.Status == DocStatus.Posted && x.d.DocDate >= from && x.d.DocDate <= to
-                        && (x.t.TaxType == TaxType.IGST || x.t.TaxType == TaxType.CGST || x.t.TaxType == TaxType.SGST))
+            .Where(x => x.d.Status == DocumentStatus.Posted && x.d.DocDate >= from && x.d.DocDate <= to
+                        && (x.t.TaxType == TaxType.Igst || x.t.TaxType == TaxType.Cgst || x.t.TaxType == TaxType.Sgst))
             .ToListAsync();
 
         var report = new ReportResult

@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using BrineZo.Domain.Engines;
 using Microsoft.EntityFrameworkCore;
@@ -6,7 +7,7 @@ namespace BrineZo.Data {
     public partial class ReportService {
         //Interest statement for one account: credit and debit entries are closed against each other oldest first,
         //interest runs on each matched amount for the days between them; what stays open runs up to onDate.
-        public async Task<KatmaResult> GetKatmaAsync(long accountId,DateOnly from,DateOnly to,DateOnly onDate,decimal rate,decimal openingRate,IReadOnlyList<KatmaCondition> conditions,bool basis360,int daysBasis365) {
+        public async Task<KatmaResult> KatmamitiAsync(long accountId,DateOnly from,DateOnly to,DateOnly onDate,decimal rate,decimal openingRate,IReadOnlyList<KatmaCondition> conditions,bool basis360,int daysBasis365,bool dueDaysNotForBalance=false) {
             // Ledger rows are read up to the end date only; rows before the start date are summed
             // into the opening entry.
             await using var db=await factory.CreateDbContextAsync();
@@ -134,9 +135,9 @@ namespace BrineZo.Data {
             decimal interestNet=MoneyMath.Round2(crInterest-drInterest);
             decimal total=MoneyMath.Round2(balance+interestNet);
             return new KatmaResult(rows,crTotal,drTotal,crInterest,drInterest,
-                Math.Abs(balance),BalanceSide(balance),
-                Math.Abs(interestNet),BalanceSide(interestNet),
-                Math.Abs(total),BalanceSide(total));
+                Math.Abs(balance),BalanceSideLabel(balance),
+                Math.Abs(interestNet),BalanceSideLabel(interestNet),
+                Math.Abs(total),BalanceSideLabel(total));
 
             //grace days and rate of the first tier that covers the given day count
             (int GraceDays,decimal Rate) ConditionFor(int dayCount) {
@@ -158,5 +159,8 @@ namespace BrineZo.Data {
                     :new KatmaRow(entry.No,null,null,null,null,entry.Orig,entry.Date,null,null,null,null,null));
             }
         }
+
+        /// <summary>A bill (goods document) as against a receipt, payment or journal.</summary>
+        private static bool IsInvoiceDocType(string code) => DocTypes.All.TryGetValue(code, out var c) && c.Kind == DocKind.Goods;
     }
 }

@@ -7,7 +7,7 @@ namespace BrineZo.Data;
 /// <summary>Builds all report data.</summary>
 public partial class ReportService
 {
-    public async Task<ReportResult> LedgerReportAsync(long accountId, DateOnly from, DateOnly to,
+    public async Task<ReportResult> LedgerAsync(long accountId, DateOnly from, DateOnly to,
         bool detailed)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -46,16 +46,16 @@ public partial class ReportService
         // Without detailed mode, or with no entries in range, an empty map leaves every voucher
         // without breakup rows.
         Dictionary<long, List<(string, decimal)>> breakup = detailed && docIds.Count > 0
-            ? await LedgerBreakupAsync(db, docIds) : new();
+            ? await CalcDebitCreditDescriptionsAsync(docIds, db) : new();
 
         var r = new ReportResult
         {
             Title = "Ledger : " + ac.Name, SubTitle = $"{Date(from)} to {Date(to)}", TitleAlignLeft = true,
             HeaderRight = "Opening : " + MoneyZ(Math.Abs(open)) + " " + (open >= 0 ? "Dr" : "Cr"),
             Landscape =false,
-            Columns = { ("date", "Date", detailed ? 1.15 : 0.9), ("no", "Voucher No", 1.4), ("narration", "Particulars", detailed ? 2.3 : 2.4, 6.5),
-                        ("type", "Type", detailed ? 1.15 : 0.8, alignRight:detailed), ("credit", "Credit", 1.2, alignRight:true),
-                        ("debit", "Debit", 1.2, alignRight:true),("balance", "Balance", 1.3, alignRight:true), }
+            Columns = { new("date", "Date", Width: detailed ? 1.15 : 0.9), new("no", "Voucher No", Width: 1.4), new("narration", "Particulars", Width: detailed ? 2.3 : 2.4, CellFontSize: 6.5),
+                        new("type", "Type", IsAmount: detailed, Width: detailed ? 1.15 : 0.8), new("credit", "Credit", IsAmount: true, Width: 1.2),
+                        new("debit", "Debit", IsAmount: true, Width: 1.2), new("balance", "Balance", IsAmount: true, Width: 1.3), }
         };
         // A zero opening balance adds no row, yet the header still shows it as Dr.
         if (open != 0) r.Rows.Add(new() { ["narration"] = "Opening Balance",

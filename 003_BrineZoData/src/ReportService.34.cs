@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
@@ -11,7 +12,7 @@ public partial class ReportService
     /// Opening entries inside the period are left out unless <paramref name="includeOpeningEntries"/>.
     /// A line's remark comes from the journal line behind it, where there is one.
     /// </summary>
-    public async Task<(decimal openingOutstanding, List<LedgerLine> lines)> Ledger(
+    public async Task<(decimal openingOutstanding, List<LedgerLine> lines)> LedgerLinesByNameAsync(
         string name, DateOnly from, DateOnly to, bool includeOpeningEntries = false)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -68,10 +69,10 @@ public partial class ReportService
             // a posting remark wins, except on an opening line, where the document's
             // own remark is used when it has one.
             remarkMap.TryGetValue((x.e.DocumentId, accountId, x.e.Debit, x.e.Credit), out var remark);
-            var culprit = x.e.IsOpening && !string.IsNullOrWhiteSpace(x.d.Remark) ? x.d.Remark : remark;
-            return new LedgerLine(x.e.EntryNo, x.e.EntryDate, x.e.Type, x.d.Party?.Name,
-                ResolveLedgerParticulars(culprit, x.e.IsOpening),
-                dr, cr, x.e.Source, x.e.SourceRef, x.e.IsOpening);
+            var culprit = x.e.IsOpening && !string.IsNullOrWhiteSpace(x.d.Narration) ? x.d.Narration : remark;
+            return new LedgerLine(x.e.EntryDate, x.d.DocNo, DocTypes.ShortNameOf(x.d.DocTypeCode),
+                x.e.IsOpening && string.IsNullOrWhiteSpace(culprit) ? "Opening Balance" : JoinParticulars(x.d.Party?.Name ?? "", culprit ?? ""),
+                dr, cr);
         }).ToList();
 
         return (openingOutstanding_, lines_);

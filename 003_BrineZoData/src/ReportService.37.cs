@@ -1,12 +1,12 @@
+using BrineZo.Domain;
 using Microsoft.EntityFrameworkCore;
 using BrineZo.Domain.Entities;
-using BrineZo.Domain.Enums;
 
 namespace BrineZo.Data;
 
 public partial class ReportService
 {
-    public async Task<ReportResult> DheriMarkedByHandAsync(DateOnly asOn)
+    public async Task<ReportResult> MarkedDheriAsync(DateOnly asOn)
     {
         await using var db = await factory.CreateDbContextAsync();
         // Keyed by SourceLineId, so the dictionary load fails if two marks dated on or before asOn

@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

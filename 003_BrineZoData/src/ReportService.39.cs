@@ -22,7 +22,7 @@ public partial class ReportService
         var srcBilledA = await db.DocumentLines.AsNoTracking()
             .Where(l => l.SourceLineId != null)
             .Join(db.Documents, l => l.DocumentId, d => d.Id, (l, d) => new { l.SourceLineId, d.Status })
-            .Where(x => x.Status == DocumentStatus.Active).Select(x => x.SourceLineId!.Value).Distinct().ToListAsync();
+            .Where(x => x.Status == DocumentStatus.Posted).Select(x => x.SourceLineId!.Value).Distinct().ToListAsync();
         var billed = srcBilledA.ToHashSet();
         // A DheriMarks entry hides a line even when no active document references it.
         billed.UnionWith(await db.DheriMarks.AsNoTracking().Select(m => m.SourceLineId).ToListAsync());
@@ -32,7 +32,7 @@ public partial class ReportService
         var lines = await db.DocumentLines.AsNoTracking()
             .Include(l => l.Item).Include(l => l.FarmerParty).Include(l => l.BuyerParty)
             .Join(Docs(db).Include(d => d.Party), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
-            .Where(x => x.d.DocTypeCode == "FORM_J" && x.d.Status == DocumentStatus.Active
+            .Where(x => x.d.DocTypeCode == "FORM_J" && x.d.Status == DocumentStatus.Posted
                         && x.d.DocDate <= asOn && x.l.BuyerPartyId != null)
             .OrderBy(x => x.d.DocDate).ThenBy(x => x.d.Id).ThenBy(x => x.l.LineNo)
             .ToListAsync();

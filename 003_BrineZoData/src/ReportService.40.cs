@@ -17,7 +17,7 @@ public partial class ReportService
     /// that is not yet taken up by a line of a posted document nor explicitly marked as billed,
     /// with qty & amount at the original cost.
     /// </summary>
-    public async Task<ReportResult> DheriPendingAsync(DateOnly asOn)
+    public async Task<ReportResult> PendingDheriFormIAsync(DateOnly asOn)
     {
         await using var db = await factory.CreateDbContextAsync();
         // lines already taken up by a line of a posted document

@@ -1,4 +1,4 @@
-using BrineZo.Domain.Models;
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using BrineZo.Domain.Engines;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +13,7 @@ public partial class ReportService
     /// a multi-line bill each is attributed once, on the first line.
     /// Net = amount + dami + labour + auction + dalali + others + tax.
     /// </summary>
-    private async Task<List<SaleFormIRow>> SaleFormAsync(IEnumerable<string> docTypeCodes, DateOnly from, DateOnly to)
+    public async Task<List<SaleFormIRow>> SaleFormIAsync(IEnumerable<string> docTypeCodes, DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
         var codes = docTypeCodes.ToList();
@@ -22,7 +22,7 @@ public partial class ReportService
 
         var lines = await db.DocumentLines.AsNoTracking().Include(l => l.Item)
             .Join(Docs(db).Include(d => d.Party), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
-            .Where(x => x.d.Status == DocumentStatus.Active && codes.Contains(x.d.DocTypeCode)
+            .Where(x => x.d.Status == DocumentStatus.Posted && codes.Contains(x.d.DocTypeCode)
                         && x.d.PartyId != null
                         && x.d.DocDate >= from && x.d.DocDate <= to)
             .OrderBy(x => x.d.DocDate)

@@ -9,13 +9,13 @@ public partial class ReportService
 {
     // ================================================================= Reports
 
-    public async Task<ReportResult> StockBalance(DateOnly asOn)
+    public async Task<ReportResult> StockBalanceAsync(DateOnly asOn)
     {
         await using var db = await factory.CreateDbContextAsync();
         // Only self-owned stock dated on or before asOn is counted, so the balance includes the
         // whole of that day.
         var grp = await Moves(db).AsNoTracking()
-            .Where(m => m.MoveDate <= asOn && m.Ownership == Ownership.Self)
+            .Where(m => m.MoveDate <= asOn && m.Ownership == StockOwnership.Own)
             .GroupBy(m => new { m.ItemId, m.Direction })
             .Select(g => new
             {

@@ -1,4 +1,4 @@
-using BrineZo.Data.Db;
+using BrineZo.Domain;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 

@@ -18,7 +18,7 @@ public partial class ReportService
         // Only active documents with a party and a sale type dated within the inclusive range are
         // counted, and they are summed per party.
         var cats = await db.Documents.AsNoTracking().Include(d => d.Party)
-            .Where(d => d.Status == DocStatus.Active && d.PartyId != null
+            .Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null
                         && saleTypes.Contains(d.DocTypeCode) && d.DocDate >= from && d.DocDate <= to)
             .GroupBy(d => d.PartyId!.Value)
             .Select(g => new { Party = g.Select(x => x.Party).First(), Total = g.Sum(x => x.GrandTotal) })

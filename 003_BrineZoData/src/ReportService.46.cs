@@ -8,16 +8,6 @@ namespace BrineZo.Data;
 public partial class ReportService
 {
     /// <summary>
-    /// One row of the TDS detail report: document no, date, document value
-    /// and up to four per-component amounts (<see cref="TdsDetailResult.Components"/>
-    /// names the columns in order).
-    /// </summary>
-    public sealed record TdsDetailRow(
-        string DocNo, DateOnly Date,
-        decimal Amount,
-        decimal V1, decimal V2, decimal V3, decimal V4);
-
-    /// <summary>
     /// TDS for sales or for an expense head over a date range, for one
     /// party. The component set is variable: the sale value for sales,
     /// Dami / Dalali / Auction / Commission per component, or just the
@@ -41,8 +31,8 @@ public partial class ReportService
     /// with the amount of the given head; rows whose amounts are all zero
     /// are omitted.
     /// </summary>
-    public async Task<TdsDetailResult> TdsDetailAsync(
-        long partyId, DateOnly from, DateOnly to, bool sale, string head)
+    public async Task<TdsDetailResult> TdsPartyDetailAsync(
+        bool sale, string head, long partyId, DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
         var settings = await db.Settings.AsNoTracking()

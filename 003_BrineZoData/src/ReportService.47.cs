@@ -12,8 +12,7 @@ public partial class ReportService
     /// expense rate, threshold and charge-code filter. Only rows with nonzero total tax survive,
     /// sorted by party name case-insensitively.
     /// </summary>
-    public async Task<TdsStmtResult> BuildTdsStatementAsync(DateOnly from, DateOnly to, bool sale,
-        string? head = null)
+    public async Task<TdsStmtResult> TdsStatementDetailAsync(bool sale, string? head, DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
         var sets = await db.Settings.AsNoTracking().ToDictionaryAsync(s => s.Key, s => s.Value);
@@ -27,7 +26,7 @@ public partial class ReportService
             // Loads every active document up to the end date, not from the start date, because the
             // running total that triggers tax must include earlier periods.
             var srows = await db.Documents.AsNoTracking().Include(d => d.Party)
-                .Where(d => d.Status == DocStatus.Active && d.PartyId != null && saleTypes.Contains(d.DocTypeCode) && d.DocDate <= to)
+                .Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null && saleTypes.Contains(d.DocTypeCode) && d.DocDate <= to)
                 .Select(d => new
                 {
                     d.PartyId,
@@ -74,7 +73,7 @@ public partial class ReportService
             var ptypes = DocTypes.All.Values.Where(c => c.SupportsExpenseTds).Select(c => c.Code).ToList();
             var codeOf = await db.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Code ?? "");
             var rows0 = await db.Documents.AsNoTracking().Include(d => d.Party).Include(d => d.Charges)
-                .Where(d => d.Status == DocStatus.Active && d.PartyId != null && ptypes.Contains(d.DocTypeCode) && d.DocDate <= to)
+                .Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null && ptypes.Contains(d.DocTypeCode) && d.DocDate <= to)
                 .ToListAsync();
             var commYes = match("COMMISSION");
             foreach (var g in rows0.GroupBy(d => d.PartyId!.Value))

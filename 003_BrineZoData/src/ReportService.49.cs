@@ -21,7 +21,7 @@ public partial class ReportService
             .Where(t => (int)t.TaxType == (int)kind)
             .Join(p.Documents.Include(d => d.Party),
                 t => t.DocumentId, d => d.Id, (t, d) => new { t, d })
-            .Where(x => x.d.Status == DocumentStatus.Active
+            .Where(x => x.d.Status == DocumentStatus.Posted
                 && x.d.DocDate >= from && x.d.DocDate <= to)
             .OrderBy(x => x.d.DocDate).ThenBy(x => x.d.Id)
             .ToListAsync();

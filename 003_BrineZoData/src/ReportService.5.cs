@@ -18,7 +18,7 @@ public partial class ReportService
         if (detailed) q = q.Include(d => d.Lines).ThenInclude(l => l.Item);
         // The date range is inclusive at both ends. Ordering by Id after date keeps same-day
         // challans in a fixed order.
-        var rows = await q.Where(d => d.Status == DocStatus.Active && d.DocTypeCode == "DELIVERY_CHALLAN"
+        var rows = await q.Where(d => d.Status == DocumentStatus.Posted && d.DocTypeCode == "DELIVERY_CHALLAN"
                                           && d.DocDate >= from && d.DocDate <= to)
             .OrderBy(d => d.DocDate).ThenBy(d => d.Id).ToListAsync();
 
@@ -72,7 +72,7 @@ public partial class ReportService
         var types = BrineZo.Domain.DocTypes.All.Values.Where(c => c.Stock == BrineZo.Domain.StockDirection.Out).Select(c => c.Code).Append("DELIVERY_CHALLAN")
             .Distinct().ToList();
         var docs = await Docs(db).AsNoTracking().Include(d => d.Party)
-            .Where(d => d.Status == DocStatus.Active && types.Contains(d.DocTypeCode)
+            .Where(d => d.Status == DocumentStatus.Posted && types.Contains(d.DocTypeCode)
                         && d.DocDate >= from && d.DocDate <= to && (partyId == null || d.PartyId == partyId))
             .OrderBy(d => d.DocDate).ThenBy(d => d.Id).ToListAsync();
         var docIds = docs.Select(d => d.Id).ToList();
@@ -166,7 +166,7 @@ public partial class ReportService
         // make up the opening balance.
         var moves = await Moves(db).AsNoTracking()
             .Include(m => m.Item)
-            .Where(m => m.MoveDate <= to && m.Ownership == StockOwnership.Company)
+            .Where(m => m.MoveDate <= to && m.Ownership == StockOwnership.Own)
             .ToListAsync();
         var result = new ReportResult
         {
