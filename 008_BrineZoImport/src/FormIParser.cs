@@ -19,12 +19,11 @@ public static class FormIParser
         ["rate"] = "Rate", ["amount"] = "Amount",
     };
 
-    /// <summary>A figure belongs to a column only within this many units of its header.</summary>
-    const double ColumnTolerance = 30;
-
-    /// <summary>The printed title (FORM-I, Form I) or the Kaccha Aadhti block.</summary>
+    /// <summary>The printed title (FORM-I, Form I), the Kaccha Aadhti block or the goods table's
+    /// header (Commodity … Amount).</summary>
     public static bool LooksLikeFormI(ExtractedDocument doc) =>
-        Regex.IsMatch(doc.FullText, @"\bform\s*-?\s*i\b|kaccha\s+a(?:adh|rh)ti", RegexOptions.IgnoreCase);
+        Regex.IsMatch(doc.FullText, @"\bform\s*-?\s*i\b|kaccha\s+a(?:adh|rh)ti", RegexOptions.IgnoreCase)
+        || doc.Pages.Any(p => PdfStatementTable.ToLines(p.Words).Any(l => HeaderOf(l) is not null));
 
     public static ParsedInvoice Parse(ExtractedDocument doc)
     {
@@ -33,7 +32,10 @@ public static class FormIParser
         inv.Lines.Clear();
         inv.Charges.Clear();
         inv.Commission = null;
-        inv.SupplierName = AadhtiName(inv.RawText) ?? inv.SupplierName;
+        // A column heading is no firm's name: without a Kaccha Aadhti block the supplier is unknown.
+        inv.SupplierName = AadhtiName(inv.RawText)
+            ?? (inv.SupplierName?.Contains("commodity", StringComparison.OrdinalIgnoreCase) == true ? null : inv.SupplierName);
+        inv.InvoiceNo ??= BookNo(inv.RawText);
 
         List<TextWord>? header = null;
         foreach (var page in doc.Pages)
@@ -77,9 +79,12 @@ public static class FormIParser
         foreach (var w in line)
         {
             if (w.Left < descEnd || ParseHelpers.ParseAmount(w.Text) is not { } value) continue;
-            // Left-, centre- and right-aligned cells each sit close to their header on one side.
-            var col = header.Skip(1).MinBy(h => Distance(w, h))!;
-            if (Distance(w, col) > ColumnTolerance) continue;
+            // A cell ends where its header ends (right-aligned or centred headers) and starts after
+            // the header before it: the figure belongs to the first header whose right edge is
+            // past the figure's middle. Past the last header is the charges panel.
+            var middle = (w.Left + w.Right) / 2;
+            var col = header.Skip(1).FirstOrDefault(h => h.Right >= middle);
+            if (col is null) continue;
             switch (ColumnNames.GetValueOrDefault(PdfStatementTable.Clean(col.Text)))
             {
                 case "Bags": row.Bags = value; break;
@@ -93,8 +98,11 @@ public static class FormIParser
         return row;
     }
 
-    static double Distance(TextWord w, TextWord h) => Math.Min(Math.Min(Math.Abs(w.Left - h.Left), Math.Abs(w.Right - h.Right)),
-        Math.Abs((w.Left + w.Right - h.Left - h.Right) / 2));
+    /// <summary>The program's own Form I prints its book number unlabelled, in a box above the date:
+    /// a line of one digit-bearing word, not a date, above the goods table.</summary>
+    static string? BookNo(string text) => text.Split('\n').Select(l => l.Trim())
+        .TakeWhile(l => !l.Contains("commodity", StringComparison.OrdinalIgnoreCase))
+        .FirstOrDefault(l => l.Length is > 0 and < 20 && !l.Contains(' ') && l.Any(char.IsDigit) && ParseHelpers.FindDate(l) is null);
 
     /// <summary>The name under (or after) the "Kaccha Aadhti :-" label.</summary>
     static string? AadhtiName(string text)

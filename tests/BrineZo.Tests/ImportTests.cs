@@ -145,4 +145,32 @@ public class ImportTests
         Assert.Equal("1001", line.Hsn);
         Assert.Equal((500m, 25m, 12500m), (line.Qty, line.Rate, line.Amount));
     }
+
+    [Fact]
+    public void Form_i_printed_by_the_program_is_recognised_and_read_back_into_its_lines()
+    {
+        var m = new BrineZo.Reports.DocumentPrintModel
+        {
+            IsFormI = true, BookNo = "42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
+            Lines = [new() { Item = "Wheat Desi", Bags = "10", Pack = "50", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" },
+                     new() { Item = "Paddy 1121", Bags = "4", Pack = "37.5", Extra = "0.5", Qty = "150.50", Rate = "3900.00", Amount = "5869.50" }],
+            Charges = [new() { Label = "Mandi Fee", Amount = "300.00" }],
+            GoodsTotal = "18119.50", GrandTotal = "18419.50",
+        };
+        var path = Temp(".pdf");
+        BrineZo.Reports.DocumentPdf.GenerateCopies(m, path, ["Original"]);
+
+        var doc = FileTextExtractor.Extract(path);
+        Assert.True(FormIParser.LooksLikeFormI(doc));
+        Assert.False(FormIParser.LooksLikeFormI(FileTextExtractor.Extract(StatementPdf())));
+        var inv = FormIParser.Parse(doc);
+        Assert.Equal("42", inv.InvoiceNo);
+        Assert.Equal(new DateOnly(2026, 11, 5), inv.InvoiceDate);
+        Assert.Equal(2, inv.Lines.Count);
+        var (a, b) = (inv.Lines[0], inv.Lines[1]);
+        Assert.Equal(("Wheat Desi", 10m, 50m, (decimal?)null), (a.Description, a.Bags, a.Pack, a.Extra));
+        Assert.Equal((500m, 2450m, 12250m), (a.Qty, a.Rate, a.Amount));
+        Assert.Equal(("Paddy 1121", 4m, 37.5m, 0.5m), (b.Description, b.Bags, b.Pack, b.Extra));
+        Assert.Equal((150.50m, 3900m, 5869.50m), (b.Qty, b.Rate, b.Amount));
+    }
 }
