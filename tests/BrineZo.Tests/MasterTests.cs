@@ -209,9 +209,11 @@ public sealed class MasterTests : IDisposable
         var head = await config.AddChargeTypeAsync("Cold Storage", ChargeCalcBasis.PerBag, 3m);
         await Assert.ThrowsAsync<InvalidOperationException>(() => config.AddChargeTypeAsync("cold storage", ChargeCalcBasis.Fixed, 0m));
 
-        await config.SaveFormChargeDefaultsAsync(DocTypes.FormJ, [(head.Id, 4m, ChargeCalcBasis.PerQty)]);
-        var preset = Assert.Single(await config.GetFormChargeDefaultsAsync(DocTypes.FormJ));
-        Assert.Equal((head.Id, 4m, ChargeCalcBasis.PerQty), (preset.ChargeTypeId, preset.Rate, preset.CalcBasis!.Value));
+        var labour = Assert.Single(await config.GetFormChargeDefaultsAsync(DocTypes.FormJ)).ChargeTypeId;
+        await config.SaveFormChargeDefaultsAsync(DocTypes.FormJ, [(head.Id, 4m, ChargeCalcBasis.PerQty), (labour, 1m, ChargeCalcBasis.PerBag)]);
+        var presets = await config.GetFormChargeDefaultsAsync(DocTypes.FormJ);
+        Assert.Equal([(head.Id, 4m, ChargeCalcBasis.PerQty), (labour, 1m, ChargeCalcBasis.PerBag)],
+            presets.Select(p => (p.ChargeTypeId, p.Rate, p.CalcBasis!.Value)));
 
         await using var db = await f.CreateDbContextAsync();
         var ct = await db.ChargeTypes.Include(c => c.ExpenseAccount).Include(c => c.IncomeAccount).SingleAsync(c => c.Id == head.Id);
@@ -274,5 +276,40 @@ public sealed class MasterTests : IDisposable
         var mustard = (await masters.GetItemsAsync()).Single(i => i.Name == "Mustard");
         Assert.Contains(await masters.GetItemRulesAsync(mustard.Id), r => r.Enabled && r.Pct == 1m);
         Assert.All((await import.ListAsync(source)).Where(m => m.Name is "Shyam Traders" or "Mustard"), m => Assert.True(m.AlreadyHere));
+    }
+
+    [Fact]
+    public async Task YearEnd_CarriesClosingBalancesAndStock_AndClosesIncomeAndExpenseIntoProfitAndLoss()
+    {
+        var src = NewBook("2025");
+        var masters = new MasterService(src);
+        var docs = new DocumentService(src);
+        var item = await masters.SaveItemAsync(new Item { Name = "Wheat", UnitId = await UnitIdAsync(src) });
+        var seller = await masters.SavePartyAsync(new Party { Name = "Farmer Co" });
+        var buyer = await masters.SavePartyAsync(new Party { Name = "Ram Lal" });
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = DocTypes.PurchaseBill, DocDate = Day, PartyId = seller.Id, PartyAccountId = seller.AccountId,
+            Lines = { new DocLineDto { ItemId = item.Id, Qty = 10m, Rate = 100m } },
+        });
+        await SaleAsync(docs, buyer, item.Id, 4m, 150m, Day.AddDays(1));
+        var next = Path.Combine(dir, "2026", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(next)!);
+        var log = new List<string>();
+
+        for (var run = 0; run < 2; run++)   // a second run refreshes the openings and changes nothing
+            await YearEndService.CarryForwardAsync(Path.Combine(dir, "2025", BackupService.DbFileName), next, 2026, new YearEndOptions(), log.Add);
+
+        var book = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options);
+        var after = new MasterService(book);
+        Assert.Equal(new DateOnly(2026, 4, 1), (await after.GetActiveFiscalYearAsync()).start);
+        var accounts = await after.GetAccountsAsync();
+        Task<decimal> Balance(string name) => after.CalculateBalanceAsync(accounts.Single(a => a.Name == name).Id);
+        Assert.Equal(600m, await Balance("Ram Lal"));
+        Assert.Equal(-1000m, await Balance("Farmer Co"));
+        Assert.Equal(-200m, await Balance("Profit & Loss A/c"));      // bought 10 for 1000, sold 4 for 600, 6 left at 100
+        Assert.Equal(0m, await Balance("Sales A/c"));
+        Assert.Equal(0m, await Balance("Suspense A/c"));
+        Assert.Equal(6m, await after.GetStockOnHandAsync((await after.GetItemsAsync()).Single(i => i.Name == "Wheat").Id));
     }
 }
