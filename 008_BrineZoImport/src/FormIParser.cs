@@ -14,7 +14,7 @@ public static class FormIParser
     /// Any other header word (Gate Pass, GP.No., Info) is a column whose cells are not read.</summary>
     static readonly Dictionary<string, string> ColumnNames = new()
     {
-        ["commodity"] = "Commodity", ["unit"] = "Bags", ["units"] = "Bags", ["bags"] = "Bags", ["nug"] = "Bags",
+        ["unit"] = "Bags", ["units"] = "Bags", ["bags"] = "Bags", ["nug"] = "Bags",
         ["pack"] = "Pack", ["extra"] = "Extra", ["qty"] = "Qty", ["quantity"] = "Qty", ["weight"] = "Qty",
         ["rate"] = "Rate", ["amount"] = "Amount",
     };
