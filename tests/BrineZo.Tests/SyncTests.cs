@@ -2,9 +2,12 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BrineZo.Data;
+using BrineZo.Domain;
 using BrineZo.Licensing;
 using BrineZo.RelayProtocol;
 using BrineZo.Sync;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace BrineZo.Tests;
@@ -63,10 +66,28 @@ public class SyncTests
     private static async Task<JsonElement> JsonOf(HttpResponseMessage r) =>
         JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
 
-    private static string DataRoot()
+    private sealed class Books(string path) : IDbContextFactory<BrineZoDbContext>
+    {
+        public BrineZoDbContext CreateDbContext() =>
+            new(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(path)).Options);
+    }
+
+    private static string DbPath(string root) => Path.Combine(root, "1", "20252026", "manditally.db");
+
+    /// <summary>A data root with one company; with its books, made as the program makes a company year.</summary>
+    private static string DataRoot(bool books = false)
     {
         var root = Directory.CreateTempSubdirectory("sync").FullName;
         Directory.CreateDirectory(Path.Combine(root, "1", "20252026"));
+        if (books)
+        {
+            using var db = new Books(DbPath(root)).CreateDbContext();
+            db.Database.EnsureCreated();
+            SchemaPatch.Apply(db);
+            SeedData.EnsureSeeded(db, 2025);
+            SeedData.EnsureAccountGroups(db);
+            SeedData.EnsureSystemAccounts(db);
+        }
         File.WriteAllText(Path.Combine(root, "1", "company.json"), JsonSerializer.Serialize(new
         {
             Name = "Test Traders", Number = "1", CurrentFyStartYear = 2025,
@@ -153,6 +174,44 @@ public class SyncTests
         finally { await host.StopAsync(); }
     }
 
+    /// <summary>A receipt from the phone: cash received from the first other general account.</summary>
+    private static async Task<VoucherRequest> Receipt(Phone phone, string baseUrl, string clientRef)
+    {
+        var accounts = (await JsonOf(await phone.Send(baseUrl, HttpMethod.Get, "/api/accounts?company=1"))).EnumerateArray().ToList();
+        long Id(Func<JsonElement, bool> pick) => accounts.First(pick).GetProperty("id").GetInt64();
+        var cash = Id(a => a.GetProperty("kind").GetString() == "CASH");
+        var other = Id(a => a.GetProperty("kind").GetString() == "GENERAL");
+        return new VoucherRequest("1", DocTypes.Receipt, "2025-06-01", cash, "From the phone",
+                                  [new VoucherLineReq(other, 500m, null)], clientRef);
+    }
+
+    [Fact]
+    public async Task Signed_voucher_posts_once_as_an_unreviewed_mobile_entry()
+    {
+        var root = DataRoot(books: true);
+        var host = await StartHost(root);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            phone.Token = (await JsonOf(await phone.Pair(host.HttpsUrl, host.PairCode))).GetProperty("token").GetString()!;
+            var voucher = await Receipt(phone, host.HttpsUrl, "ref-1");
+
+            var first = await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/voucher", voucher);
+            Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+            var again = await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/voucher", voucher);
+            Assert.Equal(await first.Content.ReadAsStringAsync(), await again.Content.ReadAsStringAsync());
+
+            var documents = new DocumentService(new Books(DbPath(root)));
+            var inbox = Assert.Single(await documents.GetListAsync(DocTypes.Receipt, mobileOnly: true));
+            Assert.Equal(500m, inbox.GrandTotal);
+            Assert.Empty(await documents.GetListAsync(DocTypes.Receipt));
+
+            var refused = await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/voucher", voucher with { ClientRef = "ref-2", Date = "2030-06-01" });
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, refused.StatusCode);
+        }
+        finally { await host.StopAsync(); }
+    }
+
     [Fact]
     public async Task Through_the_relay_a_paired_phone_reaches_the_host_and_a_wrong_proof_is_refused()
     {
@@ -160,7 +219,7 @@ public class SyncTests
         await relayServer.StartAsync();
         var relayHost = relayServer.Urls.First().TrimEnd('/');
         var options = new RelayOptions(relayHost, Serial, "mg=a|vol=b|mac=c", MobileCode.For(Serial), "Shop PC", AllowRemotePair: true);
-        var root = DataRoot();
+        var root = DataRoot(books: true);
         var host = await StartHost(root, relay: options);
         try
         {
@@ -175,8 +234,9 @@ public class SyncTests
             Assert.Equal(HttpStatusCode.OK, paired.StatusCode);
             phone.Token = (await JsonOf(paired)).GetProperty("token").GetString()!;
 
-            var list = await phone.Send(site, HttpMethod.Get, "/api/companies");
-            Assert.Equal(HttpStatusCode.OK, list.StatusCode);
+            var posted = await phone.Send(site, HttpMethod.Post, "/api/voucher", await Receipt(phone, site, "via-relay"));
+            Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+            Assert.Single(await new DocumentService(new Books(DbPath(root))).GetListAsync(DocTypes.Receipt, mobileOnly: true));
             Assert.True(host.LastViaRelayUtc > DateTime.UtcNow.AddMinutes(-1));
 
             var wrongProof = new RelayAgent(options with { MobileCode = "00000000" }, f => Task.FromResult(f));
