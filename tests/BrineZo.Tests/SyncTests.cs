@@ -213,6 +213,69 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task Approval_pairing_needs_the_mobile_code_and_the_number_shown_on_the_computer()
+    {
+        var root = DataRoot();
+        var host = await StartHost(root);
+        PendingPair? asked = null;
+        host.PairRequested += p => asked = p;
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            var ask = new { mobileCode = MobileCode.For(Serial), deviceName = "Field phone", deviceId = phone.DeviceId, publicKey = phone.PublicKey };
+            Assert.Equal(HttpStatusCode.Forbidden, (await phone.Http.PostAsync(host.HttpsUrl + "/api/pair/ask", Body(ask with { mobileCode = "1" }))).StatusCode);
+            var opened = await JsonOf(await phone.Http.PostAsync(host.HttpsUrl + "/api/pair/ask", Body(ask)));
+            Assert.NotNull(asked);
+            var requestId = opened.GetProperty("requestId").GetString();
+
+            var wrongNumber = asked!.CheckNumber == "000000" ? "111111" : "000000";
+            var confirm = (string code) => phone.Http.PostAsync(host.HttpsUrl + "/api/pair/confirm",
+                Body(new { requestId, deviceId = phone.DeviceId, code }));
+            Assert.Equal(HttpStatusCode.Forbidden, (await confirm(wrongNumber)).StatusCode);
+            var paired = await confirm(asked.CheckNumber);
+            Assert.Equal(HttpStatusCode.OK, paired.StatusCode);
+            phone.Token = (await JsonOf(paired)).GetProperty("token").GetString()!;
+            Assert.Equal(PairDecision.Allowed, asked.Decision);
+            Assert.Equal(HttpStatusCode.OK, (await phone.Send(host.HttpsUrl, HttpMethod.Get, "/api/companies")).StatusCode);
+
+            // A request the user denies on the computer gives no token.
+            using var other = new Phone(CertOf(root));
+            var second = await JsonOf(await other.Http.PostAsync(host.HttpsUrl + "/api/pair/ask",
+                Body(ask with { deviceId = other.DeviceId, publicKey = other.PublicKey })));
+            host.DenyPair(asked!.Id);
+            Assert.Equal(PairDecision.Denied, asked.Decision);
+            var denied = await other.Http.PostAsync(host.HttpsUrl + "/api/pair/confirm",
+                Body(new { requestId = second.GetProperty("requestId").GetString(), deviceId = other.DeviceId, code = asked.CheckNumber }));
+            Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task Phone_login_checks_the_company_password()
+    {
+        var root = DataRoot(books: true);
+        using (var db = new Books(DbPath(root)).CreateDbContext())
+        {
+            db.Settings.RemoveRange(db.Settings.Where(x => x.Key.StartsWith("security.")));
+            db.Settings.Add(new BrineZo.Domain.Entities.Setting { Key = "security.enabled", Value = "1" });
+            db.Settings.Add(new BrineZo.Domain.Entities.Setting { Key = "security.password_hash", Value = BrineZo.Ui.Security.Hash("open sesame") });
+            db.SaveChanges();
+        }
+        var host = await StartHost(root);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            phone.Token = (await JsonOf(await phone.Pair(host.HttpsUrl, host.PairCode))).GetProperty("token").GetString()!;
+            Assert.Equal(HttpStatusCode.Forbidden, (await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/verify", new VerifyRequest("1", 2025, "wrong"))).StatusCode);
+            var ok = await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/verify", new VerifyRequest("1", 2025, "open sesame"));
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/verify", new VerifyRequest("9", null, ""))).StatusCode);
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
     public async Task Through_the_relay_a_paired_phone_reaches_the_host_and_a_wrong_proof_is_refused()
     {
         await using var relayServer = RelayServer.RelayStandIn.Build(0);
