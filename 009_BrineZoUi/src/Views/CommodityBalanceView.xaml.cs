@@ -88,4 +88,12 @@ public partial class CommodityBalanceView : IRowTickHost
         catch (Exception ex) { MessageBox.Show(ex.Message, "Manditally", MessageBoxButton.OK, MessageBoxImage.Error); }
         return Task.CompletedTask;
     }
+
+    /// <summary>Opens the highlighted commodity's movements in a window of their own.</summary>
+    private async void Detail_Click(object sender, RoutedEventArgs e)
+    {
+        if (BalGrid.CurrentItem is not CommodityBalRowVm { RowKind: "Data" } row || Vm is not { } vm) return;
+        var moves = await vm.GetDetailAsync(row.ItemId);
+        new CommodityDetailWindow(row.Commodity, row.Summary, moves) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
 }
