@@ -187,7 +187,7 @@ public sealed class ScreenshotRunner
 
         await StepAsync("masters-items", () => vm.ShowItems());
         await DialogAsync("dialog-new-item", async () =>
-            new ItemDialog(await AppServices.Masters.GetUnitsAsync(), isNew: true, await AppServices.Masters.GetItemGroupsAsync()));
+            new ItemDialog(await AppServices.Masters.GetUnitsAsync(), groupEnabled: true, await AppServices.Masters.GetItemGroupsAsync()));
 
         // Help and shortcuts dialogs.
         await DialogAsync("dialog-help", () => Task.FromResult<Window>(new HelpDialog()));
@@ -200,7 +200,7 @@ public sealed class ScreenshotRunner
 
         // Bank cheque printing, where the edition allows it.
         if (Editions.Allowed("CHEQUE_PRINT"))
-            await DialogAsync("dialog-cheque-print", () => Task.FromResult<Window>(new ChequePrintDialog()));
+            await DialogAsync("dialog-cheque-print", () => Task.FromResult<Window>(new BulkChequeDialog()));
         else
             Skip("dialog-cheque-print", LockedNote("CHEQUE_PRINT"));
 

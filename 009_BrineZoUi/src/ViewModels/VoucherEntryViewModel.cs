@@ -457,7 +457,7 @@ public partial class VoucherEntryViewModel : ObservableObject
         // With no named line above zero, one cheque is printed for the total with an empty payee
         // name.
         if (rows.Count == 0) rows.Add(("", Total));
-        new ChequePrintDialog(rows, DocDate) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
+        new BulkChequeDialog(rows, DocDate) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
     }
 
     [RelayCommand]

@@ -65,6 +65,16 @@ public partial class BulkChequeDialog : Window
         Loaded += async (_, _) => await LoadAsync();
     }
 
+    /// <summary>Opened from a payment voucher: one row per payee named there, on the voucher's date.</summary>
+    public BulkChequeDialog(IReadOnlyList<(string Name, decimal Amount)> rows, DateTime date) : this()
+    {
+        presetRows = rows;
+        presetDate = date;
+    }
+
+    private readonly IReadOnlyList<(string Name, decimal Amount)>? presetRows;
+    private readonly DateTime? presetDate;
+
     private async Task LoadAsync()
     {
         // Payees: every account (sundry creditors are the usual ones).
@@ -81,7 +91,13 @@ public partial class BulkChequeDialog : Window
         BankBox.ItemsSource = banks;
         BankBox.SelectedItem = banks.FirstOrDefault(a => a.Kind == "BANK") ?? banks.FirstOrDefault();
 
-        DateField.SelectedDate = AppServices.EntryDate;
+        DateField.SelectedDate = presetDate ?? AppServices.EntryDate;
+        if (presetRows is not null)
+        {
+            Lines.Clear();
+            foreach (var (name, amount) in presetRows)
+                Lines.Add(new BulkLine { SelectedAccount = Accounts.FirstOrDefault(a => a.Name == name), Amount = amount });
+        }
 
         // Queued at ContextIdle so the focus move runs after the grid has built its rows; called
         // straight away there would be no cell yet to focus.

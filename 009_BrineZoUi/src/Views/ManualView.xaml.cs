@@ -70,6 +70,10 @@ public partial class ManualView : UserControl
         subscribed = null;
     }
 
+    /// <summary>The plain help file, with its find and print.</summary>
+    private void HelpFile_Click(object sender, RoutedEventArgs e) =>
+        new HelpDialog { Owner = Window.GetWindow(this) }.ShowDialog();
+
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
         // Preview event so Ctrl+F is caught before a focused child control handles the key.
