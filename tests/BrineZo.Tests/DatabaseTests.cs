@@ -128,7 +128,9 @@ public sealed class DatabaseTests : IDisposable
         {
             using var s = zip.GetEntry("2024/" + BackupService.DbFileName)!.Open();
             s.Seek(5000, SeekOrigin.Begin);
-            s.WriteByte(0x5A);
+            var b = s.ReadByte();
+            s.Seek(5000, SeekOrigin.Begin);
+            s.WriteByte((byte)~b);
         }
         var check = RestoreService.Check(outcome.Path);
         Assert.False(check.Ok);
