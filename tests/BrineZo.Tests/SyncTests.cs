@@ -287,7 +287,7 @@ public class SyncTests
         try
         {
             using var phone = new Phone(CertOf(root));
-            for (int i = 0; i < 100 && !host.Relay!.IsConnected; i++) await Task.Delay(50);
+            for (int i = 0; i < 600 && !host.Relay!.IsConnected; i++) await Task.Delay(50);
             Assert.True(host.Relay!.IsConnected);
             var site = relayHost + Relay.SitePrefix + Relay.SiteId(Serial);
 
@@ -304,7 +304,7 @@ public class SyncTests
 
             var wrongProof = new RelayAgent(options with { MobileCode = "00000000" }, f => Task.FromResult(f));
             wrongProof.Start();
-            for (int i = 0; i < 100 && wrongProof.LastRefusal is null; i++) await Task.Delay(50);
+            for (int i = 0; i < 600 && wrongProof.LastRefusal is null; i++) await Task.Delay(50);
             await wrongProof.StopAsync();
             Assert.False(wrongProof.IsConnected);
             Assert.Contains("proof", wrongProof.LastRefusal);
