@@ -60,4 +60,14 @@ public class HelpTests
         Assert.True(manual.IsEmpty);
         Assert.Single(manual.Problems);
     }
+
+    [Fact]
+    public void Shipped_manual_opens_without_problems()
+    {
+        var manual = BookLoader.Load(Path.Combine(AppContext.BaseDirectory, "help"));
+
+        Assert.Empty(manual.Problems);
+        Assert.NotEmpty(manual.Chapters);
+        Assert.Contains(manual.Chapters[0].Headings, h => h.Text.En == "Keys");
+    }
 }
