@@ -85,7 +85,7 @@ namespace QuestPDF.Fluent
         public static IContainer TranslateX(this IContainer c, float value, Unit unit = Unit.Point) => c.Put(new Translate { X = value.ToPoints(unit) });
         public static IContainer TranslateY(this IContainer c, float value, Unit unit = Unit.Point) => c.Put(new Translate { Y = value.ToPoints(unit) });
 
-        public static IContainer ExtendVertical(this IContainer c) => c.Put(new Extend { Vertical = true });
+        public static IContainer ExtendVertical(this IContainer c) => c.Put(new Extend());
         public static IContainer ShowEntire(this IContainer c) => c.Put(new ShowEntire());
         public static IContainer Unconstrained(this IContainer c) => c.Put(new Unconstrained());
 
@@ -125,8 +125,6 @@ namespace QuestPDF.Fluent
         private readonly Column _column;
         internal ColumnDescriptor(Column column) => _column = column;
 
-        public void Spacing(float value) => _column.Spacing = value;
-
         public IContainer Item()
         {
             var slot = new Container();
@@ -147,7 +145,6 @@ namespace QuestPDF.Fluent
             return slot;
         }
 
-        public void Spacing(float value) => _row.Spacing = value;
         public IContainer RelativeItem(float size = 1) => Add(ItemKind.Relative, size);
         public IContainer ConstantItem(float size, Unit unit = Unit.Point) => Add(ItemKind.Constant, size.ToPoints(unit));
         public IContainer AutoItem() => Add(ItemKind.Auto, 0);

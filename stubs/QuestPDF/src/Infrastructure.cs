@@ -14,7 +14,7 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community, Professional }
 
     public enum Unit { Point, Millimetre, Centimetre, Inch }
 
@@ -77,7 +77,6 @@ namespace QuestPDF.Infrastructure
         public TextStyle BackgroundColor(Color value) => this with { Background = value };
         public TextStyle Bold() => this with { Weight = 700 };
         public TextStyle SemiBold() => this with { Weight = 600 };
-        public TextStyle NormalWeight() => this with { Weight = 400 };
         public TextStyle Italic(bool value = true) => this with { IsItalic = value };
         public TextStyle Underline(bool value = true) => this with { IsUnderline = value };
         public TextStyle WrapAnywhere(bool value = true) => this with { Anywhere = value };
@@ -141,9 +140,6 @@ namespace QuestPDF.Helpers
         /// <summary>The same size with the longer side across.</summary>
         public static PageSize Landscape(this PageSize size)
             => new(Math.Max(size.Width, size.Height), Math.Min(size.Width, size.Height));
-
-        public static PageSize Portrait(this PageSize size)
-            => new(Math.Min(size.Width, size.Height), Math.Max(size.Width, size.Height));
     }
 
     public static class PageSizes
@@ -168,29 +164,21 @@ namespace QuestPDF.Helpers
             public static readonly Color Medium = "#9E9E9E";
             public static readonly Color Darken1 = "#757575";
             public static readonly Color Darken2 = "#616161";
-            public static readonly Color Darken3 = "#424242";
-            public static readonly Color Darken4 = "#212121";
         }
 
         public static class Blue
         {
-            public static readonly Color Lighten4 = "#BBDEFB";
-            public static readonly Color Medium = "#2196F3";
             public static readonly Color Darken2 = "#1976D2";
         }
 
         public static class Red
         {
-            public static readonly Color Lighten4 = "#FFCDD2";
             public static readonly Color Medium = "#F44336";
-            public static readonly Color Darken2 = "#D32F2F";
         }
 
         public static class Orange
         {
             public static readonly Color Lighten4 = "#FFE0B2";
-            public static readonly Color Medium = "#FF9800";
-            public static readonly Color Darken2 = "#F57C00";
         }
     }
 }

@@ -205,19 +205,16 @@ namespace QuestPDF.Elements
         protected override void DrawCore(Canvas canvas, Space space) => Inner.Draw(canvas, Inside(space));
     }
 
-    /// <summary>Takes all the room offered in the directions set.</summary>
+    /// <summary>Takes all the room offered downwards.</summary>
     internal sealed class Extend : Container
     {
-        internal bool Horizontal, Vertical;
-
         protected override Plan MeasureCore(Space space)
         {
             var p = Inner.Measure(space);
             if (p.Kind is Fit.Wrap or Fit.Empty) return p;
             return p with
             {
-                Width = Horizontal ? Finite(space.Width, p.Width) : p.Width,
-                Height = Vertical ? Finite(space.Height, p.Height) : p.Height
+                Height = Finite(space.Height, p.Height)
             };
         }
     }
@@ -314,7 +311,6 @@ namespace QuestPDF.Elements
     internal sealed class Column : Element
     {
         internal readonly List<Container> Items = [];
-        internal float Spacing;
         private int _current;
 
         internal override IEnumerable<Element> Children => Items;
@@ -330,11 +326,9 @@ namespace QuestPDF.Elements
             bool any = false;
             for (int i = _current; i < Items.Count; i++)
             {
-                float gap = any ? Spacing : 0;
-                var p = Items[i].Measure(new Space(s.Width, s.Height - y - gap));
+                var p = Items[i].Measure(new Space(s.Width, s.Height - y));
                 if (p.Kind == Fit.Empty) { if (canvas != null) _current = i + 1; continue; }
                 if (p.Kind == Fit.Wrap) return any ? new(Fit.Partial, width, y) : Plan.Wrap;
-                y += gap;
                 if (canvas != null) DrawAt(canvas, Items[i], 0, y, new Space(s.Width, p.Height));
                 y += p.Height;
                 width = Math.Max(width, p.Width);
@@ -355,14 +349,13 @@ namespace QuestPDF.Elements
     internal sealed class Row : Element
     {
         internal readonly List<(ItemKind Kind, float Size, Container Slot)> Items = [];
-        internal float Spacing;
 
         internal override IEnumerable<Element> Children => Items.Select(i => i.Slot);
 
         private float[] Widths(Space s)
         {
             var widths = new float[Items.Count];
-            float used = Spacing * Math.Max(0, Items.Count - 1), weights = 0;
+            float used = 0, weights = 0;
             for (int i = 0; i < Items.Count; i++)
             {
                 var (kind, size, slot) = Items[i];
@@ -395,7 +388,7 @@ namespace QuestPDF.Elements
             if (empty) return Plan.Empty;
             float width = Items.Any(i => i.Kind == ItemKind.Relative)
                 ? s.Width
-                : widths.Sum() + Spacing * Math.Max(0, Items.Count - 1);
+                : widths.Sum();
             return new(partial ? Fit.Partial : Fit.Full, width, height);
         }
 
@@ -406,7 +399,7 @@ namespace QuestPDF.Elements
             for (int i = 0; i < Items.Count; i++)
             {
                 DrawAt(canvas, Items[i].Slot, x, 0, new Space(widths[i], s.Height));
-                x += widths[i] + Spacing;
+                x += widths[i];
             }
         }
     }
