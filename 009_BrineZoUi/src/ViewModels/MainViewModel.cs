@@ -10,6 +10,25 @@ namespace BrineZo.Ui.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    /// <summary>
+    /// The main window's model: the pinned favourites are loaded (those that still resolve), then the
+    /// company list is shown with the backup notice, and the update check starts.
+    /// </summary>
+    public MainViewModel()
+    {
+        foreach (var pin in FavouritesService.Load())
+            if (ResolveFav(pin) is { } fav) Favourites.Add(fav);
+        Favourites.CollectionChanged += OnFavouritesChanged;
+        ShowCompanySelection();
+        _ = CheckForUpdateAsync();
+    }
+
+    /// <summary>On exit: the phone-sync host stops.</summary>
+    public async Task StopMobileSyncAsync()
+    {
+        if (mobileSync.IsRunning) await mobileSync.StopAsync();
+    }
+
     [ObservableProperty] private object? currentViewModel;
     [ObservableProperty] private string statusText = "";
     [ObservableProperty] private string tickHint = "";
