@@ -1,0 +1,201 @@
+using BrineZo.Data;
+using BrineZo.Domain;
+using BrineZo.Domain.Entities;
+using ClosedXML.Excel;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Xunit;
+
+namespace BrineZo.Tests;
+
+/// <summary>
+/// ReportService over a seeded company-year database in a temp folder, with a purchase, a sale and
+/// a receipt posted through DocumentService.
+/// </summary>
+public sealed class ReportTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("brinezo-reports-").FullName;
+    private readonly IDbContextFactory<BrineZoDbContext> factory;
+    private readonly ReportService reports;
+    private static readonly DateOnly FyStart = new(2025, 4, 1);
+    private static readonly DateOnly PurchaseDay = new(2025, 6, 1), SaleDay = new(2025, 6, 10), ReceiptDay = new(2025, 6, 12);
+    private readonly long ram, kisan, wheat;
+
+    public ReportTests()
+    {
+        var options = new DbContextOptionsBuilder<BrineZoDbContext>()
+            .UseSqlite(DbKey.ConnString(Path.Combine(dir, BackupService.DbFileName))).Options;
+        factory = new PooledDbContextFactory<BrineZoDbContext>(options);
+        using (var db = factory.CreateDbContext())
+        {
+            db.Database.EnsureCreated();
+            SchemaPatch.Apply(db);
+            SeedData.EnsureSeeded(db, 2025);
+        }
+        reports = new ReportService(factory);
+        ram = AddParty("Ram Traders", "Sundry Debtors");
+        kisan = AddParty("Kisan Supplier", "Sundry Creditors");
+        wheat = AddItem("Wheat");
+        var docs = new DocumentService(factory);
+        docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = PurchaseDay, PartyId = kisan,
+            Lines = [new() { ItemId = wheat, Bags = 10, Qty = 10, Rate = 100 }],
+        }).GetAwaiter().GetResult();
+        docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = SaleDay, PartyId = ram, DueDate = new DateOnly(2025, 6, 20),
+            Lines = [new() { ItemId = wheat, Bags = 4, Qty = 4, Rate = 150 }],
+        }).GetAwaiter().GetResult();
+        docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "RECEIPT", DocDate = ReceiptDay,
+            VoucherLines = [new() { AccountId = AccountOf(ram), Amount = 100m }],
+        }).GetAwaiter().GetResult();
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    private long AddParty(string name, string group)
+    {
+        using var db = factory.CreateDbContext();
+        var account = new Account { Name = name, Kind = "PARTY", AccountGroupId = db.AccountGroups.First(g => g.Name == group).Id };
+        var party = new Party { Name = name, Account = account, StateCode = "06" };
+        db.Parties.Add(party);
+        db.SaveChanges();
+        return party.Id;
+    }
+
+    private long AddItem(string name)
+    {
+        using var db = factory.CreateDbContext();
+        var item = new Item { Name = name, UnitId = db.Units.First().Id, HsnCode = "1001" };
+        db.Items.Add(item);
+        db.SaveChanges();
+        return item.Id;
+    }
+
+    private long AccountOf(long partyId)
+    {
+        using var db = factory.CreateDbContext();
+        return db.Parties.Single(p => p.Id == partyId).AccountId;
+    }
+
+    private long GroupId(string name)
+    {
+        using var db = factory.CreateDbContext();
+        return db.AccountGroups.Single(g => g.Name == name).Id;
+    }
+
+    [Fact]
+    public async Task TrialBalance_TotalsAgree_AndAGroupFilterNarrowsIt()
+    {
+        var all = await reports.TrialBalanceAsync(ReceiptDay);
+        var total = all.Rows.Single(r => r.GetValueOrDefault("cr_particulars") == "Total");
+        Assert.Equal(total["cr_amount"], total["dr_amount"]);
+        Assert.DoesNotContain(all.Rows, r => r.GetValueOrDefault("cr_particulars") == "Difference");
+
+        var debtors = await reports.TrialBalanceAsync(ReceiptDay, GroupId("Sundry Debtors"));
+        var names = debtors.Rows.SelectMany(r => new[] { r.GetValueOrDefault("cr_particulars"), r.GetValueOrDefault("dr_particulars") }).ToList();
+        Assert.Contains("Ram Traders", names);
+        Assert.DoesNotContain("Kisan Supplier", names);
+    }
+
+    [Fact]
+    public async Task PartyLedger_ShowsOpeningEntriesAndRunningBalance()
+    {
+        var r = await reports.LedgerAsync(AccountOf(ram), ReceiptDay, ReceiptDay, false);
+
+        Assert.Equal("Opening Balance", r.Rows[0]["narration"]);
+        Assert.Equal("600.00 Dr", r.Rows[0]["balance"]);
+        var receipt = r.Rows[1];
+        Assert.Equal("100.00", receipt["credit"]);
+        Assert.Equal("500.00 Dr", receipt["balance"]);
+        Assert.Equal("500.00 Dr", r.Totals["balance"]);
+    }
+
+    [Fact]
+    public async Task DayBook_ListsTheDaysDocuments()
+    {
+        var r = await reports.DayBookAsync(SaleDay, SaleDay);
+
+        Assert.Contains(r.Rows, row => row.GetValueOrDefault("dr_particulars") == "Ram Traders" && row.GetValueOrDefault("dr_amount") == "600.00");
+        Assert.DoesNotContain(r.Rows, row => row.Values.Contains("Kisan Supplier"));
+    }
+
+    [Fact]
+    public async Task StockBalance_AfterAPurchaseAndASale()
+    {
+        var r = await reports.StockBalanceAsync(ReceiptDay);
+
+        var row = Assert.Single(r.Rows, x => x.GetValueOrDefault("item") == "Wheat");
+        Assert.Equal("10", row["inQty"]);
+        Assert.Equal("4", row["outQty"]);
+        Assert.Equal("6", row["balQty"]);
+    }
+
+    [Fact]
+    public async Task DueBalance_ListsABillOnceItsDueDatePasses()
+    {
+        // The purchase takes the form's default due days; the sale was given 20-06-2025.
+        var early = await reports.DueBalanceAsync(new DateOnly(2025, 6, 19));
+        Assert.DoesNotContain(early.Rows, x => x["party"] == "Ram Traders");
+
+        var r = await reports.DueBalanceAsync(new DateOnly(2025, 6, 25));
+        var row = Assert.Single(r.Rows, x => x["party"] == "Ram Traders");
+        Assert.Equal("600.00", row["bill"]);
+        Assert.Equal("500.00 Dr", row["net"]);
+        Assert.Contains(r.Rows, x => x["party"] == "Kisan Supplier" && x["net"] == "1,000.00 Cr");
+    }
+
+    [Fact]
+    public async Task TradingAccount_AndBalanceSheet_AgreeOnTheProfit()
+    {
+        var trading = await reports.TradingProfitLossAsync(FyStart, ReceiptDay);
+        var bs = await reports.BalanceSheetTreeAsync(ReceiptDay);
+
+        // Sales 600 + closing stock 6 @ 100 − purchases 1000 = 200.
+        Assert.Equal("200.00", trading.Totals["dr"]);
+        Assert.Equal("200.00", await reports.NetProfitAsync(FyStart, ReceiptDay) is var p ? p.ToString("N2") : "");
+        Assert.Contains(bs.Liabilities, l => l.Label == "Profit & Loss A/c" && l.Amount == "200.00");
+        Assert.Equal(bs.LiabTotal, bs.AssetTotal);
+    }
+
+    [Fact]
+    public void Interest_OnAnOverdueBalance_ForAKnownRateAndDays()
+    {
+        var from = new DateOnly(2025, 4, 1);
+        var entries = new List<InterestEntry>
+        {
+            new(10_000m, 0m, from, false, 1, 1, from, "SB-1", "SALE_BILL", 1),
+        };
+
+        var r = ReportService.ComputeInterest(entries, from, new DateOnly(2025, 4, 30), new DateOnly(2025, 4, 30),
+            rateCr: 18m, rateDr: 18m, openingRate: 0m, basis360: false, daysBasis365: 365, addLastDay: false, applyCondition: false);
+
+        var row = Assert.Single(r.Rows);
+        Assert.Equal(30, row.Days);
+        Assert.Equal(147.95m, row.InterestDr);
+        Assert.Equal("Dr.", r.InterestSide);
+    }
+
+    [Fact]
+    public async Task Report_WrittenToExcel_ReopensWithItsHeaderRow()
+    {
+        var r = await reports.StockBalanceAsync(ReceiptDay);
+        var path = Path.Combine(dir, "stock.xlsx");
+
+        ReportExcel.Write(r, path);
+
+        using var wb = new XLWorkbook(path);
+        var ws = wb.Worksheet("Report");
+        Assert.Equal(r.Title, ws.Cell(1, 1).GetString());
+        var header = ws.Row(4).Cells(1, r.Columns.Count).Select(c => c.GetString()).ToList();
+        Assert.Equal(r.Columns.Select(c => c.Header), header);
+        Assert.Contains(ws.Column(1).CellsUsed(), c => c.GetString() == "Wheat");
+    }
+}
