@@ -17,13 +17,7 @@ public sealed class DocumentServiceTests : IDisposable
 
     public DocumentServiceTests()
     {
-        var options = new DbContextOptionsBuilder<BrineZoDbContext>()
-            .UseSqlite(DbKey.ConnString(Path.Combine(dir, BackupService.DbFileName))).Options;
-        factory = new PooledDbContextFactory<BrineZoDbContext>(options);
-        using var db = factory.CreateDbContext();
-        db.Database.EnsureCreated();
-        SchemaPatch.Apply(db);
-        SeedData.EnsureSeeded(db, 2025);
+        factory = TestBooks.Seeded(Path.Combine(dir, BackupService.DbFileName));
         docs = new DocumentService(factory);
     }
 
@@ -34,24 +28,10 @@ public sealed class DocumentServiceTests : IDisposable
         try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
-    private long AddParty(string name, string group = "Sundry Debtors", decimal share = 0m)
-    {
-        using var db = factory.CreateDbContext();
-        var account = new Account { Name = name, Kind = "PARTY", AccountGroupId = db.AccountGroups.First(g => g.Name == group).Id };
-        var party = new Party { Name = name, Account = account, StateCode = "06", SharePercent = share };
-        db.Parties.Add(party);
-        db.SaveChanges();
-        return party.Id;
-    }
+    private long AddParty(string name, string group = "Sundry Debtors", decimal share = 0m) =>
+        TestBooks.AddParty(factory, name, group, share);
 
-    private long AddItem(string name)
-    {
-        using var db = factory.CreateDbContext();
-        var item = new Item { Name = name, UnitId = db.Units.First().Id, HsnCode = "1001" };
-        db.Items.Add(item);
-        db.SaveChanges();
-        return item.Id;
-    }
+    private long AddItem(string name) => TestBooks.AddItem(factory, name);
 
     private T Read<T>(Func<BrineZoDbContext, T> read)
     {

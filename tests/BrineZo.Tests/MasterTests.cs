@@ -25,12 +25,8 @@ public sealed class MasterTests : IDisposable
     {
         var path = Path.Combine(dir, name, BackupService.DbFileName);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var factory = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>()
-            .UseSqlite(DbKey.ConnString(path)).Options);
+        var factory = TestBooks.Seeded(path);
         using var db = factory.CreateDbContext();
-        db.Database.EnsureCreated();
-        SchemaPatch.Apply(db);
-        SeedData.EnsureSeeded(db, 2025);
         SeedData.EnsureAccountGroups(db);
         SeedData.EnsureSystemAccounts(db);
         return factory;

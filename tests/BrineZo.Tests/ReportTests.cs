@@ -23,15 +23,7 @@ public sealed class ReportTests : IDisposable
 
     public ReportTests()
     {
-        var options = new DbContextOptionsBuilder<BrineZoDbContext>()
-            .UseSqlite(DbKey.ConnString(Path.Combine(dir, BackupService.DbFileName))).Options;
-        factory = new PooledDbContextFactory<BrineZoDbContext>(options);
-        using (var db = factory.CreateDbContext())
-        {
-            db.Database.EnsureCreated();
-            SchemaPatch.Apply(db);
-            SeedData.EnsureSeeded(db, 2025);
-        }
+        factory = TestBooks.Seeded(Path.Combine(dir, BackupService.DbFileName));
         reports = new ReportService(factory);
         ram = AddParty("Ram Traders", "Sundry Debtors");
         kisan = AddParty("Kisan Supplier", "Sundry Creditors");
@@ -60,24 +52,9 @@ public sealed class ReportTests : IDisposable
         try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
-    private long AddParty(string name, string group)
-    {
-        using var db = factory.CreateDbContext();
-        var account = new Account { Name = name, Kind = "PARTY", AccountGroupId = db.AccountGroups.First(g => g.Name == group).Id };
-        var party = new Party { Name = name, Account = account, StateCode = "06" };
-        db.Parties.Add(party);
-        db.SaveChanges();
-        return party.Id;
-    }
+    private long AddParty(string name, string group) => TestBooks.AddParty(factory, name, group);
 
-    private long AddItem(string name)
-    {
-        using var db = factory.CreateDbContext();
-        var item = new Item { Name = name, UnitId = db.Units.First().Id, HsnCode = "1001" };
-        db.Items.Add(item);
-        db.SaveChanges();
-        return item.Id;
-    }
+    private long AddItem(string name) => TestBooks.AddItem(factory, name);
 
     private long AccountOf(long partyId)
     {
