@@ -204,4 +204,76 @@ public partial class ReportService
         return rr;
     }
 
+    // ---------- Dr-Cr note & Inward-Outward registers ----------
+    /// <summary>Debit / credit note register: side 0 both, 1 debit notes, 2 credit notes. Detailed
+    /// mode lists each note's goods lines under it.</summary>
+    public async Task<ReportResult> DrCrNoteRegisterAsync(DateOnly from, DateOnly to, int side = 0, bool detailed = false)
+    {
+        var types = side switch { 1 => new[] { DocTypes.DebitNote }, 2 => new[] { DocTypes.CreditNote }, _ => new[] { DocTypes.DebitNote, DocTypes.CreditNote } };
+        return await SideRegisterAsync(side == 1 ? "Dr Note Register" : side == 2 ? "Cr Note Register" : "Dr-Cr Note Register",
+            types, from, to, detailed);
+    }
+
+    /// <summary>
+    /// Known note types are mapped to title case. Any other text is passed through upper-cased and
+    /// trimmed, and null shows as empty.
+    /// </summary>
+    private static string NoteTypeText(string? sub) => (sub ?? "").Trim().ToUpperInvariant() switch
+    {
+        "RETURN" => "Return", "SHORTAGE" => "Shortage", "GAIN" => "Gain", "GENERAL" => "General", "" => "", var t => t
+    };
+
+    /// <summary>Inward / outward (stock-only) register: side 0 both, 1 inward, 2 outward.</summary>
+    public async Task<ReportResult> InwardOutwardRegisterAsync(DateOnly from, DateOnly to, int side = 0, bool detailed = false)
+    {
+        var types = side switch { 1 => new[] { DocTypes.Inward }, 2 => new[] { DocTypes.Outward }, _ => new[] { DocTypes.Inward, DocTypes.Outward } };
+        return await SideRegisterAsync(side == 1 ? "Inward Register" : side == 2 ? "Outward Register" : "Inward-Outward Register",
+            types, from, to, detailed);
+    }
+
+    /// <summary>One row per posted document of the given types (detailed: its lines under it).</summary>
+    private async Task<ReportResult> SideRegisterAsync(string title, string[] types, DateOnly from, DateOnly to, bool detailed)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        IQueryable<Document> q = Docs(db).AsNoTracking().Include(d => d.Party);
+        if (detailed) q = q.Include(d => d.Lines).ThenInclude(l => l.Item);
+        var docs = await q.Where(d => d.Status == DocumentStatus.Posted && types.Contains(d.DocTypeCode)
+                                      && d.DocDate >= from && d.DocDate <= to)
+            .OrderBy(d => d.DocDate).ThenBy(d => d.Id).ToListAsync();
+        var rr = new ReportResult
+        {
+            Title = title,
+            SubTitle = Date(from) + " – " + Date(to),
+            Columns =
+            [
+                new("date", "Date"), new("no", "No.", false, false, 0.5), new("party", "Party", Width: 2),
+                new("type", "Type", false, false, 0.8), new("purpose", "Remarks", Width: 1.5),
+                new("bags", "Units", IsQty: true, Width: 0.7), new("qty", "Qty", IsQty: true, Width: 0.9),
+                new("amount", "Amount", true)
+            ]
+        };
+        foreach (var d in docs)
+        {
+            var row = new Dictionary<string, string>
+            {
+                ["date"] = Date(d.DocDate), ["no"] = d.DocNo, ["party"] = d.Party?.Name ?? "",
+                ["type"] = DocTypes.ShortNameOf(d.DocTypeCode) + (string.IsNullOrEmpty(d.SubType) ? "" : " " + NoteTypeText(d.SubType)),
+                ["purpose"] = d.Narration ?? "", ["bags"] = Qty(d.TotalBags), ["qty"] = Qty(d.TotalQty),
+                ["amount"] = MoneyZ(d.GrandTotal), ["__docid"] = d.Id.ToString(), ["__doctype"] = d.DocTypeCode,
+            };
+            if (detailed) { row["__bold"] = "1"; row["__group"] = "1"; }
+            rr.Rows.Add(row);
+            if (detailed)
+                foreach (var l in d.Lines.OrderBy(l => l.LineNo))
+                    rr.Rows.Add(new Dictionary<string, string>
+                    {
+                        ["party"] = "    " + l.Item?.Name, ["bags"] = Qty(l.Bags), ["qty"] = Qty(l.Qty), ["amount"] = Money(l.Amount),
+                        ["__docid"] = d.Id.ToString(), ["__doctype"] = d.DocTypeCode,
+                    });
+        }
+        rr.Totals["no"] = docs.Count + " x";
+        rr.Totals["bags"] = Qty(docs.Sum(d => d.TotalBags)); rr.Totals["qty"] = Qty(docs.Sum(d => d.TotalQty));
+        rr.Totals["amount"] = MoneyZ(docs.Sum(d => d.GrandTotal));
+        return rr;
+    }
 }

@@ -75,4 +75,69 @@ public partial class ReportService
         return result;
     }
 
+    /// <summary>Stock detail of one item for the stock detail screen: the opening before the range,
+    /// then the own-stock movements in it by <paramref name="mode"/> — "doc" one row per document and
+    /// "date" one per day, both with the running balance; "party", "dheri" (the line's stack, the
+    /// storage place) and "partydheri" group the documents, each group closed by a "Sub" row.</summary>
+    public async Task<StockDetailResult> StockDetailAsync(long itemId, DateOnly from, DateOnly to, string mode)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var own = Moves(db).AsNoTracking().Where(m => m.ItemId == itemId && m.Ownership == StockOwnership.Own);
+        var before = await own.Where(m => m.MoveDate < from)
+            .Select(m => new { m.Direction, m.Bags, m.Qty }).ToListAsync();
+        decimal openBags = before.Sum(m => m.Direction == StockDirection.In ? m.Bags : -m.Bags);
+        decimal openQty = before.Sum(m => m.Direction == StockDirection.In ? m.Qty : -m.Qty);
+
+        var moves = await own.Where(m => m.MoveDate >= from && m.MoveDate <= to)
+            .Join(Docs(db), m => m.DocumentId, d => d.Id, (m, d) => new
+            {
+                m.Id, m.MoveDate, m.Direction, m.Bags, m.Qty, DocId = d.Id, d.DocNo, d.DocTypeCode,
+                Party = d.Party != null ? d.Party.Name : "",
+                Dheri = db.DocumentLines.Where(l => l.Id == m.DocumentLineId).Select(l => l.StackNo).FirstOrDefault() ?? "",
+            })
+            .OrderBy(x => x.MoveDate).ThenBy(x => x.Id).ToListAsync();
+
+        // One movement per document (or per day in date mode): purchases are the moves in,
+        // sales the moves out.
+        var docs = moves.GroupBy(x => mode == "date" ? (object)x.MoveDate : (x.DocId, mode.EndsWith("dheri") ? x.Dheri : ""))
+            .Select(g =>
+            {
+                var f = g.First();
+                return (f.MoveDate, Party: mode == "date" ? g.Select(x => x.DocId).Distinct().Count() + " document(s)" : f.Party,
+                    Number: mode == "date" ? "" : f.DocNo, f.Dheri,
+                    PurBags: g.Where(x => x.Direction == StockDirection.In).Sum(x => x.Bags),
+                    PurQty: g.Where(x => x.Direction == StockDirection.In).Sum(x => x.Qty),
+                    SaleBags: g.Where(x => x.Direction == StockDirection.Out).Sum(x => x.Bags),
+                    SaleQty: g.Where(x => x.Direction == StockDirection.Out).Sum(x => x.Qty),
+                    DocId: mode == "date" ? 0 : f.DocId, DocTypeCode: mode == "date" ? "" : f.DocTypeCode);
+            }).ToList();
+
+        var rows = new List<StockDetailRow>();
+        decimal balBags = openBags, balQty = openQty;
+        if (mode is "party" or "dheri" or "partydheri")
+        {
+            foreach (var g in docs.GroupBy(x => mode == "party" ? x.Party : mode == "dheri" ? x.Dheri : x.Party + " / " + x.Dheri)
+                                  .OrderBy(g => g.Key))
+            {
+                foreach (var x in g)
+                    rows.Add(new StockDetailRow("Data", x.MoveDate, x.Party, x.Number, x.PurBags, x.PurQty, x.SaleBags, x.SaleQty,
+                        false, 0, 0, x.DocId, x.DocTypeCode));
+                // The group's own net (in less out) stands in its balance columns.
+                decimal pb = g.Sum(x => x.PurBags), pq = g.Sum(x => x.PurQty), sb = g.Sum(x => x.SaleBags), sq = g.Sum(x => x.SaleQty);
+                rows.Add(new StockDetailRow("Sub", default, (g.Key.Length == 0 ? "-" : g.Key) + " - Total", "", pb, pq, sb, sq,
+                    true, pb - sb, pq - sq));
+            }
+        }
+        else
+            foreach (var x in docs)
+            {
+                balBags += x.PurBags - x.SaleBags; balQty += x.PurQty - x.SaleQty;
+                rows.Add(new StockDetailRow("Data", x.MoveDate, x.Party, x.Number, x.PurBags, x.PurQty, x.SaleBags, x.SaleQty,
+                    true, balBags, balQty, x.DocId, x.DocTypeCode));
+            }
+
+        decimal tpb = docs.Sum(x => x.PurBags), tpq = docs.Sum(x => x.PurQty), tsb = docs.Sum(x => x.SaleBags), tsq = docs.Sum(x => x.SaleQty);
+        return new StockDetailResult(openBags, openQty, rows, tpb, tpq, tsb, tsq,
+            openBags + tpb - tsb, openQty + tpq - tsq);
+    }
 }

@@ -9,6 +9,9 @@ public partial class ReportService
     // ------------------------------------------------------------------
     // Tag Report (PDF §6)
     // ------------------------------------------------------------------
+    /// <summary>Tag print screen: the Form-I (inward) lines of the range, as the tag report lists them.</summary>
+    public Task<List<TagPrintRow>> TagPrintAsync(DateOnly from, DateOnly to) => BuildTagReportAsync(from, to);
+
     public async Task<List<TagPrintRow>> BuildTagReportAsync(DateOnly from, DateOnly to)
     {
         // A fresh context per call, disposed on return; rows come back untracked, so edits to them

@@ -175,4 +175,86 @@ public sealed class ReportTests : IDisposable
         Assert.Equal(r.Columns.Select(c => c.Header), header);
         Assert.Contains(ws.Column(1).CellsUsed(), c => c.GetString() == "Wheat");
     }
+
+    private Task<long> Save(DocumentInput input) => new DocumentService(factory).SaveNewAsync(input);
+
+    [Fact]
+    public async Task StockDetail_ByDocument_RunsTheBalance_AndPartyWiseClosesEachParty()
+    {
+        var r = await reports.StockDetailAsync(wheat, SaleDay, ReceiptDay, "doc");
+        var sale = Assert.Single(r.Rows);
+        Assert.Equal((10m, 4m, 6m), (r.OpeningQty, sale.SaleQty, sale.BalQty));
+        Assert.Equal(6m, r.BalQty);
+
+        var byParty = await reports.StockDetailAsync(wheat, FyStart, ReceiptDay, "party");
+        Assert.Equal(["Data", "Sub", "Data", "Sub"], byParty.Rows.Select(x => x.Kind));
+        Assert.Contains(byParty.Rows, x => x.Kind == "Sub" && x.Party == "Kisan Supplier - Total" && x.BalQty == 10m);
+        Assert.Equal((10m, 4m, 6m), (byParty.TotPurQty, byParty.TotSaleQty, byParty.BalQty));
+    }
+
+    [Fact]
+    public async Task SaleRegisterDetail_LinesOfABillAddUpToItsTotal_AndTheAccountFilterNarrows()
+    {
+        await Save(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = SaleDay, PartyId = ram,
+            Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }, new() { ItemId = wheat, Qty = 2, Rate = 100 }],
+        });
+        var rows = await reports.SaleRegisterDetailAsync(false, FyStart, ReceiptDay, null, false);
+        Assert.Equal(3, rows.Count);
+        Assert.Equal(900m, rows.Sum(x => x.Net));
+        Assert.Empty(await reports.SaleRegisterDetailAsync(false, FyStart, ReceiptDay, AccountOf(kisan), false));
+        Assert.Single(await reports.SaleRegisterDetailAsync(true, FyStart, ReceiptDay, null, false));
+    }
+
+    [Fact]
+    public async Task DrCrNoteRegister_ListsTheChosenSide()
+    {
+        await Save(new() { DocTypeCode = "DEBIT_NOTE", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }] });
+        await Save(new() { DocTypeCode = "CREDIT_NOTE", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 150 }] });
+
+        var all = await reports.DrCrNoteRegisterAsync(FyStart, ReceiptDay, 0, false);
+        Assert.Equal(2, all.Rows.Count);
+        var debit = await reports.DrCrNoteRegisterAsync(FyStart, ReceiptDay, 1, true);
+        Assert.Equal(["Kisan Supplier", "    Wheat"], debit.Rows.Select(x => x["party"]));
+    }
+
+    [Fact]
+    public async Task InwardOutwardRegister_ListsTheChosenSide()
+    {
+        await Save(new() { DocTypeCode = "INWARD", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 3, Qty = 3 }] });
+        await Save(new() { DocTypeCode = "OUTWARD", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Bags = 1, Qty = 1 }] });
+
+        var inward = await reports.InwardOutwardRegisterAsync(FyStart, ReceiptDay, 1, false);
+        var row = Assert.Single(inward.Rows);
+        Assert.Equal(("Kisan Supplier", "3"), (row["party"], row["qty"]));
+        Assert.Equal(2, (await reports.InwardOutwardRegisterAsync(FyStart, ReceiptDay, 0, false)).Rows.Count);
+    }
+
+    [Fact]
+    public async Task ConsigneePackingBalance_NetsBagsReceivedAgainstBagsDispatched()
+    {
+        var jute = AddItem("Jute Bag");
+        await Save(new()
+        {
+            DocTypeCode = "BARDANA_VOUCHER", DocDate = SaleDay,
+            Lines = [new() { ItemId = jute, FarmerPartyId = kisan, Qty = 50 }, new() { ItemId = jute, FarmerPartyId = kisan, Qty = 20, IsOutput = true },
+                     new() { ItemId = jute, FarmerPartyId = ram, Qty = 5, IsOutput = true }],
+        });
+
+        var r = await reports.ConsigneePackingBalanceAsync(ReceiptDay, null, null, false);
+        Assert.Contains(r.Rows, x => x["group"] == "Kisan Supplier" && x["name"] == "Jute Bag" && x["balance"] == "30");
+        Assert.Equal("25", r.Totals["balance"]);
+        var one = await reports.ConsigneePackingBalanceAsync(ReceiptDay, ram, jute, true);
+        Assert.Equal("-5", one.Totals["balance"]);
+    }
+
+    [Fact]
+    public async Task TagPrint_ListsTheFormILines()
+    {
+        await Save(new() { DocTypeCode = "FORM_I_CR", DocDate = SaleDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 2, Qty = 2, Rate = 90, FormINo = "F-7" }] });
+
+        var row = Assert.Single(await reports.TagPrintAsync(FyStart, ReceiptDay));
+        Assert.Equal(("F-7", "Kisan Supplier", "Wheat", 2m), (row.FormINo, row.Party, row.Commodity, row.Qty));
+    }
 }
