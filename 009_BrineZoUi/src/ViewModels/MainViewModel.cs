@@ -539,13 +539,14 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public List<ReportGroup> ReportGroups { get; } = new()
     {
-        new ReportGroup("Quick", new[] { new ReportNav("outstanding", "Bills Outstanding") }),
-        new ReportGroup("Co. Balances", new[] { new ReportNav("balancesall", "All Session Balances") }),
+        new ReportGroup("Quick", new[] { new ReportNav("duebal", "Bills Outstanding") }),
+        new ReportGroup("Co. Balances", new[] { new ReportNav("partybalmulti", "All Session Balances") }),
         new ReportGroup("Financial Statements", new[]
         {
-            new ReportNav("tally", "☆F10 Tally Report – Trading, Profit & Loss"),
+            new ReportNav("trading", "☆F10 Tally Report – Trading, Profit & Loss"),
             new ReportNav("balancesheet", "Balance Sheet"),
             new ReportNav("trading", "Trading Profit & Loss"),
+            new ReportNav("depreciation", "Depreciation Chart"),
         }),
         new ReportGroup("Interest", new[]
         {
@@ -555,6 +556,8 @@ public partial class MainViewModel : ObservableObject
             new ReportNav("interestgroupsc", "Group Interest (SC)"),
             new ReportNav("bankinterest", "Bank Loan"),
             new ReportNav("interestkm", "Katamamiti"),
+            new ReportNav("interest", "Interest (All Parties)"),
+            new ReportNav("interestdr", "Interest on Debtors"),
         }),
         new ReportGroup("Day Books", new[]
         {
@@ -564,20 +567,47 @@ public partial class MainViewModel : ObservableObject
         }),
         new ReportGroup("Trial Balance", new[]
         {
-            new ReportNav("tb", "Trial Balance"),
-            new ReportNav("filteredtb", "Filtered Trial Balance"),
-            new ReportNav("groupsummary", "Group Summary"),
+            new ReportNav("trial", "Trial Balance"),
+            new ReportNav("partybal", "Filtered Trial Balance"),
+            new ReportNav("grouptrial", "Group Summary"),
             new ReportNav("ledger", "★ Ledger (Statement of Account) — alt+1 / Ctrl+L to switch personality"),
             new ReportNav("ledgermulti", "Ledger (Multi-Year)"),
         }),
         new ReportGroup("Profitability", new[] { new ReportNav("profit", "🚀 Profit (MakChart)"), new ReportNav("mandiexp", "Mandi Expenses Share") }),
-        new ReportGroup("Registers", new[] { new ReportNav("regbook", "Register Book") }),
-        new ReportGroup("GST", new[] { new ReportNav("gstr3b", "GSTR-3B") }),
-        new ReportGroup("TDS", new[] { new ReportNav("tds", "TDS Statement"), new ReportNav("tdssale", "TCS Statement") }),
+        new ReportGroup("Registers", new[]
+        {
+            new ReportNav("regbook", "Register Book"),
+            new ReportNav("freight", "Freight / Bilty Register"),
+            new ReportNav("dispatch", "Dispatch Register"),
+            new ReportNav("drcrnote", "Debit / Credit Note Register"),
+            new ReportNav("inout", "Inward / Outward Register"),
+            new ReportNav("challanreg", "Delivery Challan Register"),
+        }),
+        new ReportGroup("Mandi Forms", new[]
+        {
+            new ReportNav("formm", "Form M - Market Fees"),
+            new ReportNav("forma", "Form A - HRDF (Cess)"),
+            new ReportNav("formmj", "Form M (Form-J List)"),
+            new ReportNav("formaj", "Form A (Form-J List)"),
+            new ReportNav("forml1", "Form L1 (Market Fees)"),
+            new ReportNav("forme", "Form E (HRDF)"),
+        }),
+        new ReportGroup("GST", new[]
+        {
+            new ReportNav("gstr3b", "GSTR-3B"),
+            new ReportNav("gst", "GST Summary"),
+            new ReportNav("hsn", "HSN Summary"),
+            new ReportNav("gstr1", "GSTR-1 (Outward Supplies)"),
+            new ReportNav("gstr1tally", "GSTR-1 (Section-wise)"),
+            new ReportNav("gstr2", "GSTR-2 (Inward Supplies)"),
+            new ReportNav("gstr2tally", "GSTR-2 (Section-wise, Inward)"),
+            new ReportNav("gstr2brecon", "GSTR-2B Reconciliation"),
+        }),
+        new ReportGroup("TDS", new[] { new ReportNav("tds", "TDS Statement"), new ReportNav("tdssale", "TCS Statement"), new ReportNav("tcs", "TCS Collected at Sale") }),
         new ReportGroup("Receivables / Payables", new[]
         {
             new ReportNav("duebal", "Due Balance"),
-            new ReportNav("outstanding", "Bills Outstanding"),
+            new ReportNav("duebal", "Bills Outstanding"),
             new ReportNav("billwiseout", "Bill-wise Outstanding"),
             new ReportNav("msmeout", "MSME O/s Ledgers (45 D)"),
         }),
@@ -585,6 +615,13 @@ public partial class MainViewModel : ObservableObject
         {
             new ReportNav("stockbal", "Commodity Wise Balance"),
             new ReportNav("stockdet", "Commodity Wise Detail"),
+            new ReportNav("closingstock", "Closing Stock Valuation"),
+            new ReportNav("avgrate", "Average Rate"),
+            new ReportNav("batchexp", "Batch Expiry"),
+            new ReportNav("oilstock", "Oil Stock Balance"),
+            new ReportNav("dheri", "Dheri-wise Stock (Form-J)"),
+            new ReportNav("pending", "Pending Dheri"),
+            new ReportNav("bardanabal", "Bardana Balance"),
         }),
         new ReportGroup("Sale Bills", new[]
         {
@@ -1159,6 +1196,7 @@ public partial class MainViewModel : ObservableObject
         if (key == "interestgroupsc") { ShowGroupInterest(true); return; }
         if (key == "bankinterest") { ShowBankInterest(); return; }
         if (key == "interestkm") { ShowKatmamiti(); return; }
+        if (key == "journalbook") { ShowJournalBook(); return; }
 
         var title = ReportGroups.SelectMany(g => g.Reports).First(r => r.Key == key).Name;
         var host = new ReportHostViewModel(this, key, title);
