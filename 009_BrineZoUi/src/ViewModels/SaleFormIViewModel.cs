@@ -68,7 +68,7 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
         // report, seller-side purchases coming in for the purchase report. Types with no stock
         // direction are offered on both.
         foreach (var d in DocTypes.All.Values
-                     .Where(c => c.Kind == DocKind.SimpleVoucher && c.PartySide == side
+                     .Where(c => c.Kind == DocKind.Goods && c.PartySide == side
                               && c.GoodsTag == goodsTag
                               && (c.Stock == direction || c.Stock is null)
                               && c.Code != "FORM_J")                   // J gets its own form
