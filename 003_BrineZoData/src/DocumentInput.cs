@@ -76,6 +76,8 @@ public class DocLineDto
     public decimal CgstRate { get; set; }
     public decimal SgstRate { get; set; }
     public decimal IgstRate { get; set; }
+    /// <summary>The line's own HSN (an expense ledger's, on an accounting entry); unset takes the item's.</summary>
+    public string? HsnCode { get; set; }
     public long? FarmerPartyId { get; set; }
     public long? BuyerPartyId { get; set; }
     public bool IsOutput { get; set; }

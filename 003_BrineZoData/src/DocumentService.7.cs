@@ -66,7 +66,7 @@ public partial class DocumentService
             applyTax ? l.CgstRate : 0m,
             applyTax ? l.SgstRate : 0m,
             applyTax ? l.IgstRate : 0m,
-            items[l.ItemId].HsnCode,
+            l.HsnCode ?? items[l.ItemId].HsnCode,
             FarmerPartyId: l.FarmerPartyId,
             BuyerPartyId: l.BuyerPartyId,
             IsOutput: l.IsOutput,

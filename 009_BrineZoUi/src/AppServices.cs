@@ -133,7 +133,7 @@ public static class AppServices
         MasterImport = new MasterImportService(factory);
 
         Documents.RepostOpeningDocumentsAsync().GetAwaiter().GetResult();
-        Documents.RemoveShortageGainStockMovesAsync().GetAwaiter().GetResult();
+        Documents.DeleteStockMovesByLinkedBillAsync().GetAwaiter().GetResult();
 
         CompanyStateCode = Masters.GetSettingAsync("company.state_code").GetAwaiter().GetResult();
         CompanyName = Masters.GetSettingAsync("company.name").GetAwaiter().GetResult();

@@ -60,7 +60,7 @@ public static class MultiYearInterest
             DateOnly? f = i == 0 ? null : (from > fyFirst ? from : fyFirst);
             var t = to < fyLast ? to : fyLast;
             var raw = await (isOpenYear ? AppServices.Reports : AppServices.ReportsFor(dbPath))
-                .InterestEntriesByNameAsync(ledgerName, f, t, balFine: i == 0);
+                .InterestEntriesByNameAsync(ledgerName, f, t, includeOpeningEntries: i == 0);
             // Each year's group ids are shifted into their own block. For example, year index 1
             // adds 2,000,000,000,000, so the same raw GroupId in two years stays distinct and
             // pairings never join across years.

@@ -26,7 +26,7 @@ public static class MultiYearLedger
             var svc = AppServices.ReportsFor(dbPath);
             // Only the first year's opening is kept, with balFine set. Later years continue the
             // running balance from the spliced lines instead of their own opening.
-            var (opn, lns) = await svc.LedgerLinesByNameAsync(name, f, t, balFine: i == 0);
+            var (opn, lns) = await svc.LedgerLinesByNameAsync(name, f, t, includeOpeningEntries: i == 0);
             if (i == 0) opening = opn;
             // Lines are appended in year order, so the stream stays chronological as long as each
             // year returns its lines in date order.

@@ -31,7 +31,7 @@ public partial class AccountGroupListViewModel : ObservableObject
         try
         {
             all = await AppServices.Masters.GetAccountGroupsAsync();
-            var counts = await AppServices.Masters.GetGroupLedgerCountsAsync();
+            var counts = await AppServices.Masters.GetAccountCountsByGroupAsync();
             // Lookup over all groups, not just filtered ones, so a row's parent name resolves even
             // when the parent is hidden by the filter.
             var byId = all.ToDictionary(g => g.Id);

@@ -175,7 +175,7 @@ public partial class AccountingEntryViewModel : ObservableObject
             var asOn = DateOnly.FromDateTime(DocDate);
             // exclude this voucher's own posted lines when editing/copying, else it gets
             // counted both as its "current balance" and again in the delta → doubled effect.
-            var balance = await AppServices.Masters.GetAccountBalanceUptoAsync(party.AccountId, asOn, documentId);
+            var balance = await AppServices.Masters.GetBalanceOnDateAsync(party.AccountId, asOn, documentId);
             partyBalance = balance;
             balanceAccountId = party.AccountId;
             balanceAsOn = asOn;

@@ -99,7 +99,7 @@ public partial class BulkPrintViewModel : ObservableObject
                 // "All Ledger" has no DocumentService type — it is counted by the accounts
                 // that have entries in the period.
                 t.Count = t.Code == AllLedgersCode
-                    ? (await AppServices.Masters.GetAccountsWithEntriesAsync(from, to, true)).Count
+                    ? (await AppServices.Masters.GetTradeAccountNamesAsync(from, to, true)).Count
                     : (await AppServices.Documents.GetIdsForPrintAsync(t.Code, from, to)).Count;
                 // A ledger count and a document count are added into the same total, so the status
                 // line counts ledgers as documents.
@@ -142,7 +142,7 @@ public partial class BulkPrintViewModel : ObservableObject
             List<long> ids;
             if (t.Code == AllLedgersCode)
             {
-                List<(long Id, string Name)> all = await AppServices.Masters.GetAccountsWithEntriesAsync(from, to, true);
+                List<(long Id, string Name)> all = await AppServices.Masters.GetTradeAccountNamesAsync(from, to, true);
                 foreach ((long id, string name) in all) ledgerNames[id] = name;
                 ids = all.Select(a => a.Id).ToList();
             }

@@ -150,7 +150,7 @@ public partial class CashBookEntryViewModel : ObservableObject
             {
                 // Passing dayDocumentId leaves this day's saved entry out of the balance, so the
                 // sheet's own lines are not counted twice.
-                var balance = await AppServices.Masters.GetAccountBalanceUptoAsync(
+                var balance = await AppServices.Masters.GetBalanceOnDateAsync(
                     acc.Id, DateOnly.FromDateTime(DocDate), dayDocumentId);
                 row.BalanceBefore = balance;
                 row.HasBalance = true;
@@ -203,8 +203,8 @@ public partial class CashBookEntryViewModel : ObservableObject
         if (ids.Count == 0) return;
         try
         {
-            var balances = await AppServices.Masters.GetAccountBalancesUptoAsync(
-                ids, DateOnly.FromDateTime(DocDate), dayDocumentId);
+            var balances = await AppServices.Masters.GetAccountBalancesAsync(
+                ids, DateOnly.FromDateTime(DocDate).AddDays(-1), dayDocumentId);
             foreach (var row in rows)
             {
                 // An account missing from the result is taken as a zero balance.

@@ -480,7 +480,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         }
         try
         {
-            var balance = await AppServices.Masters.GetItemStockBalanceAsync(item.Id);
+            var balance = await AppServices.Masters.GetStockOnHandAsync(item.Id);
             CommodityBalance = $"{item.Name} : {balance:0.###} {item.Unit.Name}";
         }
         catch { CommodityBalance = ""; }
@@ -497,7 +497,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         try
         {
             if (tdsConfig is { Enabled: true } && SelectedParty is { } party)
-                tdsPrior = await AppServices.Documents.GetExpenseTdsPriorAsync(party.Id, DateOnly.FromDateTime(DocDate), documentId);
+                tdsPrior = await AppServices.Documents.GetPartyTdsBaseAsync(party.Id, DateOnly.FromDateTime(DocDate), documentId);
         }
         catch { /* no prior figure - the bill counts from zero */ }
         // Recompute runs only when the prior figure actually changed, for example null to 1,200.
@@ -681,7 +681,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         {
             var asOn = DateOnly.FromDateTime(DocDate);
             var date = asOn;
-            var b = await AppServices.Masters.GetAccountBalanceUptoAsync(p.AccountId, date, documentId);
+            var b = await AppServices.Masters.GetBalanceOnDateAsync(p.AccountId, date, documentId);
             partyBalance = b;
             // The after-figure is worked out only against this account and this date.
             balanceAccountId = p.AccountId;       // the anchor the after-figure follows
@@ -725,7 +725,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             return;
         try
         {
-            foreach (var batch in await AppServices.Masters.GetItemBatchesAsync(item.Id))
+            foreach (var batch in await AppServices.Masters.GetBatchesAsync(item.Id))
                 line.BatchOptions.Add(batch);
         }
         catch { /* no batch data yet - the free text column still works */ }

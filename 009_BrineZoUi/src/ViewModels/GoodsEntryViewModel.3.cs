@@ -186,8 +186,8 @@ public partial class GoodsEntryViewModel : ObservableObject
         if (SelectedParty == null) { MessageBox.Show("Select the party (purchaser) first.", "Pull from Form-J", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         try
         {
-            var dheris = await AppServices.Documents.GetPendingDherisAsync(
-                SelectedParty.Id, DateOnly.FromDateTime(DocDate), documentId, true);
+            var dheris = await AppServices.Documents.GetPendingDheriForFarmerAsync(
+                SelectedParty.Id, documentId, true, DateOnly.FromDateTime(DocDate), SelectedParty.Id);
             if (dheris.Count == 0)
             {
                 MessageBox.Show($"No pending Form-J dheris for {SelectedParty.Name} dated {DocDate:dd/MM/yyyy}.\n\nThe list shows only this party's dheris of this form's own date.", "Pull from Form-J", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -252,8 +252,8 @@ public partial class GoodsEntryViewModel : ObservableObject
         if (!ShowPullFromFormICredit) return;
         try
         {
-            var pending = await AppServices.Documents.GetPendingFormICreditLinesAsync(
-                DateOnly.FromDateTime(DocDate), documentId);
+            var pending = await AppServices.Documents.GetPendingDheriAsync(
+                documentId, DateOnly.FromDateTime(DocDate));
             if (pending.Count == 0)
             {
                 MessageBox.Show($"No unsold Form-I (Cr.) purchases up to {DocDate:dd/MM/yyyy}.", "Pull from Form-I Cr", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -327,7 +327,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         if (SelectedParty == null) { MessageBox.Show("Select the account first.", "Against Bill", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         try
         {
-            var bills = await AppServices.Documents.GetPartyBillsAsync(SelectedParty.Id);
+            var bills = await AppServices.Documents.GetForPartyAsync(SelectedParty.Id);
             if (bills.Count == 0)
             {
                 MessageBox.Show($"No posted bills found for {SelectedParty.Name}.", "Against Bill", MessageBoxButton.OK, MessageBoxImage.Information);

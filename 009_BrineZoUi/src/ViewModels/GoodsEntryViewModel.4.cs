@@ -316,7 +316,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             }
             // The same trimmed numbers are checked against other documents. documentId is passed
             // so the coupons on the form being edited are not counted against it.
-            var used = await AppServices.Documents.GetUsedCouponNosAsync(couponNos, documentId);
+            var used = await AppServices.Documents.FindClaimedCouponNosAsync(couponNos, documentId);
             if (used.Count > 0)
             {
                 MessageBox.Show("Coupon No already used on another Form-I (Cr.): " + string.Join(", ", used) + ".",

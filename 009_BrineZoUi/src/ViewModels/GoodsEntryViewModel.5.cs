@@ -64,7 +64,7 @@ public partial class GoodsEntryViewModel
         if (editing is null || editing.Id <= 0) return;  // nothing selected
         var groups = await AppServices.Masters.GetAccountGroupsAsync();
         var addresses = await AppServices.Masters.GetPartyAddressesAsync(editing.Id);
-        var usedAddrNames = await AppServices.Masters.GetUsedAddressNamesAsync(editing.Id);
+        var usedAddrNames = await AppServices.Masters.ExistingPartyAddressTypesAsync(editing.Id);
         var dlg = new PartyDialog(groups, editing, addresses, usedAddrNames) { Owner = Application.Current.MainWindow };
         if (dlg.ShowDialog() != true) return;
         try

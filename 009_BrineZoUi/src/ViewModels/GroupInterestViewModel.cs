@@ -146,8 +146,8 @@ public partial class GroupInterestViewModel : ObservableObject
                 ChosenGroups(), DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate),
                 DateOnly.FromDateTime(OnDate),
                 rateCr, rateDr, opening,
-                basis360: Basis360, basisDays: 365,
-                addLastDay: AddLastDay, condition: Condition);
+                basis360: Basis360, daysBasis365: 365,
+                addLastDay: AddLastDay, applyCondition: Condition);
             // TDS on interest (194A) applies to every row when 194A is on.
             var tds = TdsConfig.FromSettings(await AppServices.Masters.GetSettingsAsync());
             // TDS needs both the master switch and the 194A tick; when either is off every row

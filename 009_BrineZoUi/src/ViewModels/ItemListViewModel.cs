@@ -167,22 +167,22 @@ public partial class ItemListViewModel : ObservableObject
     {
         try
         {
-            var rules = await AppServices.Masters.GetAllItemRulesAsync();
+            var rules = await AppServices.Masters.GetItemChargeRulesAsync();
             // One line per commodity: rules are joined with " · ", for example "Market Fee 1.5%
             // upto 2000 else 30/Qtl · Labour 5/unit + 10 fixed (Buy)".
             return rules.ToDictionary(kv => kv.Key, kv => string.Join(" · ", kv.Value.Select(x =>
             {
-                var r = x.R;
+                var r = x.Rule;
                 // The side is shown only when the rule is not for any side.
                 var side = r.Side == BrineZo.Domain.ChargeSide.Both ? "" : $" ({r.Side})";
                 if (r.Mode == BrineZo.Domain.ChargeRuleMode.Slab)
-                    return $"{x.Head} {r.Pct:0.##}%" + (r.Upto > 0 ? $" upto {r.Upto:0.##} else {r.PerQtl:0.##}/Qtl" : "") + side;
+                    return $"{x.Title} {r.Pct:0.##}%" + (r.Upto > 0 ? $" upto {r.Upto:0.##} else {r.PerQtl:0.##}/Qtl" : "") + side;
                 // Zero amounts are left out, so a rule with all three at zero shows only its head.
                 var parts = new List<string>();
                 if (r.PerUnit != 0) parts.Add($"{r.PerUnit:0.##}/unit");
                 if (r.PerQty != 0) parts.Add($"{r.PerQty:0.##}/qty");
                 if (r.Fixed != 0) parts.Add($"{r.Fixed:0.##} fixed");
-                return x.Head + " " + string.Join(" + ", parts) + side;
+                return x.Title + " " + string.Join(" + ", parts) + side;
             })));
         }
         catch { return new Dictionary<long, string>(); }

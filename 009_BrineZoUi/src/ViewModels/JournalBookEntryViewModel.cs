@@ -169,7 +169,7 @@ public partial class JournalBookEntryViewModel : ObservableObject
             {
                 // Exclude this day's own saved lines - so the balance is as it stands BEFORE
                 // today's entry, and the After column can move forward from it.
-                var balance = await AppServices.Masters.GetAccountBalanceUptoAsync(
+                var balance = await AppServices.Masters.GetBalanceOnDateAsync(
                     a.Id, DateOnly.FromDateTime(DocDate), dayDocumentId);
                 row.BalanceBefore = balance;
                 row.HasBalance = true;
@@ -221,8 +221,8 @@ public partial class JournalBookEntryViewModel : ObservableObject
         if (ids.Count == 0) return;
         try
         {
-            var balances = await AppServices.Masters.GetAccountBalancesUptoAsync(
-                ids, DateOnly.FromDateTime(DocDate), dayDocumentId);
+            var balances = await AppServices.Masters.GetAccountBalancesAsync(
+                ids, DateOnly.FromDateTime(DocDate).AddDays(-1), dayDocumentId);
             foreach (var r in rows)
             {
                 // An account missing from the result counts as a zero balance.

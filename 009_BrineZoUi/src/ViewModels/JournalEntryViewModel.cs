@@ -218,7 +218,7 @@ public partial class JournalEntryViewModel : ObservableObject
         {
             try
             {
-                var bal = await AppServices.Masters.GetAccountBalanceUptoAsync(
+                var bal = await AppServices.Masters.GetBalanceOnDateAsync(
                     acc.Id, DateOnly.FromDateTime(DocDate), documentId);
                 line.BalanceBefore = bal;
                 line.HasBalance = true;
@@ -280,8 +280,8 @@ public partial class JournalEntryViewModel : ObservableObject
         if (ids.Count == 0) return;
         try
         {
-            var map = await AppServices.Masters.GetAccountBalancesUptoAsync(
-                ids, DateOnly.FromDateTime(DocDate), documentId);
+            var map = await AppServices.Masters.GetAccountBalancesAsync(
+                ids, DateOnly.FromDateTime(DocDate).AddDays(-1), documentId);
             foreach (var l in Lines)
             {
                 if (l.SelectedAccount is not { Id: > 0 } acc) continue;

@@ -25,7 +25,7 @@ public static class LedgerEditor
         if (party != null)
         {
             var d = new PartyDialog(groups, party,
-                await AppServices.Masters.GetPartyAddressesAsync(party.Id), await AppServices.Masters.GetUsedAddressNamesAsync(party.Id)) { Owner = owner };
+                await AppServices.Masters.GetPartyAddressesAsync(party.Id), await AppServices.Masters.ExistingPartyAddressTypesAsync(party.Id)) { Owner = owner };
             if (d.ShowDialog() != true) return null;
             // The existing party Id is carried over so the save updates this party rather than
             // adding one.

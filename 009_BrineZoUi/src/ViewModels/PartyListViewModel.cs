@@ -232,7 +232,7 @@ public partial class PartyListViewModel : ObservableObject
         // editing an existing party.
         var dialog = new PartyDialog(groups, SelectedParty,
             await AppServices.Masters.GetPartyAddressesAsync(SelectedParty.Id),
-            await AppServices.Masters.GetUsedAddressNamesAsync(SelectedParty.Id))
+            await AppServices.Masters.ExistingPartyAddressTypesAsync(SelectedParty.Id))
         { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true)
         {

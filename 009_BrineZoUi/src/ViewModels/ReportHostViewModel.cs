@@ -684,12 +684,12 @@ public partial class ReportHostViewModel : ObservableObject
         {
             if (onSale)
             {
-                var n = await AppServices.Documents.RecalculateTdsOnSaleAsync(DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate), false);
+                var n = await AppServices.Documents.RegenerateTdsOnSaleAsync(DateOnly.FromDateTime(ToDate), false);
                 mainVm.StatusText = $"TDS on Sale posted for {n} entr(y/ies).";
             }
             else
             {
-                var n = await AppServices.Documents.RecalculateTdsAsync();
+                var n = await AppServices.Documents.RecalculateAllAsync();
                 mainVm.StatusText = $"TDS re-calculated - {n} document(s) updated.";
             }
         }

@@ -221,7 +221,7 @@ public partial class TdsConfigViewModel : ObservableObject
             // new figures. If the re-calculation then fails, the new settings stay saved and the
             // screen stays dirty.
             await PersistAsync();
-            var n = await AppServices.Documents.RecalculateTdsAsync();
+            var n = await AppServices.Documents.RecalculateAllAsync();
             // IsDirty is cleared and the screen closed only after both steps succeed; on failure
             // the operator stays on the screen with the edits.
             IsDirty = false;

@@ -117,7 +117,7 @@ public partial class TdsStatementViewModel : ObservableObject, IColumnFilterSour
                 DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate));
             // The dialog gets the already fetched detail plus the same mode and range used for the
             // query, so its header and contents agree.
-            var dlg = new TdsDetailDialog(sel.Party, _saleMode, FromDate, ToDate, d)
+            var dlg = new TdsDetailDialog(sel.Party, _saleMode, FromDate, ToDate, d.Rows)
             {
                 Owner = System.Windows.Application.Current?.MainWindow,
             };
@@ -158,8 +158,8 @@ public partial class TdsStatementViewModel : ObservableObject, IColumnFilterSour
             // The return value is the number of journal entries written, used only for the status
             // text; posting covers the whole chosen date range for all parties, not just the
             // filtered or ticked rows.
-            var n = await AppServices.Documents.RecalculateTdsOnSaleAsync(
-                DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate), monthWise);
+            var n = await AppServices.Documents.RegenerateTdsOnSaleAsync(
+                DateOnly.FromDateTime(ToDate), monthWise);
             _main.StatusText = $"TDS on Sale posted - {n} entr{(n == 1 ? "y" : "ies")}.";
         }
         catch (Exception ex)

@@ -125,7 +125,7 @@ public partial class VoucherEntryViewModel : ObservableObject
         try
         {
             // Balance of the cash/bank account as of THIS date; the sign shows as Dr or Cr.
-            var bal = await AppServices.Masters.GetAccountBalanceUptoAsync(a.Id,
+            var bal = await AppServices.Masters.GetBalanceOnDateAsync(a.Id,
                                                                 System.DateOnly.FromDateTime(DocDate));
             // A negative balance shows as credit. For example, -2500.5 shows as "2,500.50 Cr", and
             // 0 shows as "0.00 Dr".
@@ -282,7 +282,7 @@ public partial class VoucherEntryViewModel : ObservableObject
         {
             try
             {
-                var bal = await AppServices.Masters.GetAccountBalanceUptoAsync(
+                var bal = await AppServices.Masters.GetBalanceOnDateAsync(
                               a.Id, System.DateOnly.FromDateTime(DocDate),
                               excludeDocumentId: documentId);
                 line.BalanceBefore = bal;
@@ -356,8 +356,8 @@ public partial class VoucherEntryViewModel : ObservableObject
         {
             // One query for the whole voucher — the ledgers it actually touches, not
             // every account that has ever had an entry.
-            var balances = await AppServices.Masters.GetAccountBalancesUptoAsync(
-                               ids, System.DateOnly.FromDateTime(DocDate),
+            var balances = await AppServices.Masters.GetAccountBalancesAsync(
+                               ids, System.DateOnly.FromDateTime(DocDate).AddDays(-1),
                                excludeDocumentId: documentId);
             foreach (var l in Lines)
             {

@@ -155,7 +155,7 @@ public partial class BulkChequeDialog : Window
         var date = DateOnly.FromDateTime(DateField.SelectedDate ?? DateTime.Today);
         try
         {
-            var bal = await AppServices.Masters.GetAccountBalanceUptoAsync(acc.Id, date);
+            var bal = await AppServices.Masters.GetBalanceOnDateAsync(acc.Id, date);
             if (token != _balToken) return;
             BalanceText.Text = $"{acc.Name}   :   {LedgerBalance.Text(bal)}   (as on {date:dd/MM/yyyy})";
         }

@@ -42,7 +42,7 @@ public partial class DocumentListView : UserControl, IRowTickHost
     private void Attach()
     {
         if (DataContext is not DocumentListViewModel vm) return;
-        GridColumnFilter.Install(DocGrid, vm);
+        GridColumnFilter.Install(DocGrid, vm, false);
         RowTicks.Install(DocGrid, this);
         if (ReferenceEquals(subscribed, vm)) return;
 

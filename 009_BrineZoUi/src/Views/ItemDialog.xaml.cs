@@ -71,7 +71,7 @@ public partial class ItemDialog : Window
     {
         // The dialog builds synchronously, so the async call is blocked on; any failure leaves an
         // empty head list and the add row stays hidden.
-        try { chargeHeads = AppServices.Masters.GetCommodityChargeHeadsAsync().GetAwaiter().GetResult(); }
+        try { chargeHeads = AppServices.Masters.GetPerQuantityChargeTypesAsync().GetAwaiter().GetResult(); }
         catch { chargeHeads = new List<ChargeType>(); }
         RefreshAddList();
     }
@@ -138,7 +138,7 @@ public partial class ItemDialog : Window
         ? ruleRows.Where(r => r.HasFigures).Select(r => r.ToRule(itemId)).ToList() : new();
 
     /// <summary>A condition's first-side row, by code.</summary>
-    private ItemRuleRowVm? Row(string code) => ruleRows.FirstOrDefault(r => r.Code == code && r.Side == ChargeSide.Age1);
+    private ItemRuleRowVm? Row(string code) => ruleRows.FirstOrDefault(r => r.Code == code && r.Side == ChargeSide.Both);
 
     // ── charge masking: only the available charges are captured ──────────────
     /// <summary>"Apply commodity charges" – the master switch; off hides the condition rows.</summary>

@@ -79,7 +79,7 @@ public partial class PrintLayoutDialog : Window
     /// With nothing selected, the mandi template key is used for both the preview and the saved
     /// setting.
     /// </summary>
-    private string SelectedKey => (TemplateList.SelectedItem as BillTemplate)?.Key ?? BillTemplates.MandiKey;
+    private string SelectedKey => (TemplateList.SelectedItem as BillTemplate)?.Key ?? BillTemplates.Mandi;
 
     /// <summary>The logo exactly as the preview has to draw it.</summary>
     private byte[]? PreviewLogo => PrintLogoBox.IsChecked == true ? logo : null;
