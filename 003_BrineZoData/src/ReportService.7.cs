@@ -1,3 +1,4 @@
+using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -344,5 +345,238 @@ public partial class ReportService
         var groups = await c.AccountGroups.AsNoTracking().ToListAsync();
         // Names come back in the order GroupTree.Arrange gives, not the order they are stored in.
         return GroupTree.Arrange(groups).Select(g => g.Name).ToList();
+    }
+
+    // ---------------------------------------------------------------- GST detail
+
+    /// <summary>The company's GSTIN and state code from the settings.</summary>
+    private async Task<(string Gstin, string StateCode)> CompanyGstAsync()
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var s = await db.Settings.AsNoTracking().Where(x => x.Key == SettingKeys.CompanyGstin || x.Key == SettingKeys.CompanyStateCode)
+            .ToDictionaryAsync(x => x.Key, x => x.Value);
+        return (s.GetValueOrDefault(SettingKeys.CompanyGstin, ""), s.GetValueOrDefault(SettingKeys.CompanyStateCode, ""));
+    }
+
+    /// <summary>HSN-wise summary: table 12 of the GSTR-1 working sheets, so it always agrees with the return.</summary>
+    public async Task<ReportResult> HsnSummaryAsync(DateOnly from, DateOnly to)
+    {
+        var (gstin, state) = await CompanyGstAsync();
+        var g = await Gstr1BuildAsync(from, to, gstin, state);
+        return HsnGrid("HSN-wise Summary", $"{Date(from)} to {Date(to)}", g);
+    }
+
+    private static ReportResult HsnGrid(string title, string subTitle, Gstr1Return g) =>
+        SectionGrid(title, subTitle, ["HSN", "Description", "UQC", "Qty", "Rate %", "Taxable", "IGST", "CGST", "SGST", "Total"],
+            g.Hsn.Select(x => new object[] { x.Hsn, x.Description, x.Uqc, x.Qty.ToString("0.###"), x.Rate.ToString("0.##"), x.Taxable, x.Igst, x.Cgst, x.Sgst, x.Total }));
+
+    /// <summary>Section drill-down of the GSTR-1 / GSTR-2 summary: the rows of the table whose tag
+    /// (<see cref="ReportResult.TaxTag"/>) the clicked summary row carries.</summary>
+    public async Task<ReportResult> GstrSectionDetailAsync(DateOnly from, DateOnly to, string companyGstin, string companyStateCode,
+        bool inward, string section)
+    {
+        var g = inward ? await Gstr2BuildAsync(from, to, companyGstin, companyStateCode)
+                       : await Gstr1BuildAsync(from, to, companyGstin, companyStateCode);
+        var period = $"{Date(from)} to {Date(to)}";
+        string[] inv = ["GSTIN", "Party", "Invoice No", "Date", "POS", "Note", "Rate %", "Taxable", "IGST", "CGST", "SGST", "Invoice Value"];
+        static object[] Inv(Gstr1Invoice x) => [x.Ctin, x.PartyName, x.InvNo, Date(x.InvDate), x.Pos, x.NoteType, x.Rate.ToString("0.##"), x.Taxable, x.Igst, x.Cgst, x.Sgst, x.InvVal];
+        static object[] Nil(string k, Gstr1NilRow n) => [k, n.NilRated, n.Exempt, n.NonGst, n.Total];
+        return section switch
+        {
+            "B2B" => SectionGrid("B2B Invoices (Registered)", period, inv, g.B2b.Select(Inv)),
+            "B2CL" => SectionGrid("B2C Large (inter-state)", period, inv, g.B2cl.Select(Inv)),
+            "CDNR" => SectionGrid("Credit/Debit Notes (Registered)", period, inv, g.Cdnr.Select(Inv)),
+            "CDNUR" => SectionGrid("Credit/Debit Notes (Unregistered)", period, inv, g.Cdnur.Select(Inv)),
+            "B2CS" => SectionGrid("B2C Small", period, ["Type", "POS", "Rate %", "Taxable", "IGST", "CGST", "SGST"],
+                g.B2cs.Select(x => new object[] { x.Inter ? "Inter-State" : "Intra-State", x.Pos, x.Rate.ToString("0.##"), x.Taxable, x.Igst, x.Cgst, x.Sgst })),
+            "NILRATED" or "EXEMPT" or "NONGST" => SectionGrid("Nil-Rated, Exempt and Non-GST Supplies", period,
+                ["Category", "Nil-Rated", "Exempt", "Non-GST", "Total"],
+                [Nil("Inter-State to Registered", g.Nil.InterReg), Nil("Inter-State to Unregistered", g.Nil.InterUnreg),
+                 Nil("Intra-State to Registered", g.Nil.IntraReg), Nil("Intra-State to Unregistered", g.Nil.IntraUnreg)]),
+            "FORMJ" => SectionGrid("Form-J (Self)", period, ["Doc No", "Date", "Farmer", "Commodity", "Qty", "Amount"],
+                g.FormJSelf.Select(x => new object[] { x.DocNo, x.Date, x.Farmer, x.Commodity, x.Qty.ToString("0.###"), x.Amount })),
+            "HSN" => HsnGrid("HSN Summary", period, g),
+            "DOCS" => SectionGrid("Documents Issued", period, ["Nature of Document", "Document", "From", "To", "Total", "Cancelled", "Net Issued"],
+                g.Docs.Select(x => new object[] { x.Group, x.Nature, x.From, x.To, x.Total.ToString(), x.Cancelled.ToString(), x.Net.ToString() })),
+            _ => new ReportResult { Title = section, SubTitle = period },
+        };
+    }
+
+    /// <summary>A plain grid: text cells as given, money cells formatted and totalled.</summary>
+    private static ReportResult SectionGrid(string title, string subTitle, string[] headers, IEnumerable<object[]> rows)
+    {
+        var list = rows.ToList();
+        var money = Enumerable.Range(0, headers.Length).Select(c => list.Count > 0 && list[0][c] is decimal).ToArray();
+        var r = new ReportResult { Title = title, SubTitle = subTitle };
+        for (var c = 0; c < headers.Length; c++) r.Columns.Add(new("c" + c, headers[c], IsAmount: money[c]));
+        foreach (var x in list)
+            r.Rows.Add(Enumerable.Range(0, headers.Length).ToDictionary(c => "c" + c, c => x[c] is decimal d ? MoneyZ(d) : x[c]?.ToString() ?? ""));
+        for (var c = 0; c < headers.Length; c++)
+            if (money[c]) r.Totals["c" + c] = MoneyZ(list.Sum(x => (decimal)x[c]));
+        if (headers.Length > 0) r.Totals.TryAdd("c0", list.Count + " row(s)");
+        return r;
+    }
+
+    /// <summary>GSTR-2B reconciliation: each posted purchase from a registered supplier is looked
+    /// up in the portal's GSTR-2B by supplier GSTIN and bill number (the supplier's number, PiNo,
+    /// else the document number). Matched when the values agree within a rupee, else Mismatch;
+    /// bills the 2B lacks and 2B documents the books lack are listed too.</summary>
+    public async Task<ReportResult> Gstr2bReconAsync(DateOnly from, DateOnly to, IReadOnlyList<Gstr2bInvoice> portal)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var books = await Docs(db).AsNoTracking().Include(d => d.Party).Include(d => d.Taxes)
+            .Where(d => Gstr2PurchaseTypes.Contains(d.DocTypeCode) && d.Status == DocumentStatus.Posted
+                        && d.DocDate >= from && d.DocDate <= to && d.Party != null && d.Party.Gstin != null && d.Party.Gstin != "")
+            .OrderBy(d => d.DocDate).ThenBy(d => d.Id).ToListAsync();
+        static string Key(string gstin, string no) => gstin.Trim().ToUpperInvariant() + "|" + no.Replace(" ", "").ToUpperInvariant();
+        var open = portal.ToList();
+
+        var r = new ReportResult
+        {
+            Title = $"GSTR-2B Reconciliation - {Date(from)} to {Date(to)}",
+            Columns =
+            [
+                new("matched", "Status", Width: 1.4), new("date", "Book Date", Width: 0.9), new("bill", "Book Bill No"),
+                new("supplier", "Supplier", Width: 1.5), new("gstin", "GSTIN", Width: 1.3), new("amt", "Book Amount", IsAmount: true),
+                new("voucher", "Voucher", Width: 0.9), new("podate", "Portal Date", Width: 0.9), new("podoc", "Portal Doc No"),
+                new("portalsup", "Portal Supplier", Width: 1.5), new("portalamt", "Portal Amount", IsAmount: true),
+            ],
+        };
+        var counts = new Dictionary<string, int> { ["Matched"] = 0, ["Mismatch"] = 0, ["Booked, not in 2B"] = 0, ["In 2B, not booked"] = 0 };
+        void Portal(Dictionary<string, string> row, Gstr2bInvoice i)
+        {
+            row["podate"] = Date(i.DocDate); row["podoc"] = i.DocNo; row["portalsup"] = i.ContributorName;
+            // Taxable plus total tax, to stand beside the book's value with its tax.
+            row["portalamt"] = MoneyZ(i.Taxable + i.TotalTax);
+        }
+        foreach (var d in books)
+        {
+            var no = AnyNoZ(d.PiNo) is { Length: > 0 } pi ? pi : d.DocNo;
+            var amount = GstTaxableValue(d) + d.Taxes.Where(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst).Sum(t => t.Amount);
+            var row = new Dictionary<string, string>
+            {
+                ["date"] = Date(d.DocDate), ["bill"] = no, ["supplier"] = d.Party!.Name, ["gstin"] = d.Party.Gstin!,
+                ["amt"] = MoneyZ(amount), ["voucher"] = DocTypes.ShortNameOf(d.DocTypeCode) + " " + d.DocNo,
+                ["__docid"] = d.Id.ToString(), ["__doctype"] = d.DocTypeCode,
+            };
+            var p = open.FirstOrDefault(i => Key(i.Gstin, i.DocNo) == Key(d.Party.Gstin!, no));
+            string status;
+            if (p is null) status = "Booked, not in 2B";
+            else
+            {
+                open.Remove(p);
+                Portal(row, p);
+                var drift = p.DocDate.DayNumber - d.DocDate.DayNumber;
+                status = Math.Abs(p.Taxable + p.TotalTax - amount) <= 1m ? "Matched" : "Mismatch";
+                if (status == "Matched" && drift != 0) row["matched"] = $"Matched (date drift {drift:+#;-#;0}d)";
+            }
+            counts[status]++;
+            row.TryAdd("matched", status);
+            r.Rows.Add(row);
+        }
+        foreach (var i in open)
+        {
+            var row = new Dictionary<string, string> { ["matched"] = "In 2B, not booked", ["supplier"] = i.ContributorName, ["gstin"] = i.Gstin };
+            Portal(row, i);
+            counts["In 2B, not booked"]++;
+            r.Rows.Add(row);
+        }
+        foreach (var (k, n) in counts) r.FooterLines.Add((k, n.ToString()));
+        r.Totals["matched"] = string.Join("   ", counts.Select(c => $"{c.Key} {c.Value}"));
+        r.Totals["portalamt"] = MoneyZ(portal.Sum(i => i.SignedTaxable + i.SignedTax));
+        return r;
+    }
+
+    /// <summary>GSTR-3B from the books: outward tax (3.1) and input tax credit (4A) from the GST
+    /// rows of the posted documents in the range, returns (credit / debit notes) counting against
+    /// them; documents without GST are counted as not relevant.</summary>
+    public async Task<Gstr3bResult> Gstr3bDetailAsync(DateOnly from, DateOnly to)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var docs = await Docs(db).AsNoTracking().Include(d => d.Taxes)
+            .Where(d => d.Status == DocumentStatus.Posted && d.DocDate >= from && d.DocDate <= to).ToListAsync();
+        var gst = docs.SelectMany(d => d.Taxes.Where(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst)
+            .Select(t => (t, Sign: DocTypes.All.GetValueOrDefault(d.DocTypeCode)?.TaxIsReversal == true ? -1m : 1m))).ToList();
+        // A taxable value stands on both the CGST and the SGST row, so it is taken from every row but SGST.
+        decimal Sum(bool input, TaxType? type) => MoneyMath.Round2(gst.Where(x => x.t.IsInput == input && (type == null ? x.t.TaxType != TaxType.Sgst : x.t.TaxType == type))
+            .Sum(x => x.Sign * (type == null ? x.t.TaxableValue : x.t.Amount)));
+        var included = docs.Count(d => d.Taxes.Any(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst));
+        return new Gstr3bResult(docs.Count, included, docs.Count - included,
+            Sum(false, null), Sum(false, TaxType.Igst), Sum(false, TaxType.Cgst), Sum(false, TaxType.Sgst),
+            Sum(true, TaxType.Igst), Sum(true, TaxType.Cgst), Sum(true, TaxType.Sgst));
+    }
+
+    // ---------------------------------------------------------------- levy forms
+
+    /// <summary>Levy payments found in the books: debits to the charge's expense or income ledger
+    /// (market fee / HRDF) in payment, cash and journal vouchers over the period.</summary>
+    public async Task<List<MarketFeePayment>> GetLevyPaymentsAsync(string chargeCode, DateOnly from, DateOnly to)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var levies = (await db.ChargeTypes.AsNoTracking().Where(c => c.Code == chargeCode).ToListAsync())
+            .SelectMany(c => new[] { c.ExpenseAccountId, c.IncomeAccountId }).ToList();
+        var vouchers = DocTypes.All.Values.Where(c => c.Kind is DocKind.SimpleVoucher or DocKind.Journal && !c.IsOpening).Select(c => c.Code).ToList();
+        var rows = await Entries(db).AsNoTracking()
+            .Where(e => levies.Contains(e.AccountId) && e.Debit > 0 && !e.IsOpening && e.EntryDate >= from && e.EntryDate <= to)
+            .Join(db.Documents.Where(d => d.Status == DocumentStatus.Posted && vouchers.Contains(d.DocTypeCode)),
+                e => e.DocumentId, d => d.Id, (e, d) => new { e.EntryDate, d.DocNo, Account = e.Account!.Name, e.Debit, d.Narration, d.Id })
+            .OrderBy(x => x.EntryDate).ThenBy(x => x.Id).ToListAsync();
+        return rows.Select(x => new MarketFeePayment(x.EntryDate, x.DocNo, x.Account, x.Debit, x.Narration ?? "", x.Id)).ToList();
+    }
+
+    /// <summary>Form L1: the market-fee declaration over the purchases of the period.</summary>
+    public Task<ReportResult> FormL1Async(DateOnly from, DateOnly to, long? purchaserPartyId = null) => LevyFormAsync("L1", from, to, purchaserPartyId);
+
+    /// <summary>Form E: the HRDF declaration over the purchases of the period.</summary>
+    public Task<ReportResult> FormEAsync(DateOnly from, DateOnly to, long? purchaserPartyId = null) => LevyFormAsync("E", from, to, purchaserPartyId);
+
+    /// <summary>One row per goods line of the posted purchases (notes left out), optionally of one
+    /// party: commodity, transport, quantity, seller and bill, buyer, and the line's market fee
+    /// (L1) or HRDF (E) at its slab; the row keys are the ones the statutory print reads.</summary>
+    private async Task<ReportResult> LevyFormAsync(string form, DateOnly from, DateOnly to, long? partyId)
+    {
+        bool isE = form == "E";
+        await using var db = await factory.CreateDbContextAsync();
+        var company = (await db.Settings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == SettingKeys.CompanyName))?.Value ?? "";
+        var lines = await db.DocumentLines.AsNoTracking().Include(l => l.Item).Include(l => l.BuyerParty)
+            .Join(Docs(db).Include(d => d.Party), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
+            .Where(x => x.d.Status == DocumentStatus.Posted && Gstr2PurchaseTypes.Contains(x.d.DocTypeCode)
+                        && x.d.DocTypeCode != DocTypes.DebitNote && x.d.DocTypeCode != DocTypes.CreditNote
+                        && x.d.DocDate >= from && x.d.DocDate <= to && (partyId == null || x.d.PartyId == partyId))
+            .OrderBy(x => x.d.DocDate).ThenBy(x => x.d.Id).ThenBy(x => x.l.LineNo).ToListAsync();
+
+        var r = new ReportResult
+        {
+            Title = isE ? "Form E (HRDF)" : "Form L1 (Market Fee)", SubTitle = $"{Date(from)} to {Date(to)}", StatutoryForm = form,
+            Columns =
+            [
+                new("docdate", "Date", Width: 0.9), new("billno", "Bill No", Width: 0.9), new("seller", "Seller", Width: 1.8),
+                new("place", "Place", Width: 1.1), new("item", "Commodity", Width: 1.5), new("vehicle", "Vehicle No"),
+                new("grno", "GR No", Width: 0.8), new("grdate", "GR Date", Width: 0.9), new("bags", "Bags", IsQty: true, Width: 0.7),
+                new("qtl", "Qtl.", IsQty: true, Width: 0.9), new("buyer", "Buyer", Width: 1.5), new("fees", isE ? "HRDF" : "Market Fee", IsAmount: true),
+            ],
+        };
+        decimal fees = 0;
+        foreach (var x in lines)
+        {
+            var l = x.l;
+            var fee = isE ? ChargeAmount(l.HrdfSlabOn, l.HrdfSlabPct, l.HrdfSlabUpto, l.HrdfSlabPerQtl, l.Rate, l.Amount, l.Qty)
+                          : ChargeAmount(l.MarketFeeSlabOn, l.MarketFeeSlabPct, l.MarketFeeSlabUpto, l.MarketFeeSlabPerQtl, l.Rate, l.Amount, l.Qty);
+            fees += fee;
+            r.Rows.Add(new()
+            {
+                ["docdate"] = Date(x.d.DocDate), ["billno"] = AnyNoZ(x.d.PiNo) is { Length: > 0 } pi ? pi : x.d.DocNo,
+                ["seller"] = x.d.Party?.Name ?? "", ["place"] = x.d.Party?.City ?? "", ["item"] = l.Item?.Name ?? "",
+                ["vehicle"] = x.d.VehicleNo ?? "", ["grno"] = x.d.GrNo ?? "", ["grdate"] = x.d.GrDate is { } gr ? Date(gr) : "",
+                ["bags"] = Qty(l.Bags), ["qtl"] = Qty(l.Qty), ["buyer"] = l.BuyerParty?.Name ?? company, ["fees"] = Money(fee),
+                ["__docid"] = x.d.Id.ToString(), ["__doctype"] = x.d.DocTypeCode,
+            });
+        }
+        r.Totals["billno"] = lines.Count + " line(s)";
+        r.Totals["bags"] = Qty(lines.Sum(x => x.l.Bags));
+        // The statutory print reads the quantity total under "qty".
+        r.Totals["qtl"] = r.Totals["qty"] = Qty(lines.Sum(x => x.l.Qty));
+        r.Totals["fees"] = MoneyZ(fees);
+        return r;
     }
 }

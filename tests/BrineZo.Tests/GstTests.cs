@@ -1,0 +1,143 @@
+using BrineZo.Data;
+using BrineZo.Domain.Engines;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace BrineZo.Tests;
+
+/// <summary>
+/// The GST and levy reports of ReportService over a seeded year: a registered GST sale (two HSNs)
+/// and a registered GST purchase posted through DocumentService.
+/// </summary>
+public sealed class GstTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("brinezo-gst-").FullName;
+    private readonly IDbContextFactory<BrineZoDbContext> factory;
+    private readonly ReportService reports;
+    private readonly DocumentService docs;
+    private static readonly DateOnly Day = new(2025, 6, 1), From = new(2025, 4, 1), To = new(2025, 6, 30);
+    private const string RamGstin = "06AABCM9999A1Z1", KisanGstin = "06AAACS3333C1Z2";
+    private readonly long ram, kisan, wheat, rice;
+
+    public GstTests()
+    {
+        factory = TestBooks.Seeded(Path.Combine(dir, BackupService.DbFileName));
+        reports = new ReportService(factory);
+        docs = new DocumentService(factory);
+        ram = TestBooks.AddParty(factory, "Ram Traders", "Sundry Debtors");
+        kisan = TestBooks.AddParty(factory, "Kisan Supplier", "Sundry Creditors");
+        wheat = TestBooks.AddItem(factory, "Wheat");
+        rice = TestBooks.AddItem(factory, "Rice");
+        using (var db = factory.CreateDbContext())
+        {
+            db.Parties.Single(p => p.Id == ram).Gstin = RamGstin;
+            db.Parties.Single(p => p.Id == kisan).Gstin = KisanGstin;
+            db.Items.Single(i => i.Id == rice).HsnCode = "1006";
+            db.SaveChanges();
+        }
+        Save("SALE_BILL", ram, null, Line(wheat, 10, 100), Line(rice, 5, 200));
+        Save("PURCHASE_BILL", kisan, "K-1", Line(wheat, 20, 90));
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    private static DocLineDto Line(long item, decimal qty, decimal rate) =>
+        new() { ItemId = item, Bags = qty, Qty = qty, Rate = rate, CgstRate = 2.5m, SgstRate = 2.5m };
+
+    private long Save(string type, long party, string? piNo, params DocLineDto[] lines) =>
+        docs.SaveNewAsync(new DocumentInput { DocTypeCode = type, DocDate = Day, PartyId = party, PiNo = piNo, Lines = [.. lines] })
+            .GetAwaiter().GetResult();
+
+    [Fact]
+    public async Task HsnSummary_GroupsByHsnWithQuantities_AndAgreesWithGstr1()
+    {
+        var hsn = await reports.HsnSummaryAsync(From, To);
+
+        Assert.Equal([("1001", "10", "1,000.00"), ("1006", "5", "1,000.00")], hsn.Rows.Select(r => (r["c0"], r["c3"], r["c5"])));
+        var summary = await reports.Gstr1SummaryAsync(From, To, "", "06");
+        var table12 = summary.Rows.Single(r => r[ReportResult.TaxTag] == "HSN");
+        Assert.Equal(table12["taxable"], hsn.Totals["c5"]);
+        Assert.Equal(100m, MoneyOf(hsn.Totals["c7"]) + MoneyOf(hsn.Totals["c8"]));
+    }
+
+    private static decimal MoneyOf(string s) => decimal.Parse(s, System.Globalization.NumberStyles.Number);
+
+    [Fact]
+    public async Task GstrSectionDetail_ListsTheTableOfTheClickedSection()
+    {
+        var sales = await reports.GstrSectionDetailAsync(From, To, "", "06", false, "B2B");
+        var row = Assert.Single(sales.Rows);
+        Assert.Equal((RamGstin, "Ram Traders", "2,000.00"), (row["c0"], row["c1"], row["c7"]));
+
+        var purchases = await reports.GstrSectionDetailAsync(From, To, "", "06", true, "B2B");
+        Assert.Equal("Kisan Supplier", Assert.Single(purchases.Rows)["c1"]);
+        Assert.Equal(2, (await reports.GstrSectionDetailAsync(From, To, "", "06", false, "HSN")).Rows.Count);
+    }
+
+    [Fact]
+    public async Task Gstr2bRecon_SortsBillsIntoMatchedMismatchAndMissingOnEitherSide()
+    {
+        Save("PURCHASE_BILL", kisan, "K-2", Line(wheat, 10, 100));    // 1,050.00 with tax, not in the 2B
+        Save("PURCHASE_BILL", kisan, "K-3", Line(wheat, 10, 100));    // the 2B says 1,260.00
+        var json = """
+            {"data":{"gstin":"06AAAAA0000A1Z5","rtnprd":"062025","docdata":{"b2b":[
+              {"ctin":"KISAN","trdnm":"KISAN SUPPLIER","inv":[
+                {"inum":"k-1","dt":"03-06-2025","val":1890,"txval":1800,"cgst":45,"sgst":45},
+                {"inum":"K-3","dt":"01-06-2025","val":1260,"txval":1200,"cgst":30,"sgst":30}]},
+              {"ctin":"06AAACX1111X1Z9","trdnm":"OTHER MILLS","inv":[
+                {"inum":"X-9","dt":"05-06-2025","val":525,"txval":500,"igst":25}]}]}}}
+            """.Replace("KISAN", KisanGstin);
+        var (_, period, invoices) = Gstr2bJson.Parse(json);
+        Assert.Equal(("062025", 3), (period, invoices.Count));
+
+        var r = await reports.Gstr2bReconAsync(From, To, invoices);
+
+        Assert.Equal(["Matched (date drift +2d)", "Booked, not in 2B", "Mismatch", "In 2B, not booked"], r.Rows.Select(x => x["matched"]));
+        Assert.Equal("OTHER MILLS", r.Rows[3]["portalsup"]);
+        Assert.All(r.FooterLines, f => Assert.Equal("1", f.Value));
+    }
+
+    [Fact]
+    public async Task Gstr3b_OutwardTaxAndInputCredit_NetOfReturns()
+    {
+        Save("CREDIT_NOTE", ram, null, Line(wheat, 2, 100));
+        Save("DEBIT_NOTE", kisan, null, Line(wheat, 4, 90));
+
+        var d = await reports.Gstr3bDetailAsync(From, To);
+
+        Assert.Equal((4, 4, 0), (d.TotalVouchers, d.IncludedVouchers, d.NotRelevantVouchers));
+        Assert.Equal((1800m, 45m, 45m, 0m), (d.OutTaxable, d.OutCgst, d.OutSgst, d.OutIgst));
+        Assert.Equal((36m, 36m), (d.ItcCgst, d.ItcSgst));
+    }
+
+    [Fact]
+    public async Task LevyPayments_AndFormL1_ShowTheFeePaidAndTheFeeOnEachPurchaseLine()
+    {
+        long feeAccount;
+        using (var db = factory.CreateDbContext())
+            feeAccount = db.ChargeTypes.Single(c => c.Code == "MARKET_FEE").ExpenseAccountId;
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PAYMENT", DocDate = Day, Narration = "fee deposit",
+            VoucherLines = [new() { AccountId = feeAccount, Amount = 150m }],
+        });
+        var fj = Line(rice, 10, 150);
+        fj.MarketFeeSlab = new LevySlab(true, 1.5m, 0m, 0m);
+        Save("PURCHASE_BILL", kisan, "K-4", fj);
+
+        var paid = Assert.Single(await reports.GetLevyPaymentsAsync("MARKET_FEE", From, To));
+        Assert.Equal((150m, "fee deposit"), (paid.Amount, paid.Remark));
+        Assert.Empty(await reports.GetLevyPaymentsAsync("HRDF", From, To));
+
+        var form = await reports.FormL1Async(From, To, kisan);
+        Assert.Equal("L1", form.StatutoryForm);
+        Assert.Equal(["K-1", "K-4"], form.Rows.Select(x => x["billno"]));
+        Assert.Equal(("Rice", "22.50"), (form.Rows[1]["item"], form.Rows[1]["fees"]));
+        Assert.Equal("30", form.Totals["qty"]);
+        Assert.Empty((await reports.FormEAsync(From, To, ram)).Rows);
+    }
+}
