@@ -1,4 +1,5 @@
 using BrineZo.Data;
+using BrineZo.Domain;
 using BrineZo.Domain.Engines;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -139,5 +140,89 @@ public sealed class GstTests : IDisposable
         Assert.Equal(("Rice", "22.50"), (form.Rows[1]["item"], form.Rows[1]["fees"]));
         Assert.Equal("30", form.Totals["qty"]);
         Assert.Empty((await reports.FormEAsync(From, To, ram)).Rows);
+    }
+
+    [Fact]
+    public async Task Gstr1_SortsIntraInterB2cAndNoteIntoTheirTables_AndTheJsonCarriesThem()
+    {
+        var shah = TestBooks.AddParty(factory, "Shah Traders", "Sundry Debtors");
+        var walkIn = TestBooks.AddParty(factory, "Walk In", "Sundry Debtors");
+        using (var db = factory.CreateDbContext())
+        {
+            var p = db.Parties.Single(x => x.Id == shah);
+            (p.Gstin, p.StateCode) = ("27AAACS3333C1Z2", "27");
+            db.SaveChanges();
+        }
+        var inter = Line(wheat, 10, 100);
+        (inter.CgstRate, inter.SgstRate, inter.IgstRate) = (0m, 0m, 5m);
+        Save("SALE_BILL", shah, null, inter);
+        Save("SALE_BILL", walkIn, null, Line(rice, 4, 200));
+        Save("CREDIT_NOTE", ram, null, Line(wheat, 2, 100));
+
+        var g = await reports.Gstr1BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+
+        Assert.Equal([(RamGstin, "06", 2000m, 50m, 0m), ("27AAACS3333C1Z2", "27", 1000m, 0m, 50m)],
+            g.B2b.Select(x => (x.Ctin, x.Pos, x.Taxable, x.Cgst, x.Igst)).OrderBy(x => x.Pos));
+        var b2cs = Assert.Single(g.B2cs);
+        Assert.Equal((false, "06", 5m, 800m), (b2cs.Inter, b2cs.Pos, b2cs.Rate, b2cs.Taxable));
+        var note = Assert.Single(g.Cdnr);
+        Assert.Equal(("C", 200m), (note.NoteType, note.Taxable));
+        Assert.Empty(g.B2cl);
+        var summary = await reports.Gstr1SummaryAsync(From, To, "06AAAAA0000A1Z5", "06");
+        Assert.Equal("3,600.00", summary.Totals["taxable"]);
+
+        using var json = System.Text.Json.JsonDocument.Parse(Gstr1Json.Build(g));
+        var root = json.RootElement;
+        Assert.Equal("062025", root.GetProperty("fp").GetString());
+        Assert.Equal(2, root.GetProperty("b2b").GetArrayLength());
+        Assert.Equal("INTRA", root.GetProperty("b2cs")[0].GetProperty("sply_ty").GetString());
+        Assert.Equal(1, root.GetProperty("cdnr").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task TdsStatement_ListsTheTaxDeductedOnAPurchase()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.Single(x => x.Key == "tds.rate.purchase_194q").Value = "0.1";
+            db.SaveChanges();
+        }
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = Day, PartyId = kisan, ApplyTds = true,
+            Lines = [new() { ItemId = wheat, Qty = 100, Rate = 6000 }],
+        });
+
+        var r = await reports.TdsStatementAsync(From, To);
+
+        var row = Assert.Single(r.Rows);
+        Assert.Equal("600.00", row["amount"]);
+        Assert.Equal("600.00", r.Totals["amount"]);
+    }
+
+    [Fact]
+    public async Task MarketFeeFormJ_ListsTheFarmerLotWithTheFeeAtTheCommoditysSlab()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            var item = db.Items.Single(x => x.Id == wheat);
+            (item.MarketFeeEnabled, item.MarketFeeRate) = (true, 2m);
+            db.SaveChanges();
+        }
+        var farmer = TestBooks.AddParty(factory, "Hari Farmer", "Sundry Creditors");
+        long marketFee;
+        using (var db = factory.CreateDbContext())
+            marketFee = db.ChargeTypes.Single(c => c.Code == "MARKET_FEE").Id;
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_J", DocDate = Day, PartyId = farmer,
+            Lines = [new() { ItemId = wheat, Bags = 10, Qty = 10, Rate = 2000, BuyerPartyId = ram }],
+            Charges = [new() { ChargeTypeId = marketFee, CalcBasis = ChargeCalcBasis.CommoditySlab }],
+        });
+
+        var r = await reports.MarketFeeFormJAsync(From, To, farmer, null);
+
+        var lot = r.Rows.First();
+        Assert.Equal(("Hari Farmer", "Ram Traders", "20,000.00", "400.00"), (lot["party"], lot["purchaser"], lot["amount"], lot["fee"]));
     }
 }
