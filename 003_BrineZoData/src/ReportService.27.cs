@@ -47,7 +47,8 @@ public partial class ReportService
         {
             // The side totals add up tax amounts only; taxable values are shown per group but
             // never totalled.
-            decimal amount = g.Sum(x => x.t.Amount);
+            // A return (credit / debit note) reverses the tax of its side, so it counts negative.
+            decimal amount = g.Sum(x => ReturnSign(x.d) * x.t.Amount);
             if (g.Key.IsInput)
                 inputTotal += amount;
             else
@@ -58,7 +59,7 @@ public partial class ReportService
                 ["side"] = g.Key.IsInput ? "Input (ITC)" : "Output",
                 ["tax"] = g.Key.TaxType.ToString().ToUpperInvariant(),
                 ["rate"] = g.Key.Rate.ToString("0.##"),
-                ["taxable"] = MoneyZ(g.Sum(x => x.t.TaxableValue)),
+                ["taxable"] = MoneyZ(g.Sum(x => ReturnSign(x.d) * x.t.TaxableValue)),
                 ["amount"] = MoneyZ(amount)
             });
         }
@@ -70,4 +71,7 @@ public partial class ReportService
         report.Totals["amount"] = $"Output {MoneyZ(outputTotal)}  ·  ITC {MoneyZ(inputTotal)}  ·  Net payable {MoneyZ(outputTotal - inputTotal)}";
         return report;
     }
+
+    /// <summary>-1 for a document type that reverses its side's tax (credit / debit notes), else 1.</summary>
+    private static decimal ReturnSign(Document d) => DocTypes.All.GetValueOrDefault(d.DocTypeCode)?.TaxIsReversal == true ? -1m : 1m;
 }

@@ -496,7 +496,7 @@ public partial class ReportService
         var docs = await Docs(db).AsNoTracking().Include(d => d.Taxes)
             .Where(d => d.Status == DocumentStatus.Posted && d.DocDate >= from && d.DocDate <= to).ToListAsync();
         var gst = docs.SelectMany(d => d.Taxes.Where(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst)
-            .Select(t => (t, Sign: DocTypes.All.GetValueOrDefault(d.DocTypeCode)?.TaxIsReversal == true ? -1m : 1m))).ToList();
+            .Select(t => (t, Sign: ReturnSign(d)))).ToList();
         // A taxable value stands on both the CGST and the SGST row, so it is taken from every row but SGST.
         decimal Sum(bool input, TaxType? type) => MoneyMath.Round2(gst.Where(x => x.t.IsInput == input && (type == null ? x.t.TaxType != TaxType.Sgst : x.t.TaxType == type))
             .Sum(x => x.Sign * (type == null ? x.t.TaxableValue : x.t.Amount)));

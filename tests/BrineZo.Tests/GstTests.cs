@@ -225,4 +225,103 @@ public sealed class GstTests : IDisposable
         var lot = r.Rows.First();
         Assert.Equal(("Hari Farmer", "Ram Traders", "20,000.00", "400.00"), (lot["party"], lot["purchaser"], lot["amount"], lot["fee"]));
     }
+
+    private void Set(params (string Key, string Value)[] settings)
+    {
+        using var db = factory.CreateDbContext();
+        foreach (var (k, v) in settings)
+        {
+            var row = db.Settings.SingleOrDefault(x => x.Key == k);
+            if (row is null) db.Settings.Add(new() { Key = k, Value = v });
+            else row.Value = v;
+        }
+        db.SaveChanges();
+    }
+
+    [Fact]
+    public async Task GstSummary_NetsOutputTaxAgainstInputCredit_AndASalesReturnReducesTheOutput()
+    {
+        Save("CREDIT_NOTE", ram, null, Line(wheat, 2, 100));
+
+        var r = await reports.GstSummaryAsync(From, To);
+
+        Assert.Contains(r.Rows, x => x["side"] == "Output" && x["tax"] == "CGST" && x["amount"] == "45.00");
+        Assert.Contains(r.Rows, x => x["side"] == "Input (ITC)" && x["tax"] == "SGST" && x["amount"] == "45.00");
+        Assert.EndsWith("Net payable 0.00", r.Totals["amount"]);
+    }
+
+    [Fact]
+    public async Task GstRegisters_ListOneRowPerBillOfTheirSide()
+    {
+        var sales = await reports.Gstr1Async(From, To);
+        var bill = Assert.Single(sales.Rows);
+        Assert.Equal(("Ram Traders", "Regular", "2,000.00", "50.00", "2,100.00"), (bill["party"], bill["gsttype"], bill["taxable"], bill["cgst"], bill["total"]));
+        Assert.Equal("Kisan Supplier", Assert.Single((await reports.Gstr2Async(From, To)).Rows)["party"]);
+        Assert.Equal("2,100.00", Assert.Single((await reports.SaleRegisterAsync(From, To)).Rows)["amount"]);
+        Assert.Equal("1,890.00", Assert.Single((await reports.PurchaseRegisterAsync(From, To)).Rows)["amount"]);
+    }
+
+    [Fact]
+    public async Task TdsOnSale_TaxesAPartyOverTheLimit_InTheStatementAndItsDetail()
+    {
+        Set(("tds.enabled", "1"), ("tds.sale.enabled", "1"), ("tds.sale.threshold", "1000"), ("tds.sale.rate", "0.1"));
+
+        var r = await reports.TdsOnSaleStatementAsync(From, To);
+        var row = Assert.Single(r.Rows);
+        Assert.Equal(("Ram Traders", "Over limit", "2.10"), (row["party"], row["status"], row["tds"]));
+
+        var stmt = await reports.TdsStatementDetailAsync(true, null, From, To);
+        Assert.Equal((ram, 2100m, 2.10m), (stmt.Rows.Single().PartyId, stmt.CurAmount, stmt.CurTds));
+        var detail = await reports.TdsPartyDetailAsync(true, "", ram, From, To);
+        Assert.Equal(2100m, Assert.Single(detail.Rows).Amount);
+    }
+
+    [Fact]
+    public async Task TcsStatement_ListsTheTaxCollectedOnASale()
+    {
+        Set(("tcs.rate", "0.1"));
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = Day, PartyId = ram, ApplyTcs = true,
+            Lines = [new() { ItemId = wheat, Qty = 10, Rate = 1000 }],
+        });
+
+        var row = Assert.Single((await reports.TcsStatementAsync(From, To)).Rows);
+        Assert.Equal("10.00", row["amount"]);
+    }
+
+    [Fact]
+    public async Task MarketFeeIForm_ListsTheFarmersLineWithTheFeeAtTheCommoditysRate()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            var item = db.Items.Single(x => x.Id == rice);
+            (item.MarketFeeEnabled, item.MarketFeeRate) = (true, 1.5m);
+            db.SaveChanges();
+        }
+        var farmer = TestBooks.AddParty(factory, "Hari Farmer", "Sundry Creditors");
+        Save("FORM_I_CR", kisan, null, new DocLineDto { ItemId = rice, Bags = 5, Qty = 5, Rate = 2000, FarmerPartyId = farmer });
+
+        var r = await reports.MarketFeeIFormAsync(From, To, farmer, null, false);
+
+        var line = r!.Rows.First();
+        Assert.Equal(("Hari Farmer", "Rice", "150.00"), (line["party"], line["item"], line["fee"]));
+    }
+
+    [Fact]
+    public async Task SaleFormI_RowNetAddsTheBillsChargesAndTaxToTheGoods()
+    {
+        long labour;
+        using (var db = factory.CreateDbContext())
+            labour = db.ChargeTypes.Single(c => c.Code == "LABOUR").Id;
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_I_DR", DocDate = Day, PartyId = ram,
+            Lines = [Line(wheat, 10, 100)],
+            Charges = [new() { ChargeTypeId = labour, FixedAmount = 30m, CalcBasis = ChargeCalcBasis.Fixed }],
+        });
+
+        var row = Assert.Single(await reports.SaleFormIAsync(["FORM_I_DR"], From, To));
+        Assert.Equal((1000m, 30m, 50m, 1080m), (row.Amount, row.Labour, row.Tax, row.Net));
+    }
 }
