@@ -177,6 +177,11 @@ public sealed class GstTests : IDisposable
         Assert.Equal(2, root.GetProperty("b2b").GetArrayLength());
         Assert.Equal("INTRA", root.GetProperty("b2cs")[0].GetProperty("sply_ty").GetString());
         Assert.Equal(1, root.GetProperty("cdnr").GetArrayLength());
+
+        var xlsx = Path.Combine(dir, "gstr1.xlsx");
+        Gstr1Excel.Save(g, xlsx);
+        using var wb = new ClosedXML.Excel.XLWorkbook(xlsx);
+        Assert.Equal(2, wb.Worksheet("B2B").RowsUsed().Count() - 1);
     }
 
     [Fact]
