@@ -103,7 +103,7 @@ public partial class ReportService
             .Select(g =>
             {
                 var f = g.First();
-                return (f.MoveDate, Party: mode == "date" ? g.Select(x => x.DocId).Distinct().Count() + " document(s)" : f.Party,
+                return (f.MoveDate, Party: mode == "date" ? "" : f.Party,
                     Number: mode == "date" ? "" : f.DocNo, f.Dheri,
                     PurBags: g.Where(x => x.Direction == StockDirection.In).Sum(x => x.Bags),
                     PurQty: g.Where(x => x.Direction == StockDirection.In).Sum(x => x.Qty),
