@@ -104,9 +104,13 @@ public partial class ReportHostView : UserControl, IColumnFilterSource, IRowTick
 
     private void Date_Changed(object sender, SelectionChangedEventArgs e)
     {
+        // The first binding (before Loaded) is left to the view model's own first run. The run
+        // waits for the binding to carry the date over, and a From/To pair set together runs once.
+        if (!IsLoaded) return;
         // This is skipped while a run is in progress, so a date change made during a run does not
         // start a second one.
-        if (DataContext is ReportHostViewModel vm && !vm.IsBusy) vm.RunAsync();
+        Dispatcher.BeginInvoke(() => { if (DataContext is ReportHostViewModel vm && !vm.IsBusy) vm.RunAsync(); },
+            System.Windows.Threading.DispatcherPriority.Background);
     }
 
     private void ResultGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
