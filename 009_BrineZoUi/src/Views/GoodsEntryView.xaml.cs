@@ -11,9 +11,22 @@ namespace BrineZo.Ui.Views;
 /// </summary>
 public partial class GoodsEntryView : UserControl
 {
-    public GoodsEntryView() => InitializeComponent();
+    public GoodsEntryView()
+    {
+        InitializeComponent();
+        // The party details dialog centres over this screen.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is ViewModels.GoodsEntryViewModel vm) vm.BillArea = () => this;
+        };
+    }
 
     private ViewModels.GoodsEntryViewModel? Vm => DataContext as ViewModels.GoodsEntryViewModel;
+
+    /// <summary>Leaving the bill-to field asks for the party's details (bill/ship-to, sub-party);
+    /// the check waits until focus has settled, so moving into the picker's own list is not leaving it.</summary>
+    private void PartyBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) =>
+        Dispatcher.BeginInvoke(() => { if (!PartyBox.IsKeyboardFocusWithin) Vm?.PartyFieldLeft(); }, DispatcherPriority.Input);
 
     private void View_Loaded(object sender, RoutedEventArgs e) =>
         Dispatcher.BeginInvoke(() => FocusFirstField(this), DispatcherPriority.ContextIdle);
