@@ -8,7 +8,7 @@ public partial class ReportService
     /// Both from and to are inclusive. An opening entry dated inside the period counts toward the
     /// opening figure, not the period totals.
     /// </summary>
-    public async Task<Dictionary<string, (decimal Dr, decimal Cr, decimal Net)>> AccountRangeByNameAsync(DateOnly from, DateOnly to)
+    public async Task<Dictionary<string, (decimal Opening, decimal Dr, decimal Cr)>> AccountRangeByNameAsync(DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
 
@@ -40,7 +40,7 @@ public partial class ReportService
         var txMap = txRows.ToDictionary(x => x.AccountId, x => (x.Dr, x.Cr));
 
         // Merge: account-name-keyed result
-        var result = new Dictionary<string, (decimal Dr, decimal Cr, decimal Net)>(StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, (decimal Opening, decimal Dr, decimal Cr)>(StringComparer.OrdinalIgnoreCase);
         // Union of both key sets, so an account with only opening or only period entries still
         // appears.
         foreach (var id in openingRows.Keys.Concat(txMap.Keys).Distinct())
@@ -55,7 +55,7 @@ public partial class ReportService
             // Names compare case-insensitively, so accounts differing only in case add into one
             // row.
             var existing = result.GetValueOrDefault(name);
-            result[name] = (existing.Dr + openingNet, existing.Cr + dr, existing.Net + cr);
+            result[name] = (existing.Opening + openingNet, existing.Dr + dr, existing.Cr + cr);
         }
         return result;
     }

@@ -96,6 +96,14 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task AccountRangeByName_NamesOpeningDrAndCr_AsTheMultiYearBalanceReadsThem()
+    {
+        var ram = (await reports.AccountRangeByNameAsync(ReceiptDay, ReceiptDay))["Ram Traders"];
+
+        Assert.Equal((600m, 0m, 100m), (ram.Opening, ram.Dr, ram.Cr));
+    }
+
+    [Fact]
     public async Task DayBook_ListsTheDaysDocuments()
     {
         var r = await reports.DayBookAsync(SaleDay, SaleDay);

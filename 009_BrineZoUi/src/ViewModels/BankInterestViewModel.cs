@@ -308,7 +308,7 @@ public partial class BankInterestViewModel : ObservableObject
                 new ReportColumn("cr", "Amount (Cr.)", IsAmount: true, Width: 1.1),
                 new ReportColumn("dr", "Amount (Dr.)", IsAmount: true, Width: 1.1),
                 new ReportColumn("bal", "Balance", IsAmount: true, Width: 1.1),
-                new ReportColumn("days", "Days", IsAmount: true, Width: 0.6),
+                new ReportColumn("days", "Days", IsQty: true, Width: 0.6),
                 new ReportColumn("int", "Interest (Cr.)", IsAmount: true, Width: 1.1)
             ]
         };

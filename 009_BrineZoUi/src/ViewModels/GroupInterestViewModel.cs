@@ -378,17 +378,17 @@ public partial class GroupInterestViewModel : ObservableObject
         var columns = new List<ReportColumn>
         {
             new("party", "Party Name", IsAmount: false, Width: 2.4),
-            new("cr", "Amount (Cr.)"),
-            new("dr", "Amount (Dr.)"),
-            new("bal", "Balance"),
+            new("cr", "Amount (Cr.)", true),
+            new("dr", "Amount (Dr.)", true),
+            new("bal", "Balance", true),
             new("balside", "Cr./Dr.", IsAmount: false, Width: 0.5),
-            new("icr", "Int. (Cr.)"),
-            new("idr", "Int. (Dr.)"),
-            new("adj", "Adjust", Width: 0.8),
-            new("nicr", "Net Int. (Cr.)"),
-            new("nidr", "Net Int. (Dr.)"),
-            new("tds", "TDS Cr.", Width: 0.8),
-            new("net", "Net Balance"),
+            new("icr", "Int. (Cr.)", true),
+            new("idr", "Int. (Dr.)", true),
+            new("adj", "Adjust", true, Width: 0.8),
+            new("nicr", "Net Int. (Cr.)", true),
+            new("nidr", "Net Int. (Dr.)", true),
+            new("tds", "TDS Cr.", true, Width: 0.8),
+            new("net", "Net Balance", true),
             new("netside", "Cr./Dr.", IsAmount: false, Width: 0.5),
         };
         var rows = Rows.Select(r => new Dictionary<string, string>

@@ -177,8 +177,8 @@ public partial class Gstr3bViewModel : ObservableObject
         var cols = new List<ReportColumn>
         {
             new("label", "Particulars", false, false, Width: 3.0),
-            new("taxable", "Taxable Amount"), new("igst", "IGST"), new("cgst", "CGST"),
-            new("sgst", "SGST/UTGST"), new("cess", "Cess"), new("tax", "Tax Amount"),
+            new("taxable", "Taxable Amount", true), new("igst", "IGST", true), new("cgst", "CGST", true),
+            new("sgst", "SGST/UTGST", true), new("cess", "Cess", true), new("tax", "Tax Amount", true),
         };
         // Snapshot of the displayed strings, so exports carry the same blanks and formatting as
         // the grid.

@@ -470,7 +470,7 @@ public partial class InterestViewModel : ObservableObject
             {
                 new("date", "Date"), new("due", "Due Date"), new("remarks", "Remarks", Width: 1.9),
                 new("cr", "Amount (Cr.)", IsAmount: true, Width: 1.5), new("dr", "Amount (Dr.)", IsAmount: true, Width: 1.5),
-                new("intdate", "Int. Date"), new("days", "Days", IsAmount: true, Width: 0.6),
+                new("intdate", "Int. Date"), new("days", "Days", IsQty: true, Width: 0.6),
                 new("icr", "Interest (Cr.)", IsAmount: true, Width: 1.1), new("idr", "Interest (Dr.)", IsAmount: true, Width: 1.1),
             },
         };

@@ -277,8 +277,8 @@ public partial class KatmamitiViewModel : ObservableObject
             },
             Columns = new List<ReportColumn>
             {
-                new("no", "Number", IsAmount: false, Width: 0.9), new("cr", "Amt (Cr.)"), new("crd", "Date", IsAmount: false, Width: 0.9), new("crint", "Int. on"),
-                new("dr", "Amt (Dr.)"), new("drd", "Date", IsAmount: false, Width: 0.9), new("drint", "Int. on"), new("days", "Days", Width: 0.5), new("icr", "Int (Cr.)"), new("idr", "Int (Dr.)"),
+                new("no", "Number", IsAmount: false, Width: 0.9), new("cr", "Amt (Cr.)", true), new("crd", "Date", IsAmount: false, Width: 0.9), new("crint", "Int. on", true),
+                new("dr", "Amt (Dr.)", true), new("drd", "Date", IsAmount: false, Width: 0.9), new("drint", "Int. on", true), new("days", "Days", IsQty: true, Width: 0.5), new("icr", "Int (Cr.)", true), new("idr", "Int (Dr.)", true),
             },
         };
         // Ticked rows replace the full list, so an export with ticks holds only those rows; the

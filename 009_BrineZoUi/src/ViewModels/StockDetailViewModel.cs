@@ -235,9 +235,9 @@ public partial class StockDetailViewModel : ObservableObject
         var cols = new List<ReportColumn>
         {
             new("date", "Date"), new("party", "Party Name", Width: 2), new("number", "Number"),
-            new("pB", "Pur. Units", IsAmount: true), new("pQ", "Pur. Qty", IsAmount: true),
-            new("sB", "Sale Units", IsAmount: true), new("sQ", "Sale Qty", IsAmount: true),
-            new("bB", "Balance Units", IsAmount: true), new("bQ", "Balance Qty", IsAmount: true)
+            new("pB", "Pur. Units", IsQty: true), new("pQ", "Pur. Qty", IsQty: true),
+            new("sB", "Sale Units", IsQty: true), new("sQ", "Sale Qty", IsQty: true),
+            new("bB", "Balance Units", IsQty: true), new("bQ", "Balance Qty", IsQty: true)
         };
         var rows = src.Select(r =>
         {
