@@ -44,6 +44,7 @@ public partial class ConfigViewModel : ObservableObject
     [RelayCommand]
     private Task OpenDueDaysAsync()
     {
+        if (MainViewModel.Blocks("duedaysconfig")) return Task.CompletedTask;
         var vm = new DueDaysConfigViewModel(main) { OnClose = BackToList };
         Page = vm;
         return vm.InitializeAsync();
@@ -60,6 +61,7 @@ public partial class ConfigViewModel : ObservableObject
     [RelayCommand]
     private Task OpenTdsAsync()
     {
+        if (MainViewModel.Blocks("tdsconfig")) return Task.CompletedTask;
         var vm = new TdsConfigViewModel(main) { OnClose = BackToList };
         Page = vm;
         return vm.InitializeAsync();

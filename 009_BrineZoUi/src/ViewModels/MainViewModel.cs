@@ -1063,7 +1063,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>The licence gate: when the edition doesn't include the key,
     /// show the upgrade message. True = shown, stop.</summary>
-    private static bool Blocks(string typeCode)
+    internal static bool Blocks(string typeCode)
     {
         if (Editions.Allowed(typeCode)) return false;
         System.Windows.MessageBox.Show(Editions.UpgradeMessage(typeCode), "Upgrade needed",
@@ -1504,6 +1504,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowSettings()
     {
+        if (!IsCompanyOpen) return;
         SelectedKey = "settings";
         var vm = new SettingsViewModel(this, false);
         CurrentViewModel = vm;
@@ -1528,6 +1529,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowConfig()
     {
+        if (!IsCompanyOpen) return;
         var origin = CurrentViewModel is ConfigViewModel ? null : CurrentViewModel;
         var originKey = SelectedKey;
         if (origin is not null) keepHistory = true;
@@ -1551,6 +1553,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowBulkPrint()
     {
+        if (!IsCompanyOpen) return;
         SelectedKey = "bulkprint";
         var vm = new BulkPrintViewModel(this);
         CurrentViewModel = vm;
@@ -1561,6 +1564,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowDbUpdate()
     {
+        if (!IsCompanyOpen) return;
         SelectedKey = "dbupdate";
         var vm = new DbUpdateViewModel(this);
         CurrentViewModel = vm;
@@ -1608,6 +1612,8 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowTdsConfig()
     {
+        if (!IsCompanyOpen) return;
+        if (Blocks("tdsconfig")) return;
         var vm = new TdsConfigViewModel(this);
         CurrentViewModel = vm;
         Track(vm.InitializeAsync());
@@ -1617,6 +1623,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowExpensesConfig()
     {
+        if (!IsCompanyOpen) return;
         var vm = new ExpensesConfigViewModel(this);
         CurrentViewModel = vm;
         Track(vm.InitializeAsync());
@@ -1626,6 +1633,8 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowDueDaysConfig()
     {
+        if (!IsCompanyOpen) return;
+        if (Blocks("duedaysconfig")) return;
         var vm = new DueDaysConfigViewModel(this);
         CurrentViewModel = vm;
         Track(vm.InitializeAsync());
@@ -1636,6 +1645,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void ShowNumberSeriesConfig()
     {
+        if (!IsCompanyOpen) return;
         var vm = new NumberSeriesConfigViewModel(this);
         CurrentViewModel = vm;
         Track(vm.InitializeAsync());

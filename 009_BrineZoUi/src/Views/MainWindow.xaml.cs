@@ -42,12 +42,21 @@ public partial class MainWindow : Window
         base.OnClosed(e);
     }
 
-    /// <summary>Esc steps back; F9 opens the party balances (the debtors' group).</summary>
+    /// <summary>Esc steps back; F9 opens the party balances report, the row whose pinned favourite shows F9;
+    /// F12 exits an entry screen (asking first, <see cref="MainViewModel.CloseEntry"/>) and elsewhere opens a sale bill.</summary>
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Handled) return;
         if (e.Key == Key.Escape && Vm.CanGoBack) { Vm.GoBack(); e.Handled = true; }
-        else if (e.Key == Key.F9 && Vm.IsCompanyOpen) { Vm.ShowPartyBalancesForGroup("Sundry Debtors"); e.Handled = true; }
+        else if (e.Key == Key.F9 && Vm.IsCompanyOpen) { Vm.OpenReport("partybal"); e.Handled = true; }
+        else if (e.Key == Key.F12)
+        {
+            if (Vm.CurrentViewModel is GoodsEntryViewModel or VoucherEntryViewModel or JournalEntryViewModel or AccountingEntryViewModel
+                or BardanaEntryViewModel or StockJournalEntryViewModel or CashBookEntryViewModel or JournalBookEntryViewModel
+                or OpeningBalanceEntryViewModel or OpeningStockEntryViewModel) Vm.CloseEntry();
+            else Vm.NewDocument("SALE_BILL");
+            e.Handled = true;
+        }
     }
 
     /// <summary>A menu row: an entry type opens a new document, a report key opens the report.</summary>
