@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             if (Vm.CurrentViewModel is GoodsEntryViewModel or VoucherEntryViewModel or JournalEntryViewModel or AccountingEntryViewModel
                 or BardanaEntryViewModel or StockJournalEntryViewModel or CashBookEntryViewModel or JournalBookEntryViewModel
-                or OpeningBalanceEntryViewModel or OpeningStockEntryViewModel) Vm.CloseEntry();
+                or OpeningBalanceEntryViewModel or OpeningStockEntryViewModel or BankReconcileViewModel) Vm.CloseEntry();
             else Vm.NewDocument("SALE_BILL");
             e.Handled = true;
         }
