@@ -19,6 +19,7 @@ public static class ReportEmail
         // Nothing to send for a null or empty report, so return silently without a message or
         // composer.
         if (report == null || report.Rows.Count == 0) return;
+        if (ViewModels.MainViewModel.Blocks("EMAIL_REPORTS")) return;
         var cfg = SmtpConfig.Load();
         // Without SMTP settings the composer could not send, so point the user to the settings
         // screen instead.

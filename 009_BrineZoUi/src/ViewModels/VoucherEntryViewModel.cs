@@ -452,6 +452,7 @@ public partial class VoucherEntryViewModel : ObservableObject
     [RelayCommand]
     private void PrintCheque()
     {
+        if (MainViewModel.Blocks("CHEQUE_PRINT")) return;
         var rows = Lines.Where(l => l.SelectedAccount != null && l.Amount > 0)
                         .Select(l => (Name: l.SelectedAccount!.Name, Amount: l.Amount)).ToList();
         // With no named line above zero, one cheque is printed for the total with an empty payee
