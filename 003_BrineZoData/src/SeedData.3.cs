@@ -8,6 +8,21 @@ namespace BrineZo.Data;
 /// </summary>
 public static partial class SeedData
 {
+/// <summary>Makes a year's database ready as the program opens a year: creates the tables, patches an
+/// older schema, and seeds the masters, the fiscal year (when given), the groups, the system ledgers
+/// and the cheque and tag profiles.</summary>
+public static void EnsureBook(BrineZoDbContext db, int? fyStartYear)
+{
+	db.Database.EnsureCreated();
+	SchemaPatch.Apply(db);
+	EnsureSeeded(db, fyStartYear);
+	if (fyStartYear is int year) EnsureFiscalYear(db, year);
+	EnsureAccountGroups(db);
+	EnsureSystemAccounts(db);
+	EnsureChequeProfile(db);
+	EnsureTagProfile(db);
+}
+
 /// <summary>Adds the default tag sheet, or brings legacy tag profiles up to the current font sizes.</summary>
 public static void EnsureTagProfile(BrineZoDbContext db)
 {

@@ -20,14 +20,7 @@ public static class YearEndService
         var target = Open(dstDbPath);
         var fresh = !File.Exists(dstDbPath);
         await using (var db = await target.CreateDbContextAsync())
-        {
-            db.Database.EnsureCreated();
-            SchemaPatch.Apply(db);
-            SeedData.EnsureSeeded(db, nextStartYear);
-            SeedData.EnsureFiscalYear(db, nextStartYear);
-            SeedData.EnsureAccountGroups(db);
-            SeedData.EnsureSystemAccounts(db);
-        }
+            SeedData.EnsureBook(db, nextStartYear);
         log(fresh ? $"Created the book for {nextStartYear}-{nextStartYear + 1}." : "The next year's book exists; its own entries are kept.");
 
         // Masters: only names the new book lacks are brought over.

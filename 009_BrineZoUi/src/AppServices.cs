@@ -112,16 +112,7 @@ public static class AppServices
         var factory = new Factory(new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<BrineZo.Data.BrineZoDbContext>()
             .UseSqlite(BrineZo.Data.DbKey.ConnString(DbPath)).Options);
         using (var ctx = factory.CreateDbContext())
-        {
-            ctx.Database.EnsureCreated();
-            BrineZo.Data.SchemaPatch.Apply(ctx);
-            BrineZo.Data.SeedData.EnsureSeeded(ctx, fyStartYear);
-            if (fyStartYear is int year) BrineZo.Data.SeedData.EnsureFiscalYear(ctx, year);
-            BrineZo.Data.SeedData.EnsureAccountGroups(ctx);
-            BrineZo.Data.SeedData.EnsureSystemAccounts(ctx);
-            BrineZo.Data.SeedData.EnsureChequeProfile(ctx);
-            BrineZo.Data.SeedData.EnsureTagProfile(ctx);
-        }
+            BrineZo.Data.SeedData.EnsureBook(ctx, fyStartYear);
 
         Documents = new DocumentService(factory);
         Masters = new MasterService(factory);

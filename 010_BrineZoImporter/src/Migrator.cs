@@ -148,14 +148,7 @@ public static class Migrator
         DbCipher.EnsureEncrypted(dbPath);
         var factory = new Factory(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(dbPath)).Options);
         using var ctx = factory.CreateDbContext();
-        ctx.Database.EnsureCreated();
-        SchemaPatch.Apply(ctx);
-        SeedData.EnsureSeeded(ctx, startYear);
-        SeedData.EnsureFiscalYear(ctx, startYear);
-        SeedData.EnsureAccountGroups(ctx);
-        SeedData.EnsureSystemAccounts(ctx);
-        SeedData.EnsureChequeProfile(ctx);
-        SeedData.EnsureTagProfile(ctx);
+        SeedData.EnsureBook(ctx, startYear);
         return factory;
     }
 
