@@ -90,11 +90,11 @@ public partial class ReportService
             result.Rows.Add(new Dictionary<string, string>
             {
                 ["particulars"] = names.GetValueOrDefault(id, ""),
-                ["opening"] = opening == 0 ? "" : MoneyZ(Math.Abs(opening)) + " " + Side(opening),
+                ["opening"] = opening == 0 ? "" : MoneyZ(Math.Abs(opening)) + " " + DrCrLabel(opening),
                 ["cr"] = MoneyZ(cr),
                 ["dr"] = MoneyZ(dr),
                 ["balance"] = MoneyZ(Math.Abs(balance)),
-                ["side"] = Side(balance),
+                ["side"] = DrCrLabel(balance),
                 ["__accountid"] = id.ToString(),
             });
         }
@@ -106,7 +106,7 @@ public partial class ReportService
             ["cr"] = MoneyZ(totalCr),
             ["dr"] = MoneyZ(totalDr),
             ["balance"] = MoneyZ(Math.Abs(totalBalance)),
-            ["side"] = Side(totalBalance),
+            ["side"] = DrCrLabel(totalBalance),
             ["__bold"] = "1",
         });
         return result;

@@ -13,9 +13,9 @@ public partial class ReportService
     public static readonly decimal Gstr1B2clThreshold = 1_00_000m;
 
     /// <summary>Sale-side document types read by GSTR-1.</summary>
-    private static readonly string[] Gstr1SaleTypes = { "SALE_BILL", "SALE_MULTITAX", "SALE_BILL_GST", "SALE_MEMO", "SALE_VOUCHER", "FORM_I_DR", "TRANSFER_CHALLAN", "CREDIT_NOTE", "DEBIT_NOTE" };
+    private static readonly string[] Gstr1SaleTypes = { "SALE_BILL", "SALE_MULTITAX", "SALE_BILL_GST", "SALE_MEMO", "SALE_VOUCHER", "FORM_I_DR", "TRANSFER_CHALLAN", "CREDIT_NOTE" };
     /// <summary>Purchase-side document types read by GSTR-2.</summary>
-    private static readonly string[] Gstr2PurchaseTypes = { "PURCHASE_BILL", "PURCHASE_MULTITAX", "PURCHASE_BILL_GST", "PURCHASE_MEMO", "PURCHASE_VOUCHER", "FORM_I_CR", "FORM_J", "RECEIVE_TRANSFER", "DEBIT_NOTE", "CREDIT_NOTE" };
+    private static readonly string[] Gstr2PurchaseTypes = { "PURCHASE_BILL", "PURCHASE_MULTITAX", "PURCHASE_BILL_GST", "PURCHASE_MEMO", "PURCHASE_VOUCHER", "FORM_I_CR", "FORM_J", "RECEIVE_TRANSFER", "DEBIT_NOTE" };
 
     /// <summary>Interest period end for the given frequency; quarters and half-years follow the April financial year.</summary>
     private static DateOnly PeriodEnd(DateOnly d, string frequency) => frequency switch

@@ -116,6 +116,20 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1AndGstr2_EachReadOnlyTheNoteOfItsOwnSide()
+    {
+        Save("CREDIT_NOTE", ram, null, Line(wheat, 2, 100));
+        Save("DEBIT_NOTE", kisan, null, Line(wheat, 4, 90));
+
+        var sales = await reports.Gstr1BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+        var purchases = await reports.Gstr2BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+
+        Assert.Equal(("C", RamGstin), Assert.Single(sales.Cdnr) is var c ? (c.NoteType, c.Ctin) : default);
+        Assert.Equal(("D", KisanGstin), Assert.Single(purchases.Cdnr) is var p ? (p.NoteType, p.Ctin) : default);
+        Assert.Equal("1,440.00", (await reports.Gstr2SummaryAsync(From, To, "06AAAAA0000A1Z5", "06")).Totals["taxable"]);
+    }
+
+    [Fact]
     public async Task LevyPayments_AndFormL1_ShowTheFeePaidAndTheFeeOnEachPurchaseLine()
     {
         long feeAccount;

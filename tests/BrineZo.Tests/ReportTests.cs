@@ -104,6 +104,16 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task PartyBalances_ReadADebtorDrAndACreditorCr()
+    {
+        var r = await reports.PartyBalancesAsync(ReceiptDay, ReceiptDay, null, null);
+
+        var ram = r.Rows.Single(x => x["particulars"] == "Ram Traders");
+        Assert.Equal(("600.00 Dr.", "500.00", "Dr."), (ram["opening"], ram["balance"], ram["side"]));
+        Assert.Equal("1,000.00 Cr.", r.Rows.Single(x => x["particulars"] == "Kisan Supplier")["opening"]);
+    }
+
+    [Fact]
     public async Task DayBook_ListsTheDaysDocuments()
     {
         var r = await reports.DayBookAsync(SaleDay, SaleDay);
@@ -225,6 +235,18 @@ public sealed class ReportTests : IDisposable
         Assert.Equal(2, all.Rows.Count);
         var debit = await reports.DrCrNoteRegisterAsync(FyStart, ReceiptDay, 1, true);
         Assert.Equal(["Kisan Supplier", "    Wheat"], debit.Rows.Select(x => x["party"]));
+    }
+
+    [Fact]
+    public async Task Dashboard_MonthlyTrend_TakesASalesAndAPurchaseReturnOffTheirMonth()
+    {
+        await Save(new() { DocTypeCode = "CREDIT_NOTE", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 2, Rate = 150 }] });
+        await Save(new() { DocTypeCode = "DEBIT_NOTE", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }] });
+
+        var d = await reports.DashboardAsync(FyStart, ReceiptDay);
+
+        // June is the third month of the year: sales 600 − 300, purchases 1,000 − 100.
+        Assert.Equal((300m, 900m), (d.SalesTrend[2].Value, d.PurchaseTrend[2].Value));
     }
 
     [Fact]
