@@ -43,7 +43,7 @@ public partial class DocumentService
         CommissionInput? commission = null;
         if (input.DocGst != null && !input.SelfStock && !cfg.ChargesReduceParty
             && cfg.GoodsTag is "SALES" or "PURCHASES"
-            && cfg.Code is not ("FORM_I_CR" or "FORM_I_DR" or "SALE_MEMO" or "PURCHASE_MEMO")
+            && cfg.Code is not ("FORM_I_CR" or "FORM_I_DR" or "SALE_MEMO" or "PURCHASE_MEMO" or "SALE_VOUCHER" or "PURCHASE_VOUCHER")
             && settings.GetValueOrDefault("opt.commission.enabled") == "1")
         {
             // A per-document commission rate wins over the setting. An unparsable setting falls

@@ -1,5 +1,6 @@
 using BrineZo.Data;
 using BrineZo.Domain;
+using BrineZo.Domain.Engines;
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -244,5 +245,46 @@ public sealed class DocumentServiceTests : IDisposable
         Assert.Equal(3, book.JournalLines.Count);
         Assert.Equal(new[] { 300m, 200m }, book.JournalLines.Where(l => l.Account!.Name.StartsWith("Partner")).Select(l => l.Debit).Order().Reverse());
         Assert.Equal(500m, book.JournalLines.Single(l => l.Account!.SystemTag == "PROFIT_LOSS").Credit);
+    }
+
+    [Fact]
+    public async Task StockJournal_LowersWhatItConsumes_RaisesWhatItProduces_MillingTheOtherWay()
+    {
+        var wheat = AddItem("Wheat");
+        var atta = AddItem("Atta");
+        DocumentInput Input(string code) => new()
+        {
+            DocTypeCode = code, DocDate = Day,
+            Lines = [new() { ItemId = wheat, Qty = 5m, Rate = 2500m }, new() { ItemId = atta, Qty = 4.8m, Rate = 2800m, IsOutput = true }],
+        };
+
+        var journal = await docs.SaveNewAsync(Input(DocTypes.StockJournal));
+        var milling = await docs.SaveNewAsync(Input(DocTypes.Milling));
+
+        StockDirection Moved(long doc, long item) => Read(db => db.StockMoves.Single(m => m.DocumentId == doc && m.ItemId == item).Direction);
+        Assert.Equal([StockDirection.Out, StockDirection.In], [Moved(journal, wheat), Moved(journal, atta)]);
+        Assert.Equal([StockDirection.In, StockDirection.Out], [Moved(milling, wheat), Moved(milling, atta)]);
+    }
+
+    [Fact]
+    public async Task SaleAccountingEntry_WithCommissionOn_SavesTheTotalItsScreenShows()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.AddRange(new Setting { Key = "opt.commission.enabled", Value = "1" },
+                new Setting { Key = "opt.commission.rate", Value = "2" });
+            db.SaveChanges();
+        }
+
+        var id = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = DocTypes.SaleVoucher, DocDate = Day, PartyId = AddParty("Ram Traders"),
+            DocGst = new DocGstRates(9m, 9m, 0m),
+            Lines = [new() { ItemId = AddItem("Accounting"), Qty = 1m, Rate = 10000m }],
+        });
+
+        var doc = await docs.GetAsync(id);
+        Assert.Equal(0m, doc.CommissionAmount);
+        Assert.Equal(11800m, doc.GrandTotal);
     }
 }

@@ -259,7 +259,8 @@ public static class PostingEngine
             BuildStockMoves(cfg, doc, b, dir);
     }
 
-    // Milling: raw-material lines move IN, finished lines move OUT; non-zero charges are debited
+    // Milling: raw-material lines move IN, finished lines move OUT; a stock journal (same kind) is the
+    // other way round: consumed lines move OUT, produced lines IN. Non-zero charges are debited
     // to their accounts and their total credited to cash.
     private static void BuildMilling(Document doc, ISystemAccountResolver accounts, Builder b)
     {
@@ -272,7 +273,7 @@ public static class PostingEngine
         foreach (var line in doc.Lines)
             b.Stock.Add(new StockMove
             {
-                ItemId = line.ItemId, MoveDate = doc.DocDate, Direction = line.IsOutput ? StockDirection.Out : StockDirection.In,
+                ItemId = line.ItemId, MoveDate = doc.DocDate, Direction = line.IsOutput != (doc.DocTypeCode == DocTypes.StockJournal) ? StockDirection.Out : StockDirection.In,
                 Qty = line.Qty, Bags = line.Bags, Rate = line.Rate, Amount = line.Amount, CounterpartyId = doc.PartyId
             });
 
