@@ -31,7 +31,7 @@ public enum StoreProblem
     None,           // a licence was found, or there is simply none to find
     NotActivated,
     HalfMissing,    // one file there, the other deleted
-    Unreadable,     // a licence file exists but is not valid JSON
+    Unreadable,     // a licence file exists but is not valid JSON or does not hold together
     Mismatched,     // the copies disagree over who the licence is for
     RolledBack,     // the day counter was wound back
 }

@@ -58,13 +58,14 @@ public sealed class LicenseStore
         {
             data = JsonSerializer.Deserialize<StoreData>(File.ReadAllText(LicPath), JsonOpts);
             v = JsonSerializer.Deserialize<Validity>(File.ReadAllText(ValPath), JsonOpts);
-        }
-        catch { return Refuse(StoreProblem.Unreadable); }
-        if (data?.License is null || v is null) return Refuse(StoreProblem.Unreadable);
+            if (data?.License is null || v is null) return Refuse(StoreProblem.Unreadable);
 
-        if (!string.Equals(Licensee(data.License), v.Licensee, StringComparison.OrdinalIgnoreCase)
-            || !MachineFingerprint.Parse(v.Fingerprint).MatchesTwoOfThree(_machine()))
-            return Refuse(StoreProblem.Mismatched);
+            if (!string.Equals(Licensee(data.License), v.Licensee, StringComparison.OrdinalIgnoreCase)
+                || !MachineFingerprint.Parse(v.Fingerprint).MatchesTwoOfThree(_machine()))
+                return Refuse(StoreProblem.Mismatched);
+        }
+        // Nulls and missing fields throw here as bad JSON does, and refuse the same way.
+        catch { return Refuse(StoreProblem.Unreadable); }
         // The validity file only moves forward with the licence file, so a licence file behind it
         // is an older copy put back.
         if (data.LastSeenUtc < v.LastSeenUtc) return Refuse(StoreProblem.RolledBack);

@@ -91,6 +91,21 @@ public class LicensingTests
     }
 
     [Fact]
+    public void A_store_with_nulls_in_its_licence_is_refused_as_corrupt_not_thrown()
+    {
+        var dir = TempDir();
+        var store = new LicenseStore(dir, () => Here);
+        store.Save(Data(Here.Canonical));
+        File.WriteAllText(Path.Combine(dir, LicenseKeys.StoreFileName), """{"license":{"format":2,"email":null}}""");
+
+        var check = new LicenseService(store).Check();
+        Assert.Equal(StoreProblem.Unreadable, store.Problem);
+        Assert.Equal(LicenseState.Corrupt, check.State);
+        Assert.False(check.IsRunnable);
+        Assert.Equal("License data is unreadable or belongs to another computer. Please re-activate.", check.Message);
+    }
+
+    [Fact]
     public void Fingerprint_round_trips_and_matches_on_two_of_three_parts()
     {
         var back = MachineFingerprint.Parse(Here.Canonical);
