@@ -179,6 +179,9 @@ public static class BackupService
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationDir);
 
+        // Releasing the pooled connections checkpoints each year's WAL into its file before the
+        // instant is taken, not during the snapshot, which left the file newer than the backup.
+        SqliteConnection.ClearAllPools();
         var takenAt = DateTime.UtcNow;
         var takenLocal = takenAt.ToLocalTime();
 

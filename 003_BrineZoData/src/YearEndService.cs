@@ -127,7 +127,8 @@ public static class YearEndService
             }).ToList();
     }
 
-    /// <summary>The settings, each form's due days and its default charges (matched by charge code).</summary>
+    /// <summary>The settings, each form's due days, the user's charge heads the new book lacks (on its ledgers of the
+    /// same names) and each form's default charges (matched by charge code).</summary>
     private static async Task CopySettingsAsync(BrineZoDbContext src, BrineZoDbContext dst, Action<string> log)
     {
         var mine = await dst.Settings.ToDictionaryAsync(s => s.Key);
@@ -142,8 +143,16 @@ public static class YearEndService
             if (forms.TryGetValue(f.DocTypeCode, out var row)) row.DueDays = f.DueDays;
             else dst.FormSettings.Add(new Domain.Entities.FormSetting { DocTypeCode = f.DocTypeCode, DueDays = f.DueDays });
         }
-        var codes = await src.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Code);
+        var srcHeads = await src.ChargeTypes.AsNoTracking().Include(c => c.ExpenseAccount).Include(c => c.IncomeAccount).ToListAsync();
+        var codes = srcHeads.ToDictionary(c => c.Id, c => c.Code);
         var heads = await dst.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Code, c => c.Id);
+        var ledgers = await dst.Accounts.AsNoTracking().ToDictionaryAsync(a => a.NameNorm, a => a.Id);
+        foreach (var c in srcHeads.Where(c => !heads.ContainsKey(c.Code)))
+            if (ledgers.TryGetValue(c.ExpenseAccount!.NameNorm, out var exp) && ledgers.TryGetValue(c.IncomeAccount!.NameNorm, out var inc))
+                dst.ChargeTypes.Add(new Domain.Entities.ChargeType { Code = c.Code, Name = c.Name, CalcBasis = c.CalcBasis, DefaultRate = c.DefaultRate,
+                    SortOrder = c.SortOrder, IsActive = c.IsActive, ExpenseAccountId = exp, IncomeAccountId = inc });
+        await dst.SaveChangesAsync();
+        heads = await dst.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Code, c => c.Id);
         var defaults = await src.FormChargeDefaults.AsNoTracking().ToListAsync();
         dst.FormChargeDefaults.RemoveRange(dst.FormChargeDefaults);
         foreach (var d in defaults)

@@ -121,6 +121,28 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void Backup_LeavesNothingDue()
+    {
+        var source = TwoYearCompany();
+        var outcome = BackupService.Create(source, Path.Combine(dir, "backups"));
+        Assert.False(BackupService.IsDue(source, outcome.TakenAtUtc));
+    }
+
+    [Fact]
+    public void SameDayBackup_OpenedBeforeTheSafetyBackupPrunesIt_StillRestores()
+    {
+        var source = TwoYearCompany();
+        var folder = Path.Combine(dir, "backups");
+        var chosen = BackupService.Create(source, folder);
+        using var pkg = RestoreService.Open(chosen.Path);   // as RestoreDialog.RestoreOver, before its safety backup
+        BackupService.Create(source, folder, tag: "beforerestore");
+        BackupRetention.Prune(folder, "7", new RetentionPolicy(7, 4, 12));
+        Assert.False(File.Exists(chosen.Path));
+        using var db = Open(pkg.Years[1].DbPath);
+        Assert.Equal("2025-26", db.FiscalYears.Single().Code);
+    }
+
+    [Fact]
     public void Backup_WithAlteredSnapshot_FailsTheCheck()
     {
         var outcome = BackupService.Create(TwoYearCompany(), Path.Combine(dir, "backups"));

@@ -308,4 +308,24 @@ public sealed class MasterTests : IDisposable
         Assert.Equal(0m, await Balance("Suspense A/c"));
         Assert.Equal(6m, await after.GetStockOnHandAsync((await after.GetItemsAsync()).Single(i => i.Name == "Wheat").Id));
     }
+
+    [Fact]
+    public async Task YearEnd_OfAnEmptyYear_CarriesAUserChargeHeadAndItsDefault_AndOpensByItsStartYear()
+    {
+        var src = NewBook("2025");
+        var config = new ConfigService(src);
+        var sutli = await config.AddChargeTypeAsync("Sutli", ChargeCalcBasis.PerBag, 2m);
+        await config.SaveFormChargeDefaultsAsync(DocTypes.SaleBill, [(sutli.Id, 2m, ChargeCalcBasis.PerBag)]);
+        var next = Path.Combine(dir, "2026", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(next)!);
+        await YearEndService.CarryForwardAsync(Path.Combine(dir, "2025", BackupService.DbFileName), next, 2026, new YearEndOptions(), _ => { });
+
+        var book = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options);
+        using (var db = book.CreateDbContext()) SeedData.EnsureBook(db, 2026);   // the year switched to, opened as AppServices.Initialize opens it
+        Assert.Equal(new DateOnly(2026, 4, 1), (await new MasterService(book).GetActiveFiscalYearAsync()).start);
+        var carried = Assert.Single(await new ConfigService(book).GetFormChargeDefaultsAsync(DocTypes.SaleBill));
+        using var after = book.CreateDbContext();
+        var head = after.ChargeTypes.Include(c => c.ExpenseAccount).Single(c => c.Id == carried.ChargeTypeId);
+        Assert.Equal(("Sutli", "Sutli A/c", 2m), (head.Name, head.ExpenseAccount!.Name, carried.Rate));
+    }
 }

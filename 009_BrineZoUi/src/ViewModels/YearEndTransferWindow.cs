@@ -168,6 +168,7 @@ public partial class YearEndTransferViewModel : ObservableObject
                 {
                     Name    = AppServices.CompanyName,
                     Number  = number,
+                    StartYear = nextStartYear,
                     DbPath  = target,
                     Period  = NextPeriod
                 });

@@ -271,11 +271,13 @@ public partial class RestoreDialog : Window
         // here before anything is changed.
         if (!string.Equals(typed, "RESTORE", StringComparison.OrdinalIgnoreCase)) return;
 
-        // Before ANYTHING: a good backup of the company as it stands now, so the worst case is
-        // recoverable rather than final.
+        // Unpacked first: the safety backup's pruning may delete a chosen backup of the same day.
+        using var pkg = await Task.Run(() => RestoreService.Open(row.Info.Path!));
+
+        // Before anything is replaced: a good backup of the company as it stands now, so the worst
+        // case is recoverable rather than final.
         var safety = await BackupRunner.NowAsync(number, "beforerestore");
 
-        using var pkg = await Task.Run(() => RestoreService.Open(row.Info.Path!));
         // The year list comes from the manifest, but the year is looked up again in the opened
         // package; if the two disagree, the restore stops here before the year database is
         // replaced.
