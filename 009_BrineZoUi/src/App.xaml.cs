@@ -92,8 +92,6 @@ public partial class App : Application
         _ = Task.Run(AppServices.WarmUp);
         // Load and apply the saved theme before any window is created.
         ThemeService.LoadAndApply();
-        // Load and apply the report-font settings before the main window is built.
-        ReportFontService.LoadAndApplyAsync();
 
         // Screenshot mode: when requested on the command line, hand the main window to the screenshot runner
         // instead of the licence prompt / splash flow.

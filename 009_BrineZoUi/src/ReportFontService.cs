@@ -10,7 +10,7 @@ namespace BrineZo.Ui;
 
 // App-wide report font. Report/list grids bind their body typography
 // to these Application resources, so the configured Report.Font.*
-// settings apply everywhere, live, on Save and at startup. Scale is
+// settings apply everywhere, live, on Save and when a company opens. Scale is
 // relative to the 13px on-screen base.
 public static class ReportFontService
 {

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace BrineZo.Ui.ViewModels;
 
 /// <summary>
-/// The Configuration hub: opens the configuration screens (expenses, due days, number series, TDS)
+/// The Configuration hub: opens the configuration screens (expenses, due days, number series, TDS, app folders)
 /// inside itself and the settings dialogs (email, print layout, report font, cheque layout) over
 /// the window, and on close returns to the screen that opened it.
 /// </summary>
@@ -63,6 +63,14 @@ public partial class ConfigViewModel : ObservableObject
     {
         if (MainViewModel.Blocks("tdsconfig")) return Task.CompletedTask;
         var vm = new TdsConfigViewModel(main) { OnClose = BackToList };
+        Page = vm;
+        return vm.InitializeAsync();
+    }
+
+    [RelayCommand]
+    private Task OpenFoldersAsync()
+    {
+        var vm = new AppFoldersViewModel(main) { OnClose = BackToList };
         Page = vm;
         return vm.InitializeAsync();
     }

@@ -893,6 +893,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(FinancialYears));
         IsCompanyOpen = true;
         RefreshBackupNotice();
+        _ = ReportFontService.LoadAndApplyAsync();   // the company's report font, now its settings can be read
         ShowDashboard();
         _ = AutoStartMobileSyncAsync();
     }
