@@ -307,17 +307,16 @@ public static partial class DocumentPdf
 
         host.Border(1.2f).BorderColor(black).Column(col =>
         {
-            // Top block: Book No. + Date (right column); credit forms carry no Book No.
+            // Top block: the party (left), the number + Date (right column).
             col.Item().PaddingLeft(3, Unit.Millimetre).PaddingRight(3, Unit.Millimetre)
                 .PaddingTop(1, Unit.Millimetre).PaddingBottom(2, Unit.Millimetre)
                 .Row(r =>
                 {
-                    r.RelativeItem(1.0f);
+                    r.RelativeItem(1.0f).AlignBottom().Text(m.PartyName).Bold().FontSize(8f);
 
                     r.RelativeItem(2.0f).PaddingRight(4, Unit.Millimetre).Column(c =>
                     {
-                        if (!m.IsFormICredit)
-                            c.Item().Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.BookNo).FontSize(8f);
+                        c.Item().Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.DocNo).FontSize(8f);
                         c.Item().PaddingLeft(4, Unit.Millimetre).Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.DocDate).FontSize(8f);
                     });
                 });
@@ -378,7 +377,7 @@ public static partial class DocumentPdf
                     // Each DetailRow fills one column down the table: the first entry is a label
                     // cell, followed by one value per line, with an optional totals cell last.
                     DetailRow(table,
-                        [m.Firm, .. m.Lines.Select(l => l.Item)], cell => cell.Text("Total").FontSize(8.5f));
+                        [m.CompanyName, .. m.Lines.Select(l => l.Item)], cell => cell.Text("Total").FontSize(8.5f));
 
                     if (printDisplayLr)
                         DetailRow(table, ["", .. m.Lines.Select(l => l.Buyer)]);
@@ -396,7 +395,7 @@ public static partial class DocumentPdf
                     DetailRow(table,
                         ["", .. m.Lines.Select(l => l.Extra)]);
                     DetailRow(table,
-                        [m.Gst, .. m.Lines.Select(l => l.Qty)], cell => cell.Text(m.TotalQty).FontSize(8.5f));
+                        [m.CompanyGstin, .. m.Lines.Select(l => l.Qty)], cell => cell.Text(m.TotalQty).FontSize(8.5f));
                     DetailRow(table,
                         ["", .. m.Lines.Select(l => l.Rate)]);
                     DetailRow(table,
@@ -429,7 +428,7 @@ public static partial class DocumentPdf
                             {
                                 c.Item().Row(r =>
                                 {
-                                    r.RelativeItem().Text(m.BuyerOrder.BlankWhenEmpty()).FontSize(F);
+                                    r.RelativeItem().Text(m.PoNo.BlankWhenEmpty()).FontSize(F);
                                     // The first deductions row shows CommissionAmount rather than
                                     // Charges[0]; rows two to five show Charges[1] to Charges[4].
                                     r.RelativeItem().Text(t => FormatAmount(m.Commission, true, false, F, t));
@@ -542,8 +541,6 @@ public static partial class DocumentPdf
     // for the document fields, then the item block and the delivery/element fields.
     private static void MemoContent(PageDescriptor page, DocumentPrintModel m, string copyLabel)
     {
-        // The layout reads Charges[0..2]: a document with fewer charge rows prints them blank.
-        while (m.Charges.Count < 3) m.Charges.Add(new DocumentPrintModel.AmountRow());
         var black = QuestPDF.Helpers.Colors.Black;
         var purchase = m.IsPurchaseDoc;
 
@@ -556,7 +553,7 @@ public static partial class DocumentPdf
                     r.RelativeItem(); // left 25% empty
                     r.RelativeItem(2).ExtendVertical().AlignTop().Column(body =>
                     {
-                        MemoRow(body, "", "BrillMark", black);
+                        body.Item().AlignCenter().Text(m.CompanyName).FontSize(10).Bold();
 
                         if (!string.IsNullOrWhiteSpace(m.PartyCity) || !string.IsNullOrWhiteSpace(m.PartyStateCode))
                         {
@@ -595,14 +592,14 @@ public static partial class DocumentPdf
                             // Every memo cell uses this 13pt unit; the value block is 12 units
                             // tall.
                             const int blockH = 13;
-                            // There are eight weights, and the heading list and value columns zip
+                            // There are six weights, and the heading list and value columns zip
                             // against them by position, so all three must stay the same length.
-                            float[] weights = [0.72f, 0.80f, 0.50f, 3f, 0.80f, 0.50f, 1.45f, 0.50f];
+                            float[] weights = [1f, 0.80f, 3f, 0.80f, 1.2f, 1.45f];
 
                             items.Item().Height(blockH).Row(row =>
                             {
                                 foreach (var (weight, heading) in weights.Zip<float, string>(
-                                ["Qty", "Unit", "Description", "", "Rate", "Amt per", "Pack", ""]))
+                                ["Qty", "Unit", "Description", "Pack", "Rate", "Amount"]))
                                     row.RelativeItem(weight).Element(MemoIBorder).Element(DetailCell).Text(heading).FontSize(8).Bold();
 
                                 IContainer MemoIBorder(IContainer container) => container.BorderTop(0.5f).BorderColor(black);
@@ -610,20 +607,19 @@ public static partial class DocumentPdf
 
                             items.Item().BorderLeft(0.8f).BorderRight(0.8f).BorderBottom(1.5f).BorderColor(black).Height(blockH * 12).Row(row =>
                             {
-                                // Each column's first two values fill the top two cells and any
-                                // further values split the third cell. Missing values print blank.
+                                // Each column lists its lines' values, then its total: the first
+                                // two fill the top two cells and any further values split the
+                                // third cell. Missing values print blank.
                                 foreach (var (weight, vals, bold) in weights.Zip<float, string[], bool>(
                                 [
-                                    [m.GoodsTotal, m.Rate],
-                                    [m.TotalQty, distinctUnit(m.Lines)],
-                                    [m.TranCode, m.Item],
-                                    [m.PartyGstin],
-                                    [],
-                                    [],
-                                    [],
-                                    [],
+                                    [.. m.Lines.Select(l => l.Qty), m.TotalQty],
+                                    [.. m.Lines.Select(l => l.Unit), distinctUnit(m.Lines)],
+                                    [.. m.Lines.Select(l => l.Item)],
+                                    [.. m.Lines.Select(l => l.Pack)],
+                                    [.. m.Lines.Select(l => l.Rate)],
+                                    [.. m.Lines.Select(l => l.Amount), m.GoodsTotal],
                                 ],
-                                [true, true, false, false, false, false, false, false]))
+                                [true, true, false, false, false, true]))
                                     row.RelativeItem(weight).Column(cell =>
                                     {
                                         cell.Item().Height(blockH).Element(MemoBorderTop).Element(MemoBorderBottom).Element(DetailCell).AlignCenter().Text((vals.ElementAtOrDefault(0) ?? "").BlankWhenEmpty())
@@ -649,7 +645,7 @@ public static partial class DocumentPdf
 
                             // Delivery + the village (Station), state code, nearest mandi and elements.
                             const int TotalMemoFields = 5;
-                            var fields = new[] { ("Delivery", ""), ("Station", m.PartyCity), ("State Code", m.PartyStateCode), ("Mandi Code", m.MandiCode), ("Element(s)", $"{m.Charges[0].Label}: {m.Charges[0].Amount}{Environment.NewLine}{m.Charges[1].Label}: {m.Charges[1].Amount}{Environment.NewLine}{m.Charges[2].Label}: {m.Charges[2].Amount}") };
+                            var fields = new[] { ("Delivery", ""), ("Station", m.PartyCity), ("State Code", m.PartyStateCode), ("Mandi Code", m.MandiCode), ("Element(s)", string.Join(Environment.NewLine, m.Charges.Select(c => $"{c.Label}: {c.Amount}"))) };
 
                             foreach (var (title, value) in fields)
                             {
@@ -657,7 +653,7 @@ public static partial class DocumentPdf
                                 // depends on the line count equalling one block unit times the
                                 // field count.
                                 items.Item().Element(c => blockH == m.Lines.Count * TotalMemoFields ? MemoBorderTop(c) : MemoBorderBottom(MemoBorderTopBottom(c)))
-                                    .Height(blockH).AlignCenter().Text(value).FontSize(7).Bold();
+                                    .MinHeight(blockH).AlignCenter().Text(value).FontSize(7).Bold();
                             }
                         });
                     });
@@ -732,9 +728,11 @@ public static partial class DocumentPdf
         while (m.Charges.Count < 2) m.Charges.Add(new DocumentPrintModel.AmountRow());
         var black = QuestPDF.Helpers.Colors.Black;
         var io = m.IsInwardOutward;
+        var items = string.Join(", ", m.Lines.Select(l => l.Item).Distinct());
 
         page.Content().Column(col =>
         {
+            col.Item().AlignCenter().Text(m.CompanyName).FontSize(12).Bold();
             col.Item().PaddingTop(2, Unit.Millimetre)
                 .Border(0.8f).BorderColor(black)
                 .Column(detail =>
@@ -744,7 +742,7 @@ public static partial class DocumentPdf
                         .Row(r =>
                         {
                             r.RelativeItem().Text(m.PartyCity);
-                            r.RelativeItem().AlignRight().Text(m.BookNo);
+                            r.RelativeItem().AlignRight().Text(m.DocNo);
                         });
 
                     detail.Item().BorderBottom(0.8f).BorderColor(black)
@@ -801,18 +799,16 @@ public static partial class DocumentPdf
                             ChallanCell(t.Cell(), "Challan", header: true);
                             ChallanCell(t.Cell(), "Qty", header: true);
                             ChallanCell(t.Cell(), "Unit", header: true);
-                            // The sixth column is HSN when ShowHsn is set; otherwise it is the
-                            // first charge heading, and the value row shows PAN in it.
-                            if (m.ShowHsn)
-                                ChallanCell(t.Cell(), "HSN", header: true);
-                            else
-                                ChallanCell(t.Cell(), m.ChargeHeading[0], header: true);
-                            ChallanCell(t.Cell(), m.ChargeHeading[1], header: true);
-                            ChallanCell(t.Cell(), m.ChargeHeading[2], header: true);
+                            // The sixth column is HSN when ShowHsn is set, otherwise PAN; the
+                            // eighth and ninth are headed by the first two charges.
+                            ChallanCell(t.Cell(), m.ShowHsn ? "HSN" : "PAN", header: true);
+                            ChallanCell(t.Cell(), "Course", header: true);
+                            ChallanCell(t.Cell(), m.Charges[0].Label, header: true);
+                            ChallanCell(t.Cell(), m.Charges[1].Label, header: true);
                             ChallanCell(t.Cell(), io ? "" : "InOut", header: true);
                             ChallanCell(t.Cell(), m.ShowHsn ? "Gate GST" : "GSTIN", header: true);
 
-                            ChallanCell(t.Cell(), m.Item);
+                            ChallanCell(t.Cell(), items);
                             ChallanCell(t.Cell(), m.TotalBags);
                             ChallanCell(t.Cell(), m.TotalQty);
                             ChallanCell(t.Cell(), m.TotalQty);
@@ -830,7 +826,7 @@ public static partial class DocumentPdf
                             {
                                 ChallanCell(t.Cell(), m.ShowHsn ? "Sale" : "");
                                 ChallanCell(t.Cell(), m.ShowHsn ? "Purchase" : "");
-                                ChallanCell(t.Cell(), m.ShowHsn ? io ? m.InString : m.Item : m.Challan);
+                                ChallanCell(t.Cell(), m.ShowHsn ? io ? m.InString : items : m.Challan);
                                 ChallanCell(t.Cell(), "");
                                 ChallanCell(t.Cell(), "");
                                 ChallanCell(t.Cell(), m.ShowHsn ? "" : io ? "" : m.Challan);
@@ -887,17 +883,16 @@ public static partial class DocumentPdf
 
         host.Border(1.2f).BorderColor(black).Column(col =>
         {
-            // Top block: Book No. + Date (right column).
+            // Top block: the party (left), the number + Date (right column).
             col.Item().PaddingLeft(3, Unit.Millimetre).PaddingRight(3, Unit.Millimetre)
                 .PaddingTop(1, Unit.Millimetre).PaddingBottom(2, Unit.Millimetre)
                 .Row(r =>
                 {
-                    r.RelativeItem(1.0f);
+                    r.RelativeItem(1.0f).AlignBottom().Text(m.PartyName).Bold().FontSize(8f);
 
                     r.RelativeItem(2.0f).PaddingRight(4, Unit.Millimetre).Column(c =>
                     {
-                        if (!m.IsFormICredit)
-                            c.Item().Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.BookNo).FontSize(8f);
+                        c.Item().Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.DocNo).FontSize(8f);
                         c.Item().PaddingLeft(4, Unit.Millimetre).Border(0.5f).BorderColor(black).Height(7, Unit.Millimetre).Text(m.DocDate).FontSize(8f);
                     });
                 });
@@ -954,7 +949,7 @@ public static partial class DocumentPdf
                     });
 
                     DetailRow(table,
-                        [m.Firm, .. m.Lines.Select(l => l.Item)], cell => cell.Text("Total").FontSize(8.5f));
+                        [m.CompanyName, .. m.Lines.Select(l => l.Item)], cell => cell.Text("Total").FontSize(8.5f));
 
                     if (printDisplayLr)
                         DetailRow(table, ["", .. m.Lines.Select(l => l.Buyer)]);
@@ -973,7 +968,7 @@ public static partial class DocumentPdf
                     DetailRow(table,
                         ["", .. m.Lines.Select(l => l.Extra)]);
                     DetailRow(table,
-                        [m.Gst, .. m.Lines.Select(l => l.Qty)], cell => cell.Text(m.TotalQty).FontSize(8.5f));
+                        [m.CompanyGstin, .. m.Lines.Select(l => l.Qty)], cell => cell.Text(m.TotalQty).FontSize(8.5f));
                     DetailRow(table,
                         ["", .. m.Lines.Select(l => l.Rate)]);
                     DetailRow(table,
@@ -1004,7 +999,7 @@ public static partial class DocumentPdf
                             {
                                 c.Item().Row(r =>
                                 {
-                                    r.RelativeItem().Text(m.BuyerOrder.BlankWhenEmpty()).FontSize(F);
+                                    r.RelativeItem().Text(m.PoNo.BlankWhenEmpty()).FontSize(F);
                                     r.RelativeItem().Text(t => FormatAmount(m.Commission, true, false, F, t));
                                 });
                                 c.Item().Row(r =>

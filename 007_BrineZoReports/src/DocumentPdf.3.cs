@@ -386,6 +386,8 @@ public static partial class DocumentPdf
                     r.RelativeItem().AlignRight().Text(copyLabel)
                         .SemiBold().FontSize(8);
                 });
+                // The buyer (or supplier) with address and GSTIN, as on the GST bill.
+                PartyAndRefs(head, m);
                 if (m.IsCancelled)
                 {
                     h.Item().PaddingTop(2).AlignCenter()
@@ -443,7 +445,7 @@ public static partial class DocumentPdf
         {
             m = m,
             useIgst = useIgst,
-            w = useIgst ? [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
+            w = useIgst ? [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
         };
         // The page's own footer prints the bill's foot, so only the table, its totals, the
         // charges and the amount in words are drawn here.

@@ -19,25 +19,19 @@ public sealed partial class DocumentPrintModel
     public bool IsBillOfSupply { get; set; }
 
     // Data that the Form I/J, memo, challan, packing-list and bill layouts print beyond the fields
-    // above; the Ui's PdfExporter fills what the document has.
-    public string BookNo { get; set; } = "";
-    public string BuyerOrder { get; set; } = "";
+    // above; the Ui's PdfExporter fills what the document has, and the rest print blank.
     public string BuyerOrderDate { get; set; } = "";
     public string CalcFromFormLabel { get; set; } = "";
     public string Challan { get; set; } = "";
     public string CourseCode { get; set; } = "";
-    public string Firm { get; set; } = "";
     public string GateGst { get; set; } = "";
     public string GoodsDescription { get; set; } = "";
-    public string Gst { get; set; } = "";
     public string Hsn { get; set; } = "";
     public string InString { get; set; } = "";
-    public string Item { get; set; } = "";
     public string MandiCode { get; set; } = "";
     public string Note { get; set; } = "";
     public string PanNo { get; set; } = "";
     public string PurchaseDate { get; set; } = "";
-    public string Rate { get; set; } = "";
     public string Series { get; set; } = "";
     public string TotalBoxes { get; set; } = "";
     public string TotalsTailLeftLabel { get; set; } = "";
@@ -55,8 +49,6 @@ public sealed partial class DocumentPrintModel
     public bool ShowHsn { get; set; }
     public bool ShowQuantityCol { get; set; }
     public bool UseIgstColumn { get; set; }
-    /// <summary>Headings of the first three charge columns of the challan grid.</summary>
-    public string[] ChargeHeading { get; set; } = ["", "", ""];
     /// <summary>Packing-list boxes; when there are any, lines are grouped by box.</summary>
     public List<string> Boxes { get; set; } = [];
 

@@ -32,8 +32,10 @@ public static class FormIParser
         inv.Lines.Clear();
         inv.Charges.Clear();
         inv.Commission = null;
-        // A column heading is no firm's name: without a Kaccha Aadhti block the supplier is unknown.
-        inv.SupplierName = AadhtiName(inv.RawText)
+        // A column heading is no firm's name: without a Kaccha Aadhti block the supplier is unknown
+        // unless the goods table names it (below).
+        var aadhti = AadhtiName(inv.RawText);
+        inv.SupplierName = aadhti
             ?? (inv.SupplierName?.Contains("commodity", StringComparison.OrdinalIgnoreCase) == true ? null : inv.SupplierName);
         inv.InvoiceNo ??= BookNo(inv.RawText);
 
@@ -50,6 +52,8 @@ public static class FormIParser
                 var row = ReadRow(line, header);
                 if (row is null) break;              // the Total row ends the table
                 if (row.Description.Length > 0 && (row.Qty ?? row.Amount) is not null) inv.Lines.Add(row);
+                // The program's own Form I prints its firm in the table's first row, without figures.
+                else if (aadhti is null && line == lines[at + 1] && row.Description.Length > 0) inv.SupplierName = row.Description;
             }
         }
         return inv;

@@ -184,6 +184,7 @@ public static class PdfExporter
 
             // ---- Header ----------------------------------------------------
             DocNo = doc.DocNo,
+            Series = doc.SeriesCode,
             TypeLabel = cfg.Name.ToUpperInvariant(),
             BillTitle = doc.DocTypeCode is "DELIVERY_CHALLAN" or "INWARD" or "OUTWARD"
                 ? cfg.Name : "Bill of Supply / Tax Invoice",
@@ -266,6 +267,8 @@ public static class PdfExporter
             PartyState = doc.Party?.State ?? "",
             PartyStateCode = doc.Party?.StateCode ?? "",
             PartyGstin = doc.Party?.Gstin,
+            PanNo = doc.Party?.Pan ?? "",
+            MandiCode = doc.Party?.MandiCode ?? "",
 
             // ---- Quantity totals ---------------------------------------------
             TotalBags = doc.TotalBags.ToString("0.###"),

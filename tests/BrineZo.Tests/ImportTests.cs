@@ -151,7 +151,7 @@ public class ImportTests
     {
         var m = new BrineZo.Reports.DocumentPrintModel
         {
-            IsFormI = true, BookNo = "42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
+            IsFormI = true, DocNo = "42", CompanyName = "SHIV KUMAR AND SONS", CompanyGstin = "08AAACA1111A1Z5", Series = "IJ", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
             Lines = [new() { Item = "Wheat Desi", Bags = "10", Pack = "50", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" },
                      new() { Item = "Paddy 1121", Bags = "4", Pack = "37.5", Extra = "0.5", Qty = "150.50", Rate = "3900.00", Amount = "5869.50" }],
             Charges = [new() { Label = "Mandi Fee", Amount = "300.00" }],
@@ -165,6 +165,7 @@ public class ImportTests
         Assert.False(FormIParser.LooksLikeFormI(FileTextExtractor.Extract(StatementPdf())));
         var inv = FormIParser.Parse(doc);
         Assert.Equal("42", inv.InvoiceNo);
+        Assert.Equal("SHIV KUMAR AND SONS", inv.SupplierName);
         Assert.Equal(new DateOnly(2026, 11, 5), inv.InvoiceDate);
         Assert.Equal(2, inv.Lines.Count);
         var (a, b) = (inv.Lines[0], inv.Lines[1]);

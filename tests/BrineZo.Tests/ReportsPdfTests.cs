@@ -122,4 +122,35 @@ public class DocumentPdfTests
         Assert.Contains("Thirty Six Thousand Five Hundred Only", text);
         File.Delete(path);
     }
+
+    [Theory]
+    [InlineData("multitax"), InlineData("memo"), InlineData("challan"), InlineData("formi"), InlineData("formj")]
+    public void Two_line_bill_prints_firm_party_number_lines_and_total_on_one_page(string layout)
+    {
+        // As the Ui's PdfExporter fills it for a saved document of that kind.
+        var m = new DocumentPrintModel
+        {
+            CompanyName = "ACME TRADERS", CompanyGstin = "08AAACA1111A1Z5", DocNo = "M/0042", Series = "IJ", DocDate = "01-04-2026",
+            PartyName = "Ram Lal & Sons", PartyCity = "Jaipur", PartyGstin = "08BBBCB2222B1Z1",
+            IsMultitaxBill = layout == "multitax", IsMemo = layout == "memo", IsDeliveryChallan = layout == "challan",
+            IsFormI = layout == "formi", IsFormJ = layout == "formj",
+            Lines =
+            [
+                new() { Item = "Mustard Seed", Bags = "10", Qty = "5.25", Unit = "QTL", Rate = "2420.00", Amount = "12705.00", LineTotal = "12705.00" },
+                new() { Item = "Wheat", Bags = "4", Qty = "2.5", Unit = "QTL", Rate = "2275.00", Amount = "5687.50", LineTotal = "5687.50" }
+            ],
+            TotalBags = "14", TotalQty = "7.75", GoodsTotal = "18392.50", GrandTotal = "18392.50"
+        };
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        using var pdf = PdfDocument.Open(path);
+        var text = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        Assert.Equal(1, pdf.NumberOfPages);
+        // A challan carries no rates or amounts: its total is the quantity.
+        string[] printed = layout == "challan" ? ["Mustard Seed", "Wheat", "7.75"]
+            : ["Mustard Seed", "5.25", "2420.00", "12705.00", "Wheat", "2.5", "2275.00", "5687.50", "18392.50"];
+        foreach (var s in new[] { "ACME TRADERS", "Ram Lal", "M/0042", "01-04-2026" }.Concat(printed))
+            Assert.Contains(s, text);
+        File.Delete(path);
+    }
 }
