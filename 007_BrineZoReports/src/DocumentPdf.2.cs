@@ -553,6 +553,7 @@ public static partial class DocumentPdf
                     r.RelativeItem(); // left 25% empty
                     r.RelativeItem(2).ExtendVertical().AlignTop().Column(body =>
                     {
+                        MemoRow(body, "", "BrillMark", black);
                         body.Item().AlignCenter().Text(m.CompanyName).FontSize(10).Bold();
 
                         if (!string.IsNullOrWhiteSpace(m.PartyCity) || !string.IsNullOrWhiteSpace(m.PartyStateCode))
