@@ -208,6 +208,9 @@ public class MergeService
         await db.Documents.Where(d => d.PackingMaterialItemId == sourceId)
             .ExecuteUpdateAsync(s => s.SetProperty(d => d.PackingMaterialItemId, targetId));
 
+        await db.MillingBomLines.Where(l => l.ItemId == sourceId)
+            .ExecuteUpdateAsync(s => s.SetProperty(l => l.ItemId, targetId));
+
         // This setting holds the default packing material; left pointing at a deleted
         // commodity it would hand the user a stale choice.
         var key = "opt.packing_material_default";

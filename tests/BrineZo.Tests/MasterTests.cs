@@ -150,6 +150,29 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task MergeCommodities_OneOnAMillingFormula_AddsUpTheStock_AndTheFormulaNamesTheKeptOne()
+    {
+        var f = NewBook();
+        var masters = new MasterService(f);
+        var docs = new DocumentService(f);
+        var wheat = await masters.SaveItemAsync(new Item { Name = "Wheat", UnitId = await UnitIdAsync(f) });
+        var desi = await masters.SaveItemAsync(new Item { Name = "Wheat Desi", UnitId = await UnitIdAsync(f) });
+        var seller = await masters.SavePartyAsync(new Party { Name = "Farmer Co" });
+        foreach (var (id, qty) in new[] { (wheat.Id, 10m), (desi.Id, 7m) })
+            await docs.SaveNewAsync(new DocumentInput
+            {
+                DocTypeCode = DocTypes.PurchaseBill, DocDate = Day, PartyId = seller.Id, PartyAccountId = seller.AccountId,
+                Lines = { new DocLineDto { ItemId = id, Qty = qty, Rate = 100m } },
+            });
+        await masters.SaveMillingBomsAsync([new MillingBom { Name = "Atta", Lines = { new MillingBomLine { ItemId = desi.Id, Qty = 100m } } }]);
+
+        await new MergeService(f).MergeAsync(MergeKind.Commodity, desi.Id, wheat.Id);
+
+        Assert.Equal(17m, await masters.GetStockOnHandAsync(wheat.Id));
+        Assert.Equal(wheat.Id, Assert.Single(Assert.Single(await masters.GetMillingBomsAsync()).Lines).ItemId);
+    }
+
+    [Fact]
     public async Task LedgerSnapshot_AfterTwoBillsAndAReceipt_ShowsTheClosingAndTheOldestOpenBill()
     {
         var f = NewBook();
