@@ -25,7 +25,7 @@ public partial class GoodsEntryViewModel
         if (dlg.ShowDialog() != true) return;
         try
         {
-            var saved = await AppServices.Masters.SavePartyAsync(dlg.WithExtras(new Party { Name = dlg.PartyName, PropName = dlg.PropName, Address = dlg.Address, City = dlg.City, District = dlg.District, Pincode = dlg.Pincode, State = dlg.State, StateCode = dlg.StateCode, GstRegType = dlg.GstRegType, Gstin = dlg.Gstin, Pan = dlg.Pan, MobileNo = dlg.MobileNo, Email = dlg.Email, MandiCode = dlg.MandiCode, SharePercent = dlg.SharePercent, DefaultDueDays = dlg.DefaultDueDays, InterestRate = dlg.InterestRate, IsFarmer = dlg.IsFarmer, IsTransporter = dlg.IsTransporter }), dlg.GroupId, null, 0m);
+            var saved = await AppServices.Masters.SavePartyAsync(dlg.WithExtras(new Party { Name = dlg.PartyName, PropName = dlg.PropName, Address = dlg.Address, City = dlg.City, District = dlg.District, Pincode = dlg.Pincode, State = dlg.State, StateCode = dlg.StateCode, GstRegType = dlg.GstRegType, Gstin = dlg.Gstin, Pan = dlg.Pan, MobileNo = dlg.MobileNo, Email = dlg.Email, MandiCode = dlg.MandiCode, SharePercent = dlg.SharePercent, DefaultDueDays = dlg.DefaultDueDays, InterestRate = dlg.InterestRate, IsFarmer = dlg.IsFarmer, IsTransporter = dlg.IsTransporter }), dlg.GroupId, dlg.Hsn, dlg.GstRate);
             Parties.Add(saved);
             BuyerOptions.Add(saved);
             SelectedParty = saved;   // pick it up on this grid right away
@@ -69,7 +69,7 @@ public partial class GoodsEntryViewModel
         if (dlg.ShowDialog() != true) return;
         try
         {
-            var saved = await AppServices.Masters.SavePartyAsync(dlg.WithExtras(new Party { Id = editing.Id, Name = dlg.PartyName, PropName = dlg.PropName, Address = dlg.Address, City = dlg.City, District = dlg.District, Pincode = dlg.Pincode, State = dlg.State, StateCode = dlg.StateCode, GstRegType = dlg.GstRegType, Gstin = dlg.Gstin, Pan = dlg.Pan, MobileNo = dlg.MobileNo, Email = dlg.Email, MandiCode = dlg.MandiCode, SharePercent = dlg.SharePercent, DefaultDueDays = dlg.DefaultDueDays, InterestRate = dlg.InterestRate, IsFarmer = dlg.IsFarmer, IsTransporter = dlg.IsTransporter }), dlg.GroupId, null, 0m);
+            var saved = await AppServices.Masters.SavePartyAsync(dlg.WithExtras(new Party { Id = editing.Id, Name = dlg.PartyName, PropName = dlg.PropName, Address = dlg.Address, City = dlg.City, District = dlg.District, Pincode = dlg.Pincode, State = dlg.State, StateCode = dlg.StateCode, GstRegType = dlg.GstRegType, Gstin = dlg.Gstin, Pan = dlg.Pan, MobileNo = dlg.MobileNo, Email = dlg.Email, MandiCode = dlg.MandiCode, SharePercent = dlg.SharePercent, DefaultDueDays = dlg.DefaultDueDays, InterestRate = dlg.InterestRate, IsFarmer = dlg.IsFarmer, IsTransporter = dlg.IsTransporter }), dlg.GroupId, dlg.Hsn, dlg.GstRate);
             // IndexOf looks for the old instance, so the saved record takes its place in each
             // list. If the instance is not found in a list, that list is left as it is.
             var i = Parties.IndexOf(editing);

@@ -38,7 +38,7 @@ public static class LedgerEditor
                 MobileNo = d.MobileNo, Email = d.Email, MandiCode = d.MandiCode, SharePercent = d.SharePercent,
                 DefaultDueDays = d.DefaultDueDays, InterestRate = d.InterestRate,
                 IsFarmer = d.IsFarmer, IsTransporter = d.IsTransporter
-            }), d.GroupId, null, 0m);
+            }), d.GroupId, d.Hsn, d.GstRate);
             // The caller gets the party's ledger, so both branches return an Account.
             return saved.Account;
         }
