@@ -99,7 +99,8 @@ public static class BankStatementParser
             // Every row is padded to the widest used column, so column indexes match across rows.
             var cells = new string[colCount];
             for (var c = 1; c <= colCount; c++)
-                cells[c - 1] = ws.Cell(r, c).GetString().Trim();
+                cells[c - 1] = ws.Cell(r, c).DataType == XLDataType.DateTime
+                    ? ws.Cell(r, c).GetDateTime().ToString("dd-MM-yyyy", CultureInfo.InvariantCulture) : ws.Cell(r, c).GetString().Trim();
             rows.Add(cells);
         }
         return rows;
@@ -198,9 +199,10 @@ public static class BankStatementParser
                 var amt = ParseHelpers.ParseAmount(Cell(aCol));
                 if (amt != null)
                 {
-                    var marker = Cell(typeCol).ToUpperInvariant();
+                    var marker = (Cell(typeCol) + Regex.Match(Cell(aCol), "(?i)[dc]r$").Value).ToUpperInvariant();
                     if (marker.StartsWith('D')) t.Withdrawal = amt;
                     else if (marker.StartsWith('C')) t.Deposit = amt;
+                    else if (amt < 0) t.Withdrawal = -amt;   // a signed amount column: minus is money out
                     else t.Deposit = amt;   // a positive amount column defaults to credit
                 }
             }
@@ -304,8 +306,8 @@ public static class BankStatementParser
     private static string NarrationBetween(string line)
     {
         // Text between the date and the first amount.
-        var afterDate = Regex.Match(line, @"\d{1,2}[/\-.]\d{1,2}[/\-.]\d{2,4}");
-        // With no dd/mm/yy date found, the narration starts at the beginning of the line.
+        var afterDate = Regex.Match(line, @"\d{1,2}[/\-.]\d{1,2}[/\-.]\d{2,4}|\d{1,2}[\-/ ][A-Za-z]{3,9}[\-/ ]\d{2,4}");
+        // With no dd/mm/yy or dd-Mon-yy date found, the narration starts at the beginning of the line.
         var start = afterDate.Success ? afterDate.Index + afterDate.Length : 0;
         var rest = line[start..];
         // The first number after the date ends the narration. A narration that contains digits,

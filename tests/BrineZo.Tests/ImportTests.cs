@@ -71,6 +71,31 @@ public class ImportTests
         Assert.Equal(50m, r.Transactions[2].Deposit);
     }
 
+    [Fact]
+    public void Excel_date_cells_keep_day_and_month()
+    {
+        var path = Temp(".xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Sheet1");
+            ws.Cell(1, 1).SetValue("Date"); ws.Cell(1, 2).SetValue("Narration"); ws.Cell(1, 3).SetValue("Withdrawal"); ws.Cell(1, 4).SetValue("Deposit");
+            ws.Cell(2, 1).SetValue(new DateTime(2026, 4, 3)); ws.Cell(2, 2).SetValue("NEFT ACME"); ws.Cell(2, 4).SetValue(5000m);
+            ws.Cell(3, 1).SetValue(new DateTime(2026, 4, 13)); ws.Cell(3, 2).SetValue("CHQ MANDI"); ws.Cell(3, 3).SetValue(1200.5m);
+            wb.SaveAs(path);
+        }
+        Assert.Equal([new DateOnly(2026, 4, 3), new DateOnly(2026, 4, 13)], BankStatementParser.Parse(path).Transactions.Select(t => t.Date));
+    }
+
+    [Fact]
+    public void Single_amount_column_takes_its_side_from_a_dr_cr_tag_or_a_minus()
+    {
+        var path = Temp(".csv");
+        File.WriteAllLines(path, ["Date,Particulars,Amount", "05-Apr-26,NEFT ACME,\"1,00,000.00 Cr\"", "06-Apr-26,CHQ MANDI,\"12,500.50 Dr\"",
+            "07-Apr-26,ATM CASH,-2000.00"]);
+        var r = BankStatementParser.Parse(path);
+        Assert.Equal([(null, 100000m), (12500.50m, null), (2000m, null)], r.Transactions.Select(t => (t.Withdrawal, t.Deposit)));
+    }
+
     /// <summary>A text PDF statement: each cell written where a bank's table puts it.</summary>
     private static string StatementPdf()
     {
@@ -97,6 +122,17 @@ public class ImportTests
         var r = BankStatementParser.Parse(StatementPdf());
         AssertStatementRows(r);
         Assert.False(r.UsedOcr);
+    }
+
+    [Fact]
+    public void Statement_text_line_with_a_month_name_date_keeps_its_narration()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("05-Apr-26  NEFT ACME TRADERS  5,000.00  15,000.00", 9, new PdfPoint(40, 760), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal("NEFT ACME TRADERS", Assert.Single(BankStatementParser.Parse(path).Transactions).Narration);
     }
 
     [Fact]
