@@ -72,11 +72,9 @@ public static partial class ParseHelpers
         // Six to eleven characters: "4-7-26" is the shortest, and a longer extract is treated as
         // text the date only sits inside.
         if (t.Length < 6 || t.Length > 11) return false;        // dd-mm-yyyy up to dd-Mon-yyyy
-        var m = DateRx().Match(t);
-        // The match must cover the whole trimmed string; a date buried in a longer token is
+        // The date must cover the whole trimmed string; a date buried in a longer token is
         // rejected.
-        if (!m.Success || m.Index != 0 || m.Length != t.Length) return false;
-        return TryDayFirst(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value) != null;
+        return WholeDate(t) != null;
     }
 
     /// <summary>Parses a col-0 cell that IS a date, and nothing else.

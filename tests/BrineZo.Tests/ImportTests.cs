@@ -136,6 +136,23 @@ public class ImportTests
     }
 
     [Fact]
+    public void Pdf_value_date_column_in_dd_mon_yyyy_stays_out_of_the_narration()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        string[][] rows = [["Txn Date", "Value Date", "Description", "Debit", "Credit", "Balance"],
+            ["01-Apr-2026", "01-Apr-2026", "NEFT ACME", "", "5,000.00", "15,000.00"], ["03-Apr-2026", "03-Apr-2026", "CHQ MANDI", "1,200.50", "", "13,799.50"]];
+        double[] x = [40, 110, 180, 330, 410, 490];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                if (rows[r][c].Length > 0) page.AddText(rows[r][c], 9, new PdfPoint(x[c], 760 - 20 * r), font);
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal(["NEFT ACME", "CHQ MANDI"], BankStatementParser.Parse(path).Transactions.Select(t => t.Narration));
+    }
+
+    [Fact]
     public void Password_pdf_asks_for_the_password_then_reads_with_it()
     {
         var path = Temp(".pdf");
