@@ -265,9 +265,11 @@ namespace BrineZo.Import
                 }
             }
 
+            // A header naming HSN after the description puts each row's code after it too.
+            var hsnAfter = Regex.IsMatch(rowLines[headerIdx], @"(?i)(description|discription|particular|goods|item|product).*\b(hsn|sac)\b");
             for (var i = headerIdx + 1; i < endIdx; i++)
             {
-                var item = ParseItemRow(rowLines[i].Trim());
+                var item = ParseItemRow(rowLines[i].Trim(), hsnAfter);
                 if (item != null)
                 {
                     inv.Lines.Add(item);
@@ -275,7 +277,7 @@ namespace BrineZo.Import
             }
         }
 
-        private static ParsedInvoiceLine ParseItemRow(string line)
+        private static ParsedInvoiceLine ParseItemRow(string line, bool hsnAfter)
         {
             if (line.Length < 4 || line.Count(char.IsLetter) < 3)
             {
@@ -337,6 +339,9 @@ namespace BrineZo.Import
                     break;
                 }
             }
+            // Under such a header the code right after the description is the HSN, not a figure.
+            if (hsn == null && hsnAfter && bestStart + bestLen < tokens.Length && HsnRx().IsMatch(tokens[bestStart + bestLen]))
+                hsn = HsnRx().Match(tokens[bestStart + bestLen++]).Value;
 
             // Only tokens after the description count as figures. Anything before it is searched
             // for an HSN code instead, so a serial number or HSN code is never read as a quantity.

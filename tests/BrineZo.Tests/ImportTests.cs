@@ -200,6 +200,21 @@ public class ImportTests
     }
 
     [Fact]
+    public void Bill_with_hsn_after_the_description_reads_the_code_as_hsn_not_as_bags()
+    {
+        var m = new BrineZo.Reports.DocumentPrintModel
+        {
+            IsGstSaleBill = true, DocNo = "SB-42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
+            Lines = [new() { Item = "Wheat Desi", Hsn = "1001", Bags = "10", Pack = "50", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" }],
+            GoodsTotal = "12250.00", GrandTotal = "12250.00",
+        };
+        var path = Temp(".pdf");
+        BrineZo.Reports.DocumentPdf.Generate(m, path);
+        var line = Assert.Single(PurchaseInvoiceParser.Parse(FileTextExtractor.Extract(path)).Lines);
+        Assert.Equal(("1001", 10m, 50m, 500m, 2450m, 12250m), (line.Hsn, line.Bags, line.Pack, line.Qty, line.Rate, line.Amount));
+    }
+
+    [Fact]
     public void Form_i_printed_by_the_program_is_recognised_and_read_back_into_its_lines()
     {
         var m = new BrineZo.Reports.DocumentPrintModel
