@@ -150,12 +150,12 @@ public partial class GoodsEntryViewModel : ObservableObject
             {
                 Name = dlg.PartyName, PropName = dlg.PropName, Address = dlg.Address,
                 City = dlg.City, District = dlg.District, Pincode = dlg.Pincode, State = dlg.State,
-                StateCode = dlg.StateCode, Gstin = dlg.Gstin, Pan = dlg.Pan,
+                StateCode = dlg.StateCode, GstRegType = dlg.GstRegType, Gstin = dlg.Gstin, Pan = dlg.Pan,
                 MobileNo = dlg.MobileNo, Email = dlg.Email, MandiCode = dlg.MandiCode,
                 SharePercent = dlg.SharePercent, DefaultDueDays = dlg.DefaultDueDays,
                 InterestRate = dlg.InterestRate, IsFarmer = dlg.IsFarmer,
                 IsTransporter = dlg.IsTransporter
-            }), dlg.GroupId);
+            }), dlg.GroupId, dlg.Hsn, dlg.GstRate);
             // The new party is added to both the supplier list and the buyer list so it can be
             // picked from either without a reload.
             Parties.Add(p); BuyerOptions.Add(p);
