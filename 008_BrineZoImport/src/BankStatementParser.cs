@@ -266,7 +266,7 @@ public static class BankStatementParser
     }
 
     private static readonly string[] NotMoney =
-        { "no.", "number", "nomination", "roi", "%", "date", "period", " id", "ref", "mode", "dr/cr", "cr/dr", "dr / cr", "indicator", "type" };
+        { "no.", "number", "nomination", "roi", "%", "date", "description", "period", " id", "ref", "mode", "dr/cr", "cr/dr", "dr / cr", "indicator", "type" };
 
     // ---------------------------------------------------------------- text parsing
 

@@ -96,6 +96,14 @@ public class ImportTests
         Assert.Equal([(null, 100000m), (12500.50m, null), (2000m, null)], r.Transactions.Select(t => (t.Withdrawal, t.Deposit)));
     }
 
+    [Fact]
+    public void Cr_column_beside_a_description_column_gives_the_deposits()
+    {
+        var path = Temp(".csv");
+        File.WriteAllLines(path, ["Date,Description,Dr,Cr,Balance", "05-04-2026,NEFT ACME,,\"1,00,000.00\",\"1,50,000.00\""]);
+        Assert.Equal(100000m, Assert.Single(BankStatementParser.Parse(path).Transactions).Deposit);
+    }
+
     /// <summary>A text PDF statement: each cell written where a bank's table puts it.</summary>
     private static string StatementPdf()
     {
