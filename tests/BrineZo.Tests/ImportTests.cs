@@ -223,6 +223,21 @@ public class ImportTests
     }
 
     [Fact]
+    public void Bill_of_supply_printed_by_the_program_reads_back_its_qty_rate_and_amount()
+    {
+        var m = new BrineZo.Reports.DocumentPrintModel
+        {
+            DocNo = "SB-42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
+            Lines = [new() { Item = "Wheat Desi", Hsn = "1001", Bags = "10", Pack = "50", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" }],
+            GoodsTotal = "12250.00", GrandTotal = "12250.00",
+        };
+        var path = Temp(".pdf");
+        BrineZo.Reports.DocumentPdf.Generate(m, path);
+        var line = Assert.Single(PurchaseInvoiceParser.Parse(FileTextExtractor.Extract(path)).Lines);
+        Assert.Equal((500m, 2450m, 12250m), (line.Qty, line.Rate, line.Amount));
+    }
+
+    [Fact]
     public void Form_i_printed_by_the_program_is_recognised_and_read_back_into_its_lines()
     {
         var m = new BrineZo.Reports.DocumentPrintModel
