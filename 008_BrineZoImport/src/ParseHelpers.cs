@@ -186,7 +186,8 @@ public static partial class ParseHelpers
         {
             foreach (var lab in labels)
             {
-                int i = line.IndexOf(lab, StringComparison.OrdinalIgnoreCase);
+                // Not inside "e-Way Bill No." (the e-way bill's number, not the bill's).
+                int i = Regex.Match(line, @"(?<!way\s*)" + Regex.Escape(lab), RegexOptions.IgnoreCase) is { Success: true } at ? at.Index : -1;
                 if (i < 0) continue;
                 // First occurrence on this line, and the value is cut at the NEXT label too -
                 // "Invoice No # 1/26/27 Date 27-07-2026" must not leak "Date" into the number.

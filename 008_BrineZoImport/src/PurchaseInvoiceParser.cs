@@ -107,7 +107,7 @@ namespace BrineZo.Import
             var lines = text.Split('\n');
             for (var i = 0; i < lines.Length - 1; i++)
             {
-                if (System.Text.RegularExpressions.Regex.IsMatch(lines[i], @"invoice\s*no|bill\s*no|inv\s*no", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                if (System.Text.RegularExpressions.Regex.IsMatch(lines[i], @"invoice\s*no|(?<!way\s*)bill\s*no|inv\s*no", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     // Only the first token of the next line is taken. Tokens of 30 or more
                     // characters are rejected because they are likely IRN fragments, not invoice

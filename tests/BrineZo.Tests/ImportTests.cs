@@ -237,6 +237,21 @@ public class ImportTests
         Assert.Equal((500m, 2450m, 12250m), (line.Qty, line.Rate, line.Amount));
     }
 
+    [Theory]
+    [InlineData(""), InlineData("331000112233")]
+    public void Bill_printed_by_the_program_takes_no_bill_number_from_its_e_way_bill_no(string eway)
+    {
+        var m = new BrineZo.Reports.DocumentPrintModel
+        {
+            DocNo = "SB-42", UseGstHeaderFooter = true, EwayBillNo = eway, DeliveryAddress = "Jaipur", CompanyName = "SHIV KUMAR AND SONS", PartyName = "ACME TRADERS",
+            Lines = [new() { Item = "Wheat Desi", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" }],
+        };
+        var path = Temp(".pdf");
+        BrineZo.Reports.DocumentPdf.Generate(m, path);
+        // This layout prints its own number under a bare "No", which is not read: nothing is taken.
+        Assert.Null(PurchaseInvoiceParser.Parse(FileTextExtractor.Extract(path)).InvoiceNo);
+    }
+
     [Fact]
     public void Form_i_printed_by_the_program_is_recognised_and_read_back_into_its_lines()
     {
