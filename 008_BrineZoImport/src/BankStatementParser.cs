@@ -279,7 +279,8 @@ public static class BankStatementParser
         {
             var line = raw.Trim();
             var date = ParseHelpers.FindDate(line);
-            if (date == null) continue;
+            // An opening-balance line is no transaction, as the table reading skips it.
+            if (date == null || line.Contains("opening balance", StringComparison.OrdinalIgnoreCase)) continue;
             var amounts = ParseHelpers.MoneyOnLine(line);
             if (amounts.Count == 0) continue;
 

@@ -144,6 +144,19 @@ public class ImportTests
     }
 
     [Fact]
+    public void Statement_text_opening_balance_line_is_no_deposit()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        page.AddText("01-04-2026  Opening Balance  10,000.00", 9, new PdfPoint(40, 760), font);
+        page.AddText("05-04-2026  NEFT ACME TRADERS  5,000.00  15,000.00", 9, new PdfPoint(40, 740), font);
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal("NEFT ACME TRADERS", Assert.Single(BankStatementParser.Parse(path).Transactions).Narration);
+    }
+
+    [Fact]
     public void Pdf_value_date_column_in_dd_mon_yyyy_stays_out_of_the_narration()
     {
         var builder = new PdfDocumentBuilder();
