@@ -351,4 +351,17 @@ public sealed class MasterTests : IDisposable
         var head = after.ChargeTypes.Include(c => c.ExpenseAccount).Single(c => c.Id == carried.ChargeTypeId);
         Assert.Equal(("Sutli", "Sutli A/c", 2m), (head.Name, head.ExpenseAccount!.Name, carried.Rate));
     }
+
+    [Fact]
+    public async Task YearEnd_NewBookBeginsOnItsOwnFirstApril()
+    {
+        var src = NewBook("2025");
+        await new MasterService(src).SaveSettingAsync(SettingKeys.CompanyStartDate, "2025-04-01");   // as the Company Information screen saves it
+        var next = Path.Combine(dir, "2026", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(next)!);
+        await YearEndService.CarryForwardAsync(Path.Combine(dir, "2025", BackupService.DbFileName), next, 2026, new YearEndOptions(), _ => { });
+
+        var book = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options);
+        Assert.Equal("2026-04-01", await new MasterService(book).GetSettingAsync(SettingKeys.CompanyStartDate));
+    }
 }
