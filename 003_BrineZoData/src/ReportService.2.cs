@@ -22,7 +22,7 @@ public partial class ReportService {
     {
         await using var db = await factory.CreateDbContextAsync();
         var billTypes = DocTypes.All.Values
-            .Where(c => c.Kind == DocKind.SimpleVoucher && c.PartySide != PartySide.None && !c.IsCashDoc)
+            .Where(c => c.Kind == DocKind.Goods && c.PartySide != PartySide.None && !c.IsCashDoc)
             .Select(c => c.Code).ToHashSet();
         var formDueDays = await db.FormSettings.AsNoTracking().ToDictionaryAsync(f => f.DocTypeCode, f => f.DueDays);
         var docs = await db.Documents.Include(d => d.Party)

@@ -148,6 +148,17 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task ConvertDueDates_RecomputesTheSaleBillFromItsFormsDueDays()
+    {
+        await new ConfigService(factory).SaveFormSettingAsync("SALE_BILL", 15);
+
+        await reports.ConvertDueDatesAsync(false);
+
+        using var db = factory.CreateDbContext();
+        Assert.Equal(new DateOnly(2025, 6, 25), db.Documents.Single(d => d.DocTypeCode == "SALE_BILL").DueDate);
+    }
+
+    [Fact]
     public async Task TradingAccount_AndBalanceSheet_AgreeOnTheProfit()
     {
         var trading = await reports.TradingProfitLossAsync(FyStart, ReceiptDay);
