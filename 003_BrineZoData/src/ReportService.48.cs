@@ -60,9 +60,9 @@ public partial class ReportService
             Columns =
             [
                 new ReportColumn("cr_particulars", "Particulars", Width: 2),
-                new ReportColumn("cr_amount", "Amount (Cr.)", IsQty: true, Width: 1.3),
+                new ReportColumn("cr_amount", "Amount (Cr.)", IsAmount: true, Width: 1.3),
                 new ReportColumn("dr_particulars", "Particulars", Width: 2, PadLeft: 15),
-                new ReportColumn("dr_amount", "Amount (Dr.)", IsQty: true, Width: 1.3),
+                new ReportColumn("dr_amount", "Amount (Dr.)", IsAmount: true, Width: 1.3),
             ],
         };
 

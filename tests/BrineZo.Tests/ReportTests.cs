@@ -205,6 +205,19 @@ public sealed class ReportTests : IDisposable
         Assert.Contains(ws.Column(1).CellsUsed(), c => c.GetString() == "Wheat");
     }
 
+    [Fact]
+    public async Task TrialBalance_WrittenToExcel_ShowsItsAmountsAsMoney()
+    {
+        var r = await reports.TrialBalanceAsync(ReceiptDay);
+        var path = Path.Combine(dir, "trial.xlsx");
+
+        ReportExcel.Write(r, path);
+
+        using var wb = new XLWorkbook(path);
+        var total = r.Rows.Single(x => x.GetValueOrDefault("dr_particulars") == "Total")["dr_amount"];
+        Assert.Contains(wb.Worksheet("Report").Column(4).CellsUsed(), c => c.GetFormattedString() == total);
+    }
+
     private Task<long> Save(DocumentInput input) => new DocumentService(factory).SaveNewAsync(input);
 
     [Fact]
