@@ -214,9 +214,8 @@ public partial class ReportService
         {
             var taxable = GstTaxableValue(d);
             var igstRate = TaxRate(d, TaxType.Igst) > 0 ? TaxRate(d, TaxType.Igst) : 0m;
-            // Rates that sum to zero or less are shown as zero, which ZeroAsEmpty then renders
-            // blank. The combined CGST+SGST rate appears in both rate columns.
-            var halfRate = TaxRate(d, TaxType.Cgst) + TaxRate(d, TaxType.Sgst) > 0 ? TaxRate(d, TaxType.Cgst) + TaxRate(d, TaxType.Sgst) : 0m;
+            // Each rate column shows its own head's rate (2.5 and 2.5 on a 5% bill); a zero rate
+            // prints blank.
             taxTotal += taxable; cgstTotal += Tax(d, TaxType.Cgst); sgstTotal += Tax(d, TaxType.Sgst); igstTotal += Tax(d, TaxType.Igst);
             res.Rows.Add(new Dictionary<string, string>
             {
@@ -226,8 +225,8 @@ public partial class ReportService
                 ["gstin"] = d.Party?.Gstin ?? "", ["gsttype"] = GstTypeOf(d),
                 ["taxable"] = MoneyZ((d.Status == DocumentStatus.Cancelled) ? 0 : taxable),
                 ["igstrate"] = Money(igstRate), ["igst"] = Money(Tax(d, TaxType.Igst)),
-                ["cgstrate"] = Money(halfRate), ["cgst"] = Money(Tax(d, TaxType.Cgst)),
-                ["sgstrate"] = Money(halfRate), ["sgst"] = Money(Tax(d, TaxType.Sgst)),
+                ["cgstrate"] = Money(TaxRate(d, TaxType.Cgst)), ["cgst"] = Money(Tax(d, TaxType.Cgst)),
+                ["sgstrate"] = Money(TaxRate(d, TaxType.Sgst)), ["sgst"] = Money(Tax(d, TaxType.Sgst)),
                 ["total"] = MoneyZ((d.Status == DocumentStatus.Cancelled) ? 0 : d.GrandTotal)
             });
         }

@@ -250,6 +250,15 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1_ShowsEachGstHeadsOwnRate()
+    {
+        await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100, CgstRate = 2.5m, SgstRate = 2.5m }] });
+
+        var row = (await reports.Gstr1Async(ReceiptDay, ReceiptDay)).Rows.Single();
+        Assert.Equal(("2.50", "2.50", "2.50"), (row["cgstrate"], row["cgst"], row["sgstrate"]));
+    }
+
+    [Fact]
     public async Task DrCrNoteRegister_ListsTheChosenSide()
     {
         await Save(new() { DocTypeCode = "DEBIT_NOTE", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }] });
