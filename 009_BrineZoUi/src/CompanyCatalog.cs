@@ -180,6 +180,8 @@ public static class CompanyCatalog
             // The staged files are moved, not copied, so the staging paths no longer exist
             // afterwards. overwrite replaces any file already at the target.
             File.Move(path, target, overwrite: true);
+            // The name given to the restored company is its books' name too, as the tamper check reads it.
+            WriteSettings(target, new() { ["company.name"] = info.Name });
         }
         // company.json is written only after every file has been moved. If a move throws, no
         // company entry is created.
