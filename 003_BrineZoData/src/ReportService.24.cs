@@ -35,7 +35,7 @@ public partial class ReportService
             return new DueBalanceResult([], [], 0, 0);
         // Only these document kinds may run past date when payments are counted to a later date.
         var uptoCodes = DocTypes.All.Values
-            .Where(c => c.Kind == DocKind.Goods || c.IsOpening || c.Code == "CASH_BOOK")
+            .Where(c => c.Kind == DocKind.SimpleVoucher || c.IsOpening || c.Code == "CASH_BOOK")
             .Select(c => c.Code)
             .ToHashSet();
         var uptoDate = balanceUptoDate ? paymentUptoDate ?? date : date;
@@ -57,9 +57,9 @@ public partial class ReportService
         foreach (var r in rows)
         {
             docInfo.TryGetValue(r.DocumentId, out var d);
-            // With balanceUptoDate, purchase, sales, opening and cash-book documents count up to
-            // uptoDate while all others stop at date; otherwise every entry counts once its due
-            // date (or entry date when none) is on or before date. A missing document falls back
+            // With balanceUptoDate, receipt, payment, contra, opening and cash-book documents count
+            // up to uptoDate while bills and all others stop at date; otherwise every entry counts
+            // once its due date (or entry date when none) is on or before date. A missing document falls back
             // to the default tuple, so it is treated as having no code and no due date.
             var include = balanceUptoDate ? uptoCodes.Contains(d.DocTypeCode ?? "") ? r.EntryDate <= uptoDate : r.EntryDate <= date : (d.DueDate ?? r.EntryDate) <= date;
             if (!include)

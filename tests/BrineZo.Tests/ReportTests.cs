@@ -148,6 +148,14 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task DueDateBalance_UptoDates_TakesBillsToTheBillDateAndPaymentsToThePaymentDate()
+    {
+        var r = await reports.DueDateBalanceAsync(SaleDay, true, true, true, true, true, ReceiptDay);
+
+        Assert.Equal(500m, r.Debits.Single(x => x.Name == "Ram Traders").Amount);
+    }
+
+    [Fact]
     public async Task ConvertDueDates_RecomputesTheSaleBillFromItsFormsDueDays()
     {
         await new ConfigService(factory).SaveFormSettingAsync("SALE_BILL", 15);
