@@ -421,7 +421,7 @@ public static partial class SchemaPatch
             if (ColumnExists(conn, table, column)) return;       // already current
 
             // A new non-nullable column needs a default for the rows already in the table.
-            var tail = property.IsNullable ? "NULL" : property.ClrType == typeof(string) ? "NOT NULL DEFAULT ''" : "NOT NULL DEFAULT '0'";
+            var tail = property.IsNullable ? "NULL" : "NOT NULL DEFAULT '0'";
             using var cmd = conn.CreateCommand();
             // The table and column names are quoted so that a name matching an SQL keyword still
             // works.

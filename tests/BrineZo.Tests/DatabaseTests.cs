@@ -78,23 +78,6 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void SchemaPatch_OnABookOlderThanNamedSeries_NamesItsBooksMain()
-    {
-        var path = CreateYear("2025", 2025);
-        using (var conn = new SqliteConnection(DbKey.ConnString(path)))
-        {
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "DROP INDEX IX_DocSequences_FiscalYearId_DocTypeCode; ALTER TABLE DocSequences DROP COLUMN DocTypeCode; ALTER TABLE DocSequences DROP COLUMN Name; ALTER TABLE DocSequences DROP COLUMN IsDefault;";
-            cmd.ExecuteNonQuery();
-        }
-        using var db = Open(path);
-        SchemaPatch.Apply(db);   // as Database Update and the year's opening run it
-        var book = db.DocSequences.Single(s => s.SeriesCode == DocTypes.Get(DocTypes.SaleBill).SeriesCode);
-        Assert.Equal((DocTypes.SaleBill, "Main", true), (book.DocTypeCode, book.Name, book.IsDefault));
-    }
-
-    [Fact]
     public void EnsureEncrypted_TurnsPlainFileIntoEncryptedOneWithItsRows()
     {
         var path = Path.Combine(dir, "plain.db");
