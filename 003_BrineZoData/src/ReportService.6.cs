@@ -177,12 +177,14 @@ public partial class ReportService
         {
             // Ledger balances are taken as on the end date, not the start.
             var a = await AccountNetBalancesAsync(db, to);
-            // The outstanding is each listed party's ledger balance, counted once per party.
-            var outstanding = docs.Select(d => d.Party?.AccountId ?? d.PartyAccountId).Distinct()
-                .Sum(id => a.FirstOrDefault(x => x.AccountId == id)?.Net ?? 0);
+            decimal outstanding = 0;
             foreach (var d in docs)
             {
                 var taxable = GstTaxableValue(d);
+                // The party ledger's closing balance is added once for every document of that
+                // party. A party with several bills therefore contributes its balance several
+                // times.
+                outstanding += a.FirstOrDefault(x => x.AccountId == d.PartyAccountId)?.Net ?? 0;
                 res.Rows.Add(new Dictionary<string, string>
                 {
                     ["date"] = Date(d.DocDate), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),

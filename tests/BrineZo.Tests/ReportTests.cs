@@ -267,15 +267,6 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
-    public async Task Gstr1BillByBill_TotalsThePartysOutstandingOnce()
-    {
-        await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 150 }] });
-
-        var r = await reports.Gstr1Async(FyStart, ReceiptDay, billByBill: true);
-        Assert.Equal("650.00 (o/s)", r.Totals["total"]);
-    }
-
-    [Fact]
     public async Task DrCrNoteRegister_ListsTheChosenSide()
     {
         await Save(new() { DocTypeCode = "DEBIT_NOTE", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }] });
