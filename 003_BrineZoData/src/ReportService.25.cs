@@ -91,7 +91,7 @@ public partial class ReportService
         var rateMap = (await db.Parties.AsNoTracking().Select(p => new { p.AccountId, p.InterestRate }).ToListAsync())
             .ToDictionary(p => p.AccountId, p => p.InterestRate);
         var accs = await (from a in db.Accounts.AsNoTracking().Include(a => a.AccountGroup)
-                          where a.IsActive && a.AccountGroup != null && a.AccountGroup.Nature != AccountNature.Liability && a.AccountGroup.Nature != AccountNature.Income
+                          where a.IsActive && a.AccountGroup != null && a.AccountGroup.Nature != AccountNature.Expense && a.AccountGroup.Nature != AccountNature.Income
                           orderby a.Name select new { a.Id, a.Name }).ToListAsync();
         // An account with no party gets the default interest rate.
         return accs.Select(a => new LedgerPick(a.Id, a.Name, rateMap.GetValueOrDefault(a.Id))).ToList();

@@ -148,6 +148,15 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task InterestLedgers_OfferACreditorAndNoExpenseLedger()
+    {
+        var names = (await reports.GetInterestLedgersAsync()).Select(l => l.Name).ToList();
+
+        Assert.Contains("Kisan Supplier", names);
+        Assert.DoesNotContain("Purchases A/c", names);
+    }
+
+    [Fact]
     public async Task DueDateBalance_UptoDates_TakesBillsToTheBillDateAndPaymentsToThePaymentDate()
     {
         var r = await reports.DueDateBalanceAsync(SaleDay, true, true, true, true, true, ReceiptDay);
