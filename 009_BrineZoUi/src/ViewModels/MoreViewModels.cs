@@ -270,6 +270,7 @@ public partial class NumberSeriesConfigViewModel : ObservableObject
             {
                 ["opt.number_use_year"] = UseYear ? "1" : "0",
                 ["opt.number_use_firm_short"] = UseFirmShort ? "1" : "0",
+                ["opt.multi_series"] = MultiSeriesEnabled ? "1" : "0",
                 // Sent even empty, so a blank box is saved as blank.
                 ["opt.number_firm_short"] = (FirmShort ?? "").Trim()
             };
