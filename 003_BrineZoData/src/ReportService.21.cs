@@ -66,8 +66,9 @@ public partial class ReportService
         decimal cashBalance = MoneyMath.Round2(cashBank.Where(a => a.SystemTag == "CASH").Sum(a => cbNet.GetValueOrDefault(a.Id)));
         var others = cashBank.Where(a => a.SystemTag != "CASH").ToList();
         var otherNet = MoneyMath.Round2(others.Sum(a => cbNet.GetValueOrDefault(a.Id)));
-        // Only non-cash accounts with a non-zero balance are listed, largest first, capped at ten.
-        var movers = others.Select(a => new NamedBalance(a.Name ?? "", cbNet.GetValueOrDefault(a.Id)))
+        // Only non-cash accounts with a non-zero balance are listed, largest first, capped at ten; an
+        // overdrawn account shows its size on the credit side.
+        var movers = others.Select(a => new NamedBalance(a.Name ?? "", Math.Abs(cbNet.GetValueOrDefault(a.Id)), cbNet.GetValueOrDefault(a.Id) >= 0))
             .Where(b => b.Amount != decimal.Zero).OrderByDescending(b => b.Amount).Take(10).ToList();
 
         // Top 9 customers (debit balances) and top 9 suppliers (credit balances)

@@ -300,6 +300,24 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task Dashboard_ABankLedgerInCredit_ReadsCr()
+    {
+        long bank;
+        using (var db = factory.CreateDbContext())
+        {
+            var a = new Account { Name = "HDFC Bank", Kind = "BANK", AccountGroupId = GroupId("Cash & Bank") };
+            db.Accounts.Add(a);
+            db.SaveChanges();
+            bank = a.Id;
+        }
+        await Save(new() { DocTypeCode = "PAYMENT", DocDate = ReceiptDay, CashAccountId = bank, VoucherLines = [new() { AccountId = AccountOf(kisan), Amount = 50m }] });
+
+        var d = await reports.DashboardAsync(FyStart, ReceiptDay);
+
+        Assert.Equal(new NamedBalance("HDFC Bank", 50m, false), Assert.Single(d.BankLedgers));
+    }
+
+    [Fact]
     public async Task InwardOutwardRegister_ListsTheChosenSide()
     {
         await Save(new() { DocTypeCode = "INWARD", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 3, Qty = 3 }] });
