@@ -251,12 +251,15 @@ public partial class DocumentService
 
         var doc = await LoadFullAsync(db, documentId);
         var formJDate = doc.DocTypeCode == "FORM_J" ? doc.DocDate : (DateOnly?)null;
+        // A bill with a bilty takes the freight vouchers its bilty posted along with it.
+        var biltyBillNo = await db.Bilties.AnyAsync(b => b.DocumentId == documentId) ? doc.DocNo : null;
         db.Documents.Remove(doc);  // cascade removes children
         await db.SaveChangesAsync();
         await tx.CommitAsync();
 
         if (formJDate.HasValue)
             await RegenerateFormJCashBookAsync(documentId, formJDate.Value);
+        if (biltyBillNo is not null) await DeleteBiltyFreightVouchersAsync(biltyBillNo);
     }
 
     /// <summary>

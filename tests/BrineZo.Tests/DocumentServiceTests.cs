@@ -287,4 +287,26 @@ public sealed class DocumentServiceTests : IDisposable
         Assert.Equal(0m, doc.CommissionAmount);
         Assert.Equal(11800m, doc.GrandTotal);
     }
+
+    [Fact]
+    public async Task DeletingABill_RemovesTheFreightVouchersItsBiltyPosted()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.Add(new Setting { Key = "opt.transfer_freight_to_party", Value = "1" });
+            db.SaveChanges();
+        }
+        var id = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = Day, PartyId = AddParty("Ram Traders"),
+            Lines = [new() { ItemId = AddItem("Wheat"), Bags = 1, Qty = 1, Rate = 100 }],
+        });
+        await docs.SaveBiltyAsync(id, System.Text.Json.JsonSerializer.Serialize(new Bilty { TotalFreight = "500", AdvancePaid = "200" }));
+        Assert.Equal(2, Read(db => db.Documents.Count(d => d.LinkedDocNo == "SB-1")));
+
+        await docs.DeleteAsync(id);
+
+        Assert.Equal(0, Read(db => db.Documents.Count()));
+        Assert.Equal(0, Read(db => db.LedgerEntries.Count()));
+    }
 }
