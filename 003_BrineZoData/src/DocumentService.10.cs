@@ -30,7 +30,8 @@ public partial class DocumentService
         var rows = await db.Documents.AsNoTracking()
                            .Include(d => d.Charges)
                            .Where(d => d.PartyId == partyId && d.Status == 0 && codes.Contains(d.DocTypeCode) &&
-                                       d.DocDate <= upTo && (excludeDocId == null || d.Id != excludeDocId))
+                                       d.DocDate <= upTo && (excludeDocId == null || d.Id != excludeDocId) &&
+                                       (excludeDocId == null || d.DocDate < upTo || d.Id < excludeDocId))
                            .Select(d => new
                            {
                                d.CommissionAmount,

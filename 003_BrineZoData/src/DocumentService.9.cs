@@ -10,13 +10,15 @@ public partial class DocumentService
     private static async Task<TdsBase> ComputePriorExpenseTdsBaseAsync(BrineZoDbContext db, DateOnly upTo, long? partyId, long selfId, TdsConfig? cfg)
     {
         // Returns a zero base when withholding is off or no party is given. The base covers
-        // earlier active expense documents of this party up to and including the date. selfId is
-        // left out so a document never counts toward its own base.
+        // earlier active expense documents of this party up to and including the date; on that
+        // date only those saved before this one. selfId is left out so a document never counts
+        // toward its own base.
         if (cfg is null || !cfg.Enabled || partyId is not { } pid) return TdsBase.Zero;
         var codes = DocTypes.All.Values.Where(c => c.SupportsExpenseTds).Select(c => c.Code).ToList();
         var grouped = await db.Documents.AsNoTracking()
             .Where(d => d.PartyId == pid && d.Status == 0
-                        && codes.Contains(d.DocTypeCode) && d.DocDate <= upTo && d.Id != selfId)
+                        && codes.Contains(d.DocTypeCode) && d.DocDate <= upTo && d.Id != selfId
+                        && (selfId == 0 || d.DocDate < upTo || d.Id < selfId))
             .Select(d => new { d.CommissionAmount, Charges = d.Charges.Select(c => new { c.ChargeTypeId, c.Amount }).ToList() })
             .ToListAsync();
         if (grouped.Count == 0) return TdsBase.Zero;

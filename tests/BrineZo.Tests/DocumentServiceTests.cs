@@ -309,4 +309,32 @@ public sealed class DocumentServiceTests : IDisposable
         Assert.Equal(0, Read(db => db.Documents.Count()));
         Assert.Equal(0, Read(db => db.LedgerEntries.Count()));
     }
+
+    [Fact]
+    public async Task ResavingTheFirstOfTwoSameDayBills_KeepsItsExpenseTds()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            foreach (var (key, value) in new[] { ("tds.enabled", "1"), ("tds.labour.enabled", "1"), ("tds.labour.threshold", "15000"), ("tds.labour.rate", "1") })
+            {
+                var row = db.Settings.FirstOrDefault(s => s.Key == key);
+                if (row is null) db.Settings.Add(new Setting { Key = key, Value = value }); else row.Value = value;
+            }
+            db.SaveChanges();
+        }
+        var labour = Read(db => db.ChargeTypes.Single(c => c.Code == "LABOUR").Id);
+        var bill = new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = Day, PartyId = AddParty("Grain Supplier", "Sundry Creditors"),
+            Lines = [new() { ItemId = AddItem("Wheat"), Bags = 10, Qty = 10, Rate = 1000 }],
+            Charges = [new() { ChargeTypeId = labour, FixedAmount = 10000m, CalcBasis = ChargeCalcBasis.Fixed }],
+        };
+        var first = await docs.SaveNewAsync(bill);
+        await docs.SaveNewAsync(bill);   // crosses the 15,000 threshold: TDS on the whole 20,000
+
+        await docs.UpdateAsync(first, bill);
+
+        Assert.Equal(0m, (await docs.GetAsync(first)).TdsAmount);
+        Assert.Equal(0m, (await docs.GetPartyTdsBaseAsync(bill.PartyId!.Value, Day, first)).Labour);
+    }
 }
