@@ -227,6 +227,8 @@ public partial class DocumentService
             doc.JournalLines.Clear();
             doc.LedgerEntries.Clear();
             doc.StockMoves.Clear();
+            // A day cancelled from the list is posted again by entering it anew.
+            doc.Status = DocumentStatus.Posted;
         }
 
         await SaveDocumentAsync(db, cfg, doc, input);

@@ -337,4 +337,19 @@ public sealed class DocumentServiceTests : IDisposable
         Assert.Equal(0m, (await docs.GetAsync(first)).TdsAmount);
         Assert.Equal(0m, (await docs.GetPartyTdsBaseAsync(bill.PartyId!.Value, Day, first)).Labour);
     }
+
+    [Fact]
+    public async Task CashBookDay_CancelledFromTheList_ThenEnteredAgain_IsPostedInTheDayBook()
+    {
+        var partyAccount = Read(db => db.Parties.Single(p => p.Id == AddParty("Shyam & Co")).AccountId);
+        DocumentInput Day_(decimal amount) => new()
+            { DocTypeCode = "CASH_BOOK", DocDate = Day, VoucherLines = [new() { AccountId = partyAccount, Amount = amount }] };
+        await docs.CancelAsync(await docs.SaveCashBookAsync(Day_(100m)), "Cancelled from list");
+
+        await docs.SaveCashBookAsync(Day_(70m));
+
+        Assert.Equal("Posted", Assert.Single(await docs.GetListAsync("CASH_BOOK")).Status);
+        var dayBook = await new ReportService(factory).DayBookAsync(Day, Day);
+        Assert.Contains(dayBook.Rows, r => r.GetValueOrDefault("dr_amount") == "70.00");
+    }
 }
