@@ -16,7 +16,7 @@ public partial class ReportService
         // together.
         var cat = await db.DocumentLines.AsNoTracking()
             .Include(l => l.Item).Include(l => l.FarmerParty).Include(l => l.BuyerParty)
-            .Join(db.Documents, l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
+            .Join(db.Documents.Include(d => d.Party), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
             .Where(x => x.d.DocTypeCode == "FORM_J" && x.d.Status == 0 && x.d.DocDate >= from && x.d.DocDate <= to)
             .OrderBy(x => x.d.DocDate).ThenBy(x => x.d.Id).ThenBy(x => x.l.LineNo).ToListAsync();
 

@@ -348,6 +348,15 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task DheriWiseStock_NamesTheFormsFarmer()
+    {
+        await Save(new() { DocTypeCode = "FORM_J", DocDate = SaleDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 2, Qty = 2, Rate = 90, BuyerPartyId = ram }] });
+
+        var row = Assert.Single((await reports.DheriWiseStockAsync(SaleDay, SaleDay)).Rows);
+        Assert.Equal(("Kisan Supplier", "Ram Traders"), (row["farmer"], row["purchaser"]));
+    }
+
+    [Fact]
     public async Task TagPrint_ListsTheFormILines()
     {
         await Save(new() { DocTypeCode = "FORM_I_CR", DocDate = SaleDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 2, Qty = 2, Rate = 90, FormINo = "F-7" }] });
