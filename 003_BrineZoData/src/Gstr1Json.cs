@@ -17,13 +17,10 @@ public static class Gstr1Json
     private static decimal R(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
 
     /// <summary>
-    /// Each row carries exactly one item, numbered 1, holding a single rate; cess is always written
-    /// as zero.
+    /// One item per rate row of a document, numbered from 1; cess is always written as zero.
     /// </summary>
-    private static object Itms(decimal taxable, decimal rate, decimal ig, decimal cg, decimal sg) => new[]
-    {
-        new { num = 1, itm_det = new { txval = R(taxable), rt = R(rate), iamt = R(ig), camt = R(cg), samt = R(sg), csamt = 0m } },
-    };
+    private static object Itms(IEnumerable<Gstr1Invoice> rows) => rows.Select((x, i) =>
+        new { num = i + 1, itm_det = new { txval = R(x.Taxable), rt = R(x.Rate), iamt = R(x.Igst), camt = R(x.Cgst), samt = R(x.Sgst), csamt = 0m } }).ToArray();
 
     /// <summary>
     /// Sections with no rows are left out of the root altogether, so they never appear as empty
@@ -43,10 +40,10 @@ public static class Gstr1Json
         var b2b = g.B2b.GroupBy(x => x.Ctin).Select(grp => new
         {
             ctin = grp.Key,
-            inv = grp.Select(x => new
+            inv = grp.DistinctBy(x => x.InvNo).Select(x => new
             {
                 inum = x.InvNo, idt = D(x.InvDate), val = R(x.InvVal), pos = x.Pos, rchrg = "N", inv_typ = "R",
-                itms = Itms(x.Taxable, x.Rate, x.Igst, x.Cgst, x.Sgst),
+                itms = Itms(grp.Where(y => y.InvNo == x.InvNo)),
             }).ToList(),
         }).ToList();
         if (b2b.Count > 0) root["b2b"] = b2b;
@@ -55,10 +52,10 @@ public static class Gstr1Json
         var b2cl = g.B2cl.GroupBy(x => x.Pos).Select(grp => new
         {
             pos = grp.Key,
-            inv = grp.Select(x => new
+            inv = grp.DistinctBy(x => x.InvNo).Select(x => new
             {
                 inum = x.InvNo, idt = D(x.InvDate), val = R(x.InvVal),
-                itms = Itms(x.Taxable, x.Rate, x.Igst, x.Cgst, x.Sgst),
+                itms = Itms(grp.Where(y => y.InvNo == x.InvNo)),
             }).ToList(),
         }).ToList();
         if (b2cl.Count > 0) root["b2cl"] = b2cl;
@@ -75,20 +72,20 @@ public static class Gstr1Json
         var cdnr = g.Cdnr.GroupBy(x => x.Ctin).Select(grp => new
         {
             ctin = grp.Key,
-            nt = grp.Select(x => new
+            nt = grp.DistinctBy(x => x.InvNo).Select(x => new
             {
                 ntty = x.NoteType, nt_num = x.InvNo, nt_dt = D(x.InvDate), val = R(x.InvVal), pos = x.Pos,
                 rchrg = "N", inv_typ = "R",
-                itms = Itms(x.Taxable, x.Rate, x.Igst, x.Cgst, x.Sgst),
+                itms = Itms(grp.Where(y => y.InvNo == x.InvNo)),
             }).ToList(),
         }).ToList();
         if (cdnr.Count > 0) root["cdnr"] = cdnr;
 
         // cdnur — unregistered credit/debit notes.
-        var cdnur = g.Cdnur.Select(x => new
+        var cdnur = g.Cdnur.DistinctBy(x => x.InvNo).Select(x => new
         {
             typ = "B2CL", ntty = x.NoteType, nt_num = x.InvNo, nt_dt = D(x.InvDate), val = R(x.InvVal), pos = x.Pos,
-            itms = Itms(x.Taxable, x.Rate, x.Igst, x.Cgst, x.Sgst),
+            itms = Itms(g.Cdnur.Where(y => y.InvNo == x.InvNo)),
         }).ToList();
         if (cdnur.Count > 0) root["cdnur"] = cdnur;
 

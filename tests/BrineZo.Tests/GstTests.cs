@@ -343,4 +343,20 @@ public sealed class GstTests : IDisposable
         var row = Assert.Single(await reports.SaleFormIAsync(["FORM_I_DR"], From, To));
         Assert.Equal((1000m, 30m, 50m, 1080m), (row.Amount, row.Labour, row.Tax, row.Net));
     }
+
+    [Fact]
+    public async Task Gstr1Json_WritesATwoRateBillAsOneInvoiceWithAnItemPerRate()
+    {
+        var twelve = Line(wheat, 10, 100);
+        (twelve.CgstRate, twelve.SgstRate) = (6m, 6m);
+        Save("SALE_BILL", ram, null, twelve, Line(rice, 5, 200));
+
+        var g = await reports.Gstr1BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+        using var json = System.Text.Json.JsonDocument.Parse(Gstr1Json.Build(g));
+
+        var inv = json.RootElement.GetProperty("b2b")[0].GetProperty("inv");
+        Assert.Equal(2, inv.GetArrayLength());
+        Assert.Equal([(1, 12m, 1000m), (2, 5m, 1000m)], inv[1].GetProperty("itms").EnumerateArray()
+            .Select(i => (i.GetProperty("num").GetInt32(), i.GetProperty("itm_det").GetProperty("rt").GetDecimal(), i.GetProperty("itm_det").GetProperty("txval").GetDecimal())));
+    }
 }
