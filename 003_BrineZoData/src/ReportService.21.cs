@@ -136,7 +136,7 @@ public partial class ReportService
                 // Documents outside the twelve months are dropped rather than stretching the
                 // array.
                 if (idx >= 0 && idx < 12)
-                    months[idx] += d.DocTypeCode is "CREDIT_NOTE" or "DEBIT_NOTE" ? -d.GrandTotal : d.GrandTotal;
+                    months[idx] += NoteSign(d.DocTypeCode) * d.GrandTotal;
             }
             return months.Select((v, i) => new MonthPoint(fyStart.AddMonths(i).ToString("MMM"), MoneyMath.Round2(v))).ToList();
         }

@@ -157,7 +157,8 @@ public partial class ReportService
     /// <summary>
     /// Notes carry a negative sign so they reduce the register totals.
     /// </summary>
-    internal static decimal NoteSign(Document d) => d.DocTypeCode is "CREDIT_NOTE" or "DEBIT_NOTE" ? -1m : 1m;
+    internal static decimal NoteSign(Document d) => NoteSign(d.DocTypeCode);
+    internal static decimal NoteSign(string docTypeCode) => docTypeCode is "CREDIT_NOTE" or "DEBIT_NOTE" ? -1m : 1m;
 
     /// <summary>Sort key for a GSTIN; blanks sort last.</summary>
     internal static string GstinSortKey(string gstin) => string.IsNullOrWhiteSpace(gstin) ? "\uFFFF" : gstin.Trim().ToUpperInvariant();
