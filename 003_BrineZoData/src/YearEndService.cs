@@ -36,7 +36,7 @@ public static class YearEndService
 
         await using var src = await source.CreateDbContextAsync();
         await using var dst = await target.CreateDbContextAsync();
-        if (options.Settings && fresh) await CopySettingsAsync(src, dst, nextStartYear, log);
+        if (fresh) await CopySettingsAsync(src, dst, nextStartYear, options.Settings, log);
 
         var stock = await ClosingStockAsync(src);
         var docs = new DocumentService(target);
@@ -127,17 +127,24 @@ public static class YearEndService
             }).ToList();
     }
 
-    /// <summary>The settings, each form's due days, the user's charge heads the new book lacks (on its ledgers of the
-    /// same names) and each form's default charges (matched by charge code).</summary>
-    private static async Task CopySettingsAsync(BrineZoDbContext src, BrineZoDbContext dst, int nextStartYear, Action<string> log)
+    /// <summary>The company's own details always; with <paramref name="all"/> also the other settings, each form's due days,
+    /// the user's charge heads the new book lacks (on its ledgers of the same names) and each form's default charges
+    /// (matched by charge code).</summary>
+    private static async Task CopySettingsAsync(BrineZoDbContext src, BrineZoDbContext dst, int nextStartYear, bool all, Action<string> log)
     {
         var mine = await dst.Settings.ToDictionaryAsync(s => s.Key);
-        foreach (var s in await src.Settings.AsNoTracking().Where(s => !s.Key.StartsWith("patch.")).ToListAsync())
+        foreach (var s in await src.Settings.AsNoTracking().Where(s => !s.Key.StartsWith("patch.") && (all || s.Key.StartsWith("company."))).ToListAsync())
         {
             // The new book begins on its own 1 April, not on the closed year's.
             var value = s.Key == Domain.Entities.SettingKeys.CompanyStartDate ? $"{nextStartYear}-04-01" : s.Value;
             if (mine.TryGetValue(s.Key, out var row)) row.Value = value;
             else dst.Settings.Add(new Domain.Entities.Setting { Key = s.Key, Value = value });
+        }
+        if (!all)
+        {
+            await dst.SaveChangesAsync();
+            log("Company details carried forward.");
+            return;
         }
         var forms = await dst.FormSettings.ToDictionaryAsync(f => f.DocTypeCode);
         foreach (var f in await src.FormSettings.AsNoTracking().ToListAsync())

@@ -364,4 +364,21 @@ public sealed class MasterTests : IDisposable
         var book = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options);
         Assert.Equal("2026-04-01", await new MasterService(book).GetSettingAsync(SettingKeys.CompanyStartDate));
     }
+
+    [Fact]
+    public async Task YearEnd_WithSettingsUnticked_StillCarriesTheCompanysOwnDetails()
+    {
+        var src = new MasterService(NewBook("2025"));
+        await src.SaveSettingAsync(SettingKeys.CompanyName, "Ganesh Agro");   // as the Company Information screen saves them
+        await src.SaveSettingAsync(SettingKeys.CompanyGstin, "08AAACG1234F1Z5");
+        await src.SaveSettingAsync(SettingKeys.BillingDueDays, "45");
+        var next = Path.Combine(dir, "2026", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(next)!);
+        await YearEndService.CarryForwardAsync(Path.Combine(dir, "2025", BackupService.DbFileName), next, 2026, new YearEndOptions { Settings = false }, _ => { });
+
+        var after = new MasterService(new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options));
+        Assert.Equal("Ganesh Agro", await after.GetSettingAsync(SettingKeys.CompanyName));
+        Assert.Equal("08AAACG1234F1Z5", await after.GetSettingAsync(SettingKeys.CompanyGstin));
+        Assert.NotEqual("45", await after.GetSettingAsync(SettingKeys.BillingDueDays));   // the box still decides the rest
+    }
 }
