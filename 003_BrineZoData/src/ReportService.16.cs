@@ -28,7 +28,7 @@ public partial class ReportService
             .OrderBy(e => e.EntryDate).ThenBy(e => e.DocumentId).ThenBy(e => e.EntryNo).ToListAsync();
 
         var cashDocIds = rows.Where(r => cashIds.Contains(r.AccountId)).Select(r => r.DocumentId).ToHashSet();
-        var contra = rows.Where(r => !cashIds.Contains(r.AccountId)).ToList();
+        var contra = rows.Where(r => cashDocIds.Contains(r.DocumentId) && !cashIds.Contains(r.AccountId)).ToList();
 
         // build set of cash-book doc IDs
         var cashDocList = cashDocIds.ToList();

@@ -123,6 +123,15 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task CashBook_ListsOnlyTheDaysCashMoved_NotCreditBills()
+    {
+        var r = await reports.CashBookAsync(FyStart, ReceiptDay);
+
+        Assert.Equal(["12/06/2025"], r.Rows.Where(x => x.ContainsKey("__banner")).Select(x => x["__banner"]));
+        Assert.Contains(r.Rows, row => row.GetValueOrDefault("cr_particulars") == "Ram Traders" && row["cr_amount"] == "100.00");
+    }
+
+    [Fact]
     public async Task StockBalance_AfterAPurchaseAndASale()
     {
         var r = await reports.StockBalanceAsync(ReceiptDay);
