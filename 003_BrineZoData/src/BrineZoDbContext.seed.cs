@@ -123,8 +123,8 @@ public static void EnsureSeeded(BrineZoDbContext db, int? fyStartYear = null)
                 AddCharge("BARDANA", "Bardana", ChargeCalcBasis.PerQty, 0m, null);
                 AddCharge("BONUS", "Bonus", ChargeCalcBasis.PerQty, 0m, null);
 
-                // measurement units: quintal is defined in kg
-                var quintal = new Unit { Name = "Quintal", ConversionOp = ConversionOp.Multiply,
+                // measurement units: quintal is defined in kg (bags × kg per bag ÷ 100)
+                var quintal = new Unit { Name = "Quintal", ConversionOp = ConversionOp.Divide,
                         ConversionFactor = 100m, UqcCode = "QTL" };
                 var kg = new Unit { Name = "Kg", ConversionOp = ConversionOp.Multiply, ConversionFactor = 1m, UqcCode = "KGS" };
                 var tray = new Unit { Name = "Pcs/Nos", ConversionOp = ConversionOp.Multiply, ConversionFactor = 1m, UqcCode = "PCS" };   // a plain piece/tray count

@@ -107,6 +107,15 @@ public static void EnsureSystemAccounts(BrineZoDbContext db)
 		db.SaveChanges();
 	}
 
+	// An older bootstrap multiplied a quintal's kg by 100 (20 bags of 50 kg read 100,000 quintals);
+	// a quintal is the kg divided by 100.
+	var quintal = db.Units.FirstOrDefault(u => u.Name == "Quintal" && u.ConversionOp == ConversionOp.Multiply && u.ConversionFactor == 100m);
+	if(quintal is not null)
+	{
+		quintal.ConversionOp = ConversionOp.Divide;
+		db.SaveChanges();
+	}
+
 	// Tags an untagged ledger of the same name, or adds a new ledger under a free name.
 	void EnsureTagged(string name, string tag, Func<AccountGroup> group, string kind = "SYSTEM")
 	{

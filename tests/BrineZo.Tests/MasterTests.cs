@@ -87,6 +87,17 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task QuintalCommodity_TwentyBagsOfFiftyKg_EnterAsTenQuintals()
+    {
+        var f = NewBook();
+        var masters = new MasterService(f);
+        var item = await masters.SaveItemAsync(new Item { Name = "Wheat", UnitId = await UnitIdAsync(f), DefaultPackQty = 50m });
+
+        var unit = (await masters.GetItemsAsync()).Single(i => i.Id == item.Id).Unit;
+        Assert.Equal(10m, BrineZo.Domain.Engines.DocumentCalculator.ComputeQty(20m, 50m, unit.ConversionOp, unit.ConversionFactor, 0m));
+    }
+
+    [Fact]
     public async Task AccountGroups_NewOneTakesItsParentsNature_BuiltInOnesCannotBeDeletedOrRenamed()
     {
         var masters = new MasterService(NewBook());
