@@ -86,8 +86,10 @@ public static class Migrator
         var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(companyDir));
 
         log($"Migrating {name} {fy} ({mode}) into {dataRoot}");
-        var number = EnsureCompany(dataRoot, name, startYear, log);
+        var company = EnsureCompany(dataRoot, name, startYear, log);
+        var number = company.Number;
         var dbPath = Path.Combine(dataRoot, number, $"{startYear}{startYear + 1}", DbFile);
+        var fresh = !File.Exists(dbPath);
         var factory = OpenYear(dbPath, startYear);
         var masters = new MasterService(factory);
         var documents = new DocumentService(factory);
@@ -96,7 +98,15 @@ public static class Migrator
 
         using var legacy = new LegacyDb(mdb);
         log("Reading " + mdb + " with " + LegacyDb.Working);
-        var settings = new Dictionary<string, string> { [SettingKeys.CompanyName] = name };
+        var settings = new Dictionary<string, string> { [SettingKeys.CompanyName] = company.Name };
+        // A new year's book is seeded with the program's sample company details; as from the Create
+        // Company form left blank, the migrated year has none of them and starts on its 1 April.
+        if (fresh)
+        {
+            foreach (var key in new[] { SettingKeys.CompanyAddress, SettingKeys.CompanyCity, SettingKeys.CompanyGstin, SettingKeys.CompanyPhone })
+                settings[key] = "";
+            settings[SettingKeys.CompanyStartDate] = $"{startYear}-04-01";
+        }
         if (legacy.HasTable("COLOPTION") && legacy.Rows("COLOPTION").FirstOrDefault() is { } opt)
         {
             foreach (var (column, key) in Options)
@@ -180,7 +190,7 @@ public static class Migrator
 
     /// <summary>The company of this name under dataRoot, or a new one with the next number (MT10001
     /// on); the year is added to its list and made current when it is the newest.</summary>
-    static string EnsureCompany(string dataRoot, string name, int startYear, Action<string> log)
+    static CompanyInfo EnsureCompany(string dataRoot, string name, int startYear, Action<string> log)
     {
         Directory.CreateDirectory(dataRoot);
         var infos = new List<CompanyInfo>();
@@ -213,6 +223,6 @@ public static class Migrator
         Directory.CreateDirectory(Path.Combine(dataRoot, info.Number));
         File.WriteAllText(Path.Combine(dataRoot, info.Number, "company.json"),
             JsonSerializer.Serialize(info, new JsonSerializerOptions { WriteIndented = true }));
-        return info.Number;
+        return info;
     }
 }
