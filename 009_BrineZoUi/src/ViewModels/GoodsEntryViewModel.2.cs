@@ -373,7 +373,9 @@ public partial class GoodsEntryViewModel : ObservableObject
             cvm.SelectedChargeType = ct;
             cvm.Basis = ChargeBasis.ToLabel(c.CalcBasis);
             cvm.Rate = c.Rate;
-            if (c.CalcBasis == ChargeCalcBasis.Fixed) cvm.FixedAmount = c.Amount;
+            // A row priced by a typed amount (rate 0) keeps it on a % / per-unit / per-qty basis too;
+            // a commodity-slab row is worked out again from its lines.
+            if (c.CalcBasis == ChargeCalcBasis.Fixed || (c.Rate == 0 && c.CalcBasis != ChargeCalcBasis.CommoditySlab)) cvm.FixedAmount = c.Amount;
             cvm.CgstRate = c.CgstRate; cvm.SgstRate = c.SgstRate; cvm.IgstRate = c.IgstRate;
             cvm.Updating = false;
             Charges.Add(cvm);
