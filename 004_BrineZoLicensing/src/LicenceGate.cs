@@ -25,7 +25,7 @@ public static class LicenceGate
         // stored. A null entryDate passes this check.
         if (trial && entryDate is { } tday && tday.Month != TrialMonth)
             return $"This entry is dated {D(tday)}. The free trial allows entries dated 1 April to 30 April only " +
-                   $"(01-04-{tday.Year} to 30-04-{tday.Year}).\n\n" +
+                   $"({D(TrialWindow(FyStartOf(tday)).First)} to {D(TrialWindow(FyStartOf(tday)).Last)}).\n\n" +
                    "Everything else - reports, printing, export - works on the whole year.\n\n" +
                    "To work on every date, buy a licence at www.lorridex.com.";
 

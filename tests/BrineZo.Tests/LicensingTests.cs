@@ -141,6 +141,14 @@ public class LicensingTests
     }
 
     [Fact]
+    public void Trial_refusal_of_a_January_entry_names_the_April_of_its_own_financial_year()
+    {
+        var reason = LicenceGate.Reason(null, null, new DateOnly(2026, 2, 1), new DateOnly(2026, 1, 15), trial: true);
+        Assert.Contains("(01-04-2025 to 30-04-2025)", reason);
+        Assert.Equal(new DateOnly(2025, 4, 30), LicenceGate.LastEntryDate(null, null, true, new DateOnly(2025, 4, 1), new DateOnly(2026, 2, 1)));
+    }
+
+    [Fact]
     public void Master_reset_refuses_a_made_up_code()
     {
         var machine = MasterReset.MachineCode();
