@@ -186,7 +186,7 @@ public partial class ActivationWindow : Window
 
         // Surrender / Re-check only mean anything while there is a licence to talk about.
         _manageable = check.License is not null
-            && check.State is LicenseState.Valid or LicenseState.Revoked or LicenseState.Expired or LicenseState.Released;
+            && check.State is LicenseState.Valid or LicenseState.Revoked or LicenseState.Expired or LicenseState.Released or LicenseState.CheckOverdue;
         var manage = _manageable ? Visibility.Visible : Visibility.Collapsed;
         SurrenderBtn.Visibility = manage;
         CheckNowBtn.Visibility = manage;
