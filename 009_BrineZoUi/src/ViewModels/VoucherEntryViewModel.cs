@@ -317,21 +317,21 @@ public partial class VoucherEntryViewModel : ObservableObject
     }
 
     /// <summary>After-entry balance for every line: the voucher's amounts on that account,
-    /// signed by the party side (subtracted on the debit side), added to the balance before.</summary>
+    /// signed by the side the lines post to (subtracted on the credit side), added to the balance before.</summary>
     private void RefreshAfterFigures()
     {
-        // A debit party side subtracts the voucher's amounts from the balance before, and a credit
-        // party side adds them.
-        decimal sign = Config.PartySide == PartySide.Debit ? -1m : 1m;
+        // A receipt credits its lines, so it subtracts the voucher's amounts from the balance
+        // before; a payment or contra debits them and adds them.
+        decimal sign = Config.PartySide == PartySide.Credit ? -1m : 1m;
         foreach (var l in Lines)
         {
             // A line with no fetched balance or no saved account must not keep an after-figure
             // left over from an earlier account.
             if (!(l.HasBalance && l.SelectedAccount is { Id: > 0 } acc)) { l.BalanceAfterText = ""; continue; }
             // Every line on the same account gets the same after-figure, because the amounts of
-            // all lines posting to that account are summed. For example, with the party side on
-            // Debit the sign is -1; two lines of 300 and 200 on one account give -500, so a
-            // balance before of 1,000 shows 500 after. A net of zero leaves the after-figure
+            // all lines posting to that account are summed. For example, on a receipt the sign is
+            // -1; two lines of 300 and 200 on one account give -500, so a balance before of
+            // 1,000 Dr shows 500 Dr after. A net of zero leaves the after-figure
             // blank.
             decimal drop = MoneyMath.Round2(sign * Lines.Where(x => x.SelectedAccount?.Id == acc.Id).Sum(x => x.Amount));
             l.BalanceAfterText = drop == 0 ? "" : LedgerBalance.Text(MoneyMath.Round2(l.BalanceBefore + drop));
