@@ -295,6 +295,9 @@ public static class PdfExporter
             ShowFormIDetail = s.GetValueOrDefault("bill.template.form_i_detail") == "1",
             AmountInWords = doc.GrandTotal > 0 ? BrineZo.Domain.Engines.AmountInWords.ToRupees(doc.GrandTotal) : "",
         };
+        // The GST bill prints its amount in words in the totals' left tail.
+        model.TotalsTailLeftLabel = "Amount Chargeable (in words)";
+        model.TotalsTailLeftValue = model.AmountInWords;
 
         // ---- Lines ------------------------------------------------------------
         model.Lines.AddRange(doc.Lines.OrderBy(l => l.LineNo).Select(l => new DocumentPrintModel.LineRow
