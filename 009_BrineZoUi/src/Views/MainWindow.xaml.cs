@@ -101,4 +101,7 @@ public partial class MainWindow : Window
     private void Help_Click(object sender, RoutedEventArgs e) => new HelpDialog { Owner = this }.ShowDialog();
 
     private void Shortcuts_Click(object sender, RoutedEventArgs e) => new ShortcutsDialog { Owner = this }.ShowDialog();
+
+    /// <summary>The licence window for a licensed copy: its status, Renew, Surrender and Check with Server.</summary>
+    private void Licence_Click(object sender, RoutedEventArgs e) => new ActivationWindow { Owner = this }.ShowDialog();
 }
