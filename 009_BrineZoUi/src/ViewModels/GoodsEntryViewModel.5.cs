@@ -122,10 +122,10 @@ public partial class GoodsEntryViewModel
                 var name = charges.FirstOrDefault(x => x.Item2.ChargeTypeId == ch.Input.ChargeTypeId).Item1?.SelectedChargeType?.Name ?? ch.Input.ChargeCode;
                 rows.Add(CalcDetailRow.Row(name,
                     CalcDetailBuilder.Working(ch.Input.CalcBasis, ch.Input.Rate, calc.GoodsTotal, calc.TotalQty, calc.TotalBags, ch.Amount), ch.Amount));
-                // Per-item-qty charges get one breakdown row per goods line. LABOUR rows use bags
+                // "As per Commodity" charges get one breakdown row per goods line. LABOUR rows use bags
                 // and qty; any other code is a levy, with HRDF using the HRDF slab and everything
                 // else using the market-fee slab.
-                if (ch.Input.CalcBasis == ChargeCalcBasis.PerQty)
+                if (ch.Input.CalcBasis == ChargeCalcBasis.CommoditySlab)
                 {
                     for (var m = 0; m < calc.Lines.Count; m++)
                     {
