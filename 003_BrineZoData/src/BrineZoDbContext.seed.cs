@@ -229,6 +229,7 @@ public static void EnsureSeeded(BrineZoDbContext db, int? fyStartYear = null)
                         new Setting { Key = "tds.other.rate", Value = "0" },
                         new Setting { Key = "tcs.enabled", Value = "0" },
                         new Setting { Key = "tcs.threshold", Value = "0" },
+                        new Setting { Key = "opt.commodity_group_system", Value = "1" },
                         new Setting { Key = "stock.valuation_method", Value = "AVERAGE" });
 
                 db.SaveChanges();

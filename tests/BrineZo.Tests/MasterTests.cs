@@ -87,6 +87,18 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task NewBook_CommodityFormOffersItsGroups_TheGroupSystemIsSeededOn()
+    {
+        var f = NewBook();
+        var masters = new MasterService(f);
+        await masters.SaveItemAsync(new Item { Name = "Wheat", UnitId = await UnitIdAsync(f), ItemGroup = "Grains" });
+
+        // As the Commodity screen asks: the group list is offered only when the setting reads "1".
+        var groupOn = await masters.GetSettingAsync(SettingKeys.OptCommodityGroupSystem) == "1";
+        Assert.Equal(["Grains"], groupOn ? await masters.GetItemGroupsAsync() : []);
+    }
+
+    [Fact]
     public async Task QuintalCommodity_TwentyBagsOfFiftyKg_EnterAsTenQuintals()
     {
         var f = NewBook();
