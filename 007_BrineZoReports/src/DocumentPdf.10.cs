@@ -23,7 +23,7 @@ public static partial class DocumentPdf
 
     public const decimal MaxPrintOffsetMm = 25m;
 
-    private static readonly float[] GoodsColumns = { 0.7f, 2.15f, 0.9f, 1.05f, 1f, 0.85f, 1.3f, 1.3f, 2.05f };
+    private static readonly float[] GoodsColumns = { 0.7f, 1.95f, 0.9f, 1.05f, 1f, 0.85f, 1.3f, 1.5f, 2.05f };
 
     private static void StockJournalContent(PageDescriptor page, DocumentPrintModel m)
     {

@@ -123,6 +123,22 @@ public class DocumentPdfTests
         File.Delete(path);
     }
 
+    [Fact]
+    public void Sale_bill_prints_a_five_figure_rate_unwrapped()
+    {
+        // As the Ui's PdfExporter fills a plain sale bill: jeera at 24500.00 a quintal.
+        var m = new DocumentPrintModel
+        {
+            CompanyName = "ACME TRADERS", DocNo = "SB-7", DocDate = "10-06-2025", PartyName = "Ram Lal & Sons",
+            Lines = [new() { Item = "Jeera", Hsn = "0909", Bags = "50", Qty = "25.5", Unit = "QTL", Rate = "24500.00", Amount = "624750.00" }],
+            TotalBags = "50", TotalQty = "25.5", GoodsTotal = "624750.00", GrandTotal = "624750.00"
+        };
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        Assert.Contains("24500.00", Text(path));
+        File.Delete(path);
+    }
+
     [Theory]
     [InlineData("multitax"), InlineData("memo"), InlineData("challan"), InlineData("formi"), InlineData("formj")]
     public void Two_line_bill_prints_firm_party_number_lines_and_total_on_one_page(string layout)
