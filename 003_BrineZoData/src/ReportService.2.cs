@@ -25,6 +25,8 @@ public partial class ReportService {
             .Where(c => c.Kind == DocKind.Goods && c.PartySide != PartySide.None && !c.IsCashDoc)
             .Select(c => c.Code).ToHashSet();
         var formDueDays = await db.FormSettings.AsNoTracking().ToDictionaryAsync(f => f.DocTypeCode, f => f.DueDays);
+        // A form with no setting of its own takes the book's billing.due_days, as a bill saved on it does.
+        int.TryParse(await db.Settings.AsNoTracking().Where(s => s.Key == "billing.due_days").Select(s => s.Value).FirstOrDefaultAsync(), out var bookDueDays);
         var docs = await db.Documents.Include(d => d.Party)
             .Where(d => d.Status == DocumentStatus.Posted && billTypes.Contains(d.DocTypeCode))
             .ToListAsync();
@@ -32,10 +34,10 @@ public partial class ReportService {
         foreach (var d in docs)
         {
             // The party's own due days take precedence when positive; otherwise the form setting
-            // applies, and 0 if the form has none.
+            // applies, and the book's due days if the form has none.
             int days = d.Party is { DefaultDueDays: > 0 }
                 ? d.Party.DefaultDueDays
-                : (formDueDays.TryGetValue(d.DocTypeCode, out var fd) ? fd : 0);
+                : (formDueDays.TryGetValue(d.DocTypeCode, out var fd) ? fd : bookDueDays);
             var due = BrineZo.Domain.Engines.DueDateMath.Due(d.DocDate, days, basis360);
             // Only documents whose due date actually changes are counted, so the return value is
             // the number updated, not the number scanned.

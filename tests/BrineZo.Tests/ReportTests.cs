@@ -185,6 +185,21 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task ConvertDueDates_AFormWithNoDueDaysOfItsOwn_KeepsTheBooksDueDays()
+    {
+        var id = await new DocumentService(factory).SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "SALE_MULTITAX", DocDate = SaleDay, PartyId = ram,
+            Lines = [new() { ItemId = wheat, Bags = 1, Qty = 1, Rate = 150 }],
+        });
+
+        await reports.ConvertDueDatesAsync(false);
+
+        using var db = factory.CreateDbContext();
+        Assert.Equal(new DateOnly(2025, 6, 25), db.Documents.Single(d => d.Id == id).DueDate);   // 10 June + the book's 15 days, as saved
+    }
+
+    [Fact]
     public async Task TradingAccount_AndBalanceSheet_AgreeOnTheProfit()
     {
         var trading = await reports.TradingProfitLossAsync(FyStart, ReceiptDay);
