@@ -474,6 +474,6 @@ public partial class GoodsEntryViewModel : ObservableObject
     /// <summary>
     /// Unlike OptionOnAsync, printing on save defaults to on: only "0" turns it off.
     /// </summary>
-    private async Task<bool> PrintOnSaveAsync() => (await AppServices.Masters.GetSettingAsync(SettingKeys.PrintOnSave(Config.SeriesCode))) != "0";
+    private async Task<bool> PrintOnSaveAsync() => (await AppServices.Masters.GetSettingAsync(SettingKeys.PrintOnSave(Series.Code ?? Config.SeriesCode))) != "0";
 
 }
