@@ -25,6 +25,9 @@ public partial class ReportService
             .Select(a => new { a.Id, a.Name, a.AccountGroupId })
             .ToListAsync();
         var byId = accounts.ToDictionary(a => a.Id);
+        // A chosen group takes in its sub-groups, as the Filtered Trial Balance does.
+        var wanted = groupId is > 0
+            ? GroupTree.WithDescendants(await db.AccountGroups.AsNoTracking().ToListAsync(), groupId.Value) : null;
 
         // Compute Dr/Cr per account
         var creditRows = new List<(string Name, decimal Amount, long Id)>();  // net credit balances
@@ -36,7 +39,7 @@ public partial class ReportService
             if (!byId.TryGetValue(b.AccountId, out var acc)) continue;
             // A group filter of null or 0 means every group. Entries are still summed for all
             // accounts, and filtering happens only here, after the query.
-            if (groupId.HasValue && groupId != 0 && acc.AccountGroupId != groupId) continue;
+            if (wanted != null && !(acc.AccountGroupId is long g && wanted.Contains(g))) continue;
             // Only the net balance is shown. Dr 500 and Cr 800 gives one credit row of 300. An
             // account that nets to exactly zero appears on neither side.
             var net = b.Dr - b.Cr;

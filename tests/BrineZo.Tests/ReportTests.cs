@@ -83,6 +83,14 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task TrialBalance_AParentGroupFilter_TakesInItsSubGroups()
+    {
+        var assets = await reports.TrialBalanceAsync(ReceiptDay, GroupId("Current Assets"));
+
+        Assert.Contains(assets.Rows, r => r.GetValueOrDefault("dr_particulars") == "Ram Traders");
+    }
+
+    [Fact]
     public async Task PartyLedger_ShowsOpeningEntriesAndRunningBalance()
     {
         var r = await reports.LedgerAsync(AccountOf(ram), ReceiptDay, ReceiptDay, false);
