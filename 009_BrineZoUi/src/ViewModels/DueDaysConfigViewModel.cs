@@ -34,8 +34,9 @@ public partial class DueDaysConfigViewModel : ObservableObject
         MonthDays30 = await AppServices.Masters.GetSettingAsync("opt.due_month_basis") == "30";
 
         // Keyed by document code, so a duplicate code in saved settings throws here. A form with
-        // no saved row shows 0 due days.
+        // no saved row shows the book's due days, which its bills take.
         var saved = (await AppServices.Config.GetFormSettingsAsync()).ToDictionary(s => s.DocTypeCode);
+        int.TryParse(await AppServices.Masters.GetSettingAsync("billing.due_days"), out var bookDueDays);
         DueDaysRows.Clear();
 
         // Only documents where a credit / due period actually applies get a row
@@ -48,7 +49,7 @@ public partial class DueDaysConfigViewModel : ObservableObject
             {
                 DocTypeCode = t.Code,
                 FormName = t.Name,
-                DueDays = saved.TryGetValue(t.Code, out var s) ? s.DueDays : 0
+                DueDays = saved.TryGetValue(t.Code, out var s) ? s.DueDays : bookDueDays
             });
         }
     }
