@@ -45,6 +45,7 @@ public partial class ReportService
                                    : (registered ? ret.Nil.IntraReg : ret.Nil.IntraUnreg);
                 nilRow.NilRated += split.NilRated * NoteSign(d);
                 nilRow.Exempt += split.Exempt * NoteSign(d);
+                nilRow.NonGst += split.NonGst * NoteSign(d);
 
                 // Tax rows by combined rate: IGST at its own rate, CGST and SGST at twice theirs.
                 var byRate = d.Taxes.Where(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst)

@@ -273,18 +273,18 @@ public partial class ReportService
         string companyGstin, string companyStateCode)
         => await GstrBuildAsync(from, to, companyGstin, companyStateCode, Gstr2PurchaseTypes, inward: true);
 
-    /// <summary>Splits a bill's taxable value into nil/exempt/taxable in
+    /// <summary>Splits a bill's taxable value into nil/exempt/non-GST/taxable in
     /// proportion to each line's amount, by the item's GST nature. Anything
     /// left unexplained stays taxable.</summary>
-    private static (decimal NilRated, decimal Taxable, decimal Exempt) SplitNilByNature(
+    private static (decimal NilRated, decimal Taxable, decimal Exempt, decimal NonGst) SplitNilByNature(
         Document d, decimal taxable)
     {
-        decimal nil = 0, taxed = 0, exempt = 0;
+        decimal nil = 0, taxed = 0, exempt = 0, nonGst = 0;
         var gross = d.Lines.Sum(l => l.Amount);
         // A document with no lines, or with line amounts summing to zero or less, cannot be
         // apportioned. The whole value is returned as taxable, which also avoids a division by
         // zero.
-        if (gross <= 0) return (0, taxable, 0);
+        if (gross <= 0) return (0, taxable, 0, 0);
         foreach (var l in d.Lines)
         {
             // Each line takes the share of the bill's taxable value given by its amount. For
@@ -294,7 +294,8 @@ public partial class ReportService
             // default branch and counts as taxable.
             switch (l.Item?.GstNature)
             {
-                case "Non-GST": exempt += v; break;
+                case "Non-GST": nonGst += v; break;
+                case "Exempt": exempt += v; break;
                 case "Nil-Rated": nil += v; break;
                 default: taxed += v; break;
             }
@@ -302,8 +303,8 @@ public partial class ReportService
         // Worked example: a taxable value of 100 over three equal lines gives 33.33 each, which
         // sums to 99.99. The 0.01 left over lands in taxed, so the three parts always add back to
         // exactly the taxable value.
-        taxed += taxable - (nil + taxed + exempt); // rounding remainder stays taxable
-        return (nil, taxed, exempt);
+        taxed += taxable - (nil + taxed + exempt + nonGst); // rounding remainder stays taxable
+        return (nil, taxed, exempt, nonGst);
     }
 
     private async Task<Gstr1Return> GstrBuildAsync(DateOnly from, DateOnly to, string companyGstin,

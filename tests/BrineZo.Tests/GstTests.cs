@@ -68,6 +68,25 @@ public sealed class GstTests : IDisposable
     private static decimal MoneyOf(string s) => decimal.Parse(s, System.Globalization.NumberStyles.Number);
 
     [Fact]
+    public async Task Gstr1Summary_PutsExemptAndNonGstGoodsInTable8_NotB2b()
+    {
+        var maize = TestBooks.AddItem(factory, "Maize");
+        var petrol = TestBooks.AddItem(factory, "Petrol");
+        using (var db = factory.CreateDbContext())
+        {
+            db.Items.Single(i => i.Id == maize).GstNature = "Exempt";
+            db.Items.Single(i => i.Id == petrol).GstNature = "Non-GST";
+            db.SaveChanges();
+        }
+        Save("SALE_BILL", ram, null, new DocLineDto { ItemId = maize, Qty = 3, Rate = 100 }, new DocLineDto { ItemId = petrol, Qty = 1, Rate = 50 });
+
+        var rows = (await reports.Gstr1SummaryAsync(From, To, "", "06")).Rows;
+
+        Assert.Equal("1", rows.Single(r => r[ReportResult.TaxTag] == "B2B")["count"]);
+        Assert.Equal(("300.00", "50.00"), (rows.Single(r => r[ReportResult.TaxTag] == "EXEMPT")["taxable"], rows.Single(r => r[ReportResult.TaxTag] == "NONGST")["taxable"]));
+    }
+
+    [Fact]
     public async Task GstrSectionDetail_ListsTheTableOfTheClickedSection()
     {
         var sales = await reports.GstrSectionDetailAsync(From, To, "", "06", false, "B2B");
