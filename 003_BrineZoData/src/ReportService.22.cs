@@ -145,15 +145,16 @@ public partial class ReportService
             var lines = d.Lines.OrderBy(l => l.LineNo).ToList();
             var gross = lines.Sum(l => l.Amount);
             decimal other = d.ChargesTotal + d.CommissionAmount, tax = d.TaxTotal, net = d.GrandTotal;
+            decimal billOther = other, billTax = tax, billNet = net;
             for (int i = 0; i < lines.Count; i++)
             {
                 var l = lines[i];
                 var last = i == lines.Count - 1;
                 decimal share = gross == 0 ? (last ? 1 : 0) : l.Amount / gross;
                 // Each share is rounded; the last line takes what is left, so the bill adds up.
-                decimal o = last ? other : MoneyMath.Round2(other * share);
-                decimal t = last ? tax : MoneyMath.Round2(tax * share);
-                decimal n = last ? net : MoneyMath.Round2(net * share);
+                decimal o = last ? other : MoneyMath.Round2(billOther * share);
+                decimal t = last ? tax : MoneyMath.Round2(billTax * share);
+                decimal n = last ? net : MoneyMath.Round2(billNet * share);
                 other -= o; tax -= t; net -= n;
                 var rate = l.IgstRate > 0 ? l.IgstRate : l.CgstRate + l.SgstRate;
                 // A purchase line's purchaser is its buyer (none: bought on the firm's own account);

@@ -299,6 +299,18 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task SaleRegisterDetail_EachLineOfAThreeLineBillTakesItsOwnShare()
+    {
+        await Save(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram,
+            Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }, new() { ItemId = wheat, Qty = 2, Rate = 100 }, new() { ItemId = wheat, Qty = 3, Rate = 100 }],
+        });
+        var rows = await reports.SaleRegisterDetailAsync(false, ReceiptDay, ReceiptDay, null, false);
+        Assert.Equal([100m, 200m, 300m], rows.Select(x => x.Net));
+    }
+
+    [Fact]
     public async Task Gstr1_ShowsEachGstHeadsOwnRate()
     {
         await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100, CgstRate = 2.5m, SgstRate = 2.5m }] });
