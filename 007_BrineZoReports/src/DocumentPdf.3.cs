@@ -180,6 +180,8 @@ public static partial class DocumentPdf
             {
                 Masthead(head, m, h =>
                 {
+                    if (copyLabel != "")
+                        h.Item().AlignRight().Text(copyLabel).SemiBold().FontSize(8).FontColor(Colors.Grey.Darken2);
                     h.Item().PaddingTop(6).AlignCenter().Text(m.CompanyName).Bold().FontSize(17);
                     // The address line appears only when one of address, city, district or state
                     // is set. A pincode alone, with every other part empty, prints no address.

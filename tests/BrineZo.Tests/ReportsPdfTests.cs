@@ -124,6 +124,16 @@ public class DocumentPdfTests
     }
 
     [Fact]
+    public void Gst_sale_bill_copies_carry_their_copy_label()
+    {
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(SaleBill(), path, ["ORIGINAL FOR RECIPIENT", "DUPLICATE FOR TRANSPORTER"]);
+        using (var pdf = PdfDocument.Open(path))
+            Assert.Contains("DUPLICATE FOR TRANSPORTER", string.Join(" ", pdf.GetPage(2).GetWords().Select(w => w.Text)));
+        File.Delete(path);
+    }
+
+    [Fact]
     public void Sale_bill_prints_a_five_figure_rate_unwrapped()
     {
         // As the Ui's PdfExporter fills a plain sale bill: jeera at 24500.00 a quintal.
