@@ -19,7 +19,8 @@ public partial class ReportService
 
         // Only ownership 0 moves up to and including the date count toward quantity and rate.
         var moves = await db.StockMoves.AsNoTracking().Where(m => m.MoveDate <= asOn && (int)m.Ownership == 0)
-            .Select(m => new { m.ItemId, m.Direction, m.Qty, m.Amount, m.Rate, m.IsOpening, m.MoveDate, m.Id }).ToListAsync();
+            .Select(m => new { m.ItemId, m.Direction, m.Qty, m.Amount, m.Rate, m.IsOpening, m.MoveDate, m.Id,
+                Code = db.Documents.Where(d => d.Id == m.DocumentId).Select(d => d.DocTypeCode).FirstOrDefault() }).ToListAsync();
         var items = await db.Items.AsNoTracking().Include(i => i.Unit).ToDictionaryAsync(i => i.Id);
 
         var r = new ReportResult { Title = "Closing Stock Valuation", SubTitle = $"As on {Date(asOn)}   ·   {StockValuationMethods.Label(method)}",
@@ -50,9 +51,10 @@ public partial class ReportService
             // Average includes opening stock and ignores sales, e.g. 10 @ 50 opening plus 10 @ 60
             // bought gives 55.00 whatever was sold.
             var avgRate = inQty > 0 ? MoneyMath.Round2(ins.Sum(m => m.Amount) / inQty) : 0m;
-            // Latest purchase by date, with Id breaking ties on the same day; opening entries are
-            // excluded, and an item with no purchases falls back to the average rate.
-            var lastRate = purchased.OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
+            // Latest purchase by date, with Id breaking ties on the same day; opening entries and
+            // sales returns (credit notes) are excluded, and an item with no purchases falls back to
+            // the average rate.
+            var lastRate = purchased.Where(m => m.Code != DocTypes.CreditNote).OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
             var rate = method switch
             {
                 "LAST_PURCHASE" => lastRate,

@@ -151,6 +151,16 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task ClosingStock_LastPurchaseRate_IsNotASalesReturnsRate()
+    {
+        await Save(new() { DocTypeCode = "CREDIT_NOTE", SubType = "RETURN", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 150 }] });
+
+        var r = await reports.ClosingStockValuationAsync(ReceiptDay, "LAST_PURCHASE");
+
+        Assert.Equal(("100.00", "700.00"), (r.Rows.Single()["rate"], r.Totals["value"]));
+    }
+
+    [Fact]
     public async Task DueBalance_ListsABillOnceItsDueDatePasses()
     {
         // The purchase takes the form's default due days; the sale was given 20-06-2025.
