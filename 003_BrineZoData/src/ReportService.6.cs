@@ -199,10 +199,10 @@ public partial class ReportService
                 });
             }
             res.Totals["docno"] = docs.Count + " bills";
-            res.Totals["taxable"] = MoneyZ(docs.Sum(d => GstTaxableValue(d)));
-            res.Totals["igst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Igst)));
-            res.Totals["cgst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Cgst)));
-            res.Totals["sgst"] = MoneyZ(docs.Sum(d => Tax(d, TaxType.Sgst)));
+            res.Totals["taxable"] = MoneyZ(docs.Sum(d => TotalSign(d) * GstTaxableValue(d)));
+            res.Totals["igst"] = MoneyZ(docs.Sum(d => TotalSign(d) * Tax(d, TaxType.Igst)));
+            res.Totals["cgst"] = MoneyZ(docs.Sum(d => TotalSign(d) * Tax(d, TaxType.Cgst)));
+            res.Totals["sgst"] = MoneyZ(docs.Sum(d => TotalSign(d) * Tax(d, TaxType.Sgst)));
             // In bill-by-bill mode the total column holds the outstanding sum, not the sum of
             // grand totals, and the "(o/s)" suffix marks this.
             res.Totals["total"] = MoneyZ(outstanding) + " (o/s)";
@@ -216,7 +216,8 @@ public partial class ReportService
             var igstRate = TaxRate(d, TaxType.Igst) > 0 ? TaxRate(d, TaxType.Igst) : 0m;
             // Each rate column shows its own head's rate (2.5 and 2.5 on a 5% bill); a zero rate
             // prints blank.
-            taxTotal += taxable; cgstTotal += Tax(d, TaxType.Cgst); sgstTotal += Tax(d, TaxType.Sgst); igstTotal += Tax(d, TaxType.Igst);
+            var sign = TotalSign(d);
+            taxTotal += sign * taxable; cgstTotal += sign * Tax(d, TaxType.Cgst); sgstTotal += sign * Tax(d, TaxType.Sgst); igstTotal += sign * Tax(d, TaxType.Igst);
             res.Rows.Add(new Dictionary<string, string>
             {
                 ["date"] = Date(d.DocDate), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),
@@ -237,6 +238,10 @@ public partial class ReportService
         res.Totals["igst"] = MoneyZ(igstTotal);
         return res;
     }
+
+    /// <summary>How a listed document counts in a GST register's totals: a cancelled one not at
+    /// all, a credit / debit note against the bills of its side.</summary>
+    private static decimal TotalSign(Document d) => d.Status == DocumentStatus.Cancelled ? 0m : NoteSign(d);
 
     /// <summary>Taxable value = goods ± (charges + commission), the sign taken
     /// from the document type's ChargesReduceParty setting.</summary>

@@ -300,6 +300,17 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1Register_TotalsNetASalesReturnAndLeaveOutACancelledBill()
+    {
+        Save("CREDIT_NOTE", ram, null, Line(wheat, 2, 100));
+        await docs.CancelAsync(Save("SALE_BILL", ram, null, Line(wheat, 7, 100)), "wrong party");
+
+        var r = await reports.Gstr1Async(From, To);
+
+        Assert.Equal(("1,800.00", "45.00", "45.00"), (r.Totals["taxable"], r.Totals["cgst"], r.Totals["sgst"]));
+    }
+
+    [Fact]
     public async Task TdsOnSale_TaxesAPartyOverTheLimit_InTheStatementAndItsDetail()
     {
         Set(("tds.enabled", "1"), ("tds.sale.enabled", "1"), ("tds.sale.threshold", "1000"), ("tds.sale.rate", "0.1"));
