@@ -17,6 +17,7 @@ public partial class CashBookEntryViewModel : ObservableObject
     private bool loading;
     private long? dayDocumentId;
     private DateOnly? blankedAfterSaveFor;
+    private string? otherAccountDay;    // the cash/bank account this date's saved entry is on, when not the chosen one
 
     /// <summary>True when the date just saved has been cleared, so the screen
     /// no longer shows that day's entries. Saving now would erase them.</summary>
@@ -244,6 +245,10 @@ public partial class CashBookEntryViewModel : ObservableObject
             // The day's document is only treated as this account's when its cash account matches;
             // otherwise the sheet opens empty and balances are not adjusted for it.
             dayDocumentId = existing?.CashAccountId == SelectedCashAccount.Id ? existing.Id : null;
+            // A date holds one Cash Book entry, so saving this sheet would replace one kept on
+            // another account.
+            otherAccountDay = existing is { Status: DocumentStatus.Posted } && dayDocumentId is null
+                ? CashAccounts.FirstOrDefault(a => a.Id == existing.CashAccountId)?.Name ?? "another account" : null;
             MigratedNote = dayDocumentId is not null &&
                            (existing?.Narration?.Contains("(migrated)", StringComparison.OrdinalIgnoreCase) ?? false)
                 ? "Migrated from Mandi Tally 9.0" : "";
@@ -367,6 +372,14 @@ public partial class CashBookEntryViewModel : ObservableObject
             // Declining reloads the saved lines so they can be added to; the typed lines on screen
             // are discarded.
             if (replace != MessageBoxResult.Yes) { await LoadDayAsync(); return; }
+        }
+        if (otherAccountDay is not null)
+        {
+            MessageBox.Show($"{DocDate:dd/MM/yyyy} already has a Cash Book entry on {otherAccountDay}, and a day holds " +
+                "one Cash Book entry - saving here would replace it.\n\n" +
+                $"Pick {otherAccountDay} to add to that day, or enter these as Receipt / Payment vouchers.",
+                "Cash Book", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
         }
         IsBusy = true;
         try
