@@ -93,7 +93,10 @@ public partial class ReportService
             {
                 m.Id, m.MoveDate, m.Direction, m.Bags, m.Qty, DocId = d.Id, d.DocNo, d.DocTypeCode,
                 Party = d.Party != null ? d.Party.Name : "",
-                Dheri = db.DocumentLines.Where(l => l.Id == m.DocumentLineId).Select(l => l.StackNo).FirstOrDefault() ?? "",
+                // A move keeps no line id, so its line is the document's line of the same item,
+                // quantity and bags.
+                Dheri = db.DocumentLines.Where(l => l.DocumentId == m.DocumentId && l.ItemId == m.ItemId && l.Qty == m.Qty && l.Bags == m.Bags)
+                    .Select(l => l.StackNo).FirstOrDefault() ?? "",
             })
             .OrderBy(x => x.MoveDate).ThenBy(x => x.Id).ToListAsync();
 

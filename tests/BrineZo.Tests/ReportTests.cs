@@ -294,6 +294,17 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task StockDetail_DheriWise_GroupsEachLineUnderItsStack()
+    {
+        await Save(new() { DocTypeCode = "PURCHASE_BILL", DocDate = ReceiptDay, PartyId = kisan,
+            Lines = [new() { ItemId = wheat, Bags = 2, Qty = 2, Rate = 100, StackNo = "D-1" }, new() { ItemId = wheat, Bags = 3, Qty = 3, Rate = 100, StackNo = "D-2" }] });
+
+        var r = await reports.StockDetailAsync(wheat, ReceiptDay, ReceiptDay, "dheri");
+
+        Assert.Equal(["D-1 - Total", "D-2 - Total"], r.Rows.Where(x => x.Kind == "Sub").Select(x => x.Party));
+    }
+
+    [Fact]
     public async Task SaleRegisterDetail_LinesOfABillAddUpToItsTotal_AndTheAccountFilterNarrows()
     {
         await Save(new DocumentInput
