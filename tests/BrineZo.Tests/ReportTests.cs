@@ -332,6 +332,18 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task SaleRegisterDetail_ALineKeepsItsOwnGst_AnUntaxedLineShowsNone()
+    {
+        await Save(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram,
+            Lines = [new() { ItemId = wheat, Qty = 1, Rate = 1000, CgstRate = 2.5m, SgstRate = 2.5m }, new() { ItemId = wheat, Qty = 1, Rate = 1000 }],
+        });
+        var rows = await reports.SaleRegisterDetailAsync(false, ReceiptDay, ReceiptDay, null, false);
+        Assert.Equal([(50m, 1050m), (0m, 1000m)], rows.Select(x => (x.Tax, x.Net)));
+    }
+
+    [Fact]
     public async Task Gstr1_ShowsEachGstHeadsOwnRate()
     {
         await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100, CgstRate = 2.5m, SgstRate = 2.5m }] });
