@@ -42,7 +42,7 @@ public partial class ReportService
 
         var vFilter = (vehicle ?? "").Trim();
         var gFilter = (grNo ?? "").Trim();
-        decimal hamount = 0, hbal = 0;
+        decimal hamount = 0, hadv = 0, hbal = 0;
         foreach (var row in list)
         {
             var d = row.d; var b = row.b;
@@ -57,10 +57,10 @@ public partial class ReportService
             // A TotalFreight that does not parse leaves amount at 0, so the row still appears with
             // blank amount and balance and adds nothing to the totals.
             decimal.TryParse(b.TotalFreight, out var amount);
-            // Advance is always 0 here, so balance always equals amount.
-            decimal adv = 0;
+            // The bilty's advance comes off the freight to leave the balance.
+            decimal.TryParse(b.AdvancePaid, out var adv);
             decimal advBalance = amount - adv;
-            hamount += amount; hbal += advBalance;
+            hamount += amount; hadv += adv; hbal += advBalance;
 
             r.Rows.Add(new Dictionary<string, string>
             {
@@ -73,13 +73,14 @@ public partial class ReportService
                 ["qty"] = b.Quantity ?? "",
                 ["rate"] = b.FreightRate ?? "",
                 ["amount"] = amount == 0 ? "" : amount.ToString("N2"),
-                ["advance"] = "",
+                ["advance"] = adv == 0 ? "" : adv.ToString("N2"),
                 ["balance"] = advBalance == 0 ? "" : advBalance.ToString("N2"),
                 ["__docid"] = d.Id.ToString(),
                 ["__doctype"] = d.DocTypeCode
             });
         }
         r.Totals["amount"] = MoneyZ(hamount);
+        r.Totals["advance"] = MoneyZ(hadv);
         r.Totals["balance"] = MoneyZ(hbal);
         return r;
     }

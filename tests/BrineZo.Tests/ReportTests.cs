@@ -395,6 +395,16 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task FreightRegister_TakesTheBiltysAdvanceOffTheFreight()
+    {
+        var bill = await Save(new() { DocTypeCode = "SALE_BILL", DocDate = SaleDay, PartyId = ram, Lines = [new() { ItemId = wheat, Bags = 1, Qty = 1, Rate = 150 }] });
+        await new DocumentService(factory).SaveBiltyAsync(bill, System.Text.Json.JsonSerializer.Serialize(new Bilty { TotalFreight = "1600", AdvancePaid = "600" }));
+
+        var row = Assert.Single((await reports.FreightRegisterAsync(FyStart, SaleDay, null, null, null)).Rows);
+        Assert.Equal(("1,600.00", "600.00", "1,000.00"), (row["amount"], row["advance"], row["balance"]));
+    }
+
+    [Fact]
     public async Task InwardOutwardRegister_ListsTheChosenSide()
     {
         await Save(new() { DocTypeCode = "INWARD", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Bags = 3, Qty = 3 }] });
