@@ -51,10 +51,10 @@ public partial class ReportService
             // Average includes opening stock and ignores sales, e.g. 10 @ 50 opening plus 10 @ 60
             // bought gives 55.00 whatever was sold.
             var avgRate = inQty > 0 ? MoneyMath.Round2(ins.Sum(m => m.Amount) / inQty) : 0m;
-            // Latest purchase by date, with Id breaking ties on the same day; opening entries and
-            // sales returns (credit notes) are excluded, and an item with no purchases falls back to
-            // the average rate.
-            var lastRate = purchased.Where(m => m.Code != DocTypes.CreditNote).OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
+            // Latest purchase by date, with Id breaking ties on the same day; only documents posted
+            // to purchases count (not opening entries, sales returns, inward challans or stock
+            // journals), and an item with no purchases falls back to the average rate.
+            var lastRate = purchased.Where(m => DocTypes.All.GetValueOrDefault(m.Code ?? "")?.GoodsTag == "PURCHASES").OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
             var rate = method switch
             {
                 "LAST_PURCHASE" => lastRate,

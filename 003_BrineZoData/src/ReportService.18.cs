@@ -22,16 +22,16 @@ public partial class ReportService
         foreach (var group in moves.GroupBy(m => m.ItemId))
         {
             var inwards = group.Where(m => m.Direction == StockDirection.In).ToList();
-            var purchases = inwards.Where(m => !m.IsOpening && m.Code != DocTypes.CreditNote).ToList();
+            var purchases = inwards.Where(m => !m.IsOpening && DocTypes.All.GetValueOrDefault(m.Code ?? "")?.GoodsTag == "PURCHASES").ToList();
             var balance = inwards.Sum(m => m.Qty) - group.Where(m => m.Direction == StockDirection.Out).Sum(m => m.Qty);
             if (balance == 0) continue;
             var qty = inwards.Sum(m => m.Qty);
             // Average rate uses every inward move, opening stock included, e.g. 10 units for 1000
             // and 5 for 600 give 1600 / 15 = 106.67.
             var fallback = qty > 0 ? MoneyMath.Round2(inwards.Sum(m => m.Amount) / qty) : 0m;
-            // Opening moves and sales returns (credit notes) never count as purchases; among
-            // purchases on the same date the highest Id wins, and with no purchase the average rate
-            // is used.
+            // Only documents posted to purchases count (not opening moves, sales returns, inward
+            // challans or stock journals); among purchases on the same date the highest Id wins,
+            // and with no purchase the average rate is used.
             var lastRate = purchases.OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate
                 ?? fallback;
             var rate = method switch

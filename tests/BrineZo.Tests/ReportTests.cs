@@ -161,6 +161,16 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task ClosingStock_LastPurchaseRate_IsNotAnInwardChallansBlankRate()
+    {
+        await Save(new() { DocTypeCode = "INWARD", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1 }] });
+
+        var r = await reports.ClosingStockValuationAsync(ReceiptDay, "LAST_PURCHASE");
+
+        Assert.Equal(("100.00", "700.00"), (r.Rows.Single()["rate"], r.Totals["value"]));
+    }
+
+    [Fact]
     public async Task DueBalance_ListsABillOnceItsDueDatePasses()
     {
         // The purchase takes the form's default due days; the sale was given 20-06-2025.
