@@ -462,8 +462,6 @@ public static partial class DocumentPdf
                 if (m.Boxes is { Count: > 0 })
                     sub = sub.PaddingLeft(3)
                         .BorderBottom(3).BorderLeft(3).BorderRight(3).BorderColor(black);
-                else
-                    sub = sub.PaddingLeft(4);
                 sub.Table(it =>
                 {
                     it.ColumnsDefinition(c =>
@@ -480,7 +478,6 @@ public static partial class DocumentPdf
                         c.ConstantColumn(wRate);
                         c.ConstantColumn(wAmount);
                     });
-                    it.Cell().PaddingVertical(4).Text("");
                     // In box mode, the item name is repeated in the subtotal only when the block's
                     // first real line has a stack or batch number.
                     string firstName = m.Boxes is { Count: > 0 }
@@ -500,11 +497,10 @@ public static partial class DocumentPdf
                         && block.Lines.Where(l => !l.IsSubtotalRow).ToList() is { Count: > 1 } batches
                         && batches.All(l => !string.IsNullOrWhiteSpace(l.Rate) && l.Rate != block.Lines[subStart].Rate)
                             ? "" : block.Name;
-                    it.Cell().PaddingVertical(4).PaddingLeft(4).AlignCenter()
-                        .Text(boxTotal).FontSize(10).Bold();
-                    it.Cell().ColumnSpan(leading - 1 + (uint)(showExtra ? 2 : 1))
-                        .PaddingVertical(4).PaddingLeft(4).Text(firstName).FontSize(GoodsCell);
-                    if (showParty) it.Cell().PaddingVertical(4);
+                    // The name takes the serial and leading columns, so the totals fall under their
+                    // own headings.
+                    it.Cell().ColumnSpan(leading).PaddingVertical(4).PaddingLeft(4)
+                        .Text(Join(" ", boxTotal, firstName)).FontSize(10).Bold();
                     it.Cell().PaddingVertical(4).AlignCenter()
                         .Text(block.Bags).FontSize(GoodsCell);
                     it.Cell().PaddingVertical(4);
@@ -513,6 +509,7 @@ public static partial class DocumentPdf
                             .Text(block.Extra).FontSize(GoodsCell);
                     it.Cell().PaddingVertical(4).AlignCenter()
                         .Text(block.Qty + " " + block.Unit).FontSize(GoodsCell);
+                    it.Cell().PaddingVertical(4);
                     it.Cell().PaddingVertical(4)
                         .AlignRight().Text(block.Amount).FontSize(GoodsCell);
                 });
@@ -577,8 +574,7 @@ public static partial class DocumentPdf
                 // Same gaps and rail spans as the filled total band.
                 t.Cell().BorderLeft(3).BorderColor(black).PaddingTop(6).PaddingBottom(17.5f)
                     .AlignCenter().Text("Total").Bold();
-                t.Cell().ColumnSpan(leading - 1).PaddingTop(6).PaddingBottom(17.5f).Text("");
-                if (showParty) t.Cell().PaddingTop(6).PaddingBottom(17.5f).Text("");
+                if (leading > 1) t.Cell().ColumnSpan(leading - 1).PaddingTop(6).PaddingBottom(17.5f).Text("");
                 t.Cell().PaddingTop(6).PaddingBottom(17.5f).AlignCenter()
                     .Text(m.TotalBags).Bold();
                 t.Cell().PaddingTop(6).PaddingBottom(17.5f).Text("");

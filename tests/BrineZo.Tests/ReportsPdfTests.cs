@@ -134,6 +134,23 @@ public class DocumentPdfTests
     }
 
     [Fact]
+    public void Packing_list_prints_each_item_total_under_its_own_heading()
+    {
+        var m = SaleBill();
+        m.PackingList = true;
+        m.Lines.Add(new() { Item = "Wheat", Hsn = "1001", Bags = "6", Qty = "300", Unit = "KG", Rate = "25.00", Amount = "7500.00", LineTotal = "7500.00" });
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        using (var pdf = PdfDocument.Open(path))
+        {
+            var words = pdf.GetPage(2).GetWords().ToList();
+            // Wheat's 5000.00 and 7500.00 total 12500.00, right-aligned in the Amount column.
+            Assert.Equal(words.Single(w => w.Text == "7500.00").BoundingBox.Right, words.Single(w => w.Text == "12500.00").BoundingBox.Right, 1);
+        }
+        File.Delete(path);
+    }
+
+    [Fact]
     public void Sale_bill_prints_a_five_figure_rate_unwrapped()
     {
         // As the Ui's PdfExporter fills a plain sale bill: jeera at 24500.00 a quintal.
