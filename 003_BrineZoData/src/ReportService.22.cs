@@ -129,8 +129,8 @@ public partial class ReportService
     {
         string[] types = commission
             ? purchase ? [DocTypes.FormJ, DocTypes.FormICredit] : [DocTypes.FormIDebit]
-            : purchase ? ["PURCHASE_BILL", "PURCHASE_BILL_GST", "PURCHASE_MEMO", "FORM_I_CR", "FORM_J", "RECEIVE_TRANSFER"]
-                       : ["SALE_BILL", "SALE_BILL_GST", "SALE_MEMO", "FORM_I_DR", "TRANSFER_CHALLAN"];
+            : purchase ? ["PURCHASE_BILL", "PURCHASE_MULTITAX", "PURCHASE_BILL_GST", "PURCHASE_MEMO", "FORM_I_CR", "FORM_J", "RECEIVE_TRANSFER"]
+                       : ["SALE_BILL", "SALE_MULTITAX", "SALE_BILL_GST", "SALE_MEMO", "FORM_I_DR", "TRANSFER_CHALLAN"];
         await using var db = await factory.CreateDbContextAsync();
         var docs = await Docs(db).AsNoTracking().Include(d => d.Party)
             .Include(d => d.Lines).ThenInclude(l => l.Item)

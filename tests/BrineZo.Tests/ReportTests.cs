@@ -354,6 +354,15 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task SaleRegisterDetail_ListsAMultiTaxSaleBill()
+    {
+        await Save(new DocumentInput { DocTypeCode = "SALE_MULTITAX", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 2, Rate = 100 }] });
+
+        var row = Assert.Single(await reports.SaleRegisterDetailAsync(false, ReceiptDay, ReceiptDay, null, false));
+        Assert.Equal(("SALE_MULTITAX", 200m), (row.DocTypeCode, row.Net));
+    }
+
+    [Fact]
     public async Task Gstr1_ShowsEachGstHeadsOwnRate()
     {
         await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100, CgstRate = 2.5m, SgstRate = 2.5m }] });
