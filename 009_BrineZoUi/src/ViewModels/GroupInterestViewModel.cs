@@ -14,6 +14,7 @@ namespace BrineZo.Ui.ViewModels;
 public partial class GroupInterestViewModel : ObservableObject
 {
     private readonly MainViewModel _main;
+    private int _interestDays = 365;
 
     public GroupInterestViewModel(MainViewModel main, bool condition = false)
     {
@@ -98,6 +99,9 @@ public partial class GroupInterestViewModel : ObservableObject
                 var s = setRate.ToString("0.##");
                 Rate = s; RateCr = s; RateDr = s; OpeningRate = s;
             }
+            // The same year of days as the party's interest detail, so a drilled-in row agrees.
+            int.TryParse(defaultRate.GetValueOrDefault("opt.interest_days", "365"), out _interestDays);
+            if (_interestDays <= 0) _interestDays = 365;
         }
         catch (Exception ex)
         {
@@ -146,7 +150,7 @@ public partial class GroupInterestViewModel : ObservableObject
                 ChosenGroups(), DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate),
                 DateOnly.FromDateTime(OnDate),
                 rateCr, rateDr, opening,
-                basis360: Basis360, daysBasis365: 365,
+                basis360: Basis360, daysBasis365: _interestDays,
                 addLastDay: AddLastDay, applyCondition: Condition);
             // TDS on interest (194A) applies to every row when 194A is on.
             var tds = TdsConfig.FromSettings(await AppServices.Masters.GetSettingsAsync());
