@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace BrineZo.Ui.ViewModels;
 
 /// <summary>
-/// The Configuration hub: opens the configuration screens (expenses, due days, number series, TDS, app folders)
+/// The Configuration hub: opens the configuration screens (expenses, due days, options, number series, TDS, app folders)
 /// inside itself and the settings dialogs (email, print layout, report font, cheque layout) over
 /// the window, and on close returns to the screen that opened it.
 /// </summary>
@@ -46,6 +46,14 @@ public partial class ConfigViewModel : ObservableObject
     {
         if (MainViewModel.Blocks("duedaysconfig")) return Task.CompletedTask;
         var vm = new DueDaysConfigViewModel(main) { OnClose = BackToList };
+        Page = vm;
+        return vm.InitializeAsync();
+    }
+
+    [RelayCommand]
+    private Task OpenOptionsAsync()
+    {
+        var vm = new OptionsConfigViewModel(main) { OnClose = BackToList };
         Page = vm;
         return vm.InitializeAsync();
     }
