@@ -8,7 +8,8 @@ public partial class ReportService
     /// <summary>
     /// Sorts posted documents into the GSTR-1 tables: registered parties to B2B (notes to CDNR),
     /// unregistered inter-state invoices above <see cref="Gstr1B2clThreshold"/> to B2CL, other
-    /// unregistered invoices summed into B2CS, unregistered notes to CDNUR, and the nil, exempt and
+    /// unregistered invoices summed into B2CS net of intra-state unregistered notes (which cannot be
+    /// against a B2CL invoice), inter-state unregistered notes to CDNUR, and the nil, exempt and
     /// non-GST share of each bill (by its items' GST nature) to table 8. One row per (document,
     /// rate); Form-J self-invoices go to their own list.
     /// </summary>
@@ -59,11 +60,11 @@ public partial class ReportService
 
                 foreach (var r in rows)
                 {
-                    if (!note && !registered && !(inter && d.GrandTotal > Gstr1B2clThreshold))
+                    if (!registered && !(inter && (note || d.GrandTotal > Gstr1B2clThreshold)))
                     {
                         var key = (inter, pos, r.Rate);
                         if (!b2cs.TryGetValue(key, out var s)) b2cs[key] = s = new Gstr1B2cs { Inter = inter, Pos = pos, Rate = r.Rate };
-                        s.Taxable += r.Taxable; s.Igst += r.Igst; s.Cgst += r.Cgst; s.Sgst += r.Sgst;
+                        s.Taxable += r.Taxable * NoteSign(d); s.Igst += r.Igst * NoteSign(d); s.Cgst += r.Cgst * NoteSign(d); s.Sgst += r.Sgst * NoteSign(d);
                         continue;
                     }
                     var inv = new Gstr1Invoice

@@ -375,6 +375,19 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1_ASalesReturnFromAnUnregisteredLocalBuyerNetsIntoB2cs_NotCdnur()
+    {
+        var walkIn = TestBooks.AddParty(factory, "Walk In", "Sundry Debtors");
+        Save("SALE_BILL", walkIn, null, Line(rice, 4, 200));
+        Save("CREDIT_NOTE", walkIn, null, Line(rice, 1, 200));
+
+        var g = await reports.Gstr1BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+
+        Assert.Empty(g.Cdnur);
+        Assert.Equal((600m, 15m), Assert.Single(g.B2cs) is var b ? (b.Taxable, b.Cgst) : default);
+    }
+
+    [Fact]
     public async Task Gstr1Json_WritesATwoRateBillAsOneInvoiceWithAnItemPerRate()
     {
         var twelve = Line(wheat, 10, 100);
