@@ -165,6 +165,8 @@ public partial class DocumentService
             if (oldDate != input.DocDate) await RegenerateFormJCashBookAsync(documentId, oldDate, removeOnly: true);
             await RegenerateFormJCashBookAsync(documentId, input.DocDate);
         }
+        // A bill with a bilty re-posts its freight vouchers, so they follow the bill's party and date.
+        if (await GetBiltyAsync(documentId) is { } bilty) await CreateFreightVoucherIfEnabledAsync(documentId, bilty);
     }
 
     private static bool SameTdsRows(System.Collections.Generic.List<DocumentTax> existing,

@@ -311,6 +311,30 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task EditingABillsParty_MovesTheFreightItsBiltyPosted()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.Add(new Setting { Key = "opt.transfer_freight_to_party", Value = "1" });
+            db.SaveChanges();
+        }
+        var bill = new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = Day, PartyId = AddParty("Ram Traders"),
+            Lines = [new() { ItemId = AddItem("Wheat"), Bags = 1, Qty = 1, Rate = 100 }],
+        };
+        var id = await docs.SaveNewAsync(bill);
+        await docs.SaveBiltyAsync(id, System.Text.Json.JsonSerializer.Serialize(new Bilty { TotalFreight = "500" }));
+
+        bill.PartyId = AddParty("Shyam & Co");
+        await docs.UpdateAsync(id, bill);
+
+        var shyam = Read(db => db.Parties.Single(p => p.Id == bill.PartyId).AccountId);
+        Assert.Equal(600m, Read(db => db.LedgerEntries.Where(e => e.AccountId == shyam).Sum(e => e.Debit)));
+        Assert.Equal(1, Read(db => db.Documents.Count(d => d.LinkedDocNo == "SB-1")));
+    }
+
+    [Fact]
     public async Task ResavingTheFirstOfTwoSameDayBills_KeepsItsExpenseTds()
     {
         using (var db = factory.CreateDbContext())
