@@ -36,7 +36,7 @@ public partial class MasterService
         await MirrorRulesToItemAsync(db, itemId);
     }
 
-    /// <summary>Flat Item market-fee/HRDF/labour fields mirrored from the purchase-side rules, kept as a
+    /// <summary>Flat Item market-fee/HRDF/labour fields mirrored from the purchase-side rules (Purchase before Both), kept as a
     /// fallback for cross-module readers that only look at the item row (WF-TC).</summary>
     private static async Task MirrorRulesToItemAsync(BrineZoDbContext db, long itemId)
     {
@@ -49,7 +49,7 @@ public partial class MasterService
             // Only these three charge codes are mirrored onto the item row.
             var codes = await db.ChargeTypes.Where(c => c.Code == "MARKET_FEE" || c.Code == "HRDF" || c.Code == "LABOUR")
                 .ToDictionaryAsync(c => c.Id, c => c.Code);
-            var mine = await db.ItemChargeRules.Where(r => r.ItemId == itemId && r.Side == ChargeSide.Purchase).ToListAsync();
+            var mine = await db.ItemChargeRules.Where(r => r.ItemId == itemId && r.Side != ChargeSide.Sale).OrderByDescending(r => r.Side).ToListAsync();
             // A rule whose charge type is not one of the three codes, or a code with no rule,
             // yields null. The item fields then become false or 0.
             ItemChargeRule? RuleFor(string code) => mine.FirstOrDefault(r => codes.TryGetValue(r.ChargeTypeId, out var c) && c == code);

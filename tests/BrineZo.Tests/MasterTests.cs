@@ -87,6 +87,28 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task CommodityFeeOnBothSides_FormL1ShowsTheFeeThePurchaseLevied()
+    {
+        var f = NewBook();
+        var masters = new MasterService(f);
+        var kisan = TestBooks.AddParty(f, "Kisan", "Sundry Creditors");
+        long fee;
+        await using (var db = await f.CreateDbContextAsync())
+            fee = (await db.ChargeTypes.SingleAsync(c => c.Code == ChargeCodes.MarketFee)).Id;
+        // As the Commodity screen saves: the item with its form's figures, then its condition rows (Both by default).
+        var saved = await masters.SaveItemAsync(new Item { Name = "Mustard", UnitId = await UnitIdAsync(f), MarketFeeEnabled = true, MarketFeeRate = 1m });
+        await masters.SaveItemRulesAsync(saved.Id, [new ItemChargeRule { ItemId = saved.Id, ChargeTypeId = fee, Side = ChargeSide.Both, Mode = ChargeRuleMode.Slab, Pct = 1m }]);
+        await new DocumentService(f).SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = Day, PartyId = kisan,
+            Lines = [new() { ItemId = saved.Id, Bags = 10, Qty = 10, Rate = 5000 }],
+            Charges = [new() { ChargeTypeId = fee, CalcBasis = ChargeCalcBasis.CommoditySlab }],
+        });
+
+        Assert.Equal("500.00", (await new ReportService(f).FormL1Async(Day, Day)).Totals["fees"]);
+    }
+
+    [Fact]
     public async Task NewBook_CommodityFormOffersItsGroups_TheGroupSystemIsSeededOn()
     {
         var f = NewBook();
