@@ -31,9 +31,9 @@ public partial class ReportService
         var headId = await db.ChargeTypes.Where(c => c.Code == headCode).Select(c => c.Id).FirstOrDefaultAsync();
         var itemIds = lines.Select(x => x.l.ItemId).Distinct().ToList();
         var rules = await db.ItemChargeRules.AsNoTracking()
-            .Where(r => r.ChargeTypeId == headId && r.Enabled && itemIds.Contains(r.ItemId)).ToListAsync();
-        // An item may have several enabled rules. Only the one with the highest Id is applied.
-        var har = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => ChargeRuleSet.Of(g.OrderByDescending(h => h.Id).First()));
+            .Where(r => r.ChargeTypeId == headId && r.Enabled && r.Side != Domain.ChargeSide.Sale && itemIds.Contains(r.ItemId)).ToListAsync();
+        // An item may have several enabled rules. The purchase-side one is applied, as the bill levied it.
+        var har = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => ChargeRuleSet.For(g, purchaseSide: true)[headId]);
 
         var enabled = await db.Settings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == "opt.gatepass_form_i")
                       is { Value: "1" };

@@ -358,6 +358,23 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task MarketFeeIForm_TakesTheCommoditysPurchaseRate_NotItsSaleRate()
+    {
+        long fee;
+        using (var db = factory.CreateDbContext())
+            fee = db.ChargeTypes.Single(c => c.Code == "MARKET_FEE").Id;
+        await new MasterService(factory).SaveItemRulesAsync(rice, [
+            new() { ItemId = rice, ChargeTypeId = fee, Side = ChargeSide.Purchase, Mode = ChargeRuleMode.Slab, Pct = 1m },
+            new() { ItemId = rice, ChargeTypeId = fee, Side = ChargeSide.Sale, Mode = ChargeRuleMode.Slab, Pct = 2m }]);
+        var farmer = TestBooks.AddParty(factory, "Hari Farmer", "Sundry Creditors");
+        Save("FORM_I_CR", kisan, null, new DocLineDto { ItemId = rice, Bags = 5, Qty = 5, Rate = 2000, FarmerPartyId = farmer });
+
+        var r = await reports.MarketFeeIFormAsync(From, To, farmer, null, false);
+
+        Assert.Equal("100.00", r!.Totals["fee"]);
+    }
+
+    [Fact]
     public async Task SaleFormI_RowNetAddsTheBillsChargesAndTaxToTheGoods()
     {
         long labour;
