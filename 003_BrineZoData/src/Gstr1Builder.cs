@@ -40,13 +40,14 @@ public partial class ReportService
                 var pos = string.IsNullOrWhiteSpace(d.PlaceOfSupplyState) ? d.Party?.StateCode ?? companyStateCode : d.PlaceOfSupplyState.Trim();
                 bool inter = d.SupplyType == SupplyType.Inter;
                 bool note = d.DocTypeCode is "CREDIT_NOTE" or "DEBIT_NOTE";
+                var sign = NoteSign(d);
 
                 var split = SplitNilByNature(d, GstTaxableValue(d));
                 var nilRow = inter ? (registered ? ret.Nil.InterReg : ret.Nil.InterUnreg)
                                    : (registered ? ret.Nil.IntraReg : ret.Nil.IntraUnreg);
-                nilRow.NilRated += split.NilRated * NoteSign(d);
-                nilRow.Exempt += split.Exempt * NoteSign(d);
-                nilRow.NonGst += split.NonGst * NoteSign(d);
+                nilRow.NilRated += split.NilRated * sign;
+                nilRow.Exempt += split.Exempt * sign;
+                nilRow.NonGst += split.NonGst * sign;
 
                 // Tax rows by combined rate: IGST at its own rate, CGST and SGST at twice theirs.
                 var byRate = d.Taxes.Where(t => t.TaxType is TaxType.Igst or TaxType.Cgst or TaxType.Sgst)
@@ -64,7 +65,7 @@ public partial class ReportService
                     {
                         var key = (inter, pos, r.Rate);
                         if (!b2cs.TryGetValue(key, out var s)) b2cs[key] = s = new Gstr1B2cs { Inter = inter, Pos = pos, Rate = r.Rate };
-                        s.Taxable += r.Taxable * NoteSign(d); s.Igst += r.Igst * NoteSign(d); s.Cgst += r.Cgst * NoteSign(d); s.Sgst += r.Sgst * NoteSign(d);
+                        s.Taxable += r.Taxable * sign; s.Igst += r.Igst * sign; s.Cgst += r.Cgst * sign; s.Sgst += r.Sgst * sign;
                         continue;
                     }
                     var inv = new Gstr1Invoice

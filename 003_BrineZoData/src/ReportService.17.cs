@@ -54,7 +54,7 @@ public partial class ReportService
             // Latest purchase by date, with Id breaking ties on the same day; only documents posted
             // to purchases count (not opening entries, sales returns, inward challans or stock
             // journals), and an item with no purchases falls back to the average rate.
-            var lastRate = purchased.Where(m => DocTypes.All.GetValueOrDefault(m.Code ?? "")?.GoodsTag == "PURCHASES").OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
+            var lastRate = purchased.Where(m => PostsToPurchases(m.Code)).OrderByDescending(m => m.MoveDate).ThenByDescending(m => m.Id).FirstOrDefault()?.Rate ?? avgRate;
             var rate = method switch
             {
                 "LAST_PURCHASE" => lastRate,
@@ -76,4 +76,8 @@ public partial class ReportService
         return r;
     }
     #endregion
+
+    /// <summary>True for a document type posted to Purchases (bills, memos, Form I Cr, Form J, receive transfer): the
+    /// stock moves that give a last purchase rate.</summary>
+    private static bool PostsToPurchases(string? code) => DocTypes.All.GetValueOrDefault(code ?? "")?.GoodsTag == "PURCHASES";
 }

@@ -22,7 +22,7 @@ public partial class ReportService
         foreach (var group in moves.GroupBy(m => m.ItemId))
         {
             var inwards = group.Where(m => m.Direction == StockDirection.In).ToList();
-            var purchases = inwards.Where(m => !m.IsOpening && DocTypes.All.GetValueOrDefault(m.Code ?? "")?.GoodsTag == "PURCHASES").ToList();
+            var purchases = inwards.Where(m => !m.IsOpening && PostsToPurchases(m.Code)).ToList();
             var balance = inwards.Sum(m => m.Qty) - group.Where(m => m.Direction == StockDirection.Out).Sum(m => m.Qty);
             if (balance == 0) continue;
             var qty = inwards.Sum(m => m.Qty);

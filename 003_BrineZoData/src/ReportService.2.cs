@@ -26,7 +26,7 @@ public partial class ReportService {
             .Select(c => c.Code).ToHashSet();
         var formDueDays = await db.FormSettings.AsNoTracking().ToDictionaryAsync(f => f.DocTypeCode, f => f.DueDays);
         // A form with no setting of its own takes the book's billing.due_days, as a bill saved on it does.
-        int.TryParse(await db.Settings.AsNoTracking().Where(s => s.Key == "billing.due_days").Select(s => s.Value).FirstOrDefaultAsync(), out var bookDueDays);
+        int.TryParse(await db.Settings.AsNoTracking().Where(s => s.Key == SettingKeys.BillingDueDays).Select(s => s.Value).FirstOrDefaultAsync(), out var bookDueDays);
         var docs = await db.Documents.Include(d => d.Party)
             .Where(d => d.Status == DocumentStatus.Posted && billTypes.Contains(d.DocTypeCode))
             .ToListAsync();

@@ -145,7 +145,8 @@ public partial class ReportService
         {
             var lines = d.Lines.OrderBy(l => l.LineNo).ToList();
             var gross = lines.Sum(l => l.Amount);
-            var own = lines.Sum(l => l.CgstAmount + l.SgstAmount + l.IgstAmount);
+            static decimal Gst(DocumentLine l) => l.CgstAmount + l.SgstAmount + l.IgstAmount;
+            var own = lines.Sum(Gst);
             decimal other = d.ChargesTotal + d.CommissionAmount, tax = d.TaxTotal - own, net = d.GrandTotal - own;
             decimal billOther = other, billTax = tax, billNet = net;
             for (int i = 0; i < lines.Count; i++)
@@ -158,13 +159,12 @@ public partial class ReportService
                 decimal t = last ? tax : MoneyMath.Round2(billTax * share);
                 decimal n = last ? net : MoneyMath.Round2(billNet * share);
                 other -= o; tax -= t; net -= n;
-                var lineTax = l.CgstAmount + l.SgstAmount + l.IgstAmount;
                 var rate = l.IgstRate > 0 ? l.IgstRate : l.CgstRate + l.SgstRate;
                 // A purchase line's purchaser is its buyer (none: bought on the firm's own account);
                 // on a sale line the bill's party buys for a farmer named on the line.
                 var purchaserId = purchase ? l.BuyerPartyId : l.FarmerPartyId != null ? d.PartyId : null;
                 rows.Add(new SaleRegisterRow(d.DocDate, d.DocNo, d.PartyId, d.Party?.Name ?? "", d.Party?.Gstin,
-                    l.ItemId, l.Item?.Name ?? "", l.Qty, l.Amount, o, rate, t + lineTax, n + lineTax, d.DocTypeCode, d.Id,
+                    l.ItemId, l.Item?.Name ?? "", l.Qty, l.Amount, o, rate, t + Gst(l), n + Gst(l), d.DocTypeCode, d.Id,
                     l.FarmerParty?.Name ?? (purchase ? d.Party?.Name ?? "" : ""),
                     l.BuyerParty?.Name ?? "", l.Bags, purchaserId, d.SeriesCode));
             }

@@ -36,7 +36,7 @@ public partial class DueDaysConfigViewModel : ObservableObject
         // Keyed by document code, so a duplicate code in saved settings throws here. A form with
         // no saved row shows the book's due days, which its bills take.
         var saved = (await AppServices.Config.GetFormSettingsAsync()).ToDictionary(s => s.DocTypeCode);
-        int.TryParse(await AppServices.Masters.GetSettingAsync("billing.due_days"), out var bookDueDays);
+        int.TryParse(await AppServices.Masters.GetSettingAsync(Domain.Entities.SettingKeys.BillingDueDays), out var bookDueDays);
         DueDaysRows.Clear();
 
         // Only documents where a credit / due period actually applies get a row
