@@ -1,4 +1,4 @@
-// Kept out: PartyAddress and PartyGstin, which GoodsEntryViewModel.2.cs declares in full (the chosen bill-to detail first).
+// Kept out: PartyAddress and PartyGstin, which GoodsEntryViewModel.PartyAndLoading.cs declares in full (the chosen bill-to detail first).
 namespace BrineZo.Ui.ViewModels;
 
 public partial class GoodsEntryViewModel
