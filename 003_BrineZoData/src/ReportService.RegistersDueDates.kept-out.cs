@@ -7,7 +7,7 @@ using BrineZo.Domain.Entities;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.2.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.RegistersDueDates.cs.
 public partial class ReportService
 {
     private async Task<ReportResult> RegisterAsync(string title, string[] types, DateOnly from, DateOnly to)

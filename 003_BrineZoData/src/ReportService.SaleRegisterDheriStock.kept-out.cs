@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.22.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.SaleRegisterDheriStock.cs.
 public partial class ReportService
 {
     public async Task<ReportResult> StockAsync(DateOnly from, DateOnly to, int side, bool detailed)

@@ -5,7 +5,7 @@ using BrineZo.Domain.Entities;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.8.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.Helpers.cs.
 public partial class ReportService
 {
     public async Task<KatmaResult> KatmamitiAsync(

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.4.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.BalanceTreeRegisters.cs.
 public partial class ReportService
 {
     // ---------- Dashboard (Tally BARGAIN LEDGER parity — EntityProc5.txt) ----------

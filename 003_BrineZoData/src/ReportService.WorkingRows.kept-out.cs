@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.10.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.WorkingRows.cs.
 public partial class ReportService
 {
     public partial record TdsDetailRow

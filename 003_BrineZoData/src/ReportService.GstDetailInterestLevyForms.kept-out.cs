@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.7.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.GstDetailInterestLevyForms.cs.
 public partial class ReportService
 {
     /// <summary>Section drill-down.</summary>

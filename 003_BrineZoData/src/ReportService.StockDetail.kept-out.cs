@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.43.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.StockDetail.cs.
 public partial class ReportService
 {
     /// <summary>Tag-wise print (barcode stickers): one record per serial (third party item)

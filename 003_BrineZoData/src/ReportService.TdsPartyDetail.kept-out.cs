@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.46.cs.
+// Kept out of the build (see README): moved unchanged from ReportService.TdsPartyDetail.cs.
 public partial class ReportService
 {
     /// <summary>

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrineZo.Data;
 
-// Kept out of the build (see README): moved unchanged from ReportService.19.cs, whose primary
+// Kept out of the build (see README): moved unchanged from ReportService.CommodityBalance.cs, whose primary
 // constructor took an AccountingService (for godown movements) that this program does not have.
 public partial class ReportService
 {
