@@ -8,9 +8,9 @@ namespace BrineZo.Data;
 
 // Kept out of the build: written against names this program's model does not have.
 // PeekNextDocNoAsync reads DocTypeConfig.IsTransaction/MasterPrefix, DocSequence.NextNo and
-// FiscalYear.Label; the working copy of the same job is PeekNextDocNoAsync in DocumentService.14.cs.
+// FiscalYear.Label; the working copy of the same job is PeekNextDocNoAsync in DocumentService.CouponsNextDocNo.cs.
 // SyncBiltyFreightAsync reads another Bilty shape (Freight, FreightType, LRNo, Date, account ids);
-// SaveBiltyAsync posts through CreateFreightVoucherIfEnabledAsync (DocumentService.17.cs) instead.
+// SaveBiltyAsync posts through CreateFreightVoucherIfEnabledAsync (DocumentService.FreightVoucher.cs) instead.
 public partial class DocumentService
 {
     /// <summary>Generate number (assigned on save) = prefix + next per-FY counter per the series' policy.</summary>

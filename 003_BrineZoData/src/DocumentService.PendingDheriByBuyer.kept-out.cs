@@ -6,8 +6,8 @@ namespace BrineZo.Data;
 
 // Kept out of the build: written against names this program's model does not have
 // (Document.SellerPartyId/BuyerPartyId, DheriEval, a PendingDheri with DocId/TypeLabel/GrandTotal).
-// The pending-dheri lists the Ui reads are GetPendingDheriForFarmerAsync (DocumentService.12.cs)
-// and GetPendingDheriAsync (DocumentService.13.cs).
+// The pending-dheri lists the Ui reads are GetPendingDheriForFarmerAsync (DocumentService.PendingDheriForFarmer.cs)
+// and GetPendingDheriAsync (DocumentService.PendingDheri.cs).
 public partial class DocumentService
 {
     public async Task<List<PendingDheri>> GetPendingDheriAsync(long? excludeDocId, bool sameDateOnly, DateOnly uptoDate, long buyerPartyId)
