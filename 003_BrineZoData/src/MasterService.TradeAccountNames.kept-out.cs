@@ -1,4 +1,4 @@
-// Kept out of the build (see README "kept out"): GetActiveRulesByCategoryAsync from MasterService.7.cs is written
+// Kept out of the build (see README "kept out"): GetActiveRulesByCategoryAsync from MasterService.TradeAccountNames.cs is written
 // against another schema (Item.ChargeCategoryId/ChargeOnDetail, ChargeOnDetailKind, ItemChargeRule.CheckedBy/
 // ApprovalMode/EffectiveFrom, TsOf, LatestRuleReaching); nothing in this program calls it.
 using System.Text.Json;

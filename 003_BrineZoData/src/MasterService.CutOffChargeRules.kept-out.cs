@@ -1,4 +1,4 @@
-// Kept out of the build (see README "kept out"): a second GetChargeTypesAsync from MasterService.8.cs (all charge
+// Kept out of the build (see README "kept out"): a second GetChargeTypesAsync from MasterService.CutOffChargeRules.cs (all charge
 // types). MasterService.cs holds the copy every caller reads (the active charge types).
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;

@@ -1,9 +1,9 @@
-// Kept out of the build (see README "kept out"): these members of MasterService.3.cs are written against
+// Kept out of the build (see README "kept out"): these members of MasterService.RulesAccounts.cs are written against
 // another schema (LedgerEntry.Side/Amount/Narration, Account.OpeningBalance, Document.DocumentDate/Kind/
 // Exchanges/VoucherNo/IsDeleted, DocumentCharge.EffectOn, CashImpact, StockBalanceEngine, ItemStockBalance,
-// SystemState, OwnerCompanyId). Their callers use the working copies: GetBalanceOnDateAsync (.5),
-// GetAccountBalancesAsync (.6), GetTradeAccountNamesAsync (.7), GetLedgerSnapshotAsync (.11),
-// GetStockOnHandAsync and GetBatchesAsync (.10), CalculateBalanceAsync (.5).
+// SystemState, OwnerCompanyId). Their callers use the working copies: GetBalanceOnDateAsync (.Balance),
+// GetAccountBalancesAsync (.AccountBalances), GetTradeAccountNamesAsync (.TradeAccountNames), GetLedgerSnapshotAsync (.LedgerSnapshot),
+// GetStockOnHandAsync and GetBatchesAsync (.Stock), CalculateBalanceAsync (.Balance).
 using BrineZo.Domain.Entities;
 using BrineZo.Domain.Engines;
 using BrineZo.Domain.Enums;
