@@ -144,7 +144,7 @@ public partial class GoodsEntryViewModel : ObservableObject
                 if (IsNote)
                 {
                     // A note credits sales or purchase ledgers, and the user
-                    // decides which document by document (Issue #58) — the
+                    // decides which document by document — the
                     // chosen ledger's group decides at save time.
                     foreach (var a in await AppServices.Masters.GetSalesAccountsAsync())
                         GoodsLedgers.Add(a);
@@ -172,7 +172,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             couponEnabled = settings.GetValueOrDefault("opt.coupon_number") == "1";
             OnPropertyChanged(nameof(ShowCouponColumn));
             OnPropertyChanged(nameof(ShowCouponRefColumns));
-            // Form I stock document is gated by the setting (Issue #60).
+            // Form I stock document is gated by the setting.
             gatePassFormIEnabled = settings.GetValueOrDefault("opt.gatepass_form_i") == "1";
             OnPropertyChanged(nameof(ShowGatePassColumn));
             // E-way bill / IRN sections on the tax bills stay opt-out by setting (off).
@@ -213,7 +213,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             // Enum.Parse throws on a value that is not a RoundingMode name, and the outer catch
             // then shows it and stops the load here.
             roundingMode = Enum.Parse<RoundingMode>(settings["rounding.mode"]);
-            // Per-item charge rules (Issue #39) — keyed by side, with the
+            // Per-item charge rules — keyed by side, with the
             // packing rule on it. Best effort: an older database may not
             // carry the table yet.
             try { itemChargeRules = await AppServices.Masters.GetChargeRulesAsync(IsPurchaseSide); }
@@ -224,7 +224,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             // The rate the *purchase* 194Q honours — here, where a purchase is
             // recorded, not wherever the receipt happens.
             tdsRate = decimal.Parse(settings.GetValueOrDefault("tds.rate.purchase_194q", "0"));
-            // TDS on expenses (Issue #34) rides a toggle on expense-capable
+            // TDS on expenses rides a toggle on expense-capable
             // forms only; sales-side forms never deduct it.
             tdsConfig = Config.SupportsExpenseTds ? TdsConfig.FromSettings(settings) : null;
             var form = (await AppServices.Config.GetFormSettingsAsync()).FirstOrDefault(f => f.DocTypeCode == Config.Code);
@@ -382,7 +382,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         }
     }
 
-    // ----- Copying an existing bill as a new one (Issue #47) -----
+    // ----- Copying an existing bill as a new one -----
 
     /// <summary>Turns the view model into Add mode over an existing bill's contents:
     /// a new number, no e-way/IRN data (it was the source's).</summary>
@@ -408,7 +408,7 @@ public partial class GoodsEntryViewModel : ObservableObject
 
     // ----- Factories for editable child rows (wired to recompute on edit) -----
 
-    /// <summary>The line with its per-item charge-rule lookup wired (Issue #39) —
+    /// <summary>The line with its per-item charge-rule lookup wired —
     /// the picked item's packing rule feeds the weighted packing apportionment.</summary>
     private GoodsLineVm NewLineVm()
     {
@@ -448,14 +448,14 @@ public partial class GoodsEntryViewModel : ObservableObject
             RefreshCommodityBalanceAsync(rowLine.SelectedItem);
             if (BatchPickColumn) LoadBatchesAsync(rowLine);
         }
-        // The per-GR basis rides back to the Charge master too (Issue #94 save rule).
+        // The per-GR basis rides back to the Charge master too.
         if (e.PropertyName == nameof(ChargeVm.Basis)
             && sender is ChargeVm cvm && !loading && !cvm.Updating)
             _ = PersistChargeBasisAsync(cvm);
         Recompute();
     }
 
-    /// <summary>A GR charge's basis change flows back to the Charge master (Issue #94).</summary>
+    /// <summary>A GR charge's basis change flows back to the Charge master.</summary>
     private async Task PersistChargeBasisAsync(ChargeVm cvm)
     {
         var ct = cvm.SelectedChargeType;
@@ -489,7 +489,7 @@ public partial class GoodsEntryViewModel : ObservableObject
     }
 
     /// <summary>The supplier's TDS already deducted before this bill — the breakup
-    /// engine adds the current amount to it (Issue #34). Recomputes only when it moved.</summary>
+    /// engine adds the current amount to it. Recomputes only when it moved.</summary>
     private async Task RefreshTdsPriorAsync()
     {
         // tdsPrior is set to null before the read, so a failed read or a party without TDS counts
@@ -658,7 +658,7 @@ public partial class GoodsEntryViewModel : ObservableObject
     }
 
     /// <summary>Loads the chosen party's balance as on the bill date - the Total
-    /// Due beside the Party field (#86) - and its closing after this bill.
+    /// Due beside the Party field - and its closing after this bill.
     /// Hidden (empty) when entry balances are off or the party has no account.</summary>
     private async Task RefreshAccountBalanceAsync(Party? party)
     {
@@ -696,7 +696,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         OnPropertyChanged(nameof(PartyBalanceAsOnText));
     }
 
-    /// <summary>The balance once this bill posts (#86 follow-up), from the held
+    /// <summary>The balance once this bill posts, from the held
     /// baseline and the live total - no re-read. A sale adds the grand total; a
     /// purchase takes off what is owed to the supplier after TDS. On a note the
     /// post target depends on the sales/purchase choice its total does not carry,
