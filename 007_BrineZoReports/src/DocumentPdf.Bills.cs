@@ -443,11 +443,11 @@ public static partial class DocumentPdf
     /// <summary>The multi-tax lines table with its totals, charges, amount in words and foot.</summary>
     private static void Multitax(IContainer container, DocumentPrintModel m, bool useIgst)
     {
-        var bill = new cs
+        var bill = new MultitaxBill
         {
             m = m,
             useIgst = useIgst,
-            w = useIgst ? [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
+            widths = useIgst ? [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.6f, 1.5f] : [1f, 2.0f, 0.8f, 1f, 1.2f, 1.4f, 1f, 1.5f, 1f, 1.5f, 1.5f]
         };
         // The page's own footer prints the bill's foot, so only the table, its totals, the
         // charges and the amount in words are drawn here.
@@ -455,9 +455,9 @@ public static partial class DocumentPdf
         {
             col.Item().Table(bill.BuildLinesTable);
             col.Item().BorderTop(1f).BorderColor(RuleColor).Row(bill.BuildTotalsRow);
-            if (m.Charges.Count > 0) col.Item().BorderTop(1f).BorderColor(RuleColor).Table(bill.aoy);
+            if (m.Charges.Count > 0) col.Item().BorderTop(1f).BorderColor(RuleColor).Table(bill.ChargesTable);
             if (m.UseGstHeaderFooter) WordsAndTotals(col, m, false);
-            else col.Item().BorderTop(1f).BorderColor(RuleColor).PaddingHorizontal(6f).PaddingVertical(4f).Row(bill.apb);
+            else col.Item().BorderTop(1f).BorderColor(RuleColor).PaddingHorizontal(6f).PaddingVertical(4f).Row(bill.WordsAndNetRow);
         });
     }
 

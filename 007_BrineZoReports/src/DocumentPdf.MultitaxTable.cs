@@ -5,15 +5,15 @@ namespace BrineZo.Reports;
 
 public static partial class DocumentPdf
 {
-    private sealed partial class cs
+    private sealed partial class MultitaxBill
     {
         /// <summary>
         /// Cells fill row by row in definition order, so each line must add exactly one cell per
-        /// width in w. A mismatch shifts every later value into the wrong column.
+        /// width in widths. A mismatch shifts every later value into the wrong column.
         /// </summary>
         internal void BuildLinesTable(TableDescriptor table)
         {
-            // Column count follows w: 9 cells in the IGST layout (6 shared, 2 tax, 1 total) and 11
+            // Column count follows widths: 9 cells in the IGST layout (6 shared, 2 tax, 1 total) and 11
             // in the split layout.
             table.ColumnsDefinition(DefineColumns);
             // Header cell order must match the per-line cell order below. Any column added in one
@@ -22,16 +22,16 @@ public static partial class DocumentPdf
 
             foreach (var line in m.Lines)
             {
-                var lineScope = new cx { line = line };
+                var lineCells = new MultitaxLine { line = line };
 
                 table.Cell().Element(RuledCell).Text(line.Hsn).FontSize(9);
-                table.Cell().Element(RuledCell).Column(lineScope.apg);
+                table.Cell().Element(RuledCell).Column(lineCells.CommodityCell);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Bags).FontSize(9);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Qty).FontSize(9);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Rate).FontSize(9);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Amount).FontSize(9);
                 // The IGST and CGST/SGST branches here must follow the same useIgst flag as the
-                // header, the totals row and w.
+                // header, the totals row and widths.
                 if (useIgst)
                 {
                     table.Cell().Element(RuledCell).AlignRight().Text(line.IgstRate).FontSize(9);
@@ -52,7 +52,7 @@ public static partial class DocumentPdf
 
         internal void DefineColumns(TableColumnsDefinitionDescriptor cols)
         {
-            foreach (float c in w)
+            foreach (float c in widths)
                 cols.RelativeColumn(c);
         }
 
@@ -86,7 +86,7 @@ public static partial class DocumentPdf
             // column gets a slot but no rule.
             for (int i = 0; i < nCols; i++)
             {
-                IContainer c = g.RelativeItem(w[i]);
+                IContainer c = g.RelativeItem(widths[i]);
                 if (i < nCols - 1)
                     c.AlignRight().LineVertical(0.8f).LineColor(LineColor);
             }
@@ -94,16 +94,16 @@ public static partial class DocumentPdf
 
         internal void BuildFooter(ColumnDescriptor col, bool ghost)
         {
-            var ghostScope = new cy { aph = this, ghost = ghost };
+            var foot = new MultitaxFoot { bill = this, ghost = ghost };
 
             // The totals row is a Row laid out with the same widths, not a table row, so its
-            // positions must follow w.
+            // positions must follow widths.
             col.Item().BorderTop(1f).BorderColor(RuleColor).Row(BuildTotalsRow);
 
             // The extra-charges table and its spacing appear only when at least one charge exists.
             if (m.Charges.Count > 0)
             {
-                col.Item().BorderTop(1f).BorderColor(RuleColor).Table(aoy);
+                col.Item().BorderTop(1f).BorderColor(RuleColor).Table(ChargesTable);
                 col.Item().PaddingBottom(4f);
             }
 
@@ -115,45 +115,45 @@ public static partial class DocumentPdf
             {
                 col.Item().BorderTop(1f).BorderColor(RuleColor)
                    .PaddingHorizontal(6f).PaddingVertical(4f)
-                   .Row(apb);
+                   .Row(WordsAndNetRow);
             }
 
             AvgRateAndFreight(col, m);
-            col.Item().Column(ghostScope.api);
+            col.Item().Column(foot.Compose);
         }
 
         internal void BuildTotalsRow(RowDescriptor g)
         {
-            var cells = new cz { g = g };
+            var cells = new TotalsRowCells { row = g };
 
-            // HSN and Commodity share one merged cell with the "Total" caption, so the sum w[0] +
-            // w[1] keeps later cells aligned.
-            g.RelativeItem(w[0] + w[1])
+            // HSN and Commodity share one merged cell with the "Total" caption, so the sum widths[0] +
+            // widths[1] keeps later cells aligned.
+            g.RelativeItem(widths[0] + widths[1])
              .BorderRight(0.8f).BorderColor(LineColor)
              .PaddingVertical(3f).PaddingHorizontal(3f)
              .Text("Total").Bold().FontSize(9);
 
-            gs(w[2], m.TotalBags, false, ref cells);
-            gs(w[3], m.TotalQty, false, ref cells);
+            AddTotalCell(widths[2], m.TotalBags, false, ref cells);
+            AddTotalCell(widths[3], m.TotalQty, false, ref cells);
             // Rates are not summed, so rate columns get an empty cell that still takes up its
             // width.
-            gs(w[4], "", false, ref cells);
-            gs(w[5], m.GoodsTotal, false, ref cells);
+            AddTotalCell(widths[4], "", false, ref cells);
+            AddTotalCell(widths[5], m.GoodsTotal, false, ref cells);
             if (useIgst)
             {
-                gs(w[6], "", false, ref cells);
-                gs(w[7], aof(x => x.IgstAmt), false, ref cells);
+                AddTotalCell(widths[6], "", false, ref cells);
+                AddTotalCell(widths[7], SumOf(x => x.IgstAmt), false, ref cells);
             }
             else
             {
-                gs(w[6], "", false, ref cells);
-                gs(w[7], aof(x => x.CgstAmt), false, ref cells);
-                gs(w[8], "", false, ref cells);
-                gs(w[9], aof(x => x.SgstAmt), false, ref cells);
+                AddTotalCell(widths[6], "", false, ref cells);
+                AddTotalCell(widths[7], SumOf(x => x.CgstAmt), false, ref cells);
+                AddTotalCell(widths[8], "", false, ref cells);
+                AddTotalCell(widths[9], SumOf(x => x.SgstAmt), false, ref cells);
             }
             // Indexing by nCols - 1 puts the grand total in the last column in either tax layout,
             // after 8 or 10 cells.
-            gs(w[nCols - 1], aof(x => x.LineTotal), true, ref cells);
+            AddTotalCell(widths[nCols - 1], SumOf(x => x.LineTotal), true, ref cells);
         }
     }
 
@@ -161,26 +161,26 @@ public static partial class DocumentPdf
     /// The multi-tax bill's state: the model, the column widths (6 shared, the tax pairs, the
     /// total) and the tax layout, and the pieces its table, totals and footer are made of.
     /// </summary>
-    private sealed partial class cs
+    private sealed partial class MultitaxBill
     {
         internal DocumentPrintModel m = new();
-        internal List<float> w = [];
+        internal List<float> widths = [];
         internal bool useIgst;
-        internal int nCols => w.Count;
+        internal int nCols => widths.Count;
 
         /// <summary>A totals cell of the given width, ruled on the right unless it is the last.</summary>
-        private static void gs(float width, string text, bool last, ref cz cells)
+        private static void AddTotalCell(float width, string text, bool last, ref TotalsRowCells cells)
         {
-            var c = cells.g.RelativeItem(width);
+            var c = cells.row.RelativeItem(width);
             if (!last) c = c.BorderRight(0.8f).BorderColor(LineColor);
             c.PaddingVertical(3f).PaddingHorizontal(3f).AlignRight().Text(text).Bold().FontSize(9);
         }
 
         /// <summary>The sum of one amount over the lines.</summary>
-        private string aof(Func<DocumentPrintModel.LineRow, string> amount) => SumAmounts(m.Lines.Select(amount));
+        private string SumOf(Func<DocumentPrintModel.LineRow, string> amount) => SumAmounts(m.Lines.Select(amount));
 
         /// <summary>The extra charges on the same columns: label, taxable amount, tax pairs, total.</summary>
-        internal void aoy(TableDescriptor table)
+        internal void ChargesTable(TableDescriptor table)
         {
             table.ColumnsDefinition(DefineColumns);
             foreach (var ch in m.Charges)
@@ -194,7 +194,7 @@ public static partial class DocumentPdf
         }
 
         /// <summary>Amount in words and the net amount, for the layout without the GST footer.</summary>
-        internal void apb(RowDescriptor r)
+        internal void WordsAndNetRow(RowDescriptor r)
         {
             r.RelativeItem().Text(t =>
             {
@@ -206,12 +206,12 @@ public static partial class DocumentPdf
     }
 
     /// <summary>One line of the multi-tax table.</summary>
-    private sealed class cx
+    private sealed class MultitaxLine
     {
         internal DocumentPrintModel.LineRow line = new();
 
         /// <summary>The commodity cell: the item, with its description under it.</summary>
-        internal void apg(ColumnDescriptor c)
+        internal void CommodityCell(ColumnDescriptor c)
         {
             c.Item().Text(line.Item).FontSize(9);
             if (!string.IsNullOrWhiteSpace(line.Description)) c.Item().Text(line.Description).FontSize(7.5f);
@@ -219,17 +219,17 @@ public static partial class DocumentPdf
     }
 
     /// <summary>The bill's foot under the multi-tax totals.</summary>
-    private sealed class cy
+    private sealed class MultitaxFoot
     {
-        internal cs aph = new();
+        internal MultitaxBill bill = new();
         internal bool ghost;
 
-        internal void api(ColumnDescriptor c) => BillFoot(c, aph.m, ghost);
+        internal void Compose(ColumnDescriptor c) => BillFoot(c, bill.m, ghost);
     }
 
     /// <summary>The totals row being filled.</summary>
-    private struct cz
+    private struct TotalsRowCells
     {
-        internal RowDescriptor g;
+        internal RowDescriptor row;
     }
 }
