@@ -20,7 +20,7 @@ public static class Parser
         // directly.
         void Error(int line, string msg) => problems.Add(new(file, line + 1, msg));
 
-        Bi Tri(int line, string s, string what)
+        Bi ParseBilingual(int line, string s, string what)
         {
             var bi = Bi.Parse(s);
             // A bare label in capitals such as F8 is accepted without Hindi, but a written ' :: '
@@ -51,7 +51,7 @@ public static class Parser
                 // Deeper levels are clamped to 3 so the heading is still kept and parsing
                 // continues.
                 if (lvl > 3) { Error(i, "heading deeper than ###"); lvl = 3; }
-                var text = Tri(i, line[lvl..].Trim(), "heading");
+                var text = ParseBilingual(i, line[lvl..].Trim(), "heading");
                 // Section ids count every heading in the chapter, including the '#' title, so the
                 // title gets s1.
                 var h = new Heading(i + 1, lvl, text, $"c{chapterIndex}-s{++sec}");
@@ -139,14 +139,14 @@ public static class Parser
                         // The prefix is added so the slice below always removes exactly the
                         // marker.
                         if (!s2.StartsWith("- ")) { Error(l, "list line must start with '- '"); s2 = "- " + s2; }
-                        items.Add(Tri(l, s2[2..], "list item"));
+                        items.Add(ParseBilingual(l, s2[2..], "list item"));
                     }
                     if (items.Count == 0) Error(i, keyword + " has no items");
                     chap.Blocks.Add(new ListBlock(i + 1, keyword == "@steps", items));
                     break;
 
                 case "@tip": case "@note": case "@warn":
-                    var paras = body.Select(b => Tri(b.line, b.text.Trim(), keyword)).ToList();
+                    var paras = body.Select(b => ParseBilingual(b.line, b.text.Trim(), keyword)).ToList();
                     if (paras.Count == 0) Error(i, keyword + " has no text");
                     chap.Blocks.Add(new Callout(i + 1, keyword[1..], paras));
                     break;

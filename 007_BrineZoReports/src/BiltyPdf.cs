@@ -113,20 +113,20 @@ public static class BiltyPdf
                         cd.RelativeColumn(1.2f); cd.RelativeColumn(1.2f); cd.RelativeColumn(1.5f);
                     });
                     t.Header(h => {
-                        h.Cell().Element(fr).Text("Particulars / Commodity").SemiBold();
-                        h.Cell().Element(fr).AlignRight().Text("Units").SemiBold();
-                        h.Cell().Element(fr).AlignRight().Text("Quantity").SemiBold();
-                        h.Cell().Element(fr).AlignRight().Text("Freight Rate").SemiBold();
-                        h.Cell().Element(fr).AlignRight().Text("Freight Amount").SemiBold();
+                        h.Cell().Element(HeaderCell).Text("Particulars / Commodity").SemiBold();
+                        h.Cell().Element(HeaderCell).AlignRight().Text("Units").SemiBold();
+                        h.Cell().Element(HeaderCell).AlignRight().Text("Quantity").SemiBold();
+                        h.Cell().Element(HeaderCell).AlignRight().Text("Freight Rate").SemiBold();
+                        h.Cell().Element(HeaderCell).AlignRight().Text("Freight Amount").SemiBold();
                     });
                     // Exactly one data row: the five cells fill the five columns in order. A sixth
                     // cell would start a new row.
-                    fs(t.Cell()).Text(m.Commodity);
+                    BodyCell(t.Cell()).Text(m.Commodity);
                     // The column headed "Units" shows the Bags value.
-                    fs(t.Cell()).AlignRight().Text(m.Bags);
-                    fs(t.Cell()).AlignRight().Text(m.Quantity);
-                    fs(t.Cell()).AlignRight().Text(m.FreightRate);
-                    fs(t.Cell()).AlignRight().Text(m.FreightAmount);
+                    BodyCell(t.Cell()).AlignRight().Text(m.Bags);
+                    BodyCell(t.Cell()).AlignRight().Text(m.Quantity);
+                    BodyCell(t.Cell()).AlignRight().Text(m.FreightRate);
+                    BodyCell(t.Cell()).AlignRight().Text(m.FreightAmount);
                 });
 
                 // ---- Values: Invoice (left) | Totals (right) ----
@@ -198,9 +198,9 @@ public static class BiltyPdf
     }
 
     /// <summary>
-    /// fr styles table header cells and fs styles body cells. They match Element's
+    /// HeaderCell styles table header cells and BodyCell styles body cells. They match Element's
     /// Func&lt;IContainer, IContainer&gt; shape, so they can be chained in place.
     /// </summary>
-    internal static IContainer fr(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).BorderColor(Colors.Grey.Medium).PaddingVertical(3).PaddingHorizontal(4);
-    internal static IContainer fs(IContainer c) => c.BorderBottom(1).BorderColor(Colors.Grey.Lighten2).PaddingVertical(3).PaddingHorizontal(4);
+    internal static IContainer HeaderCell(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).BorderColor(Colors.Grey.Medium).PaddingVertical(3).PaddingHorizontal(4);
+    internal static IContainer BodyCell(IContainer c) => c.BorderBottom(1).BorderColor(Colors.Grey.Lighten2).PaddingVertical(3).PaddingHorizontal(4);
 }

@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application
         string? logFile = System.Environment.GetEnvironmentVariable("MIGRATOR_LOG");
         // Every report line goes through here, so it reaches both the console and MIGRATOR_LOG
         // when that is set.
-        void dv(string line)
+        void Report(string line)
         {
             // Tally is indented under the report line it explains; the ~ is noise.
             if (line.StartsWith("~ ", StringComparison.Ordinal)) line = "   " + line[2..];
@@ -99,7 +99,7 @@ public partial class App : System.Windows.Application
             string mode = args[0].ToLowerInvariant();
             if (mode == "list" && args.Length >= 2)
             {
-                // list writes to the console directly, not through dv, so its output never reaches
+                // list writes to the console directly, not through Report, so its output never reaches
                 // MIGRATOR_LOG.
                 System.Console.WriteLine($"Companies under {args[1]}:\n");
                 foreach (var c in Migrator.ListCompanies(args[1]))
@@ -114,14 +114,14 @@ public partial class App : System.Windows.Application
                 {
                     // An empty string stands for "nothing found", giving one early exit.
                     target = FindSampleMdb(target) ?? "";
-                    if (target == "") { dv($"No Mandi Tally 9.0 data found under {args[1]}"); return; }
+                    if (target == "") { Report($"No Mandi Tally 9.0 data found under {args[1]}"); return; }
                 }
-                dv($"Checking: {target}");
-                dv($"This process is {(Environment.Is64BitProcess ? "64" : "32")}-bit.\n");
+                Report($"Checking: {target}");
+                Report($"This process is {(Environment.Is64BitProcess ? "64" : "32")}-bit.\n");
                 foreach (var (provider, result) in LegacyDb.Diagnose(target))
-                    dv($"  {provider,-26} {result}");
+                    Report($"  {provider,-26} {result}");
                 var (working, failure) = LegacyDb.Probe(target);
-                dv(working != null
+                Report(working != null
                     ? $"\nThis computer CAN read the old data. The migration will use {working}."
                     : $"\n{failure}");
             }
@@ -133,8 +133,8 @@ public partial class App : System.Windows.Application
                 string dataRoot = args.Length >= 4 ? args[3] : DefaultDataRoot;
                 // Blocks on the async migration; the RESULT line is written only if it completes
                 // without throwing.
-                var r = Migrator.MigrateAsync(args[1], args[2], dataRoot, m, dv, null).GetAwaiter().GetResult();
-                dv($"RESULT {r.Number} reconciles={r.Reconciles} docs={r.DocsPosted} accMiss={r.AccMiss}");
+                var r = Migrator.MigrateAsync(args[1], args[2], dataRoot, m, Report, null).GetAwaiter().GetResult();
+                Report($"RESULT {r.Number} reconciles={r.Reconciles} docs={r.DocsPosted} accMiss={r.AccMiss}");
             }
             else if (mode == "company" && args.Length >= 2)
             {
@@ -149,17 +149,17 @@ public partial class App : System.Windows.Application
                     .OrderBy(y => y!).Select(y => y!).ToList();
                 // This message is console-only and is not written to MIGRATOR_LOG.
                 if (years.Count == 0) { System.Console.WriteLine("No year folders with MandiTally.mdb under " + companyDir); return; }
-                Migrator.MigrateCompanyAsync(companyDir, years, dataRoot, migrateMode, dv, null).GetAwaiter().GetResult();
+                Migrator.MigrateCompanyAsync(companyDir, years, dataRoot, migrateMode, Report, null).GetAwaiter().GetResult();
             }
             else
-                dv("Usage:\n  ZenviNia check   <legacyRoot|file.mdb>              (can this PC read the old data?)\n  ZenviNia list    <legacyRoot>\n  ZenviNia migrate <companyDir> <FY> [dataRoot]   (one year, opening balances)\n  ZenviNia full    <companyDir> <FY> [dataRoot]   (one year, journals)\n  ZenviNia typed   <companyDir> <FY> [dataRoot]   (one year, typed docs)\n  ZenviNia company <companyDir> [mode] [dataRoot] (ALL years -> one company, year sub-folders)\n\n(Run with no arguments to open the graphical migrator.)");
+                Report("Usage:\n  ZenviNia check   <legacyRoot|file.mdb>              (can this PC read the old data?)\n  ZenviNia list    <legacyRoot>\n  ZenviNia migrate <companyDir> <FY> [dataRoot]   (one year, opening balances)\n  ZenviNia full    <companyDir> <FY> [dataRoot]   (one year, journals)\n  ZenviNia typed   <companyDir> <FY> [dataRoot]   (one year, typed docs)\n  ZenviNia company <companyDir> [mode] [dataRoot] (ALL years -> one company, year sub-folders)\n\n(Run with no arguments to open the graphical migrator.)");
         }
         catch (Exception ex)
         {
             // Errors are reported, not rethrown, so OnStartup still flushes and exits with code 0
             // after a failure.
-            dv("ERROR: " + ex.Message);
-            dv(ex.StackTrace ?? "");
+            Report("ERROR: " + ex.Message);
+            Report(ex.StackTrace ?? "");
         }
     }
 }

@@ -18,7 +18,7 @@ namespace BrineZo.Ui.ViewModels
         /// <summary>
         /// A null party, or one with only blank fields, gives "".
         /// </summary>
-        internal static string apf(BrineZo.Domain.Entities.Party p) => p == null ? "" : string.Join(", ", new[] { p.Address, p.City, p.District, p.State }.Where(x => !string.IsNullOrWhiteSpace(x)));
+        internal static string FullAddressOf(BrineZo.Domain.Entities.Party p) => p == null ? "" : string.Join(", ", new[] { p.Address, p.City, p.District, p.State }.Where(x => !string.IsNullOrWhiteSpace(x)));
     }
 
     // ------------------------------------------------------------------ interest grid
