@@ -19,7 +19,7 @@ public static class ReportColumnFit
         if (m.StatutoryForm is not null || m.Columns.Count == 0)
             return; // statutory forms keep their own layout
 
-        double basePt = 8.5 * m.EffectiveScale;
+        double basePt = ReportPdf.CellPoints * m.EffectiveScale;
         // A Flex of zero or less counts as weight 1, both here and in the share below, so every
         // column gets some width.
         double weightSum = m.Columns.Sum(c => c.Flex <= 0 ? 1 : c.Flex);

@@ -57,8 +57,8 @@ public static class ReportPdf
         return Document.Create(container => container.Page(page =>
         {
             page.Size(landscape ? PageSizes.A4.Landscape() : PageSizes.A4);
-            page.Margin(24, Unit.Point);
-            page.MarginLeft(36, Unit.Point);
+            page.Margin(ReportPage.Margin, Unit.Point);
+            page.MarginLeft(ReportPage.MarginLeft, Unit.Point);
             page.DefaultTextStyle(t => BaseStyle(t, m, CellPoints));
 
             // ── Header: company and title block ──

@@ -128,8 +128,7 @@ public partial class SearchDropdown : UserControl
 
         // If the path names no public instance property, or its value is null, the label falls
         // back to ToString(), so a wrong path still shows something.
-        var value = item.GetType().GetProperty(path)?.GetValue(item)?.ToString() ?? item.ToString();
-        return value;
+        return item.GetType().GetProperty(path)?.GetValue(item)?.ToString() ?? item.ToString();
     }
 
     static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
