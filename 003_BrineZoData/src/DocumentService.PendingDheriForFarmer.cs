@@ -34,7 +34,7 @@ public sealed record PendingDheri
     public string? GatePassNo { get; init; }
 }
 
-/// <summary>Document save/update persistence (FR-1).</summary>
+/// <summary>Document save/update persistence.</summary>
 public partial class DocumentService
 {
     /// <summary>
@@ -46,7 +46,7 @@ public partial class DocumentService
     /// sameDateOnly restricts to form dates equal to uptoDate; otherwise
     /// form dates up to uptoDate are returned.
     ///
-    /// buyerPartyId selects which supplier a line serves (FR-11):
+    /// buyerPartyId selects which supplier a line serves:
     ///   0 = lines without a buyer (BuyerPartyId is null).
     ///   &gt;0 = lines with BuyerPartyId == buyerPartyId.
     /// </summary>

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BrineZo.Data;
 
 /// <summary>
-/// Master-delete guards (§6.1): deleting a party or item that a past
+/// Master-delete guards: deleting a party or item that a past
 /// transaction touched would corrupt those documents. This checks references
 /// first and refuses with the party/item name in the message — the UI shows it
 /// verbatim — so the owner sees "'&lt;party&gt;' has transactions and cannot be

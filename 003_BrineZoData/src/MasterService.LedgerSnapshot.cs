@@ -7,9 +7,9 @@ namespace BrineZo.Data;
 public partial class MasterService
 {
     /// <summary>The old ERP Ledger screen's income panel: the last <paramref name="rowCount"/> effective dated rows plus a 'who holds the money
-    /// right now' block. The running balance counts every dated row; the tail is just what the screen shows. ORCH-088 option 1: the caller passes
+    /// right now' block. The running balance counts every dated row; the tail is just what the screen shows. The caller passes
     /// the in-progress row's DocumentId during post so it does not enter its own analysis; <paramref name="excludeDocumentId"/> null keeps the old
-    /// full-ledger behaviour for everything else. One short-lived query, no chain, no service state (ADR-0001).</summary>
+    /// full-ledger behaviour for everything else. One short-lived query, no chain, no service state.</summary>
     public async Task<LedgerSnapshot> GetLedgerSnapshotAsync(long accountId, DateOnly date, long? excludeDocumentId, int rowCount = 15)
     {
         await using var db = await _factory.CreateDbContextAsync();

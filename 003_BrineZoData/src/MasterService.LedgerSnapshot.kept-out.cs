@@ -12,7 +12,7 @@ namespace BrineZo.Data;
 
 /// <summary>Archive management actions: create / edit / delete masters of all five types. All writes go through a short-lived
 /// context so they cannot collide with the preview's long-lived one. Delete reports references instead of failing silently:
-/// a parked doc blocks company / account / godown / carrier, an account posted on a round-off line cannot be deleted (RD-04),
+/// a parked doc blocks company / account / godown / carrier, an account posted on a round-off line cannot be deleted,
 /// an item used anywhere is deactivated instead (TCS items), a company with company-scoped records cannot be deleted.</summary>
 public partial class MasterService
 {

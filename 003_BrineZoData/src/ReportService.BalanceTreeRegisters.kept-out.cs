@@ -192,7 +192,7 @@ public partial class ReportService
     {
         await using var db = await factory.CreateDbContextAsync();
         // Store-entry sub-books: Column6 = "I"/"O" (EntityProc7.txt:15356-15435).
-        // No Bargain-Recording arm here — a bargain booked under the transporter is a sale/receipt by deduction (§13).
+        // No Bargain-Recording arm here — a bargain booked under the transporter is a sale/receipt by deduction.
         string ch = side switch { 1 => "O", 2 => "I", _ => "" };
         var q = db.RecordingEntries.AsNoTracking().Where(e => e.OperationType == "Store-entry" && e.EntryDate >= from && e.EntryDate <= to);
         if (ch == "I") q = q.Where(e => e.Column6 == "I");

@@ -8,7 +8,7 @@ using BrineZo.Domain.Entities;
 namespace BrineZo.Data;
 
 public partial class ReportService {
-    // ---- P10: Sale Register / Purchase Register ----
+    // ---- Sale Register / Purchase Register ----
     public Task<ReportResult> SaleRegisterAsync(DateOnly from, DateOnly to)
         => SalesRegisterAsync(
             new[] { "SALE_BILL", "SALE_BILL_GST", "SALE_MEMO", "FORM_I_DR", "TRANSFER_CHALLAN" }, from, to, "Sale Register");
@@ -49,7 +49,7 @@ public partial class ReportService {
         return changed;
     }
 
-    // ---- P11: Market Fee / HRDF ----
+    // ---- Market Fee / HRDF ----
     public Task<ReportResult> MarketFeeAsync(DateOnly from, DateOnly to)
         => ChargeRegisterAsync(null, from, to, "MARKET_FEE", null, null, false, "Form M - Market Fees");
     public Task<ReportResult> HrdfAsync(DateOnly from, DateOnly to)

@@ -45,7 +45,7 @@ public partial class ReportService
             new[] { "", "", "", "", "", "TOTAL", "Taxable", "Tax", "Value" });
     }
 
-    // ---- P10: GST Summary (GSTR-1-lite: sales by rate; GSTR-2-lite: purchases by rate) ----
+    // ---- GST Summary (GSTR-1-lite: sales by rate; GSTR-2-lite: purchases by rate) ----
     public async Task<ReportResult> GstSummaryAsync(DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -113,7 +113,7 @@ public partial class ReportService
         return r;
     }
 
-    // ---- P10: HSN-wise Summary ----
+    // ---- HSN-wise Summary ----
     public async Task<ReportResult> HsnSummaryAsync(DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -150,7 +150,7 @@ public partial class ReportService
         return r;
     }
 
-    // ---- P11: Stock Detail ----
+    // ---- Stock Detail ----
     public async Task<ReportResult> StockDetailAsync(long itemId, DateOnly from, DateOnly to)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -193,7 +193,7 @@ public partial class ReportService
         return r;
     }
 
-    // ---- P11: Due Bill / Balance Confirmation ----
+    // ---- Due Bill / Balance Confirmation ----
     public async Task<ReportResult> DueBalanceAsync(DateOnly asOn)
     {
         await using var db = await factory.CreateDbContextAsync();
@@ -355,7 +355,7 @@ public partial class ReportService
         finally { if (db != null) db.Dispose(); }
     }
 
-    // ---- P12: Balance Sheet / Trial Balance / Stock Positions / Stock Valuation ----
+    // ---- Balance Sheet / Trial Balance / Stock Positions / Stock Valuation ----
     private async Task<List<AcctNet>> AccountNetsAsync(BrineZoDbContext db, DateOnly asOn)
     {
         var accs = await db.Accounts.AsNoTracking().ToListAsync();

@@ -7,7 +7,7 @@ namespace BrineZo.Data;
 public partial class ReportService
 {
     // ------------------------------------------------------------------
-    // Tag Report (PDF §6)
+    // Tag Report
     // ------------------------------------------------------------------
     /// <summary>Tag print screen: the Form-I (inward) lines of the range, as the tag report lists them.</summary>
     public Task<List<TagPrintRow>> TagPrintAsync(DateOnly from, DateOnly to) => BuildTagReportAsync(from, to);
