@@ -10,7 +10,7 @@ namespace BrineZo.Data;
 public static class GroupTree
 {
     // Depth guard for cyclic data: the DB is hand-editable, so never walk without a bound.
-    private const int MaxDepth = 32;
+    internal const int MaxDepth = 32;
 
     /// <summary>
     /// Depth-first flatten with <c>Level</c>/<c>Path</c> filled in — the order the group-selection

@@ -125,7 +125,7 @@ public class MasterImportService
         var here = await db.AccountGroups.FirstOrDefaultAsync(x => x.NameNorm == norm);
         if (here is not null) return here.Id;
 
-        long? parentId = g.ParentId is { } pid && srcGroups.ContainsKey(pid) && depth < 32
+        long? parentId = g.ParentId is { } pid && srcGroups.ContainsKey(pid) && depth < GroupTree.MaxDepth
             ? await GroupFor(db, srcGroups, pid, result, depth + 1) : null;
         var created = new AccountGroup { Name = g.Name, Nature = g.Nature, ParentId = parentId, IsSystem = false, SortOrder = g.SortOrder };
         db.AccountGroups.Add(created);
