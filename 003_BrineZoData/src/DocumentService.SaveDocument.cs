@@ -44,11 +44,11 @@ public partial class DocumentService
         doc.GoodsAccountId = input.GoodsAccountId;
         doc.SupplyType = supply;
         doc.PlaceOfSupplyState = party?.StateCode ?? ourState;
-        var dmb30 = settings.GetValueOrDefault("opt.due_month_basis") == "30";
+        var everyMonth30 = settings.GetValueOrDefault("opt.due_month_basis") == "30";
         // An entered due date always wins. Otherwise one is computed only for credit item
         // documents with a party side, and only when dueDays resolved to a value.
         doc.DueDate = input.DueDate ?? (cfg.Kind == DocKind.Goods && cfg.PartySide != PartySide.None && !cfg.IsCashDoc && dueDays is { } dd
-            ? DueDateMath.Due(input.DocDate, dd, dmb30) : null);
+            ? DueDateMath.Due(input.DocDate, dd, everyMonth30) : null);
         doc.PiNo = Clean(input.PiNo);
         doc.PoNo = Clean(input.PoNo);
         doc.DocTime = Clean(input.DocTime);

@@ -112,8 +112,8 @@ public class FormIBulkService
                 // Only the fresh lines are billed, not the lot's full list.
                 var id = await _documents.SaveNewAsync(BuildInput(lot, request, fresh));
                 // DocNo and GrandTotal are read back because SaveNewAsync returns only the id.
-                await using var budb = await _factory.CreateDbContextAsync();
-                var d = await budb.Documents.AsNoTracking().Where(d => d.Id == id)
+                await using var db = await _factory.CreateDbContextAsync();
+                var d = await db.Documents.AsNoTracking().Where(d => d.Id == id)
                     .Select(d => new { d.DocNo, d.GrandTotal }).SingleAsync();
                 outcome.DocumentId = id; outcome.DocNo = d.DocNo; outcome.GrandTotal = d.GrandTotal;
                 // Lines are recorded only after a successful save, so a later lot holding the same

@@ -19,14 +19,14 @@ public partial class MasterService
     {
         try
         {
-            var people = await db.ChargeTypes
+            var heads = await db.ChargeTypes
                 .Where(c => c.Code == "MARKET_FEE" || c.Code == "HRDF" || c.Code == "LABOUR")
                 .Select(c => new { c.Id, c.Code })
                 .ToListAsync();
 
             // If none of the three charge types exist there is nothing to sync, so the method
             // returns before touching the item's rules or saving.
-            if (people.Count == 0) return;
+            if (heads.Count == 0) return;
 
             // All of the item's rules are loaded once so each charge type is matched in memory
             // instead of by a query per type.
@@ -34,7 +34,7 @@ public partial class MasterService
                 .Where(r => r.ItemId == item.Id)
                 .ToListAsync();
 
-            foreach (var head in people)
+            foreach (var head in heads)
             {
                 ItemChargeRule? rule = existing.FirstOrDefault(r => r.ChargeTypeId == head.Id);
                 // A new rule defaults to the paid side; an existing rule keeps whatever side it

@@ -33,7 +33,7 @@ public partial class ReportService
         var rules = await db.ItemChargeRules.AsNoTracking()
             .Where(r => r.ChargeTypeId == headId && r.Enabled && r.Side != Domain.ChargeSide.Sale && itemIds.Contains(r.ItemId)).ToListAsync();
         // An item may have several enabled rules. The purchase-side one is applied, as the bill levied it.
-        var har = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => ChargeRuleSet.For(g, purchaseSide: true)[headId]);
+        var ruleByItem = rules.GroupBy(r => r.ItemId).ToDictionary(g => g.Key, g => ChargeRuleSet.For(g, purchaseSide: true)[headId]);
 
         var enabled = await db.Settings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == "opt.gatepass_form_i")
                       is { Value: "1" };
@@ -73,7 +73,7 @@ public partial class ReportService
             decimal fee;
             // Items without a rule for this head use the flat per-item settings of the chosen
             // head.
-            if (!har.TryGetValue(it.Id, out var r))
+            if (!ruleByItem.TryGetValue(it.Id, out var r))
                 fee = isHrdf ? ChargeAmount(it.HrdfEnabled, it.HrdfRate, it.HrdfUpto, it.HrdfElsePerQtl, l.Rate, l.Amount, l.Qty)
                              : ChargeAmount(it.MarketFeeEnabled, it.MarketFeeRate, it.MarketFeeUpto, it.MarketFeeElsePerQtl, l.Rate, l.Amount, l.Qty);
             else fee = r?.On(l.Rate, l.Amount, l.Qty, l.Bags) ?? 0m;

@@ -144,13 +144,13 @@ public partial class ReportService
         // Ratios: stock turnover, debt/equity, debtor days, return on equity
         var daysInRange = Math.Max(1, to.DayNumber - from.DayNumber + 1);
         // Each ratio falls back to zero when its divisor is zero instead of throwing.
-        decimal cr = closing != decimal.Zero ? Math.Round(sales / closing, 2) : decimal.Zero;
-        decimal dr = equity != decimal.Zero ? Math.Round(liabilities / equity, 2) : decimal.Zero;
+        decimal inventoryTurnover = closing != decimal.Zero ? Math.Round(sales / closing, 2) : decimal.Zero;
+        decimal debtEquityRatio = equity != decimal.Zero ? Math.Round(liabilities / equity, 2) : decimal.Zero;
         // Receivables over sales, scaled by the day count of the range: 50,000 over 300,000 across
         // 30 days gives 5.00 days.
-        decimal gp = sales != decimal.Zero ? Math.Round(receivables / sales * daysInRange, 2) : decimal.Zero;
+        decimal receivableDays = sales != decimal.Zero ? Math.Round(receivables / sales * daysInRange, 2) : decimal.Zero;
         // Expressed as a percentage: a profit of 20,000 on equity of 200,000 gives 10.00.
-        decimal np = equity != decimal.Zero ? Math.Round(netProfit / equity * 100m, 2) : decimal.Zero;
+        decimal returnOnEquity = equity != decimal.Zero ? Math.Round(netProfit / equity * 100m, 2) : decimal.Zero;
 
         return new DashboardData(
             $"{from:d-MMM-yy} to {to:d-MMM-yy}",
@@ -166,6 +166,6 @@ public partial class ReportService
             cashBalance, otherNet, movers,
             topCustomers, topSuppliers,
             items, inwards,
-            closing, stockOut, stockIn, cr, dr, gp, np);
+            closing, stockOut, stockIn, inventoryTurnover, debtEquityRatio, receivableDays, returnOnEquity);
     }
 }

@@ -42,7 +42,7 @@ public partial class ReportService
 
         var vFilter = (vehicle ?? "").Trim();
         var gFilter = (grNo ?? "").Trim();
-        decimal hamount = 0, hadv = 0, hbal = 0;
+        decimal totalAmount = 0, totalAdvance = 0, totalBalance = 0;
         foreach (var row in list)
         {
             var d = row.d; var b = row.b;
@@ -60,7 +60,7 @@ public partial class ReportService
             // The bilty's advance comes off the freight to leave the balance.
             decimal.TryParse(b.AdvancePaid, out var adv);
             decimal advBalance = amount - adv;
-            hamount += amount; hadv += adv; hbal += advBalance;
+            totalAmount += amount; totalAdvance += adv; totalBalance += advBalance;
 
             r.Rows.Add(new Dictionary<string, string>
             {
@@ -79,9 +79,9 @@ public partial class ReportService
                 ["__doctype"] = d.DocTypeCode
             });
         }
-        r.Totals["amount"] = MoneyZ(hamount);
-        r.Totals["advance"] = MoneyZ(hadv);
-        r.Totals["balance"] = MoneyZ(hbal);
+        r.Totals["amount"] = MoneyZ(totalAmount);
+        r.Totals["advance"] = MoneyZ(totalAdvance);
+        r.Totals["balance"] = MoneyZ(totalBalance);
         return r;
     }
 
