@@ -24,14 +24,14 @@ public partial class ReportService
 
         // Grouping on a constant folds every prior entry into one row, so both sums come from one
         // query; with no prior entries there is no row and the result is null.
-        var openingOutstanding = await Entries(db).AsNoTracking()
+        var priorSums = await Entries(db).AsNoTracking()
             .Where(e => e.AccountId == accountId && e.EntryDate < from)
             .GroupBy(_ => 1)
             .Select(g => new { Dr = g.Sum(e => e.Debit), Cr = g.Sum(e => e.Credit) })
             .SingleOrDefaultAsync();
         // The opening is Dr minus Cr, so a credit balance comes out negative: 500 debit against
         // 800 credit gives −300.
-        decimal openingOutstanding_ = (openingOutstanding?.Dr ?? 0m) - (openingOutstanding?.Cr ?? 0m);
+        decimal openingOutstanding = (priorSums?.Dr ?? 0m) - (priorSums?.Cr ?? 0m);
 
         // Ordering by date, then document, then entry number keeps lines from the same day in a
         // repeatable order.
@@ -51,16 +51,16 @@ public partial class ReportService
         var remarkMap = new Dictionary<(long DocId, long AccountId, decimal Debit, decimal Credit), string>();
         // Lines with a null or empty remark are left out here, so they never take a slot in the
         // map.
-        var lines = await db.JournalLines.AsNoTracking()
+        var remarkLines = await db.JournalLines.AsNoTracking()
             .Where(j => docIds.Contains(j.DocumentId) && j.Remark != null && j.Remark != "")
             .Select(j => new { j.DocumentId, j.AccountId, j.Debit, j.Credit, j.Remark })
             .ToListAsync();
         // TryAdd keeps the first remark for a key; a later line with the same document, account
         // and amounts never replaces it.
-        foreach (var j in lines)
+        foreach (var j in remarkLines)
             remarkMap.TryAdd((j.DocumentId, j.AccountId, j.Debit, j.Credit), j.Remark!);
 
-        var lines_ = entries.Select(x =>
+        var lines = entries.Select(x =>
         {
             // Lines are shown from this account's side, so amounts on an entry of another account
             // are swapped between debit and credit.
@@ -69,12 +69,12 @@ public partial class ReportService
             // a posting remark wins, except on an opening line, where the document's
             // own remark is used when it has one.
             remarkMap.TryGetValue((x.e.DocumentId, accountId, x.e.Debit, x.e.Credit), out var remark);
-            var culprit = x.e.IsOpening && !string.IsNullOrWhiteSpace(x.d.Narration) ? x.d.Narration : remark;
+            var lineRemark = x.e.IsOpening && !string.IsNullOrWhiteSpace(x.d.Narration) ? x.d.Narration : remark;
             return new LedgerLine(x.e.EntryDate, x.d.DocNo, DocTypes.ShortNameOf(x.d.DocTypeCode),
-                x.e.IsOpening && string.IsNullOrWhiteSpace(culprit) ? "Opening Balance" : JoinParticulars(x.d.Party?.Name ?? "", culprit ?? ""),
+                x.e.IsOpening && string.IsNullOrWhiteSpace(lineRemark) ? "Opening Balance" : JoinParticulars(x.d.Party?.Name ?? "", lineRemark ?? ""),
                 dr, cr);
         }).ToList();
 
-        return (openingOutstanding_, lines_);
+        return (openingOutstanding, lines);
     }
 }

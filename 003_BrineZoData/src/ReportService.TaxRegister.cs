@@ -14,12 +14,12 @@ public partial class ReportService
     private async Task<ReportResult> TaxRegisterAsync(TaxType kind, DateOnly from, DateOnly to,
         string title)
     {
-        await using var p = await factory.CreateDbContextAsync();
+        await using var db = await factory.CreateDbContextAsync();
         // AsNoTracking because the rows are only read; Include loads Party so name and PAN can be
         // shown without another query.
-        var rows = await p.DocumentTaxes.AsNoTracking()
+        var rows = await db.DocumentTaxes.AsNoTracking()
             .Where(t => (int)t.TaxType == (int)kind)
-            .Join(p.Documents.Include(d => d.Party),
+            .Join(db.Documents.Include(d => d.Party),
                 t => t.DocumentId, d => d.Id, (t, d) => new { t, d })
             .Where(x => x.d.Status == DocumentStatus.Posted
                 && x.d.DocDate >= from && x.d.DocDate <= to)
