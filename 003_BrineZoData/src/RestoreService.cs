@@ -47,29 +47,29 @@ public static class RestoreService
                 // Only the file name is kept, so two manifest entries in different year folders
                 // with the same name reuse one temporary path. That works because each file is
                 // checked and deleted before the next one is extracted.
-                var out_ = Path.Combine(dir, Path.GetFileName(file.Path));
-                entry.ExtractToFile(out_, overwrite: true);
+                var extractedPath = Path.Combine(dir, Path.GetFileName(file.Path));
+                entry.ExtractToFile(extractedPath, overwrite: true);
 
                 // The size first - it is cheap - then the contents.
-                if (new FileInfo(out_).Length != file.Bytes)
+                if (new FileInfo(extractedPath).Length != file.Bytes)
                 {
-                    problems.Add($"{file.Path} is the wrong size ({new FileInfo(out_).Length} vs {file.Bytes}).");
+                    problems.Add($"{file.Path} is the wrong size ({new FileInfo(extractedPath).Length} vs {file.Bytes}).");
                 }
-                else if (!string.Equals(Sha256(out_), file.Sha256, StringComparison.OrdinalIgnoreCase))
+                else if (!string.Equals(Sha256(extractedPath), file.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     problems.Add($"{file.Path} does not match its checksum - the file has been damaged.");
                 }
                 // And only a check the database itself answers counts as passing.
                 else if (file.StartYear is not null)
                 {
-                    var trouble = Trouble(out_);
+                    var trouble = Trouble(extractedPath);
                     if (trouble is not null)
                         problems.Add($"{file.Path}: {trouble}");
                 }
 
                 // Each file is deleted as soon as it has been checked, so the temporary folder
                 // never holds more than one extracted file at a time.
-                TryDelete(out_);
+                TryDelete(extractedPath);
             }
         }
         catch (InvalidDataException)
