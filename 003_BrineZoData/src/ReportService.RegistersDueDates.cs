@@ -10,11 +10,11 @@ namespace BrineZo.Data;
 public partial class ReportService {
     // ---- Sale Register / Purchase Register ----
     public Task<ReportResult> SaleRegisterAsync(DateOnly from, DateOnly to)
-        => SalesRegisterAsync(
+        => DocumentRegisterAsync(
             new[] { "SALE_BILL", "SALE_BILL_GST", "SALE_MEMO", "FORM_I_DR", "TRANSFER_CHALLAN" }, from, to, "Sale Register");
 
     public Task<ReportResult> PurchaseRegisterAsync(DateOnly from, DateOnly to)
-        => SalesRegisterAsync(
+        => DocumentRegisterAsync(
             new[] { "PURCHASE_BILL", "PURCHASE_BILL_GST", "PURCHASE_MEMO", "FORM_I_CR", "FORM_J", "RECEIVE_TRANSFER" },
             from, to, "Purchase Register");
 

@@ -44,7 +44,7 @@ public partial class ReportService
         return r;
     }
 
-    public async Task<ReportResult> SalesRegisterAsync(string[] types, DateOnly from, DateOnly to, string title)
+    public async Task<ReportResult> DocumentRegisterAsync(string[] types, DateOnly from, DateOnly to, string title)
     {
         await using var db = await factory.CreateDbContextAsync();
         var inv = await db.Documents.AsNoTracking().Include(d => d.Party).Include(d => d.Taxes)
