@@ -22,12 +22,12 @@ namespace BrineZo.Data {
                 .ToListAsync();
             var docMap=docs.ToDictionary(d=>d.Id,d=>(d.DocNo,d.DocTypeCode));
 
-            var credits=new List<KEnt>();
-            var debits=new List<KEnt>();
+            var credits=new List<KatmaEntry>();
+            var debits=new List<KatmaEntry>();
             //everything before the start date is carried in as one opening entry
             decimal opening=MoneyMath.Round2(ledger.Where(r=>r.EntryDate<from).Sum(r=>r.Credit-r.Debit));
             if(opening!=0m) {
-                var open=new KEnt{Date=from,Orig=Math.Abs(opening),Amount=Math.Abs(opening),No="Open-1",IsOpening=true,Credit=opening>0m};
+                var open=new KatmaEntry{Date=from,Orig=Math.Abs(opening),Amount=Math.Abs(opening),No="Open-1",IsOpening=true,Credit=opening>0m};
                 (opening>0m?credits:debits).Add(open);
             }
             // Rows of one document and entry number form one movement, dated by their earliest
@@ -45,7 +45,7 @@ namespace BrineZo.Data {
                 // An unknown document leaves the default tuple, so the number shows "-" and it is
                 // not an invoice.
                 docMap.TryGetValue(grp.Key.Item1,out var doc);
-                var ent=new KEnt{
+                var ent=new KatmaEntry{
                     Date=grp.Min(r=>r.EntryDate),
                     Orig=Math.Abs(groupNet),
                     Amount=Math.Abs(groupNet),
@@ -63,7 +63,7 @@ namespace BrineZo.Data {
                 ?new List<KatmaCondition>{new KatmaCondition(0,int.MaxValue,rate)}
                 :conditions.OrderBy(c=>c.UpToDays).ToList();
             var rows=new List<KatmaRow>();
-            var shown=new HashSet<KEnt>();
+            var shown=new HashSet<KatmaEntry>();
             decimal crInterest=0m,drInterest=0m;
 
             while(credits.Count>0&&debits.Count>0) {
@@ -150,7 +150,7 @@ namespace BrineZo.Data {
             }
 
             //an entry's own line, written once before its first match
-            void Show(KEnt entry) {
+            void Show(KatmaEntry entry) {
                 // The set keeps each entry's own line from being written twice when it is matched
                 // again.
                 if(!shown.Add(entry)) return;

@@ -25,7 +25,7 @@ public partial class ReportService
     /// Mutable holder for an entry during the deduction calculation; Amount can change while Orig
     /// keeps the starting value.
     /// </summary>
-    private sealed class KEnt
+    private sealed class KatmaEntry
     {
         public DateOnly Date;
         public decimal Orig;
