@@ -1,7 +1,7 @@
 // Kept out of the build (see README "kept out"): the Company, Godown and Currency CRUD, the Account and Item save/delete
 // written against tables and columns this program does not have (Companies, Godowns, Currencies, ExchangeRates,
 // VoucherLines, Account.CompanyId/Code, Item.Sku/Catalog/IsTcs, BrineZoDbContext().InitializedAsync()), and a
-// nested LedgerSnapshotRow repeated from LedgerService.cs. No job of this program reaches them; MasterService.SettingsPartiesItems/.RulesAccounts/.DeletesProfiles
+// nested LedgerSnapshotRow repeated from LedgerSnapshot.cs. No job of this program reaches them; MasterService.SettingsPartiesItems/.RulesAccounts/.DeletesProfiles
 // hold the working SaveItemAsync, SaveAccountAsync and DeleteItemAsync.
 using BrineZo.Domain;
 using BrineZo.Domain.Entities;

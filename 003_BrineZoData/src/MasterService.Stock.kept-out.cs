@@ -1,6 +1,6 @@
 // Kept out of the build (see README "kept out"): LedgerRow, a second LedgerSnapshot and GetLedgerAsync from
 // MasterService.Stock.cs: raw SQL on snake_case tables (stock_moves, documents) this program does not have, and a
-// LedgerSnapshot shape nobody reads (the Ui reads LedgerService.cs's, built by GetLedgerSnapshotAsync in .LedgerSnapshot).
+// LedgerSnapshot shape nobody reads (the Ui reads LedgerSnapshot.cs's, built by GetLedgerSnapshotAsync in .LedgerSnapshot).
 using BrineZo.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
