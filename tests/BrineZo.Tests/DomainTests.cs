@@ -94,6 +94,15 @@ public class DomainTests
     }
 
     [Fact]
+    public void CreditNote_SalesReturn_TakesNoExpenseTds_AndKeepsOutputGst()
+    {
+        var cn = DocTypes.Get(DocTypes.CreditNote);
+        Assert.False(cn.SupportsExpenseTds);
+        Assert.True(cn.ChargesReduceParty);
+        Assert.False(cn.TaxIsInput);
+    }
+
+    [Fact]
     public void SaleTds_QualifiesOnlyAboveThreshold_AndTcsIsOnTheInvoiceValue()
     {
         var t = Tds(onDami: true);
