@@ -39,7 +39,7 @@ public sealed record TdsConfig(
 	{
 		// A missing key or any value other than "1" or a case-insensitive "true" reads as off, so
 		// "yes" or "on" disables a switch.
-		bool F(string k) => s.TryGetValue(k, out var v) && (v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase));
+		bool F(string k) => s.TryGetValue(k, out var v) && (v == "1" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase));
 		// A missing or unparsable number reads as 0. A zero rate disables that section, and a zero
 		// threshold taxes from the first rupee.
 		decimal N(string k) => s.TryGetValue(k, out var v) && decimal.TryParse(
