@@ -134,7 +134,9 @@ public static class BackupService
             {
                 // A file newer than the last backup means a change since. A year with no file yet
                 // is skipped rather than counted as due.
-                if (File.Exists(year.DbPath) && File.GetLastWriteTimeUtc(year.DbPath) > since)
+                if (File.Exists(year.DbPath) &&
+                    (File.GetLastWriteTimeUtc(year.DbPath) > since ||
+                     (File.Exists(year.DbPath + "-wal") && File.GetLastWriteTimeUtc(year.DbPath + "-wal") > since)))
                 {
                     return true;
                 }

@@ -129,6 +129,19 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void Backup_IsDueAgain_AfterAnEntryStillInTheWal()
+    {
+        var source = TwoYearCompany();
+        var outcome = BackupService.Create(source, Path.Combine(dir, "backups"));
+        using (var db = Open(source.Years[0].DbPath))
+        {
+            db.Settings.Add(new BrineZo.Domain.Entities.Setting { Key = "test.after_backup", Value = "1" });
+            db.SaveChanges();
+        }
+        Assert.True(BackupService.IsDue(source, outcome.TakenAtUtc));
+    }
+
+    [Fact]
     public void SameDayBackup_OpenedBeforeTheSafetyBackupPrunesIt_StillRestores()
     {
         var source = TwoYearCompany();
