@@ -178,6 +178,7 @@ public partial class MasterService
         // Existing addresses are removed straight in the database before the new list is attached,
         // so a saved party keeps exactly the filled-in addresses sent in input. A new party (Id 0)
         // has no rows to remove yet.
+        await using var tx = await db.Database.BeginTransactionAsync();
         if (party.Id != 0)
             await db.PartyAddresses.Where(a => a.PartyId == party.Id).ExecuteDeleteAsync();
         // Entries with nothing filled in are dropped before numbering, so SortOrder counts only
@@ -205,6 +206,7 @@ public partial class MasterService
             .ToList();
 
         await db.SaveChangesAsync();
+        await tx.CommitAsync();
         return party;
     }
 

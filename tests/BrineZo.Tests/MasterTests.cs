@@ -67,6 +67,17 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task SaveParty_RefusedRename_KeepsItsAddresses()
+    {
+        var masters = new MasterService(NewBook());
+        await masters.SavePartyAsync(new Party { Name = "Ram Lal" });
+        var p = await masters.SavePartyAsync(new Party { Name = "Shyam Lal", Addresses = [new PartyAddress { Address = "Karnal" }] });
+        await Assert.ThrowsAsync<DbUpdateException>(() => masters.SavePartyAsync(
+            new Party { Id = p.Id, Name = "Ram Lal", Addresses = [new PartyAddress { Address = "Panipat" }] }));
+        Assert.Equal("Karnal", Assert.Single(await masters.GetPartyAddressesAsync(p.Id)).Address);
+    }
+
+    [Fact]
     public async Task SaveItem_WithMarketFee_WritesItsPurchaseSideChargeRule()
     {
         var f = NewBook();
