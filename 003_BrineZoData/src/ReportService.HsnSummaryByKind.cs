@@ -18,6 +18,7 @@ public partial class ReportService
         await using var db = Db();
         var q = db.DocumentLines.Include(l => l.Item).ThenInclude(i => i!.Unit)
             .Include(l => l.Document)!.ThenInclude(d => d!.DocType)
+            .Include(l => l.Document)!.ThenInclude(d => d!.Charges).ThenInclude(c => c.ChargeType)
             .Where(l => l.Document!.Status == DocumentStatus.Final
                 && kinds.Contains(l.Document.DocType.Kind)
                 && l.Document.DocDate >= from && l.Document.DocDate <= to)
