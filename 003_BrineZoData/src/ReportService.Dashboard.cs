@@ -113,9 +113,9 @@ public partial class ReportService
 
         // Voucher trends over the whole active financial year (else from 1-Apr)
         var fyExisting = await db.FiscalYears.AsNoTracking().FirstOrDefaultAsync(f => f.IsActive);
-        // Without an active financial year the trend year starts on 1 April of the range's start
-        // year, e.g. from 15-Jun-24 gives 1-Apr-24.
-        var fyStart = fyExisting?.StartDate ?? new DateOnly(from.Year, 4, 1);
+        // Without an active financial year the trend year starts on the 1 April on or before the
+        // range start, e.g. from 15-Jun-24 gives 1-Apr-24.
+        var fyStart = fyExisting?.StartDate ?? new DateOnly(from.Month >= 4 ? from.Year : from.Year - 1, 4, 1);
         var trendDocTypes = RegisterDocTypes(false);
         var trendDocTypes2 = RegisterDocTypes(true);
         var trendTypes = trendDocTypes.Concat(trendDocTypes2).ToHashSet();
