@@ -18,7 +18,7 @@ public partial class ReportService
         var openingCredit = account?.InitialBalanceCredit ?? 0m;
 
         // avant from : ajouter aux soldes d'ouverture (débit, crédit)
-        foreach (var l in lignes.Where(l => l.OperationDate < from)) { openingDebit += l.Debit; openingCredit += l.Credit; }
+        foreach (var l in lignes.Where(l => !l.IsCompensationShadow && l.OperationDate < from)) { openingDebit += l.Debit; openingCredit += l.Credit; }
 
         var comps = lignes.Where(l => l.IsCompensationShadow);
         var movementLignes = lignes.Where(l => !l.IsCompensationShadow && l.OperationDate >= from && l.OperationDate <= to).ToList();
@@ -74,7 +74,8 @@ public partial class ReportService
         var label = "SOLDE INIT.";
         // The balance is signed as debit minus credit. For example, an opening debit of 500 and
         // credit of 200 starts the balance at 300.
-        var running = account.InitialBalanceDebit - account.InitialBalanceCredit;
+        var running = account.InitialBalanceDebit - account.InitialBalanceCredit
+            + await db.LedgerEntries.AsNoTracking().Where(x => x.AccountId == accountId && !x.IsCompensationShadow && x.OperationDate < from).SumAsync(x => x.Debit - x.Credit);
         // Id -1 marks the synthetic opening line, which is dated at from.
         var lines = new List<ReportLine> { new(-1, label, null, from, null, null, null, running, 0m, null, false, null, ReportLineSource.Custom) };
         lines.AddRange(data.Select(x =>
