@@ -26,9 +26,9 @@ public partial class ReportService
         // Deduction is treated as on only when the master switch and the sale switch are set and
         // the rate is positive. This decides the subtitle and the "Under limit" label.
         bool active = cfg.Enabled && cfg.SaleEnabled && cfg.SaleRate > 0;
-        // A party counts as over the limit only when its total is strictly greater than the
+        // A party counts as over the limit only when deduction is on and its total is strictly greater than the
         // threshold. Rows are sorted with over-limit parties first, then by total, highest first.
-        var rows = cats.Select(c => new { c.Party, c.Total, Over = c.Total > cfg.SaleThreshold })
+        var rows = cats.Select(c => new { c.Party, c.Total, Over = active && c.Total > cfg.SaleThreshold })
                        .OrderByDescending(r => r.Over).ThenByDescending(r => r.Total).ToList();
 
         var rep = new ReportResult

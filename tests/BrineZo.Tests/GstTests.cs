@@ -326,6 +326,17 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task TdsOnSale_WhenSwitchedOff_MarksNoPartyOverTheLimit()
+    {
+        Set(("tds.enabled", "1"), ("tds.sale.enabled", "0"), ("tds.sale.threshold", "1000"), ("tds.sale.rate", "0.1"));
+
+        var r = await reports.TdsOnSaleStatementAsync(From, To);
+
+        Assert.Equal(("", ""), (Assert.Single(r.Rows)["status"], r.Rows[0]["tds"]));
+        Assert.Equal("0.00", r.Totals["tds"]);
+    }
+
+    [Fact]
     public async Task TcsStatement_ListsTheTaxCollectedOnASale()
     {
         Set(("tcs.rate", "0.1"));
