@@ -140,9 +140,9 @@ public partial class ReportService
         // gives 12.3456, rounded to 12.35.
         var tds = vals.Select(v => MoneyMath.Round2(v * rate / 100m)).ToList();
         // TotalComponentBase sums the Amount column: grand totals for sales, goods totals for
-        // expenses. The two last values are the rounded sum of the component bases and the rounded
-        // sum of the already-rounded per-component tax.
+        // expenses. The two last values are the rounded tax on the sum of the component bases and
+        // the rounded sum of the already-rounded per-component tax.
         return new TdsDetailResult(rate, components, rows, rows.Sum(r => r.Amount),
-            vals, tds, MoneyMath.Round2(vals.Sum()), MoneyMath.Round2(tds.Sum()));
+            vals, tds, MoneyMath.Round2(vals.Sum() * rate / 100m), MoneyMath.Round2(tds.Sum()));
     }
 }
