@@ -354,6 +354,7 @@ public static partial class SchemaPatch
             }
 
             var migrated = 0;
+            var unreadable = false;
             if (rows.Count > 0)
             {
                 // Anything already carried across – because this patch was interrupted –
@@ -365,10 +366,10 @@ public static partial class SchemaPatch
                     // there. This check stops the second run from inserting them again.
                     if (already.Contains(doc)) continue;
                     Domain.Entities.Bilty? bilty;
-                    // A blob that fails to parse or gives null is not carried across. The drop
-                    // below removes its JSON along with the rest.
+                    // A blob that fails to parse or gives null is not carried across. A null one
+                    // is dropped with the rest; an unreadable one keeps the column in place.
                     try { bilty = System.Text.Json.JsonSerializer.Deserialize<Domain.Entities.Bilty>(json); }
-                    catch { continue; }      // an unreadable blob is skipped
+                    catch { unreadable = true; continue; }      // an unreadable blob is skipped
                     if (bilty is null) continue;
 
                     // The key is reset so the database assigns a new one. An Id carried in the
@@ -382,6 +383,9 @@ public static partial class SchemaPatch
                 // never a dropped column with unsaved rows.
                 if (migrated > 0) db.SaveChanges();
             }
+
+            // The column stays while any blob could not be read, so its JSON is not lost.
+            if (unreadable) return migrated;
 
             using (var drop = conn.CreateCommand())
             {
