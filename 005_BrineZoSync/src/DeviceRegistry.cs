@@ -252,9 +252,9 @@ public sealed class DeviceRegistry
     private void TouchLastSeen(Device dev)
     {
         var now = DateTime.UtcNow;
-        // Overwrites from the snapshot taken at the start of the request, so a Revoke that lands
-        // mid-request can be undone by this write.
-        byId[dev.DeviceId] = dev with { LastSeenUtc = now };
+        // Only replaces the record if it still matches the snapshot taken at the start of the
+        // request, so a Revoke or re-pairing that lands mid-request is kept.
+        if (!byId.TryUpdate(dev.DeviceId, dev with { LastSeenUtc = now }, dev)) return;
         // The settings screen reads this, but writing the file on every request would be
         // too much for a constantly changing value, so it is flushed at most once a minute.
         if (now - lastSeenPersistedUtc > TimeSpan.FromMinutes(1))
