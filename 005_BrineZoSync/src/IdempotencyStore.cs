@@ -89,6 +89,7 @@ public sealed class IdempotencyStore
             }
             catch
             {
+                throw;
             }
         }
     }

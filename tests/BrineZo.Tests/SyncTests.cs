@@ -213,6 +213,14 @@ public class SyncTests
     }
 
     [Fact]
+    public void Idempotency_store_that_cannot_write_its_file_says_so()
+    {
+        var root = Directory.CreateTempSubdirectory("idem").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "sync-idempotency.json.tmp"));
+        Assert.ThrowsAny<Exception>(() => new IdempotencyStore(root).Save("phone:1", "{}"));
+    }
+
+    [Fact]
     public async Task Approval_pairing_needs_the_mobile_code_and_the_number_shown_on_the_computer()
     {
         var root = DataRoot();
