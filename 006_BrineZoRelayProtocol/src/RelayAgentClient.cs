@@ -98,6 +98,7 @@ public sealed class RelayAgentClient : IAsyncDisposable
         // and are joined in text until EndOfMessage.
         var buffer = new byte[64 * 1024];
         var text = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
 
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
@@ -107,9 +108,11 @@ public sealed class RelayAgentClient : IAsyncDisposable
             {
                 result = await ws.ReceiveAsync(buffer, ct);
                 if (result.MessageType == WebSocketMessageType.Close) return;
-                // Each chunk is decoded on its own. A multi-byte UTF-8 character split across two
-                // chunks would decode to replacement characters.
-                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // One decoder carries state across chunks, so a multi-byte UTF-8 character split
+                // across two chunks decodes whole; it is flushed at the end of each message.
+                var chars = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                text.Append(chars);
             } while (!result.EndOfMessage);
 
             var frame = RelayFrame.FromJson(text.ToString());
