@@ -136,9 +136,9 @@ public static partial class DocumentPdf
                             });
                         }
 
-                        // This totals panel takes 4 relative units next to the 115.5 units of the
-                        // grid columns, so it gets roughly 3% of the row width.
-                        body.RelativeItem(4).Padding(4).Column(tot =>
+                        // This totals panel takes the same fixed 200 width as the Round Off and
+                        // Net Amount blocks below, and the grid columns share the rest of the row.
+                        body.ConstantItem(200).Padding(4).Column(tot =>
                         {
                             tot.Item().Row(r =>
                             {
@@ -173,7 +173,7 @@ public static partial class DocumentPdf
                         });
                     });
 
-                    // This footer reuses the widths in cols plus the same 4-unit tail, so its
+                    // This footer reuses the widths in cols plus the same 200-wide tail, so its
                     // cells line up under the grid columns. Every show value in cols is empty, so
                     // as things stand the row prints blank.
                     col.Item().BorderTop(1.2f).BorderColor(black).PaddingVertical(2).Row(tr =>
@@ -196,7 +196,7 @@ public static partial class DocumentPdf
                         }
                         // This empty item stands in for the totals panel so the footer row's
                         // widths add up the same way as the body row's.
-                        tr.RelativeItem(4);
+                        tr.ConstantItem(200);
                     });
 
                     var subLabel = m.SubType switch
