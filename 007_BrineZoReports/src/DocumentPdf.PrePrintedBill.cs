@@ -116,9 +116,8 @@ public static partial class DocumentPdf
                         void DataCol(float w, string head, char al, System.Func<DocumentPrintModel.LineRow, string> val)
                         {
                             // Each data column is its own stacked column, so a line only aligns
-                            // across columns while every cell stays one line high; a wrapped
-                            // commodity or remark pushes its own column down and misaligns the
-                            // rows to its right.
+                            // across columns while every cell stays one line high; each cell is
+                            // therefore clamped to one line, and longer text ends in an ellipsis.
                             body.RelativeItem(w).BorderRight(1).BorderColor(black).Column(c =>
                             {
                                 var cell = c.Item().BorderBottom(1).BorderColor(black).PaddingVertical(3).PaddingHorizontal(3);
@@ -126,7 +125,7 @@ public static partial class DocumentPdf
                                 foreach (var l in m.Lines)
                                 {
                                     var cell2 = c.Item().PaddingHorizontal(3).PaddingVertical(1);
-                                    (al == 'R' ? cell2.AlignRight() : al == 'C' ? cell2.AlignCenter() : cell2).Text(val(l)).FontSize(8);
+                                    (al == 'R' ? cell2.AlignRight() : al == 'C' ? cell2.AlignCenter() : cell2).Text(val(l)).ClampLines(1).FontSize(8);
                                 }
                             });
                         }
