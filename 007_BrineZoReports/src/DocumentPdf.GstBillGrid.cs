@@ -18,7 +18,7 @@ public static partial class DocumentPdf
         {
             if (m.HasWeightRow)
                 cols.Add((22f, "W.Rate", true, l => l.WeightRate));
-            cols.Add((16f, "Bags", true, l => ((int)l.Bags).ToString()));
+            cols.Add((16f, "Bags", true, l => l.Bags));
             cols.Add((30f, "Unit", true, l => ""));
             if (m.HasWeightRow)
                 cols.Add((26f, "Weight", true, l => l.Weight.ToString("0.0")));
@@ -44,9 +44,9 @@ public static partial class DocumentPdf
         else
             cols.Add((36f, "Amount", true, l => l.Amount));
         int nCols = cols.Count;
-        // The first column headed "Amount" or "Qty" wins, so when a Qty column comes first it gets
-        // this index. With no match the index is -1 and no footer cell gets the goods total.
-        int amountCol = cols.FindIndex(c => c.h is "Amount" or "Qty");
+        // The first column headed "Amount" gets this index. With no match the index is -1 and no
+        // footer cell gets the goods total.
+        int amountCol = cols.FindIndex(c => c.h == "Amount");
 
         void gridFrame(ColumnDescriptor col)
         {
