@@ -14,8 +14,8 @@ public static partial class DocumentPdf
     public static byte[] MultitaxBillContent(DocumentPrintModel m, bool ghost = true, bool useIgst = false)
     {
         var w = useIgst
-            ? new List<float> { 4, 2, 1, 1 }
-            : new List<float> { 4, 1, 1, 1, 1 };
+            ? new List<float> { 1, 1, 1, 1, 1, 2, 1, 1, 1 }
+            : new List<float> { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
 
         // Defines the columns from the widths chosen above, so each tax mode gets its own layout.
         Action<TableColumnsDefinitionDescriptor> defineColumns = cols => { foreach (var c in w) cols.RelativeColumn(c); };
@@ -143,8 +143,7 @@ public static partial class DocumentPdf
                         // without a buyer stay a single line high.
                         if (line.Buyer != "") c.Item().Text(line.Buyer).FontSize(8).FontColor(Colors.Grey.Darken1);
                     });
-                    table.Cell().Element(XCell).AlignRight().Text(line.Qty);
-                    table.Cell().Element(XCell).AlignRight().Text(line.Unit);
+                    table.Cell().Element(XCell).AlignRight().Text(line.Qty + " " + line.Unit);
                     table.Cell().Element(XCell).AlignRight().Text(line.Rate);
                     table.Cell().Element(XCell).AlignRight().Text(line.Amount);
                     table.Cell().Element(XCell).AlignRight().Text(line.MkRate);
