@@ -185,7 +185,7 @@ public static partial class DocumentPdf
                         // One line, overflow hidden (height, not maxWidth):
                         // the desktop truncates the line rather than
                         // wrapping it under the item text.
-                        c.Item().Height(9).Unconstrained().Text(string.Join("   ", details))
+                        c.Item().Height(9).Text(string.Join("   ", details)).ClampLines(1)
                             .FontSize(GoodsDetail)
                             .FontColor(Colors.Grey.Darken1);
                     }

@@ -134,6 +134,27 @@ public class DocumentPdfTests
     }
 
     [Fact]
+    public void Sale_bill_line_detail_stays_inside_the_description_column()
+    {
+        var m = SaleBill();
+        m.ShowFormIDetail = true;
+        m.Lines[0].CommissionAgent = "Shree Ganesh Trading Company Commission Agents Private Limited";
+        m.Lines[0].FormINo = "FI/2026/000123";
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        using (var pdf = PdfDocument.Open(path))
+        {
+            var words = pdf.GetPage(1).GetWords().ToList();
+            // The one-line detail under the item is cut at its cell, short of the HSN column.
+            double hsnLeft = words.First(w => w.Text == "HSN").BoundingBox.Left;
+            Assert.Contains(words, w => w.Text == "Shree");
+            Assert.All(words.Where(w => w.Text is "Shree" or "Agents" or "Private" or "Limited" or "FI/2026/000123"),
+                w => Assert.True(w.BoundingBox.Right < hsnLeft, w.Text + " runs into the HSN column"));
+        }
+        File.Delete(path);
+    }
+
+    [Fact]
     public void Packing_list_prints_each_item_total_under_its_own_heading()
     {
         var m = SaleBill();

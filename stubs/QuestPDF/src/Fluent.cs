@@ -114,7 +114,7 @@ namespace QuestPDF.Fluent
             var block = c.Put(new TextBlock());
             var span = new TextSpan { Text = text ?? "" };
             block.Spans.Add(span);
-            return new TextBlockDescriptor(span);
+            return new TextBlockDescriptor(span, block);
         }
 
         public static void Text(this IContainer c, Action<TextDescriptor> content) => content(new TextDescriptor(c.Put(new TextBlock())));
@@ -235,7 +235,16 @@ namespace QuestPDF.Fluent
     /// <summary>What <c>Text(string)</c> gives: the text's single span.</summary>
     public sealed class TextBlockDescriptor : TextSpanDescriptor
     {
-        internal TextBlockDescriptor(TextSpan span) : base(span) { }
+        private readonly TextBlock _block;
+        internal TextBlockDescriptor(TextSpan span, TextBlock block) : base(span) => _block = block;
+
+        /// <summary>Shows at most <paramref name="maxLines"/> lines; cut text ends in the ellipsis.</summary>
+        public TextBlockDescriptor ClampLines(int maxLines, string ellipsis = "…")
+        {
+            _block.MaxLines = maxLines;
+            _block.Ellipsis = ellipsis;
+            return this;
+        }
     }
 
     public static class TextSpanDescriptorExtensions

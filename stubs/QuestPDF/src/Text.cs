@@ -1,6 +1,7 @@
 // Stand-in for the QuestPDF library (not served here), written from this program's calls: text.
 // Spans are measured with the real font metrics (PDFsharp), wrapped on words (on characters with
-// WrapAnywhere, or where a word is wider than the line), and split across pages between lines.
+// WrapAnywhere, or where a word is wider than the line), clamped to a number of lines where asked
+// (ClampLines), and split across pages between lines.
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using QuestPDF.Infrastructure;
@@ -52,6 +53,8 @@ namespace QuestPDF.Elements
     internal sealed class TextBlock : Element
     {
         internal readonly List<TextSpan> Spans = [];
+        internal int? MaxLines;
+        internal string Ellipsis = "";
         private TextStyle _inherited = TextStyle.Default;
         private int _line;
         private (float Width, List<LaidLine> Lines)? _cache;
@@ -138,7 +141,27 @@ namespace QuestPDF.Elements
                 }
             }
             if (runs.Count > 0 || lines.Count == 0 || x == 0) Break(last);
+            if (MaxLines is int max && lines.Count > Math.Max(max, 1))
+            {
+                lines.RemoveRange(Math.Max(max, 1), lines.Count - Math.Max(max, 1));
+                lines[^1] = Ellipsize(lines[^1], width);
+            }
             return lines;
+        }
+
+        /// <summary>The last kept line of clamped text, cut back until the ellipsis fits after it.</summary>
+        private LaidLine Ellipsize(LaidLine line, float width)
+        {
+            if (line.Runs.Count == 0) return line;
+            var runs = line.Runs.ToList();
+            var last = runs[^1];
+            string text = last.Text;
+            while (text.Length > 0 && last.X + Fonts.Width(last.Font, text.TrimEnd(' ') + Ellipsis) > width + Tolerance)
+                text = text[..^1];
+            text = text.TrimEnd(' ') + Ellipsis;
+            float w = Fonts.Width(last.Font, text);
+            runs[^1] = last with { Text = text, Width = w };
+            return line with { Runs = runs, Width = last.X + w };
         }
 
         private static IEnumerable<string> Tokens(string text)
