@@ -374,7 +374,7 @@ public static partial class DocumentPdf
                         // Sub-rows are the particulars of the box's shared Bags: the last
                         // one closes the box (wider gap before the next box's first row).
                         ? (l.IsLastOfGroup || l.IsFirstOfGroup, l.IsLastOfGroup)
-                        : (l.IsLastOfGroup, l.IsFirstOfGroup);
+                        : (l.IsLastOfGroup, l.IsLastOfGroup);
                     (bool bl, bool br) = m.Boxes is { Count: > 0 }
                         ? (l.IsFirstOfGroup, l.IsLast)
                         : (false, false);
