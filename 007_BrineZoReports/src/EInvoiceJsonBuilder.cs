@@ -131,8 +131,8 @@ public static class EInvoiceJsonBuilder
         {
             var l = lines[i];
             string hsn = (l.HsnCode ?? l.Item?.HsnCode ?? "").Trim();
-            // The line amount after any discount is the assessable value, which is why Discount is
-            // sent as zero while TotAmt is rate times quantity.
+            // The line amount after any discount is the assessable value, so Discount is sent as the
+            // gap between TotAmt (rate times quantity) and that value.
             decimal taxable = Money(l.Amount);
             // The GST list is indexed by position, so it must line up with the lines sorted by
             // LineNo above; changing the sort order here without the engine's order would pair
@@ -149,7 +149,7 @@ public static class EInvoiceJsonBuilder
                 Unit = Uqc(l.Item?.Unit?.UqcCode),
                 UnitPrice = Money(l.Rate),
                 TotAmt = Money(l.Rate * l.Qty),
-                Discount = 0m,
+                Discount = Money(l.Rate * l.Qty) - taxable,
                 AssAmt = taxable,
                 GstRt = g.GstRate,
                 IgstAmt = igst,

@@ -36,6 +36,18 @@ public class ReportsJsonTests
     }
 
     [Fact]
+    public void E_invoice_item_with_a_discount_keeps_assessable_equal_to_total_less_discount()
+    {
+        // 500 x 60.00 = 30000.00 less a 2% discount of 600.00 gives the line amount 29400.00.
+        var doc = InterStateBill();
+        doc.Lines[0].DiscountPct = 2; doc.Lines[0].DiscountAmount = 600; doc.Lines[0].Amount = 29400; doc.Lines[0].IgstAmount = 1470;
+        var item = JsonDocument.Parse(EInvoiceJsonBuilder.Build(doc, Seller)).RootElement[0].GetProperty("ItemList")[0];
+        Assert.Equal(30000m, item.GetProperty("TotAmt").GetDecimal());
+        Assert.Equal(600m, item.GetProperty("Discount").GetDecimal());
+        Assert.Equal(29400m, item.GetProperty("AssAmt").GetDecimal());
+    }
+
+    [Fact]
     public void E_invoice_validation_names_the_missing_buyer_state_code()
     {
         var issues = EInvoiceJsonBuilder.Validate(InterStateBill(buyerStateCode: null), Seller);
