@@ -260,7 +260,8 @@ public static class BankStatementParser
     {
         foreach (var k in keys)
             for (var i = 0; i < header.Length; i++)
-                if (!NotMoney.Any(x => header[i].Contains(x)) && header[i].Contains(k))
+                if (!NotMoney.Any(x => header[i].Contains(x)) &&
+                    (k.Length > 2 ? header[i].Contains(k) : Regex.IsMatch(header[i], @"\b" + Regex.Escape(k) + @"\b")))
                     return i;
         return -1;
     }
