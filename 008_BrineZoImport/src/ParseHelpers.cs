@@ -129,9 +129,10 @@ public static partial class ParseHelpers
     public static decimal? ParseAmount(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
-        // Separators and currency marks are stripped before parsing, so "Rs. 1,200.00" becomes ".
-        // 1200.00" and parsing then fails on the leading dot.
-        string t = s.Replace(",", "").Replace("₹", "").Replace("Rs", "", StringComparison.OrdinalIgnoreCase)
+        // Separators and currency marks are stripped before parsing, so "Rs. 1,200.00" becomes
+        // "1200.00".
+        string t = s.Replace(",", "").Replace("₹", "").Replace("Rs.", "", StringComparison.OrdinalIgnoreCase)
+                    .Replace("Rs", "", StringComparison.OrdinalIgnoreCase)
                     .Replace("INR", "", StringComparison.OrdinalIgnoreCase).Trim();
         // A trailing "/" or "-" after the figure is dropped.
         t = t.TrimEnd('/', '-').Trim();

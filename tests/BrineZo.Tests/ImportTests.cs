@@ -97,6 +97,12 @@ public class ImportTests
     }
 
     [Fact]
+    public void Amount_after_rs_with_a_dot_is_read()
+    {
+        Assert.Equal(1200m, ParseHelpers.ParseAmount("Rs. 1,200.00"));
+    }
+
+    [Fact]
     public void Cr_column_beside_a_description_column_gives_the_deposits()
     {
         var path = Temp(".csv");
