@@ -42,9 +42,9 @@ public static class PdfStatementTable
     static readonly string[] HeaderCompanions = ["balance", "date", "narration", "description", "particulars", "particular",
         "remarks", "remark", "transaction", "cheque", "chq", "reference", "ref", "mode", "details"];
     /// <summary>
-    /// Matched as substrings of a lowercased line, so "total" also hits "subtotal".
+    /// Matched where a word of a lowercased line starts, so "count" does not hit "account"; "subtotal" is listed on its own.
     /// </summary>
-    static readonly string[] SummaryWords = ["opening balance", "closing balance", "total", "count", "summary",
+    static readonly string[] SummaryWords = ["opening balance", "closing balance", "total", "subtotal", "count", "summary",
         "legend", "statement of", "generated", "this is a", "please"];
 
     /// <summary>One column, by the right edge of its figures and where its header starts.</summary>
@@ -184,11 +184,14 @@ public static class PdfStatementTable
         if (anchors.Count == 0) return [];
 
         // The date column is the left edge most dates share.
-        return anchors
+        var dateColumn = anchors
             .GroupBy(a => Math.Round(a.Left / 10))
             .OrderByDescending(g => g.Count())
             .ThenBy(g => g.Key)
             .First()
+            .Key;
+        return anchors
+            .Where(a => Math.Abs(Math.Round(a.Left / 10) - dateColumn) <= 1)
             .OrderByDescending(a => a.Top)
             .ToList();
     }
@@ -212,7 +215,7 @@ public static class PdfStatementTable
         foreach (var line in ToLines(words.Where(w => w.Top < lastAnchorTop && w.Top > lastAnchorTop - 200)))
         {
             var text = string.Join(" ", line.Select(w => w.Text)).ToLowerInvariant();
-            if (SummaryWords.Any(text.Contains)) return line[0].Top;
+            if (SummaryWords.Any(s => Regex.IsMatch(text, "\\b" + Regex.Escape(s)))) return line[0].Top;
         }
         return null;
     }

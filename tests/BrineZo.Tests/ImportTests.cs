@@ -180,6 +180,43 @@ public class ImportTests
     }
 
     [Fact]
+    public void Pdf_dates_centred_in_their_column_each_start_a_row()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        // The shorter date sits 5 units right of the longer one, as a centred column prints it.
+        string[][] rows = [["Txn Date", "Narration", "Withdrawal", "Deposit", "Balance"],
+            ["13/04/2026", "NEFT ACME", "", "5,000.00", "15,000.00"], ["3/05/2026", "CHQ MANDI", "1,200.50", "", "13,799.50"]];
+        double[][] x = [[42, 120, 300, 390, 480], [42, 120, 300, 390, 480], [47, 120, 300, 390, 480]];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                if (rows[r][c].Length > 0) page.AddText(rows[r][c], 9, new PdfPoint(x[r][c], 760 - 20 * r), font);
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal([(new DateOnly(2026, 4, 13), (decimal?)null), (new DateOnly(2026, 5, 3), 1200.50m)],
+            BankStatementParser.Parse(path).Transactions.Select(t => (t.Date, t.Withdrawal)));
+    }
+
+    [Fact]
+    public void Pdf_last_row_narration_naming_an_account_is_kept_whole()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        string[][] rows = [["Txn Date", "Narration", "Withdrawal", "Deposit", "Balance"],
+            ["01-04-2026", "NEFT ACME", "", "5,000.00", "15,000.00"], ["03-04-2026", "TRANSFER", "1,200.50", "", "13,799.50"]];
+        double[] x = [40, 120, 300, 390, 480];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                if (rows[r][c].Length > 0) page.AddText(rows[r][c], 9, new PdfPoint(x[c], 760 - 20 * r), font);
+        page.AddText("TO SAVINGS ACCOUNT", 9, new PdfPoint(120, 710), font);
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal("TRANSFER TO SAVINGS ACCOUNT", BankStatementParser.Parse(path).Transactions[^1].Narration);
+    }
+
+    [Fact]
     public void Password_pdf_asks_for_the_password_then_reads_with_it()
     {
         var path = Temp(".pdf");
