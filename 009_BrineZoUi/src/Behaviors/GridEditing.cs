@@ -71,7 +71,12 @@ public static class GridEditing {
         _pendingInitialText = null;
         // Deferred because the editor is not yet loaded or focusable when this event fires.
         editor.Dispatcher.BeginInvoke(new Action(() => {
-            if (editor is TextBox etb) { etb.Focus(); etb.SelectAll(); return; }
+            if (editor is TextBox etb) {
+                etb.Focus();
+                if (pending is null) etb.SelectAll();
+                else { etb.Text = pending; etb.CaretIndex = pending.Length; }
+                return;
+            }
             if (editor is ComboBox ecb) { ecb.Focus(); ecb.IsDropDownOpen = true; return; }
             if (editor is CheckBox ecbx) { ecbx.Focus(); return; }
             // A search dropdown editor receives the typed text.
@@ -89,7 +94,12 @@ public static class GridEditing {
     }
 
     private static T? FindAncestor<T>(DependencyObject? node) where T : DependencyObject {
-        while (node is not null) { if (node is T t) return t; node = VisualTreeHelper.GetParent(node); }
+        while (node is not null) {
+            if (node is T t) return t;
+            node = node is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(node)
+                : LogicalTreeHelper.GetParent(node);
+        }
         return null;
     }
 
