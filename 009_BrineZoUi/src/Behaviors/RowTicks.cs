@@ -106,7 +106,8 @@ namespace BrineZo.Ui.Behaviors
                     e.Handled = true;
                     break;
 
-                case Key.Space:
+                // Space typed into a text box being edited in a cell is left for the text box.
+                case Key.Space when e.OriginalSource is not TextBox:
                     // Control is tested before Shift, so Ctrl+Shift+Space acts as select-all.
                     if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                     {
