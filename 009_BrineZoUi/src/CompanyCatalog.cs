@@ -496,7 +496,9 @@ public static class CompanyCatalog
         if (info == null || !File.Exists(fromDbPath)) return;
         // Missing keys come back as empty strings and are written as empty, so the other years end
         // up matching the source exactly.
-        var values = SecurityKeys.ToDictionary(k => k, k => ReadSetting(fromDbPath, k));
+        Dictionary<string, string> values;
+        try { values = SecurityKeys.ToDictionary(k => k, k => ReadSettingOrThrow(fromDbPath, k)); }
+        catch { return; }
         foreach (var fy in info.FinancialYears)
         {
             var target = DbPath(number, fy.StartYear);
@@ -554,13 +556,18 @@ public static class CompanyCatalog
         try
         {
             if (!File.Exists(dbPath)) return "";
-            DbCipher.EnsureEncrypted(dbPath);
-            using var db = new global::BrineZo.Data.BrineZoDbContext(
-                new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<global::BrineZo.Data.BrineZoDbContext>()
-                    .UseSqlite(DbKey.ConnString(dbPath)).Options);
-            return db.Settings.AsNoTracking().FirstOrDefault(s => s.Key == key)?.Value ?? "";
+            return ReadSettingOrThrow(dbPath, key);
         }
         catch { return ""; }
+    }
+
+    static string ReadSettingOrThrow(string dbPath, string key)
+    {
+        DbCipher.EnsureEncrypted(dbPath);
+        using var db = new global::BrineZo.Data.BrineZoDbContext(
+            new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<global::BrineZo.Data.BrineZoDbContext>()
+                .UseSqlite(DbKey.ConnString(dbPath)).Options);
+        return db.Settings.AsNoTracking().FirstOrDefault(s => s.Key == key)?.Value ?? "";
     }
 
     /// <summary>Period window for the Indian financial year that contains today: 1-Apr-yy to 31-Mar-yy.</summary>
