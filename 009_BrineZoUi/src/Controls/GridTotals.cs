@@ -54,7 +54,7 @@ public static class GridTotals
         bar.Children.Add(corner);
 
         var first = true;
-        foreach (var column in grid.Columns)
+        foreach (var column in grid.Columns.OrderBy(c => c.DisplayIndex))
         {
             // Hidden and collapsed columns get no cell, so the strip must be rebuilt when a
             // column's visibility changes.
