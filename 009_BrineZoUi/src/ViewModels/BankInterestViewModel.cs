@@ -51,6 +51,7 @@ public partial class BankInterestViewModel : ObservableObject
 
     decimal _defaultRate;
     BankInterestResult? _last;
+    LedgerPick? _lastParty;
 
     public async Task InitializeAsync()
     {
@@ -103,12 +104,14 @@ public partial class BankInterestViewModel : ObservableObject
             // Text that does not parse as a number sends a rate of 0 instead of stopping with an
             // error.
             _ = decimal.TryParse(Rate, out var r);
-            var res = await AppServices.Reports.BankInterestAsync(SelectedParty.AccountId,
+            var party = SelectedParty;
+            var res = await AppServices.Reports.BankInterestAsync(party.AccountId,
                 DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate), r, Frequency);
             // _last holds the most recent result, which posting and printing use. It changes only
             // on a successful Show, so a date, rate or frequency edited later has no effect on it
             // until Show runs again.
             _last = res;
+            _lastParty = party;
             Rows.Clear();
             foreach (var row in res.Rows)
                 Rows.Add(new BankInterestRowVm
@@ -148,9 +151,9 @@ public partial class BankInterestViewModel : ObservableObject
     [RelayCommand]
     async Task TransferInterest()
     {
-        // With no result yet, this only runs Show and returns without posting. A second press is
-        // needed to post.
-        if (_last is null || SelectedParty is null)
+        // With no result yet for the selected party, this only runs Show and returns without
+        // posting. A second press is needed to post.
+        if (_last is null || SelectedParty is null || _lastParty != SelectedParty)
         {
             await Show();
             return;
