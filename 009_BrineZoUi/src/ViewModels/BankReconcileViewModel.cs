@@ -313,6 +313,7 @@ public partial class BankReconcileViewModel : ObservableObject
 
         IsBusy = true;
         var postedKeys = new List<string>();
+        bool keysRecorded = false;
         int count = 0;
         try
         {
@@ -351,9 +352,10 @@ public partial class BankReconcileViewModel : ObservableObject
                 count++;
             }
 
-            // The posted keys are recorded only after the whole loop finishes. A file loaded later
-            // then flags these lines as "Already imported".
+            // The posted keys are recorded after the whole loop finishes, or after a failure for the
+            // rows saved so far. A file loaded later then flags these lines as "Already imported".
             BankImportStore.AddImported(postedKeys);
+            keysRecorded = true;
             imported = BankImportStore.LoadImported();   // re-read: the key cache must see the new batch
             // The map is re-read so that the next statement loaded in this view gets suggestions
             // that include this batch.
@@ -365,6 +367,19 @@ public partial class BankReconcileViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            // Rows saved before the failure are still recorded as imported.
+            if (!keysRecorded && postedKeys.Count > 0)
+            {
+                try
+                {
+                    BankImportStore.AddImported(postedKeys);
+                    imported = BankImportStore.LoadImported();
+                }
+                catch
+                {
+                    // The original failure is reported below.
+                }
+            }
             MessageBox.Show(ex.Message, "Post failed", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
