@@ -36,6 +36,7 @@ public partial class BulkFormIViewModel : ObservableObject
     [ObservableProperty] private string resultNote = "";
 
     private bool loading = true;
+    private bool reloadPending;
     private string nextDocNo = "";
     private List<ChargeType> allHeads = new();
 
@@ -87,9 +88,12 @@ public partial class BulkFormIViewModel : ObservableObject
     private async Task ShowAsync()
     {
         // ShowAsync is also started without waiting by the date and include-earlier handlers, so a
-        // call made while busy returns here and the list is not reloaded for that change.
+        // call made while busy returns here and the list is reloaded once the running work ends.
         if (IsBusy)
+        {
+            reloadPending = true;
             return;
+        }
         IsBusy = true;
 
         try
@@ -113,6 +117,11 @@ public partial class BulkFormIViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            if (reloadPending)
+            {
+                reloadPending = false;
+                _ = ShowAsync();
+            }
         }
     }
 
@@ -365,6 +374,11 @@ public partial class BulkFormIViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            if (reloadPending)
+            {
+                reloadPending = false;
+                _ = ShowAsync();
+            }
         }
     }
 
