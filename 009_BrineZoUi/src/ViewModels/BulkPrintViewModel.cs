@@ -245,7 +245,7 @@ public partial class BulkPrintViewModel : ObservableObject
             Status = $"{type.Name}: rendering {ProgressValue + 1} of {ProgressMax}…";
             DocumentPrintModel model = await BuildAsync(id);
             // Every copy of the document is rendered together and added to the job.
-            List<byte[]> batch = await Task.Run(() => DocumentPdf.GenerateImages(model, labels), token);
+            List<byte[]> batch = await Task.Run(() => DocumentPdf.GenerateImages(model, labels));
             foreach (byte[] image in batch) job.AddPage(image);
             step();
         }
@@ -278,7 +278,7 @@ public partial class BulkPrintViewModel : ObservableObject
         Status = $"Writing {safe}…";
         // The whole PDF is written in one go after every model is built, so stopping during the
         // write itself is not observed.
-        await Task.Run(() => DocumentPdf.GenerateMany(models, labels, path), token);
+        await Task.Run(() => DocumentPdf.GenerateMany(models, labels, path));
     }
 
     /// <summary>One ReportPdfModel per account, rendered one after another into a single
@@ -293,7 +293,7 @@ public partial class BulkPrintViewModel : ObservableObject
             if (token.IsCancellationRequested) break;
             Status = $"All Ledger: {names.GetValueOrDefault(id, "")} ({ProgressValue + 1} of {ProgressMax})…";
             ReportPdfModel model = await LedgerModelAsync(id);
-            List<byte[]> batch = await Task.Run(() => ReportPdf.GenerateImages(model), token);
+            List<byte[]> batch = await Task.Run(() => ReportPdf.GenerateImages(model));
             foreach (byte[] image in batch) job.AddPage(image);
             step();
         }
@@ -315,7 +315,7 @@ public partial class BulkPrintViewModel : ObservableObject
         if (models.Count == 0) return;
         string path = Path.Combine(folder, $"All Ledger {FromDate:dd-MM-yyyy} to {ToDate:dd-MM-yyyy}.pdf");
         Status = "Writing All Ledger…";
-        await Task.Run(() => ReportPdf.GenerateMany(models, path), token);
+        await Task.Run(() => ReportPdf.GenerateMany(models, path));
     }
 
     async Task<ReportPdfModel> LedgerModelAsync(long accountId)
