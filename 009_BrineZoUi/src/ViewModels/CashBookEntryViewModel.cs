@@ -15,6 +15,7 @@ public partial class CashBookEntryViewModel : ObservableObject
 {
     private readonly MainViewModel main;
     private bool loading;
+    private bool reloadPending;
     private long? dayDocumentId;
     private DateOnly? blankedAfterSaveFor;
     private string? otherAccountDay;    // the cash/bank account this date's saved entry is on, when not the chosen one
@@ -225,8 +226,11 @@ public partial class CashBookEntryViewModel : ObservableObject
     {
         // The loading guard stops the row and collection handlers, and a nested reload from a
         // property change, from firing while the sheet is rebuilt.
-        if (SelectedCashAccount is null || loading) return;
+        if (SelectedCashAccount is null) return;
+        if (loading) { reloadPending = true; return; }
         loading = true;
+        reloadPending = false;
+        var requested = (DocDate, SelectedCashAccount);
         // Any reload, including the one after a declined replace, ends the replace warning,
         // because the saved lines are back on screen.
         blankedAfterSaveFor = null;
@@ -276,6 +280,8 @@ public partial class CashBookEntryViewModel : ObservableObject
             MessageBox.Show(ex.Message, "Cash Book", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally { loading = false; Recompute(); }
+        // A date or account picked while this load was running brings its own day up.
+        if (reloadPending && requested != (DocDate, SelectedCashAccount)) { await LoadDayAsync(); return; }
         // Runs after the finally so loading is already false; the balance figures it sets then
         // flow through the normal change handlers.
         await RefreshAllRowBalancesAsync();
