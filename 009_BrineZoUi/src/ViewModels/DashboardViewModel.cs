@@ -259,6 +259,7 @@ public partial class DashboardViewModel : ObservableObject
 
             // This fetches at most 12 recent documents.
             var recent = await AppServices.Documents.GetListAsync(null, null, 12, false, null);
+            Recent.Clear();
             foreach (var doc in recent) Recent.Add(doc);
         }
         catch (Exception ex)
