@@ -170,9 +170,9 @@ namespace BrineZo.Ui.ViewModels
             // the report AS ON that date, applied to bills + payments
             BillUptoDate = d.Value;
             PaymentUptoDate = d.Value;
+            DueDate = d.Value;
             // Reloads using the current BalanceUptoDate mode; in "Run" mode the as-on date is
-            // DueDate, so the new bill and payment dates appear in the result only through the
-            // PaymentUptoDate argument.
+            // DueDate, which is set to the chosen date as well.
             await LoadAsync();
         }
 
