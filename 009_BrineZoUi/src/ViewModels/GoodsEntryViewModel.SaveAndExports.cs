@@ -214,6 +214,9 @@ public partial class GoodsEntryViewModel : ObservableObject
         // Re-entry guard: a second Save while one is running returns at once, so the same input is
         // never sent twice.
         if (IsBusy) return;
+        IsBusy = true;
+        try
+        {
 
         // Stock moves refuse to save a chosen item whose amount is zero or negative. Rows with no
         // item selected are skipped here, and so are empty rows.
@@ -479,6 +482,8 @@ public partial class GoodsEntryViewModel : ObservableObject
             // A save error only shows a message. The form stays open with its input, so the user
             // can correct it and save again.
             MessageBox.Show(ex.Message, "Save failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally { IsBusy = false; }
         }
         finally { IsBusy = false; }
     }
