@@ -78,6 +78,7 @@ public partial class GoodsLineVm : ObservableObject
             {
                 8 => $"{s[..2]}-{s[2..4]}-{s[4..]}",
                 6 => int.TryParse(s[..2], out var m6) && m6 >= 1 && m6 <= 12
+                     && !(int.TryParse(s[2..4], out var mid6) && mid6 >= 1 && mid6 <= 12)
                         ? s[..2] + "-" + s[2..]
                         : $"{s[..2]}-{s[2..4]}-{s[4..]}",
                 4 => s[..2] + "-" + s[2..],
