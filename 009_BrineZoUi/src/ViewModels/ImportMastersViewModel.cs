@@ -96,6 +96,9 @@ public partial class ImportMastersViewModel : ObservableObject
 
     private List<ImportMaster> all = new();
 
+    // Counts each read of a source book, so only the latest one fills the rows.
+    private int loadVersion;
+
     /// <summary>
     /// Load the books to import from and the first one's masters.
     /// </summary>
@@ -187,9 +190,12 @@ public partial class ImportMastersViewModel : ObservableObject
     /// </summary>
     private async Task LoadMastersAsync()
     {
+        var version = ++loadVersion;
+
         // With no source picked, the list is emptied so rows from an earlier book do not linger.
         if (SelectedSource is null)
         {
+            IsBusy = false;
             all = new List<ImportMaster>();
             Refill();
             return;
@@ -202,12 +208,15 @@ public partial class ImportMastersViewModel : ObservableObject
         {
             // The read runs off the UI thread. Refill comes after the await, back on the caller's
             // context, because Rows is bound to the view.
-            all = await Task.Run(() =>
+            var masters = await Task.Run(() =>
                 AppServices.MasterImport.ListAsync(AppServices.SourceBookFor(path)));
+            if (version != loadVersion) return;
+            all = masters;
             Refill();
         }
         catch (Exception exception)
         {
+            if (version != loadVersion) return;
             // On failure the list and rows are emptied before the message, so nothing from a book
             // that could not be read is left to tick.
             all = new List<ImportMaster>();
@@ -216,7 +225,7 @@ public partial class ImportMastersViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == loadVersion) IsBusy = false;
         }
 
         // The warning is shown only after the finally, so IsBusy is already false while it is on
