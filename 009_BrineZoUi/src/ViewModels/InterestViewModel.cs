@@ -18,6 +18,7 @@ public partial class InterestViewModel : ObservableObject
     private decimal _defaultRate;
     private int _interestDays = 365;
     private InterestResult? _last;
+    private long? _lastAccountId;
     private List<InterestRowVm> _ticked = new();
 
     public InterestViewModel(MainViewModel main, bool condition = true)
@@ -202,6 +203,7 @@ public partial class InterestViewModel : ObservableObject
         if (SelectedParty is null) { MessageBox.Show("Select a party first.", "Interest", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         // The ticks name rows of the grid they were made on, so refilling the grid clears them.
         ClearTicksRequested?.Invoke();
+        var accountId = SelectedParty.AccountId;
         IsBusy = true;
         try
         {
@@ -233,6 +235,7 @@ public partial class InterestViewModel : ObservableObject
             // The raw result is kept for posting and export; the grid rows only hold formatted
             // text.
             _last = result;
+            _lastAccountId = accountId;
             Rows.Clear();
             foreach (var r in result.Rows)
                 Rows.Add(new InterestRowVm
@@ -276,9 +279,9 @@ public partial class InterestViewModel : ObservableObject
     [RelayCommand]
     private async Task TransferInterest()
     {
-        // With nothing calculated yet, the press only runs the calculation; the user presses again
-        // to post.
-        if (_last is null || SelectedParty is null) { await Show(); return; }
+        // With nothing calculated yet for the chosen party, the press only runs the calculation; the
+        // user presses again to post.
+        if (_last is null || SelectedParty is null || _lastAccountId != SelectedParty.AccountId) { await Show(); return; }
         if (_last.InterestAmount <= 0) { MessageBox.Show("There is no interest to transfer.", "Interest", MessageBoxButton.OK, MessageBoxImage.Information); return; }
 
         // On Dr. the shown interest is interest paid by the party; on Cr. it is interest allowed.
