@@ -23,7 +23,9 @@ public partial class JournalBookEntryViewModel : ObservableObject
 {
     private readonly MainViewModel main;
     private HashSet<long> cashIds = new();
+    private Dictionary<long, Account> allAccounts = new();
     private bool loading;
+    private int loadGeneration;
 
     /// <summary>The saved day (JOURNAL_BOOK) now in view - null for an unsaved/blank day.</summary>
     private long? dayDocumentId;
@@ -117,8 +119,12 @@ public partial class JournalBookEntryViewModel : ObservableObject
         var cash = await AppServices.Masters.GetCashBankAccountsAsync();
         // Cash ids are kept so that Save can refuse cash accounts by id as well as by ledger kind.
         cashIds = cash.Where(LedgerKinds.IsCash).Select(a => a.Id).ToHashSet();
+        foreach (var a in cash) allAccounts[a.Id] = a;
         foreach (var a in await AppServices.Masters.GetAccountsAsync())
+        {
+            allAccounts[a.Id] = a;
             if (!LedgerKinds.IsCash(a) && !cashIds.Contains(a.Id)) Accounts.Add(a);
+        }
 
         // Handlers are attached before the first load, so the loaded rows set the totals.
         DebitRows.CollectionChanged += RowsChanged;
@@ -240,9 +246,9 @@ public partial class JournalBookEntryViewModel : ObservableObject
     /// <summary>Load the journal lines of the selected date (empty sheet if none).</summary>
     private async Task LoadDayAsync()
     {
-        // A reload that starts while one is running is dropped, so the sheet is never filled twice
-        // at once.
-        if (loading) return;
+        // A load that starts while one is running supersedes it: the older load discards its
+        // result, so the sheet is never filled twice at once.
+        var gen = ++loadGeneration;
         loading = true;
         // Any load, whether a new date, a reload or a "No" in the replace warning, clears the
         // replace marker, because the screen now shows what is saved.
@@ -254,6 +260,7 @@ public partial class JournalBookEntryViewModel : ObservableObject
             CreditRows.Clear();
             var date = DateOnly.FromDateTime(DocDate);
             var doc = await AppServices.Documents.GetJournalBookForDateAsync(date);
+            if (gen != loadGeneration) return;
             dayDocumentId = doc?.Id;
             var narr = doc?.Narration;
             // The note is shown only when the day's narration contains "(migrated)", in any case.
@@ -263,9 +270,10 @@ public partial class JournalBookEntryViewModel : ObservableObject
                 foreach (var jl in doc.JournalLines.OrderBy(l => l.LineNo))
                 {
                     var row = NewRow();
-                    // An account that is not in Accounts, such as a cash account, leaves the row's
-                    // Account null. That row then drops out of Filled at save time.
-                    row.Account = Accounts.FirstOrDefault(a => a.Id == jl.AccountId);
+                    // An account that is not in Accounts, such as a cash account, is taken from the
+                    // full account list, so the line is kept and Save still checks it.
+                    row.Account = Accounts.FirstOrDefault(a => a.Id == jl.AccountId)
+                                  ?? allAccounts.GetValueOrDefault(jl.AccountId);
                     row.Remark = jl.Remark;
                     row.Source = jl.Source;
                     // A line with a debit above zero goes to the debit side. Anything else,
@@ -280,7 +288,8 @@ public partial class JournalBookEntryViewModel : ObservableObject
         {
             MessageBox.Show(ex.Message, "Journal Book", MessageBoxButton.OK, MessageBoxImage.Error);
         }
-        finally { loading = false; Recompute(); }
+        finally { if (gen == loadGeneration) { loading = false; Recompute(); } }
+        if (gen != loadGeneration) return;
         // Balances are read in one batch after the rows are in place, not once for each row as
         // Account is set during the load.
         await RefreshAllRowBalancesAsync();
