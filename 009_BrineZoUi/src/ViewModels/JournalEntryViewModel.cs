@@ -362,6 +362,12 @@ public partial class JournalEntryViewModel : ObservableObject
                 "\n\nBank accounts can be used here.", Config.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+        if (Lines.Any(l => l.SelectedAccount == null && (l.Debit != 0 || l.Credit != 0)))
+        {
+            MessageBox.Show("Every line with an amount needs an account.",
+                Config.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         // Opening vouchers may be unbalanced; the hint says the difference is posted to Suspense.
         // Every other type needs Difference exactly 0 after 2-decimal rounding.
         if (!IsOpening && Difference != 0)
