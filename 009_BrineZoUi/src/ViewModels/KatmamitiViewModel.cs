@@ -39,6 +39,7 @@ public partial class KatmamitiViewModel : ObservableObject
     private decimal _defaultRate;
     private int _interestDays = 365;
     private KatmaResult? _last;
+    private LedgerPick? _lastParty;
     private List<KatmaRowVm> _ticked = new();
 
     [ObservableProperty] private bool hasTicks;
@@ -146,12 +147,13 @@ public partial class KatmamitiViewModel : ObservableObject
         {
             // A rate that fails to parse is sent as 0 and not reported to the user.
             _ = decimal.TryParse(Rate, out var r); _ = decimal.TryParse(OpeningRate, out var open);
+            var party = SelectedParty;
             var res = await AppServices.Reports.KatmamitiAsync(SelectedParty.AccountId,
                 DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate), DateOnly.FromDateTime(OnDate),
                 r, open, BuildConditions(), Basis360, _interestDays, DueDaysNotForBalance);
             // Transfer and export act on this cached result, not on the current inputs, until Show
             // runs again.
-            _last = res;
+            _last = res; _lastParty = party;
 
             Rows.Clear();
             foreach (var x in res.Rows)
@@ -177,9 +179,9 @@ public partial class KatmamitiViewModel : ObservableObject
     [RelayCommand]
     private async Task TransferInterest()
     {
-        // With no report built yet, or no party, this builds the report instead of posting; the
-        // user must run the command again to transfer.
-        if (_last is null || SelectedParty is null) { await Show(); return; }
+        // With no report built yet, no party, or a report built for another party, this builds the
+        // report instead of posting; the user must run the command again to transfer.
+        if (_last is null || SelectedParty is null || _lastParty is null || _lastParty.AccountId != SelectedParty.AccountId) { await Show(); return; }
         // Only a positive interest amount is posted; zero means nothing was earned or charged.
         if (_last.InterestAmount <= 0) { System.Windows.MessageBox.Show("There is no interest to transfer.", "Interest", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information); return; }
         // The side text from the result decides the posting direction; any side other than exactly
@@ -263,7 +265,7 @@ public partial class KatmamitiViewModel : ObservableObject
     {
         var report = new ReportResult
         {
-            Title = SelectedParty?.Name ?? "",
+            Title = (_last is null ? SelectedParty : _lastParty)?.Name ?? "",
             TitleAlignLeft = true,
             HeaderCenter = "Interest (Katmamiti)",
             SubTitle = $"{FromDate:dd-MM-yyyy} to {ToDate:dd-MM-yyyy}" + (HasTicks ? "   ·   " + TickNote : ""),
