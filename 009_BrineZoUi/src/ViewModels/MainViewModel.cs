@@ -804,6 +804,10 @@ public partial class MainViewModel : ObservableObject
         CompanyCatalog.EnsureSecurityConsistent(entry.Number);
         var security = CompanyCatalog.ReadSecurity(entry.DbPath);
 
+        // The books open now, so a cancelled password dialog must reopen these.
+        var previousDb = AppServices.DbPath;
+        var previous = IsCompanyOpen ? CompanyCatalog.LocateByDbPath(previousDb) : null;
+
         // Start loading now — the books open behind the password dialog.
         var opening = Task.Run(() => AppServices.Initialize(entry.DbPath, entry.StartYear));
 
@@ -816,7 +820,13 @@ public partial class MainViewModel : ObservableObject
             {
                 Owner = System.Windows.Application.Current.MainWindow,
             };
-            if (login.ShowDialog() != true) { await SwallowFaults(opening); return; }      // cancelled — no entering the company
+            if (login.ShowDialog() != true)      // cancelled — no entering the company
+            {
+                await SwallowFaults(opening);
+                if (previous is { } prev)
+                    await SwallowFaults(Task.Run(() => AppServices.Initialize(previousDb, prev.startYear)));
+                return;
+            }
             recoveredHash = login.RecoveredPasswordHash;
             masterReset = login.MasterResetUsed;
         }
