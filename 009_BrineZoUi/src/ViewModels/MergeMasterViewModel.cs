@@ -25,6 +25,9 @@ public partial class MergeMasterViewModel : ObservableObject
 
     [ObservableProperty] private bool isBusy;
 
+    private int sourceLoad;
+    private int targetLoad;
+
     [ObservableProperty] private MergeMaster? source;
     [ObservableProperty] private MergeMaster? target;
 
@@ -125,6 +128,7 @@ public partial class MergeMasterViewModel : ObservableObject
         // The grid is emptied first so a side never shows the rows of a master that has been
         // unpicked or replaced.
         rows.Clear();
+        var load = isSource ? ++sourceLoad : ++targetLoad;
 
         if (master == null)
         {
@@ -147,6 +151,9 @@ public partial class MergeMasterViewModel : ObservableObject
             var entries = Kind == MergeKind.Commodity
                 ? await AppServices.Merge.GetCommodityEntriesAsync(master.Id)
                 : await AppServices.Merge.GetLedgerEntriesAsync(master.Id);
+
+            if (load != (isSource ? sourceLoad : targetLoad))
+                return;
 
             foreach (var e in entries)
                 rows.Add(e);
