@@ -18,6 +18,8 @@ public partial class SecurityViewModel : ObservableObject
     private string storedPasswordHash = "";
     private string storedAnswer1Hash  = "";
     private string storedAnswer2Hash  = "";
+    private string storedQuestion1    = "";
+    private string storedQuestion2    = "";
 
     /// <summary>
     /// Fields start blank and are filled by InitializeAsync from the company's settings.
@@ -54,6 +56,8 @@ public partial class SecurityViewModel : ObservableObject
         storedPasswordHash = s.GetValueOrDefault("security.password_hash", "");
         storedAnswer1Hash  = s.GetValueOrDefault("security.answer1_hash", "");
         storedAnswer2Hash  = s.GetValueOrDefault("security.answer2_hash", "");
+        storedQuestion1    = Question1.Trim();
+        storedQuestion2    = Question2.Trim();
     }
 
     [ObservableProperty] private bool   wasProtected;
@@ -99,8 +103,16 @@ public partial class SecurityViewModel : ObservableObject
 
                 // A recovery question is required: leaving both unset would mean a forgotten password cannot be
                 // recovered at all, which is worth saying rather than implying.
-                bool hasQuestion = QuestionSet(Question1, Answer1, storedAnswer1Hash)
-                                || QuestionSet(Question2, Answer2, storedAnswer2Hash);
+                // A stored answer belongs to the question it was filed with; a newly chosen question needs its own.
+                string held1 = (Question1 ?? "").Trim() == storedQuestion1 ? storedAnswer1Hash : "";
+                string held2 = (Question2 ?? "").Trim() == storedQuestion2 ? storedAnswer2Hash : "";
+                if ((held1 == "" && storedAnswer1Hash != "" && !string.IsNullOrWhiteSpace(Question1) && string.IsNullOrWhiteSpace(Answer1))
+                 || (held2 == "" && storedAnswer2Hash != "" && !string.IsNullOrWhiteSpace(Question2) && string.IsNullOrWhiteSpace(Answer2)))
+                {
+                    Warn("Enter an answer for each recovery question you changed."); return;
+                }
+                bool hasQuestion = QuestionSet(Question1, Answer1, held1)
+                                || QuestionSet(Question2, Answer2, held2);
                 if (!hasQuestion)
                 {
                     Warn("Set at least one recovery question and its answer.\n\n" +
