@@ -160,8 +160,8 @@ public partial class TdsConfigViewModel : ObservableObject
     private async Task SaveAsync()
     {
         // Validation comes before the question, so the operator is never asked to re-calculate on
-        // figures that would be rejected.
-        if (!FiguresAreValid()) return;
+        // figures that would be rejected. Nothing is asked or saved while a re-calculation runs.
+        if (IsBusy || !FiguresAreValid()) return;
 
         // An unchanged screen skips the question and just saves for new documents.
         if (IsDirty)
@@ -199,8 +199,8 @@ public partial class TdsConfigViewModel : ObservableObject
     [RelayCommand]
     private async Task RecalculateAsync()
     {
-        // Guards against a second run while a re-calculation is still going; SaveAsync's Yes path
-        // does not check IsBusy.
+        // Guards against a second run while a re-calculation is still going; SaveAsync
+        // checks IsBusy too.
         if (IsBusy) return;
         if (!FiguresAreValid()) return;
         if (MessageBox.Show(
