@@ -214,7 +214,8 @@ public partial class VoucherEntryViewModel : ObservableObject
             foreach (var jl in doc.JournalLines.Where(l => l.AccountId != doc.CashAccountId).OrderBy(l => l.LineNo))
             {
                 var line = NewLine();
-                line.SelectedAccount = Accounts.FirstOrDefault(a => a.Id == jl.AccountId);
+                line.SelectedAccount = CounterOptions.FirstOrDefault(a => a.Id == jl.AccountId)
+                    ?? Accounts.FirstOrDefault(a => a.Id == jl.AccountId);
                 // Each saved line holds its amount on only one side, so whichever of Debit or
                 // Credit is nonzero is taken.
                 line.Amount = jl.Debit != 0m ? jl.Debit : jl.Credit;
@@ -228,7 +229,8 @@ public partial class VoucherEntryViewModel : ObservableObject
             // aggregate line.
             long? acctId = doc.Party?.AccountId ?? doc.PartyAccountId;
             var line = NewLine();
-            line.SelectedAccount = Accounts.FirstOrDefault(a => a.Id == acctId);
+            line.SelectedAccount = CounterOptions.FirstOrDefault(a => a.Id == acctId)
+                ?? Accounts.FirstOrDefault(a => a.Id == acctId);
             line.Amount = doc.GrandTotal;
             Lines.Add(line);
         }
