@@ -44,6 +44,7 @@ public partial class ManualView : UserControl
     {
         InitializeComponent();
         DataContextChanged += (_, _) => Attach();
+        Loaded += (_, _) => Attach();
         Unloaded += (_, _) => Detach();
         PreviewKeyDown += OnKeyDown;
     }
@@ -347,13 +348,16 @@ public partial class ManualView : UserControl
         {
             var bmp = new BitmapImage();
             bmp.BeginInit();
-            bmp.UriSource = new Uri(path);
+            bmp.UriSource = new Uri(Path.GetFullPath(path));
             // OnLoad reads the whole file during EndInit so the file is not held open, and Freeze
             // needs the data fully loaded.
             bmp.CacheOption = BitmapCacheOption.OnLoad;
             // Decoding at most 1400 pixels wide bounds memory for large screenshots; narrower
             // images keep their width and height scales with the ratio.
-            bmp.DecodePixelWidth = 1400;
+            using (var stream = File.OpenRead(path))
+                if (BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation,
+                        BitmapCacheOption.None).Frames[0].PixelWidth > 1400)
+                    bmp.DecodePixelWidth = 1400;
             bmp.EndInit();
             bmp.Freeze();
             var image = new Image
