@@ -98,10 +98,10 @@ public partial class PartyAddressesDialog { public PartyAddressesDialog(string p
             PanBox.Text = a?.Pan ?? "";
             GstinBox.Text = a?.Gstin ?? "";
 
-            // A blank state code falls back to the caller's default, and an unknown code falls
-            // back to "06", so the state box always shows some state.
+            // A blank state code falls back to the caller's default, and an unknown code leaves
+            // the state box empty while the code box below keeps the code.
             var code = string.IsNullOrWhiteSpace(a?.StateCode) ? defaultStateCode : a!.StateCode;
-            StateBox.SelectedItem = IndianStates.ByCode(code) ?? IndianStates.ByCode("06");
+            StateBox.SelectedItem = IndianStates.ByCode(code);
             // Kept in its own box as well, so a mid-transit address whose
             // state is outside the list survives a save.
             StateCodeBox.Text = (StateBox.SelectedItem as IndianState)?.Code ?? code;
@@ -113,10 +113,10 @@ public partial class PartyAddressesDialog { public PartyAddressesDialog(string p
                 ? a.GstRegType
                 : (string.IsNullOrWhiteSpace(a?.Gstin) ? "Un-Registered" : "Regular");
             GstinError.Text = "";
+            // Called inside the switching block, so switching to an unregistered row does not clear
+            // its GSTIN, while the box is still disabled.
+            ApplyGstTypeEnabled();
         } finally { switching = false; }
-        // Called outside the switching block, so switching to an unregistered row does not clear
-        // its GSTIN, while the box is still disabled.
-        ApplyGstTypeEnabled();
     }
 
     private void FlushForm() {
