@@ -770,6 +770,13 @@ public partial class ReportHostView : UserControl, IColumnFilterSource, IRowTick
             foreach (var r in gridRows)
                 if (r.ContainsKey("__itemid") && decimal.TryParse(r.GetValueOrDefault("value"), NumberStyles.Any, CultureInfo.CurrentCulture, out var v)) sum += v;
             totalRow["value"] = sum.ToString("N2");
+            if (lastResult is not null)
+            {
+                var strip = colFilters.Count > 0 && ResultGrid.ItemsSource is List<Dictionary<string, string>> shown
+                    ? Recount(lastResult, shown) : stripValues;
+                FillTotalsStrip(lastResult, strip);
+                if (colFilters.Count > 0) vm.VisibleTotals = strip;
+            }
         }
 
         // The refresh is deferred because refreshing items during CellEditEnding would disturb the
