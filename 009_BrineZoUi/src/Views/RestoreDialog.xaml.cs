@@ -203,6 +203,10 @@ public partial class RestoreDialog : Window
             // the remembered state unchanged.
             if (check.Ok) BackupConfig.Load().RememberRestoreCheck();
         }
+        catch (Exception ex)
+        {
+            Verdict("This backup could not be checked: " + ex.Message, false);
+        }
         finally { CheckBtn.Content = "Check this backup"; CheckBtn.IsEnabled = true; }
     }
 
