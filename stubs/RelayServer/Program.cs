@@ -75,6 +75,7 @@ public static class RelayStandIn
                 _ = PingAsync(agent, stop.Token);
                 var buffer = new byte[64 * 1024];
                 var text = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
                 while (ws.State == WebSocketState.Open)
                 {
                     text.Clear();
@@ -83,7 +84,10 @@ public static class RelayStandIn
                     {
                         r = await ws.ReceiveAsync(buffer, stop.Token);
                         if (r.MessageType == WebSocketMessageType.Close) return;
-                        text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                        // One decoder across chunks, so a character split between two decodes whole.
+                        var chars = new char[decoder.GetCharCount(buffer, 0, r.Count, r.EndOfMessage)];
+                        decoder.GetChars(buffer, 0, r.Count, chars, 0, r.EndOfMessage);
+                        text.Append(chars);
                     } while (!r.EndOfMessage);
                     var frame = RelayFrame.FromJson(text.ToString());
                     if (frame is { Kind: RelayFrame.KindResponse, Id: { } id } && agent.Waiting.TryRemove(id, out var w))
