@@ -116,7 +116,7 @@ public static partial class DocumentPdf
                         foreach (var l in m.Lines)
                         {
                             var cell = c.Item().PaddingHorizontal(3).PaddingVertical(1);
-                            (al == 'R' ? cell.AlignRight() : al == 'C' ? cell.AlignCenter() : cell).Text(val(l)).FontSize(8);
+                            (al == 'R' ? cell.AlignRight() : al == 'C' ? cell.AlignCenter() : cell).Text(val(l)).ClampLines(1).FontSize(8);
                         }
                     });
                 }

@@ -120,8 +120,8 @@ public static partial class DocumentPdf
 
                                 // Every strip walks the same m.Lines in the same order, which
                                 // keeps the cells of one line level with each other only while
-                                // each value stays on a single line. A value that wraps pushes its
-                                // own strip's later cells down.
+                                // each value stays on a single line, so each cell is clamped to
+                                // one line and longer text ends in an ellipsis.
                                 foreach (var line in m.Lines)
                                 {
                                     var cell = strip.Item().PaddingHorizontal(3).PaddingVertical(1);
@@ -131,7 +131,7 @@ public static partial class DocumentPdf
                                         'C' => cell.AlignCenter(),
                                         _ => cell
                                     };
-                                    t.Text(c.val(line)).FontSize(8);
+                                    t.Text(c.val(line)).ClampLines(1).FontSize(8);
                                 }
                             });
                         }

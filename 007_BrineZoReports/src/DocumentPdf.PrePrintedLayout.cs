@@ -130,7 +130,7 @@ public static partial class DocumentPdf
                         foreach (var l in m.Lines)
                         {
                             var h = c.Item().PaddingHorizontal(3).PaddingVertical(1);
-                            (al == 'R' ? h.AlignRight() : al == 'C' ? h.AlignCenter() : h).Text(val(l));
+                            (al == 'R' ? h.AlignRight() : al == 'C' ? h.AlignCenter() : h).Text(val(l)).ClampLines(1);
                         }
                     });
                 }
