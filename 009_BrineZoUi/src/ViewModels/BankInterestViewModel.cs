@@ -284,14 +284,14 @@ public partial class BankInterestViewModel : ObservableObject
 
     /// <summary>
     /// Builds the report from _last for the rows but from the displayed strings for the totals and
-    /// footer. Title, dates, rate and frequency come from the current inputs. After an edit without
-    /// Show, the header can therefore differ from the rows.
+    /// footer; the title names the party of the last Show. Dates, rate and frequency come from the
+    /// current inputs. After an edit without Show, the header can therefore differ from the rows.
     /// </summary>
     ReportResult BuildReport()
     {
         var rep = new ReportResult
         {
-            Title = SelectedParty?.Name ?? "",
+            Title = (_last is null ? SelectedParty : _lastParty)?.Name ?? "",
             TitleAlignLeft = true,
             HeaderCenter = "Bank Interest (Simple)",
             SubTitle = $"{FromDate:dd-MM-yyyy} to {ToDate:dd-MM-yyyy}",
