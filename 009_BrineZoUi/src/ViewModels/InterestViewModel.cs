@@ -458,7 +458,7 @@ public partial class InterestViewModel : ObservableObject
         var rows = HasTicks ? Ticked() : _last!.Rows;
         var r = new ReportResult
         {
-            Title = SelectedParty?.Name ?? "",
+            Title = Parties.FirstOrDefault(p => p.AccountId == _lastAccountId)?.Name ?? SelectedParty?.Name ?? "",
             TitleAlignLeft = true,
             HeaderCenter = ScreenTitle,
             SubTitle = $"{FromDate:dd-MM-yyyy} to {ToDate:dd-MM-yyyy}" +
