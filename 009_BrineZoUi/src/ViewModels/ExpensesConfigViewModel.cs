@@ -48,14 +48,19 @@ public partial class ExpensesConfigViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedFormChanged(NavEntry? value) => _ = LoadChargeMatrixAsync();
 
+    private int matrixLoad;
+
     private async Task LoadChargeMatrixAsync()
     {
         if (SelectedForm == null) return;
+        // Only the latest load fills the rows, so Save never writes one form's list to another.
+        var load = ++matrixLoad;
         try
         {
             var allTypes = await AppServices.Masters.GetChargeTypesAsync();                // ALL charge types (active)
             var defaults = (await AppServices.Config.GetFormChargeDefaultsAsync(SelectedForm.Code))
                            .ToDictionary(d => d.ChargeTypeId);
+            if (load != matrixLoad) return;
 
             ChargeRows.Clear();
             foreach (var ct in allTypes)
