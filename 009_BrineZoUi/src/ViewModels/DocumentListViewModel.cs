@@ -102,8 +102,7 @@ public partial class DocumentListViewModel : CommunityToolkit.Mvvm.ComponentMode
 
     partial void OnSearchTextChanged(string value)
     {
-        // The refresh is fire-and-forget, one per keystroke. Each call overwrites allDocuments, so
-        // whichever request finishes last decides the rows.
+        // The refresh is fire-and-forget, one per keystroke; only the latest request fills the rows.
         _ = RefreshAsync();
     }
 
@@ -202,14 +201,20 @@ public partial class DocumentListViewModel : CommunityToolkit.Mvvm.ComponentMode
         catch (Exception ex) { MessageBox.Show(ex.Message, "Manditally", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
+    private int listLoad;
+
     public async Task RefreshAsync()
     {
+        // Only the latest request fills the rows, so an older, slower one cannot replace them.
+        var load = ++listLoad;
         try
         {
             // At most 500 rows are fetched, so the column filters and their value lists only see
             // those rows.
-            allDocuments = await AppServices.Documents.GetListAsync(SelectedType?.Code, SearchText, 500, MobileOnly,
+            var docs = await AppServices.Documents.GetListAsync(SelectedType?.Code, SearchText, 500, MobileOnly,
                 SelectedSeriesSet == AllSeries ? null : SelectedSeriesSet);
+            if (load != listLoad) return;
+            allDocuments = docs;
             // The pending count is always taken over the whole book, regardless of the type,
             // search or series filters. This keeps the button label independent of the current
             // view.
