@@ -181,9 +181,8 @@ public partial class ReportHostViewModel : ObservableObject
         seriesCodesInSet = SelectedSeriesSet is null or AllSeries
             ? new List<string>()
             : await AppServices.Documents.GetSeriesCodesOfSetAsync(SelectedSeriesSet);
-        // If a run is already in progress the new series is not re-run here; it is picked up by
-        // the next run.
-        if (!IsBusy) await RunAsync();
+        // If a run is already in progress the new series is run once it ends.
+        await RunAsync();
     }
 
     /// <summary>
@@ -229,7 +228,7 @@ public partial class ReportHostViewModel : ObservableObject
     {
         var o = new DocTypePick { Code = code, Name = name, IsSelected = selected };
         // Handlers are attached per option and never removed; they live as long as DocTypeOptions.
-        o.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(DocTypePick.IsSelected) && docTypesReady && !IsBusy) _ = RunAsync(); };
+        o.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(DocTypePick.IsSelected) && docTypesReady) _ = RunAsync(); };
         DocTypeOptions.Add(o);
     }
     public ObservableCollection<AccountGroup> FilterGroups { get; } = new();
@@ -275,6 +274,7 @@ public partial class ReportHostViewModel : ObservableObject
     /// in InitializeAsync don't each start a run.
     /// </summary>
     private bool filtersReady;
+    private bool rerunPending;
     // Filtering the grid must not throw away the cursor's place - the row is remembered and put back
     // once the new result is on screen (by the view).
     public bool KeepFilterFocus { get; set; }
@@ -549,9 +549,9 @@ public partial class ReportHostViewModel : ObservableObject
     [RelayCommand]
     public async Task RunAsync()
     {
-        // One run at a time; callers that skip while busy may leave the screen showing the older
-        // filter's result.
-        if (IsBusy) return;
+        // One run at a time; a run asked for while busy is made once the running work ends, so the
+        // screen never keeps an older filter's result.
+        if (IsBusy) { rerunPending = true; return; }
         // Account- or item-based reports do nothing until a selection exists; the switch below
         // relies on this for its "!" access.
         if (NeedsAccount && SelectedAccount == null) return;
@@ -630,6 +630,7 @@ public partial class ReportHostViewModel : ObservableObject
             MessageBox.Show(ex.Message, "Manditally", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally { IsBusy = false; }
+        if (rerunPending) { rerunPending = false; await RunAsync(); }
     }
 
     [RelayCommand]
@@ -991,13 +992,13 @@ public partial class ReportHostViewModel : ObservableObject
 
     partial void OnBillByBillChanged(bool value)
     {
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 
     partial void OnDetailedChanged(bool value)
     {
         // Only reports that show the detailed switch re-run; for others the flag has no effect.
-        if (NeedsDetailed && !IsBusy) _ = RunAsync();
+        if (NeedsDetailed) _ = RunAsync();
     }
 
     partial void OnDheriModeChanged(int value)
@@ -1008,19 +1009,19 @@ public partial class ReportHostViewModel : ObservableObject
         OnPropertyChanged(nameof(DheriFormI));
         OnPropertyChanged(nameof(DheriMarked));
         OnPropertyChanged(nameof(DheriActionText));
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 
     partial void OnIncludeFormJSelfChanged(bool value)
     {
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 
     partial void OnBardanaByPackingChanged(bool? value)
     {
         OnPropertyChanged(nameof(PartyWiseChecked));
         OnPropertyChanged(nameof(PackingWiseChecked));
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 
     partial void OnVehicleFilterChanged(string? value) => RerunFromFilter();
@@ -1036,7 +1037,7 @@ public partial class ReportHostViewModel : ObservableObject
         OnPropertyChanged(nameof(NoteAll));
         OnPropertyChanged(nameof(NoteDebit));
         OnPropertyChanged(nameof(NoteCredit));
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 
     partial void OnInOutSideModeChanged(int value)
@@ -1044,6 +1045,6 @@ public partial class ReportHostViewModel : ObservableObject
         OnPropertyChanged(nameof(InOutAll));
         OnPropertyChanged(nameof(InOutInward));
         OnPropertyChanged(nameof(InOutOutward));
-        if (!IsBusy) _ = RunAsync();
+        _ = RunAsync();
     }
 }
