@@ -44,6 +44,7 @@ public partial class BalanceSheetViewModel : ObservableObject
 
     private IReadOnlyList<BsLine> lastLiab = Array.Empty<BsLine>();
     private IReadOnlyList<BsLine> lastAsset = Array.Empty<BsLine>();
+    private bool showPending;
 
     /// <summary>
     /// Toggling Detailed re-runs the query without awaiting it; errors surface through Show's own
@@ -70,9 +71,9 @@ public partial class BalanceSheetViewModel : ObservableObject
     [RelayCommand]
     private async Task Show()
     {
-        // Re-entrant calls (a toggle while a load is running) are dropped, not queued, so a
-        // Detailed change made mid-load may not be reflected until the next Show.
-        if (IsBusy) return;
+        // Re-entrant calls (a toggle while a load is running) are run once the load ends, so a
+        // Detailed change made mid-load is reflected.
+        if (IsBusy) { showPending = true; return; }
         IsBusy = true;
         try
         {
@@ -123,6 +124,7 @@ public partial class BalanceSheetViewModel : ObservableObject
         {
             IsBusy = false;
         }
+        if (showPending) { showPending = false; await Show(); }
     }
 
     /// <summary>Drill on a BS row: account → ledger; group/section → party balances in that group; P&amp;L → trading-PL.</summary>
