@@ -328,7 +328,8 @@ public partial class ReportHostView : UserControl, IColumnFilterSource, IRowTick
         // Cells pair by index. If the grid and result column counts differ, the extra columns get
         // no strip cell.
         int count = Math.Min(ResultGrid.Columns.Count, result.Columns.Count);
-        for (int i = 0; i < count; i++)
+        // Laid out in display order, so a column the user dragged keeps its figure under it.
+        foreach (int i in Enumerable.Range(0, count).OrderBy(c => ResultGrid.Columns[c].DisplayIndex))
         {
             var col = result.Columns[i];
             bool numeric = col.IsAmount || col.IsQty;
