@@ -855,6 +855,9 @@ public partial class MainViewModel : ObservableObject
             }
             System.Windows.MessageBox.Show($"Could not open '{entry.Name}':\n\n{parts}", "Manditally",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            // The failed open may have re-pointed the books; the screens still open are the previous year's.
+            if (previous is { } back)
+                await SwallowFaults(Task.Run(() => AppServices.Initialize(previousDb, back.startYear)));
             return;
         }
 
