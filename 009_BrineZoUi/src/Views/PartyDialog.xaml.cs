@@ -121,7 +121,8 @@ public partial class PartyDialog : Window
     public string City => CityBox.Text;
     public string District => DistrictBox.Text;
     public string Pincode => PincodeBox.Text;
-    public string? State => (StateBox.SelectedItem as IndianState)?.Name;
+    public string? State => (StateBox.SelectedItem as IndianState)?.Name ?? storedState;
+    private string? storedState;
     /// <summary>
     /// With no state picked, the hand-typed code box is used, and "06" when that is blank too.
     /// </summary>
@@ -214,7 +215,10 @@ public partial class PartyDialog : Window
         CityBox.Text = existing.City;
         DistrictBox.Text = existing.District;
         PincodeBox.Text = existing.Pincode;
-        StateBox.SelectedItem = IndianStates.ByCode(existing.StateCode) ?? StateBox.SelectedItem;
+        // An unknown stored code leaves no state picked, so the code box and stored name are what save.
+        StateBox.SelectedItem = IndianStates.ByCode(existing.StateCode)
+            ?? (string.IsNullOrWhiteSpace(existing.StateCode) ? StateBox.SelectedItem : null);
+        storedState = existing.State;
         // The code is set after the dropdown, so a stored code that matches no known state still
         // shows in the box.
         StateCodeBox.Text = existing.StateCode;
