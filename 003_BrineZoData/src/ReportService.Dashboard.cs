@@ -116,9 +116,9 @@ public partial class ReportService
         // Without an active financial year the trend year starts on the 1 April on or before the
         // range start, e.g. from 15-Jun-24 gives 1-Apr-24.
         var fyStart = fyExisting?.StartDate ?? new DateOnly(from.Month >= 4 ? from.Year : from.Year - 1, 4, 1);
-        var trendDocTypes = RegisterDocTypes(false);
-        var trendDocTypes2 = RegisterDocTypes(true);
-        var trendTypes = trendDocTypes.Concat(trendDocTypes2).ToHashSet();
+        var saleDocTypes = RegisterDocTypes(false);
+        var purchaseDocTypes = RegisterDocTypes(true);
+        var trendTypes = saleDocTypes.Concat(purchaseDocTypes).ToHashSet();
         var trendDocs = await db.Documents.AsNoTracking()
             .Where(d => d.Status == DocumentStatus.Posted && trendTypes.Contains(d.DocTypeCode)
                         && d.DocDate >= fyStart && d.DocDate <= fyStart.AddYears(1).AddDays(-1))
@@ -154,7 +154,7 @@ public partial class ReportService
 
         return new DashboardData(
             $"{from:d-MMM-yy} to {to:d-MMM-yy}",
-            MonthlyTrend(trendDocTypes), MonthlyTrend(trendDocTypes2),
+            MonthlyTrend(saleDocTypes), MonthlyTrend(purchaseDocTypes),
             cashIn,
             cashOut,
             MoneyMath.Round2(cashIn - cashOut),

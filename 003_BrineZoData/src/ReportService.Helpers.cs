@@ -50,7 +50,7 @@ public partial class ReportService
             }
             // Partly outstanding: the recovered part is split against the earlier receipts, walking back from the bill.
             decimal recovered = MoneyMath.Round2(amt - remaining);
-            string oldest = rows[i].Remark;
+            string oldestRemark = rows[i].Remark;
             DateOnly oldestDue = rows[i].DueDate, oldestDate = rows[i].Date;
             bool oldestOpening = rows[i].IsOpening;
             long oldestDocId = rows[i].DocId;
@@ -60,9 +60,9 @@ public partial class ReportService
             decimal left = recovered;
             for (int j = i - 1; j >= 0 && left > 0m; j--)
             {
-                decimal ra = debit ? rows[j].Debit : rows[j].Credit;
-                if (ra <= 0m) continue;
-                decimal take = Math.Min(ra, left);
+                decimal receipt = debit ? rows[j].Debit : rows[j].Credit;
+                if (receipt <= 0m) continue;
+                decimal take = Math.Min(receipt, left);
                 chunks.Add(MoneyMath.Round2(take));
                 left = MoneyMath.Round2(left - take);
             }
@@ -79,11 +79,11 @@ public partial class ReportService
             {
                 // The remark shows the recovered total and that total minus this chunk.
                 decimal run = MoneyMath.Round2(recovered - ch);
-                rows.Insert(at++, new Row(oldestDate, oldestDue, oldestDue, $"{oldest} {recovered:0}-{run:0}", debit ? ch : 0m, debit ? 0m : ch, oldestOpening, oldestDocId, oldestDocType));
+                rows.Insert(at++, new Row(oldestDate, oldestDue, oldestDue, $"{oldestRemark} {recovered:0}-{run:0}", debit ? ch : 0m, debit ? 0m : ch, oldestOpening, oldestDocId, oldestDocType));
             }
             // The open part carries the bill date in the slot a fully outstanding bill gets
             // stamped with, so only this part reads interest from the bill date.
-            rows.Insert(at, new Row(oldestDate, oldestDue, oldestDate, $"{oldest} -({amt:0}-{recovered:0})", debit ? remaining : 0m, debit ? 0m : remaining, oldestOpening, oldestDocId, oldestDocType));
+            rows.Insert(at, new Row(oldestDate, oldestDue, oldestDate, $"{oldestRemark} -({amt:0}-{recovered:0})", debit ? remaining : 0m, debit ? 0m : remaining, oldestOpening, oldestDocId, oldestDocType));
             // Only one bill can be partly outstanding, so the walk stops after it.
             return;
         }
