@@ -168,7 +168,7 @@ public partial class App : Application
         {
             var c = svc.Check();
             return LicenceGate.LastEntryDate(c.Expiry, c.GraceUntil, c.Trial,
-                AppServices.FyStart == default ? (DateOnly?)null : AppServices.FyStart,
+                AppServices.FyStart == default ? null : AppServices.FyStart,
                 DateOnly.FromDateTime(DateTime.Today));
         };
     }

@@ -157,7 +157,7 @@ public static class CalcDetailBuilder
         if (chargeCode == "HRDF")
             return l.HrdfSlabOn
                 ? new LevySlab(true, l.HrdfSlabPct, l.HrdfSlabUpto, l.HrdfSlabPerQtl)
-                : (LevySlab?)null;
+                : null;
         if (!l.MarketFeeSlabOn)
             return null;
         return new LevySlab(true, l.MarketFeeSlabPct, l.MarketFeeSlabUpto, l.MarketFeeSlabPerQtl);

@@ -38,7 +38,7 @@ public static class EInvoiceExporter
     {
         // Validation findings do not stop the export; the file is written either way and the
         // caller shows the problems.
-        var problems = (IReadOnlyList<string>)EInvoiceJsonBuilder.Validate(doc, seller);
+        var problems = EInvoiceJsonBuilder.Validate(doc, seller);
         var json = EInvoiceJsonBuilder.Build(doc, seller);
         var file = ExportPaths.File("EINV_" + Sanitize(doc.DocNo) + ".json", "Einvoice");
         // UTF-8 without a byte-order mark, so the file starts with the opening brace.

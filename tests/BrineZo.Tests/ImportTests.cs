@@ -331,7 +331,7 @@ public class ImportTests
         Assert.Equal(new DateOnly(2026, 11, 5), inv.InvoiceDate);
         Assert.Equal(2, inv.Lines.Count);
         var (a, b) = (inv.Lines[0], inv.Lines[1]);
-        Assert.Equal(("Wheat Desi", 10m, 50m, (decimal?)null), (a.Description, a.Bags, a.Pack, a.Extra));
+        Assert.Equal(("Wheat Desi", 10m, 50m, null), (a.Description, a.Bags, a.Pack, a.Extra));
         Assert.Equal((500m, 2450m, 12250m), (a.Qty, a.Rate, a.Amount));
         Assert.Equal(("Paddy 1121", 4m, 37.5m, 0.5m), (b.Description, b.Bags, b.Pack, b.Extra));
         Assert.Equal((150.50m, 3900m, 5869.50m), (b.Qty, b.Rate, b.Amount));

@@ -26,7 +26,7 @@ public static class DocumentCalculator
             // the code still falls through to the slab and then to the flat rate.
             var tariff = l.Input.ChargeRules?.TryGetValue(charge.ChargeTypeId, out var r) == true
                 ? r.On(l.Input.Rate, l.Amount, l.Input.Qty, l.Input.Bags)
-                : (decimal?)null;
+                : null;
             var onSlab = tariff ?? charge.ChargeCode switch
             {
                 "MARKET_FEE" => l.Input.MarketFeeSlab?.On(l.Input.Rate, l.Amount, l.Input.Qty),

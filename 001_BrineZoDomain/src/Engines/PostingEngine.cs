@@ -248,7 +248,7 @@ public static class PostingEngine
                 partyIsDebit ? payable : 0m,
                 cfg.PartySide == PartySide.Credit ? payable : 0m,
                 cfg.IsCashDoc ? "CASH" : "PARTY",
-                cfg.IsCashDoc ? (long?)null : doc.PartyId);
+                cfg.IsCashDoc ? null : doc.PartyId);
         }
 
         // 5) Absorb any sub-rupee rounding mismatch.

@@ -211,12 +211,12 @@ public partial class SearchDropdown : UserControl
         // Input priority runs after the pending mouse or focus handling, which could otherwise
         // place the caret and lose the selection. The check on shown skips this when the user has
         // typed in the meantime, and also skips an empty text.
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             if (DisplayBox.IsKeyboardFocused && shown.Length > 0
                 && DisplayBox.Text == shown)
                 DisplayBox.SelectAll();
-        }), System.Windows.Threading.DispatcherPriority.Input);
+        }, System.Windows.Threading.DispatcherPriority.Input);
 
     }
 
@@ -238,12 +238,12 @@ public partial class SearchDropdown : UserControl
 
         // Resélection différée, tant que le texte n'a pas changé entre-temps.
         var shown = DisplayBox.Text;
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             if (DisplayBox.IsKeyboardFocused && shown.Length > 0
                 && DisplayBox.Text == shown)
                 DisplayBox.SelectAll();
-        }), System.Windows.Threading.DispatcherPriority.Input);
+        }, System.Windows.Threading.DispatcherPriority.Input);
 
     }
 

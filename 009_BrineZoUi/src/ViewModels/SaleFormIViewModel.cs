@@ -437,7 +437,7 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
         // With rows ticked, only those rows print, so subtotals are left out unless ticked;
         // otherwise every grid row prints except the grand total, which goes in Totals instead so
         // it is not printed twice.
-        var rows = (HasTicks ? ticked : (IEnumerable<SaleRowVm>)Rows.Where(r => r.RowKind != "Total"))
+        var rows = (HasTicks ? ticked : Rows.Where(r => r.RowKind != "Total"))
             .Select(r =>
             {
                 var d = new Dictionary<string, string>

@@ -102,7 +102,7 @@ public partial class SettingsViewModel : ObservableObject
         CompanyAadhtiCode = s.GetValueOrDefault("company.aadhti_code", string.Empty);
         BillTerms = s.GetValueOrDefault("company.terms", string.Empty);
         // An empty or unparsable stored date leaves StartDate null rather than failing the load.
-        StartDate = DateTime.TryParse(s.GetValueOrDefault("company.start_date", string.Empty), out var d) ? d : (DateTime?)null;
+        StartDate = DateTime.TryParse(s.GetValueOrDefault("company.start_date", string.Empty), out var d) ? d : null;
     }
 
     private int FyStartYear()

@@ -74,11 +74,11 @@ public partial class CompanyView : System.Windows.Controls.UserControl
         {
             index = Math.Clamp(index, 0, Grid.Items.Count - 1);
             Grid.SelectedIndex = index;
-            object obj = Grid.Items[index];
-            Grid.ScrollIntoView(obj);
+            object item = Grid.Items[index];
+            Grid.ScrollIntoView(item);
             if (Grid.Columns.Count > 0)
             {
-                Grid.CurrentCell = new DataGridCellInfo(obj, Grid.Columns[0]);
+                Grid.CurrentCell = new DataGridCellInfo(item, Grid.Columns[0]);
             }
             // Forces layout so ContainerFromIndex can return the row just scrolled into view;
             // without it the row is often null.
@@ -133,14 +133,14 @@ public partial class CompanyView : System.Windows.Controls.UserControl
         for (int i = 0; i < childrenCount; i++)
         {
             DependencyObject child = VisualTreeHelper.GetChild(parent, i);
-            if (child is T val)
+            if (child is T match)
             {
-                return val;
+                return match;
             }
-            T val2 = FindVisualChild<T>(child);
-            if (val2 != null)
+            T found = FindVisualChild<T>(child);
+            if (found != null)
             {
-                return val2;
+                return found;
             }
         }
         return null;
@@ -164,22 +164,14 @@ public partial class CompanyView : System.Windows.Controls.UserControl
 
     private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        CompanyViewModel companyViewModel = Vm;
-        if (companyViewModel != null)
-        {
-            ((ICommand)companyViewModel.OpenCommand).Execute((object?)null);
-        }
+        Vm?.OpenCommand.Execute(null);
     }
 
     private void Grid_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Return)
         {
-            CompanyViewModel companyViewModel = Vm;
-            if (companyViewModel != null)
-            {
-                ((ICommand)companyViewModel.OpenCommand).Execute((object?)null);
-            }
+            Vm?.OpenCommand.Execute(null);
             e.Handled = true;
         }
         else if (e.Key == Key.Up && Grid.SelectedIndex <= 0)

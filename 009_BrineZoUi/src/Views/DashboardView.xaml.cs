@@ -44,7 +44,7 @@ public partial class DashboardView : System.Windows.Controls.UserControl
     private static SolidColorBrush Frozen(string hex)
     {
         SolidColorBrush solidColorBrush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
-        ((Freezable)solidColorBrush).Freeze();
+        solidColorBrush.Freeze();
         return solidColorBrush;
     }
 
@@ -52,22 +52,22 @@ public partial class DashboardView : System.Windows.Controls.UserControl
     {
         System.Windows.Controls.Border border = sender as System.Windows.Controls.Border;
         // Only tiles carrying a string Tag get hover colours.
-        if (border == null || !(((System.Windows.FrameworkElement)border).Tag is string))
+        if (border == null || !(border.Tag is string))
         {
             return;
         }
         // Rerolls until the colour differs from the previous one; the length check stops an
         // endless loop if only one colour exists.
-        int num;
+        int index;
         do
         {
-            num = Random.Shared.Next(HoverColours.Length);
+            index = Random.Shared.Next(HoverColours.Length);
         }
-        while (num == lastHoverColour && HoverColours.Length > 1);
-        lastHoverColour = num;
-        (SolidColorBrush item, SolidColorBrush item2) = HoverColours[num];
-        border.Background = item;
-        border.BorderBrush = item2;
+        while (index == lastHoverColour && HoverColours.Length > 1);
+        lastHoverColour = index;
+        (SolidColorBrush fill, SolidColorBrush line) = HoverColours[index];
+        border.Background = fill;
+        border.BorderBrush = line;
     }
 
     /// <summary>
@@ -79,8 +79,8 @@ public partial class DashboardView : System.Windows.Controls.UserControl
         System.Windows.Controls.Border border = sender as System.Windows.Controls.Border;
         if (border != null)
         {
-            ((System.Windows.DependencyObject)border).ClearValue(System.Windows.Controls.Border.BackgroundProperty);
-            ((System.Windows.DependencyObject)border).ClearValue(System.Windows.Controls.Border.BorderBrushProperty);
+            border.ClearValue(System.Windows.Controls.Border.BackgroundProperty);
+            border.ClearValue(System.Windows.Controls.Border.BorderBrushProperty);
         }
     }
 
@@ -97,22 +97,22 @@ public partial class DashboardView : System.Windows.Controls.UserControl
                 switch (text)
                 {
                     case "sales":
-                        ((ICommand)dashboardViewModel.OpenSalesMonthWiseCommand).Execute((object?)null);
+                        dashboardViewModel.OpenSalesMonthWiseCommand.Execute(null);
                         break;
                     case "purchase":
-                        ((ICommand)dashboardViewModel.OpenPurchaseMonthWiseCommand).Execute((object?)null);
+                        dashboardViewModel.OpenPurchaseMonthWiseCommand.Execute(null);
                         break;
                     case "creditors":
-                        ((ICommand)dashboardViewModel.OpenTopCreditorsCommand).Execute((object?)null);
+                        dashboardViewModel.OpenTopCreditorsCommand.Execute(null);
                         break;
                     case "debtors":
-                        ((ICommand)dashboardViewModel.OpenTopDebtorsCommand).Execute((object?)null);
+                        dashboardViewModel.OpenTopDebtorsCommand.Execute(null);
                         break;
                     case "commodities":
-                        ((ICommand)dashboardViewModel.OpenTopCommoditiesCommand).Execute((object?)null);
+                        dashboardViewModel.OpenTopCommoditiesCommand.Execute(null);
                         break;
                     case "cashbank":
-                        ((ICommand)dashboardViewModel.OpenCashBankCommand).Execute((object?)null);
+                        dashboardViewModel.OpenCashBankCommand.Execute(null);
                         break;
                 }
             }

@@ -40,7 +40,7 @@ public partial class DataPathDialog : System.Windows.Window
             InitialDirectory = AppContext.BaseDirectory
         };
         // A cancelled folder picker leaves the dialog open.
-        if (!((CommonDialog)folder).ShowDialog().GetValueOrDefault())
+        if (!folder.ShowDialog().GetValueOrDefault())
         {
             return;
         }
@@ -75,7 +75,7 @@ public partial class DataPathDialog : System.Windows.Window
     {
         if (e.ButtonState == MouseButtonState.Pressed)
         {
-            ((Window)this).DragMove();
+            DragMove();
         }
     }
 
@@ -86,27 +86,27 @@ public partial class DataPathDialog : System.Windows.Window
     /// </summary>
     public static bool AskUntilResolved(Window? owner)
     {
-        bool flag = false;
+        bool stillMissing = false;
         while (CompanyCatalog.IsSavedDataRootMissing)
         {
             DataPathDialog dataPathDialog = new DataPathDialog(CompanyCatalog.DataRoot);
             if (owner != null && owner != dataPathDialog)
             {
-                ((System.Windows.Window)dataPathDialog).Owner = owner;
+                dataPathDialog.Owner = owner;
             }
             // After a retry that still fails, the next dialog explains that the path is still
             // unreachable.
-            if (flag)
+            if (stillMissing)
             {
                 dataPathDialog.ShowStillMissing(CompanyCatalog.DataRoot);
             }
-            ((System.Windows.Window)dataPathDialog).ShowDialog();
+            dataPathDialog.ShowDialog();
             switch (dataPathDialog.Choice)
             {
                 case DataPathChoice.Chosen:
                     return true;
                 case DataPathChoice.Retry:
-                    flag = CompanyCatalog.IsSavedDataRootMissing;
+                    stillMissing = CompanyCatalog.IsSavedDataRootMissing;
                     break;
                 case DataPathChoice.Exit:
                     // Exit shuts the application down, but the caller still runs after this

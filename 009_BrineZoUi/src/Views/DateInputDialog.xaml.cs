@@ -32,20 +32,20 @@ public partial class DateInputDialog : System.Windows.Window
         SelectedDate = initial;
         base.Loaded += delegate
         {
-            ((Control)DateField).ApplyTemplate();
+            DateField.ApplyTemplate();
             // The DatePicker's inner text box is focused directly so typing works at once; its
             // template must be applied first.
-            TextBox textBox = FindTextBox((DependencyObject)(object)DateField);
+            TextBox textBox = FindTextBox(DateField);
             if (textBox != null)
             {
-                ((UIElement)textBox).Focus();
+                textBox.Focus();
                 // Selecting all is deferred at Input priority, since selecting right after
                 // focusing may be undone when focus settles.
                 textBox.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(textBox.SelectAll));
             }
             else
             {
-                ((UIElement)DateField).Focus();
+                DateField.Focus();
             }
         };
     }
@@ -87,7 +87,7 @@ public partial class DateInputDialog : System.Windows.Window
         if (e.Key == Key.Escape)
         {
             e.Handled = true;
-            ((Window)this).Close();
+            Close();
         }
         else
         {
@@ -99,7 +99,7 @@ public partial class DateInputDialog : System.Windows.Window
     {
         if (e.ButtonState == MouseButtonState.Pressed)
         {
-            ((Window)this).DragMove();
+            DragMove();
         }
     }
 
