@@ -58,7 +58,7 @@ public partial class ReportFontDialogViewModel : ObservableObject
     /// <summary>
     /// The preview base is 13 points scaled by the choice, so Largest gives 13 × 1.25 = 16.25.
     /// </summary>
-    public double PreviewSize => 13 * (SelectedSize?.Scale ?? 1);
+    public double PreviewSize => ReportFontService.BaseScreenSize * (SelectedSize?.Scale ?? 1);
     public System.Windows.FontWeight PreviewWeight => ReportPdfModel.BoldFromStyle(SelectedStyle) ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
     public System.Windows.FontStyle PreviewStyle => ReportPdfModel.ItalicFromStyle(SelectedStyle) ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal;
 
