@@ -42,7 +42,7 @@ public partial class ReportService
                 new("crp", "Particulars (Cr)", false, false, 1d, 0d, 15d, false, true), new("cr", "Amount", IsAmount: true),
             }
         };
-        var side = new List<(List<(string text, decimal? amt, long? accountId)> dr,
+        var segments = new List<(List<(string text, decimal? amt, long? accountId)> dr,
                              List<(string text, decimal? amt, long? accountId)> cr)>();
         var dr = new List<(string, decimal?, long?)>();
         var cr = new List<(string, decimal?, long?)>();
@@ -53,7 +53,7 @@ public partial class ReportService
         {
             dr = new();
             cr = new();
-            side.Add((dr, cr));
+            segments.Add((dr, cr));
         }
 
         void AddDetailed(List<(string, decimal?, long?)> col,
@@ -107,7 +107,7 @@ public partial class ReportService
         else cr.Add(("By Net Loss", -netAmt, null));
 
         // Emit rows using side-aware assembly: each segment's dr column & cr column equal length.
-        foreach (var (l, ri) in side)
+        foreach (var (l, ri) in segments)
         {
             // Each segment is padded to the longer of its two sides, so the trading and P&L blocks
             // start on fresh rows and never interleave.
