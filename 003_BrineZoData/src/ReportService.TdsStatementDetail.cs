@@ -25,7 +25,7 @@ public partial class ReportService
             var saleTypes = DocTypes.All.Values.Where(c => c.SupportsSaleTds).Select(c => c.Code).ToList();
             // Loads every active document up to the end date, not from the start date, because the
             // running total that triggers tax must include earlier periods.
-            var srows = await db.Documents.AsNoTracking().Include(d => d.Party)
+            var saleDocs = await db.Documents.AsNoTracking().Include(d => d.Party)
                 .Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null && saleTypes.Contains(d.DocTypeCode) && d.DocDate <= to)
                 .Select(d => new
                 {
@@ -36,7 +36,7 @@ public partial class ReportService
                     d.GrandTotal
                 })
                 .ToListAsync();
-            foreach (var g in srows.GroupBy(d => d.PartyId!.Value))
+            foreach (var g in saleDocs.GroupBy(d => d.PartyId!.Value))
             {
                 var party = g.Select(x => x.Party).First();
                 decimal cum = 0, pa = 0, pt = 0, ca = 0, ct = 0;
@@ -65,18 +65,18 @@ public partial class ReportService
         }
         else
         {
-            var rate = HeadSpec(head, cfg);
-            var matched = rate.Item1;
-            var threshold = rate.Item2;
-            var match = rate.Item3;
-            titleRate = matched;
+            var spec = HeadSpec(head, cfg);
+            var headRate = spec.Rate;
+            var threshold = spec.Threshold;
+            var match = spec.Applies;
+            titleRate = headRate;
             var ptypes = DocTypes.All.Values.Where(c => c.SupportsExpenseTds).Select(c => c.Code).ToList();
             var codeOf = await db.ChargeTypes.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Code ?? "");
-            var rows0 = await db.Documents.AsNoTracking().Include(d => d.Party).Include(d => d.Charges)
+            var expenseDocs = await db.Documents.AsNoTracking().Include(d => d.Party).Include(d => d.Charges)
                 .Where(d => d.Status == DocumentStatus.Posted && d.PartyId != null && ptypes.Contains(d.DocTypeCode) && d.DocDate <= to)
                 .ToListAsync();
             var commYes = match("COMMISSION");
-            foreach (var g in rows0.GroupBy(d => d.PartyId!.Value))
+            foreach (var g in expenseDocs.GroupBy(d => d.PartyId!.Value))
             {
                 var party = g.First().Party;
                 decimal peAmt = 0, peTds = 0, ceAmt = 0, ceTds = 0, ytd = 0;
@@ -90,8 +90,8 @@ public partial class ReportService
                     if (elig <= 0) continue;
                     var newYtd = MoneyMath.Round2(ytd + elig);
                     decimal tds = 0m;
-                    if (matched > 0 && newYtd >= threshold)
-                        tds = MoneyMath.Round2(((ytd >= threshold ? elig : newYtd) * matched) / 100m);
+                    if (headRate > 0 && newYtd >= threshold)
+                        tds = MoneyMath.Round2(((ytd >= threshold ? elig : newYtd) * headRate) / 100m);
                     ytd = newYtd;
                     if (d.DocDate < from) { peAmt += elig; peTds += tds; }
                     else { ceAmt += elig; ceTds += tds; }
