@@ -80,7 +80,7 @@ public static class PdfExporter
             NumberStyles.Number,
             CultureInfo.InvariantCulture,
             out var v)
-            ? Math.Clamp(v, -25m, 25m)
+            ? Math.Clamp(v, -DocumentPdf.MaxPrintOffsetMm, DocumentPdf.MaxPrintOffsetMm)
             : 0m;
     }
 

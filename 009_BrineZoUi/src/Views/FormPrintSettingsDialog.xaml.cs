@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows;
+using BrineZo.Reports;
 
 namespace BrineZo.Ui.Views;
 
@@ -69,7 +70,7 @@ public partial class FormPrintSettingsDialog : Window
             return "";
         // Out-of-range values are pulled in rather than rejected: "40" is kept as "25" and "-30"
         // as "-25". Decimal keeps the typed scale, so "2.50" is kept as "2.50".
-        return Math.Clamp(mm, -25m, 25m)
+        return Math.Clamp(mm, -DocumentPdf.MaxPrintOffsetMm, DocumentPdf.MaxPrintOffsetMm)
             .ToString(CultureInfo.InvariantCulture);
     }
 }
