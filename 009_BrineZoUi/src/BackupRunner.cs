@@ -148,7 +148,7 @@ public static class BackupRunner
         var removed = 0;
         foreach (var dir in destinations)
         {
-            try { removed += BackupRetention.Prune(dir, companyNumber, policy).Item1; }
+            try { removed += BackupRetention.Prune(dir, companyNumber, policy).Removed; }
             catch (IOException) { /* a locked old backup is only clutter - never worth failing over */ }
             catch (UnauthorizedAccessException) { }
         }

@@ -129,14 +129,13 @@ public partial class DashboardViewModel : ObservableObject
         try
         {
             var cfg = BackupConfig.Load();
-            string? companyId = CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.Item1;
+            string? companyId = CompanyCatalog.LocateByDbPath(AppServices.DbPath)?.number;
             // If no catalog entry matches this database, the line stays empty and HasBackupLine is
             // false.
             if (companyId is null) return;            // no catalog line for this database
             var state = cfg.LastBackupLine(companyId);
-            // Item1 is the text and Item2 the stale flag. When no backup has been recorded at all,
-            // that counts as stale.
-            if (state is { } s) { BackupLine = s.Item1; BackupStale = s.Item2; }
+            // When no backup has been recorded at all, that counts as stale.
+            if (state is { } s) { BackupLine = s.Text; BackupStale = s.Stale; }
             else { BackupLine = "No backup yet"; BackupStale = true; }
         }
         catch { /* decoration only — never block the dashboard */ }

@@ -117,9 +117,9 @@ public partial class GoodsEntryViewModel
             foreach (var ch in calc.Charges)
             {
                 // Charge rows are matched back to their inputs by ChargeTypeId to get the display
-                // name. When no input matches, FirstOrDefault returns a default tuple whose Item1
+                // name. When no input matches, FirstOrDefault returns a default tuple whose Vm
                 // is null, and the name falls back to the charge code.
-                var name = charges.FirstOrDefault(x => x.Item2.ChargeTypeId == ch.Input.ChargeTypeId).Item1?.SelectedChargeType?.Name ?? ch.Input.ChargeCode;
+                var name = charges.FirstOrDefault(x => x.Input.ChargeTypeId == ch.Input.ChargeTypeId).Vm?.SelectedChargeType?.Name ?? ch.Input.ChargeCode;
                 rows.Add(CalcDetailRow.Row(name,
                     CalcDetailBuilder.Working(ch.Input.CalcBasis, ch.Input.Rate, calc.GoodsTotal, calc.TotalQty, calc.TotalBags, ch.Amount), ch.Amount));
                 // "As per Commodity" charges get one breakdown row per goods line. LABOUR rows use bags

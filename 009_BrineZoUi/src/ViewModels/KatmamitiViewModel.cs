@@ -219,7 +219,7 @@ public partial class KatmamitiViewModel : ObservableObject
     private async Task ChangeDate()
     {
         // A cancelled prompt leaves the dates unchanged and does not rebuild the report.
-        if (ReportDatePrompt.AskRange(false) is { } r) { FromDate = r.Item1; ToDate = r.Item2; await Show(); }
+        if (ReportDatePrompt.AskRange(false) is { } r) { FromDate = r.From; ToDate = r.To; await Show(); }
     }
 
     [RelayCommand]

@@ -406,8 +406,8 @@ public partial class ReportHostViewModel : ObservableObject
         // otherwise the dates set on construction stay.
         if (ReportKey == "partybalmulti" && MultiYearBalance.FullSpan() is { } span)
         {
-            FromDate = span.Item1;
-            ToDate = span.Item2;
+            FromDate = span.firstDate;
+            ToDate = span.lastDate;
         }
         else if (ReportKey is "closingstock" or "trading")
         {
@@ -798,8 +798,8 @@ public partial class ReportHostViewModel : ObservableObject
         {
             if (ReportDatePrompt.AskRange(false) is { } range)
             {
-                FromDate = range.Item1;
-                ToDate = range.Item2;
+                FromDate = range.From;
+                ToDate = range.To;
                 await RunAsync();
             }
         }

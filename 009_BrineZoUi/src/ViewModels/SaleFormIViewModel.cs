@@ -94,8 +94,8 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
             var fy = await AppServices.Masters.GetActiveFiscalYearAsync();
             // The fiscal-year bounds are DateOnly, turned into midnight DateTime values for the
             // date pickers; Show converts them back with DateOnly.FromDateTime.
-            FromDate = fy.Item1.ToDateTime(TimeOnly.MinValue);
-            ToDate = fy.Item2.ToDateTime(TimeOnly.MinValue);
+            FromDate = fy.start.ToDateTime(TimeOnly.MinValue);
+            ToDate = fy.end.ToDateTime(TimeOnly.MinValue);
         }
         catch
         {
@@ -150,8 +150,8 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
     {
         var range = ReportDatePrompt.AskRange(false);
         if (range is null) return;
-        FromDate = range.Value.Item1;
-        ToDate = range.Value.Item2;
+        FromDate = range.Value.From;
+        ToDate = range.Value.To;
         await Show();
     }
 

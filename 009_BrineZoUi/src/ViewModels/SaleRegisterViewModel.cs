@@ -136,8 +136,8 @@ public partial class SaleRegisterViewModel : ObservableObject, IColumnFilterSour
             loadingFilters = false;
 
             var fy = await AppServices.Masters.GetActiveFiscalYearAsync();
-            FromDate = from ?? fy.Item1.ToDateTime(TimeOnly.MinValue);
-            ToDate = to ?? fy.Item2.ToDateTime(TimeOnly.MinValue);
+            FromDate = from ?? fy.start.ToDateTime(TimeOnly.MinValue);
+            ToDate = to ?? fy.end.ToDateTime(TimeOnly.MinValue);
             MonthWise = monthWise;
         }
         catch { }
@@ -455,7 +455,7 @@ public partial class SaleRegisterViewModel : ObservableObject, IColumnFilterSour
     private async Task ChangeDate()
     {
         var range = ReportDatePrompt.AskRange(false);
-        if (range is not null) { FromDate = range.Value.Item1; ToDate = range.Value.Item2; await Show(); }
+        if (range is not null) { FromDate = range.Value.From; ToDate = range.Value.To; await Show(); }
     }
 
     [RelayCommand]

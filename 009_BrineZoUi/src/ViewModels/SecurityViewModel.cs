@@ -145,7 +145,7 @@ public partial class SecurityViewModel : ObservableObject
             var loc = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
             // When the catalog has no entry for this database path, nothing is propagated and the
             // save still stands.
-            if (loc is not null) CompanyCatalog.PropagateSecurity(loc.Value.Item1, AppServices.DbPath);
+            if (loc is not null) CompanyCatalog.PropagateSecurity(loc.Value.number, AppServices.DbPath);
 
             // Replace this edit screen with the books again: left up, the history entry above it would let the
             // back button reopen an edit screen someone has just left - one that still holds the typed password.

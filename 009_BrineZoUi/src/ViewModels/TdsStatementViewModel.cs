@@ -341,8 +341,8 @@ public partial class TdsStatementViewModel : ObservableObject, IColumnFilterSour
         // A null range means the prompt was cancelled; the dates and grid then stay as they were.
         var range = ReportDatePrompt.AskRange(false);
         if (range is null) return;
-        FromDate = range.Value.Item1;
-        ToDate = range.Value.Item2;
+        FromDate = range.Value.From;
+        ToDate = range.Value.To;
         await ShowAsync();
     }
 
