@@ -130,13 +130,13 @@ public partial class CommodityBalanceViewModel : ObservableObject
                 foreach (var grp in flat.GroupBy(r => itemGroupMap.GetValueOrDefault(r.ItemId, "(No Group)")).OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
                 {
                     Rows.Add(new CommodityBalRowVm { RowKind = "Group", Commodity = grp.Key });
-                    decimal ogQ=0,opgQ=0,wbB=0,wbQ=0,sbB=0,sbQ=0,bbB=0,bbQ=0;
+                    decimal groupOpBags=0,groupOpQty=0,groupPurBags=0,groupPurQty=0,groupSaleBags=0,groupSaleQty=0,groupBalBags=0,groupBalQty=0;
                     foreach (var r in grp.OrderBy(x => x.Commodity, StringComparer.OrdinalIgnoreCase))
-                    { Rows.Add(ToVm(r)); ogQ+=r.OpBags; opgQ+=r.OpQty; wbB+=r.PurBags; wbQ+=r.PurQty; sbB+=r.SaleBags; sbQ+=r.SaleQty; bbB+=r.BalBags; bbQ+=r.BalQty; }
-                    Rows.Add(new CommodityBalRowVm { RowKind="Subtotal", Commodity="Total – "+grp.Key, OpBags=Bags(ogQ), OpQty=Qty(opgQ), PurBags=Bags(wbB), PurQty=Qty(wbQ), SaleBags=Bags(sbB), SaleQty=Qty(sbQ), BalBags=Bags(bbB), BalQty=Qty(bbQ) });
+                    { Rows.Add(ToVm(r)); groupOpBags+=r.OpBags; groupOpQty+=r.OpQty; groupPurBags+=r.PurBags; groupPurQty+=r.PurQty; groupSaleBags+=r.SaleBags; groupSaleQty+=r.SaleQty; groupBalBags+=r.BalBags; groupBalQty+=r.BalQty; }
+                    Rows.Add(new CommodityBalRowVm { RowKind="Subtotal", Commodity="Total – "+grp.Key, OpBags=Bags(groupOpBags), OpQty=Qty(groupOpQty), PurBags=Bags(groupPurBags), PurQty=Qty(groupPurQty), SaleBags=Bags(groupSaleBags), SaleQty=Qty(groupSaleQty), BalBags=Bags(groupBalBags), BalQty=Qty(groupBalQty) });
                     // Grand totals are built from the group subtotals, so they match the flat-mode
                     // sums for the same data.
-                    opBags+=ogQ;opQty+=opgQ;purBags+=wbB;purQty+=wbQ;saleBags+=sbB;saleQty+=sbQ;balBags+=bbB;balQty+=bbQ;
+                    opBags+=groupOpBags;opQty+=groupOpQty;purBags+=groupPurBags;purQty+=groupPurQty;saleBags+=groupSaleBags;saleQty+=groupSaleQty;balBags+=groupBalBags;balQty+=groupBalQty;
                 }
             }
             else
