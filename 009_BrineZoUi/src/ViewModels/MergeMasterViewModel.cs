@@ -17,7 +17,7 @@ namespace BrineZo.Ui.ViewModels;
 /// </summary>
 public partial class MergeMasterViewModel : ObservableObject
 {
-    private readonly MainViewModel ark;
+    private readonly MainViewModel main;
 
     [ObservableProperty] private bool isLedger = true;
 
@@ -41,7 +41,7 @@ public partial class MergeMasterViewModel : ObservableObject
 
     [ObservableProperty] private string note = "";
 
-    public MergeMasterViewModel(MainViewModel main) => ark = main;
+    public MergeMasterViewModel(MainViewModel main) => this.main = main;
 
     public string Title => "Merge Ledger / Commodity";
 
@@ -265,7 +265,7 @@ public partial class MergeMasterViewModel : ObservableObject
         {
             // Merging touches a lot of rows at once and deletes a name, so it gets a recovery
             // point whether or not the company is due one.
-            var number = ark.CurrentCompanyNumber;
+            var number = main.CurrentCompanyNumber;
             // With no current company number, no backup is attempted and the merge goes ahead
             // without asking.
             if (number != null)
@@ -303,7 +303,7 @@ public partial class MergeMasterViewModel : ObservableObject
             Target = null;
 
             await LoadMastersAsync();
-            ark.StatusText = done.Summary;
+            main.StatusText = done.Summary;
 
             MessageBox.Show(
                 done.Summary +
@@ -322,5 +322,5 @@ public partial class MergeMasterViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Close() => ark.GoBack();
+    private void Close() => main.GoBack();
 }
