@@ -97,11 +97,11 @@ public partial class StockDetailViewModel : ObservableObject
             // Year regardless of the invoking form — so pre-set the window to it even
             // when launched from a Voucher (erasing a voucher's stale FromDate/ToDate);
             // then an explicit range (e.g. odd voucher edit filter) overrides below.
-            var fyD = await AppServices.Masters.GetActiveFiscalYearAsync();
+            var fy = await AppServices.Masters.GetActiveFiscalYearAsync();
             // These assignments erase any range left from a previous open; an explicit from/to
             // passed by the caller overrides them below.
-            FromDate = fyD.start.ToDateTime(TimeOnly.MinValue);
-            ToDate = fyD.end.ToDateTime(TimeOnly.MinValue);
+            FromDate = fy.start.ToDateTime(TimeOnly.MinValue);
+            ToDate = fy.end.ToDateTime(TimeOnly.MinValue);
             // An unknown item id falls back to the first commodity; with an empty master this
             // stays null and Show later asks the user to pick one.
             SelectedCommodity = itemId is { } id
