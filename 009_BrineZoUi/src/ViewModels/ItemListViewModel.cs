@@ -136,8 +136,8 @@ public partial class ItemListViewModel : ObservableObject
     private async Task AddAsync()
     {
         var units = await AppServices.Masters.GetUnitsAsync();
-        var vc = await AppServices.Masters.GetSettingAsync("opt.commodity_group_system");
-        bool groupOn = vc == "1";
+        var groupSetting = await AppServices.Masters.GetSettingAsync("opt.commodity_group_system");
+        bool groupOn = groupSetting == "1";
         var existingGroups = groupOn ? await AppServices.Masters.GetItemGroupsAsync() : new List<string>();
         var dialog = new ItemDialog(units, groupOn, existingGroups) { Owner = Application.Current.MainWindow };
         // Many commodities at once: each Save writes, then the dialog stays open for the next.
@@ -150,8 +150,8 @@ public partial class ItemListViewModel : ObservableObject
     {
         if (SelectedItem == null) return;
         var units = await AppServices.Masters.GetUnitsAsync();
-        var vc = await AppServices.Masters.GetSettingAsync("opt.commodity_group_system");
-        bool groupOn = vc == "1";
+        var groupSetting = await AppServices.Masters.GetSettingAsync("opt.commodity_group_system");
+        bool groupOn = groupSetting == "1";
         var existingGroups = groupOn ? await AppServices.Masters.GetItemGroupsAsync() : new List<string>();
         var dialog = new ItemDialog(units, groupOn, existingGroups, SelectedItem) { Owner = Application.Current.MainWindow };
         // Edit saves only after the dialog closes with OK, unlike Add, which saves from within the
