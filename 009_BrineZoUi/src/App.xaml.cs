@@ -34,18 +34,18 @@ public partial class App : Application
         if (target == null || target.WindowState == WindowState.Minimized) return;
 
         // The centring reference: the main window's popup centre area when it is visible, otherwise the whole window.
-        FrameworkElement ar = (target as MainWindow)?.PopupCentreArea is { IsVisible: true, ActualWidth: > 0 } mw
+        FrameworkElement reference = (target as MainWindow)?.PopupCentreArea is { IsVisible: true, ActualWidth: > 0 } mw
             ? mw : target;
         try
         {
-            var presentationSource = PresentationSource.FromVisual(ar);
+            var presentationSource = PresentationSource.FromVisual(reference);
             var compositionTarget = presentationSource?.CompositionTarget;
             if (compositionTarget == null) return;
             var transformFromDevice = compositionTarget.TransformFromDevice;
 
             var owner = transformFromDevice.Transform(
-                ar.PointToScreen(new Point(0, 0)));
-            double ownerWidth = ar.ActualWidth, ownerHeight = ar.ActualHeight;
+                reference.PointToScreen(new Point(0, 0)));
+            double ownerWidth = reference.ActualWidth, ownerHeight = reference.ActualHeight;
             if (ownerWidth <= 0 || ownerHeight <= 0 || w.ActualWidth <= 0 || w.ActualHeight <= 0)
                 return;
 
