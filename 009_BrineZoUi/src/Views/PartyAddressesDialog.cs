@@ -269,7 +269,7 @@ public partial class PartyAddressesDialog { public PartyAddressesDialog(string p
         if (pan.Length == 10 && PanBox.Text != pan) PanBox.Text = pan;
         // Only while there is something to be wrong. A patch of red at 3 characters
         // says nothing the empty box did not already say.
-        GstinError.Text = g.Length >= 15 && !GstinValidator.IsValid(g, out var why) ? Why(g) : "";
+        GstinError.Text = g.Length >= 15 && !GstinValidator.IsValid(g, out _) ? Why(g) : "";
     }
 
     internal static string Why(string gstin) {
