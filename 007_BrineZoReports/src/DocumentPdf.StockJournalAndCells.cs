@@ -163,10 +163,10 @@ public static partial class DocumentPdf
         return units.Count == 1 ? units[0] : "";
     }
 
-    internal static string billDivisorLabel(DocumentPrintModel.LineRow l)
+    internal static string LinePartyLabel(DocumentPrintModel.LineRow l)
         => string.IsNullOrWhiteSpace(l.CommissionAgent) ? l.Buyer : l.CommissionAgent;
 
-    internal static string WbLabel(DocumentPrintModel.LineRow l) =>
+    internal static string StackBatchLabel(DocumentPrintModel.LineRow l) =>
         string.Join("  ·  ", new[]
         {
             string.IsNullOrWhiteSpace(l.StackNo) ? "" : $"Stack {l.StackNo}",
@@ -240,7 +240,7 @@ public static partial class DocumentPdf
         right ? c.AlignRight() : c.AlignLeft();
 
     // Amount-in-words line with a single "Rupees" prefix.
-    internal static string WbWords(string inWords)
+    internal static string RupeesWords(string inWords)
     {
         // A null input becomes "", which returns "" below, so no prefix line is printed for
         // missing words.

@@ -178,7 +178,7 @@ public static partial class DocumentPdf
         var black = Colors.Black;
         bool showLineRef = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.FormINo));
         bool showGatePass = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.GatePassNo));
-        bool showParty = m.Lines.Any(l => !string.IsNullOrWhiteSpace(billDivisorLabel(l)));
+        bool showParty = m.Lines.Any(l => !string.IsNullOrWhiteSpace(LinePartyLabel(l)));
         bool showExtra = m.Lines.Any(l => !string.IsNullOrWhiteSpace(l.Extra));
         bool showParticulars = m.Lines.Any(l =>
             !string.IsNullOrWhiteSpace(l.StackNo) || !string.IsNullOrWhiteSpace(l.BatchNo));
@@ -210,10 +210,10 @@ public static partial class DocumentPdf
             .ToList();
         // Each width must fit the header, every line value, every block subtotal and the grand
         // total. This keeps subtotals and totals from wrapping.
-        float wParticulars = ColumnWidthPt("Particulars", m.Lines.Select(WbLabel));
+        float wParticulars = ColumnWidthPt("Particulars", m.Lines.Select(StackBatchLabel));
         float wLineRef = ColumnWidthPt("Form-I No", m.Lines.Select(l => l.FormINo));
         float wGatePass = ColumnWidthPt("GP.No.", m.Lines.Select(l => l.GatePassNo));
-        float wParty = ColumnWidthPt("Party", m.Lines.Select(billDivisorLabel));
+        float wParty = ColumnWidthPt("Party", m.Lines.Select(LinePartyLabel));
         float wBags = ColumnWidthPt("Unit", m.Lines.Select(l => l.Bags), blocks.Select(b => b.Bags),
             new[] { m.TotalBags });
         float wPack = ColumnWidthPt("Pack", m.Lines.Select(l => l.Pack));
@@ -415,7 +415,7 @@ public static partial class DocumentPdf
                             .AlignCenter().Text(l.GatePassNo).FontSize(GoodsCell);
                     if (showParty)
                         rr.ConstantItem(wParty).PaddingVertical(5).PaddingLeft(4)
-                            .Text(billDivisorLabel(l)).FontSize(GoodsCell);
+                            .Text(LinePartyLabel(l)).FontSize(GoodsCell);
                     rr.ConstantItem(wBags).PaddingVertical(5)
                         .AlignCenter().Text(l.Bags).FontSize(GoodsCell);
                     rr.ConstantItem(wPack).PaddingVertical(5)
