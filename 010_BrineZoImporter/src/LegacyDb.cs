@@ -58,8 +58,8 @@ public sealed class LegacyDb : IDisposable
             known.Open();
             return known;
         }
-        // Despite its name, this keeps the first failure as the inner exception.
-        Exception? last = null;
+        // This keeps the first failure as the inner exception.
+        Exception? firstFailure = null;
         foreach (string provider in Providers)
         {
             try
@@ -70,9 +70,9 @@ public sealed class LegacyDb : IDisposable
                 Working = provider;
                 return c;
             }
-            catch (Exception ex) { last ??= ex; }
+            catch (Exception ex) { firstFailure ??= ex; }
         }
-        throw new InvalidOperationException(NoProviderMessage(path), last);
+        throw new InvalidOperationException(NoProviderMessage(path), firstFailure);
     }
 
     /// <summary>
