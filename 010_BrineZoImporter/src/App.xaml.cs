@@ -129,11 +129,11 @@ public partial class App : System.Windows.Application
             {
                 // The CLI word "migrate" maps to Migrator's "opening" mode; "full" and "typed"
                 // pass through unchanged.
-                string m = mode == "migrate" ? "opening" : mode;
+                string migrateMode = mode == "migrate" ? "opening" : mode;
                 string dataRoot = args.Length >= 4 ? args[3] : DefaultDataRoot;
                 // Blocks on the async migration; the RESULT line is written only if it completes
                 // without throwing.
-                var r = Migrator.MigrateAsync(args[1], args[2], dataRoot, m, Report, null).GetAwaiter().GetResult();
+                var r = Migrator.MigrateAsync(args[1], args[2], dataRoot, migrateMode, Report, null).GetAwaiter().GetResult();
                 Report($"RESULT {r.Number} reconciles={r.Reconciles} docs={r.DocsPosted} accMiss={r.AccMiss}");
             }
             else if (mode == "company" && args.Length >= 2)
