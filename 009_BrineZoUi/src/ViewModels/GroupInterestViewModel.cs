@@ -156,8 +156,8 @@ public partial class GroupInterestViewModel : ObservableObject
             var tds = TdsConfig.FromSettings(await AppServices.Masters.GetSettingsAsync());
             // TDS needs both the master switch and the 194A tick; when either is off every row
             // gets a null config and so no auto TDS.
-            bool tia = tds.Enabled && tds.InterestEnabled;
-            TdsNote = tia
+            bool tdsOnInterest = tds.Enabled && tds.InterestEnabled;
+            TdsNote = tdsOnInterest
                 ? $"TDS 194A: {tds.InterestRate:0.##}% on interest of {tds.InterestThreshold:N0} and above"
                 : TdsOffReason(tds);
             // Rows are rebuilt from scratch on every run, so any Adjust or Tds edits made to the
@@ -176,7 +176,7 @@ public partial class GroupInterestViewModel : ObservableObject
                     InterestCrRaw = r.InterestCr,
                     InterestDrRaw = r.InterestDr,
                     HasOpening = r.HasOpening,
-                    Tds194A = tia ? tds : null,
+                    Tds194A = tdsOnInterest ? tds : null,
                     RoundOff = RoundOff,
                 };
                 // Auto TDS is worked out before Changed is hooked up, so this first fill does not
