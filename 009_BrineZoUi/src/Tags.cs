@@ -69,7 +69,7 @@ public static class TagPrinter
         // gives 2 pages.
         int pageCount = (startIndex + total + perPage - 1) / perPage;
         var pages = new List<FrameworkElement>(pageCount);
-        for (int p0 = 0; p0 < pageCount; p0++)
+        for (int pageIndex = 0; pageIndex < pageCount; pageIndex++)
             pages.Add(new Canvas { Width = (double)p.PageWidthMm * Mm, Height = (double)p.PageHeightMm * Mm, Background = Media.Brushes.White, SnapsToDevicePixels = true });
 
         for (int i = 0; i < total; i++)
