@@ -240,16 +240,16 @@ public partial class GroupInterestViewModel : ObservableObject
                 "Transfer to A/c", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var crc = Rows.Count(r => r.NetInterestCrRaw > 0);
-        var drc = Rows.Count(r => r.NetInterestDrRaw > 0);
+        var crCount = Rows.Count(r => r.NetInterestCrRaw > 0);
+        var drCount = Rows.Count(r => r.NetInterestDrRaw > 0);
         var crAmt = Rows.Sum(r => r.NetInterestCrRaw);
         var drAmt = Rows.Sum(r => r.NetInterestDrRaw);
         var totalTds = Rows.Sum(r => r.Tds);
         // Pick which side(s) to post and whether the TDS goes in a
         // separate voucher.
         var dialog = new Views.TransferInterestDialog(
-            $"Credit Interest:  {crc} party(s),  {crAmt:N2}\n" +
-            $"Debit Interest:  {drc} party(s),  {drAmt:N2}\n" +
+            $"Credit Interest:  {crCount} party(s),  {crAmt:N2}\n" +
+            $"Debit Interest:  {drCount} party(s),  {drAmt:N2}\n" +
             $"TDS Cr.:  {totalTds:N2}\n\n" +
             $"Journal date:  {OnDate:dd-MM-yyyy}")
             { Owner = System.Windows.Application.Current.MainWindow };
