@@ -14,9 +14,9 @@ public static class MultiYearBalance
     /// Returns <c>null</c> if no company is open or no years are known.</summary>
     public static (DateTime firstDate, DateTime lastDate)? FullSpan()
     {
-        var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        if (cmp == null) return null;
-        var all = CompanyCatalog.FinancialYearDbs(cmp.Value.number);
+        var located = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
+        if (located == null) return null;
+        var all = CompanyCatalog.FinancialYearDbs(located.Value.number);
         if (all.Count == 0) return null;
         // The span runs from 1 April of the earliest year to 31 March after the latest. For years
         // 2021 and 2023 that gives 01-04-2021..31-03-2024, even when 2022 has no database.
@@ -28,12 +28,12 @@ public static class MultiYearBalance
     /// in range.</summary>
     public static async Task<ReportResult> BuildAsync(DateOnly from, DateOnly to)
     {
-        var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        if (cmp == null) return Empty("No company open.");
+        var located = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
+        if (located == null) return Empty("No company open.");
 
         // Keep a year when its 1 April..31 March span overlaps from..to at any point, even by a
         // single day.
-        var inRange = CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+        var inRange = CompanyCatalog.FinancialYearDbs(located.Value.number)
             .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
             .OrderBy(y => y.startYear).ToList();
         if (inRange.Count == 0) return Empty("No financial-year data in that range.");

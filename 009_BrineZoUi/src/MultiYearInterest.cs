@@ -37,9 +37,9 @@ public static class MultiYearInterest
     public static async Task<Run> BuildAsync(string ledgerName, DateOnly from, DateOnly to, DateOnly onDate,
         decimal rateCr, decimal rateDr, decimal openingRate, bool basis360, int daysBasis365, bool addLastDay, bool applyCondition)
     {
-        var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        var years = cmp == null ? new List<(int startYear, string period, string dbPath)>()
-            : CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+        var located = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
+        var years = located == null ? new List<(int startYear, string period, string dbPath)>()
+            : CompanyCatalog.FinancialYearDbs(located.Value.number)
                 .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
                 .OrderBy(y => y.startYear).ToList();
         // When no catalogued year overlaps the range, or no company is found, fall back to the

@@ -9,9 +9,9 @@ public static class MultiYearLedger
 {
     public static async Task<ReportResult> BuildAsync(string name, DateOnly from, DateOnly to)
     {
-        var cmp = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
-        var years = cmp == null ? new List<(int startYear, string period, string dbPath)>()
-            : CompanyCatalog.FinancialYearDbs(cmp.Value.number)
+        var located = CompanyCatalog.LocateByDbPath(AppServices.DbPath);
+        var years = located == null ? new List<(int startYear, string period, string dbPath)>()
+            : CompanyCatalog.FinancialYearDbs(located.Value.number)
                 .Where(y => new DateOnly(y.startYear, 4, 1) <= to && new DateOnly(y.startYear + 1, 3, 31) >= from)
                 .OrderBy(y => y.startYear).ToList();
 
