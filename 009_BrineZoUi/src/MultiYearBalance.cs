@@ -41,8 +41,8 @@ public static class MultiYearBalance
         // Ledger names are matched case-insensitively in every dictionary, so names that differ
         // only in case collapse into one row.
         var opening = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
-        var drs = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
-        var crs = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var debits = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var credits = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         // Years are visited oldest first, so index 0 is always the earliest year that overlaps the
         // range.
         for (int i = 0; i < inRange.Count; i++)
@@ -61,8 +61,8 @@ public static class MultiYearBalance
                 // opening already reflects the earlier years' activity, so adding it again would
                 // double-count.
                 if (i == 0) opening[name] = opening.GetValueOrDefault(name) + op; // add: consolidate ledger names that differ only in case
-                drs[name] = drs.GetValueOrDefault(name) + dr;
-                crs[name] = crs.GetValueOrDefault(name) + cr;
+                debits[name] = debits.GetValueOrDefault(name) + dr;
+                credits[name] = credits.GetValueOrDefault(name) + cr;
             }
         }
 
@@ -77,22 +77,22 @@ public static class MultiYearBalance
         r.Columns.Add(new ReportColumn("balance", "Balance", true, false, 1.2));
         r.Columns.Add(new ReportColumn("side", "Cr. / Dr.", false, false, 0.6));
 
-        var names = opening.Keys.Concat(drs.Keys).Concat(crs.Keys).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase);
+        var names = opening.Keys.Concat(debits.Keys).Concat(credits.Keys).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase);
         decimal totCr = 0, totDr = 0, totBal = 0;
-        foreach (var nm in names)
+        foreach (var name in names)
         {
-            var op = opening.GetValueOrDefault(nm); var drv = drs.GetValueOrDefault(nm); var crv = crs.GetValueOrDefault(nm);
+            var op = opening.GetValueOrDefault(name); var debit = debits.GetValueOrDefault(name); var credit = credits.GetValueOrDefault(name);
             // Skip accounts with no opening balance and no movement in the range, so they produce
             // no row.
-            if (op == 0 && drv == 0 && crv == 0) continue;
+            if (op == 0 && debit == 0 && credit == 0) continue;
             // A debit balance is positive. For example, opening 100 Dr plus Dr 50 and Cr 200 gives
             // -50, which prints as 50.00 Cr.
-            var bal = op + drv - crv;
-            totCr += crv; totDr += drv; totBal += bal;
-            r.Rows.Add(new() { ["particulars"] = nm,
+            var bal = op + debit - credit;
+            totCr += credit; totDr += debit; totBal += bal;
+            r.Rows.Add(new() { ["particulars"] = name,
                 ["opening"] = op == 0 ? "" : n2(Math.Abs(op)) + " " + side(op),
-                ["cr"] = n2(crv), ["dr"] = n2(drv), ["balance"] = n2(Math.Abs(bal)), ["side"] = side(bal),
-                ["__ledgername"] = nm });
+                ["cr"] = n2(credit), ["dr"] = n2(debit), ["balance"] = n2(Math.Abs(bal)), ["side"] = side(bal),
+                ["__ledgername"] = name });
         }
         r.Rows.Add(new() { ["particulars"] = "TOTAL", ["cr"] = n2(totCr), ["dr"] = n2(totDr),
             ["balance"] = n2(Math.Abs(totBal)), ["side"] = side(totBal), ["__bold"] = "1" });
