@@ -26,11 +26,11 @@ public static class MultiYearLedger
             var svc = AppServices.ReportsFor(dbPath);
             // Only the first year's opening is kept, with balFine set. Later years continue the
             // running balance from the spliced lines instead of their own opening.
-            var (opn, lns) = await svc.LedgerLinesByNameAsync(name, f, t, includeOpeningEntries: i == 0);
-            if (i == 0) opening = opn;
+            var (yearOpening, yearLines) = await svc.LedgerLinesByNameAsync(name, f, t, includeOpeningEntries: i == 0);
+            if (i == 0) opening = yearOpening;
             // Lines are appended in year order, so the stream stays chronological as long as each
             // year returns its lines in date order.
-            lines.AddRange(lns);
+            lines.AddRange(yearLines);
         }
 
         var r = new ReportResult
@@ -45,7 +45,7 @@ public static class MultiYearLedger
         r.Columns.Add(new ReportColumn("debit", "Debit", true, false, 1));
         r.Columns.Add(new ReportColumn("credit", "Credit", true, false, 1));
         r.Columns.Add(new ReportColumn("balance", "Balance", true, false, 1));
-        decimal run = opening, td = 0, tc = 0;
+        decimal run = opening, totalDebit = 0, totalCredit = 0;
         // A zero opening adds no opening row. The running balance still starts from it.
         if (opening != 0)
             r.Rows.Add(new() { ["narration"] = "Opening Balance", ["balance"] = Fmt(opening), ["__boldcols"] = "narration,balance" });
@@ -53,7 +53,7 @@ public static class MultiYearLedger
         {
             // The running balance treats debit as positive, and Fmt turns a negative value into
             // Cr.
-            run += line.Debit - line.Credit; td += line.Debit; tc += line.Credit;
+            run += line.Debit - line.Credit; totalDebit += line.Debit; totalCredit += line.Credit;
             r.Rows.Add(new()
             {
                 ["date"] = line.Date.ToString("dd-MM-yyyy"), ["no"] = line.No, ["type"] = line.Type,
@@ -63,7 +63,7 @@ public static class MultiYearLedger
                 ["balance"] = Fmt(run),
             });
         }
-        r.Totals["debit"] = td.ToString("N2"); r.Totals["credit"] = tc.ToString("N2"); r.Totals["balance"] = Fmt(run);
+        r.Totals["debit"] = totalDebit.ToString("N2"); r.Totals["credit"] = totalCredit.ToString("N2"); r.Totals["balance"] = Fmt(run);
         return r;
     }
 
