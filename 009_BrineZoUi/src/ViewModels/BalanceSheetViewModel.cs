@@ -251,12 +251,12 @@ public partial class BalanceSheetViewModel : ObservableObject
                 ["ap"] = a is null ? "" : new string(' ', a.Level * 3) + a.Label,
                 ["aa"] = a?.Amount ?? "",
             };
-            var bc = new List<string>();
-            if (Bold(l)) { bc.Add("lp"); bc.Add("la"); }
-            if (Bold(a)) { bc.Add("ap"); bc.Add("aa"); }
+            var boldCols = new List<string>();
+            if (Bold(l)) { boldCols.Add("lp"); boldCols.Add("la"); }
+            if (Bold(a)) { boldCols.Add("ap"); boldCols.Add("aa"); }
             // The bold column keys go in a reserved "__boldcols" entry as a comma list; it is
             // added only when at least one side is bold.
-            if (bc.Count > 0) row["__boldcols"] = string.Join(",", bc);
+            if (boldCols.Count > 0) row["__boldcols"] = string.Join(",", boldCols);
             rows.Add(row);
         }
         return new ReportResult
