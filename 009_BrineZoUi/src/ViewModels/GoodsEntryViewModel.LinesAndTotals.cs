@@ -108,12 +108,12 @@ public partial class GoodsEntryViewModel : ObservableObject
             // shorter than the inputs; those rows are zeroed instead of indexed.
             if (i < totals.Charges.Count)
             {
-                var cr = totals.Charges[i];
-                chargeInputs[i].Vm.Amount = cr.Amount;
-                chargeInputs[i].Vm.CgstAmount = cr.CgstAmount;
-                chargeInputs[i].Vm.SgstAmount = cr.SgstAmount;
-                chargeInputs[i].Vm.IgstAmount = cr.IgstAmount;
-                chargeInputs[i].Vm.ChargeTotal = cr.Amount + cr.CgstAmount + cr.SgstAmount + cr.IgstAmount;
+                var chargeResult = totals.Charges[i];
+                chargeInputs[i].Vm.Amount = chargeResult.Amount;
+                chargeInputs[i].Vm.CgstAmount = chargeResult.CgstAmount;
+                chargeInputs[i].Vm.SgstAmount = chargeResult.SgstAmount;
+                chargeInputs[i].Vm.IgstAmount = chargeResult.IgstAmount;
+                chargeInputs[i].Vm.ChargeTotal = chargeResult.Amount + chargeResult.CgstAmount + chargeResult.SgstAmount + chargeResult.IgstAmount;
             }
             else chargeInputs[i].Vm.Amount = 0;
             chargeInputs[i].Vm.Updating = false;
