@@ -129,13 +129,13 @@ public partial class GoodsEntryViewModel
                 {
                     for (var m = 0; m < calc.Lines.Count; m++)
                     {
-                        var lr = calc.Lines[m];
+                        var lineResult = calc.Lines[m];
                         var itemName = lines[m].Vm.SelectedItem?.Name ?? "";
                         rows.Add(ch.Input.ChargeCode == "LABOUR"
-                            ? CalcDetailBuilder.LabourRow(itemName, lr.Input.Labour, lr.Input.Bags, lr.Input.Qty, ch.Input.Rate)
+                            ? CalcDetailBuilder.LabourRow(itemName, lineResult.Input.Labour, lineResult.Input.Bags, lineResult.Input.Qty, ch.Input.Rate)
                             : CalcDetailBuilder.LevyRow(itemName,
-                                ch.Input.ChargeCode == "HRDF" ? lr.Input.HrdfSlab : lr.Input.MarketFeeSlab,
-                                lr.Input.Rate, lr.Amount, lr.Input.Qty, ch.Input.Rate));
+                                ch.Input.ChargeCode == "HRDF" ? lineResult.Input.HrdfSlab : lineResult.Input.MarketFeeSlab,
+                                lineResult.Input.Rate, lineResult.Amount, lineResult.Input.Qty, ch.Input.Rate));
                     }
                 }
             }
