@@ -194,7 +194,7 @@ public class ImportTests
                 if (rows[r][c].Length > 0) page.AddText(rows[r][c], 9, new PdfPoint(x[r][c], 760 - 20 * r), font);
         var path = Temp(".pdf");
         File.WriteAllBytes(path, builder.Build());
-        Assert.Equal([(new DateOnly(2026, 4, 13), (decimal?)null), (new DateOnly(2026, 5, 3), 1200.50m)],
+        Assert.Equal([(new DateOnly(2026, 4, 13), null), (new DateOnly(2026, 5, 3), 1200.50m)],
             BankStatementParser.Parse(path).Transactions.Select(t => (t.Date, t.Withdrawal)));
     }
 
