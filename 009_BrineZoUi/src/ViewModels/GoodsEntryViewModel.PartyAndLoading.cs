@@ -200,8 +200,8 @@ public partial class GoodsEntryViewModel : ObservableObject
             OnPropertyChanged(nameof(ShowPackingMaterial));
             // The default packing material is applied only to a new bill; an opened bill keeps
             // what it saved. A value that is not a positive number applies nothing.
-            if (documentId is null && long.TryParse(settings.GetValueOrDefault("opt.packing_material_default", "0"), out var pmDef) && pmDef > 0)
-                SelectedPackingMaterial = PackingMaterials.FirstOrDefault(i => i.Id == pmDef);
+            if (documentId is null && long.TryParse(settings.GetValueOrDefault("opt.packing_material_default", "0"), out var defaultMaterialId) && defaultMaterialId > 0)
+                SelectedPackingMaterial = PackingMaterials.FirstOrDefault(i => i.Id == defaultMaterialId);
             commissionEnabled = settings.GetValueOrDefault("opt.commission.enabled") == "1";
             decimal.TryParse(settings.GetValueOrDefault("opt.commission.rate", "0"), out var commRate);
             CommissionRate = commRate;
