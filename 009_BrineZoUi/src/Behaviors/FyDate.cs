@@ -191,11 +191,11 @@ public static class FyDate {
         }
 
         // Otherwise the F.Y.'s first calendar year, if the day exists in that month.
-        int fy0 = fyStart.Year;
+        int firstYear = fyStart.Year;
         // The fallback gives a date outside the F.Y. (e.g. one cut short by the licence), which
         // OnSelectedDateChanged then pulls back with a warning.
-        if (day > DateTime.DaysInMonth(fy0, month)) return false;
-        completed = new DateOnly(fy0, month, day).ToString("dd-MM-yyyy");
+        if (day > DateTime.DaysInMonth(firstYear, month)) return false;
+        completed = new DateOnly(firstYear, month, day).ToString("dd-MM-yyyy");
         return true;
     }
 
