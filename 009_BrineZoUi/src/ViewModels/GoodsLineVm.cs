@@ -77,8 +77,8 @@ public partial class GoodsLineVm : ObservableObject
             s = s.Length switch
             {
                 8 => $"{s[..2]}-{s[2..4]}-{s[4..]}",
-                6 => int.TryParse(s[..2], out var m6) && m6 >= 1 && m6 <= 12
-                     && !(int.TryParse(s[2..4], out var mid6) && mid6 >= 1 && mid6 <= 12)
+                6 => int.TryParse(s[..2], out var firstPair) && firstPair >= 1 && firstPair <= 12
+                     && !(int.TryParse(s[2..4], out var middlePair) && middlePair >= 1 && middlePair <= 12)
                         ? s[..2] + "-" + s[2..]
                         : $"{s[..2]}-{s[2..4]}-{s[4..]}",
                 4 => s[..2] + "-" + s[2..],
