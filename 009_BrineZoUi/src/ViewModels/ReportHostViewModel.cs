@@ -69,7 +69,7 @@ public partial class ReportHostViewModel : ObservableObject
         => Reports.GetLevyPaymentsAsync(LevyChargeCode, DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate));
 
     private HashSet<long> usedFeeDocIds = new();
-    private IReadOnlyList<Gstr2bInvoice> loaded2b = Array.Empty<Gstr2bInvoice>();
+    private IReadOnlyList<Gstr2bInvoice> gstr2bInvoices = Array.Empty<Gstr2bInvoice>();
     private string? multiYearLedgerName;
 
     // Receipts already put into the Receipt Detail box - remembered per report in the settings.
@@ -612,7 +612,7 @@ public partial class ReportHostViewModel : ObservableObject
                 "gstr2tally" => await Reports.Gstr2SummaryAsync(from, to,
                     await AppServices.Masters.GetSettingAsync("company.gstin"),
                     await AppServices.Masters.GetSettingAsync("company.state_code")),
-                "gstr2brecon" => await Reports.Gstr2bReconAsync(from, to, loaded2b),
+                "gstr2brecon" => await Reports.Gstr2bReconAsync(from, to, gstr2bInvoices),
                 "gstr2" => await Reports.Gstr2Async(from, to, BillByBill, SelectedDocTypes),
                 "grouptrial" => await Reports.GroupTrialBalanceAsync(to, Detailed),
                 "closingstock" => await Reports.ClosingStockValuationAsync(to, SelectedValuationMethod),
@@ -873,7 +873,7 @@ public partial class ReportHostViewModel : ObservableObject
             var (gstin, period, invoices) = Gstr2bJson.Parse(await File.ReadAllTextAsync(dlg.FileName));
             // Kept until another file is loaded, and re-used by every later run of the 2B
             // reconciliation.
-            loaded2b = invoices;
+            gstr2bInvoices = invoices;
             mainVm.StatusText = $"Loaded 2B: {invoices.Count} invoice(s)  GSTIN {gstin}  Period {period}";
             if (invoices.Count == 0)
                 MessageBox.Show("No B2B/CDNR invoices found in that JSON. Is it a GSTR-2B download?", "GSTR-2B", MessageBoxButton.OK, MessageBoxImage.Warning);
