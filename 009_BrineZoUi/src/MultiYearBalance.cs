@@ -90,12 +90,12 @@ public static class MultiYearBalance
             var bal = op + debit - credit;
             totCr += credit; totDr += debit; totBal += bal;
             r.Rows.Add(new() { ["particulars"] = name,
-                ["opening"] = op == 0 ? "" : n2(Math.Abs(op)) + " " + side(op),
-                ["cr"] = n2(credit), ["dr"] = n2(debit), ["balance"] = n2(Math.Abs(bal)), ["side"] = side(bal),
+                ["opening"] = op == 0 ? "" : Amount(Math.Abs(op)) + " " + side(op),
+                ["cr"] = Amount(credit), ["dr"] = Amount(debit), ["balance"] = Amount(Math.Abs(bal)), ["side"] = side(bal),
                 ["__ledgername"] = name });
         }
-        r.Rows.Add(new() { ["particulars"] = "TOTAL", ["cr"] = n2(totCr), ["dr"] = n2(totDr),
-            ["balance"] = n2(Math.Abs(totBal)), ["side"] = side(totBal), ["__bold"] = "1" });
+        r.Rows.Add(new() { ["particulars"] = "TOTAL", ["cr"] = Amount(totCr), ["dr"] = Amount(totDr),
+            ["balance"] = Amount(Math.Abs(totBal)), ["side"] = side(totBal), ["__bold"] = "1" });
         return r;
     }
 
@@ -106,7 +106,7 @@ public static class MultiYearBalance
         return r;
     }
 
-    internal static string n2(decimal v) => v == 0 ? "0.00" : v.ToString("N2");
+    internal static string Amount(decimal v) => v == 0 ? "0.00" : v.ToString("N2");
     /// <summary>
     /// A zero balance is shown as Dr.
     /// </summary>
