@@ -67,13 +67,13 @@ public static partial class DocumentPdf
             {
                 // Adds one info-bar cell. Every cell but the last draws a right border, so the
                 // outer Border box closes the last edge without doubling it.
-                void f(string label, string val, bool last = false) =>
+                void InfoCell(string label, string val, bool last = false) =>
                     (last ? r.RelativeItem(1) : r.RelativeItem(1).BorderRight(0.8f).BorderColor(black))
                      .PaddingVertical(3).PaddingHorizontal(6)
                      .Text(t => { t.Span(label).FontSize(8).SemiBold(); t.Span(val).FontSize(8); });
-                f("Vehicle No.: ", m.VehicleNo);
-                f("G.R.: ", m.GrNo);
-                f("G.R. Date: ", m.GrDate, true);
+                InfoCell("Vehicle No.: ", m.VehicleNo);
+                InfoCell("G.R.: ", m.GrNo);
+                InfoCell("G.R. Date: ", m.GrDate, true);
             });
 
             // Lines table
