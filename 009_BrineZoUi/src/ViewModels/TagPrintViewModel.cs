@@ -54,9 +54,9 @@ public partial class TagPrintViewModel : ObservableObject
     {
         try
         {
-            var (fs, fe) = await AppServices.Masters.GetActiveFiscalYearAsync();
-            FromDate = fs.ToDateTime(TimeOnly.MinValue);
-            ToDate   = fe.ToDateTime(TimeOnly.MinValue);
+            var (fyStart, fyEnd) = await AppServices.Masters.GetActiveFiscalYearAsync();
+            FromDate = fyStart.ToDateTime(TimeOnly.MinValue);
+            ToDate   = fyEnd.ToDateTime(TimeOnly.MinValue);
             var c = await AppServices.Masters.GetSettingAsync("company.city");
             city = (c ?? "").Trim();
         }
