@@ -747,13 +747,13 @@ public static class PdfExporter
         {
             // Leaves a blank row between the table and the footer lines.
             row++;
-            foreach (var (l, r) in report.FooterLines)
+            foreach (var (label, value) in report.FooterLines)
             {
-                ws.Cell(row, 1).Value = l; ws.Cell(row, 1).Style.Font.Bold = true;
+                ws.Cell(row, 1).Value = label; ws.Cell(row, 1).Style.Font.Bold = true;
                 // Each footer line puts its label in the first column and its value in the last
                 // column, right-aligned; with one column both go into the same cell.
-                var rc = ws.Cell(row, Math.Max(1, nCols)); rc.Value = r; rc.Style.Font.Bold = true;
-                rc.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
+                var valueCell = ws.Cell(row, Math.Max(1, nCols)); valueCell.Value = value; valueCell.Style.Font.Bold = true;
+                valueCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                 row++;
             }
         }
