@@ -238,20 +238,20 @@ public partial class SaleFormIViewModel : ObservableObject, IColumnFilterSource
         {
             // Party → Commodity, a commodity subtotal under each commodity,
             // and a party subtotal under each party.
-            foreach (var pg in view.GroupBy(r => r.Party).OrderBy(g => g.Key))
+            foreach (var party in view.GroupBy(r => r.Party).OrderBy(g => g.Key))
             {
-                var pAcc = new Acc();
-                foreach (var cg in pg.GroupBy(r => r.Commodity).OrderBy(g => g.Key))
+                var partyAcc = new Acc();
+                foreach (var item in party.GroupBy(r => r.Commodity).OrderBy(g => g.Key))
                 {
-                    var cAcc = new Acc();
+                    var itemAcc = new Acc();
                     // Each data row goes into three accumulators at once, so the commodity
                     // subtotals under a party add up to that party's subtotal and all parties add
                     // up to the grand total.
-                    foreach (var r in InOrder(cg)) { Rows.Add(DataRow(r));
-                        cAcc.Add(r); pAcc.Add(r); grand.Add(r); }
-                    Rows.Add(SummaryRow("Subtotal", "", cg.Key, cAcc, strong: false));
+                    foreach (var r in InOrder(item)) { Rows.Add(DataRow(r));
+                        itemAcc.Add(r); partyAcc.Add(r); grand.Add(r); }
+                    Rows.Add(SummaryRow("Subtotal", "", item.Key, itemAcc, strong: false));
                 }
-                Rows.Add(SummaryRow("Subtotal", $"{pg.Key} — Total", "", pAcc, strong: true));
+                Rows.Add(SummaryRow("Subtotal", $"{party.Key} — Total", "", partyAcc, strong: true));
             }
         }
         else if (PartyWise || DheriWise)
