@@ -71,16 +71,16 @@ public static class GridEditing {
         _pendingInitialText = null;
         // Deferred because the editor is not yet loaded or focusable when this event fires.
         editor.Dispatcher.BeginInvoke(new Action(() => {
-            if (editor is TextBox etb) {
-                etb.Focus();
-                if (pending is null) etb.SelectAll();
-                else { etb.Text = pending; etb.CaretIndex = pending.Length; }
+            if (editor is TextBox textBox) {
+                textBox.Focus();
+                if (pending is null) textBox.SelectAll();
+                else { textBox.Text = pending; textBox.CaretIndex = pending.Length; }
                 return;
             }
-            if (editor is ComboBox ecb) { ecb.Focus(); ecb.IsDropDownOpen = true; return; }
-            if (editor is CheckBox ecbx) { ecbx.Focus(); return; }
+            if (editor is ComboBox comboBox) { comboBox.Focus(); comboBox.IsDropDownOpen = true; return; }
+            if (editor is CheckBox checkBox) { checkBox.Focus(); return; }
             // A search dropdown editor receives the typed text.
-            if (editor is Controls.SearchDropdown edd) { edd.FocusInput(pending); return; }
+            if (editor is Controls.SearchDropdown dropdown) { dropdown.FocusInput(pending); return; }
             // A search dropdown nested inside the editor gets the typed text too.
             var matcher = FindDescendant<Controls.SearchDropdown>(editor);
             if (matcher is not null) { matcher.FocusInput(pending); return; }
