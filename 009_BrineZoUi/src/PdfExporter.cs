@@ -886,22 +886,22 @@ public static class PdfExporter
 
         // Only the first saved rate of each type is printed; amounts, by contrast, are summed over
         // every row of that type.
-        decimal R(BrineZo.Domain.TaxType type) => doc.Taxes
+        decimal FirstRate(BrineZo.Domain.TaxType type) => doc.Taxes
             .Where(t => t.TaxType == type).Select(t => t.Rate).FirstOrDefault();
-        Set(BrineZo.Domain.TaxType.Cgst, R(BrineZo.Domain.TaxType.Cgst), (r, rate, amt) => { r.CgstRate = rate; r.CgstAmt = amt; });
-        Set(BrineZo.Domain.TaxType.Sgst, R(BrineZo.Domain.TaxType.Sgst), (r, rate, amt) => { r.SgstRate = rate; r.SgstAmt = amt; });
-        Set(BrineZo.Domain.TaxType.Igst, R(BrineZo.Domain.TaxType.Igst), (r, rate, amt) => { r.IgstRate = rate; r.IgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Cgst, FirstRate(BrineZo.Domain.TaxType.Cgst), (r, rate, amt) => { r.CgstRate = rate; r.CgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Sgst, FirstRate(BrineZo.Domain.TaxType.Sgst), (r, rate, amt) => { r.SgstRate = rate; r.SgstAmt = amt; });
+        Set(BrineZo.Domain.TaxType.Igst, FirstRate(BrineZo.Domain.TaxType.Igst), (r, rate, amt) => { r.IgstRate = rate; r.IgstAmt = amt; });
 
         // Keep each item's printed line total equal to its own taxed amount
         // after the distribution.
-        static decimal D(string s) => decimal.TryParse(s, out var v) ? v : 0m;
+        static decimal ParseOrZero(string s) => decimal.TryParse(s, out var v) ? v : 0m;
         // The line totals set while building the rows used each line's own tax fields. After the
         // spread, they are recomputed from the amounts just written so that each row stays
         // consistent with its tax columns.
         for (var i = 0; i < rows.Count; i++)
         {
-            rows[i].LineTotal = (amounts[i] + D(rows[i].CgstAmt) + D(rows[i].SgstAmt)
-                + D(rows[i].IgstAmt)).ToString("0.00");
+            rows[i].LineTotal = (amounts[i] + ParseOrZero(rows[i].CgstAmt) + ParseOrZero(rows[i].SgstAmt)
+                + ParseOrZero(rows[i].IgstAmt)).ToString("0.00");
         }
     }
 
