@@ -24,14 +24,14 @@ public partial class GoodsEntryViewModel : ObservableObject
         try
         {
             var settings = await AppServices.Masters.GetSettingsAsync();
-            string s(string key) => settings.GetValueOrDefault(key, "");
+            string Setting(string key) => settings.GetValueOrDefault(key, "");
             var firstLine = doc.Lines.OrderBy(l => l.LineNo).FirstOrDefault();
-            var sellerName = s("company.name");
-            var sellerGstin = s("company.gstin");
-            var sellerCity = s("company.city");
+            var sellerName = Setting("company.name");
+            var sellerGstin = Setting("company.gstin");
+            var sellerCity = Setting("company.city");
             // Blank parts are left out of the address, so no empty ", ," gaps appear. For example,
             // the parts "Main Rd", "", "Sirsa" and "Haryana" give "Main Rd, Sirsa, Haryana".
-            var sellerAddress = string.Join(", ", new[] { s("company.address"), sellerCity, s("company.district"), s("company.state") }
+            var sellerAddress = string.Join(", ", new[] { Setting("company.address"), sellerCity, Setting("company.district"), Setting("company.state") }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
             var toStation = doc.Party?.City ?? "";
 
