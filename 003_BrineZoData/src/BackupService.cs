@@ -306,7 +306,9 @@ public static class BackupService
             }
 
             using var stream = entry.Open();
-            return JsonSerializer.Deserialize<BackupManifest>(stream, Json);
+            // A manifest.json naming no company is someone else's (a browser extension's, say).
+            return JsonSerializer.Deserialize<BackupManifest>(stream, Json) is { CompanyNumber.Length: > 0 } manifest
+                ? manifest : null;
         }
         catch (IOException) { return null; }
         catch (InvalidDataException) { return null; }

@@ -174,6 +174,19 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void ZipWithSomeoneElsesManifest_IsNotABackup()
+    {
+        var folder = Path.Combine(dir, "downloads");
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "extension.zip");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry(BackupService.ManifestName).Open()))
+            w.Write("{\"manifest_version\":3,\"name\":\"Some Extension\",\"version\":\"1.0\"}");
+        Assert.Empty(BackupService.List(folder));
+        Assert.False(RestoreService.Check(path).Ok);
+    }
+
+    [Fact]
     public void RetentionPrune_KeepsNewestPerDayWeekAndMonth()
     {
         var folder = Path.Combine(dir, "backups");
