@@ -121,38 +121,46 @@ public sealed partial class SyncHost
         }
     }
 
+    /// <summary>One phone entry is saved at a time, so a repeat sent while the first is still saving gets its answer.</summary>
+    private readonly SemaphoreSlim posting = new(1, 1);
+
     /// <summary>
     /// Saves a phone's entry through DocumentService and marks it for review. A ClientRef this phone
     /// has sent before gets the earlier answer again, and nothing is saved twice.
     /// </summary>
     private async Task PostAsync(HttpContext ctx, string deviceId, string? company, int? fy, string? clientRef, DocumentInput input)
     {
-        var key = string.IsNullOrWhiteSpace(clientRef) ? "" : deviceId + ":" + clientRef.Trim();
-        if (replies.TryGet(key, out var earlier))
+        await posting.WaitAsync();
+        try
         {
+            var key = string.IsNullOrWhiteSpace(clientRef) ? "" : deviceId + ":" + clientRef.Trim();
+            if (replies.TryGet(key, out var earlier))
+            {
+                ctx.Response.StatusCode = 200;
+                ctx.Response.ContentType = "application/json; charset=utf-8";
+                await ctx.Response.WriteAsync(earlier);
+                return;
+            }
+            var (_, factory) = OpenBooks(company, fy);
+            if (factory is null) { await NoCompany(ctx); return; }
+            var documents = new DocumentService(factory);
+            long id;
+            try { id = await documents.SaveNewAsync(input); }
+            catch (Exception ex)
+            {
+                // Refused by the books (a closed date, a missing account, a repeated number): the phone shows why.
+                await Reply(ctx, 422, new { error = ex.Message });
+                return;
+            }
+            await documents.MarkMobileUnreviewedAsync(id);
+            var doc = await documents.GetAsync(id);
+            var answer = JsonSerializer.Serialize(new { id, docNo = doc.DocNo, total = doc.GrandTotal }, Json);
+            replies.Save(key, answer);
             ctx.Response.StatusCode = 200;
             ctx.Response.ContentType = "application/json; charset=utf-8";
-            await ctx.Response.WriteAsync(earlier);
-            return;
+            await ctx.Response.WriteAsync(answer);
         }
-        var (_, factory) = OpenBooks(company, fy);
-        if (factory is null) { await NoCompany(ctx); return; }
-        var documents = new DocumentService(factory);
-        long id;
-        try { id = await documents.SaveNewAsync(input); }
-        catch (Exception ex)
-        {
-            // Refused by the books (a closed date, a missing account, a repeated number): the phone shows why.
-            await Reply(ctx, 422, new { error = ex.Message });
-            return;
-        }
-        await documents.MarkMobileUnreviewedAsync(id);
-        var doc = await documents.GetAsync(id);
-        var answer = JsonSerializer.Serialize(new { id, docNo = doc.DocNo, total = doc.GrandTotal }, Json);
-        replies.Save(key, answer);
-        ctx.Response.StatusCode = 200;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        await ctx.Response.WriteAsync(answer);
+        finally { posting.Release(); }
     }
 
     /// <summary>The company's database for a year (the open company when none is named), opened as the program opens it.</summary>

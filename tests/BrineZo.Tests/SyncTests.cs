@@ -213,6 +213,24 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task Voucher_sent_again_while_the_first_is_saving_posts_once()
+    {
+        var root = DataRoot(books: true);
+        var host = await StartHost(root);
+        try
+        {
+            using var phone = new Phone(CertOf(root));
+            phone.Token = (await JsonOf(await phone.Pair(host.HttpsUrl, host.PairCode))).GetProperty("token").GetString()!;
+            var voucher = await Receipt(phone, host.HttpsUrl, "retry-1");
+
+            var answers = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => phone.Send(host.HttpsUrl, HttpMethod.Post, "/api/voucher", voucher)));
+            Assert.All(answers, a => Assert.Equal(HttpStatusCode.OK, a.StatusCode));
+            Assert.Single(await new DocumentService(new Books(DbPath(root))).GetListAsync(DocTypes.Receipt, mobileOnly: true));
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
     public void Idempotency_store_that_cannot_write_its_file_says_so()
     {
         var root = Directory.CreateTempSubdirectory("idem").FullName;
