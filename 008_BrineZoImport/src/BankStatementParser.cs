@@ -311,7 +311,8 @@ public static class BankStatementParser
         var afterDate = Regex.Match(line, @"\d{1,2}[/\-.]\d{1,2}[/\-.]\d{2,4}|\d{1,2}[\-/ ][A-Za-z]{3,9}[\-/ ]\d{2,4}");
         // With no dd/mm/yy or dd-Mon-yy date found, the narration starts at the beginning of the line.
         var start = afterDate.Success ? afterDate.Index + afterDate.Length : 0;
-        var rest = line[start..];
+        // Dates are blanked, so a value date printed after the transaction date does not end the narration.
+        var rest = ParseHelpers.MaskDates(line[start..]);
         // The first number after the date ends the narration. A narration that contains digits,
         // such as a cheque number, is cut short there.
         var m = Regex.Match(rest, @"-?(?:\d{1,3}(?:,\d{2,3})+|\d+)(?:\.\d{1,2})?");

@@ -150,6 +150,17 @@ public class ImportTests
     }
 
     [Fact]
+    public void Statement_text_line_with_a_value_date_keeps_its_narration()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("05-04-2026 05-04-2026 NEFT ACME TRADERS 5,000.00 15,000.00", 9, new PdfPoint(40, 760), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var path = Temp(".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Equal("NEFT ACME TRADERS", Assert.Single(BankStatementParser.Parse(path).Transactions).Narration);
+    }
+
+    [Fact]
     public void Statement_text_opening_balance_line_is_no_deposit()
     {
         var builder = new PdfDocumentBuilder();
