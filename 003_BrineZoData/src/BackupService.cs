@@ -184,6 +184,9 @@ public static class BackupService
         // Releasing the pooled connections checkpoints each year's WAL into its file before the
         // instant is taken, not during the snapshot, which left the file newer than the backup.
         SqliteConnection.ClearAllPools();
+        // A year still in the older plain form is encrypted first, as every opener does, so the
+        // keyed snapshot can read it.
+        foreach (var year in source.Years) DbCipher.EnsureEncrypted(year.DbPath);
         var takenAt = DateTime.UtcNow;
         var takenLocal = takenAt.ToLocalTime();
 

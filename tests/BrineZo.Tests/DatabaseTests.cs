@@ -142,6 +142,25 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void Backup_OfAYearStillInThePlainForm_Restores()
+    {
+        var plain = Path.Combine(dir, "2023", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(plain)!);
+        using (var db = new BrineZoDbContext(new DbContextOptionsBuilder<BrineZoDbContext>()
+            .UseSqlite($"Data Source={plain};Pooling=False").Options))
+        {
+            db.Database.EnsureCreated();
+            SeedData.EnsureSeeded(db, 2023);
+        }
+        var source = new BackupSource("7", "Test Traders", Path.Combine(dir, "company.json"), [new BackupYear(2023, "2023", plain)]);
+        var outcome = BackupService.Create(source, Path.Combine(dir, "backups"));
+        Assert.False(BackupService.IsDue(source, outcome.TakenAtUtc));
+        using var pkg = RestoreService.Open(outcome.Path);
+        using var restored = Open(pkg.Years[0].DbPath);
+        Assert.Equal("2023-24", restored.FiscalYears.Single().Code);
+    }
+
+    [Fact]
     public void SameDayBackup_OpenedBeforeTheSafetyBackupPrunesIt_StillRestores()
     {
         var source = TwoYearCompany();
