@@ -164,7 +164,7 @@ public static class BankStatementParser
         var pCol = FindMoneyCol(lower, "deposit", "credit", "paid in", "receipt", "cr amount", "cr");
         var bCol = FindMoneyCol(lower, "balance");
         var aCol = FindMoneyCol(lower, "amount", "value");
-        var typeCol = FindCol(lower, System.Array.Empty<string>(), "dr/cr", "cr/dr", "dr / cr", "indicator", "type");
+        var typeCol = FindCol(lower, System.Array.Empty<string>(), "dr/cr", "cr/dr", "dr / cr", "debit/credit", "credit/debit", "indicator", "type");
 
         // Without a date column and at least one money column the header is useless, and the empty
         // result loses to any other candidate.
@@ -267,7 +267,7 @@ public static class BankStatementParser
     }
 
     private static readonly string[] NotMoney =
-        { "no.", "number", "nomination", "roi", "%", "date", "description", "period", " id", "ref", "mode", "dr/cr", "cr/dr", "dr / cr", "indicator", "type" };
+        { "no.", "number", "nomination", "roi", "%", "date", "description", "period", " id", "ref", "mode", "dr/cr", "cr/dr", "dr / cr", "debit/credit", "credit/debit", "indicator", "type" };
 
     // ---------------------------------------------------------------- text parsing
 

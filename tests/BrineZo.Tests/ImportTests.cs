@@ -97,6 +97,15 @@ public class ImportTests
     }
 
     [Fact]
+    public void Amount_column_takes_its_side_from_a_debit_credit_column()
+    {
+        var path = Temp(".csv");
+        File.WriteAllLines(path, ["S.No,Transaction Date,Particulars,Amount(INR),Debit/Credit,Balance(INR)",
+            "1,01/08/2025,NEFT ACME,\"7,560.00\",CR,\"17,560.00\"", "2,02/08/2025,UPI MANDI,\"1,000.00\",DR,\"16,560.00\""]);
+        Assert.Equal([(null, 7560m), (1000m, null)], BankStatementParser.Parse(path).Transactions.Select(t => (t.Withdrawal, t.Deposit)));
+    }
+
+    [Fact]
     public void Amount_after_rs_with_a_dot_is_read()
     {
         Assert.Equal(1200m, ParseHelpers.ParseAmount("Rs. 1,200.00"));
