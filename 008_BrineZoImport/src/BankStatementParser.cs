@@ -232,7 +232,7 @@ public static class BankStatementParser
             // contain only one of them.
             if (!joined.Contains("date")) continue;
             // "Date" is common; the table header also has a money column. Reject the statement's own title rows.
-            if (!(joined.Contains("balance") || joined.Contains("amount") || joined.Contains("withdrawal") || joined.Contains("debit") || joined.Contains("credit") || joined.Contains("deposit")))
+            if (!(joined.Contains("balance") || joined.Contains("amount") || joined.Contains("withdrawal") || joined.Contains("debit") || joined.Contains("credit") || joined.Contains("deposit") || Regex.IsMatch(joined, @"\b(dr|cr)\b")))
                 continue;
             idxs.Add(i);
         }

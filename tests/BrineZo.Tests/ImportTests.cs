@@ -119,6 +119,14 @@ public class ImportTests
         Assert.Equal(100000m, Assert.Single(BankStatementParser.Parse(path).Transactions).Deposit);
     }
 
+    [Fact]
+    public void Header_naming_its_money_columns_only_dr_and_cr_is_found()
+    {
+        var path = Temp(".csv");
+        File.WriteAllLines(path, ["Tran Date,CHQNO,PARTICULARS,DR,CR,BAL,SOL", "01-04-2026,,UPI MANDI,500.00,,9500.00,123"]);
+        Assert.Equal(500m, Assert.Single(BankStatementParser.Parse(path).Transactions).Withdrawal);
+    }
+
     /// <summary>A text PDF statement: each cell written where a bank's table puts it.</summary>
     private static string StatementPdf()
     {
