@@ -179,16 +179,16 @@ public partial class DocumentService
 
         async Task<string> PostJournalAsync(long? replaceId, string narration, List<JournalLineDto> journalLines)
         {
-            // Any journal being replaced is deleted before the new one is saved. The new journal
-            // gets a fresh number and does not keep the old one.
-            if (replaceId is long oldId) await DeleteAsync(oldId);
-            var id = await SaveNewAsync(new DocumentInput
+            var input = new DocumentInput
             {
                 DocTypeCode = "JOURNAL",
                 DocDate = date,
                 Narration = narration,
                 JournalLines = journalLines,
-            });
+            };
+            // A journal being replaced is rewritten in place, so it keeps its voucher number.
+            var id = replaceId ?? await SaveNewAsync(input);
+            if (replaceId is not null) await UpdateAsync(id, input);
             return (await GetAsync(id)).DocNo;
         }
     }

@@ -248,6 +248,22 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task InterestTransfer_ReplacedOnTheSameDay_KeepsItsJournalNumber()
+    {
+        var partyId = AddParty("Ram Traders");
+        var account = Read(db => db.Parties.Single(p => p.Id == partyId).AccountId);
+        var end = new DateOnly(2026, 3, 31);
+        DocumentService.InterestTransferLine Line(decimal interest) => new(account, "Ram Traders", interest, true, 0m, 18m, 0m);
+
+        var (first, _) = await docs.TransferGroupInterestAsync([Line(100m)], end, false);
+        var posted = await docs.InterestAlreadyPostedAsync(end, account);
+        var (second, _) = await docs.TransferGroupInterestAsync([Line(120m)], end, false, posted.Interest?.Item1);
+
+        Assert.Equal(first, second);
+        Assert.Equal(120m, Read(db => db.LedgerEntries.Where(e => e.AccountId == account).Sum(e => e.Debit)));
+    }
+
+    [Fact]
     public async Task StockJournal_LowersWhatItConsumes_RaisesWhatItProduces_MillingTheOtherWay()
     {
         var wheat = AddItem("Wheat");
