@@ -123,8 +123,9 @@ public partial class GroupInterestViewModel : ObservableObject
     public void OpenLedgerDetail(GroupInterestRowVm row)
     {
         DrilledRow = row;
+        // The plain screen worked every side at its one rate (see ShowAsync), so the detail does too.
         _main.ShowInterestForLedger(Condition, row.AccountId,
-            FromDate, ToDate, OnDate, Rate, RateCr, RateDr,
+            FromDate, ToDate, OnDate, Rate, Condition ? RateCr : Rate, Condition ? RateDr : Rate,
             OpeningRate, /*use365:*/ !Basis360, AddLastDay);
     }
 
