@@ -62,7 +62,7 @@ public static class DbCipher
     private static bool IsPlain(string path)
     {
         var header = new byte[16];
-        using var fs = File.OpenRead(path);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return fs.Read(header, 0, 16) == 16 && System.Text.Encoding.ASCII.GetString(header) == "SQLite format 3\0";
     }
 
