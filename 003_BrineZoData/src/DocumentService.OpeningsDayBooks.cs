@@ -227,6 +227,8 @@ public partial class DocumentService
         // runs after commit and needs the date, and it cannot be read from the document once it
         // has been removed.
         var formJDate = doc.DocTypeCode == "FORM_J" ? doc.DocDate : (DateOnly?)null;
+        // A bill with a bilty takes the freight vouchers its bilty posted out of the ledger too.
+        var biltyBillNo = await db.Bilties.AnyAsync(b => b.DocumentId == documentId) ? doc.DocNo : null;
 
         doc.Status        = DocumentStatus.Cancelled;
         doc.CancelReason  = reason;
@@ -241,6 +243,7 @@ public partial class DocumentService
         // cancel stays committed.
         if (formJDate.HasValue)
             await RegenerateFormJCashBookAsync(documentId, formJDate.Value);
+        if (biltyBillNo is not null) await DeleteBiltyFreightVouchersAsync(biltyBillNo);
     }
 
     public async Task DeleteAsync(long documentId)

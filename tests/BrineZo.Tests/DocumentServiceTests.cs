@@ -327,6 +327,28 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task CancellingABill_TakesTheFreightItsBiltyPostedOffTheParty()
+    {
+        using (var db = factory.CreateDbContext())
+        {
+            db.Settings.Add(new Setting { Key = "opt.transfer_freight_to_party", Value = "1" });
+            db.SaveChanges();
+        }
+        var ram = AddParty("Ram Traders");
+        var id = await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "SALE_BILL", DocDate = Day, PartyId = ram,
+            Lines = [new() { ItemId = AddItem("Wheat"), Bags = 1, Qty = 1, Rate = 100 }],
+        });
+        await docs.SaveBiltyAsync(id, System.Text.Json.JsonSerializer.Serialize(new Bilty { TotalFreight = "500" }));
+
+        await docs.CancelAsync(id, "Cancelled from list");
+
+        var account = Read(db => db.Parties.Single(p => p.Id == ram).AccountId);
+        Assert.Equal(0, Read(db => db.LedgerEntries.Count(e => e.AccountId == account)));
+    }
+
+    [Fact]
     public async Task EditingABillsParty_MovesTheFreightItsBiltyPosted()
     {
         using (var db = factory.CreateDbContext())
