@@ -171,7 +171,9 @@ public static class EInvoiceJsonBuilder
         decimal roundOff = Money(doc.RoundOff);
         // Whatever the document total holds beyond taxable value, tax and round-off is reported as
         // other charges so TotInvVal still equals GrandTotal. Example: total 1190.00, taxable
-        // 1000.00, tax 180.00, round-off 0.00 gives 10.00 other charges.
+        // 1000.00, tax 180.00, round-off 0.00 gives 10.00 other charges. A remainder below zero
+        // (charges that reduce the total, as on a credit note) is the invoice discount, since the
+        // schema takes neither field below zero.
         decimal otherCharges = Money(doc.GrandTotal - assVal - cgstVal - sgstVal - igstVal - roundOff);
 
         var invoice = new InvoiceDto
@@ -199,7 +201,7 @@ public static class EInvoiceJsonBuilder
             ValDtls = new ValDto
             {
                 AssVal = assVal, CgstVal = cgstVal, SgstVal = sgstVal, IgstVal = igstVal,
-                CesVal = 0m, StCesVal = 0m, Discount = 0m, OthChrg = otherCharges,
+                CesVal = 0m, StCesVal = 0m, Discount = Math.Max(0m, -otherCharges), OthChrg = Math.Max(0m, otherCharges),
                 RndOffAmt = roundOff, TotInvVal = Money(doc.GrandTotal)
             }
         };

@@ -48,6 +48,18 @@ public class ReportsJsonTests
     }
 
     [Fact]
+    public void E_invoice_charges_that_reduce_a_credit_note_go_to_the_discount_not_a_negative_other_charge()
+    {
+        // A credit note nets its charges against the party: 30000.00 + 1500.00 tax - 300.00 charges.
+        var doc = InterStateBill();
+        doc.DocTypeCode = "CREDIT_NOTE"; doc.ChargesTotal = 300m; doc.GrandTotal = 31200m;
+        var val = JsonDocument.Parse(EInvoiceJsonBuilder.Build(doc, Seller)).RootElement[0].GetProperty("ValDtls");
+        Assert.Equal(0m, val.GetProperty("OthChrg").GetDecimal());
+        Assert.Equal(300m, val.GetProperty("Discount").GetDecimal());
+        Assert.Equal(31200m, val.GetProperty("TotInvVal").GetDecimal());
+    }
+
+    [Fact]
     public void E_invoice_validation_names_the_missing_buyer_state_code()
     {
         var issues = EInvoiceJsonBuilder.Validate(InterStateBill(buyerStateCode: null), Seller);
