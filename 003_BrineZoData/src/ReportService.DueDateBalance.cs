@@ -14,20 +14,24 @@ public partial class ReportService
     public async Task<DueBalanceResult> DueDateBalanceAsync(DateOnly date, bool balanceUptoDate, bool sundryCreditors, bool sundryDebtors, bool showDebit, bool showCredit, DateOnly? paymentUptoDate = null)
     {
         await using var db = await factory.CreateDbContextAsync();
+        // A party filed in a sub-group of Sundry Creditors / Debtors belongs to it too.
+        var groups = await db.AccountGroups.AsNoTracking().ToListAsync();
+        HashSet<long> Sundry(string side) => GroupTree.WithDescendants(groups, groups
+            .Where(g => g.Name.Contains("sundry", StringComparison.OrdinalIgnoreCase) && g.Name.Contains(side, StringComparison.OrdinalIgnoreCase))
+            .Select(g => g.Id).ToArray());
+        var creditorIds = Sundry("creditor");
+        var debtorIds = Sundry("debtor");
         var accounts = (await db.Accounts.AsNoTracking()
-            .Include(a => a.AccountGroup)
             .Select(a => new
             {
                 a.Id,
                 a.Name,
-                Group = a.AccountGroup.Name
+                a.AccountGroupId
             })
             .ToListAsync())
-            .Where(a =>
-                (sundryCreditors && a.Group is not null &&
-                 a.Group.Contains("sundry", StringComparison.OrdinalIgnoreCase) && a.Group.Contains("creditor", StringComparison.OrdinalIgnoreCase)) ||
-                (sundryDebtors && a.Group is not null &&
-                 a.Group.Contains("sundry", StringComparison.OrdinalIgnoreCase) && a.Group.Contains("debtor", StringComparison.OrdinalIgnoreCase)));
+            .Where(a => a.AccountGroupId is long g &&
+                ((sundryCreditors && creditorIds.Contains(g)) ||
+                 (sundryDebtors && debtorIds.Contains(g))));
         var names = accounts.ToDictionary(a => a.Id, a => a.Name);
         // No matching accounts means nothing to query, so empty lists and zero totals are
         // returned.

@@ -202,6 +202,18 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task DueDateBalance_ListsADebtorFiledInASubGroupOfSundryDebtors()
+    {
+        await new MasterService(factory).SaveAccountGroupAsync(0, "Delhi Parties", GroupId("Sundry Debtors"));
+        var mohan = AddParty("Mohan Delhi", "Delhi Parties");
+        await Save(new() { DocTypeCode = "SALE_BILL", DocDate = SaleDay, PartyId = mohan, Lines = [new() { ItemId = wheat, Bags = 2, Qty = 2, Rate = 150 }] });
+
+        var r = await reports.DueDateBalanceAsync(ReceiptDay, true, true, true, true, true);
+
+        Assert.Equal(300m, r.Debits.Single(x => x.Name == "Mohan Delhi").Amount);
+    }
+
+    [Fact]
     public async Task ConvertDueDates_RecomputesTheSaleBillFromItsFormsDueDays()
     {
         await new ConfigService(factory).SaveFormSettingAsync("SALE_BILL", 15);
