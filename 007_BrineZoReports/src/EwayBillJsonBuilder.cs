@@ -121,6 +121,8 @@ public static class EwayBillJsonBuilder
         string subSupplyDesc = !string.IsNullOrWhiteSpace(t.SubSupplyDesc) ? t.SubSupplyDesc.Trim()
             : subSupply == SubSupplyOthers ? (DocTypes.All.TryGetValue(doc.DocTypeCode, out var dt) ? dt.Name : doc.DocTypeCode)
             : "";
+        //  The portal takes at most 20 characters here ("Transfer Challan (out)" has 22).
+        if (subSupplyDesc.Length > 20) subSupplyDesc = subSupplyDesc[..20];
 
         // value is strictly 2dp
         decimal totalValue = Money(doc.Lines.Sum(l => l.Amount));

@@ -80,6 +80,18 @@ public class ReportsJsonTests
     }
 
     [Fact]
+    public void E_way_bill_for_a_transfer_challan_keeps_the_sub_supply_description_within_20_characters()
+    {
+        // The export dialog picks sub-supply 8 ("Others") for a transfer; the portal's field is Text(20).
+        var doc = InterStateBill();
+        doc.DocTypeCode = "TRANSFER_CHALLAN";
+        var transport = new EwayTransport("O", "8", "CHL", 302001, 411001, "1", "1200", "RJ14GA1234", "R", "", "");
+        var from = new EwayCompany("08AAACA1111A1Z5", "ACME TRADERS", "Mandi Road", "", "Jaipur", 8);
+        var bill = JsonDocument.Parse(EwayBillJsonBuilder.Build(doc, from, transport)).RootElement.GetProperty("billLists")[0];
+        Assert.Equal("Transfer Challan (ou", bill.GetProperty("subSupplyDesc").GetString());
+    }
+
+    [Fact]
     public void Form_j_with_fewer_than_five_charges_prints()
     {
         var m = new DocumentPrintModel
