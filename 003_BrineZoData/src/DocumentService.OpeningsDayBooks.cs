@@ -21,8 +21,8 @@ public partial class DocumentService
         var docs = await db.Documents
             .Include(d => d.Lines).Include(d => d.JournalLines)
             .Include(d => d.LedgerEntries).Include(d => d.StockMoves)
-            .Where(d => d.DocTypeCode == "OPENING_STOCK"
-                     || d.DocTypeCode == "OPENING_BALANCE")
+            .Where(d => d.Status == DocumentStatus.Posted && (d.DocTypeCode == "OPENING_STOCK"
+                     || d.DocTypeCode == "OPENING_BALANCE"))
             .ToListAsync();
         if (docs.Count == 0) return;
 
@@ -104,6 +104,8 @@ public partial class DocumentService
             doc.JournalLines.Clear();
             doc.LedgerEntries.Clear();
             doc.StockMoves.Clear();
+            // An opening cancelled from the list is posted again by entering it anew.
+            doc.Status = DocumentStatus.Posted;
         }
 
         await SaveDocumentAsync(db, cfg, doc, input);

@@ -401,6 +401,22 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task OpeningStock_CancelledFromTheList_StaysOffOnReopen_AndIsPostedWhenEnteredAgain()
+    {
+        var wheat = AddItem("Wheat");
+        DocumentInput Opening(decimal qty) => new()
+            { DocTypeCode = "OPENING_STOCK", DocDate = Day, Lines = [new() { ItemId = wheat, Bags = qty, Qty = qty, Rate = 100 }] };
+        var id = await docs.SaveOpeningStockAsync(Opening(10));
+        await docs.CancelAsync(id, "Cancelled from list");
+
+        await docs.RepostOpeningDocumentsAsync();   // as opening the company does
+        Assert.Equal(0, Read(db => db.StockMoves.Count(m => m.DocumentId == id)));
+
+        await docs.SaveOpeningStockAsync(Opening(5));
+        Assert.Equal(DocumentStatus.Posted, (await docs.GetAsync(id)).Status);
+    }
+
+    [Fact]
     public async Task CashBookDay_CancelledFromTheList_ThenEnteredAgain_IsPostedInTheDayBook()
     {
         var partyAccount = Read(db => db.Parties.Single(p => p.Id == AddParty("Shyam & Co")).AccountId);
