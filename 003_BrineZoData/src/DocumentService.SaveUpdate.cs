@@ -141,6 +141,10 @@ public partial class DocumentService
         ValidateDate(input.DocDate, fy);
 
         var oldDate = doc.DocDate;
+        // The lines are rebuilt with new ids, so the bills and dheri marks that point at them are
+        // carried to the new line in the same place (a Form J billed on a Form I stays billed).
+        var oldLineIds = doc.Lines.OrderBy(l => l.LineNo).Select(l => l.Id).ToList();
+        var marks = await db.DheriMarks.AsNoTracking().Where(m => oldLineIds.Contains(m.SourceLineId)).ToListAsync();
         // Every child collection is cleared before SaveDocumentAsync rebuilds them, so an edit
         // replaces the document's lines, taxes, journal, ledger and stock moves instead of adding
         // to them.
@@ -154,6 +158,15 @@ public partial class DocumentService
         await SaveDocumentAsync(db, cfg, doc, input);
         // Saving through this path clears the unreviewed flag.
         doc.MobileUnreviewed = false;   // staff have reviewed it → trusted again
+        await db.SaveChangesAsync();
+        var newLineIds = doc.Lines.OrderBy(l => l.LineNo).Select(l => l.Id).ToList();
+        for (var i = 0; i < Math.Min(oldLineIds.Count, newLineIds.Count); i++)
+        {
+            long from = oldLineIds[i], to = newLineIds[i];
+            await db.DocumentLines.Where(l => l.SourceLineId == from).ExecuteUpdateAsync(u => u.SetProperty(l => l.SourceLineId, to));
+            foreach (var m in marks.Where(m => m.SourceLineId == from))
+                db.DheriMarks.Add(new DheriMark { SourceLineId = to, MarkedOn = m.MarkedOn, Remark = m.Remark, CreatedAt = m.CreatedAt });
+        }
         await db.SaveChangesAsync();
         await tx.CommitAsync();
 

@@ -192,6 +192,32 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task FormJ_EditedAfterBilling_ItsDheriStaysBilled_AndItsMarkStays()
+    {
+        var farmer = AddParty("Kisan Lal", "Sundry Creditors");
+        var buyer = AddParty("Mill Owner");
+        var paddy = AddItem("Paddy");
+        DocumentInput FormJ(string? narration) => new()
+        {
+            DocTypeCode = "FORM_J", DocDate = Day, PartyId = farmer, Narration = narration,
+            Lines = [new() { ItemId = paddy, Bags = 20, Qty = 10, Rate = 2000 }, new() { ItemId = paddy, Bags = 4, Qty = 2, Rate = 2200 }],
+        };
+        var formJ = await docs.SaveNewAsync(FormJ(null));
+        var (billed, marked) = (await docs.GetPendingDheriAsync(null, Day)) switch { var p => (p[0], p[1]) };
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_I_DR", SubType = "DR", DocDate = Day, PartyId = buyer,
+            Lines = [new() { ItemId = paddy, Bags = billed.Bags, Qty = billed.Qty, Rate = billed.Rate, SourceLineId = billed.SourceLineId }],
+        });
+        await docs.MarkDherisAsync([marked.SourceLineId], Day, "sold outside");
+
+        await docs.UpdateAsync(formJ, FormJ("vehicle number corrected"));
+
+        Assert.Empty(await docs.GetPendingDheriAsync(null, Day));
+        Assert.Single(await docs.GetMarkedDheriIdsAsync());
+    }
+
+    [Fact]
     public async Task FormIBulk_BillsEachBuyersLotOnce()
     {
         var farmer = AddParty("Kisan Lal", "Sundry Creditors");
