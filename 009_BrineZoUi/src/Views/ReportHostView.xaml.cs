@@ -523,12 +523,15 @@ public partial class ReportHostView : UserControl, IColumnFilterSource, IRowTick
         return values;
     }
 
+    // The report dates come as dd/MM/yyyy; a few lists write dd-MM-yyyy.
+    private static readonly string[] DateForms = ["dd-MM-yyyy", "dd/MM/yyyy"];
+
     private static int CompareCellText(string a, string b)
     {
         // Two values compare as dates or numbers only when both parse. A mixed pair falls back to
         // text, so a list mixing types may not sort consistently.
-        if (DateTime.TryParseExact(a, "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var da)
-            && DateTime.TryParseExact(b, "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var db))
+        if (DateTime.TryParseExact(a, DateForms, CultureInfo.InvariantCulture, DateTimeStyles.None, out var da)
+            && DateTime.TryParseExact(b, DateForms, CultureInfo.InvariantCulture, DateTimeStyles.None, out var db))
             return da.CompareTo(db);
         if (decimal.TryParse(a, NumberStyles.Any, CultureInfo.CurrentCulture, out var na)
             && decimal.TryParse(b, NumberStyles.Any, CultureInfo.CurrentCulture, out var nb))
