@@ -409,6 +409,23 @@ public sealed class MasterTests : IDisposable
     }
 
     [Fact]
+    public async Task YearEnd_AFormsLevyChargeKeepsTheBasisItWasCarriedWith_WhenTheNewYearIsOpened()
+    {
+        var src = NewBook("2025");
+        var config = new ConfigService(src);
+        var labour = (await new MasterService(src).GetChargeTypesAsync()).Single(c => c.Code == ChargeCodes.Labour);
+        await config.SaveFormChargeDefaultsAsync(DocTypes.SaleBill, [(labour.Id, 2m, ChargeCalcBasis.PerBag)]);   // as the Expenses screen saves a ticked row
+        var next = Path.Combine(dir, "2026", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(next)!);
+        await YearEndService.CarryForwardAsync(Path.Combine(dir, "2025", BackupService.DbFileName), next, 2026, new YearEndOptions(), _ => { });
+
+        var book = new PooledDbContextFactory<BrineZoDbContext>(new DbContextOptionsBuilder<BrineZoDbContext>().UseSqlite(DbKey.ConnString(next)).Options);
+        using (var db = book.CreateDbContext()) SeedData.EnsureBook(db, 2026);   // the program opens the new year
+        var carried = Assert.Single(await new ConfigService(book).GetFormChargeDefaultsAsync(DocTypes.SaleBill));
+        Assert.Equal((2m, ChargeCalcBasis.PerBag), (carried.Rate, carried.CalcBasis));
+    }
+
+    [Fact]
     public async Task YearEnd_NewBookBeginsOnItsOwnFirstApril()
     {
         var src = NewBook("2025");
