@@ -414,8 +414,8 @@ public partial class GoodsEntryViewModel : ObservableObject
             if (sel != null && !presetTypeIds.Contains(sel.Id)) { Charges.RemoveAt(i); removed++; }
         }
 
-        // Re-apply the presets onto the rows that match: basis from the charge type, rate from
-        // the preset.
+        // Re-apply the presets onto the rows that match: basis and rate from the preset (its basis
+        // falling back to the charge type's), as a new bill takes them.
         var rateUpdates = 0;
         // ToDictionary throws if one form lists the same charge type twice.
         var presetByType = defaults.ToDictionary(d => d.ChargeTypeId);
@@ -423,7 +423,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         {
             var sel = c.SelectedChargeType;
             if (sel == null || !presetByType.TryGetValue(sel.Id, out var preset)) continue;
-            var basis = ChargeBasis.ToLabel(sel.CalcBasis);
+            var basis = ChargeBasis.ToLabel(preset.CalcBasis ?? sel.CalcBasis);
             if (c.Rate == preset.Rate && c.Basis == basis) continue;
 
             // Basis is set under Updating so only the Rate set below triggers a recalculation of
@@ -448,7 +448,7 @@ public partial class GoodsEntryViewModel : ObservableObject
             var vm = NewChargeVm();
             vm.Updating = true;
             vm.SelectedChargeType = chargeType;
-            vm.Basis = ChargeBasis.ToLabel(chargeType.CalcBasis);
+            vm.Basis = ChargeBasis.ToLabel(preset.CalcBasis ?? chargeType.CalcBasis);
             vm.Updating = false;
             vm.Rate = preset.Rate;
             Charges.Add(vm);
