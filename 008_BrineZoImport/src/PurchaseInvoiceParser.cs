@@ -321,9 +321,9 @@ namespace BrineZo.Import
             }
 
             var dl = desc.ToLowerInvariant();
-            // Any row whose description contains a totals word is dropped. Note that "round" also
-            // matches inside a longer item name.
-            if (NonItemDesc.Any(dl.Contains))
+            // Any row whose description has a word starting with a totals word is dropped; a word
+            // start, so "Ground Nut" is not taken for "Round off".
+            if (NonItemDesc.Any(w => Regex.IsMatch(dl, @"\b" + Regex.Escape(w))))
             {
                 return null;
             }

@@ -292,6 +292,15 @@ public class ImportTests
     }
 
     [Fact]
+    public void Invoice_line_of_ground_nut_is_read_not_dropped_as_a_round_off_row()
+    {
+        var text = "GOYAL BROTHERS\nItem  Qty  Rate  Amount\nGround Nut  10  5000  50000\nRound off  0.40\nTotal  50000\n";
+        var doc = new ExtractedDocument { Pages = [new ExtractedPage(1, text, Array.Empty<TextWord>())] };
+        var line = Assert.Single(PurchaseInvoiceParser.Parse(doc).Lines);
+        Assert.Equal(("Ground Nut", 10m, 5000m, 50000m), (line.Description, line.Qty, line.Rate, line.Amount));
+    }
+
+    [Fact]
     public void Bill_with_hsn_after_the_description_reads_the_code_as_hsn_not_as_bags()
     {
         var m = new BrineZo.Reports.DocumentPrintModel
