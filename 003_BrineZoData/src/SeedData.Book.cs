@@ -21,6 +21,7 @@ public static void EnsureBook(BrineZoDbContext db, int? fyStartYear)
 	EnsureSystemAccounts(db);
 	EnsureChequeProfile(db);
 	EnsureTagProfile(db);
+	SchemaPatch.Apply(db);   // the one-time patches run on a newly seeded book now, not over the user's first changes at its next opening
 }
 
 /// <summary>Adds the default tag sheet, or brings legacy tag profiles up to the current font sizes.</summary>

@@ -78,6 +78,22 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void NewBook_BasisChosenInItsFirstSession_SurvivesReopening()
+    {
+        var path = Path.Combine(dir, "2025", BackupService.DbFileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using (var db = Open(path))
+        {
+            SeedData.EnsureBook(db, 2025);
+            db.ChargeTypes.Single(c => c.Code == ChargeCodes.MarketFee).CalcBasis = ChargeCalcBasis.PerBag;
+            db.SaveChanges();
+        }
+        using (var db = Open(path)) SeedData.EnsureBook(db, 2025);
+        using (var db = Open(path))
+            Assert.Equal(ChargeCalcBasis.PerBag, db.ChargeTypes.Single(c => c.Code == ChargeCodes.MarketFee).CalcBasis);
+    }
+
+    [Fact]
     public void EnsureEncrypted_TurnsPlainFileIntoEncryptedOneWithItsRows()
     {
         var path = Path.Combine(dir, "plain.db");
