@@ -53,21 +53,22 @@ public partial class ReportService
         WithholdingStatementAsync("TCS Statement", TaxType.Tcs, from, to);
 
     // Rate, threshold and charge-code filter for one withholding head; the
-    // commission head follows the configured per-code flags.
+    // commission head follows the configured per-code flags. A head switched off (or TDS
+    // off) has rate 0, as its bills carry no TDS.
     private static (decimal Rate, decimal Threshold, Func<string, bool> Applies) HeadSpec(
         string head, BrineZo.Domain.Engines.TdsConfig cfg) => head.ToUpperInvariant() switch
     {
-        "INTEREST" => (cfg.InterestRate, cfg.InterestThreshold,
+        "INTEREST" => (cfg.Enabled && cfg.InterestEnabled ? cfg.InterestRate : 0m, cfg.InterestThreshold,
             c => NormalizeCode(c) == "INTEREST"),
-        "LABOUR" => (cfg.LabourRate, cfg.LabourThreshold,
+        "LABOUR" => (cfg.Enabled && cfg.LabourEnabled ? cfg.LabourRate : 0m, cfg.LabourThreshold,
             c => { var n = NormalizeCode(c); return n == "LABOUR" || n == "PALLEDARI" || n == "LOADING"; }),
-        "FREIGHT" => (cfg.FreightRate, cfg.FreightThreshold,
+        "FREIGHT" => (cfg.Enabled && cfg.FreightEnabled ? cfg.FreightRate : 0m, cfg.FreightThreshold,
             c => { var n = NormalizeCode(c); return n == "FREIGHT" || n == "CARTAGE"; }),
-        "OTHERS" or "OTHER" => (cfg.OtherRate, cfg.OtherThreshold,
+        "OTHERS" or "OTHER" => (cfg.Enabled && cfg.OtherEnabled ? cfg.OtherRate : 0m, cfg.OtherThreshold,
             c => { var n = NormalizeCode(c); return n is not ("COMMISSION" or "MARKET_FEE" or "DAMI" or "HRDF"
                 or "DALALI" or "LABOUR" or "AUCTION" or "LOADING" or "FREIGHT" or "CARTAGE"
                 or "BARDANA" or "AUCTION_FEE" or "INTEREST" or "PALLEDARI" or "BONUS"); }),
-        _ => (cfg.CommissionRate, cfg.CommissionThreshold,
+        _ => (cfg.Enabled && cfg.CommissionEnabled ? cfg.CommissionRate : 0m, cfg.CommissionThreshold,
             c => NormalizeCode(c) switch
             {
                 "COMMISSION" => cfg.OnCommission,

@@ -337,6 +337,24 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task TdsStatement_ForAnExpenseHeadSwitchedOff_ShowsNoTdsDue()
+    {
+        Set(("tds.enabled", "1"), ("tds.labour.enabled", "0"), ("tds.labour.threshold", "0"), ("tds.labour.rate", "1"));
+        long labour;
+        using (var db = factory.CreateDbContext()) labour = db.ChargeTypes.First(c => c.Code == "LABOUR").Id;
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "PURCHASE_BILL", DocDate = Day, PartyId = kisan, PiNo = "K-2",
+            Lines = [new() { ItemId = wheat, Bags = 10, Qty = 10, Rate = 100 }],
+            Charges = [new() { ChargeTypeId = labour, CalcBasis = ChargeCalcBasis.Fixed, FixedAmount = 500 }],
+        });
+
+        var r = await reports.TdsStatementDetailAsync(false, "LABOUR", From, To);
+
+        Assert.Empty(r.Rows);
+    }
+
+    [Fact]
     public async Task TcsStatement_ListsTheTaxCollectedOnASale()
     {
         Set(("tcs.rate", "0.1"));
