@@ -20,10 +20,7 @@ public static class YearEndService
         var target = Open(dstDbPath);
         var fresh = !File.Exists(dstDbPath);
         await using (var db = await target.CreateDbContextAsync())
-        {
-            SeedData.EnsureBook(db, nextStartYear);
-            SchemaPatch.Apply(db);   // the one-time patches run on the seeded book now, not over what is carried into it
-        }
+            SeedData.EnsureBook(db, nextStartYear);   // its one-time patches run there, before anything is carried in
         log(fresh ? $"Created the book for {nextStartYear}-{nextStartYear + 1}." : "The next year's book exists; its own entries are kept.");
 
         // Masters: only names the new book lacks are brought over.
