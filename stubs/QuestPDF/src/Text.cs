@@ -143,7 +143,8 @@ namespace QuestPDF.Elements
             if (runs.Count > 0 || lines.Count == 0 || x == 0) Break(last);
             if (MaxLines is int max && lines.Count > Math.Max(max, 1))
             {
-                lines.RemoveRange(Math.Max(max, 1), lines.Count - Math.Max(max, 1));
+                var keep = Math.Max(max, 1);
+                lines.RemoveRange(keep, lines.Count - keep);
                 lines[^1] = Ellipsize(lines[^1], width);
             }
             return lines;
