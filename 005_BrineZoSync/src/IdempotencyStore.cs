@@ -72,25 +72,18 @@ public sealed class IdempotencyStore
     {
         lock (fileLock)
         {
-            try
-            {
-                // Expiry is checked only here, on save; entries older than 45 days stay readable
-                // by TryGet until the next save.
-                var cutoff = DateTimeOffset.Now.AddDays(-45);
-                foreach (var k in map.Where(kv => kv.Value.When < cutoff).Select(kv => kv.Key).ToList())
-                    map.TryRemove(k, out _);
+            // Expiry is checked only here, on save; entries older than 45 days stay readable
+            // by TryGet until the next save.
+            var cutoff = DateTimeOffset.Now.AddDays(-45);
+            foreach (var k in map.Where(kv => kv.Value.When < cutoff).Select(kv => kv.Key).ToList())
+                map.TryRemove(k, out _);
 
-                // Writing the whole map to a temp file first means a crash mid-write leaves the
-                // previous file intact.
-                var tmp = path + ".tmp";
-                File.WriteAllText(tmp, JsonSerializer.Serialize(map.ToDictionary(kv => kv.Key, kv => kv.Value)));
-                File.Copy(tmp, path, true);
-                File.Delete(tmp);
-            }
-            catch
-            {
-                throw;
-            }
+            // Writing the whole map to a temp file first means a crash mid-write leaves the
+            // previous file intact.
+            var tmp = path + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(map.ToDictionary(kv => kv.Key, kv => kv.Value)));
+            File.Copy(tmp, path, true);
+            File.Delete(tmp);
         }
     }
 }
