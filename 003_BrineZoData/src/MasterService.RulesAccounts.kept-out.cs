@@ -240,7 +240,7 @@ public partial class MasterService
             if (sign != 0) lines.Add((d.DocumentDate, $"Voucher No.{d.VoucherNo}", sign > 0 ? sign : 0m, sign < 0 ? -sign : 0m, "LED", d.Id));
         }
         foreach (var c in await db.DocumentCharges.AsNoTracking()
-            .Where(c => c.EffectOn == ChargeEffectOn.Party && c.Document.DocumentDate < date
+            .Where(c => c.EffectOn == ChargeEffectOn.Party && !c.Document.IsDeleted && c.Document.DocumentDate < date
                         && (c.ToPartyAccountId == accountId || c.FromPartyAccountId == accountId)
                         && (excludeDocumentId == null || c.DocumentId != excludeDocumentId))
             .Select(c => new { c.Document.DocumentDate, c.Document.VoucherNo, c.DocumentId, c.ToPartyAccountId, c.FromPartyAccountId, c.Amount }).ToListAsync())
@@ -249,7 +249,7 @@ public partial class MasterService
             if (c.FromPartyAccountId == accountId) lines.Add((c.DocumentDate, $"Voucher No.{c.VoucherNo}", 0m, c.Amount, "LED", c.DocumentId));
         }
         foreach (var t in await db.DocumentTaxes.AsNoTracking()
-            .Where(t => t.Document.DocumentDate < date
+            .Where(t => !t.Document.IsDeleted && t.Document.DocumentDate < date
                         && (t.ToAccountId == accountId || t.FromAccountId == accountId)
                         && (excludeDocumentId == null || t.DocumentId != excludeDocumentId))
             .Select(t => new { t.Document.DocumentDate, t.Document.VoucherNo, t.DocumentId, t.ToAccountId, t.FromAccountId, t.Amount }).ToListAsync())
