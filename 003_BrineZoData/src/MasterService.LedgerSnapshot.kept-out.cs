@@ -62,9 +62,9 @@ public partial class MasterService
     public async Task<string?> DeleteAccountAsync(long id)
     {
         await using var db = await new BrineZoDbContext().InitializedAsync();
-        // Round-off lines are not counted here, so an account posted only on round-off lines
-        // passes this check.
-        var lines = await db.VoucherLines.CountAsync(l => l.AccountId == id && !l.IsRoundOffLine);
+        // Round-off lines are counted too, so an account posted only on round-off lines cannot be
+        // deleted.
+        var lines = await db.VoucherLines.CountAsync(l => l.AccountId == id);
         if (lines > 0) return $"Account is used on {lines} voucher line(s). It cannot be deleted (part of its history); narrow it with Hide from picker instead.";
         await db.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM Accounts WHERE Id={id}");
         return null;
