@@ -108,9 +108,10 @@ public partial class MasterService
         // name.
         if (dup is not null) return (false, dup.Sku == item.Sku ? $"SKU '{item.Sku}' is already used by '{dup.Name}'." : $"Name '{item.Name}' is already used by another item.");
 
-        // Update marks the whole item, so a new item (Id 0) is inserted here. Its rules are then
-        // tied to item.Id as it stands before the save.
+        // Update marks the whole item, so a new item (Id 0) is inserted here. It is saved first so
+        // its rules are tied to the generated item.Id.
         db.Items.Update(item);
+        await db.SaveChangesAsync();
         // TCS items keep no charge rules, so the rules passed in are ignored and any stored ones
         // are removed.
         if (item.IsTcs)
@@ -158,6 +159,8 @@ public partial class MasterService
             // rule 1: one entry per date; rule 2: within the grid the dates must differ
             var clash = rates.GroupBy(r => r.RateDate).FirstOrDefault(g => g.Count() > 1);
             if (clash is not null) return $"Two entries are dated {clash.Key:dd-MMM-yyyy}. Use a different date for each.";
+            // A new currency is saved first so its rates are tied to the generated c.Id.
+            await db.SaveChangesAsync();
 
             var exRates = await db.ExchangeRates.Where(r => r.CurrencyId == c.Id).ToListAsync();
             // Existing rates are removed and the grid is inserted fresh. Passing null rates leaves
