@@ -17,6 +17,9 @@ public sealed record LedgerSnapshot(
 
 public partial class MasterService
 {
+    /// <summary>One raw-SQL row of GetLedgerAsync, named by its column aliases.</summary>
+    private sealed record LedgerMove(DateOnly Date, decimal Dr, decimal Cr, long DocId,
+                                     string DocType, string? Narration);
 
     /// <summary>
     /// Opening balance + running-balance rows for an account, up to
@@ -29,10 +32,8 @@ public partial class MasterService
     {
         await using BrineZoDbContext db = await _dbFactory.CreateDbContextAsync();
 
-        List<(DateOnly Date, decimal Dr, decimal Cr, long DocId, string DocType,
-              string? Narration)> moves = await db.Database
-            .SqlQueryRaw<(DateOnly Date, decimal Dr, decimal Cr, long DocId,
-                          string DocType, string? Narration)>(
+        List<LedgerMove> moves = await db.Database
+            .SqlQueryRaw<LedgerMove>(
                 """
                 SELECT m.date, m.debit AS Dr, m.credit AS Cr, m.document_id AS DocId,
                        d.doc_type AS DocType, d.narration AS Narration
