@@ -1,4 +1,4 @@
-// Kept out of the build (see README "kept out"): LedgerRow, a second LedgerSnapshot and GetLedgerAsync from
+// Kept out of the build (see README "kept out"): LedgerRow, a second LedgerSnapshot (named LedgerPage here) and GetLedgerAsync from
 // MasterService.Stock.cs: raw SQL on snake_case tables (stock_moves, documents) this program does not have, and a
 // LedgerSnapshot shape nobody reads (the Ui reads LedgerSnapshot.cs's, built by GetLedgerSnapshotAsync in .LedgerSnapshot).
 using BrineZo.Domain.Entities;
@@ -12,7 +12,7 @@ public sealed record LedgerRow(
     string? Source, string? Narration);
 
 /// <summary>Balance + optional ledger page for an account.</summary>
-public sealed record LedgerSnapshot(
+public sealed record LedgerPage(
     decimal Balance, IReadOnlyList<LedgerRow> Rows, int TotalRows);
 
 public partial class MasterService
@@ -26,11 +26,11 @@ public partial class MasterService
     /// <paramref name="date"/>. <paramref name="excludeDocumentId"/> omits the
     /// being-edited document so its own row cannot feed back into the total.
     /// </summary>
-    public async Task<LedgerSnapshot> GetLedgerAsync(
+    public async Task<LedgerPage> GetLedgerAsync(
         long accountId, DateOnly date, long? excludeDocumentId = null,
         int rowCount = 50)
     {
-        await using BrineZoDbContext db = await _dbFactory.CreateDbContextAsync();
+        await using BrineZoDbContext db = await _factory.CreateDbContextAsync();
 
         List<LedgerMove> moves = await db.Database
             .SqlQueryRaw<LedgerMove>(
@@ -63,6 +63,6 @@ public partial class MasterService
         // The balance covers every matching row, but only the last rowCount rows are returned.
         // TotalRows counts all of them, so 120 moves with rowCount 50 returns rows 71 to 120.
         var window = rows.TakeLast(rowCount).ToList();
-        return new LedgerSnapshot(balance, window, rows.Count);
+        return new LedgerPage(balance, window, rows.Count);
     }
 }
