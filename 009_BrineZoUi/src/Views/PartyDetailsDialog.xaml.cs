@@ -121,13 +121,10 @@ public partial class PartyDetailsDialog : Window
 
     private void Fill(PartyDetail d)
     {
-        billToStateCode = d.BillToStateCode;
-        shipToStateCode = d.ShipToStateCode;
-
-        BillToName.Text        = d.BillToName;
         // Labels match case-insensitively, so the dropdown's own entry is selected. An
         // unknown label falls back to the first entry.
         SelectLabel(BillToAddressType, d.BillToAddressType);
+        BillToName.Text        = d.BillToName;
         BillToMailingName.Text = d.BillToMailingName;
         BillToAddress.Text     = d.BillToAddress;
         BillToState.Text       = d.BillToState;
@@ -135,9 +132,10 @@ public partial class PartyDetailsDialog : Window
         BillToPincode.Text     = d.BillToPincode;
         BillToGstRegType.Text  = d.BillToGstRegType;
         BillToGstin.Text       = d.BillToGstin;
+        billToStateCode        = d.BillToStateCode;
 
-        ShipToName.Text        = d.ShipToName;
         SelectLabel(ShipToAddressType, d.ShipToAddressType);
+        ShipToName.Text        = d.ShipToName;
         ShipToMailingName.Text = d.ShipToMailingName;
         ShipToAddress.Text     = d.ShipToAddress;
         ShipToState.Text       = d.ShipToState;
@@ -145,6 +143,7 @@ public partial class PartyDetailsDialog : Window
         ShipToPincode.Text     = d.ShipToPincode;
         ShipToGstRegType.Text  = d.ShipToGstRegType;
         ShipToGstin.Text       = d.ShipToGstin;
+        shipToStateCode        = d.ShipToStateCode;
 
         // Place of supply is assigned last because selecting the bill-to label may already have
         // set it from the address book's state.
@@ -196,11 +195,11 @@ public partial class PartyDetailsDialog : Window
 
     private void CopyBuyer_Click(object sender, RoutedEventArgs e)
     {
-        ShipToName.Text        = BillToName.Text;
         // Selecting the label raises ApplyPicked for the ship side. The buyer's fields copied
         // below then overwrite whatever that filled in, and the state code is copied last so the
         // buyer's code replaces the picked one.
         SelectLabel(ShipToAddressType, LabelOf(BillToAddressType));
+        ShipToName.Text        = BillToName.Text;
         ShipToMailingName.Text = BillToMailingName.Text;
         ShipToAddress.Text     = BillToAddress.Text;
         ShipToState.Text       = BillToState.Text;
