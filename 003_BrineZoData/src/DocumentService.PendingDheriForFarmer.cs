@@ -46,6 +46,10 @@ public partial class DocumentService
     /// sameDateOnly restricts to form dates equal to uptoDate; otherwise
     /// form dates up to uptoDate are returned.
     ///
+    /// farmerPartyId selects whose dheris are listed:
+    ///   0 = every farmer's.
+    ///   &gt;0 = lines whose farmer (the line's own, else the form's party) is farmerPartyId.
+    ///
     /// buyerPartyId selects which supplier a line serves:
     ///   0 = lines without a buyer (BuyerPartyId is null).
     ///   &gt;0 = lines with BuyerPartyId == buyerPartyId.
@@ -93,6 +97,7 @@ public partial class DocumentService
                 (sameDateOnly
                     ? x.d.DocDate == uptoDate
                     : x.d.DocDate <= uptoDate) &&
+                (farmerPartyId == 0 || (x.l.FarmerPartyId ?? x.d.PartyId) == farmerPartyId) &&
                 (self
                     ? x.l.BuyerPartyId == null
                     : x.l.BuyerPartyId == buyerPartyId))

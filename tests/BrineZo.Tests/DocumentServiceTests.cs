@@ -192,6 +192,24 @@ public sealed class DocumentServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task FormJ_PendingDheriForFarmer_ListsOnlyThatFarmersLines()
+    {
+        var farmer = AddParty("Kisan Lal", "Sundry Creditors");
+        var other = AddParty("Mohan Singh", "Sundry Creditors");
+        var paddy = AddItem("Paddy");
+        foreach (var (party, rate) in new[] { (farmer, 2000m), (other, 2100m) })
+            await docs.SaveNewAsync(new DocumentInput
+            {
+                DocTypeCode = "FORM_J", DocDate = Day, PartyId = party,
+                Lines = [new() { ItemId = paddy, Bags = 20, Qty = 10, Rate = rate }],
+            });
+
+        var dheri = Assert.Single(await docs.GetPendingDheriForFarmerAsync(farmer, null, true, Day));
+        Assert.Equal(("Kisan Lal", 2000m), (dheri.FarmerName, dheri.Rate));
+        Assert.Equal(2, (await docs.GetPendingDheriForFarmerAsync(0, null, true, Day)).Count);
+    }
+
+    [Fact]
     public async Task FormJ_EditedAfterBilling_ItsDheriStaysBilled_AndItsMarkStays()
     {
         var farmer = AddParty("Kisan Lal", "Sundry Creditors");

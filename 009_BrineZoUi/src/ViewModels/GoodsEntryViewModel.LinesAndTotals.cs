@@ -187,7 +187,7 @@ public partial class GoodsEntryViewModel : ObservableObject
         try
         {
             var dheris = await AppServices.Documents.GetPendingDheriForFarmerAsync(
-                SelectedParty.Id, documentId, true, DateOnly.FromDateTime(DocDate), SelectedParty.Id);
+                0, documentId, true, DateOnly.FromDateTime(DocDate), SelectedParty.Id);
             if (dheris.Count == 0)
             {
                 MessageBox.Show($"No pending Form-J dheris for {SelectedParty.Name} dated {DocDate:dd/MM/yyyy}.\n\nThe list shows only this party's dheris of this form's own date.", "Pull from Form-J", MessageBoxButton.OK, MessageBoxImage.Information);
