@@ -112,7 +112,8 @@ public partial class ReportService
     public async Task<ReportResult> DrCrNoteRegisterAsync(DateOnly from, DateOnly to, int side = 0, bool detailed = false)
     {
         await using var db = await factory.CreateDbContextAsync();
-        var q = db.Entries.AsNoTracking().Where(e => e.EntryType == EntryType.Record
+        var q = db.Entries.AsNoTracking().Include(e => e.Items).ThenInclude(i => i.Account)
+            .Include(e => e.StockLedgers).ThenInclude(s => s.Column24).Where(e => e.EntryType == EntryType.Record
             && e.EntryDate >= from && e.EntryDate <= to
             && e.Items.Any(i => i.Account.Nature == AccountNature.ControlGst || i.Account.Nature == AccountNature.ControlDuty));
         if (side != 0) q = q.Where(e => e.Items.Any(i => i.Account.Nature == AccountNature.Staff
