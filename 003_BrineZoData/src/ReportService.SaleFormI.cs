@@ -23,7 +23,6 @@ public partial class ReportService
         var lines = await db.DocumentLines.AsNoTracking().Include(l => l.Item)
             .Join(Docs(db).Include(d => d.Party), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
             .Where(x => x.d.Status == DocumentStatus.Posted && codes.Contains(x.d.DocTypeCode)
-                        && x.d.PartyId != null
                         && x.d.DocDate >= from && x.d.DocDate <= to)
             .OrderBy(x => x.d.DocDate)
             .ThenBy(x => x.d.Id)

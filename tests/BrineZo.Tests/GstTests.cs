@@ -421,6 +421,23 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task SaleFormI_AFormIBillWithoutAPartyIsListedAsSelf()
+    {
+        long labour;
+        using (var db = factory.CreateDbContext())
+            labour = db.ChargeTypes.Single(c => c.Code == "LABOUR").Id;
+        await docs.SaveNewAsync(new DocumentInput
+        {
+            DocTypeCode = "FORM_I_DR", DocDate = Day, SelfStock = true,
+            Lines = [Line(wheat, 10, 100)],
+            Charges = [new() { ChargeTypeId = labour, FixedAmount = 30m, CalcBasis = ChargeCalcBasis.Fixed }],
+        });
+
+        var row = Assert.Single(await reports.SaleFormIAsync(["FORM_I_DR"], From, To));
+        Assert.Equal(("Self", 1000m, 30m), (row.Party, row.Amount, row.Labour));
+    }
+
+    [Fact]
     public async Task Gstr1_ASalesReturnFromAnUnregisteredLocalBuyerNetsIntoB2cs_NotCdnur()
     {
         var walkIn = TestBooks.AddParty(factory, "Walk In", "Sundry Debtors");
