@@ -127,9 +127,9 @@ public partial class ReportService
                     else
                     {
                         decimal totSold = line.Totals.Where(t => t.AccountType == AccountType.Tax).Sum(t => t.Amount);
-                        // When the tax legs sum to zero, the factor falls back to 1 instead of
-                        // dividing by zero.
-                        decimal pA = totSold != 0 ? freightRate * line.AmountToUse / totSold : 1m;
+                        // When the tax legs or the freight sum to zero, the factor falls back to 1
+                        // instead of dividing by zero.
+                        decimal pA = totSold != 0 && freightRate != 0 ? freightRate * line.AmountToUse / totSold : 1m;
                         decimal coveredIdx = line.Totals.Where(t => t.AccountType == AccountType.Tax && rateBuckets.Contains(decimal.Round(t.PerTaxAmtRate * 100m, 1))).Sum(t => t.PerTaxAmtRate) * line.AmountToUse;
                         foreach (var t in line.Totals.Where(t => t.AccountType == AccountType.Tax && t.Amount != 0))
                             t.PerTaxAmtRate = MoneyMath.Round2((freightRate - coveredIdx) * line.AmountToUse * (t.Amount / totSold)) / line.AmountToUse / pA;
