@@ -179,13 +179,14 @@ public partial class ReportService
             // Ledger balances are taken as on the end date, not the start.
             var a = await AccountNetBalancesAsync(db, to);
             decimal outstanding = 0;
+            var counted = new HashSet<long?>();
             foreach (var d in docs)
             {
                 var taxable = GstTaxableValue(d);
-                // The party ledger's closing balance is added once for every document of that
-                // party. A party with several bills therefore contributes its balance several
-                // times.
-                outstanding += a.FirstOrDefault(x => x.AccountId == d.PartyAccountId)?.Net ?? 0;
+                // The party ledger's closing balance is added once per ledger, at that party's
+                // first document, so a party with several bills counts its balance once.
+                if (counted.Add(d.PartyAccountId))
+                    outstanding += a.FirstOrDefault(x => x.AccountId == d.PartyAccountId)?.Net ?? 0;
                 res.Rows.Add(new Dictionary<string, string>
                 {
                     ["date"] = Date(d.DocDate), ["type"] = d.DocTypeCode, ["docno"] = AnyNoZ(d.DocNo),

@@ -384,6 +384,16 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1BillByBill_CountsAPartysOutstandingOnceForSeveralBills()
+    {
+        for (var i = 0; i < 2; i++)
+            await Save(new() { DocTypeCode = "SALE_BILL", DocDate = ReceiptDay, PartyId = ram, PartyAccountId = AccountOf(ram), Lines = [new() { ItemId = wheat, Qty = 1, Rate = 150 }] });
+
+        var r = await reports.Gstr1Async(ReceiptDay, ReceiptDay, billByBill: true);
+        Assert.Equal("800.00 (o/s)", r.Totals["total"]);
+    }
+
+    [Fact]
     public async Task DrCrNoteRegister_ListsTheChosenSide()
     {
         await Save(new() { DocTypeCode = "DEBIT_NOTE", DocDate = ReceiptDay, PartyId = kisan, Lines = [new() { ItemId = wheat, Qty = 1, Rate = 100 }] });
