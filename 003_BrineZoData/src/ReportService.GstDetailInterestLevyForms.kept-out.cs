@@ -540,7 +540,7 @@ public partial class ReportService
                 var entries = await InterestEntriesAsync(c, e => !e.IsDeemedPositive, from, to, true);
                 // The opening and debit rates from the stored preferences are multiplied by 4
                 // before use, but the credit rate is not.
-                var res = ComputeInterest(entries, from, to, to, prefs.RateOfInterestOpening * 4, prefs.RateOfInterestDebit * 4, prefs.RateOfInterestCredit, basis360: false, daysBasis365: 365, addLastDay: true, applyCondition: false);
+                var res = ComputeInterest(entries, from, to, to, prefs.RateOfInterestCredit, prefs.RateOfInterestDebit * 4, prefs.RateOfInterestOpening * 4, basis360: false, daysBasis365: 365, addLastDay: true, applyCondition: false);
                 var r = ToReport(res, "Interest on Debtors");
                 r.SubTitle = $"Opening {prefs.RateOfInterestOpening:F2}%/day from base switchboard IFL_Interest";
                 // With debitOnly set, rows whose sign is not "1" are dropped, and so are rows
