@@ -451,7 +451,7 @@ public partial class ReportService
             ret.Docs.Add(new Gstr1Doc
             {
                 Category = cat.Cat, Group = cat.Group, Nature = nature,
-                From = g.ToList()[0].DocNo, To = g.ToList()[^1].DocNo,
+                From = g.MinBy(d => d.DocSeqNumber)!.DocNo, To = g.MaxBy(d => d.DocSeqNumber)!.DocNo,
                 Total = g.Count(), Cancelled = g.Count(d => dead.Contains(d.Id))
             });
         }

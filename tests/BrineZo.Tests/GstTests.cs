@@ -149,6 +149,20 @@ public sealed class GstTests : IDisposable
     }
 
     [Fact]
+    public async Task Gstr1DocsIssued_RunsFromTheLowestToTheHighestNumber_WithACancelledBillLast()
+    {
+        Save("SALE_BILL", ram, null, Line(wheat, 1, 100));
+        Save("SALE_BILL", ram, null, Line(wheat, 1, 100));
+        await docs.CancelAsync(Save("SALE_BILL", ram, null, Line(wheat, 1, 100)), "wrong party");
+        Save("SALE_BILL", ram, null, Line(wheat, 1, 100));
+
+        var g = await reports.Gstr1BuildAsync(From, To, "06AAAAA0000A1Z5", "06");
+
+        var row = Assert.Single(g.Docs, x => x.Category == 1);
+        Assert.Equal(("SB-1", "SB-5", 5, 1), (row.From, row.To, row.Total, row.Cancelled));
+    }
+
+    [Fact]
     public async Task LevyPayments_AndFormL1_ShowTheFeePaidAndTheFeeOnEachPurchaseLine()
     {
         long feeAccount;
