@@ -811,7 +811,7 @@ public static partial class DocumentPdf
 
                             ChallanCell(t.Cell(), items);
                             ChallanCell(t.Cell(), m.TotalBags);
-                            ChallanCell(t.Cell(), m.TotalQty);
+                            ChallanCell(t.Cell(), m.Challan);
                             ChallanCell(t.Cell(), m.TotalQty);
                             ChallanCell(t.Cell(), distinctUnit(m.Lines));
                             ChallanCell(t.Cell(), m.ShowHsn ? m.Hsn : m.PanNo);

@@ -187,6 +187,22 @@ public class DocumentPdfTests
         File.Delete(path);
     }
 
+    [Fact]
+    public void Challan_prints_its_challan_value_under_challan_and_the_quantity_once()
+    {
+        var m = new DocumentPrintModel
+        {
+            CompanyName = "ACME TRADERS", DocNo = "DC/0007", DocDate = "01-04-2026", PartyName = "Ram Lal & Sons", IsDeliveryChallan = true,
+            Lines = [new() { Item = "Wheat", Bags = "4", Qty = "2.5", Unit = "QTL" }],
+            TotalBags = "4", TotalQty = "2.5", Challan = "CH-77"
+        };
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        // Item, Bags, Challan, Qty, Unit: the value row follows its headings.
+        Assert.Contains("Wheat 4 CH-77 2.5 QTL", Text(path));
+        File.Delete(path);
+    }
+
     [Theory]
     [InlineData("multitax"), InlineData("memo"), InlineData("challan"), InlineData("formi"), InlineData("formj")]
     public void Two_line_bill_prints_firm_party_number_lines_and_total_on_one_page(string layout)
