@@ -220,7 +220,62 @@ public static partial class DocumentPdf
             },
             col =>
             {
-                col.Item().Element(c => GoodsTable(c, m));
+                // The goods table takes its columns from cols; the description cell carries the
+                // same detail line as GoodsTable's.
+                col.Item().Table(table =>
+                {
+                    table.ColumnsDefinition(cd => { foreach (var c in cols) cd.RelativeColumn(c.w); });
+                    table.Header(h =>
+                    {
+                        foreach (var c in cols)
+                        {
+                            var cell = h.Cell().BorderColor(LineColor).Border(0.8f).PaddingVertical(4).PaddingHorizontal(2);
+                            (c.right ? cell.AlignRight() : cell).Text(c.head).FontSize(7.5f).SemiBold();
+                        }
+                    });
+                    foreach (var line in m.Lines)
+                    {
+                        for (int i = 0; i < nCols; i++)
+                        {
+                            var cell = table.Cell().BorderRight(0.8f).BorderBottom(0.8f).BorderColor(LineColor).PaddingVertical(4).PaddingHorizontal(2);
+                            if (i > 0)
+                            {
+                                (cols[i].right ? cell.AlignRight() : cell).Text(cols[i].val(line)).FontSize(9);
+                            }
+                            else
+                            {
+                                cell.Column(c =>
+                                {
+                                    c.Item().Text(line.Item).FontSize(11.5f);
+                                    var details = new List<string>();
+                                    if (m.ShowCouponDetail && line.CouponNo != "")
+                                    {
+                                        details.Add("Cpn- " + line.CouponNo);
+                                    }
+                                    var formILine = m.ShowFormIDetail
+                                        ? string.Join(" - ", new[] { Proper(line.CommissionAgent), line.FormINo }
+                                            .Where(s => s != ""))
+                                        : "";
+                                    if (formILine != "")
+                                    {
+                                        details.Add(formILine);
+                                    }
+                                    if (details.Count > 0)
+                                    {
+                                        c.Item().Height(9).Text(string.Join("   ", details)).ClampLines(1)
+                                            .FontSize(GoodsDetail)
+                                            .FontColor(Colors.Grey.Darken1);
+                                    }
+                                    else if (line.Buyer != "")
+                                    {
+                                        c.Item().Text(line.Buyer).FontSize(9)
+                                            .FontColor(Colors.Grey.Darken1);
+                                    }
+                                });
+                            }
+                        }
+                    }
+                });
 
                 col.Item().BorderTop(1).BorderColor(RuleColor).Row(r =>
                 {

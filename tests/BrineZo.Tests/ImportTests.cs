@@ -305,7 +305,7 @@ public class ImportTests
     {
         var m = new BrineZo.Reports.DocumentPrintModel
         {
-            IsGstSaleBill = true, DocNo = "SB-42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
+            IsGstSaleBill = true, ShowUnitCol = true, ShowPackCol = true, DocNo = "SB-42", CompanyName = "SHIV KUMAR AND SONS", DocDate = "05-11-2026", PartyName = "ACME TRADERS",
             Lines = [new() { Item = "Wheat Desi", Hsn = "1001", Bags = "10", Pack = "50", Qty = "500.00", Rate = "2450.00", Amount = "12250.00" }],
             GoodsTotal = "12250.00", GrandTotal = "12250.00",
         };

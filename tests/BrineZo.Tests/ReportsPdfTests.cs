@@ -134,6 +134,25 @@ public class DocumentPdfTests
     }
 
     [Fact]
+    public void Gst_sale_bill_prints_the_unit_pack_rate_inc_tax_and_discount_columns_its_flags_ask_for()
+    {
+        var m = SaleBill();
+        m.ShowUnitCol = m.ShowPackCol = m.ShowRateIncTaxCol = m.ShowDiscCol = true;
+        m.Lines[0].Gst = "5";
+        m.Lines[0].Pack = "50";
+        m.Lines[0].RateIncTax = "63.00";
+        m.Lines[0].DiscPct = "2";
+        var path = Path.GetTempFileName();
+        DocumentPdf.GenerateCopies(m, path, [""]);
+        var text = Text(path);
+        Assert.Contains("Description of Goods HSN/SAC GST% Unit Pack Qty Rate", text);
+        Assert.Contains("Disc%", text);
+        // HSN/SAC, GST%, Unit, Pack, Qty, Rate (Inc. Tax), Rate, Per, Disc%, Amount.
+        Assert.Contains("1207 5 10 50 500 63.00 60.00 KG 2 30000.00", text);
+        File.Delete(path);
+    }
+
+    [Fact]
     public void Sale_bill_line_detail_stays_inside_the_description_column()
     {
         var m = SaleBill();
@@ -146,7 +165,7 @@ public class DocumentPdfTests
         {
             var words = pdf.GetPage(1).GetWords().ToList();
             // The one-line detail under the item is cut at its cell, short of the HSN column.
-            double hsnLeft = words.First(w => w.Text == "HSN").BoundingBox.Left;
+            double hsnLeft = words.First(w => w.Text == "HSN/SAC").BoundingBox.Left;
             Assert.Contains(words, w => w.Text == "Shree");
             Assert.All(words.Where(w => w.Text is "Shree" or "Agents" or "Private" or "Limited" or "FI/2026/000123"),
                 w => Assert.True(w.BoundingBox.Right < hsnLeft, w.Text + " runs into the HSN column"));
