@@ -98,8 +98,8 @@ public static partial class DocumentPdf
                     ];
 
                     // Each grid column is its own vertical strip holding its header and every
-                    // line's cell, so a long value in one column wraps without disturbing the
-                    // others. MinHeight keeps the body tall even when there are few lines.
+                    // line's cell; the strips stay level only while every header and cell keeps
+                    // to one line. MinHeight keeps the body tall even when there are few lines.
                     col.Item().BorderTop(1.2f).BorderColor(black).MinHeight(SignatureWidth).Row(body =>
                     {
                         foreach (var c in cols)
@@ -116,7 +116,7 @@ public static partial class DocumentPdf
                                     'C' => head.AlignCenter(),
                                     _ => head
                                 };
-                                h.Text(c.Item2).FontSize(8).Bold();
+                                h.Text(c.Item2).ClampLines(1).FontSize(8).Bold();
 
                                 // Every strip walks the same m.Lines in the same order, which
                                 // keeps the cells of one line level with each other only while
