@@ -220,8 +220,7 @@ public static partial class DocumentPdf
             },
             col =>
             {
-                // The goods table takes its columns from cols; the description cell carries the
-                // same detail line as GoodsTable's.
+                // The goods table takes its columns from cols; the description cell is GoodsTable's.
                 col.Item().Table(table =>
                 {
                     table.ColumnsDefinition(cd => { foreach (var c in cols) cd.RelativeColumn(c.w); });
@@ -244,34 +243,7 @@ public static partial class DocumentPdf
                             }
                             else
                             {
-                                cell.Column(c =>
-                                {
-                                    c.Item().Text(line.Item).FontSize(11.5f);
-                                    var details = new List<string>();
-                                    if (m.ShowCouponDetail && line.CouponNo != "")
-                                    {
-                                        details.Add("Cpn- " + line.CouponNo);
-                                    }
-                                    var formILine = m.ShowFormIDetail
-                                        ? string.Join(" - ", new[] { Proper(line.CommissionAgent), line.FormINo }
-                                            .Where(s => s != ""))
-                                        : "";
-                                    if (formILine != "")
-                                    {
-                                        details.Add(formILine);
-                                    }
-                                    if (details.Count > 0)
-                                    {
-                                        c.Item().Height(9).Text(string.Join("   ", details)).ClampLines(1)
-                                            .FontSize(GoodsDetail)
-                                            .FontColor(Colors.Grey.Darken1);
-                                    }
-                                    else if (line.Buyer != "")
-                                    {
-                                        c.Item().Text(line.Buyer).FontSize(9)
-                                            .FontColor(Colors.Grey.Darken1);
-                                    }
-                                });
+                                cell.Column(c => DescriptionCell(c, m, line));
                             }
                         }
                     }

@@ -158,45 +158,7 @@ public static partial class DocumentPdf
                 // m.Lines.
                 table.Cell().Element(RuledCell).Text((++index).ToString()).FontSize(10);
                 // Desc cell: item + detail line (coupon/FormI/buyer), as DEO.
-                table.Cell().Element(RuledCell).Column(c =>
-                {
-                    c.Item().Text(line.Item).FontSize(11.5f);
-                    var details = new List<string>();
-                    // An empty coupon number adds no "Cpn- " entry even when coupon detail is
-                    // switched on.
-                    if (m.ShowCouponDetail && line.CouponNo != "")
-                    {
-                        details.Add("Cpn- " + line.CouponNo);
-                    }
-                    // Empty agent or form number is dropped before joining, so one present part
-                    // prints alone with no dangling " - ".
-                    var formILine = m.ShowFormIDetail
-                        ? string.Join(" - ", new[] { Proper(line.CommissionAgent), line.FormINo }
-                            .Where(s => s != ""))
-                        : "";
-                    if (formILine != "")
-                    {
-                        details.Add(formILine);
-                    }
-                    // The buyer line prints only when no coupon or form detail was collected; the
-                    // two never appear together.
-                    if (details.Count > 0)
-                    {
-                        // One line, overflow hidden (height, not maxWidth):
-                        // the desktop truncates the line rather than
-                        // wrapping it under the item text.
-                        c.Item().Height(9).Text(string.Join("   ", details)).ClampLines(1)
-                            .FontSize(GoodsDetail)
-                            .FontColor(Colors.Grey.Darken1);
-                    }
-                    else if (line.Buyer != "")
-                    {
-                        // DEO invoicebuyer: the buyer line takes the slot
-                        // the coupon/FormI detail line would otherwise use.
-                        c.Item().Text(line.Buyer).FontSize(9)
-                            .FontColor(Colors.Grey.Darken1);
-                    }
-                });
+                table.Cell().Element(RuledCell).Column(c => DescriptionCell(c, m, line));
                 table.Cell().Element(RuledCell).Text(line.Hsn).FontSize(10);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Bags).FontSize(10);
                 table.Cell().Element(RuledCell).AlignRight().Text(line.Pack).FontSize(10);
@@ -209,6 +171,48 @@ public static partial class DocumentPdf
                     .Padding(4);
             }
         });
+    }
+
+    /// <summary>A goods line's description cell: the item, then one detail line (coupon/Form I) or
+    /// the buyer.</summary>
+    private static void DescriptionCell(ColumnDescriptor c, DocumentPrintModel m, DocumentPrintModel.LineRow line)
+    {
+        c.Item().Text(line.Item).FontSize(11.5f);
+        var details = new List<string>();
+        // An empty coupon number adds no "Cpn- " entry even when coupon detail is
+        // switched on.
+        if (m.ShowCouponDetail && line.CouponNo != "")
+        {
+            details.Add("Cpn- " + line.CouponNo);
+        }
+        // Empty agent or form number is dropped before joining, so one present part
+        // prints alone with no dangling " - ".
+        var formILine = m.ShowFormIDetail
+            ? string.Join(" - ", new[] { Proper(line.CommissionAgent), line.FormINo }
+                .Where(s => s != ""))
+            : "";
+        if (formILine != "")
+        {
+            details.Add(formILine);
+        }
+        // The buyer line prints only when no coupon or form detail was collected; the
+        // two never appear together.
+        if (details.Count > 0)
+        {
+            // One line, overflow hidden (height, not maxWidth):
+            // the desktop truncates the line rather than
+            // wrapping it under the item text.
+            c.Item().Height(9).Text(string.Join("   ", details)).ClampLines(1)
+                .FontSize(GoodsDetail)
+                .FontColor(Colors.Grey.Darken1);
+        }
+        else if (line.Buyer != "")
+        {
+            // DEO invoicebuyer: the buyer line takes the slot
+            // the coupon/FormI detail line would otherwise use.
+            c.Item().Text(line.Buyer).FontSize(9)
+                .FontColor(Colors.Grey.Darken1);
+        }
     }
 
     private static void TotalsRow(RowDescriptor r, DocumentPrintModel m)
