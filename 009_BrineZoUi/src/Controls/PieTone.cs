@@ -3,7 +3,7 @@ using System.Windows;
 namespace BrineZo.Ui.Controls
 {
     /// <summary>
-    /// Two tone choices, named as they stand; no chart code uses them here.
+    /// A slice's tone: Strong draws the accent lightly washed, Soft heavily (PieChart.ToneBrush).
     /// </summary>
     public enum PieTone { Strong, Soft }
 }
